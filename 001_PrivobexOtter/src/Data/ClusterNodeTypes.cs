@@ -1,0 +1,82 @@
+namespace Privobex.Otter.Data;
+
+public static partial class Domains
+{
+    /// <summary>
+    /// Only two node kinds; any other stored code makes Validate throw.
+    /// </summary>
+    [Privobex.Data.DbDataDomain]
+    public static class ClusterNodeTypes
+    {
+        public const string Web = "W"; // "Web"
+        public const string Service = "S"; // "Service"
+        /// <summary>
+        /// Gets an enumerator over all values in this data domain.
+        /// </summary>
+        /// <returns>IEnumerable<string>.</returns>
+        public static IEnumerable<string> GetValues() => values;
+        /// <summary>
+        /// Returns an array of all values in this data domain.
+        /// </summary>
+        /// <returns>An array of all values in this data domain.</returns>
+        public static string[] ToArray() => [.. values];
+        /// <summary>
+        /// Gets a label corresponding to the specified code.
+        /// </summary>
+        /// <param name="code">Code to look up.</param>
+        /// <returns>The label corresponding to the specified code.</returns>
+        /// <exception cref="ArgumentOutOfRangeException">code does not exist in this data domain.</exception>
+        public static string GetName(string code) => code switch
+        {
+            "W" => "Web",
+            "S" => "Service",
+            _ => throw new ArgumentOutOfRangeException(nameof(code))
+        };
+        /// <summary>
+        /// Validates the specified code, which may not be null/empty/whitespace.
+        /// </summary>
+        /// <param name="code">Code to validate.</param>
+        /// <exception cref="ArgumentOutOfRangeException">code does not exist in this data domain.</exception>
+        public static void Validate(string code) => _ = GetName(code);
+
+        /// <summary>
+        /// Returns null for a null, empty or unknown label rather than throwing.
+        /// </summary>
+        public static string? TryParseName(string name) => TryParseName(name, out _);
+        /// <summary>
+        /// Throws ArgumentNullException for null or empty input and ArgumentException for an
+        /// unknown label.
+        /// </summary>
+        public static string ParseName(string name) => TryParseName(name, out var error) ?? throw error!;
+        private static string? TryParseName(string? name, out Exception? error)
+        {
+            if (string.IsNullOrEmpty(name))
+            {
+                error = new ArgumentNullException(nameof(name));
+                return null;
+            }
+
+            // Case-insensitive match, so "web" yields "W"; whitespace is not trimmed.
+            var code = name switch
+            {
+                _ when name.Equals("Web", StringComparison.OrdinalIgnoreCase) => "W",
+                _ when name.Equals("Service", StringComparison.OrdinalIgnoreCase) => "S",
+                _ => null
+            };
+
+            if (code == null)
+            {
+                error = new ArgumentException($"Domain name {name} is not valid.");
+                return null;
+            }
+
+            error = null;
+            return code;
+        }
+
+        /// <summary>
+        /// Must hold exactly the codes GetName accepts; order here is the enumeration order.
+        /// </summary>
+        private static readonly System.Collections.ObjectModel.ReadOnlyCollection<string> values = Array.AsReadOnly(new string[] { "W", "S" });
+    }
+}

@@ -1,0 +1,90 @@
+namespace Privobex.Otter.Data;
+
+public static partial class Domains
+{
+    /// <summary>
+    /// Codes are stored as single letters; Normal is "S", not "N", so code letters cannot be
+    /// derived from labels.
+    /// </summary>
+    [Privobex.Data.DbDataDomain]
+    public static class ExecutionStatus
+    {
+        public const string Normal = "S"; // "Normal"
+        public const string Warning = "W"; // "Warning"
+        public const string Error = "E"; // "Error"
+        /// <summary>
+        /// Gets an enumerator over all values in this data domain.
+        /// </summary>
+        /// <returns>IEnumerable<string>.</returns>
+        public static IEnumerable<string> GetValues() => values;
+        /// <summary>
+        /// Returns an array of all values in this data domain.
+        /// </summary>
+        /// <returns>An array of all values in this data domain.</returns>
+        public static string[] ToArray() => [.. values];
+        /// <summary>
+        /// Gets a label corresponding to the specified code.
+        /// </summary>
+        /// <param name="code">Code to look up.</param>
+        /// <returns>The label corresponding to the specified code.</returns>
+        /// <exception cref="ArgumentOutOfRangeException">code does not exist in this data domain.</exception>
+        public static string GetName(string code) => code switch
+        {
+            "S" => "Normal",
+            "W" => "Warning",
+            "E" => "Error",
+            _ => throw new ArgumentOutOfRangeException(nameof(code))
+        };
+        /// <summary>
+        /// Validates the specified code, which may not be null/empty/whitespace.
+        /// </summary>
+        /// <param name="code">Code to validate.</param>
+        /// <exception cref="ArgumentOutOfRangeException">code does not exist in this data domain.</exception>
+        public static void Validate(string code) => _ = GetName(code);
+
+        /// <summary>
+        /// Returns null for a null, empty or unknown label rather than throwing.
+        /// </summary>
+        public static string? TryParseName(string name) => TryParseName(name, out _);
+        /// <summary>
+        /// Throws ArgumentNullException for null or empty input and ArgumentException for an
+        /// unknown label.
+        /// </summary>
+        public static string ParseName(string name) => TryParseName(name, out var error) ?? throw error!;
+        /// <summary>
+        /// Labels are compared case-insensitively, so "warning" yields "W"; whitespace is not
+        /// trimmed.
+        /// </summary>
+        private static string? TryParseName(string? name, out Exception? error)
+        {
+            if (string.IsNullOrEmpty(name))
+            {
+                error = new ArgumentNullException(nameof(name));
+                return null;
+            }
+
+            var code = name switch
+            {
+                _ when name.Equals("Normal", StringComparison.OrdinalIgnoreCase) => "S",
+                _ when name.Equals("Warning", StringComparison.OrdinalIgnoreCase) => "W",
+                _ when name.Equals("Error", StringComparison.OrdinalIgnoreCase) => "E",
+                _ => null
+            };
+
+            if (code == null)
+            {
+                error = new ArgumentException($"Domain name {name} is not valid.");
+                return null;
+            }
+
+            error = null;
+            return code;
+        }
+
+        /// <summary>
+        /// Must hold exactly the codes GetName accepts; the order here is the enumeration order
+        /// callers see.
+        /// </summary>
+        private static readonly System.Collections.ObjectModel.ReadOnlyCollection<string> values = Array.AsReadOnly(new string[] { "S", "W", "E" });
+    }
+}

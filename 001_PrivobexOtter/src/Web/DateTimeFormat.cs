@@ -1,0 +1,12 @@
+namespace Privobex.Otter.Web
+{
+    /// <summary>
+    /// How dates are shown in the web UI.
+    /// </summary>
+    public enum DateTimeFormat
+    {
+        Full,
+        Short,
+        Relative
+    }
+}

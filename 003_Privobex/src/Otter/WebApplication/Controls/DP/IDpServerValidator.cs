@@ -1,0 +1,14 @@
+using System.Web;
+using Privobex.Web;
+
+namespace Privobex.Otter.WebApplication.Controls.DP
+{
+    /// <summary>
+    /// Server-side validation of one property, given the whole form data object so rules can depend
+    /// on other fields.
+    /// </summary>
+    public interface IDpServerValidator
+    {
+        ValidationResults Validate(string propertyName, object propertyValue, object data);
+    }
+}

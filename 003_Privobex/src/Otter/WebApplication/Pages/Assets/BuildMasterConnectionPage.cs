@@ -1,0 +1,20 @@
+using Privobex.Otter.WebApplication.Security;
+using Privobex.Web.HttpArgs;
+using Privobex.Web.PageFree;
+
+namespace Privobex.Otter.WebApplication.Pages.Assets
+{
+    [PageTitle("Assets")]
+    [CanonicalUrl("/assets/buildmaster")]
+    [SecuredTaskRequired(SecuredTask.Assets_View)]
+    internal sealed class BuildMasterConnectionPage : OtterDpPageBase<object>
+    {
+        public static string BuildUrl(int? raftId = null)
+        {
+            return HttpArgumentProvider.BuildUrl<BuildMasterConnectionPage>();
+        }
+
+        [QueryStringArgument(IsOptional = true)]
+        public int? RaftId { get; set; }
+    }
+}

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Privobex.Data;
+using Privobex.Diagnostics;
+using Privobex.Otter.Data;
+using Privobex.Otter.Data.Tables;
+using Privobex.Otter.Web.Security;
+using Privobex.Security;
+using Privobex.Web;
+using Privobex.Web.Handlers;
+using Privobex.Web.PageFree;
+
+namespace Privobex.Otter.WebApplication.SimpleHandlers;
+
+/// <summary>
+/// Streams the log for a job execution.
+/// </summary>
+[CanonicalUrl("/executions/logs")]
+[SecuredTaskRequired(OtterSecuredTask.ViewTemplates)]
+internal sealed class ExecutionLogHandler : SimpleAsyncHandler
+{
+    public static string BuildUrl(int executionId, MessageLevel level = default, bool download = false) 
+        => $"/executions/logs?executionId={executionId}&level={(int)level}&download={download}";
+
+    protected override async Task ProcessRequestAsync(AhHttpContext context)
+    {
+        using var db = new DB.Context();
+        var execution = await db.Executions_GetExecutionAsync(AH.ParseInt(context.Request.QueryString["executionId"]));
+        if (execution == null)
+            throw new HttpException(400, "The specified executionId is invalid.");
+
+        var minimumLevel = AH.ParseInt(context.Request.QueryString["level"]) ?? 0;
+        var download = string.Equals(context.Request.QueryString["download"], "true", StringComparison.OrdinalIgnoreCase);
+
+        if (download)
+        {
+            context.Response.ContentType = "application/octet-stream";
+            context.Response.AppendHeader("Content-Disposition", $"attachment; filename=\"exec-log-{execution.Execution_Id}.txt\"");
+        }
+        else
+        {
+            context.Response.ContentType = "text/plain";
+        }
+
+        var viewAllLogs = WebUserContext.CanPerformTask(OtterSecuredTask.ViewAllLogs);
+
+        var entries = db.Executions_GetLogEntries(execution.Execution_Id, showDebuggingEntries: viewAllLogs && minimumLevel <= 0)
+            .Where(e => e.LogEntry_Level >= minimumLevel);
+
+        using var stream = context.GetOutputStreamWithCompression();
+
+        WriteEntries(stream, entries);
+    }
+
+    private static void WriteEntries(Stream output, IEnumerable<ScopedExecutionLogEntries> entries)
+    {
+        using var writer = new StreamWriter(output, PrivobexLib.UTF8Encoding, 65536, leaveOpen: true);
+        foreach (var entry in entries)
+        {
+            WriteEntry(writer, entry);
+        }
+
+        writer.Flush();
+    }
+    private static void WriteEntry(TextWriter writer, ScopedExecutionLogEntries entry)
+    {
+        if (entry.LogEntry_Level <= 0)
+        {
+            writer.Write("DEBUG: ");
+        }
+        else if (entry.LogEntry_Level <= 10)
+        {
+            writer.Write("INFO : ");
+        }
+        else if (entry.LogEntry_Level <= 20)
+        {
+            writer.Write("WARN : ");
+        }
+        else if (entry.LogEntry_Level <= 30)
+        {
+            writer.Write("ERROR: ");
+        }
+
+        writer.Write(entry.LogEntry_Date.ToString("u"));
+        writer.Write(" - ");
+        writer.WriteLine(PrivobexLib.UTF8Encoding.GetString(entry.LogEntry_Text));
+    }
+}

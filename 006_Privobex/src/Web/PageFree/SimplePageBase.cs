@@ -1,0 +1,333 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Threading;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using Privobex.Web.ClientResources;
+using Privobex.Web.Controls;
+using Privobex.Web.HttpArgs;
+
+namespace Privobex.Web.PageFree
+{
+    [UndisclosedAttribute]
+    public abstract partial class SimplePageBase : IHttpHandler, IPrivobexPageEx
+    {
+        /// <summary>
+        /// Head content combines the client resource manager with these extra head controls. IDs
+        /// are not required by default, as in main content.
+        /// </summary>
+        private SimpleControlCollection ctlAdditionalHeadContent = new SimpleControlCollection() { IsIdRequired = false };
+        private SimpleControlCollection ctlHeadContent;
+        private IClientResourceManager ctlClientResourceManager = new ClientResourceManager();
+        private SimpleControlCollection ctlMainContent = new SimpleControlCollection() { IsIdRequired = false };
+
+        private List<ValidationResults> validationResults;
+
+        private bool initialized;
+        private bool formRequired = false;
+
+        public SimplePageBase()
+        {
+            // The title comes from PageTitleAttribute and stays null when the attribute is absent.
+            this.Title = this.GetType().GetCustomAttribute<PageTitleAttribute>()?.Title;
+
+            this.ctlHeadContent = new SimpleControlCollection(
+                this.ctlClientResourceManager,
+                this.ctlAdditionalHeadContent
+            );
+        }
+
+        /// <summary>
+        /// Not reusable, because Context, formRequired and the validation results are per-request
+        /// state held on the instance.
+        /// </summary>
+        bool IHttpHandler.IsReusable => false;
+
+        public string Title { get; set; }
+        public ControlCollection HeadContent => this.ctlAdditionalHeadContent.Controls;
+        public ControlCollection MainContent => this.ctlMainContent.Controls;
+
+        public HttpContext Context { get; private set; }
+
+        public CloseModalOptions CloseModalOptions { get; set; }
+
+        /// <summary>
+        /// This is empty until a postback is validated, so IsValid is true when nothing has been
+        /// validated.
+        /// </summary>
+        public IEnumerable<ValidationResults> ValidationResults => this.validationResults?.AsReadOnly() ?? Enumerable.Empty<ValidationResults>();
+        public bool IsValid => this.ValidationResults.All(v => v.IsValid);
+
+        /// <summary>
+        /// The page falls back to a fixed placeholder when there is no forms cookie. The hidden
+        /// field and the postback check then compare the same string.
+        /// </summary>
+        private string FormAuthToken => this.Context?.Request.Cookies[FormsAuthentication.FormsCookieName]?.Value ?? "uninclused";
+        protected abstract FauxMasterPage FauxMasterPage { get; }
+        /// <summary>
+        /// With PublicationOnly, concurrent first uses may each load the template, but only one
+        /// result is kept.
+        /// </summary>
+        internal static readonly Lazy<FauxMasterPage> CloseModalFauxMasterPage = new Lazy<FauxMasterPage>(
+            () => FauxMasterPage.LoadResource(typeof(PrivobexPageBase).Assembly, "CloseModalPage.html"),
+            LazyThreadSafetyMode.PublicationOnly
+        );
+
+        /// <summary>
+        /// Gets Base Help URL
+        /// </summary>
+        public virtual string GetHelpUrl()
+        {
+            return null;
+        }
+
+        public void IncludeClientResource(IClientResource script)
+        {
+            ((IClientResourceHost)this.ctlClientResourceManager).IncludeClientResource(script);
+        }
+
+        void IHttpHandler.ProcessRequest(HttpContext context) => this.ProcessRequest(context);
+        protected virtual void ProcessRequest(HttpContext context)
+        {
+            this.Context = context;
+
+            // Arguments are bound before Initialize, so Initialize can read them.
+            HttpArgumentProvider.InitializeArguments(this, this.Context);
+
+            this.Initialize();
+
+            // The initialized flag is set only through the base Initialize, so an override that
+            // skips it fails here.
+            if (!this.initialized)
+                throw new InvalidOperationException("DpPageBase was not initialized; when overriding Initialize(), make sure to call base.Initialize()");
+            // A redirect issued during Initialize ends the request without rendering.
+            if (this.Context.Response.IsRequestBeingRedirected)
+                return;
+            this.IncludePageClientResources();
+
+            // This must run before ProcessPostBack. It assigns keys, loads posted values and sets
+            // formRequired.
+            this.ProcessControlTree();
+            if (this.formRequired)
+            {
+                if (this.IsPostBack)
+                {
+                    this.ProcessPostBack();
+                }
+
+                // The client-side validation script is added only when a post control exists.
+                this.ctlHeadContent.Controls.Add(
+                    new RenderJQueryDocReadyDelegator(w => w.Write("AhValidation.InitializeForms();"))
+                );
+            }
+
+            // Output is buffered so that Clear can discard a partly rendered page when rendering
+            // throws.
+            context.Response.BufferOutput = true;
+            context.Response.ContentType = "text/html";
+
+            try
+            {
+                this.Render(new HtmlTextWriter(context.Response.Output));
+            }
+            catch (Exception ex)
+            {
+                context.Response.Clear();
+                throw new HttpException(ex.Message, ex);
+            }
+        }
+
+        protected virtual void FullRender(HtmlTextWriter writer)
+        {
+            var content = (Element)this.ctlMainContent;
+
+            // A page with post controls is wrapped in a POST form that carries the auth token as a
+            // hidden field; ProcessPostBack compares it.
+            if (this.formRequired)
+            {
+                content = new Element(
+                    "form",
+                    new ElementAttribute("method", "post"),
+                    new Element(
+                        "input",
+                        new ElementAttribute("type", "hidden"),
+                        new ElementAttribute("name", FormsAuthentication.FormsCookieName),
+                        new ElementAttribute("value", this.FormAuthToken)
+                    ),
+                    content
+                );
+            }
+
+            this.FauxMasterPage.Render(
+                writer,
+                new
+                {
+                    Title,
+                    HeadContent = this.ctlHeadContent,
+                    Content = content
+                },
+                this.GetAdditionalFauxMasterPageReplacements()
+            );
+        }
+        protected virtual void PartialRender(HtmlTextWriter writer, string data)
+        {
+            if (!string.IsNullOrWhiteSpace(data))
+            {
+                var ctl = FindControl(this.MainContent, data) as ISimpleControl;
+                if (ctl != null)
+                {
+                    ctl.WriteHtml(writer);
+                    return;
+                }
+            }
+
+            // An unmatched partial request reports status 500 along with its message.
+            this.Context.Response.StatusCode = 500;
+            writer.Write("PartialRender has not been implemented. (Data = " + HttpUtility.HtmlEncode(data ?? "null") + ")");
+        }
+
+        protected virtual void RenderCloseWindow(HtmlTextWriter writer, CloseModalOptions options)
+        {
+            CloseModalFauxMasterPage.Value.Render(
+                writer,
+                new
+                {
+                    RedirectParentUrl = new LiteralControl(!string.IsNullOrEmpty(options.RedirectParentUrl) ? HttpUtility.JavaScriptStringEncode(options.RedirectParentUrl, true) : "null"),
+                    TriggerRefresh = options.TriggerRefresh ? "true" : "false",
+                    ModalArgs = new LiteralControl(PrivobexLib.Util.JavaScript.ToJson(options.CloseModalArgs))
+                }
+            );
+        }
+
+        /// <summary>
+        /// Gets additional Fauxmaster page replacements for full renders of the page.
+        /// </summary>
+        /// <returns>Any type with properties to be used as replacement values.</returns>
+        protected virtual object GetAdditionalFauxMasterPageReplacements()
+        {
+            return null;
+        }
+
+        protected static KeyValuePair<string, object> Arg(string name, object value)
+        {
+            return new KeyValuePair<string, object>(name, value);
+        }
+
+        /// <summary>
+        /// Depth-first search that returns the first control whose ID matches, or null.
+        /// </summary>
+        private static Control FindControl(ControlCollection controls, string id)
+        {
+            foreach (var c in controls.Cast<Control>())
+            {
+                if (c.ID == id)
+                    return c;
+
+                var child = FindControl(c.Controls, id);
+                if (child != null)
+                    return child;
+            }
+
+            return null;
+        }
+        /// <summary>
+        /// Examples: MakeName(0, "~", null) gives "dp0", and MakeName(2, "_", "dp0") gives
+        /// "dp0_dp2".
+        /// </summary>
+        private static string MakeName(int i, string separator, string parent)
+        {
+            string name = "dp" + i.ToString();
+            if (!string.IsNullOrEmpty(parent))
+                name = parent + separator + name;
+            return name;
+        }
+        /// <summary>
+        /// Names come from positions in the tree, so inserting or reordering controls changes
+        /// generated IDs and post keys. A key looks like "dp1~dp0" and an ID like "dp1_dp0".
+        /// </summary>
+        private void ProcessControls(ControlCollection controls, bool? idPolicy, string parentId, string parentKey, NameValueCollection postValues)
+        {
+            for (int i = 0; i < controls.Count; i++)
+            {
+                Control c = controls[i];
+
+                string id = MakeName(i, "_", parentId);
+                string key = MakeName(i, "~", parentKey);
+
+                // A container that states a policy overrides the inherited one, and the result is
+                // passed down to children.
+                idPolicy = (c as IMandatoryClientIdPolicyContainer)?.IsIdRequired ?? idPolicy;
+                if (idPolicy == true && string.IsNullOrEmpty(c.ID))
+                    c.ID = id;
+
+                var post = c as ISimplePostControl;
+                if (post != null)
+                {
+                    // An explicitly set key is kept, and only blank keys get the generated one.
+                    if (string.IsNullOrEmpty(post.Key))
+                        post.Key = key;
+                    // On a GET, postValues is null and control values are left as they are.
+                    if (postValues != null)
+                        post.SetValue(postValues[post.Key]);
+                    this.formRequired = true;
+                }
+
+                ProcessControls(c.Controls, idPolicy, id, key, postValues);
+            }
+        }
+        private void ProcessControlTree()
+        {
+            this.ProcessControls(this.MainContent, false, null, null, this.IsPostBack ? this.Context.Request.Form : null);
+        }
+        private void ProcessPostBack()
+        {
+            // A token mismatch throws before any validation or processing runs.
+            if (this.Context.Request.Form[FormsAuthentication.FormsCookieName] != this.FormAuthToken)
+                throw new InvalidOperationException($"POST validation failed with token \"{this.Context.Request.Form[FormsAuthentication.FormsCookieName]}\".");
+
+            this.validationResults = new List<ValidationResults>();
+
+            Action<ControlCollection> doValidate = null;
+            doValidate =
+                col =>
+                {
+                    // Every validator runs, even after one fails, so all results are collected.
+                    foreach (Control c in col)
+                    {
+                        if (c is ISimpleValidator)
+                        {
+                            var results = ((ISimpleValidator)c).Validate();
+                            this.validationResults.Add(results);
+                        }
+
+                        doValidate(c.Controls);
+                    }
+                };
+
+            doValidate(this.MainContent);
+            // ProcessValidPost is called only when every validator passed.
+            if (this.IsValid)
+            {
+                Action<ControlCollection> processPost = null;
+                processPost =
+                    col =>
+                    {
+                        foreach (Control c in col)
+                        {
+                            if (c is ISimplePostControl)
+                            {
+                                ((ISimplePostControl)c).ProcessValidPost();
+                            }
+
+                            processPost(c.Controls);
+                        }
+                    };
+
+                processPost(this.MainContent);
+            }
+        }
+    }
+}
