@@ -38,13 +38,15 @@ namespace Privobex.Otter
             bool exists = false;
             foreach (var item in source)
             {
-                if (exists || !(predicate(item)))
+                if (!predicate(item))
+                    continue;
+                if (exists)
                     return false;
 
                 exists = true;
             }
 
-            return true;
+            return exists;
         }
         /// <summary>
         /// Returns the enumerable, including all of its dependencies.
