@@ -383,13 +383,13 @@ namespace Privobex.Otter.Setup
                 {
                     this.LogInformation("Setting ACL on " + path + " for " + account + "...");
 
-                    var rules = Directory.GetAccessControl(path);
+                    var rules = new DirectoryInfo(path).GetAccessControl();
 
                     rules.AddAccessRule(new FileSystemAccessRule(account, FileSystemRights.Read, AccessControlType.Allow));
                     rules.AddAccessRule(new FileSystemAccessRule(account, FileSystemRights.Write, AccessControlType.Allow));
                     rules.AddAccessRule(new FileSystemAccessRule(account, FileSystemRights.ReadData, AccessControlType.Allow));
 
-                    Directory.SetAccessControl(path, rules);
+                    new DirectoryInfo(path).SetAccessControl(rules);
                 }
                 catch (Exception ex)
                 {

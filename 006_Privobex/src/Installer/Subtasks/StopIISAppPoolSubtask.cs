@@ -1,0 +1,11 @@
+#nullable enable
+using Privobex.Installer.Windows;
+
+namespace Privobex.Installer.Subtasks;
+
+public sealed class StopIISAppPoolSubtask : InstallationSubtask
+{
+    public string AppPool { get; set; } = null!;
+
+    protected internal override void Execute(InstallationTask task) => AppCmd.Run(task, $"stop apppool /apppool.name:\"{this.AppPool}\"");
+}
