@@ -88,7 +88,7 @@ namespace Privobex.Otter.WebApplication.Controls
         private void InitializeError(string itemName)
         {
             // The "configure rafts" link is hidden unless the user may manage rafts.
-            this.Controls.Add(new TitledContainer(new TitledContainerHeading("Configuration Plan", new A { InnerText = "configure rafts", Href = RaftsOverviewPage.BuildUrl(), Visible = WebUserContext.CanPerformTask(OtterSecuredTask.ManageRafts) }),
+            this.Controls.Add(new TitledContainer(new TitledContainerHeading("Configuration Plan", new A { InnerText = "configure rafts", Href = RaftsOverviewPage.BuildUrl(), Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter) }),
                 InfoBox.Error(itemName, " is not associated with a raft, and there is no default raft.")
             ));
         }
@@ -204,8 +204,8 @@ namespace Privobex.Otter.WebApplication.Controls
                 // Rights are checked against every environment the server or role belongs to; one
                 // environment without the right denies it for the whole view.
                 var environmentIds = db.Environments_GetEnvironmentsForContext(serverId, serverRoleId, null, null).Select(e => e.Environment_Id).ToList();
-                var canView = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ViewConfigPlans, environmentIds);
-                canManage = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ManageConfigPlans, environmentIds);
+                var canView = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ConfigurationPlans_View, environmentIds);
+                canManage = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ConfigurationPlans_Manage, environmentIds);
 
                 // Without view rights the control renders nothing, not even a message.
                 if (!canView)

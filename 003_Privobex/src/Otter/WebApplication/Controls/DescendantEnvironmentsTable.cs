@@ -79,7 +79,7 @@ internal sealed class DescendantEnvironmentsTable : StyledTable
                 {
                     // Deletion is hidden while infrastructure sync is enabled, because
                     // environments are then edited at the external source.
-                    Visible = WebUserContext.CanPerformTask(Security.OtterSecuredTask.ManageEnvironments) && !OtterConfig.InfrastructureSync.Enabled
+                    Visible = WebUserContext.CanPerformTask(Privobex.Security.OtterSecuredTask.Environments_Manage) && !OtterConfig.InfrastructureSync.Enabled
                 }
             ])
             {

@@ -25,7 +25,7 @@ internal sealed class EnvironmentPicker : SelectList
         {
             // Skipping an environment the user can't manage also skips its entire subtree, even
             // where the user could manage a descendant.
-            if (WebUserContext.CanPerformTask(Security.OtterSecuredTask.ManageEnvironments, child.Environment.Environment_Id))
+            if (WebUserContext.CanPerformTask(Privobex.Security.OtterSecuredTask.Environments_Manage, child.Environment.Environment_Id))
             {
                 this.Items.Add(new SelectListItem(
                     child.Environment.Environment_Name,

@@ -16,7 +16,7 @@ public class InfrastructureSyncWarningBox : InfoBox
     {
         // The banner is shown only while sync is enabled, the banner hasn't been dismissed, and
         // the user can configure Otter.
-        this.Visible = OtterConfig.InfrastructureSync.Enabled && OtterConfig.InfrastructureSync.ShowBanner && WebUserContext.CanPerformTask(Security.OtterSecuredTask.Admin_ConfigureOtter);
+        this.Visible = OtterConfig.InfrastructureSync.Enabled && OtterConfig.InfrastructureSync.ShowBanner && WebUserContext.CanPerformTask(Privobex.Security.OtterSecuredTask.Admin_ConfigureOtter);
         this.BoxType = InfoBoxType.Notice;
 
         this.Controls.Add(
@@ -36,7 +36,7 @@ public class InfrastructureSyncWarningBox : InfoBox
     {
         // The privilege is checked again on the server, because the AJAX endpoint can be called
         // directly without rendering this box.
-        WebUserContext.ValidatePrivileges(Security.OtterSecuredTask.Admin_ConfigureOtter);
+        WebUserContext.ValidatePrivileges(Privobex.Security.OtterSecuredTask.Admin_ConfigureOtter);
         // This is a global setting, so dismissing the banner hides it for every administrator.
         OtterConfig.InfrastructureSync.ShowBanner = false;
     }

@@ -75,7 +75,7 @@ namespace Privobex.Otter.WebApplication.Controls
             using (var db = new Context())
             {
                 var envIds = db.Environments_GetEnvironmentsForContext(serverId, serverRoleId).Select(e => e.Environment_Id).ToList();
-                WebUserContext.ValidatePrivileges(OtterSecuredTask.Execution_ViewDetails, envIds);
+                WebUserContext.ValidatePrivileges(OtterSecuredTask.Executions_View, envIds);
 
                 string latestCollectionRunInfo;
                 InfoBoxType infoBoxType;
@@ -100,7 +100,7 @@ namespace Privobex.Otter.WebApplication.Controls
                         latestCollectionRunInfo = "A routine configuration collection for this server is pending...";
 
                         var envIds2 = db.Environments_GetEnvironmentsForContext(server.Server_Id, null, server.Latest_CollectionRun_Execution_Id.Value).Select(e => e.Environment_Id).ToList();
-                        viewExecutionUrl = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Execution_Cancel, envIds2)
+                        viewExecutionUrl = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Jobs_Manage, envIds2)
                             ? ExecutionDetailsPage.BuildUrl(server.Latest_CollectionRun_Execution_Id.Value)
                             : null;
                     }
@@ -110,7 +110,7 @@ namespace Privobex.Otter.WebApplication.Controls
                         latestCollectionRunInfo = "Configuration is currently being collected from this server...";
 
                         var envIds2 = db.Environments_GetEnvironmentsForContext(server.Server_Id, null, server.Latest_CollectionRun_Execution_Id.Value).Select(e => e.Environment_Id).ToList();
-                        viewExecutionUrl = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Execution_Cancel, envIds2)
+                        viewExecutionUrl = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Jobs_Manage, envIds2)
                             ? ExecutionDetailsPage.BuildUrl(server.Latest_CollectionRun_Execution_Id.Value)
                             : null;
                     }
@@ -121,7 +121,7 @@ namespace Privobex.Otter.WebApplication.Controls
                         reCheckConfigUrl = DynamicHttpHandling.GetProcessRequestDelegateUrl(CheckConfiguration);
 
                         var envIds2 = db.Environments_GetEnvironmentsForContext(server.Server_Id, null, server.Latest_CollectionRun_Execution_Id.Value).Select(e => e.Environment_Id).ToList();
-                        viewExecutionUrl = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Execution_Cancel, envIds2)
+                        viewExecutionUrl = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Jobs_Manage, envIds2)
                             ? ExecutionDetailsPage.BuildUrl(server.Latest_CollectionRun_Execution_Id.Value)
                             : null;
                     }
@@ -201,7 +201,7 @@ namespace Privobex.Otter.WebApplication.Controls
                 }
 
                 // filter create job link
-                if (!WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Server_ConfigureJob, envIds))
+                if (!WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ConfigurationPlans_Manage, envIds))
                     createJobUrl = null;
 
                 return new
@@ -229,7 +229,7 @@ namespace Privobex.Otter.WebApplication.Controls
             public LatestCollectionRunLink(int executionId, DateTime? executionStartDate, int? serverId = null, int? serverRoleId = null)
             {
                 var envIds = new Otter.Data.DB.Context(false).Environments_GetEnvironmentsForContext(serverId, serverRoleId, executionId).Select(e => e.Environment_Id).ToList();
-                var linkEnabled = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Execution_Cancel, envIds);
+                var linkEnabled = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Jobs_Manage, envIds);
                 var displayText = WUtil.FormatUtcDateTime(executionStartDate, DateTimeFormat.Relative);
                 var url = ExecutionDetailsPage.BuildUrl(executionId);
                 if (linkEnabled)

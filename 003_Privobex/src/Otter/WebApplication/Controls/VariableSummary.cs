@@ -10,6 +10,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Handlers;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Controls
 {
@@ -24,11 +25,11 @@ namespace Privobex.Otter.WebApplication.Controls
 
             // Edit rights need manage permission in every affected environment and infrastructure
             // sync switched off; view rights are checked separately below.
-            var canEdit = WebUserContext.CanPerformTaskInAllEnvironments(SecuredTask.Variables_Manage, environmentIds)
+            var canEdit = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Variables_Manage, environmentIds)
                           && !OtterConfig.InfrastructureSync.Enabled;
             // Without view permission in all affected environments the control renders as an empty
             // div, showing neither the list nor the add link.
-            if (!WebUserContext.CanPerformTaskInAllEnvironments(SecuredTask.Variables_View, environmentIds))
+            if (!WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.Variables_View, environmentIds))
                 return;
 
             var variables = OtterVariable.GetVariablesAccessibleFromScope(context.ServerId, context.EnvironmentId, context.ServerRoleId, context.JobId, context.HostId);
@@ -69,7 +70,7 @@ namespace Privobex.Otter.WebApplication.Controls
             // page's scope. This keeps deleting variables with broad scope to users who can manage
             // every environment it reaches.
             var environmentIds = GetEnvironmentsForContext(new VariableContext(variable));
-            WebUserContext.ValidatePrivileges(SecuredTask.Variables_Manage, environmentIds);
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.Variables_Manage, environmentIds);
 
             DB.Variables_DeleteVariable(variableId);
         }

@@ -17,7 +17,7 @@ namespace Privobex.Otter.WebApplication.SimpleHandlers;
 /// Streams a raft zip.
 /// </summary>
 [CanonicalUrl("/handlers/download-raft")]
-[SecuredTaskRequired(OtterSecuredTask.ViewScripts)]
+[SecuredTaskRequired(OtterSecuredTask.Assets_View)]
 internal sealed class DownloadRaftHandler : SimpleAsyncHandler
 {
     [IdQueryStringArgument]

@@ -17,7 +17,7 @@ namespace Privobex.Otter.WebApplication.SimpleHandlers;
 /// Downloads a raft item to the HTTP response.
 /// </summary>
 [CanonicalUrl("/handlers/download-raft-item")]
-[SecuredTaskRequired(OtterSecuredTask.ViewScripts)]
+[SecuredTaskRequired(OtterSecuredTask.Assets_View)]
 internal sealed class DownloadRaftItemHandler : SimpleAsyncHandler
 {
     [QueryStringArgument]

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.SimpleHandlers;
 /// Streams the log for a job execution.
 /// </summary>
 [CanonicalUrl("/executions/logs")]
-[SecuredTaskRequired(OtterSecuredTask.ViewTemplates)]
+[SecuredTaskRequired(OtterSecuredTask.Executions_View)]
 internal sealed class ExecutionLogHandler : SimpleAsyncHandler
 {
     public static string BuildUrl(int executionId, MessageLevel level = default, bool download = false) 
@@ -45,7 +45,7 @@ internal sealed class ExecutionLogHandler : SimpleAsyncHandler
             context.Response.ContentType = "text/plain";
         }
 
-        var viewAllLogs = WebUserContext.CanPerformTask(OtterSecuredTask.ViewAllLogs);
+        var viewAllLogs = WebUserContext.CanPerformTask(OtterSecuredTask.Executions_ViewDebugLogs);
 
         var entries = db.Executions_GetLogEntries(execution.Execution_Id, showDebuggingEntries: viewAllLogs && minimumLevel <= 0)
             .Where(e => e.LogEntry_Level >= minimumLevel);

@@ -35,8 +35,8 @@ internal sealed class FileBrowserHandler : SimpleAsyncHandler, Security.IPrivile
 
         // validate the user has access to view servers in the environment(s) containing the server
         var serverEnvironments = Environments_GetEnvironmentsForContext(serverId).Select(e => e.Environment_Id);
-        if (!WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ViewServers, serverEnvironments))
-            throw new SecuredTaskDeniedException(OtterSecuredTask.ViewServers, WebUserContext.UserInfo.Name);
+        if (!WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Servers_View, serverEnvironments))
+            throw new SecuredTaskDeniedException(OtterSecuredTask.Servers_View, WebUserContext.UserInfo.Name);
 
         var includeFiles = string.Equals(context.Request.Form["files"], "true", StringComparison.OrdinalIgnoreCase);
 
@@ -80,21 +80,21 @@ internal sealed class FileBrowserHandler : SimpleAsyncHandler, Security.IPrivile
 
     public void ValidatePrivileges()
     {
-        if (WebUserContext.CanPerformTask(OtterSecuredTask.ViewServers))
+        if (WebUserContext.CanPerformTask(OtterSecuredTask.Servers_View))
             return;
 
         var allEnvironments = Environments_GetEnvironments().Select(e => e.Environment_Id);
-        if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ViewServers, allEnvironments))
+        if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Servers_View, allEnvironments))
             return;
 
-        throw new SecuredTaskDeniedException(OtterSecuredTask.ViewServers, WebUserContext.UserInfo.Name);
+        throw new SecuredTaskDeniedException(OtterSecuredTask.Servers_View, WebUserContext.UserInfo.Name);
     }
 
     /// <summary>
     /// Returns a list of servers for file browsing
     /// </summary>
     [CanonicalUrl("/_h/file-browser/servers")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageServers)]
+    [SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
     internal sealed class ServerListHandler : SimpleAsyncHandler
     {
         protected override string? ResponseContentType => "application/json";

@@ -31,7 +31,7 @@ internal class FineUploadHandler : SimpleAsyncHandler, Security.IPrivilegesValid
     {
         try
         {
-            WebUserContext.ValidatePrivileges(OtterSecuredTask.AddScripts);
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.Assets_Manage);
 
             var path = (this.Path?.Trim('/') ?? "/") + "/" + this.qqfilename;
 

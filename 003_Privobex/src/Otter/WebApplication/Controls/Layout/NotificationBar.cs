@@ -110,14 +110,14 @@ namespace Privobex.Otter.WebApplication.Controls.Layout
         }
 
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ConfigurationAdministration)]
+        [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         private static void UnincluseService() => OtterConfig.Web.IgnoreServiceWarning = true;
 
         private static async Task<IEnumerable<Notification>> GetNotificationsAsync()
         {
             // Only configuration administrators get notifications; everyone else gets null rather
             // than an empty list.
-            if (!WebUserContext.IsAvailable || !WebUserContext.CanPerformTask(OtterSecuredTask.ConfigurationAdministration))
+            if (!WebUserContext.IsAvailable || !WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter))
                 return null;
 
             var notifications = new List<Notification>();

@@ -31,7 +31,7 @@ internal sealed class TopNavigationBar : Div
         bool isAuth = !WebSecurity.IsUserAnonymous && context?.User?.Identity?.IsAuthenticated == true;
         // The same right gates every admin entry and, through ShowAdminBadge, the badge, so they
         // appear or hide together.
-        bool isAdmin = WebUserContext.CanPerformTask(OtterSecuredTask.ManageServer);
+        bool isAdmin = WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter);
 
         // Items are built and hidden through Visible rather than left out, so the markup order
         // stays fixed whatever the sign-in state.
@@ -78,6 +78,6 @@ internal sealed class TopNavigationBar : Div
     /// query can run twice.
     /// </summary>
     private bool ShowAdminBadge() =>
-        WebUserContext.CanPerformTask(OtterSecuredTask.ManageServer) &&
+        WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter) &&
         DB.Notifications_GetNotifications(1, false).Count > 0;
 }

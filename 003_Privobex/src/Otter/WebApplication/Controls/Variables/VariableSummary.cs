@@ -31,10 +31,10 @@ internal sealed class VariableSummary : Div
         var envIds = DB.Environments_GetEnvironmentsForContext(context.ServerId, context.ServerRoleId).Select(e => e.Environment_Id).ToList();
         // While infrastructure sync is enabled, editing is turned off for everyone, whatever their
         // permissions.
-        bool canEdit = WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ManageVariables, envIds) 
+        bool canEdit = WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Variables_Manage, envIds) 
             && !OtterConfig.InfrastructureSync.Enabled;
 
-        bool canView = WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ViewVariables, envIds);
+        bool canView = WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Variables_View, envIds);
         // Returning here still renders the div with its class, just with no content.
         if (!canView)
             return;
@@ -77,11 +77,11 @@ internal sealed class VariableSummary : Div
         if (!variable.Environment_Id.HasValue)
         {
             var envIds = DB.Environments_GetEnvironmentsForContext(variable.Server_Id, variable.ServerRole_Id).Select(e => e.Environment_Id);
-            WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageVariables, envIds);
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.Variables_Manage, envIds);
         }
         else
         {
-            WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageVariables, variable.Environment_Id);
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.Variables_Manage, variable.Environment_Id);
         }
 
         DB.Variables_DeleteVariable(variable.Variable_Id);

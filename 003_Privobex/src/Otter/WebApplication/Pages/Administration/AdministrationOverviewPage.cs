@@ -109,42 +109,42 @@ namespace Privobex.Otter.WebApplication.Pages.Administration
                     new Div(
                         new Div(
                             new AdminBlock("Security & Authentication",
-                                new AdminBlockLink("Manage Security", ManageUserDirectoriesPage.BuildUrl(), OtterSecuredTask.ServerAdmin),
-                                new AdminBlockLink("API Keys & Access Logs", ApiKeysOverviewPage.BuildUrl(), OtterSecuredTask.ServerAdmin),
-                                new AdminBlockLink("Secure Credentials", ListSecureCredentialsPage.BuildUrl(), OtterSecuredTask.ManageCredentials)),
+                                new AdminBlockLink("Manage Security", ManageUserDirectoriesPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter),
+                                new AdminBlockLink("API Keys & Access Logs", ApiKeysOverviewPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter),
+                                new AdminBlockLink("Secure Credentials", ListSecureCredentialsPage.BuildUrl(), OtterSecuredTask.Credentials_Manage)),
                             new AdminBlock("Global & Shared Components",
-                                new AdminBlockLink("Secure Resource", ListSecureResourcesPage.BuildUrl(), OtterSecuredTask.ManageCredentials),
-                                new AdminBlockLink("Configuration Variables", SystemVariablesPage.BuildUrl(), OtterSecuredTask.ServerAdmin),
-                                new AdminBlockLink("Raft Repositories", ListRaftsPage.BuildUrl(), OtterSecuredTask.ServerAdmin)),
+                                new AdminBlockLink("Secure Resource", ListSecureResourcesPage.BuildUrl(), OtterSecuredTask.Credentials_Manage),
+                                new AdminBlockLink("Configuration Variables", SystemVariablesPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter),
+                                new AdminBlockLink("Raft Repositories", ListRaftsPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter)),
                             this.CreateHighAvailabilityContainer(),
                             new AdminBlock("Infrastructure & Servers",
-                                new AdminBlockLink("Import Configuration", ImportInfrastructurePage.BuildUrl(), OtterSecuredTask.ServerAdmin, modal: true),
-                                new AdminBlockLink("Export Configuration", ExportInfrastructurePage.BuildUrl(), OtterSecuredTask.ServerAdmin, modal: true),
-                                new AdminBlockLink("Automatic Sync Settings", InfrastructureSyncSettingsPage.BuildUrl(), OtterSecuredTask.ServerAdmin, modal: true),
-                                new AdminBlockLink("Agent Listener Dashboard", AgentListenerDashboard.BuildUrl(), OtterSecuredTask.ServerAdmin)),
+                                new AdminBlockLink("Import Configuration", ImportInfrastructurePage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter, modal: true),
+                                new AdminBlockLink("Export Configuration", ExportInfrastructurePage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter, modal: true),
+                                new AdminBlockLink("Automatic Sync Settings", InfrastructureSyncSettingsPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter, modal: true),
+                                new AdminBlockLink("Agent Listener Dashboard", AgentListenerDashboard.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter)),
                             new AdminBlock("Software Configuration",
-                                new AdminBlockLink("License Key & Activation", LicensingOverviewPage.BuildUrl(), OtterSecuredTask.ServerAdmin),
-                                new AdminBlockLink("Database Overview", DatabaseOverviewPage.BuildUrl(), OtterSecuredTask.ServerAdmin),
-                                new AdminBlockLink("Otter Updates", UpdatesOverviewPage.BuildUrl(), OtterSecuredTask.ServerAdmin, modal: true)
+                                new AdminBlockLink("License Key & Activation", LicensingOverviewPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter),
+                                new AdminBlockLink("Database Overview", DatabaseOverviewPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter),
+                                new AdminBlockLink("Otter Updates", UpdatesOverviewPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter, modal: true)
                             ),
                             new AdminBlock("Software System & Configuration",
-                                new AdminBlockLink("HTTP/S & Certificate Settings", HttpSettingsPage.BuildUrl(), OtterSecuredTask.ServerAdmin),
-                                new AdminBlockLink("Proxy Configuration", ProxyConfigurationPage.BuildUrl(), OtterSecuredTask.ServerAdmin, modal: true),
-                                new AdminBlockLink("SMTP Settings", SmtpConfigurationPage.BuildUrl(), OtterSecuredTask.ServerAdmin, modal: true),
-                                new AdminBlockLink("Extensions (Plug-ins)", ExtensionsOverviewPage.BuildUrl(), OtterSecuredTask.ServerAdmin),
-                                new AdminBlockLink("Onboarding & Demo Features", OnboardingOverviewPage.BuildUrl(), OtterSecuredTask.ServerAdmin),
-                                new AdminBlockLink("Advanced Settings", AllSettingsPage.BuildUrl(), OtterSecuredTask.ServerAdmin)
+                                new AdminBlockLink("HTTP/S & Certificate Settings", HttpSettingsPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter),
+                                new AdminBlockLink("Proxy Configuration", ProxyConfigurationPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter, modal: true),
+                                new AdminBlockLink("SMTP Settings", SmtpConfigurationPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter, modal: true),
+                                new AdminBlockLink("Extensions (Plug-ins)", ExtensionsOverviewPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter),
+                                new AdminBlockLink("Onboarding & Demo Features", OnboardingOverviewPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter),
+                                new AdminBlockLink("Advanced Settings", AllSettingsPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter)
                             )
                         ) { Class = "left" },
                         new Div(
-                            new NotificationsBlock() { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.ServerAdmin, environmentId: null) },
+                            new NotificationsBlock() { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter, environmentId: null) },
                             await this.CreateServiceContainerAsync(),
                             this.CreateClusterContainer(),
                             new TwoColumnContainer(
                                 new AdminBlock("Additional Logs & Events",
-                                    new AdminBlockLink("Diagnostic Center", DiagnosticCenterPage.BuildUrl(), OtterSecuredTask.ServerAdmin),
+                                    new AdminBlockLink("Diagnostic Center", DiagnosticCenterPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter),
                                     new AdminBlockLink("Executions", ExecutionsOverviewPage.BuildUrl(), null),
-                                    new AdminBlockLink("API Keys Access Logs", ApiKeyLogsPage.BuildUrl(), OtterSecuredTask.ServerAdmin)),
+                                    new AdminBlockLink("API Keys Access Logs", ApiKeyLogsPage.BuildUrl(), OtterSecuredTask.Admin_ConfigureOtter)),
                                 new AdminBlock("Reference Documentation",
                                     new AdminBlockLink("Operations", OperationsListingPage.BuildUrl(), null),
                                     new AdminBlockLink("Functions", FunctionsListingPage.BuildUrl(), null),
@@ -164,7 +164,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration
             return new AdminBlock("Enterprise Features",
                 new Li(new ModalHyperLink(ChangeAvailabilityPage.BuildUrl(true), "High Availability Mode")),
                 new Li(new ModalHyperLink(ChangeAvailabilityPage.BuildUrl(false), "Load Balancing Configuration"))
-            ) { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.ServerAdmin, null) };
+            ) { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter, null) };
         }
 
         private async Task<ISimpleControl> CreateServiceContainerAsync()
@@ -181,7 +181,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration
                         new Div(
                             new Div { Class = "service-status-icon" + (result.Status == ExtendedServiceStatus.Running ? " success" : " error") },
                             new Div(new H3(result.Status.ToString()), result.Status == ExtendedServiceStatus.Running ? "Service appears to be OK" : result.ErrorText ?? "Service is not currently running"),
-                            new ButtonLink(ServiceMonitorPage.BuildUrl(), "Manage Service") { Class = "button solid grey", Visible = WebUserContext.CanPerformTask(OtterSecuredTask.ServerAdmin, null) }
+                            new ButtonLink(ServiceMonitorPage.BuildUrl(), "Manage Service") { Class = "button solid grey", Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter, null) }
                         ) { Class = "details" }
                     ) { Class = "service-status" }
                 );

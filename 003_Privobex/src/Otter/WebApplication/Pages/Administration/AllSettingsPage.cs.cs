@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration;
 
 [PageTitle("Advanced Settings")]
 [CanonicalUrl("/administration/all-settings")]
-[SecuredTaskRequired(OtterSecuredTask.ManageUserAccounts)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [LicenseNotRequired]
 internal sealed class AllSettingsPage : OtterSimplePage
 {

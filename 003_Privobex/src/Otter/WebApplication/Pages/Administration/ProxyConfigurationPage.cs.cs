@@ -22,7 +22,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration;
 [PageTitle(PageTitle)]
 [ModalPage(MinimumWidth = 600, MinimumHeight = 500)]
 [CanonicalUrl("/administration/proxy-configuration")]
-[SecuredTaskRequired(OtterSecuredTask.ManageUserAccounts)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [LicenseNotRequired]
 internal sealed class ProxyConfigurationPage : OtterSimplePage
 {

@@ -14,12 +14,13 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration
 {
     [PageTitle("Otter Service")]
     [CanonicalUrl("/administration/service")]
-    [SecuredTaskRequired(SecuredTask.Admin_ConfigureOtter)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class ServiceConfigurationPage : OtterDpPageBase<object>
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ServiceConfigurationPage>();

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
     [ModalPage]
     [CanonicalUrl("/assets/create-script")]
     [PageTitle("Create Script")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageAssets)]
+    [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
     internal sealed class CreateScriptPage : OtterSimplePageBase
     {
         [QueryStringArgument]

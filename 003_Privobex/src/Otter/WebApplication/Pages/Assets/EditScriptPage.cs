@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
     /// </summary>
     [ModalPage]
     [CanonicalUrl("/assets/edit-script")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageAssets)]
+    [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
     internal sealed class EditScriptPage : OtterSimplePageBase
     {
         [QueryStringArgument]

@@ -33,18 +33,18 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
         protected override RaftItemType? ItemType => RaftItemType.PrivobexPlan;
 
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageAssets)]
+        [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
         private static Task DeletePlan(int raftId, string planName, string environmentName) => DeleteItemAsync(raftId, RaftItemType.PrivobexPlan, planName, environmentName);
 
         protected override Banner CreateBanner() => new Banner("Assets");
 
         protected override IEnumerable<Element> CreateBodyContent(int raftId, IList<RaftItem> items)
         {
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.SearchAssets))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Assets_View))
                 return new Element[] { InfoBox.Warning("The current user (" + ((IUserDirectoryPrincipal)WebUserContext.UserInfo).DisplayName + ") does not have permission to view assets.") };
 
             // Creating and deleting require a writable raft and the manage permission.
-            bool canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.ManageAssets);
+            bool canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage);
 
             return new Element[] 
             { 

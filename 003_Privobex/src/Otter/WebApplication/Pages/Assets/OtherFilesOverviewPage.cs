@@ -38,20 +38,20 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
         /// check because hiding the button alone does not stop a direct call.
         /// </summary>
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageFiles)]
+        [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
         private static Task DeleteFile(int raftId, string planName, string environmentName) => DeleteItemAsync(raftId, RaftItemType.File, planName, environmentName);
 
         protected override IEnumerable<Element> CreateBodyContent(int raftId, IList<RaftItem> items)
         {
             // Without view permission only the warning is shown and no table is built.
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.ViewFiles))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Assets_View))
             {
                 yield return InfoBox.Warning($"The current user ({WebUserContext.UserInfo.DisplayName}) does not have permission to view assets.");
                 yield break;
             }
 
             // A read-only raft hides delete and upload even for users with ManageFiles.
-            bool canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.ManageFiles);
+            bool canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage);
 
             // Column count 4 must match the header row and the empty-row span.
             yield return new StyledTable(

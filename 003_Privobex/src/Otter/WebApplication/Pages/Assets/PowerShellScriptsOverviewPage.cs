@@ -35,16 +35,16 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
         protected override Banner CreateBanner() => new Banner("Assets");
 
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageAssets)]
+        [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
         private static Task DeleteScript(int raftId, string planName, string environmentName) => DeleteItemAsync(raftId, RaftItemType.Script, planName, environmentName);
 
         protected override IEnumerable<Element> CreateBodyContent(int raftId, IList<RaftItem> items)
         {
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.SearchAssets))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Assets_View))
                 return new Element[] { InfoBox.Warning("The current user (" + ((IUserDirectoryPrincipal)WebUserContext.UserInfo).DisplayName + ") does not have permission to view assets.") };
 
             // Managing needs a writable raft and the manage permission together.
-            bool canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.ManageAssets);
+            bool canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage);
             // The suffix match is case-sensitive, so only lowercase ".ps1" names are listed.
             var scripts = items.Where(p => p.ItemName.EndsWith(".ps1")).ToList();
 

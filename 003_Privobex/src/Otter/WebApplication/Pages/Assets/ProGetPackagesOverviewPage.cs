@@ -1,12 +1,13 @@
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Assets
 {
     [PageTitle("Assets")]
     [CanonicalUrl("/assets/proget")]
-    [SecuredTaskRequired(SecuredTask.Assets_View)]
+    [SecuredTaskRequired(OtterSecuredTask.Assets_View)]
     internal sealed class ProGetPackagesOverviewPage : OtterDpPageBase<object>
     {
         public static string BuildUrl(int? raftId = null)

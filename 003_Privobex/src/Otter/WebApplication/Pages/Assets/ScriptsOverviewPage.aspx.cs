@@ -13,13 +13,14 @@ using Privobex.Web.Handlers;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.PageFree;
 using Privobex.Otter.Web;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Assets
 {
     [PageTitle("Script Assets")]
     [CanonicalUrl("/assets")]
     [AlternateUrl("/assets/scripts", RedirectType = RedirectType.Temporary)]
-    [SecuredTaskRequired(SecuredTask.Assets_View)]
+    [SecuredTaskRequired(OtterSecuredTask.Assets_View)]
     internal sealed class ScriptsOverviewPage : RaftContentsPageBase<ScriptsOverviewPage>
     {
         protected override RaftItemType? ItemType => RaftItemType.Script;
@@ -30,7 +31,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
         /// The Ajax call demands Assets_Manage on its own, because the page only requires
         /// Assets_View and hiding the delete buttons does not stop a direct request.
         /// </summary>
-        [AjaxMethod, SecuredTaskRequired(SecuredTask.Assets_Manage)]
+        [AjaxMethod, SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
         private static void DeleteScript(int raftId, string planName)
         {
             DeleteItem(raftId, RaftItemType.Script, planName);
@@ -48,13 +49,13 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
                         WUtil.FormatUtcDateTime(p.LastWriteTime, DateTimeFormat.Empty),
                         new ActionButtonContainer(
                             new SmallDeleteActionButton(ActionHandlerDirective.Create<int, string>(DeleteScript, raftId, p.ItemName), "Are you sure you want to delete this script?\n\n This cannot be undone.") { RefreshOnClose = true }
-                        ) { Visible = WebUserContext.CanPerformTask(SecuredTask.Assets_Manage) }
+                        ) { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage) }
                     )),
                     new StyledTableRow(new StyledTableCell("There are no scripts.") { ColumnSpan = 4 }) { Visible = items.Count == 0 }
                 ),
                 new ActionButtonContainer(
                     new OpenModalButtonLink(CreateScriptPage.BuildUrl(raftId), "Add Script") { RefreshOnClose = true }
-                ) { Visible = WebUserContext.CanPerformTask(SecuredTask.Assets_Manage) }
+                ) { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage) }
             };
         }
 

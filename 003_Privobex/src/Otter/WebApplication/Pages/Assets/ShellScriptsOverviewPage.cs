@@ -35,19 +35,19 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
         protected override Banner CreateBanner() => new Banner("Assets");
 
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageAssets)]
+        [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
         private static Task DeleteScript(int raftId, string planName, string environmentName) => DeleteItemAsync(raftId, RaftItemType.Script, planName, environmentName);
 
         protected override IEnumerable<Element> CreateBodyContent(int raftId, IList<RaftItem> items)
         {
             // Without the view permission the table is replaced by a warning, so the manage checks
             // below never apply.
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.SearchAssets))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Assets_View))
                 return new Element[] { InfoBox.Warning("The current user (" + ((IUserDirectoryPrincipal)WebUserContext.UserInfo).DisplayName + ") does not have permission to view assets.") };
 
             // Editing and deleting need both a writable raft and the manage permission; either one
             // alone hides the buttons.
-            bool canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.ManageAssets);
+            bool canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage);
             // The match is case-sensitive, so an item named "x.SH" appears on neither script page.
             var scripts = items.Where(p => p.ItemName.EndsWith(".sh")).ToList();
 

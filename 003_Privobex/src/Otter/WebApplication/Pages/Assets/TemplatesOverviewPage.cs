@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
 {
     [Privobex.Web.PageFree.PageTitle("Template Assets")]
     [Privobex.Web.PageFree.CanonicalUrl("/assets/templates")]
-    [Privobex.Security.SecuredTaskRequired(OtterSecuredTask.ViewCrates)]
+    [Privobex.Security.SecuredTaskRequired(OtterSecuredTask.Assets_View)]
     internal sealed class TemplatesOverviewPage : RaftContentsPageBase<TemplatesOverviewPage>
     {
         /// <summary>
@@ -30,7 +30,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
         /// The page only requires ViewCrates, so this handler carries its own ManageCrates check,
         /// because it can be called directly without going through the rendered page.
         /// </summary>
-        [Privobex.Web.Handlers.AjaxMethod(),Privobex.Security.SecuredTaskRequired(OtterSecuredTask.ManageCrates)]
+        [Privobex.Web.Handlers.AjaxMethod(),Privobex.Security.SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
         private static Task DeletePlan(int raftId, string planName)
         {
             return DeleteItemAsync(raftId, RaftItemType.Template, planName);
@@ -44,7 +44,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
         {
             // Management controls need both a writable repository and the ManageCrates permission;
             // a read-only repository hides them even from users who hold that permission.
-            var canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.ManageCrates);
+            var canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage);
 
             return new Element[]
             {

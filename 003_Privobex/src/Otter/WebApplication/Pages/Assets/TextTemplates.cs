@@ -32,7 +32,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
     [ModalPage]
     [CanonicalUrl("/assets/create-text-template")]
     [PageTitle("Create Text Template")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageAssets)]
+    [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
     internal sealed class CreateTextTemplatePage : OtterSimplePageBase
     {
         [QueryStringArgument]
@@ -109,7 +109,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
 
     [ModalPage]
     [CanonicalUrl("/assets/edit-text-template")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageAssets)]
+    [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
     internal sealed class EditTextTemplatePage : OtterSimplePageBase
     {
         [QueryStringArgument]
@@ -227,7 +227,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
         /// server side whether or not the button is shown.
         /// </summary>
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageAssets)]
+        [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
         private static Task DeletePlan(int raftId, string templateName, string environmentName) => DeleteItemAsync(raftId, RaftItemType.TextTemplate, templateName, environmentName);
 
         protected override Banner CreateBanner() => new Banner("Assets");
@@ -235,7 +235,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
         protected override IEnumerable<Element> CreateBodyContent(int raftId, IList<RaftItem> items)
         {
             // Permission here is global, not per environment as on the plans page.
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.ViewAssets))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Assets_View))
             {
                 return new Element[]
                 {
@@ -245,7 +245,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
 
             // A read-only raft hides both the delete and create buttons, even for users with the
             // manage right.
-            var canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.ManageAssets);
+            var canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage);
 
             return new Element[]
             {

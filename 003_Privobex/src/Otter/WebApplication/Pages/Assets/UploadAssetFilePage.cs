@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
     [CanonicalUrl("/assets/upload-file")]
     [ModalPage]
     [PageTitle("Upload Asset File")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageFiles)]
+    [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
     internal sealed class UploadAssetFilePage : OtterSimplePageBase
     {
         [QueryStringArgument]

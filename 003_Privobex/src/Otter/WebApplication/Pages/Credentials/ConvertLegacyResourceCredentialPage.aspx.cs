@@ -26,7 +26,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials
     [PageTitle("Convert Legacy Resource Credential")]
     [ModalPage]
     [CanonicalUrl("/secure-credentials/convert")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageCredentials)]
+    [SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
     internal class ConvertLegacyResourceCredentialPage : OtterSimplePageBase, IPrivilegesValidator
     {
         [QueryStringArgument]
@@ -50,7 +50,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials
             var secCred = credential.ToSecureCredentials();
             var resource = credential.ToSecureResource();
 
-            var task = new ScopedTask(OtterSecuredTask.ManageSecureResources, data.Environment_Id);
+            var task = new ScopedTask(OtterSecuredTask.Credentials_Manage, data.Environment_Id);
             // A conversion that yields a ResourceCredentials again cannot become a separate secure
             // credential, so the legacy editor handles it; users who lack ManageSecureResources
             // for the credential's environment are sent there too.

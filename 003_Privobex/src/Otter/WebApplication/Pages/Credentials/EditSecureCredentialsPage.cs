@@ -28,7 +28,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials;
 [PageTitle("Create Secure Credential")]
 [ModalPage(MinimumHeight = 400, MinimumWidth = 600)]
 [CanonicalUrl("/secure-credentials/edit")]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecureResources)]
+[SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
 internal sealed class EditSecureCredentialsPage : OtterSimplePage, IPrivilegesValidator
 {
     [QueryStringArgument(IsOptional = true)]
@@ -69,7 +69,7 @@ internal sealed class EditSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
 
         // The scoped check runs after the stored environment is copied in, so an edit is checked
         // against the credential's own environment and not a value in the query string.
-        if (!UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.ManageSecureResources, this.EnvironmentId)))
+        if (!UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.Credentials_Manage, this.EnvironmentId)))
         {
             this.CloseModalWindow();
             return;
@@ -88,7 +88,7 @@ internal sealed class EditSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
         var typeName = type.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? type.Name;
         // The function access checkbox and the link to the secret fields are shown only with
         // ManageSecureResourceCredentials in this environment.
-        var canShowFunctionAccess = UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.ManageSecureResourceCredentials, this.EnvironmentId));
+        var canShowFunctionAccess = UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.Credentials_ViewPasswords, this.EnvironmentId));
 
         var txtName = new AhTextInput
         {
@@ -114,11 +114,11 @@ internal sealed class EditSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
         var ddlEnvironment = new Select();
         // The "(any)" option, meaning no environment, is offered only to users who may manage
         // credentials without an environment scope.
-        if (UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.ManageSecureResources, null)))
+        if (UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.Credentials_Manage, null)))
             ddlEnvironment.Items.Add(new Option("(any)", string.Empty));
 
         ddlEnvironment.Items.AddRange(DB.Environments_GetEnvironments()
-            .Where(e => UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.ManageSecureResources, e.Environment_Id)))
+            .Where(e => UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.Credentials_Manage, e.Environment_Id)))
             .Select(e => new Option(e.Environment_Name, e.Environment_Id.ToString())));
 
         // When EnvironmentId is null this is an empty string, which selects "(any)" when that
@@ -146,7 +146,7 @@ internal sealed class EditSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
 
             // Without the credentials task this passes null and not false, which lets the stored
             // setting be kept rather than cleared.
-            var allowFunctionAccess = UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.ManageSecureResourceCredentials, environmentId))
+            var allowFunctionAccess = UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.Credentials_ViewPasswords, environmentId))
                 ? chkAllowFunctionAccess.Checked
                 : (bool?)null;
 

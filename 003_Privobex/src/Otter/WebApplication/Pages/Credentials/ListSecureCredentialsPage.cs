@@ -35,18 +35,18 @@ internal sealed class ListSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
     /// </summary>
     void IPrivilegesValidator.ValidatePrivileges()
     {
-        if (WebUserContext.CanPerformTask(OtterSecuredTask.ManageSecureResources, null))
+        if (WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_Manage, null))
             return;
 
         var environments = DB.Context.Default.Environments_GetEnvironments();
         foreach (var e in environments)
         {
-            if (WebUserContext.CanPerformTask(OtterSecuredTask.ManageSecureResources, e.Environment_Id))
+            if (WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_Manage, e.Environment_Id))
                 return;
         }
 
         // Assumes the current principal is an IUserDirectoryPrincipal with a name.
-        throw new SecuredTaskDeniedException(OtterSecuredTask.ManageSecureResources, ((IUserDirectoryPrincipal)WebUserContext.UserInfo).Name!);
+        throw new SecuredTaskDeniedException(OtterSecuredTask.Credentials_Manage, ((IUserDirectoryPrincipal)WebUserContext.UserInfo).Name!);
     }
 
     public static string BuildUrl() => BuildUrlBase<ListSecureCredentialsPage>();
@@ -94,7 +94,7 @@ internal sealed class ListSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
 
             // Edit and delete are offered per row only when the user may manage credentials in
             // that row's environment.
-            bool canManage = UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.ManageSecureResources, connection.Environment_Id));
+            bool canManage = UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.Credentials_Manage, connection.Environment_Id));
 
             var row = new StyledTableRow();
             table.Rows.Add(row);
@@ -177,7 +177,7 @@ internal sealed class ListSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
                 new BorderBox(table),
                 new ActionButtonContainer(
                     new OpenModalButtonLink(SelectSecureCredentialsTypePage.BuildUrl(null, null), "Create Secure Credential") { UpdateOnClose = table }
-                ) { Visible = UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.ManageSecureResources, null)) }
+                ) { Visible = UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.Credentials_Manage, null)) }
             )
         );
     }
@@ -187,7 +187,7 @@ internal sealed class ListSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
     /// per-row canManage check that controls whether the button is shown.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(OtterSecuredTask.ManageSecureResources)]
+    [SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
     private static void DeleteSecureCredential(int id)
     {
         DB.Credentials_DeleteCredential(id);

@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials;
 [ModalPage]
 [CanonicalUrl("/secure-credentials/select-type")]
 [PageTitle("Select Secure Credentials Type")]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecureResources)]
+[SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
 internal sealed class SelectSecureCredentialsTypePage : OtterSimplePage
 {
     [QualifiedTypeQueryStringArgument(IsOptional = true)]

@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials;
 [ModalPage]
 [CanonicalUrl("/secure-credentials/view")]
 [PageTitle("View Secure Credential")]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecureResources)]
+[SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
 internal sealed class ViewSecureCredentialsPage : OtterSimplePage, IPrivilegesValidator
 {
     [QueryStringArgument]
@@ -43,7 +43,7 @@ internal sealed class ViewSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
         var currentUser = UserContext.Current;
         // The permission check is scoped to the credential's environment, so it is made only after
         // the record is loaded.
-        var scopedTask = new ScopedTask(OtterSecuredTask.ViewSecureResources, data.Environment_Id);
+        var scopedTask = new ScopedTask(OtterSecuredTask.Credentials_ViewPasswords, data.Environment_Id);
 
         // Users without view rights get the modal closed instead of an error.
         if (!currentUser.CanPerformTask(ref scopedTask))

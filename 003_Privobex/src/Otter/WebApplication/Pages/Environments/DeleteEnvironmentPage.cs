@@ -13,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Environments
 {
     [CanonicalUrl("/environments/delete")]
     [ModalPage(MinimumWidth = 500)]
-    [SecuredTaskRequired(OtterSecuredTask.ManageEnvironments)]
+    [SecuredTaskRequired(OtterSecuredTask.Environments_Manage)]
     internal sealed class DeleteEnvironmentPage : OtterSimplePage
     {
         public static string BuildUrl(int environmentId)

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Environments
     [PageTitle("Add Environment")]
     [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
     [CanonicalUrl("/environments/edit")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageEnvironments)]
+    [SecuredTaskRequired(OtterSecuredTask.Environments_Manage)]
     internal sealed class EditEnvironmentPage : OtterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

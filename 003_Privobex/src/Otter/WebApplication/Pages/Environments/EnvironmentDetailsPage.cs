@@ -42,7 +42,7 @@ namespace Privobex.Otter.WebApplication.Pages.Environments
 
             var statusBox = env.ConfigurationState_Code == "D" ? InfoBox.Warning("At least one server configuration in this environment has drifted.") : InfoBox.Success("All server configurations in this environment are current.");
             var parentEnvironment = env.Parent_Environment_Id == null ? (object)"-" : new A(env.Parent_Environment_Name) { Href = BuildUrl(env.Parent_Environment_Name) };
-            var environmentCredentials = credentials.Count() <= 0 ? (object)"-" : new A(credentials.Count()) { Href = ListSecureCredentialsPage.BuildUrl(), Visible = WebUserContext.CanPerformTask(OtterSecuredTask.ManageCredentials, env.Environment_Id) && credentials.Count() > 0 };
+            var environmentCredentials = credentials.Count() <= 0 ? (object)"-" : new A(credentials.Count()) { Href = ListSecureCredentialsPage.BuildUrl(), Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_Manage, env.Environment_Id) && credentials.Count() > 0 };
 
             this.MainContent.Add(
                 new OtterBanner(env.Environment_Name)
@@ -63,7 +63,7 @@ namespace Privobex.Otter.WebApplication.Pages.Environments
                                 {
                                     InnerText = "edit",
                                     Href = EditEnvironmentPage.BuildUrl(env.Environment_Id),
-                                    Visible = WebUserContext.CanPerformTask(OtterSecuredTask.ManageEnvironments) && !OtterConfig.InfrastructureSync.Enabled
+                                    Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Environments_Manage) && !OtterConfig.InfrastructureSync.Enabled
                                 }
                             ),
                             new StyledTable(

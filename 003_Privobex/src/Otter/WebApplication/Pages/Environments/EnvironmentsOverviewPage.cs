@@ -42,7 +42,7 @@ namespace Privobex.Otter.WebApplication.Pages.Environments
                     new ActionButtonContainer(
                         new OpenModalButtonLink(EditEnvironmentPage.BuildUrl(), "Add Environment")
                     )
-                    { Visible = !OtterConfig.InfrastructureSync.Enabled && WebUserContext.CanPerformTask(OtterSecuredTask.ManageEnvironments) }
+                    { Visible = !OtterConfig.InfrastructureSync.Enabled && WebUserContext.CanPerformTask(OtterSecuredTask.Environments_Manage) }
                 )
             );
         }

@@ -44,7 +44,7 @@ namespace Privobex.Otter.WebApplication.Pages.Environments
                         new OpenModalButtonLink(EditEnvironmentPage.BuildUrl(), "Add Environment")
                     )
                     {
-                        Visible = !OtterConfig.InfrastructureSync.Enabled && WebUserContext.CanPerformTask(OtterSecuredTask.ManageEnvironments)
+                        Visible = !OtterConfig.InfrastructureSync.Enabled && WebUserContext.CanPerformTask(OtterSecuredTask.Environments_Manage)
                     },
 
                     new BorderBox(new DescendantEnvironmentsTable(null))

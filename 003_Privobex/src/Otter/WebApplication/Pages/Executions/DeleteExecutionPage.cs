@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions;
 [ModalPage]
 [PageTitle("Delete Execution")]
 [CanonicalUrl("/executions/delete")]
-[SecuredTaskRequired(OtterSecuredTask.DeleteExecution)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 internal sealed class DeleteExecutionPage : OtterSimplePage
 {
     [QueryStringArgument]

@@ -24,7 +24,7 @@ using System.Linq;
 namespace Privobex.Otter.WebApplication.Pages.Executions
 {
     [CanonicalUrl("/executions/execution-details")]
-    [SecuredTaskRequired(OtterSecuredTask.ViewExecutions)]
+    [SecuredTaskRequired(OtterSecuredTask.Executions_View)]
     internal sealed class ExecutionDetailsPage : ExecutionPageBase
     {
         [YNQueryStringArgument(IsOptional = true)]
@@ -71,7 +71,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
                     cancelUrl = this.ExecutionInfo.CanceledOn_Date == null ?
                         Ajax.GetUrl(ExecutionInProgressPage.CancelExecution) + "?executionId=" + this.ExecutionId : string.Empty,
                     executionId = this.ExecutionId,
-                    canViewDebugLogs = WebUserContext.CanPerformTask(OtterSecuredTask.ViewDebugExecutions),
+                    canViewDebugLogs = WebUserContext.CanPerformTask(OtterSecuredTask.Executions_ViewDebugLogs),
                     downloadUrl = ExecutionLogHandler.BuildUrl(this.ExecutionId, level: Diagnostics.MessageLevel.Debug, download: true),
                     viewTextUrl = ExecutionLogHandler.BuildUrl(this.ExecutionId, level: Diagnostics.MessageLevel.Debug, download: false),
                 }
@@ -88,7 +88,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
         [Security.ForceManualTaskValidation]
         private async static Task<object> GetLogEntriesAsync(int executionId, int scopeSequence)
         {
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.ViewExecutions))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Executions_View))
                 throw new HttpException(403, "Access denied.");
 
             var execution = await DB.Executions_GetExecutionAsync(executionId);

@@ -23,7 +23,7 @@ using DB = Privobex.Otter.Data.DB;
 namespace Privobex.Otter.WebApplication.Pages.Executions;
 
 [CanonicalUrl("/executions/execution-in-progress")]
-[SecuredTaskRequired(OtterSecuredTask.ViewExecution)]
+[SecuredTaskRequired(OtterSecuredTask.Executions_View)]
 internal sealed class ExecutionInProgressPage : ExecutionPageBase
 {
     [QueryStringArgument(IsOptional = true)]
@@ -66,7 +66,7 @@ internal sealed class ExecutionInProgressPage : ExecutionPageBase
                     InfoBoxType.Warning,
                     new Div(
                          "No executions can occur when the Otter service is not running. Visit the ",
-                         UserContext.Current.CanPerformTask(new(OtterSecuredTask.ManageAdmin)) ? new A(AdministrationOverviewPage.BuildUrl(), "administration section") : new Span("administration section"),
+                         UserContext.Current.CanPerformTask(new(OtterSecuredTask.Admin_ConfigureOtter)) ? new A(AdministrationOverviewPage.BuildUrl(), "administration section") : new Span("administration section"),
                         " to start the service.",
                         new P("Refresh this page to hide this message once the service is started.")
                     )

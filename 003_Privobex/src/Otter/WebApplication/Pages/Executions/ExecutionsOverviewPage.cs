@@ -40,7 +40,7 @@ internal sealed class ExecutionsOverviewPage : ExecutionsOverviewPageBase, IPriv
             .ToList();
 
         var visibleExecutions = executions
-            .Where(e => WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ManageJobs, envServers[e.Server_Id ?? 0]))
+            .Where(e => WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Jobs_Manage, envServers[e.Server_Id ?? 0]))
             .Where(e => this.Mode == null || this.Mode == e.ExecutionType_Code);
 
         var rows = visibleExecutions.Select(

@@ -3,6 +3,7 @@ using Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Pages.Servers;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Common.WebApplication.Pages.Executions;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Executions
 {
@@ -21,9 +22,9 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
                 StatusCode = exec.ExecutionStatus_Code,
                 StartDate = exec.Start_Date,
                 EndDate = exec.End_Date,
-                CanCancel = WebUserContext.CanPerformTask(SecuredTask.Jobs_Manage),
+                CanCancel = WebUserContext.CanPerformTask(OtterSecuredTask.Jobs_Manage),
                 CanReExecute = false,
-                CanViewDebugLogs = WebUserContext.CanPerformTask(SecuredTask.Executions_ViewDebugLogs),
+                CanViewDebugLogs = WebUserContext.CanPerformTask(OtterSecuredTask.Executions_ViewDebugLogs),
                 ServerName = exec.Server_Name,
                 ServerUrl = exec.Server_Id == null? null : ServerDetailsPage.BuildUrl(exec.Server_Id.Value),
                 DriftDetected = (bool?)exec.DriftDetected_Indicator,

@@ -16,7 +16,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.Otter.WebApplication.Pages.Executions;
 
 [CanonicalUrl("/servers/executions")]
-[SecuredTaskRequired(OtterSecuredTask.ViewServer)]
+[SecuredTaskRequired(OtterSecuredTask.Executions_View)]
 internal sealed class ServerExecutionsPage : ExecutionsOverviewPageBase, IScopedByEnvironments
 {
     private readonly LazyAsync<DB.Outputs.Servers_GetServer> getServer;

@@ -25,7 +25,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs;
 
 [CanonicalUrl("/jobs/create-job")]
 [ModalPage]
-[SecuredTaskRequired(OtterSecuredTask.ExecuteAnyScript)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 internal sealed class CreateAdHocJobPage : OtterSimplePage
 {
     [RaftItemIdQueryStringArgument]

@@ -36,7 +36,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
     [PageTitle("Create Job from Template")]
     [CanonicalUrl("/jobs/from-template")]
     [ModalPage]
-    [SecuredTaskRequired(OtterSecuredTask.CreateNonRecurringJob)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class CreateJobFromTemplatePage : OtterSimplePage
     {
         [RaftItemIdQueryStringArgument]

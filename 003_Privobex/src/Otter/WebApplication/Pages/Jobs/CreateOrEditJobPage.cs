@@ -28,7 +28,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
     [CanonicalUrl("/jobs/edit")]
     [ModalPage(MinimumWidth = 680, MinimumHeight = 500)]
     [PageTitle("Create Job")]
-    [SecuredTaskRequired(OtterSecuredTask.Jobs)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class CreateOrEditJobPage : OtterSimplePageBase
     {
         [QueryStringArgument]

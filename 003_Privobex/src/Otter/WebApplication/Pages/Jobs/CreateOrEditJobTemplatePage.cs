@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
     [CanonicalUrl("/job-templates/edit")]
     [ModalPage(MinimumWidth = 680, MinimumHeight = 500)]
     [PageTitle("Create Job Template")]
-    [SecuredTaskRequired(OtterSecuredTask.AccessJobs)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class CreateOrEditJobTemplatePage : OtterSimplePageBase
     {
         [QueryStringArgument(IsOptional = true)]

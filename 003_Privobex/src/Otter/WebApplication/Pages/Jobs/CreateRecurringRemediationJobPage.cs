@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
 {
     [CanonicalUrl("/jobs/create-remediating-recurring")]
     [ModalPage]
-    [SecuredTaskRequired(OtterSecuredTask.CreateRecurringJob)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     [PageTitle("Create Recurring Remediation Job")]
     sealed class CreateRecurringRemediationJobPage : OtterSimplePage
     {

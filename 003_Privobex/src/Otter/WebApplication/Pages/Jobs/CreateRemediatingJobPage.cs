@@ -38,9 +38,9 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
         /// </summary>
         public void ValidatePrivileges()
         {
-            if (WebUserContext.CanPerformTask(OtterSecuredTask.ManageJobConfigurations)) 
+            if (WebUserContext.CanPerformTask(OtterSecuredTask.Jobs_Manage)) 
                 return;
-            if (WebUserContext.CanPerformTask(OtterSecuredTask.ManageTargetedQuickActions))
+            if (WebUserContext.CanPerformTask(OtterSecuredTask.Jobs_Manage))
                 return;
 
             if (this.ServerId is not null)
@@ -48,7 +48,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 var environments = DB.Environments_GetEnvironmentsForContext(this.ServerId);
                 var environmentIds = environments.Select(e => e.Environment_Id);
 
-                if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ManageTargetedQuickActions, environmentIds))
+                if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Jobs_Manage, environmentIds))
                     return;
             }
 
@@ -57,7 +57,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 var environments = DB.Environments_GetEnvironmentsForContext(serverRoleId: this.ServerRoleId);
                 var environmentIds = environments.Select(e => e.Environment_Id);
 
-                if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ManageTargetedQuickActions, environmentIds))
+                if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Jobs_Manage, environmentIds))
                     return;
             }
 
@@ -66,13 +66,13 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 var environments = DB.Context.Default.Environments_GetEnvironments();
                 var environmentIds = environments.Select(e => e.Environment_Id).ToList();
 
-                if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ManageTargetedQuickActions, environmentIds))
+                if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Jobs_Manage, environmentIds))
                     return;
             }
 
             // Reached only when every check above fails.
             throw new SecuredTaskDeniedException(
-                OtterSecuredTask.ManageTargetedQuickActions,
+                OtterSecuredTask.Jobs_Manage,
                 WebUserContext.UserInfo.Name
             );
         }

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
     [ModalPage]
     [PageTitle("Delete Job")]
     [CanonicalUrl("/jobs/delete")]
-    [SecuredTaskRequired(Privobex.Security.OtterSecuredTask.ManageJobConfigurations)]
+    [SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Jobs_Manage)]
     internal sealed class DeleteJobPage : OtterSimplePage
     {
         /// <summary>

@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
     [ModalPage]
     [PageTitle("Delete Job Template")]
     [CanonicalUrl("/job-templates/delete")]
-    [SecuredTaskRequired(OtterSecuredTask.AccessJobs)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class DeleteJobTemplatePage : OtterSimplePageBase
     {
         /// <summary>

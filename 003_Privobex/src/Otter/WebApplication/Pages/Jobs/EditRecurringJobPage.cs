@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs;
 /// </summary>
 [CanonicalUrl("/jobs/edit-recurring")]
 [ModalPage]
-[SecuredTaskRequired(OtterSecuredTask.ManageJobs)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 [PageTitle("Edit Recurring Job")]
 internal sealed class EditRecurringJobPage : OtterSimplePage
 {

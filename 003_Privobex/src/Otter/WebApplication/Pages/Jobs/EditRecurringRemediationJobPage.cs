@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs;
 /// </summary>
 [CanonicalUrl("/jobs/edit-remediating-recurring")]
 [ModalPage]
-[SecuredTaskRequired(OtterSecuredTask.ManageAgentUpdates)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 [PageTitle("Edit Recurring Remediation Job")]
 internal sealed class EditRecurringRemediationJobPage : OtterSimplePage
 {

@@ -22,7 +22,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
 {
     [CanonicalUrl("/job-templates")]
     [PageTitle("Job Templates")]
-    [SecuredTaskRequired(OtterSecuredTask.ViewOrchestrations)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_ViewHistory)]
     internal sealed class JobTemplatesOverviewPage : OtterSimplePageBase
     {
         [QueryStringArgument(IsOptional = true)]

@@ -49,7 +49,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 IList<Privobex.Otter.Data.Tables.Executions_Extended> events;
                 // A user with ViewJobHistory granted at this level sees every run. Otherwise the
                 // runs are limited to the environments where the task is granted.
-                if (WebUserContext.CanPerformTask(Privobex.Security.OtterSecuredTask.ViewJobHistory))
+                if (WebUserContext.CanPerformTask(Privobex.Security.OtterSecuredTask.Jobs_ViewHistory))
                 {
                     events = await db.Jobs_GetJobHistoryAsync(this.Count, this.ServerId, this.Status);
                 }
@@ -59,7 +59,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                     // The allowed environment IDs go to the query as one comma-separated string,
                     // for example "1,4,7". If no environment is allowed, the string is empty.
                     var allowed = string.Join(",", from e in envs
-                                                   where WebUserContext.CanPerformTask(Privobex.Security.OtterSecuredTask.ViewJobHistory, e.Environment_Id)
+                                                   where WebUserContext.CanPerformTask(Privobex.Security.OtterSecuredTask.Jobs_ViewHistory, e.Environment_Id)
                                                    select e.Environment_Id);
 
                     events = await db.Jobs_GetJobHistoryForEnvironmentsAsync(allowed, this.Count, this.ServerId, this.Status);

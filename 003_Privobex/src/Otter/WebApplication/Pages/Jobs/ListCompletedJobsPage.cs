@@ -62,8 +62,8 @@ internal sealed class ListCompletedJobsPage : OtterSimplePage, IPrivilegesValida
         {
             // check whether the user can view jobs at all, or whether the job execution is on a specified server and the user cannot view jobs in any of the
             // job's environment
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.ViewScheduledJobs, null) 
-                && (e.Server_Id == null || !WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ViewServerExecutions, environmentServers[e.Server_Id.Value])))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Jobs_ViewHistory, null) 
+                && (e.Server_Id == null || !WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Executions_View, environmentServers[e.Server_Id.Value])))
             {
                 continue;
             }
@@ -114,7 +114,7 @@ internal sealed class ListCompletedJobsPage : OtterSimplePage, IPrivilegesValida
 
         var servers = new Select(
             new Option("any server", ""),
-            from s in DB.Servers_GetServers(null) where WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ViewServerExecutions, environmentServers[s.Server_Id]) select new Option(s.Server_Name)
+            from s in DB.Servers_GetServers(null) where WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Executions_View, environmentServers[s.Server_Id]) select new Option(s.Server_Name)
         );
 
         var statuses = new Select(
@@ -188,12 +188,12 @@ internal sealed class ListCompletedJobsPage : OtterSimplePage, IPrivilegesValida
     void IPrivilegesValidator.ValidatePrivileges()
     {
         var environmentIds = from e in DB.Environments_GetEnvironments() select e.Environment_Id;
-        if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ViewServerExecutions, environmentIds))
+        if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Executions_View, environmentIds))
             return;
 
-        if (WebUserContext.CanPerformTask(OtterSecuredTask.ViewScheduledJobs, null))
+        if (WebUserContext.CanPerformTask(OtterSecuredTask.Jobs_ViewHistory, null))
             return;
 
-        throw new SecuredTaskDeniedException(OtterSecuredTask.ViewScheduledJobs, WebUserContext.UserInfo.Name);
+        throw new SecuredTaskDeniedException(OtterSecuredTask.Jobs_ViewHistory, WebUserContext.UserInfo.Name);
     }
 }

@@ -48,8 +48,8 @@ internal sealed class ListJobTemplatesPage : OtterSimplePage, IPrivilegesValidat
 
     protected override async Task CreateChildControlsAsync()
     {
-        var canManage = WebUserContext.CanPerformTask(OtterSecuredTask.ManageJobTemplates);
-        var canCreateJobs = WebUserContext.CanPerformTask(OtterSecuredTask.ManageJobs);
+        var canManage = WebUserContext.CanPerformTask(OtterSecuredTask.Jobs_Manage);
+        var canCreateJobs = WebUserContext.CanPerformTask(OtterSecuredTask.Jobs_Manage);
 
         var temporaryFiles = DB.TemporaryFiles_GetFiles(null);
         // Keyed by template name, so two history rows with the same TriggeredBy_Template_Name make

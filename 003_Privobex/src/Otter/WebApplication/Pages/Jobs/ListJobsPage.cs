@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs;
 
 [CanonicalUrl("/jobs/upcoming-and-recurring")]
 [PageTitle("Upcoming & Recurring Jobs")]
-[SecuredTaskRequired(OtterSecuredTask.ViewScheduledJobs)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_ViewHistory)]
 internal sealed class ListJobsPage : OtterSimplePage
 {
     public static string BuildUrl()

@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
 {
     [Privobex.Web.PageFree.PageTitle("Recurring Jobs")]
     [Privobex.Web.PageFree.CanonicalUrl("/jobs/recurring")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.ViewJobs)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Jobs_ViewHistory)]
     internal sealed class RecurringJobsOverviewPage : OtterSimplePageBase
     {
         internal static string BuildUrl() => HttpArgumentProvider.BuildUrl<RecurringJobsOverviewPage>();

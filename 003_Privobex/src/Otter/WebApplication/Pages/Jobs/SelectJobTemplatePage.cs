@@ -17,7 +17,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
     [ModalPage]
     [PageTitle("Select Job Template")]
     [CanonicalUrl("/job-templates/select")]
-    [SecuredTaskRequired(OtterSecuredTask.ViewOrchestrations)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_ViewHistory)]
     internal sealed class SelectJobTemplatePage : OtterSimplePageBase
     {
         [QueryStringArgument(IsOptional = true)]

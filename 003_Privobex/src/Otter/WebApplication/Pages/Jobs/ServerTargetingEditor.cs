@@ -48,7 +48,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
 
                 // Only servers the user may target in at least one of their environments are
                 // offered, so the list is narrowed by permission.
-                var servers = Servers_GetServers().Where(s => WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.TargetServersInJob, environmentServers[s.Server_Id])).ToList();
+                var servers = Servers_GetServers().Where(s => WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Jobs_Manage, environmentServers[s.Server_Id])).ToList();
 
                 this.lstServers = new TagTextBox2(servers.Select(s => s.Server_Name));
                 // When the only visible server is LOCALHOST, it is preselected so a single-server
@@ -61,7 +61,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 this.lstServerRoles = new TagTextBox2(db.ServerRoles_GetServerRolesSlim().Select(s => s.ServerRole_Name));
                 // Environments are filtered per environment id, so only those the user may target
                 // appear in the picker.
-                this.lstEnvironments = new TagTextBox2(allEnvironments.Where(e => WebUserContext.CanPerformTask(OtterSecuredTask.TargetServersInJob, e.Environment_Id)).Select(e => e.Environment_Name));
+                this.lstEnvironments = new TagTextBox2(allEnvironments.Where(e => WebUserContext.CanPerformTask(OtterSecuredTask.Jobs_Manage, e.Environment_Id)).Select(e => e.Environment_Name));
 
                 // Each tag box is shown only for the targeting modes that use it; the environments
                 // box serves both the roles and the environments modes.

@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
     /// </summary>
     [CanonicalUrl("/jobs")]
     [PageTitle("Jobs")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageJobs)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class UpcomingJobsPage : OtterSimplePageBase
     {
         internal static string BuildUrl()

@@ -31,7 +31,7 @@ using Privobex.Otter.WebApplication.Onboarding;
 namespace Privobex.Otter.WebApplication.Pages.Onboarding
 {
     [CanonicalUrl("/demo/ahterm")]
-    [SecuredTaskRequired(OtterSecuredTask.AddEditAHData)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class AhTermPage : OtterSimplePage
     {
         protected override FauxMasterPage FauxMasterPage => FauxMasterPages.PopupWindowPage;

@@ -17,7 +17,7 @@ namespace Privobex.Otter.WebApplication.Pages.Onboarding;
 
 [CanonicalUrl("/demo/configuration")]
 [PageTitle("Demo Configuration")]
-[SecuredTaskRequired(OtterSecuredTask.ManageOnboarding)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ListDemoConfigurationPage : OtterSimplePage
 {
     public static string BuildUrl() => BuildUrlBase<ListDemoConfigurationPage>();

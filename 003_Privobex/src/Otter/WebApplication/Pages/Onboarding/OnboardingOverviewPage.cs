@@ -25,7 +25,7 @@ namespace Privobex.Otter.WebApplication.Pages.Onboarding;
 
 [CanonicalUrl("/demo")]
 [PageTitle("Otter Onboarding")]
-[SecuredTaskRequired(OtterSecuredTask.ManageUsers)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class OnboardingOverviewPage : OtterSimplePage
 {
     public static string BuildUrl() => BuildUrlBase<OnboardingOverviewPage>();

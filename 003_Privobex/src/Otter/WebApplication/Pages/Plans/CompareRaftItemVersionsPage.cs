@@ -182,14 +182,14 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
             {
                 case RaftItemType.Settings:
                 case RaftItemType.Servers:
-                    return OtterSecuredTask.ConfigurationViews;
+                    return OtterSecuredTask.ConfigurationPlans_View;
                 case RaftItemType.Variables:
-                    return OtterSecuredTask.VariableViews;
+                    return OtterSecuredTask.Variables_View;
                 case RaftItemType.Plan:
                 case RaftItemType.Pipeline:
                 case RaftItemType.Template:
                 case RaftItemType.EnvironmentTemplate:
-                    return OtterSecuredTask.PlanViews;
+                    return OtterSecuredTask.OrchestrationPlans_View;
                 default:
                     throw new NotSupportedException();
             }
@@ -200,14 +200,14 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
             {
                 case RaftItemType.Settings:
                 case RaftItemType.Servers:
-                    return OtterSecuredTask.ManageConfiguration;
+                    return OtterSecuredTask.ConfigurationPlans_Manage;
                 case RaftItemType.Variables:
-                    return OtterSecuredTask.ManageVariables;
+                    return OtterSecuredTask.Variables_Manage;
                 case RaftItemType.Plan:
                 case RaftItemType.Pipeline:
                 case RaftItemType.Template:
                 case RaftItemType.EnvironmentTemplate:
-                    return OtterSecuredTask.ManagePlans;
+                    return OtterSecuredTask.OrchestrationPlans_Manage;
                 default:
                     throw new NotSupportedException();
             }

@@ -48,9 +48,9 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
                 // exactly when the unscoped check below is used.
                 var envIds = role == null ? null : DB.ServerRoles_GetServerRolesEnvironments(serverRoleId: role.ServerRole_Id).Select(e => e.Environment_Id);
                 if (role != null) 
-                    WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageConfigurationPlans, envIds);
+                    WebUserContext.ValidatePrivileges(OtterSecuredTask.ConfigurationPlans_Manage, envIds);
                 else
-                    WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageConfigurationPlans);
+                    WebUserContext.ValidatePrivileges(OtterSecuredTask.ConfigurationPlans_Manage);
             }
             else if (rt == RaftItemType.Server)
             {
@@ -60,9 +60,9 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
                 // A server with extended rows is checked against its own environments; otherwise
                 // the permission must hold without environment scoping.
                 if (server.Servers_Extended.FirstOrDefault() != null)
-                    WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageConfigurationPlans, server.Environments_Extended);
+                    WebUserContext.ValidatePrivileges(OtterSecuredTask.ConfigurationPlans_Manage, server.Environments_Extended);
                 else
-                    WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageConfigurationPlans);
+                    WebUserContext.ValidatePrivileges(OtterSecuredTask.ConfigurationPlans_Manage);
             }
             else
             {
@@ -99,7 +99,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
 
                 // A user with view rights in at least one environment sees the whole list;
                 // otherwise only this warning is shown.
-                if (!WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ViewConfigurationPlans, db.Environments_GetEnvironments()))
+                if (!WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ConfigurationPlans_View, db.Environments_GetEnvironments()))
                 {
                     return new Element[]
                     {
@@ -147,7 +147,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
                                 // The button needs a writable raft and the manage right in every
                                 // environment of the empty context, because serverId and
                                 // serverRoleId are both null.
-                                Visible = !RaftInfo.ReadOnly && WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ManageConfigurationPlans, db.Environments_GetEnvironmentsForContext(serverId, serverRoleId).Select(e => e.Environment_Id))
+                                Visible = !RaftInfo.ReadOnly && WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ConfigurationPlans_Manage, db.Environments_GetEnvironmentsForContext(serverId, serverRoleId).Select(e => e.Environment_Id))
                             }
                         ),
                         new StyledTableRow(new StyledTableCell("There are no configuration plans.") { ColumnSpan = 4 }) { Visible = items.Count == 0 }

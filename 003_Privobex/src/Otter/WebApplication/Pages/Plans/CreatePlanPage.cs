@@ -43,11 +43,11 @@ internal sealed class CreatePlanPage : OtterSimplePage, IPrivilegesValidator
     public void ValidatePrivileges()
     {
         if (PlanType == RaftItemType.ModulesScript)
-            WebUserContext.ValidatePrivileges(OtterSecuredTask.ManagePlans);
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.OrchestrationPlans_Manage);
         else if (PlanType == RaftItemType.ModuleSequence)
-            WebUserContext.ValidatePrivileges(OtterSecuredTask.ManagePlans);
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.OrchestrationPlans_Manage);
         else if (PlanType == RaftItemType.AppWorkflow)
-            WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageWorkflows);
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.OrchestrationPlans_Manage);
         else
             throw new InvalidOperationException("Cannot validate privileges; unknown plan type: " + PlanType);
     }

@@ -53,7 +53,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
         /// which holds even if the button's visibility is bypassed.
         /// </summary>
         [Privobex.Web.Handlers.AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.EditOrchestrationPlans)]
+        [SecuredTaskRequired(OtterSecuredTask.OrchestrationPlans_Manage)]
         private static Task DeletePlan(int raftId, string planName, string environmentName)
         {
             return DeleteItemAsync(raftId, RaftItemType.Orchestration, planName, environmentName);
@@ -71,12 +71,12 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
         {
             // Without view permission, only a warning naming the user is returned, and no plan
             // data is rendered.
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.ViewOrchestrationPlans))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.OrchestrationPlans_View))
                 return new[] { InfoBox.Warning("The current user (" + ((IUserDirectoryPrincipal)WebUserContext.UserInfo).DisplayName + ") does not have permission to view orchestration plans.") };
 
             // A read-only raft hides delete and create even for users with edit permission.
-            bool canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.EditOrchestrationPlans);
-            bool canCreateJobs = WebUserContext.CanPerformTask(OtterSecuredTask.ManageJobs);
+            bool canManage = !this.RaftInfo.ReadOnly && WebUserContext.CanPerformTask(OtterSecuredTask.OrchestrationPlans_Manage);
+            bool canCreateJobs = WebUserContext.CanPerformTask(OtterSecuredTask.Jobs_Manage);
 
             // The prefix qualifies the plan name given to a new job so it resolves in this raft.
             // It stays empty when the only raft is the default one. For example, raft "Main" and

@@ -167,12 +167,12 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
                 return new PopupHyperlink(PlanEditorPage.BuildUrl(raftId, item.ItemType, item.ItemName, version: version.Version, environment: this.Environment), "edit");
             }
 
-            if (item.ItemType == RaftItemType.Orchestration && WebUserContext.CanPerformTask(OtterSecuredTask.EditOrchestrationPlans))
+            if (item.ItemType == RaftItemType.Orchestration && WebUserContext.CanPerformTask(OtterSecuredTask.OrchestrationPlans_Manage))
             {
                 return new PopupHyperlink(PlanEditorPage.BuildUrl(raftId, item.ItemType, item.ItemName, version: version.Version, environment: this.Environment), "edit");
             }
 
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.EditFilesAndScripts))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage))
                 return null;
 
             if (item.ItemType == RaftItemType.PackagingSpecification)
@@ -202,7 +202,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
             {
                 var s = DB.Servers_GetServerByName(serverName);
                 var environments = s.Environments_Extended.Select(e => e.Environment_Id);
-                can = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ManageServerConfigurationPlans, environments);
+                can = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ConfigurationPlans_Manage, environments);
                 this.serverPermissions.Add(serverName, can);
             }
 
@@ -226,7 +226,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
                         return true;
 
                     var environments = context.Environments_GetEnvironmentsForContext(null, r.ServerRole_Id, null).Select(e => e.Environment_Id).ToList();
-                    can = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ManageServerConfigurationPlans, environments);
+                    can = WebUserContext.CanPerformTaskInAllEnvironments(OtterSecuredTask.ConfigurationPlans_Manage, environments);
                 }
             }
 

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Rafts;
 
 [CanonicalUrl("/rafts/items/compare")]
 [PageTitle("Edit Raw Raft Item")]
-[SecuredTaskRequired(OtterSecuredTask.ManageJobTemplates)]
+[SecuredTaskRequired(OtterSecuredTask.OrchestrationPlans_View)]
 internal sealed class CompareRaftItemVersionsPage : RaftItemPage
 {
     public static string BuildUrl(RaftItemId raftitemId, string sourceVersion, string targetVersion) => HttpArgumentProvider.BuildUrl<CompareRaftItemVersionsPage>(

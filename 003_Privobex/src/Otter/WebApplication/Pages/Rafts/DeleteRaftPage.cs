@@ -25,7 +25,7 @@ namespace Privobex.Otter.WebApplication.Pages.Rafts;
 [PageTitle("DeleteRaft")]
 [CanonicalUrl("/administration/rafts/delete")]
 [ModalPage(MinimumHeight = 300)]
-[SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class DeleteRaftPage : OtterSimplePage
 {
     [IdQueryStringArgument]

@@ -26,7 +26,7 @@ namespace Privobex.Otter.WebApplication.Pages.Rafts;
 /// delete.
 /// </summary>
 [CanonicalUrl("/rafts/items/edit")]
-[SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [PageTitle("Edit Raw Raft Item")]
 internal sealed class EditRaftItemPage : RaftItemPage
 {
@@ -134,7 +134,7 @@ internal sealed class EditRaftItemPage : RaftItemPage
     /// page attribute.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     private static void DeleteVersion(int? raftItemId, string version)
     {
         // The version arrives as text from the button directive; a non-numeric value makes
@@ -147,7 +147,7 @@ internal sealed class EditRaftItemPage : RaftItemPage
     /// server.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     private static void DeleteRawItem(string raftItemId)
     {
         // Blank and unparsable ids are both reported as a missing argument.

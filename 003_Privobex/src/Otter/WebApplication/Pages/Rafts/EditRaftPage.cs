@@ -25,7 +25,7 @@ namespace Privobex.Otter.WebApplication.Pages.Rafts;
 /// </summary>
 [ModalPage, PageTitle("Create Raft")]
 [CanonicalUrl("/administration/rafts/edit")]
-[SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class EditRaftPage : OtterSimplePage
 {
     [IdQueryStringArgument(IsOptional = true)]

@@ -107,18 +107,18 @@ internal sealed class ListRaftItemVersionsPage : RaftItemPage, IPrivilegesValida
         if (manageTypes.Contains(this.RaftItemId.ItemType))
         {
             // The check is for ManageRaftItems, but the denial names ViewRaftItems.
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.ManageRaftItems))
-                throw new SecuredTaskDeniedException(OtterSecuredTask.ViewRaftItems, WebUserContext.UserInfo.Name);
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage))
+                throw new SecuredTaskDeniedException(OtterSecuredTask.OrchestrationPlans_View, WebUserContext.UserInfo.Name);
         }
         else if (RaftItemType.Plan == this.RaftItemId.ItemType)
         {
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.EditPlan))
-                throw new SecuredTaskDeniedException(OtterSecuredTask.EditPlan, WebUserContext.UserInfo.Name);
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.OrchestrationPlans_Manage))
+                throw new SecuredTaskDeniedException(OtterSecuredTask.OrchestrationPlans_Manage, WebUserContext.UserInfo.Name);
         }
         else
         {
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.ManageRafts))
-                throw new SecuredTaskDeniedException(OtterSecuredTask.ManageRafts, WebUserContext.UserInfo.Name);
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter))
+                throw new SecuredTaskDeniedException(OtterSecuredTask.Admin_ConfigureOtter, WebUserContext.UserInfo.Name);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.Rafts;
 /// </summary>
 [PageTitle("View Raw Raft Items")]
 [CanonicalUrl("/rafts/items")]
-[SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ListRaftItemsPage : OtterSimplePage
 {
     [IdQueryStringArgument(IsOptional = true)]

@@ -25,7 +25,7 @@ namespace Privobex.Otter.WebApplication.Pages.Rafts;
 
 [PageTitle("Rafts Overview")]
 [CanonicalUrl("/administration/rafts")]
-[SecuredTaskRequired(OtterSecuredTask.ManageServers)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ListRaftsPage : OtterSimplePage
 {
     private const string RaftsDocumentationUrl = "https://documentation.example/otter/global-components/rafts";

@@ -26,13 +26,13 @@ internal static class RaftItemsUtil
             case RaftItemType.AppDeploymentPlan:
             case RaftItemType.OrchestrationPlan:
             case RaftItemType.AppDeploymentArtifact:
-                WebUserContext.ValidatePrivileges(OtterSecuredTask.ManagePlans);
+                WebUserContext.ValidatePrivileges(OtterSecuredTask.OrchestrationPlans_Manage);
                 break;
             case RaftItemType.AppWorkflow:
-                WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageWorkflows);
+                WebUserContext.ValidatePrivileges(OtterSecuredTask.OrchestrationPlans_Manage);
                 break;
             case RaftItemType.Script:
-                WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageScript);
+                WebUserContext.ValidatePrivileges(OtterSecuredTask.Assets_Manage);
                 break;
             default:
                 throw new ArgumentException();

@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.Rafts;
 [CanonicalUrl("/administration/rafts/new")]
 [ModalPage]
 [PageTitle("Select Raft Type to Create")]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureServer)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class SelectRaftTypePage : OtterSimplePage
 {
     /// <summary>

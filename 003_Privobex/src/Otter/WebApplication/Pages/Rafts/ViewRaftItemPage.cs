@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Rafts;
 
 [CanonicalUrl("/rafts/items/view")]
 [PageTitle("View Raw Raft Item")]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureServer)]
+[SecuredTaskRequired(OtterSecuredTask.OrchestrationPlans_View)]
 internal sealed class ViewRaftItemPage : RaftItemPage
 {
     /// <summary>

@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.Schedules
     /// </summary>
     [CanonicalUrl("/schedules")]
     [PageTitle("Schedules Overview")]
-    [SecuredTaskRequired(OtterSecuredTask.ViewSchedule)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_ViewHistory)]
     internal sealed class SchedulesOverviewPage : OtterSimplePageBase
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<SchedulesOverviewPage>();

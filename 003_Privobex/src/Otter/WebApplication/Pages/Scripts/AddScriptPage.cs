@@ -36,7 +36,7 @@ internal sealed class AddScriptPage : OtterSimplePage, IPrivilegesValidator
         // Users without ManageScripts get the modal closed instead of an error, since
         // ValidatePrivileges lets every user in.
         var userContext = (UserContext)UserContext.Current;
-        if (!userContext.CanPerformTask(OtterSecuredTask.ManageScripts))
+        if (!userContext.CanPerformTask(OtterSecuredTask.Assets_Manage))
         {
             CloseModalWindow(true);
             return;

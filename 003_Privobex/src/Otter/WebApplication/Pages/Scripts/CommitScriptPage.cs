@@ -22,7 +22,7 @@ namespace Privobex.Otter.WebApplication.Pages.Scripts;
 /// </summary>
 [ModalPage]
 [CanonicalUrl("/scripts/commit")]
-[SecuredTaskRequired(OtterSecuredTask.ManageScripts)]
+[SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
 internal sealed class CommitScriptPage : EditScriptPageBase
 {
     public static string BuildUrl(RaftItemId scriptId) => HttpArgumentProvider.BuildUrl<CommitScriptPage>(Arg("ScriptId", scriptId));

@@ -25,7 +25,7 @@ namespace Privobex.Otter.WebApplication.Pages.Scripts;
 /// </summary>
 [ModalPage]
 [CanonicalUrl("/scripts/create")]
-[SecuredTaskRequired(OtterSecuredTask.ManageRaftItems)]
+[SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
 internal sealed class CreateScriptPage : OtterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]

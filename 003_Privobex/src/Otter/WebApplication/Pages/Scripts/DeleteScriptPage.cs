@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Scripts;
 [ModalPage]
 [CanonicalUrl("/scripts/delete")]
 [PageTitle("Delete Script")]
-[SecuredTaskRequired(OtterSecuredTask.ManageRaftItems)]
+[SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
 internal sealed class DeleteScriptPage : OtterSimplePage
 {
     public static string BuildUrl(RaftItemId scriptId) => HttpArgumentProvider.BuildUrl<DeleteScriptPage>(Arg(nameof(ScriptId), scriptId));

@@ -30,7 +30,7 @@ namespace Privobex.Otter.WebApplication.Pages.Scripts;
 
 [ModalPage]
 [CanonicalUrl("/scripts/edit")]
-[SecuredTaskRequired(OtterSecuredTask.RunAdHocCommand)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 internal sealed class EditScriptPage2 : EditScriptPageBase
 {
     public static string BuildUrl(RaftItemId scriptId, bool? readOnly = null)

@@ -22,7 +22,7 @@ namespace Privobex.Otter.WebApplication.Pages.Scripts
         public bool ReadOnly { get; set; }
 
         protected override FauxMasterPage FauxMasterPage => FauxMasterPages.PopupWindowPage;
-        protected bool CanManage => !this.ReadOnly && UserContext.Current.CanPerformTask(OtterSecuredTask.ManageLibrary);
+        protected bool CanManage => !this.ReadOnly && UserContext.Current.CanPerformTask(OtterSecuredTask.Assets_Manage);
         /// <summary>
         /// Each read of this property builds a new Lazy, so the value is cached only within one
         /// instance; every access that calls .Value again reruns the lookup.

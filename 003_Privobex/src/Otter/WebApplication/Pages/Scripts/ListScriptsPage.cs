@@ -22,7 +22,7 @@ namespace Privobex.Otter.WebApplication.Pages.Scripts;
 
 [PageTitle("Scripts")]
 [CanonicalUrl("/scripts")]
-[SecuredTaskRequired(OtterSecuredTask.ViewScripts)]
+[SecuredTaskRequired(OtterSecuredTask.Assets_View)]
 internal sealed class ListScriptsPage : OtterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]
@@ -39,7 +39,7 @@ internal sealed class ListScriptsPage : OtterSimplePage
 
     protected override async Task CreateChildControlsAsync()
     {
-        var canManageScripts = UserContext.Current.CanPerformTask(new(OtterSecuredTask.ManageScripts));
+        var canManageScripts = UserContext.Current.CanPerformTask(new(OtterSecuredTask.Assets_Manage));
         var canCreateJobs = true;
         var temporaryFiles = DB.TemporaryFiles_GetFiles();
         var rafts = await DB.Rafts_GetRaftsAsync();

@@ -27,7 +27,7 @@ namespace Privobex.Otter.WebApplication.Pages.Scripts
     [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
     [CanonicalUrl("/scripts/rename")]
     [PageTitle("Rename Script")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageScripts)]
+    [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
     internal sealed class RenameScriptPage : OtterSimplePage
     {
         public static string BuildUrl(RaftItemId scriptId) => HttpArgumentProvider.BuildUrl<RenameScriptPage>(SimplePageBase.Arg("ScriptId", scriptId));

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Scripts
     [CanonicalUrl("/scripts/upload-scripts")]
     [ModalPage(MinimumWidth = 700, MinimumHeight = 550)]
     [PageTitle("Upload Scripts and Script Assets")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageScripts)]
+    [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
     internal sealed class UploadScriptsPage : OtterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

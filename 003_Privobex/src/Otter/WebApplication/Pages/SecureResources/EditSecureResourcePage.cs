@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.SecureResources;
 [CanonicalUrl("/secure-resources/edit")]
 [ModalPage(MinimumHeight = 400, MinimumWidth = 600)]
 [PageTitle("Create Secure Resource")]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecureResources)]
+[SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
 internal sealed class EditSecureResourcePage : OtterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]

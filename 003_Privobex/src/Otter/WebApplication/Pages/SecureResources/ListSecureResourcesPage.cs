@@ -37,14 +37,14 @@ internal sealed class ListSecureResourcesPage : OtterSimplePage, IPrivilegesVali
     /// </summary>
     void IPrivilegesValidator.ValidatePrivileges()
     {
-        if (WebUserContext.CanPerformTask(OtterSecuredTask.ManageSecureResources))
+        if (WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_Manage))
             // valid if user has global permission
             return;
 
         var allowedEnvironments = DB.Context.Default.Environments_GetEnvironments();
         foreach (var env in allowedEnvironments)
         {
-            if (WebUserContext.CanPerformTask(OtterSecuredTask.ManageSecureResources, env.Environment_Id))
+            if (WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_Manage, env.Environment_Id))
             {
                 // valid if user has permission to update resource on at least one environment
                 return;
@@ -52,7 +52,7 @@ internal sealed class ListSecureResourcesPage : OtterSimplePage, IPrivilegesVali
         }
 
         // user isn't able to preform this task on any environments
-        throw new SecuredTaskDeniedException(OtterSecuredTask.ManageSecureResources, WebUserContext.UserInfo.Name);
+        throw new SecuredTaskDeniedException(OtterSecuredTask.Credentials_Manage, WebUserContext.UserInfo.Name);
     }
 
     public static string BuildUrl() => BuildUrlBase<ListSecureResourcesPage>();
@@ -118,7 +118,7 @@ internal sealed class ListSecureResourcesPage : OtterSimplePage, IPrivilegesVali
 
             // Only the global permission counts here, so users allowed through by an
             // environment-level grant see names without edit links and no delete button.
-            var hasDeletePermission = UserContext.Current.CanPerformTask(OtterSecuredTask.ManageSecureResources);
+            var hasDeletePermission = UserContext.Current.CanPerformTask(OtterSecuredTask.Credentials_Manage);
             
             var row = new StyledTableRow();
 
@@ -207,7 +207,7 @@ internal sealed class ListSecureResourcesPage : OtterSimplePage, IPrivilegesVali
                 new BorderBox(table),
                 new ActionButtonContainer(new OpenModalButtonLink(SelectSecureResourceTypePage.BuildUrl(), "Create Secure Resource") { UpdateOnClose = table })
                 {
-                    Visible = UserContext.Current.CanPerformTask(OtterSecuredTask.ManageSecureResources)
+                    Visible = UserContext.Current.CanPerformTask(OtterSecuredTask.Credentials_Manage)
                 }
             )
         );
@@ -218,7 +218,7 @@ internal sealed class ListSecureResourcesPage : OtterSimplePage, IPrivilegesVali
     /// button.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(OtterSecuredTask.ManageSecureResources)]
+    [SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
     private static void DeleteSecureResource(int id)
     {
         DB.SecureResources_DeleteSecureResource(id);

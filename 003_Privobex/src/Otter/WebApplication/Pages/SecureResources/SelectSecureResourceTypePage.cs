@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.SecureResources;
 [ModalPage]
 [CanonicalUrl("/secure-resources/select-type")]
 [PageTitle("Select Secure Resource Type")]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecureResources)]
+[SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
 internal sealed class SelectSecureResourceTypePage : OtterSimplePage
 {
     /// <summary>

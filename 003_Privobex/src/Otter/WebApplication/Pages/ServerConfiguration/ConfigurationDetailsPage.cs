@@ -51,7 +51,7 @@ internal sealed class ConfigurationDetailsPage : OtterSimplePage, IPrivilegesVal
         // Privileges are checked here rather than in ValidatePrivileges, because they depend on
         // the environments of the server being viewed. Holding the task in any one of the server's
         // environments is enough.
-        if (!WebUserContext.CanPerformTaskInAnyEnvironments(global::Privobex.Security.OtterSecuredTask.ManageInfrastructure, serverEnvironments))
+        if (!WebUserContext.CanPerformTaskInAnyEnvironments(global::Privobex.Security.OtterSecuredTask.ConfigurationPlans_View, serverEnvironments))
         {
             this.CloseModalWindow();
             return;
@@ -59,7 +59,7 @@ internal sealed class ConfigurationDetailsPage : OtterSimplePage, IPrivilegesVal
 
         // A requested DisplayEncrypted is cleared without the sensitive-data privilege, so the
         // query string alone can never reveal encrypted values.
-        var canManageSensitiveData = WebUserContext.CanPerformTaskInAnyEnvironments(global::Privobex.Security.OtterSecuredTask.ManageSensitiveData, serverEnvironments);
+        var canManageSensitiveData = WebUserContext.CanPerformTaskInAnyEnvironments(global::Privobex.Security.OtterSecuredTask.Credentials_ViewPasswords, serverEnvironments);
         if (!canManageSensitiveData)
             this.DisplayEncrypted = false;
 

@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
     [CanonicalUrl("/roles/assign-servers")]
     [PageTitle("Assign Server Roles")]
     [ModalPage]
-    [SecuredTaskRequired(OtterSecuredTask.Infrastructure_Manage)]
+    [SecuredTaskRequired(OtterSecuredTask.Roles_Manage)]
     internal sealed class AssignServersPage : OtterSimplePage
     {
         [QueryStringArgument]

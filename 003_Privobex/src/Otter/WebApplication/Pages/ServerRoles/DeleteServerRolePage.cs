@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
     /// </summary>
     [CanonicalUrl("/roles/delete")]
     [ModalPage(MinimumWidth = 500)]
-    [SecuredTaskRequired(OtterSecuredTask.Infrastructure_Manage)]
+    [SecuredTaskRequired(OtterSecuredTask.Roles_Manage)]
     sealed internal class DeleteServerRolePage : ServerRolePageBase
     {
         public static string BuildUrl(string serverRoleName) => HttpArgumentProvider.BuildUrl<DeleteServerRolePage>(Arg("ServerRoleName", serverRoleName));

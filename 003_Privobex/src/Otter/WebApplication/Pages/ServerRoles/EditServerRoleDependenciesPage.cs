@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
     [CanonicalUrl("/roles/edit-dependencies")]
     [PageTitle("Edit Server Role Dependencies")]
     [ModalPage(MinimumWidth = 500, MinimumHeight = 300)]
-    [SecuredTaskRequired(OtterSecuredTask.Infrastructure_Manage)]
+    [SecuredTaskRequired(OtterSecuredTask.Roles_Manage)]
     internal sealed class EditServerRoleDependenciesPage : OtterSimplePage
     {
         [QueryStringArgument]

@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
     [PageTitle("Create Server Role")]
     [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
     [Privobex.Web.PageFree.CanonicalUrl("/roles/edit")]
-    [SecuredTaskRequired(Privobex.Security.OtterSecuredTask.ManageInfrastructure)]
+    [SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Roles_Manage)]
     internal sealed class EditServerRolePage : OtterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

@@ -35,15 +35,15 @@ internal sealed class ListServerRolesPage : OtterSimplePage, IPrivilegesValidato
 
     protected override void CreateChildControls()
     {
-        bool canManageRoles = WebUserContext.CanPerformTask(OtterSecuredTask.ManageServerRoles);
+        bool canManageRoles = WebUserContext.CanPerformTask(OtterSecuredTask.Roles_Manage);
         // Remediation needs only view rights, so a user who cannot manage roles may still see the
         // drift link, but never the delete button.
         bool canRemediate = canManageRoles
-            || WebUserContext.CanPerformTask(OtterSecuredTask.ViewServerRoles);
+            || WebUserContext.CanPerformTask(OtterSecuredTask.Servers_View);
 
         using var db = new DB.Context();
         var allEnvs = db.Environments_GetEnvironments()
-            .Where(e => WebUserContext.CanPerformTask(OtterSecuredTask.ManageEnvironments, e.Environment_Id))
+            .Where(e => WebUserContext.CanPerformTask(OtterSecuredTask.Environments_Manage, e.Environment_Id))
             .ToList();
         var privilegedEnvironmentIds = allEnvs.Select(e => e.Environment_Id).ToHashSet();
 
@@ -113,7 +113,7 @@ internal sealed class ListServerRolesPage : OtterSimplePage, IPrivilegesValidato
                 new InfrastructureSyncWarningBox(),
                 new ActionButtonContainer(
                     new OpenModalButtonLink(EditServerRolePage.BuildUrl(), "Create Server Role")
-                    ) { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.ManageServerRoles) && !OtterConfig.InfrastructureSync.Enabled },
+                    ) { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Roles_Manage) && !OtterConfig.InfrastructureSync.Enabled },
                 new BorderBox(table)
                 )
             );

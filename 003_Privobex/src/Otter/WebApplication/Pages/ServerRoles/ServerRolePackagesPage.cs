@@ -48,7 +48,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
                     // A server with no environment rows gets an empty sequence from the lookup
                     // rather than an error, so its visibility rests entirely on how the permission
                     // check treats no environments.
-                    if (!WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ReadInventory, serversInEnvironmentIds[serverPackages.Key]))
+                    if (!WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Servers_View, serversInEnvironmentIds[serverPackages.Key]))
                         continue;
 
                     show = false;

@@ -13,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
     [ModalPage]
     [CanonicalUrl("/servers/assign-roles")]
     [PageTitle("Assign Server Roles")]
-    [SecuredTaskRequired(Privobex.Security.OtterSecuredTask.ManageServerRoles)]
+    [SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Roles_Manage)]
     internal sealed class AssignServerRolesPage : OtterSimplePage
     {
         [QueryStringArgument]

@@ -11,7 +11,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
     [ModalPage(MinimumHeight = 400, MinimumWidth = 640)]
     [CanonicalUrl("/servers/bulk-delete")]
     [PageTitle("Bulk Delete Servers")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.ManageServerRoles)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Servers_Manage)]
     internal sealed class BulkDeleteServersPage : OtterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

@@ -12,7 +12,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
     [ModalPage(MinimumHeight = 400, MinimumWidth = 640)]
     [PageTitle("Bulk Edit Servers")]
     [CanonicalUrl("/servers/bulk-edit")]
-    [SecuredTaskRequired(Security.OtterSecuredTask.ManageServersAndAttributes)]
+    [SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Servers_Manage)]
     internal sealed class BulkEditServersPage : OtterSimplePage
     {
 

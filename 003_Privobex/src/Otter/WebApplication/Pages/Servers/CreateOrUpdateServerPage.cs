@@ -36,7 +36,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
     [ModalPageAttribute(MinimumWidth = 640, MinimumHeight = 450)]
     [PageTitleAttribute("Create Server")]
     [CanonicalUrlAttribute("/servers/edit")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.ManageConfiguration)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Servers_Manage)]
     internal sealed class CreateOrUpdateServerPage : OtterSimplePageBase
     {
         [QueryStringArgument(IsOptional = true)]

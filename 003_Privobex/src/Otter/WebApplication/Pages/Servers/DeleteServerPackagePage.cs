@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
     [ModalPage]
     [PageTitle("Delete Server Package Record")]
     [CanonicalUrl("/servers/delete-package")]
-    [SecuredTaskRequired(OtterSecuredTask.DeployPackage)]
+    [SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
     internal sealed class DeleteServerPackagePage : ServerPageBase
     {
         /// <summary>

@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
     [LicenseNotRequired]
     [PageTitle("Delete Server")]
     [CanonicalUrl("/servers/delete")]
-    [SecuredTaskRequired(OtterSecuredTask.DeleteServers)]
+    [SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
     internal sealed class DeleteServerPage : ServerPageBase
     {
         /// <summary>

@@ -120,7 +120,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                 // of their environments.
                 var servers = DB.Servers_GetServers(true)
                     .Where(s => string.IsNullOrEmpty(this.SearchTerm) || s.Server_Name.IndexOf(this.SearchTerm, StringComparison.OrdinalIgnoreCase) >= 0)
-                    .Where(s => WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.ManageServers, environmentServers[s.Server_Id])) // a user might have access to the server, but none of its environments
+                    .Where(s => WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Servers_Manage, environmentServers[s.Server_Id])) // a user might have access to the server, but none of its environments
                     .ToList();
 
                 // preload roles 'n deps 'n stuff
@@ -147,7 +147,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
 
                 foreach (Servers_Extended server in servers.OrderBy(s => s.Server_Name))
                 {
-                    var canManageServers = WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.DeployToEnvironment, environmentServers[server.Server_Id]);
+                    var canManageServers = WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Servers_Manage, environmentServers[server.Server_Id]);
                     // The same environment permission decides deletion, with infrastructure sync
                     // added as an extra block.
                     var canDeleteServers = canManageServers && !OtterConfig.InfrastructureSync.Enabled;
@@ -416,7 +416,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                         {
                             // This and the bulk edit box depend on BulkEdit in opposite ways, so
                             // only one of them is ever visible.
-                            Visible = !this.BulkEdit && WebUserContext.CanPerformTask(OtterSecuredTask.DeployToEnvironment)
+                            Visible = !this.BulkEdit && WebUserContext.CanPerformTask(OtterSecuredTask.Servers_Manage)
                         },
                         mainModeActions,
                         new InfoBox(
@@ -441,7 +441,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                             )
                         )
                         {
-                            Visible = BulkEdit && WebUserContext.CanPerformTask(OtterSecuredTask.DeployToEnvironment)
+                            Visible = BulkEdit && WebUserContext.CanPerformTask(OtterSecuredTask.Servers_Manage)
                         },
                         new BorderBox(table)
                     )

@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers;
 
 [PageTitle("Server Configuration Details")]
 [CanonicalUrl("/servers/configuration")]
-[SecuredTaskRequired(OtterSecuredTask.ViewServer)]
+[SecuredTaskRequired(OtterSecuredTask.Servers_View)]
 internal sealed class ServerConfigurationDetailsPage : ServerPageBase
 {
     /// <summary>

@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers;
 
 [PageTitle("Server Desired Configuration")]
 [CanonicalUrl("/servers/desired-configuration")]
-[SecuredTaskRequired(OtterSecuredTask.ViewServer)]
+[SecuredTaskRequired(OtterSecuredTask.Servers_View)]
 internal sealed class ServerDesiredConfigurationPage : ServerPageBase
 {
     public static string BuildUrl(string serverName)

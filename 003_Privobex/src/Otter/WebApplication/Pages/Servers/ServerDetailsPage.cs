@@ -44,7 +44,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
     /// </summary>
     [PageTitle("Server Details")]
     [CanonicalUrl("/servers/details")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageAgents)]
+    [SecuredTaskRequired(OtterSecuredTask.Servers_View)]
     internal sealed class ServerDetailsPage : ServerPageBase
     {
         public static string BuildUrl(string serverName) => HttpArgumentProvider.BuildUrl<ServerDetailsPage>(Arg("ServerName", serverName));

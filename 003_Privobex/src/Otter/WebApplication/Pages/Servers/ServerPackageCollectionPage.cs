@@ -17,7 +17,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers;
 [PageTitle("Package & Container Collection")]
 [CanonicalUrl("/servers/packages/collect")]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 300)]
-[SecuredTaskRequired(Privobex.Security.OtterSecuredTask.ManageServers)]
+[SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Servers_Manage)]
 internal sealed class ServerPackageCollectionPage : ServerPageBase
 {
     public static string BuildUrl(string serverName)

@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers;
 
 [PageTitle("Server Packages & Containers")]
 [CanonicalUrl("/servers/packages")]
-[SecuredTaskRequired(Privobex.Security.OtterSecuredTask.ViewServers)]
+[SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Servers_View)]
 internal sealed class ServerPackagesPage : ServerPageBase
 {
     public static string BuildUrl(string serverName)
@@ -85,7 +85,7 @@ internal sealed class ServerPackagesPage : ServerPageBase
                         new P(collectorsExist ? "Packages/containers will be collected for this server." : "Packages/containers will not be collected for this server."),
                         new ActionButtonContainer(
                             new ButtonLinks.OpenModalButtonLink(ServerPackageCollectionPage.BuildUrl(this.ServerName), "Configure")
-                        ) { Visible = WebUserContext.CanPerformTaskInAnyEnvironments(Privobex.Security.OtterSecuredTask.ConfigureServers, this.EnvironmentIds) }
+                        ) { Visible = WebUserContext.CanPerformTaskInAnyEnvironments(Privobex.Security.OtterSecuredTask.Servers_Manage, this.EnvironmentIds) }
                     )
                 ),
                 packageControls,

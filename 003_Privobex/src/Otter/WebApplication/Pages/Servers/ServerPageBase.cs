@@ -58,12 +58,12 @@ internal abstract class ServerPageBase : OtterSimplePage, IScopedByEnvironments
 
     public IEnumerable<int> EnvironmentIds => this.ServerInfo.Environments_Slim.Select(e => e.Environment_Id);
 
-    protected bool UserCanViewServer => WebUserContext.CanPerformTaskInAnyEnvironments(Privobex.Security.OtterSecuredTask.ViewServers, this.EnvironmentIds);
-    protected bool UserCanManageServers => WebUserContext.CanPerformTaskInAnyEnvironments(Privobex.Security.OtterSecuredTask.ManageServers, this.EnvironmentIds);
+    protected bool UserCanViewServer => WebUserContext.CanPerformTaskInAnyEnvironments(Privobex.Security.OtterSecuredTask.Servers_View, this.EnvironmentIds);
+    protected bool UserCanManageServers => WebUserContext.CanPerformTaskInAnyEnvironments(Privobex.Security.OtterSecuredTask.Servers_Manage, this.EnvironmentIds);
     /// <summary>
     /// Manage permission implies remediate permission.
     /// </summary>
-    protected bool UserCanRemediateServer => WebUserContext.CanPerformTaskInAnyEnvironments(Privobex.Security.OtterSecuredTask.RemediateServers, this.EnvironmentIds) || this.UserCanManageServers;
+    protected bool UserCanRemediateServer => WebUserContext.CanPerformTaskInAnyEnvironments(Privobex.Security.OtterSecuredTask.ConfigurationPlans_Manage, this.EnvironmentIds) || this.UserCanManageServers;
 
     public Servers_GetServer ServerInfo => this.getServerInfo.Value;
 

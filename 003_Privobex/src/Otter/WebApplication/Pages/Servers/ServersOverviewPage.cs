@@ -112,7 +112,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                             .Where(
                                 s =>
                                     WebUserContext.CanPerformTaskInAllEnvironments(
-                                        OtterSecuredTask.ViewServer,
+                                        OtterSecuredTask.Servers_View,
                                         environmentServers[s.Server_Id])
                                     && (string.IsNullOrEmpty(searchTerm) || s.Server_Name.IndexOf(searchTerm, StringComparison.OrdinalIgnoreCase) >= 0)
                     ).ToList();
@@ -287,7 +287,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                         {
                             Visible =
                                 !OtterConfig.InfrastructureSync.Enabled &&
-                                WebUserContext.CanPerformTask(OtterSecuredTask.EditServer)
+                                WebUserContext.CanPerformTask(OtterSecuredTask.Servers_Manage)
                         }
                     )
                 )
@@ -328,7 +328,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
 
             // Editing, and therefore the delete button, is hidden while infrastructure sync is
             // enabled.
-            var canEdit = WebUserContext.CanPerformTask(OtterSecuredTask.EditServer) && !OtterConfig.InfrastructureSync.Enabled;
+            var canEdit = WebUserContext.CanPerformTask(OtterSecuredTask.Servers_Manage) && !OtterConfig.InfrastructureSync.Enabled;
             var any = false;
             // A null limit becomes Int32.MaxValue so the decrement below never reaches zero in
             // practice.

@@ -78,7 +78,7 @@ internal sealed class CreateOrEditVariablePage : OtterSimplePage, IPrivilegesVal
                     var json = this.Context.Request.Form[HiddenFieldName];
                     var data = JsonConvert.DeserializeObject<VariableJsonData>(json);
 
-                    WebUserContext.ValidatePrivileges(OtterSecuredTask.VariableManagement, data.environmentId);
+                    WebUserContext.ValidatePrivileges(OtterSecuredTask.Variables_Manage, data.environmentId);
 
                     var parsed = VariableInputData.Parse(data.name, data.value);
 
@@ -135,7 +135,7 @@ internal sealed class CreateOrEditVariablePage : OtterSimplePage, IPrivilegesVal
     void IPrivilegesValidator.ValidatePrivileges()
     {
         var current = this.variable.Value;
-        WebUserContext.ValidatePrivileges(OtterSecuredTask.VariableManagement, current == null ? this.EnvironmentId : current.Environment_Id);
+        WebUserContext.ValidatePrivileges(OtterSecuredTask.Variables_Manage, current == null ? this.EnvironmentId : current.Environment_Id);
     }
 
     protected override void AddSideBySideResources()

@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Variables
     [ModalPage(Width = 720, Height = 600)]
     [CanonicalUrl("/variables/edit-json")]
     [PageTitle("System Variables")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageVariables)]
+    [SecuredTaskRequired(OtterSecuredTask.Variables_Manage)]
     internal sealed class EditJsonVariablesPage : OtterSimplePage
     {
         public static string BuildUrl(IOtterContext context) => BuildUrl(context.ServerId, context.ServerRoleId, context.EnvironmentId);

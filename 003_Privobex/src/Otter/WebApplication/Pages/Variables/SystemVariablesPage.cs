@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Variables
 {
     [CanonicalUrl("/variables")]
     [PageTitle("System Variables")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageVariables)]
+    [SecuredTaskRequired(OtterSecuredTask.Variables_Manage)]
     internal sealed class SystemVariablesPage : OtterSimplePage
     {
         private SimpleHtml.Div ctlVariables;

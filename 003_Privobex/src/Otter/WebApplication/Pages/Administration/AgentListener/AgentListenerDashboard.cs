@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.AgentListener;
 
 [PageTitle("Agent Listener Dashboard")]
 [CanonicalUrl("/administration/agent-listener")]
-[Privobex.Security.SecuredTaskRequired(Security.OtterSecuredTask.ManageAgents)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class AgentListenerDashboard : OtterSimplePage
 {
     /// <summary>
@@ -155,6 +155,6 @@ internal sealed class AgentListenerDashboard : OtterSimplePage
     /// is repeated on the method itself.
     /// </summary>
     [AjaxMethod]
-    [Privobex.Security.SecuredTaskRequired(Security.OtterSecuredTask.ManageAgents)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Admin_ConfigureOtter)]
     private static void DeleteConnection(int connectionId) => DB.AgentConnections_DeleteConnection(connectionId);
 }

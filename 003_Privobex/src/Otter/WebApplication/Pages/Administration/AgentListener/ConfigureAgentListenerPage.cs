@@ -13,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.AgentListener;
 [ModalPage]
 [PageTitle("Configure Agent Listener")]
 [CanonicalUrl("/administration/agent-listener/config")]
-[Privobex.Security.SecuredTaskRequired(Security.OtterSecuredTask.ManageAgents)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ConfigureAgentListenerPage : OtterSimplePage
 {
     public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<ConfigureAgentListenerPage>();

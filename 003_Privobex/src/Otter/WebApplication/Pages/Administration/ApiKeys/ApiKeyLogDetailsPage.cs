@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ApiKeys;
 [ModalPage(MinimumWidth = 720, MinimumHeight = 550)]
 [CanonicalUrl("/administration/api-keys/access-logs/details")]
 [PageTitle("API Key Log Details")]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureSystemSettings)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ApiKeyLogDetailsPage : OtterSimplePage
 {
     [QueryStringArgument]

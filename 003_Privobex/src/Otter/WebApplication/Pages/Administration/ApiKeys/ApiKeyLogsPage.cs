@@ -13,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ApiKeys;
 
 [CanonicalUrl("/administration/api-keys/access-logs")]
 [PageTitle("API Key Access Logs")]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureSystemSettings)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ApiKeyLogsPage : OtterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]

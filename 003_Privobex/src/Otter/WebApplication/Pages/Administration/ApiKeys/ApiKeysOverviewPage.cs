@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ApiKeys;
 
 [CanonicalUrl("/administration/api-keys")]
 [PageTitle("API Keys")]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureSystemSettings)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ApiKeysOverviewPage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ApiKeysOverviewPage>();

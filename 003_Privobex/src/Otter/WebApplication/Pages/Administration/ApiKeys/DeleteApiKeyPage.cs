@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ApiKeys;
 [ModalPage]
 [CanonicalUrl("/administration/api-keys/delete")]
 [PageTitle("Delete API Key")]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureSystemSettings)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class DeleteApiKeyPage : OtterSimplePage
 {
     [QueryStringArgument]

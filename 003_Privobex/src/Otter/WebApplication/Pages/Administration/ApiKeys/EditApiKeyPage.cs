@@ -24,7 +24,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ApiKeys;
 [ModalPage(Width = 650, Height = 575)]
 [CanonicalUrl("/administration/api-keys/edit")]
 [PageTitle("Create API Key")]
-[SecuredTaskRequired(OtterSecuredTask.ManageApiKeys)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class EditApiKeyPage : OtterSimplePage
 {
     /// <summary>

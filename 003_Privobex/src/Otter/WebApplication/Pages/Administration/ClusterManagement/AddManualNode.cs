@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ClusterManagement;
 [ModalPage]
 [PageTitle("Manually Add Node")]
 [CanonicalUrl("/administration/cluster/add-node")]
-[SecuredTaskRequired(OtterSecuredTask.ManageInfrastructure)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class AddManualNode : OtterSimplePage
 {
     public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<AddManualNode>();

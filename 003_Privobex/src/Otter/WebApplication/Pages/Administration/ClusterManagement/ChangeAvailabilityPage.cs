@@ -13,7 +13,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.Otter.WebApplication.Pages.Administration.ClusterManagement;
 
 [ModalPage(Width = 640, Height = 400)]
-[SecuredTaskRequired(OtterSecuredTask.ManageInfrastructure)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/high-availability/configure")]
 internal sealed class ChangeAvailabilityPage : OtterSimplePage
 {
@@ -58,7 +58,7 @@ internal sealed class ChangeAvailabilityPage : OtterSimplePage
     /// loading the page.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(OtterSecuredTask.ManageInfrastructure)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     private static object? ChangeMode(bool highAvailability, bool enabled)
     {
         if(highAvailability)
@@ -78,7 +78,7 @@ internal sealed class ChangeAvailabilityPage : OtterSimplePage
     }
 
     [AjaxMethod]
-    [SecuredTaskRequired(OtterSecuredTask.ManageInfrastructure)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     public static object? Ping()
     {
         return 1000;

@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ClusterManagement;
 
 [PageTitle("Cluster Management")]
 [CanonicalUrl("/administration/cluster")]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ClusterManagementPage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ClusterManagementPage>();
@@ -184,7 +184,7 @@ internal sealed class ClusterManagementPage : OtterSimplePage
                     literalTableRow.Cells.Add(new StyledTableCell(
                         new SmallDeleteActionButton(ActionHandlerDirective.Create<string, string>(DeleteNode, s.ServerName, by.data.NodeType_Code))
                         {
-                            Visible = WebUserContext.CanPerformTask(OtterSecuredTask.ManageSecurity),
+                            Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter),
                             RefreshOnClose = true,
                             ConfirmationMessage = "Are you sure you want to delete this component information? This should only be done for inactive components that you've removed."
                         }
@@ -234,8 +234,8 @@ internal sealed class ClusterManagementPage : OtterSimplePage
                     " to see what this page might look like if multiple components were registered."
                 ){Visible = LicensingInformation.IsFreeEditionOrInvalid},
                 new TitledContainer("Cluster Configuration", new StyledTable(new StyledTableRow("Servers in cluster", simpleDict.Count, ""),
-                    new StyledTableRow("Load balancing", OtterConfig.Web.LoadBalancingMode ? Success("Enabled") : Warn("Disabled"), new ModalHyperLink(ChangeAvailabilityPage.BuildUrl(false), "change").ToSecuredLink(OtterSecuredTask.ManageSecurity)),
-                    new StyledTableRow("Automatic failover", OtterConfig.Service.HighAvailabilityMode ? Success("Enabled") : Warn("Disabled"), new Div(new ModalHyperLink(ConfigureFailOver.BuildUrl(), "configure").ToSecuredLink(OtterSecuredTask.ManageSecurity), " | ", new ModalHyperLink(ChangeAvailabilityPage.BuildUrl(true), "change").ToSecuredLink(OtterSecuredTask.ManageSecurity))),
+                    new StyledTableRow("Load balancing", OtterConfig.Web.LoadBalancingMode ? Success("Enabled") : Warn("Disabled"), new ModalHyperLink(ChangeAvailabilityPage.BuildUrl(false), "change").ToSecuredLink(OtterSecuredTask.Admin_ConfigureOtter)),
+                    new StyledTableRow("Automatic failover", OtterConfig.Service.HighAvailabilityMode ? Success("Enabled") : Warn("Disabled"), new Div(new ModalHyperLink(ConfigureFailOver.BuildUrl(), "configure").ToSecuredLink(OtterSecuredTask.Admin_ConfigureOtter), " | ", new ModalHyperLink(ChangeAvailabilityPage.BuildUrl(true), "change").ToSecuredLink(OtterSecuredTask.Admin_ConfigureOtter))),
                     new StyledTableRow("Primary server", primaryServerText, ""),
                     new StyledTableRow("Backup servers", primaryEligibleText, "")
                 ){ID = "tblClusterInfo" }),
@@ -277,7 +277,7 @@ internal sealed class ClusterManagementPage : OtterSimplePage
     /// rendered page, not direct calls.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     private static void DeleteNode(string serverName, string nodeType)
     {
         DB.ClusterNodes_DeleteNode(serverName, nodeType);

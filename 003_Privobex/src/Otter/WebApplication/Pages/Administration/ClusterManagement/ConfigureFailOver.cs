@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ClusterManagement;
 [ModalPage]
 [PageTitle("Configure Failover")]
 [CanonicalUrl("/administration/cluster/configure-failover")]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureSystemSettings)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ConfigureFailOver : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ConfigureFailOver>();

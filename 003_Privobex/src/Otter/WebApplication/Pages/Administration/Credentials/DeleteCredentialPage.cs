@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
 {
     [ModalPage(MinimumWidth = 500)]
     [CanonicalUrl("/administration/credentials/delete")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageCredentials_v2)]
+    [SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
     internal sealed class DeleteCredentialPage : OtterSimplePageBase, IScopedByEnvironments
     {
         /// <summary>

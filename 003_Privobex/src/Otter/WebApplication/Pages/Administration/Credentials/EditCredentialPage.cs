@@ -28,7 +28,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
 {
-    [SecuredTaskRequired(OtterSecuredTask.ManageCredentials_v2)]
+    [SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
     [PageTitle("Create Credential")]
     [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
     [CanonicalUrl("/administration/credentials/edit")]
@@ -140,7 +140,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
                         AH.ParseInt(ctlEnvironment.SelectedValue),
                         type.GetCustomAttribute<ScriptAliasAttribute>().Alias,
                         Persistence.SerializeToPersistedObjectXml(refCreds),
-                        WebUserContext.CanPerformTask(OtterSecuredTask.ViewCredentialSecrets_v2) ? (YNIndicator?)(YNIndicator)chkAllowFunctionAccess.Checked : null,
+                        WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_ViewPasswords) ? (YNIndicator?)(YNIndicator)chkAllowFunctionAccess.Checked : null,
                         this.CredentialId
                     );
 
@@ -156,9 +156,9 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
             this.MainContent.Add(
                 new SlimFormField("Name:", txtName),
                 new SlimFormField("Environment:", ctlEnvironment),
-                new SlimFormField("Plan usage:", chkAllowFunctionAccess) { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.ViewCredentialSecrets_v2) },
+                new SlimFormField("Plan usage:", chkAllowFunctionAccess) { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_ViewPasswords) },
                 editor.EditorControl,
-                new SlimFormField("Hidden fields:", new Div() { ID = "dialog" }, new A(DynamicHttpHandling.GetJavascriptDataUrl(new Func<int, string>(ShowDecrypted)) + "?credentialId=" + this.CredentialId, "Show hidden...") { ID = "show-hidden" }) { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.ViewCredentialSecrets_v2) && HasHiddenValue(credential) },
+                new SlimFormField("Hidden fields:", new Div() { ID = "dialog" }, new A(DynamicHttpHandling.GetJavascriptDataUrl(new Func<int, string>(ShowDecrypted)) + "?credentialId=" + this.CredentialId, "Show hidden...") { ID = "show-hidden" }) { Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_ViewPasswords) && HasHiddenValue(credential) },
                 new ActionButtonContainer(
                     lnkSave,
                     new CloseModalButtonLink()
@@ -176,7 +176,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
             {
                 // An environment the user cannot manage is skipped together with its whole
                 // subtree, even if the user could manage a child.
-                if(WebUserContext.CanPerformTask(OtterSecuredTask.ManageCredentials_v2, node.Environment.Environment_Id))
+                if(WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_Manage, node.Environment.Environment_Id))
                 { 
                     items.Add(new SelectListItem(node.Environment.Environment_Name, node.Environment.Environment_Id.ToString(), false, root.Environment?.Environment_Name));
                     AddItemsRecursive(items, node, depth + 1);
@@ -222,7 +222,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
             if (c == null)
                 return "Credential not found.";
 
-            WebUserContext.ValidatePrivileges(OtterSecuredTask.ViewCredentialSecrets_v2, c.Environment_Id);
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.Credentials_ViewPasswords, c.Environment_Id);
 
             var creds = Factory.CreateResourceCredentials(c);
 

@@ -12,7 +12,7 @@ using Privobex.Web.Controls.Layout;
 namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
 {
     [ModalPage]
-    [SecuredTaskRequired(OtterSecuredTask.ManageCredentials_v2)]
+    [SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
     [CanonicalUrl("/administration/credentials/select-type")]
     [PageTitle("Select Credential Type")]
     internal sealed class SelectCredentialTypePage : OtterSimplePageBase

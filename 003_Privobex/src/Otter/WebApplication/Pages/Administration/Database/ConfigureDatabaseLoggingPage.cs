@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Database;
 [ModalPage]
 [PageTitle("Configure Database Logging")]
 [CanonicalUrl("/administration/database/logging")]
-[SecuredTaskRequired(OtterSecuredTask.ManageInfrastructure)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ConfigureDatabaseLoggingPage : OtterSimplePage
 {
     /// <summary>

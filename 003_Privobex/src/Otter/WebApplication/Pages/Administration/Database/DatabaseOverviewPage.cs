@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Database;
 
 [PageTitle("Database Overview Page")]
 [CanonicalUrl("/administration/database")]
-[SecuredTaskRequired(OtterSecuredTask.ManageInfrastructure)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class DatabaseOverviewPage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<DatabaseOverviewPage>();

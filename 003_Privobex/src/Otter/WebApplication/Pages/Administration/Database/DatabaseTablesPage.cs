@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Database;
 
 [CanonicalUrl("/administration/database/tables")]
 [PageTitle("Database Tables Page")]
-[SecuredTaskRequired(OtterSecuredTask.ManageSettings)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class DatabaseTablesPage : OtterSimplePage
 {
     /// <summary>

@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Database;
 [ModalPage]
 [PageTitle("Export Database")]
 [CanonicalUrl("/administration/database/export")]
-[SecuredTaskRequired(OtterSecuredTask.ManageSettings)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ExportDatabasePage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ExportDatabasePage>();

@@ -22,7 +22,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Database;
 [ModalPage]
 [PageTitle("Import Database")]
 [CanonicalUrl("/administration/database/import")]
-[SecuredTaskRequired(OtterSecuredTask.ManageDatabase)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ImportDatabasePage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ImportDatabasePage>();

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Database;
 [ModalPage]
 [PageTitle("Initialize Embedded Database")]
 [CanonicalUrl("/administration/database/initialize-embedded")]
-[SecuredTaskRequired(OtterSecuredTask.DestroyRuntimeData)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class InitializeEmbeddedDatabasePage : OtterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]

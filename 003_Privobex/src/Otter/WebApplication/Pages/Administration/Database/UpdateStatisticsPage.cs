@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Database;
 [ModalPage(Height = 250)]
 [CanonicalUrl("/administration/database/update-statistics")]
 [PageTitle("Update Database Statistics")]
-[SecuredTaskRequired(OtterSecuredTask.DestroyRuntimeData)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class UpdateStatisticsPage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<UpdateStatisticsPage>();

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Database;
 [ModalPage]
 [PageTitle("Vacuum & Analyze Database")]
 [CanonicalUrl("/administration/database/vacuum")]
-[SecuredTaskRequired(OtterSecuredTask.DestroyRuntimeData)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class VacuumDatabasePage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<VacuumDatabasePage>();

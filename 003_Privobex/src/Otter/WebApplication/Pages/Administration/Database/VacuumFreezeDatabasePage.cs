@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Database;
 [ModalPage]
 [PageTitle("Vacuum Freeze Database")]
 [CanonicalUrl("/administration/database/vacuum-freeze")]
-[SecuredTaskRequired(OtterSecuredTask.ManageInfrastructure)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class VacuumFreezeDatabasePage : OtterSimplePage
 {
     public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<VacuumFreezeDatabasePage>();

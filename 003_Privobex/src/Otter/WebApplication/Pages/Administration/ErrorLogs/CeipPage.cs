@@ -13,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
 {
     [PageTitle("Customer Experience & Improvement Program")]
     [CanonicalUrl("/administration/ceip")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageConfiguration)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class CeipPage : OtterSimplePageBase
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<CeipPage>();

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
     /// </summary>
     [PageTitle("Configure Collection & Transmission")]
     [CanonicalUrl("/administration/log-collection")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageSystemConfiguration)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [ModalPage]
     internal sealed class ConfigureLogCollectionPage : OtterSimplePage
     {

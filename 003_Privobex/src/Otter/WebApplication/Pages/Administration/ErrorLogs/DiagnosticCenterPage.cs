@@ -24,7 +24,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
     [PageTitle("Diagnostic Center")]
     [CanonicalUrl("/administration/logs")]
     [AlternateUrl("/administration/error-log", CopyQueryString = true, RedirectType = RedirectType.HTTP301)]
-    [SecuredTaskRequired(OtterSecuredTask.ViewErrorLogs)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ViewErrorLog)]
     internal sealed class DiagnosticCenterPage : OtterSimplePage
     {
         public static string BuildUrl(string category = null)
@@ -147,13 +147,13 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
         /// ViewErrorLogs.
         /// </summary>
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageSystemConfiguration)]
+        [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         private static void DeleteLogMessage(int id)
         {
             DB.LogMessages_DeleteMessages(messageId: id, category: null);
         }
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageSystemConfiguration)]
+        [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         private static void DeleteAllMessages()
         {
             // Passing null for both id and category deletes every message, including those hidden
@@ -216,7 +216,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
         /// trace.
         /// </summary>
         [CanonicalUrl("/administration/fake-error")]
-        [SecuredTaskRequired(OtterSecuredTask.ManageSystemConfiguration)] // avoid any sort of DDOS by anonymous users
+        [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)] // avoid any sort of DDOS by anonymous users
         [PageTitle("Fake Error Page")]
         internal sealed class FakeErrorPage : OtterSimplePage
         {

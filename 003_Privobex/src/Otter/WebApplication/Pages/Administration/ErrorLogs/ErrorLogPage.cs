@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
     [PageTitle("Diagnostic Center")]
     [CanonicalUrl("/administration/logs")]
     [AlternateUrl("/administration/error-log", CopyQueryString = true,RedirectType = RedirectType.PermanentRedirect301)]
-    [SecuredTaskRequired(OtterSecuredTask.ManageLogs)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ViewErrorLog)]
     internal sealed class ErrorLogPage : OtterSimplePageBase
     {
         /// <summary>
@@ -172,13 +172,13 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
         /// Deleting needs ManageConfiguration in addition to the page's ManageLogs requirement.
         /// </summary>
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageConfiguration)]
+        [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         private static void DeleteLogMessage(int id)
         {
             DB.LogMessages_DeleteMessages(id);
         }
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageConfiguration)]
+        [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         private static void DeleteAllMessages()
         {
             // A null id deletes every message.

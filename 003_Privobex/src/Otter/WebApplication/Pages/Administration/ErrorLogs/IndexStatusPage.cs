@@ -13,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
 {
     [PageTitle("SQL Index Status")]
     [CanonicalUrl("/administration/index-status")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageSystemConfiguration)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class IndexStatusPage : OtterSimplePage
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<IndexStatusPage>();

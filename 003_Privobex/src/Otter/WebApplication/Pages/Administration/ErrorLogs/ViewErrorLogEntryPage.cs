@@ -17,7 +17,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
 {
     [CanonicalUrl("/administration/error-log/entry")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageLogs)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ViewErrorLog)]
     [PageTitle("View Error Message")]
     [ModalPage(Width = 775, MinimumHeight = 400)]
     [LicenseNotRequired]

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
     /// view right.
     /// </summary>
     [CanonicalUrl("/administration/error-log/entry")]
-    [SecuredTaskRequired(OtterSecuredTask.ViewErrorLogs)] // anyone can view error logs at /administration/error-log, so this page should be no less secure
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ViewErrorLog)] // anyone can view error logs at /administration/error-log, so this page should be no less secure
     [PageTitle("View Error Message")]
     [ModalPage(Width = 775, MinimumHeight = 400)]
     [LicenseNotRequired]

@@ -8,7 +8,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 [CanonicalUrl("/administration/extensions/change-settings")]
 [ModalPage]
 [PageTitle("Change Extensions Settings")]
-[SecuredTaskRequired(OtterSecuredTask.ChangeSystemConfiguration)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ChangeExtensionSettingsPage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<ChangeExtensionSettingsPage>();

@@ -8,7 +8,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 
 [CanonicalUrl("/administration/extensions/delete")]
 [ModalPage(MinimumHeight = 250, MinimumWidth = 500)]
-[SecuredTaskRequired(OtterSecuredTask.ChangeSystemConfiguration)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class DeleteExtensionPage : OtterSimplePage
 {
     public static string BuildUrl(string extensionName) => HttpArgs.HttpArgumentProvider.BuildUrl<DeleteExtensionPage>(Arg(nameof(ExtensionName), extensionName));

@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions
 {
     [ModalPage(Width = 650, Height = 500)]
     [CanonicalUrl("/administration/extensions/extension/variables/edit")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageExtensions)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class EditExtensionConfigurationVariablePage : OtterSimplePageBase
     {
         [QueryStringArgument]

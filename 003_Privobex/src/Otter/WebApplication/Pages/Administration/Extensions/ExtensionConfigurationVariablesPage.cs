@@ -16,7 +16,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions
 {
-    [SecuredTaskRequired(OtterSecuredTask.ManageExtensions)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [CanonicalUrl("/administration/extensions/extension/variables")]
     internal sealed class ExtensionConfigurationVariablesPage : OtterSimplePageBase
     {

@@ -7,7 +7,7 @@ using Privobex.Web.Controls.SimpleHtml;
 namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 
 [CanonicalUrl("/administration/extensions/extension")]
-[SecuredTaskRequired(OtterSecuredTask.ChangeSystemConfiguration)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ExtensionDetailsPage : OtterSimplePage
 {
     public static string BuildUrl(string extensionName) => HttpArgs.HttpArgumentProvider.BuildUrl<ExtensionDetailsPage>(Arg(nameof(ExtensionName), extensionName));

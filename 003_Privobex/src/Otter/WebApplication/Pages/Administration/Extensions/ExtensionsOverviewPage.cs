@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 
 [PageTitle("Extensions (Plug-ins)")]
 [CanonicalUrl("/administration/extensions")]
-[SecuredTaskRequired(OtterSecuredTask.ManageExtensions)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ExtensionsOverviewPage : OtterSimplePage
 {
     public static string BuildUrl(bool? bulkInstall = null) => HttpArgumentProvider.BuildUrl<ExtensionsOverviewPage>(Arg("BulkInstall", bulkInstall));

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 /// <summary>
 /// Lets the operator pick a specific feed version of one extension, or take the latest.
 /// </summary>
-[SecuredTaskRequired(OtterSecuredTask.ConfigureSystem)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [PageTitle("Install Extensions")]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 250)]
 [CanonicalUrl("/administration/extensions/install/version")]

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 /// <summary>
 /// Modal confirmation that installs the latest version of each extension named in the query string.
 /// </summary>
-[SecuredTaskRequired(OtterSecuredTask.ConfigureSystem)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [PageTitle("Install Extensions")]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 250)]
 [CanonicalUrl("/administration/extensions/install")]

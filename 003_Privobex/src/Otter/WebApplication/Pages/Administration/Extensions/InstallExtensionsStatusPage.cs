@@ -13,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 /// <summary>
 /// Shows install progress by polling GetUpdateStatus from the client script.
 /// </summary>
-[SecuredTaskRequired(OtterSecuredTask.ConfigureSystem)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [PageTitle("Install Extensions")]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 250)]
 [CanonicalUrl("/administration/extensions/install/status")]

@@ -17,7 +17,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 [ModalPage]
 [PageTitle("Restore Old Extension Versions")]
 [CanonicalUrl("/administration/extensions/restore")]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureSystem)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class RestoreOldVersionsPage : OtterSimplePage
 {
     public static string BuildUrl()

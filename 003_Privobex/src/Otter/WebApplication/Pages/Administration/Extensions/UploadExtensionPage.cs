@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 /// Saves an uploaded extension file directly into the extensions folder and restarts so it loads.
 /// </summary>
 [ModalPage]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureSystem)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/security/extensions/upload")]
 [PageTitle("Upload Custom Extension")]
 internal sealed class UploadExtensionPage : OtterSimplePage

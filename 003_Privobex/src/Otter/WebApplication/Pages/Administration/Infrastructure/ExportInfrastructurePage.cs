@@ -17,7 +17,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Infrastructure;
 [ModalPage(Width = 600, Height = 500)]
 [PageTitle("Export Infrastructure")]
 [CanonicalUrl("/administration/infrastructure/export")]
-[SecuredTaskRequired(OtterSecuredTask.ManageConfiguration)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ExportInfrastructurePage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ExportInfrastructurePage>();
@@ -48,7 +48,7 @@ internal sealed class ExportInfrastructurePage : OtterSimplePage
     /// Ajax methods are invoked by URL outside the page, so the security attribute is repeated here
     /// rather than relying on the page attribute.
     /// </summary>
-    [AjaxMethod, SecuredTaskRequired(OtterSecuredTask.ManageConfiguration)]
+    [AjaxMethod, SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     private static async Task DownloadInfrastructureAsync(AhHttpContext context)
     {
         var buffer = new MemoryStream();

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Infrastructure;
 [ModalPage(Width = 720, Height = 600)]
 [PageTitle("Import Infrastructure")]
 [CanonicalUrl("/administration/infrastructure/import")]
-[SecuredTaskRequired(OtterSecuredTask.ManageConfiguration)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ImportInfrastructurePage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ImportInfrastructurePage>();

@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Infrastructure
     [ModalPage(Width = 600, Height = 400)]
     [PageTitle("Automatic Infrastructure Sync Settings")]
     [CanonicalUrl("/administration/infrastructure/sync-settings")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageConfiguration)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class InfrastructureSyncSettingsPage : OtterSimplePage
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<InfrastructureSyncSettingsPage>();

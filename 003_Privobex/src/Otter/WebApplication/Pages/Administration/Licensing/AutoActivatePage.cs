@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Licensing
     /// Activates the license and reports on whether it was successful.
     /// </summary>
     [LicenseNotRequiredAttribute]
-    [SecuredTaskRequiredAttribute(Privobex.Security.OtterSecuredTask.ManageAdminSettings)]
+    [SecuredTaskRequiredAttribute(Privobex.Security.OtterSecuredTask.Admin_ConfigureOtter)]
     [PageTitle("Activate Otter")]
     [CanonicalUrl("/administration/licensing/activate")]
     [ModalPage(MinimumWidth = 640, Height = 200)]

@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Licensing
     /// Allows the use to change their license key.
     /// </summary>
     [LicenseNotRequiredAttribute]
-    [SecuredTaskRequiredAttribute(Privobex.Security.OtterSecuredTask.ManageAdminSettings)]
+    [SecuredTaskRequiredAttribute(Privobex.Security.OtterSecuredTask.Admin_ConfigureOtter)]
     [PageTitle("Change License Key")]
     [CanonicalUrl("/administration/licensing/change-license-key")]
     [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Licensing
     /// state.
     /// </summary>
     [LicenseNotRequiredAttribute]
-    [SecuredTaskRequiredAttribute(Privobex.Security.OtterSecuredTask.ManageAdminSettings)]
+    [SecuredTaskRequiredAttribute(Privobex.Security.OtterSecuredTask.Admin_ConfigureOtter)]
     [PageTitle("Licensing Overview")]
     [CanonicalUrl("/administration/licensing")]
     internal sealed class LicensingOverviewPage : OtterSimplePage

@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Licensing
     /// Activates the license and reports on whether it was successful.
     /// </summary>
     [LicenseNotRequiredAttribute]
-    [SecuredTaskRequiredAttribute(Privobex.Security.OtterSecuredTask.ManageAdminSettings)]
+    [SecuredTaskRequiredAttribute(Privobex.Security.OtterSecuredTask.Admin_ConfigureOtter)]
     [PageTitle("Manual Activation Required")]
     [CanonicalUrl("/administration/licensing/manual-activation")]
     [ModalPage(MinimumWidth = 660, MinimumHeight = 500)]

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Licensing;
 /// </summary>
 [LicenseNotRequired]
 [PageTitle("Request a License Key")]
-[SecuredTaskRequired(OtterSecuredTask.ManageConfiguration)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
 [CanonicalUrl("/administration/licensing/request-license-key")]
 internal sealed class RequestLicenseKeyPage : OtterSimplePage

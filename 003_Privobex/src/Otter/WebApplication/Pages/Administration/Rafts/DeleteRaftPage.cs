@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Rafts
     [CanonicalUrl("/administration/rafts/delete")]
     [ModalPage(MinimumHeight = 300)]
     [PageTitle("DeleteRaft")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class DeleteRaftPage : OtterSimplePageBase
     {
         [QueryStringArgument]

@@ -24,7 +24,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Rafts
     [CanonicalUrl("/administration/rafts/edit")]
     [ModalPage]
     [PageTitle("Create Raft")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class EditRaftPage : OtterSimplePageBase
     {
         [QueryStringArgument(IsOptional = true)]

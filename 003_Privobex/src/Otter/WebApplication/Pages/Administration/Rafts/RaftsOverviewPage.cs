@@ -26,7 +26,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Rafts
 {
     [PageTitle("Rafts Overview")]
     [CanonicalUrl("/administration/rafts")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class RaftsOverviewPage : OtterSimplePageBase
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<RaftsOverviewPage>();
@@ -228,7 +228,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Rafts
         }
 
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+        [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         private static Task DeleteRaft(int raftId)
         {
             // The returned task is not awaited here, so this method exits before the deletion

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Rafts
     [ModalPage]
     [CanonicalUrl("/administration/rafts/new")]
     [PageTitle("Select Raft Type to Create")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageRafts)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class SelectRaftTypePage : OtterSimplePageBase
     {
         internal static string BuildUrl() => HttpArgumentProvider.BuildUrl<SelectRaftTypePage>();

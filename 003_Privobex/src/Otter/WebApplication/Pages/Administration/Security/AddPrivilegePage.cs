@@ -18,7 +18,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security
 {
-    [SecuredTaskRequired(OtterSecuredTask.ManageUsers)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [PageTitle("Add Permission")]
     [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
     [CanonicalUrl("/administration/security/privileges/add")]

@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security;
 
 [CanonicalUrl("/administration/security/users")]
 [PageTitle(PageTitle)]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class BuiltInUsersAndGroupsPage : SecurityPageBase
 {
     public const string PageTitle = "Built-In Users & Groups";

@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security;
 [ModalPage]
 [PageTitle("Delete Task")]
 [CanonicalUrl("/administration/security/delete-role")]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class DeleteRolePage : OtterSimplePage
 {
     [QueryStringArgument]

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security
     [ModalPage(Height = 600, MinimumWidth = 800)]
     [PageTitle("Edit Task")]
     [CanonicalUrl("/administration/security/tasks/edit")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageAdminTask)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class EditRolePage : OtterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

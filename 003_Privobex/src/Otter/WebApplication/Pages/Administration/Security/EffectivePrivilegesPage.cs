@@ -14,7 +14,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security
 {
-    [SecuredTaskRequired(OtterSecuredTask.ManageAdminTask)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [PageTitle("View Effective Privileges")]
     [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
     [CanonicalUrl("/administration/security/privileges/view-effective")]

@@ -16,7 +16,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security
 {
-    [SecuredTaskRequired(OtterSecuredTask.ManageUsers)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [CanonicalUrl("/administration/security/groups")]
     [PageTitle("Groups - Security")]
     internal sealed class GroupsPage : SecurityPageBase

@@ -16,10 +16,11 @@ using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Otter.WebApplication.Controls;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security
 {
-    [SecuredTaskRequired(SecuredTask.Admin_ConfigureOtter)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [PageTitle("Manage User Directories")]
     [CanonicalUrl("/administration/security/manage-directories")]
     internal sealed class ManageUserDirectoriesPage : OtterSimplePageBase

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security;
 /// </summary>
 [PageTitle("Customize Tasks")]
 [CanonicalUrl("/administration/security/customize-tasks")]
-[SecuredTaskRequired(OtterSecuredTask.ApplicationManage)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class RolesOverviewPage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<RolesOverviewPage>();

@@ -22,7 +22,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security;
 
 [CanonicalUrl("/administration/security/tasks")]
 [PageTitle(PageTitle)]
-[SecuredTaskRequired(OtterSecuredTask.Administer)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class TasksPage : SecurityPageBase
 {
     public const string PageTitle = "Tasks / Permissions";
@@ -188,7 +188,7 @@ internal sealed class TasksPage : SecurityPageBase
     /// without loading the page.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(OtterSecuredTask.Administer)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     private static async Task RemovePrivilege(int privilegeId)
     {
         await DB.Security_RemovePrivilegeAsync(privilegeId);

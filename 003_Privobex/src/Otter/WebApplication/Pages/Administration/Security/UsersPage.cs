@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security
 {
     [CanonicalUrl("/administration/security/users")]
     [PageTitle("Users - Security")]
-    [SecuredTaskRequired(OtterSecuredTask.ConfigureProduct)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class UsersPage : SecurityPageBase
     {
         /// <summary>

@@ -24,7 +24,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer
     [ModalPage]
     [CanonicalUrl("/administration/web-server/change-certificate")]
     [PageTitle("Update SSL Certificate")]
-    [SecuredTaskRequired(OtterSecuredTask.UpdateOtterConfig)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed partial class ChangeCertificatePage : OtterSimplePage
     {
         /// <summary>

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer;
 [ModalPage]
 [CanonicalUrl("/administration/web-server/edit-bindings/confirm")]
 [PageTitle("Edit HTTP/HTTPS Bindings")]
-[SecuredTaskRequired(OtterSecuredTask.ManageServerSettings)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 
 internal sealed class ConfirmHttpBindingsPage : OtterSimplePage
 {

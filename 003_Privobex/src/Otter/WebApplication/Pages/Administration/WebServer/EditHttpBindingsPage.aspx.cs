@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer
     [ModalPage]
     [CanonicalUrl("/administration/web-server/edit-bindings")]
     [PageTitle("Edit HTTP/HTTPS Bindings")]
-    [SecuredTaskRequired(OtterSecuredTask.ConfigureWebServer)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class EditHttpBindingsPage : OtterSimplePage
     {
         public static string BuildUrl()

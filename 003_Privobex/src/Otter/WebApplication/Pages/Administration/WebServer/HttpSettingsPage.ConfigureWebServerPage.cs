@@ -16,7 +16,7 @@ partial class HttpSettingsPage
 {
     [PageTitle("Web Server Settings")]
     [CanonicalUrl("/administration/web-server/http-settings/configure")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageServerConfig)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [ModalPage()]
     internal sealed class ConfigureWebServerPage : OtterSimplePage
     {

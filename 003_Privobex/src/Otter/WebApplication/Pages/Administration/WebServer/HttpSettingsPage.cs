@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer;
 
 [PageTitle("HTTP/S & Certificate Settings")]
 [CanonicalUrl("/administration/web-server/http-settings")]
-[SecuredTaskRequired(OtterSecuredTask.ManageServerConfig)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed partial class HttpSettingsPage : OtterSimplePage
 {
     /// <summary>

@@ -48,18 +48,18 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredenti
         {
             if (getCredential.Value != null)
             {
-                WebUserContext.ValidatePrivileges(OtterSecuredTask.ConfigureCredentials, getCredential.Value.Environment_Id);
+                WebUserContext.ValidatePrivileges(OtterSecuredTask.Credentials_Manage, getCredential.Value.Environment_Id);
             }
-            else if (!WebUserContext.CanPerformTask(OtterSecuredTask.ConfigureCredentials, this.EnvironmentId))
+            else if (!WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_Manage, this.EnvironmentId))
             {
                 var envs = DB.Context.Default.Environments_GetEnvironments();
                 foreach (var env in envs)
                 {
-                    if (WebUserContext.CanPerformTask(OtterSecuredTask.ConfigureCredentials, env.Environment_Id))
+                    if (WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_Manage, env.Environment_Id))
                         return;
                 }
 
-                throw new Privobex.Security.SecuredTaskDeniedException(OtterSecuredTask.ConfigureCredentials, WebUserContext.UserInfo.Name);
+                throw new Privobex.Security.SecuredTaskDeniedException(OtterSecuredTask.Credentials_Manage, WebUserContext.UserInfo.Name);
             }
         }
 
@@ -121,7 +121,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredenti
             var ctlEnvironment = new SelectList();
             // "(any)" maps to an empty value, which saves the credential with no environment
             // restriction. It is offered only to users holding the task with no environment scope.
-            if (WebUserContext.CanPerformTask(OtterSecuredTask.ConfigureCredentials, (int?)null))
+            if (WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_Manage, (int?)null))
             {
                 ctlEnvironment.Items.Add(new SelectListItem("(any)", string.Empty));
             }
@@ -167,7 +167,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredenti
                     // Users without AllowFunctionAccess send null, meaning the stored flag is not
                     // changed. This way a hidden checkbox cannot silently clear it.
                     var allowFunctionAccess =
-                        WebUserContext.CanPerformTask(OtterSecuredTask.AllowFunctionAccess, credential?.Environment_Id)
+                        WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_ViewPasswords, credential?.Environment_Id)
                         ? (bool?)chkAllowFunctionAccess.Checked
                         : null;
                     var allowFunctionAccessLegacy = allowFunctionAccess == null ? (YNIndicator?)null : (YNIndicator)allowFunctionAccess.Value;
@@ -208,7 +208,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredenti
                 new SlimFormField("OtterScript usage:", chkAllowFunctionAccess)
                 {
                     HelpText = "This option should generally remain unchecked. The primary use case for enabling this option is integrating with third-party tools that only accept credentials as text, or other scenarios where access to clear text access is necessary such as writing out environment-restricted values to configuration files. ",
-                    Visible = !this.SimplifiedView && WebUserContext.CanPerformTask(OtterSecuredTask.AllowFunctionAccess, credential?.Environment_Id)
+                    Visible = !this.SimplifiedView && WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_ViewPasswords, credential?.Environment_Id)
                 },
                 editor.EditorControl,
                 new SlimFormField("Hidden fields:",
@@ -217,7 +217,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredenti
                 {
                     // Hidden values are offered only to users allowed function access, and only
                     // when the type has encrypted persistent properties.
-                    Visible = WebUserContext.CanPerformTask(OtterSecuredTask.AllowFunctionAccess, credential?.Environment_Id) && HasHiddenValue(deserialized)
+                    Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_ViewPasswords, credential?.Environment_Id) && HasHiddenValue(deserialized)
                 },
                 new ActionButtonContainer(
                     btnSave,
@@ -255,7 +255,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredenti
             if (df == null)
                 return "Credential not found.";
 
-            WebUserContext.ValidatePrivileges(OtterSecuredTask.AllowFunctionAccess, df.Environment_Id);
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.Credentials_ViewPasswords, df.Environment_Id);
             var c = ResourceCredentials.Create(df.LegacyResourceCredentialType_Name, df.Credential_Name, df.Environment_Id);
 
             var encProps = from p in c.GetType().GetProperties()
@@ -297,7 +297,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredenti
         /// </summary>
         internal static List<int> GetEnvironmentPermissions()
         {
-            return DB.Environments_GetEnvironments().Where(e => WebUserContext.CanPerformTask(OtterSecuredTask.ConfigureCredentials, e.Environment_Id)).Select(e => e.Environment_Id).ToList();
+            return DB.Environments_GetEnvironments().Where(e => WebUserContext.CanPerformTask(OtterSecuredTask.Credentials_Manage, e.Environment_Id)).Select(e => e.Environment_Id).ToList();
         }
 
         protected override void AddSideBySideResources()

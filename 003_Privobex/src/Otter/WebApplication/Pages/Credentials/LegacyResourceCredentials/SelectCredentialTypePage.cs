@@ -29,7 +29,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredenti
     [ModalPage]
     [CanonicalUrl("/administration/credentials/select-type")]
     [PageTitle("Create Legacy Resource Credential Type")]
-    [SecuredTaskRequired(OtterSecuredTask.ConfigureCredentials)]
+    [SecuredTaskRequired(OtterSecuredTask.Credentials_Manage)]
     internal sealed class SelectCredentialTypePage : OtterSimplePageBase, IScopedByEnvironments
     {
         [QueryStringArgument(IsOptional = true)]

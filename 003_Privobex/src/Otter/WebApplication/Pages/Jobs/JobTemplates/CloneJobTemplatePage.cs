@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
     [ModalPage]
     [CanonicalUrl("/jobs/templates/clone")]
     [PageTitle("Clone Job Template")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.ManageResources)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.OtterSecuredTask.Jobs_Manage)]
     internal sealed class CloneJobTemplatePage : OtterSimplePage
     {
         public static string BuildUrl()

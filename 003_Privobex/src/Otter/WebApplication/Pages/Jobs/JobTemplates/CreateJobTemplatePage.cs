@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
     [PageTitle("Create Job Template")]
     [CanonicalUrl("/jobs/templates/create")]
     [ModalPage]
-    [SecuredTaskRequired(OtterSecuredTask.ManageJobTemplates)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class CreateJobTemplatePage : OtterSimplePage
     {
         [RaftItemIdQueryStringArgument(IsOptional = true)]

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
     [ModalPage]
     [PageTitle("Delete Job Template")]
     [CanonicalUrl("/job-templates/delete")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageJobTemplates)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class DeleteJobTemplatePage : OtterSimplePage
     {
         [RaftItemIdQueryStringArgument]

@@ -17,7 +17,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
     [ModalPage]
     [CanonicalUrl("/jobs/templates/edit-details")]
     [PageTitle("Edit Job Template Details")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageJobTemplates)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class EditJobTemplateDetailsPage : JobTemplateEditorPage
     {
         public static string BuildUrl(RaftItemId templateId)

@@ -26,7 +26,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates;
 [ModalPage]
 [CanonicalUrl("/jobs/templates/edit-variable")]
 [PageTitle("Edit Template Variable")]
-[SecuredTaskRequired(OtterSecuredTask.ManageJobTemplates)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 internal sealed class EditJobTemplateVariablePage : JobTemplateEditorPage
 {
     public static string BuildUrl(

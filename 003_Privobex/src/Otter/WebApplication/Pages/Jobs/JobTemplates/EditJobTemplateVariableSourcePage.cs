@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates;
 /// </summary>
 [CanonicalUrl("/jobs/templates/edit-variable-source")]
 [PageTitle("Edit Template Variable Source")]
-[SecuredTaskRequired(OtterSecuredTask.ManageJobTemplates)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 [ModalPage]
 internal sealed class EditJobTemplateVariableSourcePage : JobTemplateEditorPage
 {

@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
 [ModalPage]
     [CanonicalUrl("/jobs/templates/edit-arguments")]
     [PageTitle("Edit Script Arguments")]
-    [SecuredTaskRequired(OtterSecuredTask.JobTemplateEdit)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class EditScriptArgumentsPage : JobTemplateEditorPage
     {
         public static string BuildUrl(RaftItemId templateId)

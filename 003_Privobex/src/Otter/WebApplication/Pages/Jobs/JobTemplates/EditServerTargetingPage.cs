@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
 [ModalPage]
     [CanonicalUrl("/jobs/templates/edit-targeting")]
     [PageTitle("Edit Job Template Details")]
-    [SecuredTaskRequired(OtterSecuredTask.JobTemplateEdit)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class EditServerTargetingPage : JobTemplateEditorPage
     {
         public static string BuildUrl(RaftItemId templateId)

@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
 [ModalPage(MinimumHeight = 450, MinimumWidth = 650)]
     [CanonicalUrl("/jobs/templates/edit-usage")]
     [PageTitle("Edit Usage Restrictions")]
-    [SecuredTaskRequired(OtterSecuredTask.JobTemplateEdit)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     internal sealed class EditUsageRestrictionsPage : JobTemplateEditorPage
     {
         public static string BuildUrl(RaftItemId templateId)

@@ -33,7 +33,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
             // Load failures become a null working template, which each page checks before building
             // controls.
             this.workingTemplate = new Lazy<JobTemplate>(this.TryGetWorkingTemplate);
-            this.canManage = new Lazy<bool>(() => UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.JobTemplateEdit)));
+            this.canManage = new Lazy<bool>(() => UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.Jobs_Manage)));
             this.scriptInfo = new Lazy<ScriptInfo>(
                 () =>
                 {

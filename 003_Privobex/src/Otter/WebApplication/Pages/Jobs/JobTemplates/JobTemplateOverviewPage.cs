@@ -22,7 +22,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates;
 
 [PageTitle("Edit Job Template")]
 [CanonicalUrl("/jobs/templates/template")]
-[SecuredTaskRequired(OtterSecuredTask.EditJobTemplates)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 internal sealed class JobTemplateOverviewPage : JobTemplateEditorPage
 {
     private readonly Div divUnsavedWarning = new();
@@ -325,7 +325,7 @@ internal sealed class JobTemplateOverviewPage : JobTemplateEditorPage
     /// </summary>
     private PartialRenderDirective UpdateAll() => this.Update(this.divServerTargeting, this.divTemplateDetails, this.divVariables);
 
-    [SecuredTaskRequired(OtterSecuredTask.EditJobTemplates)]
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     [AjaxMethod]
     private static void DeleteVariable(string templateId, int sequence)
     {

@@ -17,7 +17,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates;
 [ModalPage]
 [CanonicalUrl("/jobs/templates/rename")]
 [PageTitle("Rename Job Template")]
-[SecuredTaskRequired(OtterSecuredTask.EditJobTemplates)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 internal sealed class RenameJobTemplatePage : OtterSimplePage
 {
     private readonly Lazy<Otter.Jobs.JobTemplateLoadResults> templateInfo;

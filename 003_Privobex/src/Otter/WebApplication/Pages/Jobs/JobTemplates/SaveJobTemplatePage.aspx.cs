@@ -13,7 +13,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates;
 
 [CanonicalUrl("/jobs/templates/save")]
-[SecuredTaskRequired(OtterSecuredTask.ManageJobTemplates)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 internal sealed class SaveJobTemplatePage : JobTemplateEditorPage
 {
     public static string BuildUrl(RaftItemId templateId) => OtterSimplePage.BuildUrlBase<SaveJobTemplatePage>(Arg("TemplateId", templateId));

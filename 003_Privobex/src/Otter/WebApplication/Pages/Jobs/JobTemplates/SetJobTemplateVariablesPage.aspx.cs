@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates;
 [ModalPage]
 [CanonicalUrl("/jobs/templates/set-variables")]
 [PageTitle("Set Job Template Variables Details")]
-[SecuredTaskRequired(OtterSecuredTask.ManageJobTemplates)]
+[SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 internal sealed class SetJobTemplateVariablesPage : JobTemplateEditorPage
 {
     public static string BuildUrl(RaftItemId templateId) => HttpArgumentProvider.BuildUrl<SetJobTemplateVariablesPage>(Arg("TemplateId", templateId));

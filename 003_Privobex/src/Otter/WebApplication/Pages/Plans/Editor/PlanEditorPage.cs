@@ -292,11 +292,11 @@ namespace Privobex.Otter.WebApplication.Pages.Plans.Editor
             {
                 case RaftItemType.Orchestration:
                 case RaftItemType.Template:
-                    WebUserContext.ValidatePrivileges(OtterSecuredTask.DeployApplications);
+                    WebUserContext.ValidatePrivileges(OtterSecuredTask.OrchestrationPlans_Manage);
                     break;
                 case RaftItemType.RoleConfiguration:
                 case RaftItemType.ServerConfiguration:
-                    WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageServerConfiguration);
+                    WebUserContext.ValidatePrivileges(OtterSecuredTask.ConfigurationPlans_Manage);
                     break;
                 default:
                     throw new InvalidOperationException("Cannot validate privileges, invalid plan type: " + planType);
@@ -334,7 +334,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans.Editor
         {
             // Users without the view-servers right get an empty list rather than an error, so the
             // editor still loads.
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.ViewServers))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Servers_View))
                 return Enumerable.Empty<string>();
 
             var servers = await DB.Servers_GetServersAsync(YNIndicator.No);
@@ -346,7 +346,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans.Editor
         private static async Task<object> GetServerRoleList()
         {
             // Same rule as the server list: no view-servers right gives an empty list.
-            if (!WebUserContext.CanPerformTask(OtterSecuredTask.ViewServers))
+            if (!WebUserContext.CanPerformTask(OtterSecuredTask.Servers_View))
                 return Enumerable.Empty<string>();
 
             var roles = await DB.ServerRoles_GetServerRolesSlimAsync();

@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers.Editing;
 [ModalPage]
 [PageTitle("Edit Configuration Drift Setting")]
 [CanonicalUrl("/servers/edit/drift")]
-[SecuredTaskRequired(OtterSecuredTask.ManageServers)]
+[SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
 internal sealed class EditConfigurationDriftPage : EditServerPageBase
 {
     public static string BuildUrl(int serverId) => 

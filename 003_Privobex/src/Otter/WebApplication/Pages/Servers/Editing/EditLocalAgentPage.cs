@@ -9,7 +9,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers.Editing;
 
 [CanonicalUrl("/servers/edit/local")]
 [ModalPage]
-[SecuredTaskRequired(OtterSecuredTask.ManageServers)]
+[SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
 internal sealed class EditLocalAgentPage : EditAgentPageBase<LocalAgent>
 {
     public static string BuildUrl(int? serverId) => HttpArgumentProvider.BuildUrl<EditLocalAgentPage>(Arg("ServerId", serverId));

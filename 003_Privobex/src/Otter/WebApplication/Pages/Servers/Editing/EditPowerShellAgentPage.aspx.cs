@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers.Editing
 {
     [CanonicalUrl("/servers/edit/powershell")]
     [ModalPage]
-    [SecuredTaskRequired(OtterSecuredTask.ManageServers)]
+    [SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
     internal sealed class EditPowerShellAgentPage : EditAgentPageBase<PowerShellAgent>
     {
         /// <summary>

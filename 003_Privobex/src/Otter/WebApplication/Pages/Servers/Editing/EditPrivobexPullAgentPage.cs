@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers.Editing;
 
 [CanonicalUrl("/servers/edit/privobex-pull")]
 [ModalPage(MinimumHeight = 450, MinimumWidth = 640)]
-[SecuredTaskRequired(OtterSecuredTask.ManageServers)]
+[SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
 internal sealed class EditPrivobexPullAgentPage : EditAgentPageBase<PullTcpAgent>
 {
     public static string BuildUrl(int? serverId) => HttpArgumentProvider.BuildUrl<EditPrivobexPullAgentPage>(Arg("ServerId", serverId));

@@ -13,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers.Editing;
 
 [CanonicalUrl("/servers/edit/privobex-push")]
 [ModalPage]
-[SecuredTaskRequired(OtterSecuredTask.ManageServers)]
+[SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
 internal sealed class EditPrivobexPushAgentPage : EditAgentPageBase<TcpAgent>
 {
     public static string BuildUrl(int? serverId) => HttpArgumentProvider.BuildUrl<EditPrivobexPushAgentPage>(Arg("ServerId", serverId));

@@ -17,7 +17,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers.Editing
 {
     [CanonicalUrl("/servers/edit/ssh")]
     [ModalPage]
-    [SecuredTaskRequired(OtterSecuredTask.ManageServers)]
+    [SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
     internal sealed class EditSshAgentPage : EditAgentPageBase<SshAgent>
     {
         public static string BuildUrl(int? serverId) => HttpArgumentProvider.BuildUrl<EditSshAgentPage>(Arg(nameof(ServerId), serverId));

@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers.Editing
     [PageTitle("Select Agent/Communication Type")]
     [CanonicalUrl("/servers/select-agent")]
     [ModalPage(MinimumHeight = 450, MinimumWidth = 640)]
-    [SecuredTaskRequired(OtterSecuredTask.ManageServers)]
+    [SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
     internal sealed class SelectAgentTypePage : OtterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

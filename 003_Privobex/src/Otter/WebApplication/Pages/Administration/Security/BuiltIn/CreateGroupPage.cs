@@ -20,6 +20,7 @@ using Privobex.Web.Controls.ListControls;
 using Privobex.Web.Controls.Primitives;
 using Privobex.Web.Controls.Reporting;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
 {
@@ -30,7 +31,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
     [PageTitle("Create Group")]
     [CanonicalUrl("/administration/security/built-in/create-group")]
     [ModalPage(MinimumWidth = 640, MinimumHeight = 300)]
-    [SecuredTaskRequired(SecuredTask.Admin_ConfigureOtter)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal class CreateGroupPage : OtterPageBase
     {
         public static string BuildUrl()

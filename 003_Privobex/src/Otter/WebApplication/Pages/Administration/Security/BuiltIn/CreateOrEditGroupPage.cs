@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
     /// membership when it is.
     /// </summary>
     [ModalPage]
-    [SecuredTaskRequired(OtterSecuredTask.ManageGroupsAndUsers)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [PageTitle("Create Group")]
     [CanonicalUrl("/administration/security/built-in/edit-group")]
     internal sealed class CreateOrEditGroupPage : OtterSimplePage

@@ -21,7 +21,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
     /// only holders of ManageGroupsAndUsers may open it.
     /// </summary>
     [ModalPage]
-    [SecuredTaskRequired(OtterSecuredTask.ManageGroupsAndUsers)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [PageTitle("Create User")]
     [CanonicalUrl("/administration/security/built-in/create-user")]
     internal class CreateOrEditUserPage : OtterSimplePage

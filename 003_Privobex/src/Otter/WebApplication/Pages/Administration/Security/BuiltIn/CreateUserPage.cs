@@ -20,13 +20,14 @@ using Privobex.Web.Controls.ListControls;
 using Privobex.Web.Controls.Primitives;
 using Privobex.Web.Controls.Reporting;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
 {
     [PageTitle("Create User")]
     [CanonicalUrl("/administration/security/built-in/create-user")]
     [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
-    [SecuredTaskRequired(SecuredTask.Admin_ConfigureOtter)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal class CreateUserPage : OtterSimplePageBase
     {
         public static string BuildUrl()

@@ -16,6 +16,7 @@ using Privobex.Web.Controls.ListControls;
 using Privobex.Web.Controls.Primitives;
 using Privobex.Web.Controls.Reporting;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
 {
@@ -26,7 +27,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
     [PageTitle("Delete Group")]
     [ModalPage(MinimumHeight = 300, MinimumWidth = 500)]
     [CanonicalUrl("/administration/security/built-in/delete-group")]
-    [SecuredTaskRequired(SecuredTask.Admin_ConfigureOtter)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class DeleteGroupPage : OtterPageBase
     {
         public static string BuildUrl(string groupName)

@@ -17,6 +17,7 @@ using Privobex.Web.Controls.ListControls;
 using Privobex.Web.Controls.Primitives;
 using Privobex.Web.Controls.Reporting;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
 {
@@ -27,7 +28,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
     [PageTitle("Delete User")]
     [ModalPage(MinimumHeight = 300, MinimumWidth = 500)]
     [CanonicalUrl("/administration/security/built-in/delete-user")]
-    [SecuredTaskRequired(SecuredTask.Admin_ConfigureOtter)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class DeleteUserPage : OtterPageBase
     {
         public static string BuildUrl(string username)

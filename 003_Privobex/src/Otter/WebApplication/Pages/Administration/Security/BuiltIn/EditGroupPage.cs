@@ -14,6 +14,7 @@ using Privobex.Web.Controls.ListControls;
 using Privobex.Web.Controls.Primitives;
 using Privobex.Web.Controls.Reporting;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
 {
@@ -24,7 +25,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
     [ModalPage]
     [PageTitle("Edit Group")]
     [CanonicalUrl("/administration/security/built-in/edit-group")]
-    [SecuredTaskRequired(SecuredTask.Admin_ConfigureOtter)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class EditGroupPage : CreateGroupPage
     {
         public static string BuildUrl(string groupName)

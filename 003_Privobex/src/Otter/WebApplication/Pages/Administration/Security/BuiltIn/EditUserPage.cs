@@ -18,6 +18,7 @@ using Privobex.Web.Controls.ListControls;
 using Privobex.Web.Controls.Primitives;
 using Privobex.Web.Controls.Reporting;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
 {
@@ -28,7 +29,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
     [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
     [PageTitle("Edit User")]
     [CanonicalUrl("/administration/security/built-in/edit-user")]
-    [SecuredTaskRequired(SecuredTask.Admin_ConfigureOtter)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class EditUserPage : CreateUserPage
     {
         public static string BuildUrl(string username)

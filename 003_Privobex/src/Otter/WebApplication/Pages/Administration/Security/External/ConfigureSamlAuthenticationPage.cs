@@ -15,7 +15,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.External;
 
 [PageTitle("Configure SAML Authentication")]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/security/external/configure-saml-authentication")]
 [ModalPage(Width = 720, Height = 600)]
 internal sealed class ConfigureSamlAuthenticationPage : OtterSimplePage

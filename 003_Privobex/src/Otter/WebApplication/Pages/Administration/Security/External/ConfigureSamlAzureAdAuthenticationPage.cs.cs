@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.External;
 
 [PageTitle("Configure Entra ID (Azure AD) Authentication")]
 [ModalPage(Width = 720, Height = 600)]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/security/external/configure-saml-azure-ad")]
 internal sealed class ConfigureSamlAzureAdAuthenticationPage : OtterSimplePage
 {

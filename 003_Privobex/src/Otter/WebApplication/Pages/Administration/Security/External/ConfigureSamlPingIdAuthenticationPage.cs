@@ -23,7 +23,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.External;
 [CanonicalUrl("/administration/security/external/configure-saml-ping-id")]
 [PageTitle("Configure PingID Authentication")]
 [ModalPage(Width = 720, Height = 600)]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ConfigureSamlPingIdAuthenticationPage : OtterSimplePage
 {
     /// <summary>

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.External;
 [CanonicalUrl("/administration/security/select-saml-provider")]
 [PageTitle("Choose SAML Provider")]
 [ModalPage]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class SelectSamlProviderPage : OtterSimplePage
 {
     public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<SelectSamlProviderPage>();

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.External;
 [CanonicalUrl("/administration/security/toggle-saml-authentication")]
 [PageTitle("Enable Integrated Authentication")]
 [ModalPage(Height = 250)]
-[SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ToggleSamlAuthenticationPage : OtterSimplePage
 {
     public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<ToggleSamlAuthenticationPage>();

@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Privileges
     [PageTitle("Add Privilege")]
     [ModalPage(MinimumHeight = 400, MinimumWidth = 640)]
     [CanonicalUrl("/administration/security/privileges/add")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class AddPrivilegePage : OtterSimplePage
     {
         [QueryStringArgument]

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Privileges
     [ModalPage]
     [PageTitle("Export Privileges and Restrictions")]
     [CanonicalUrl("/administration/security/privileges/export")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class ExportPrivilegesPage : OtterSimplePage
     {
         /// <summary>
@@ -49,7 +49,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Privileges
         }
 
         [AjaxMethod]
-        [SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+        [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         private static async Task DownloadPrivilegesAsync(AhHttpContext context)
         {
             using var buffer = new MemoryStream();

@@ -26,7 +26,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Privileges
     [ModalPage]
     [PageTitle("Import Tasks and Permissions")]
     [CanonicalUrl("/administration/security/privileges/import")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class ImportPrivilegesPage : OtterSimplePage
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ImportPrivilegesPage>();

@@ -21,10 +21,10 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
 {
     [CanonicalUrl("/administration/security/change-directory")]
     [ModalPage]
-    [SecuredTaskRequired(OtterSecuredTask.ConfigureProduct)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class ChangeUserDirectoryPage : OtterSimplePageBase
     {
-        private const OtterSecuredTask ConfigureProductTask = OtterSecuredTask.ConfigureProduct;
+        private const OtterSecuredTask ConfigureProductTask = OtterSecuredTask.Admin_ConfigureOtter;
         private const OtterLicenseType FreeLicenseType = OtterLicenseType.Free;
         internal const string ResetCommand = "Otter.Service.exe resetadminpassword";
 
@@ -115,7 +115,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
                     {
                         ctlErrorBox.Visible = true;
                         ctlErrorBox.Controls.Add(
-                            new P($"User {user.Name} does not have permission to perform the {OtterSecuredTask.ConfigureProduct.ToString()} task attribute, and the \"Administer\" task could not be automatically assigned."),
+                            new P($"User {user.Name} does not have permission to perform the {OtterSecuredTask.Admin_ConfigureOtter.ToString()} task attribute, and the \"Administer\" task could not be automatically assigned."),
                             new P("Before switching, you'll need ", new A(TasksPage.BuildUrl(this.DirectoryId), "assign privileges") { Target = "_top" }, ".")
                         );
                         return;

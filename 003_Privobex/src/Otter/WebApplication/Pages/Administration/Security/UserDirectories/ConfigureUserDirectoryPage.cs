@@ -23,12 +23,13 @@ using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Tuple = System.Tuple;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirectories
 {
     [ModalPage]
     [PageTitle("Configure User Directory")]
-    [SecuredTaskRequired(SecuredTask.Admin_ConfigureOtter)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [Privobex.Web.PageFree.CanonicalUrl("/administration/security/configure-directory")]
     internal sealed class ConfigureUserDirectoryPage : OtterSimplePageBase
     {

@@ -23,7 +23,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirectories;
 
-[SecuredTaskRequired(OtterSecuredTask.ManageUserAccounts)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [ModalPage(MinimumWidth = 700, MinimumHeight = 600)]
 [PageTitle("Configure User Directory")]
 [CanonicalUrl("/administration/security/directories/edit")]

@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
 [CanonicalUrl("/administration/security/disable-builtin-users")]
 [PageTitle("Disable Built-in User Sign-On")]
 [ModalPage]
-[SecuredTaskRequired(OtterSecuredTask.CreateEditUsersAndRoles)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class DisableBuiltInUsersPage : OtterSimplePage
 {
     protected override void CreateChildControls()
@@ -92,7 +92,7 @@ internal sealed class DisableBuiltInUsersPage : OtterSimplePage
                     return;
                 }
 
-                if (!new TaskChecker().CanPerformTask(validUser, OtterSecuredTask.CreateEditUsersAndRoles))
+                if (!new TaskChecker().CanPerformTask(validUser, OtterSecuredTask.Admin_ConfigureOtter))
                 {
                     // Role names are matched without regard to case; if several match, the first
                     // one returned is used.
@@ -109,11 +109,11 @@ internal sealed class DisableBuiltInUsersPage : OtterSimplePage
                 // "Administer") or may not give this task; only an account that can manage users
                 // and roles may continue, so that after the switch someone can still administer
                 // security.
-                if (!new TaskChecker().CanPerformTask(validUser, OtterSecuredTask.CreateEditUsersAndRoles))
+                if (!new TaskChecker().CanPerformTask(validUser, OtterSecuredTask.Admin_ConfigureOtter))
                 {
                     ctlErrorBox.Visible = true;
                     ctlErrorBox.Controls.Add(
-                        new P($"User {validUser.Name} does not have permission to perform the {OtterSecuredTask.CreateEditUsersAndRoles} task attribute, and the \"Administer\" task could not be automatically assigned."),
+                        new P($"User {validUser.Name} does not have permission to perform the {OtterSecuredTask.Admin_ConfigureOtter} task attribute, and the \"Administer\" task could not be automatically assigned."),
                         new P(
                             "Before disabling Built-in User Sign-on, you'll need ",
                             new A(TasksPage.BuildUrl(), "assign privileges") { Target = "_top" },

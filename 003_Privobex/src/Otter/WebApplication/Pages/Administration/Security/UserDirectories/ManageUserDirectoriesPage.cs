@@ -24,7 +24,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
 {
     [PageTitle(PageTitle)]
     [CanonicalUrl("/administration/security/manage-directories")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageSecurity)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class ManageUserDirectoriesPage : SecurityPageBase
     {
         public const string PageTitle = "Domains / User Directories";
@@ -146,7 +146,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
             var taskChecker = new TaskChecker();
             // Checks whether an unauthenticated visitor would hold the same task this page
             // requires.
-            bool isAnonUserAllowed = taskChecker.CanPerformTask(anonUser, OtterSecuredTask.ManageSecurity);
+            bool isAnonUserAllowed = taskChecker.CanPerformTask(anonUser, OtterSecuredTask.Admin_ConfigureOtter);
 
             mainContent.Add(new ContentContainer(
                 new InfoBox(InfoBoxType.Warning,

@@ -26,7 +26,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
     /// </summary>
     [PageTitle("Create New User Directory")]
     [ModalPage(MinimumWidth = 640, MinimumHeight = 350)]
-    [SecuredTaskRequired(OtterSecuredTask.ManageUsers)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [CanonicalUrl("/administration/security/create-new-directory")]
     internal sealed class SelectNewUserDirectoryTypePage : OtterSimplePage
     {

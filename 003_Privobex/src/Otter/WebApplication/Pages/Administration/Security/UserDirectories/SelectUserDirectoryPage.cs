@@ -20,7 +20,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
     [PageTitle("Change User Directory")]
     [ModalPage(MinimumWidth = 640, MinimumHeight = 350)]
     [CanonicalUrl("/administration/security/select-directory")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageConfiguration)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class SelectUserDirectoryPage : OtterSimplePageBase
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<SelectUserDirectoryPage>();

@@ -25,7 +25,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
 /// </summary>
 [ModalPage]
 [PageTitle("Test User Directories")]
-[SecuredTaskRequired(OtterSecuredTask.EditLocalUsersAndGroups)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/security/test-user-directories")]
 internal sealed class TestUserDirectoriesPage : OtterSimplePage
 {

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
 
 [PageTitle("Toggle Integrated Authentication")]
 [ModalPage(MinimumHeight = 325)]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureOtter)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/security/toggle-integrated-authentication")]
 internal sealed class ToggleIntegratedAuthenticationPage : OtterSimplePage
 {
@@ -96,7 +96,7 @@ internal sealed class ToggleIntegratedAuthenticationPage : OtterSimplePage
                     )
                 );
             }
-            else if (!new TaskChecker().CanPerformTask(parsedLogon, OtterSecuredTask.ConfigureOtter, null))
+            else if (!new TaskChecker().CanPerformTask(parsedLogon, OtterSecuredTask.Admin_ConfigureOtter, null))
             {
                 this.MainContent.Add(
                     InfoBox.Warning(
@@ -124,7 +124,7 @@ internal sealed class ToggleIntegratedAuthenticationPage : OtterSimplePage
                                 DB.Security_AddPrivilege(null, parsedLogon.Name, "U", adminTask.Role_Id, null, "G");
 
                                 var checker = new TaskChecker();
-                                if (!checker.CanPerformTask(parsedLogon, OtterSecuredTask.ConfigureOtter, null))
+                                if (!checker.CanPerformTask(parsedLogon, OtterSecuredTask.Admin_ConfigureOtter, null))
                                 {
                                     this.MainContent.Add(InfoBox.Error("User cannot perform Admin_ConfigureOtter despite having \"Administer\" task."));
                                     return;

@@ -12,7 +12,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
 
 [PageTitle("Toggle Username/Password Authentication")]
 [ModalPage(MinimumHeight = 250)]
-[SecuredTaskRequired(OtterSecuredTask.ConfigureOtter)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/security/toggle-username-password-authentication")]
 internal sealed class ToggleUserNamePasswordAuthenticationPage : OtterSimplePage
 {

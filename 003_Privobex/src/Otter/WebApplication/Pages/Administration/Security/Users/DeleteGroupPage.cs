@@ -12,7 +12,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Users;
 
 [ModalPage(Width = 600, Height = 450)]
-[SecuredTaskRequired(OtterSecuredTask.Administer)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/security/users/delete-group")]
 internal sealed class DeleteGroupPage : OtterSimplePage
 {

@@ -14,7 +14,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Users;
 
 [ModalPage(Width = 600, Height = 450)]
-[SecuredTaskRequired(OtterSecuredTask.Administer)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/security/users/delete-user")]
 internal sealed class DeleteUserPage : OtterSimplePage
 {

@@ -17,7 +17,7 @@ using Privobex.Otter.Data.Tables;
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Users
 {
     [CanonicalUrl("/administration/security/users/export")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageUsers)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [ModalPage]
     [PageTitle("Export Users And Groups")]
     internal sealed class ExportUsersAndGroupsPage : OtterSimplePage
@@ -67,7 +67,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Users
         /// The handler repeats the security requirement because it can be called directly by URL,
         /// without loading the page first.
         /// </summary>
-        [AjaxMethod, SecuredTaskRequired(OtterSecuredTask.ManageUsers)]
+        [AjaxMethod, SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         private static async Task DownloadUsersAndGroupsAsync(AhHttpContext context)
         {
 

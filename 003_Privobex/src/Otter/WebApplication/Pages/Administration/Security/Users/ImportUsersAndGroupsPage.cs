@@ -20,7 +20,7 @@ using Newtonsoft.Json;
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Users
 {
     [CanonicalUrl("/administration/security/users/import")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageUsers)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     [ModalPage]
     [PageTitle("Import Users And Groups")]
     internal sealed class ImportUsersAndGroupsPage : OtterSimplePage
