@@ -1,0 +1,10 @@
+namespace Privobex.Data;
+
+public enum DatabaseCommandReturnType
+{
+    NonQuery,
+    Query,
+    Table,
+    MultipleResultSets,
+    SqlDataReader
+}
