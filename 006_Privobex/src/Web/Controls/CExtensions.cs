@@ -5,7 +5,7 @@ using System.Text;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 
 namespace Privobex.Web.Controls
 {

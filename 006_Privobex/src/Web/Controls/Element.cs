@@ -14,7 +14,7 @@ namespace Privobex.Web.Controls
     /// Generic HTML element that can be rendered through the page lifecycle or written standalone
     /// with WriteHtml/ToString.
     /// </summary>
-    public class Element : Control, IAttributeAccessor, IMandatoryClientIdPolicyContainer, ISimpleControl, ISimpleControlContainer
+    public partial class Element : Control, IAttributeAccessor, IMandatoryClientIdPolicyContainer, ISimpleControl, ISimpleControlContainer
     {
         public Element(string elementType)
         {
@@ -223,7 +223,7 @@ namespace Privobex.Web.Controls
 
         public void WriteHtml(HtmlTextWriter writer)
         {
-            Write(writer, this.WriteInnerHtml);
+            this.WriteHtml((SlimHtmlTextWriter)writer);
         }
 
         public override string ToString()

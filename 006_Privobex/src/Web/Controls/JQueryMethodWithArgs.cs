@@ -1,4 +1,4 @@
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using System;
 using System.Web.UI;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 
 namespace Privobex.Web.Controls
 {
@@ -65,7 +65,7 @@ namespace Privobex.Web.Controls
         {
             get
             {
-                return this.Attributes["maxLength"].PraseInt();
+                return this.Attributes["maxLength"].ParseInt();
             }
             set
             {

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using Privobex.Web.ClientResources;
+
+namespace Privobex.Web.Controls
+{
+    public interface ISimpleClientResourceConsumer
+    {
+        IEnumerable<ClientResource> GetClientResources();
+    }
+}

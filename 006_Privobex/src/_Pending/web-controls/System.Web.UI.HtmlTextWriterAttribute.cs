@@ -1,0 +1,16 @@
+// Placeholder until the owner's type lands on main.
+namespace System.Web.UI;
+
+public enum HtmlTextWriterAttribute
+{
+    Class,
+    Href,
+    Id,
+    Name,
+    Onclick,
+    Rel,
+    Src,
+    Style,
+    Type,
+    Value
+}

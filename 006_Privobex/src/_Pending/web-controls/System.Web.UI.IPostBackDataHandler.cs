@@ -1,0 +1,10 @@
+// Placeholder until the owner's type lands on main.
+using System.Collections.Specialized;
+
+namespace System.Web.UI;
+
+public interface IPostBackDataHandler
+{
+    bool LoadPostData(string postDataKey, NameValueCollection postCollection);
+    void RaisePostDataChangedEvent();
+}

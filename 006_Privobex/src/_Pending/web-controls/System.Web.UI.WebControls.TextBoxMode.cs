@@ -1,0 +1,9 @@
+// Placeholder until the owner's type lands on main.
+namespace System.Web.UI.WebControls;
+
+public enum TextBoxMode
+{
+    SingleLine,
+    MultiLine,
+    Password
+}

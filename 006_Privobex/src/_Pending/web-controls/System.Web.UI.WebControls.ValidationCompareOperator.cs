@@ -1,0 +1,13 @@
+// Placeholder until the owner's type lands on main.
+namespace System.Web.UI.WebControls;
+
+public enum ValidationCompareOperator
+{
+    Equal,
+    NotEqual,
+    GreaterThan,
+    GreaterThanEqual,
+    LessThan,
+    LessThanEqual,
+    DataTypeCheck
+}
