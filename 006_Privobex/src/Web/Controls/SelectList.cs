@@ -150,7 +150,7 @@ namespace Privobex.Web.Controls
                 {
                     // Each value is registered so ASP.NET event validation accepts it when posted
                     // back.
-                    this.Page?.ClientScript.RegisterForEventValidation(this.UniqueID, item.Value);
+                    ((Control)this).Page?.ClientScript.RegisterForEventValidation(this.UniqueID, item.Value);
                     item.Render(writer, SelectedValue);
                 }
                 if (!String.IsNullOrWhiteSpace(grp.Key))
@@ -161,7 +161,7 @@ namespace Privobex.Web.Controls
             writer.Write("<script type=\"text/javascript\">");
             writer.Write("$('#{0}').inedojq_comboselect({{", this.ClientID);
             if (this.AutoPostBack)
-                writer.Write("doPostBackToEval: '" + HttpUtility.JavaScriptStringEncode(this.Page.ClientScript.GetPostBackEventReference(this, "")) + "'");
+                writer.Write("doPostBackToEval: '" + HttpUtility.JavaScriptStringEncode(((Control)this).Page.ClientScript.GetPostBackEventReference(this, "")) + "'");
             writer.Write("});");
             writer.Write("</script>");
         }

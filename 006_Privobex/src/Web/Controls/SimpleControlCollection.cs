@@ -41,7 +41,7 @@ namespace Privobex.Web.Controls
         protected override void Write(HtmlTextWriter writer, System.Action<HtmlTextWriter> innerStrategy)
         {
             // if in a form, render as-is (note: could change this to access the parent directly)
-            if (this.Page != null)
+            if (((Control)this).Page != null)
             {
                 base.RenderChildren(writer);
             }
