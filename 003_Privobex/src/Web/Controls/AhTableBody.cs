@@ -19,7 +19,7 @@ namespace Privobex.Web.Controls
         /// <summary>
         /// The body can only hold AhTableRow items.
         /// </summary>
-        protected override IList<ISimpleControl> CreateControlCollection() => AhControls.WrapCollection<AhTableRow>(new SimpleControlCollection<AhTableRow>(this, false));
+        protected override System.Web.UI.ControlCollection CreateControlCollection() => AhControls.WrapCollection<AhTableRow>(new SimpleControlCollection<AhTableRow>(this, false));
 
         /// <summary>
         /// Returns a typed view over Controls, so adding to Rows adds rendered children.

@@ -20,7 +20,7 @@ namespace Privobex.Web.Controls
         /// <summary>
         /// The header can only hold header rows.
         /// </summary>
-        protected override IList<ISimpleControl> CreateControlCollection() =>
+        protected override System.Web.UI.ControlCollection CreateControlCollection() =>
             AhControls.WrapCollection<AhTableHeaderRow>(new SimpleControlCollection<AhTableHeaderRow>(this, false));
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace Privobex.Web.Controls
             
         }
         public new IList<AhTableHeaderCell> Cells => AhControls.UnwrapCollection<AhTableHeaderCell>(this.Controls);
-        protected override IList<ISimpleControl> CreateControlCollection() => AhControls.WrapCollection<AhTableHeaderCell>(new SimpleControlCollection<AhTableHeaderCell>(this, false));
+        protected override System.Web.UI.ControlCollection CreateControlCollection() => AhControls.WrapCollection<AhTableHeaderCell>(new SimpleControlCollection<AhTableHeaderCell>(this, false));
 
         protected override void WriteInnerHtml(SlimHtmlTextWriter writer)
         {

@@ -29,7 +29,7 @@ namespace Privobex.Web.Controls
         public AhTable ParentTable => this.Parent?.Parent as AhTable;
 
         public IList<AhTableCell> Cells => AhControls.UnwrapCollection<AhTableCell>(this.Controls);
-        protected override IList<ISimpleControl> CreateControlCollection() => AhControls.WrapCollection<AhTableCell>(new SimpleControlCollection<AhTableCell>(this, false));
+        protected override System.Web.UI.ControlCollection CreateControlCollection() => AhControls.WrapCollection<AhTableCell>(new SimpleControlCollection<AhTableCell>(this, false));
         /// <summary>
         /// Flattens content into cells. Strings and controls are treated as single values even
         /// though a string is enumerable; nested enumerables are expanded recursively, and null

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Web.UI;
 
 namespace Privobex.Web.Controls
@@ -7,6 +9,7 @@ namespace Privobex.Web.Controls
     public sealed class PartialRenderDirective
     {
         private string data;
+        private Control[] targets;
 
         public PartialRenderDirective()
         {
@@ -25,6 +28,12 @@ namespace Privobex.Web.Controls
 
             this.Target = target;
             this.data = data;
+        }
+
+        public PartialRenderDirective(params Control[] targets)
+        {
+            this.targets = targets ?? throw new ArgumentNullException("targets");
+            this.Target = targets.FirstOrDefault();
         }
 
         /// <summary>
@@ -46,6 +55,10 @@ namespace Privobex.Web.Controls
             get { return this.data ?? this.Target.ID; }
             set { this.data = value; }
         }
+
+        public bool HasTargets => this.Target != null;
+
+        public IEnumerable<string> GetTargetIds() => (this.targets ?? new[] { this.Target }).Where(t => t != null).Select(t => t.ClientID);
 
         public string GetSelector()
         {

@@ -1,0 +1,37 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.UI;
+
+namespace Privobex.Web.Controls
+{
+    /// <summary>
+    /// A typed view of a control collection: changes to it are changes to the collection.
+    /// </summary>
+    internal sealed class ControlList<T> : IList<T> where T : Control
+    {
+        private readonly ControlCollection controls;
+
+        public ControlList(ControlCollection controls) => this.controls = controls;
+
+        public int Count => this.controls.Count;
+        public bool IsReadOnly => false;
+
+        public T this[int index]
+        {
+            get => (T)this.controls[index];
+            set => this.controls[index] = value;
+        }
+
+        public void Add(T item) => this.controls.Add(item);
+        public void Insert(int index, T item) => this.controls.AddAt(index, item);
+        public bool Remove(T item) => this.controls.Remove(item);
+        public void RemoveAt(int index) => this.controls.RemoveAt(index);
+        public void Clear() => this.controls.Clear();
+        public bool Contains(T item) => this.controls.Contains(item);
+        public int IndexOf(T item) => this.controls.IndexOf(item);
+        public void CopyTo(T[] array, int arrayIndex) => this.controls.Cast<T>().ToList().CopyTo(array, arrayIndex);
+        public IEnumerator<T> GetEnumerator() => this.controls.Cast<T>().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
+    }
+}
