@@ -45,6 +45,7 @@ namespace Privobex.Web.Controls
     public interface ISimplePostControl : ISimpleControl
     {
         string Key { get; set; }
+        bool IsParticipatingInPost => true;
         void SetValue(string value);
         void ProcessValidPost();
     }

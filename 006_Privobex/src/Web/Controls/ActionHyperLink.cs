@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using Privobex.Web.ClientResources;
+using Privobex.Web.Controls.SimpleHtml;
+
+namespace Privobex.Web.Controls
+{
+    /// <summary>
+    /// A link that runs a server action when clicked, after an optional confirmation.
+    /// </summary>
+    public class ActionHyperLink : A, IActionPoster
+    {
+        public ActionHyperLink(ActionHandlerDirective actionHandler, string text)
+            : base(actionHandler?.NavigateUrl, text)
+        {
+            this.ActionHandler = actionHandler;
+        }
+
+        public ActionHandlerDirective ActionHandler { get; set; }
+        public string ConfirmationMessage { get; set; }
+        public bool RefreshOnClose { get; set; }
+        public string RedirectToOnClose { get; set; }
+        public PartialRenderDirective UpdateOnClose { get; set; }
+
+        protected internal override IEnumerable<ClientResource> GetClientResources() => new[] { PrivobexLibWebCR.inedojq_actionhyperlink };
+
+        protected override void WriteHtml(SlimHtmlTextWriter writer)
+        {
+            this.Href = this.ActionHandler?.NavigateUrl;
+            this.Attributes["onclick"] = this.BuildActionPostAttribute();
+            base.WriteHtml(writer);
+        }
+    }
+}
