@@ -18,6 +18,12 @@ public sealed class PrivobexProductConfigurationFile
 {
     private readonly XDocument document;
 
+    /// <summary>
+    /// An empty file, for writing a new configuration.
+    /// </summary>
+    public PrivobexProductConfigurationFile() : this(new XDocument(new XElement("PrivobexProductConfiguration")))
+    {
+    }
     private PrivobexProductConfigurationFile(XDocument document) => this.document = document;
 
     /// <summary>
@@ -28,10 +34,7 @@ public sealed class PrivobexProductConfigurationFile
         if (!File.Exists(path))
             return null;
 
-        var document = XDocument.Load(path);
-        if (document.Root is null)
-            document.Add(new XElement("PrivobexProductConfiguration"));
-        return new PrivobexProductConfigurationFile(document);
+        return new PrivobexProductConfigurationFile(XDocument.Load(path));
     }
 
     public void Save(string path) => this.document.Save(path);
