@@ -12,7 +12,7 @@ public static class StrongDataReader
     /// <summary>
     /// Lazily reads the current result set and disposes the reader when enumeration ends.
     /// </summary>
-    public static IEnumerable<T> Read<T>(IGenericDbReader reader)
+    public static IEnumerable<T> Read<T>(this IGenericDbReader reader)
     {
         using (reader)
         {
