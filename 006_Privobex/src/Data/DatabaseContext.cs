@@ -55,17 +55,18 @@ public abstract class DatabaseContext : IDisposable
     }
 
     /// <summary>
-    /// Runs the procedure and returns the value of its output argument at <paramref name="outputArgIndex"/>.
+    /// Runs the procedure and returns the value of its output argument at <paramref name="columnIndex"/>
+    /// (the argument's position in <paramref name="args"/>).
     /// </summary>
-    public T ExecuteScalar<T>(string storedProcName, GenericDbParameter[] args, int outputArgIndex)
+    public T ExecuteScalar<T>(string storedProcName, GenericDbParameter[] args, int columnIndex)
     {
         this.ExecuteNonQuery(storedProcName, args);
-        return ConvertValue<T>(args[outputArgIndex].Value);
+        return ConvertValue<T>(args[columnIndex].Value);
     }
-    public async Task<T> ExecuteScalarAsync<T>(string storedProcName, GenericDbParameter[] args, int outputArgIndex)
+    public async Task<T> ExecuteScalarAsync<T>(string storedProcName, GenericDbParameter[] args, int columnIndex)
     {
         await this.ExecuteNonQueryAsync(storedProcName, args).ConfigureAwait(false);
-        return ConvertValue<T>(args[outputArgIndex].Value);
+        return ConvertValue<T>(args[columnIndex].Value);
     }
 
     /// <summary>
