@@ -11,8 +11,8 @@ namespace Privobex.Data;
 /// <summary>
 /// Runs stored procedures through an engine-specific subclass. Without keepConnection each call
 /// opens and closes its own connection (so a shared instance may be used from several threads);
-/// with it, one connection is opened on first use and kept until the context is disposed. A
-/// transaction keeps its connection until it is committed or rolled back.
+/// with it, one connection is opened on first use and kept until the context is disposed or a
+/// transaction ends. A transaction keeps its connection until it is committed or rolled back.
 /// </summary>
 public abstract class DatabaseContext : IDisposable
 {
@@ -214,15 +214,16 @@ public abstract class DatabaseContext : IDisposable
         }
     }
 
+    /// <summary>
+    /// The transaction's connection is closed too (a later call opens a new one), so a context that
+    /// is not disposed after its transaction holds no connection.
+    /// </summary>
     private void EndTransaction()
     {
         this.transaction!.Dispose();
         this.transaction = null;
-        if (!this.keepConnection)
-        {
-            this.connection!.Dispose();
-            this.connection = null;
-        }
+        this.connection!.Dispose();
+        this.connection = null;
     }
 
     private (DbConnection Connection, bool Owned) GetConnection()
