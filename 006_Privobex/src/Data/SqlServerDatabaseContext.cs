@@ -76,7 +76,7 @@ public abstract class SqlServerDatabaseContext : DatabaseContext
                     IEnumerable<SqlDataRecord> rows => rows.ToList(),
                     _ => []
                 };
-                // SQL Server rejects an empty table-valued argument given as an empty list; null sends an empty table.
+                // SqlClient rejects an empty sequence of records; null sends an empty table.
                 p.Value = records.Count > 0 ? records : null;
             }
             else
