@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Web.UI;
 
 namespace Privobex.Web.Controls
@@ -36,6 +38,7 @@ namespace Privobex.Web.Controls
     public interface ISimpleValidator
     {
         ValidationResults Validate();
+        Task<ValidationResults> ValidateAsync() => Task.FromResult(this.Validate());
     }
 
     /// <summary>
@@ -46,8 +49,11 @@ namespace Privobex.Web.Controls
     {
         string Key { get; set; }
         bool IsParticipatingInPost => true;
-        void SetValue(string value);
-        void ProcessValidPost();
+        void SetValue(string value) => this.SetValues(value == null ? null : new[] { value });
+        void SetValues(string[] values) => this.SetValue(values?.FirstOrDefault());
+        void ProcessValidPost()
+        {
+        }
     }
 
     public interface ISimpleControlContainer

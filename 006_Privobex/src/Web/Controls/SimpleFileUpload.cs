@@ -1,0 +1,6 @@
+namespace Privobex.Web.Controls
+{
+    public class SimpleFileUpload : AhFileUpload
+    {
+    }
+}
