@@ -8,11 +8,11 @@ namespace Privobex.Web.Controls
     /// <summary>
     /// A typed view of a control collection: changes to it are changes to the collection.
     /// </summary>
-    internal sealed class ControlList<T> : IList<T> where T : Control
+    public sealed class ControlList<T> : IList<T> where T : Control
     {
         private readonly ControlCollection controls;
 
-        public ControlList(ControlCollection controls) => this.controls = controls;
+        internal ControlList(ControlCollection controls) => this.controls = controls;
 
         public int Count => this.controls.Count;
         public bool IsReadOnly => false;
@@ -24,6 +24,11 @@ namespace Privobex.Web.Controls
         }
 
         public void Add(T item) => this.controls.Add(item);
+        public void AddRange(IEnumerable<T> items)
+        {
+            foreach (var item in items)
+                this.controls.Add(item);
+        }
         public void Insert(int index, T item) => this.controls.AddAt(index, item);
         public bool Remove(T item) => this.controls.Remove(item);
         public void RemoveAt(int index) => this.controls.RemoveAt(index);

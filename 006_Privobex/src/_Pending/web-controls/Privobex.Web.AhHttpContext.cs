@@ -7,4 +7,5 @@ public class AhHttpContext
 {
     public static AhHttpContext Current => null;
     public NativeHttpContext NativeContext => null;
+    public AhHttpResponse Response => null;
 }

@@ -4,4 +4,6 @@ namespace Privobex.Web.ClientResources;
 public static class PrivobexLibWebCR
 {
     public static ClientResource inedojq_actionhyperlink => null;
+    public static ClientResource inedojq_codeeditor => null;
+    public static ClientResource select2 => null;
 }

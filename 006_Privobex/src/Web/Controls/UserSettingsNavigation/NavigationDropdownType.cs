@@ -1,0 +1,8 @@
+namespace Privobex.Web.Controls.UserSettingsNavigation
+{
+    public enum NavigationDropdownType
+    {
+        Admin,
+        User
+    }
+}
