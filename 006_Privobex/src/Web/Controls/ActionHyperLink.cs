@@ -21,7 +21,7 @@ namespace Privobex.Web.Controls
         public string RedirectToOnClose { get; set; }
         public PartialRenderDirective UpdateOnClose { get; set; }
 
-        protected internal override IEnumerable<ClientResource> GetClientResources() => new[] { PrivobexLibWebCR.inedojq_actionhyperlink };
+        protected override IEnumerable<ClientResource> GetClientResources() => new[] { PrivobexLibWebCR.inedojq_actionhyperlink };
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {

@@ -41,9 +41,18 @@ namespace Privobex.Web.Controls
         protected virtual void WriteInnerHtml(SlimHtmlTextWriter writer) => this.WriteInnerHtml(writer as HtmlTextWriter ?? new HtmlTextWriter(writer));
 
         /// <summary>
+        /// For the page: runs InitializeAsync.
+        /// </summary>
+        internal Task RunInitializeAsync() => this.InitializeAsync();
+        /// <summary>
+        /// For the page: runs BeforeWriteHtmlAsync.
+        /// </summary>
+        internal Task RunBeforeWriteHtmlAsync() => this.BeforeWriteHtmlAsync();
+
+        /// <summary>
         /// Runs once, before posted values are loaded; the default runs Initialize.
         /// </summary>
-        protected internal virtual Task InitializeAsync()
+        protected virtual Task InitializeAsync()
         {
             this.EnsureChildControls();
             return Task.CompletedTask;
@@ -51,7 +60,7 @@ namespace Privobex.Web.Controls
         /// <summary>
         /// Runs after the post is processed, just before the page is written.
         /// </summary>
-        protected internal virtual Task BeforeWriteHtmlAsync() => Task.CompletedTask;
-        protected internal virtual IEnumerable<ClientResource> GetClientResources() => Enumerable.Empty<ClientResource>();
+        protected virtual Task BeforeWriteHtmlAsync() => Task.CompletedTask;
+        protected virtual IEnumerable<ClientResource> GetClientResources() => Enumerable.Empty<ClientResource>();
     }
 }

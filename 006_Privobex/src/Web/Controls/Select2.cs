@@ -69,7 +69,7 @@ namespace Privobex.Web.Controls
             context.Response.Write(new JObject { ["results"] = results }.ToString(Formatting.None));
         }
 
-        protected internal override IEnumerable<ClientResource> GetClientResources() => new[] { PrivobexLibWebCR.select2 };
+        protected override IEnumerable<ClientResource> GetClientResources() => new[] { PrivobexLibWebCR.select2 };
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {

@@ -34,7 +34,7 @@ namespace Privobex.Web.Controls
 
         void ISimplePostControl.SetValue(string value) => this.Text = value;
 
-        protected internal override IEnumerable<ClientResource> GetClientResources() => new[] { PrivobexLibWebCR.inedojq_codeeditor };
+        protected override IEnumerable<ClientResource> GetClientResources() => new[] { PrivobexLibWebCR.inedojq_codeeditor };
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
