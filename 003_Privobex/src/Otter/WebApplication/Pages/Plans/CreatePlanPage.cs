@@ -13,7 +13,6 @@ using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
-using Privobex.Web.Controls.Extensions;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;

@@ -16,7 +16,6 @@ using Privobex.Web.PageFree;
 using Privobex.Web.Handlers;
 using Privobex.Security;
 using Privobex.Otter.Rafts;
-using Privobex.Web.Controls.Data;
 using Privobex.Web.Controls.Layout;
 
 namespace Privobex.Otter.WebApplication.Pages.Rafts;

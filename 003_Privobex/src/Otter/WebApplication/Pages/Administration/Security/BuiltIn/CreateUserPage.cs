@@ -13,12 +13,6 @@ using Privobex.Web.PageFree;
 using Privobex.Otter.WebApplication.Security.UserDirectories;
 using System.Xml.Linq;
 using Privobex.Otter.WebApplication.Security;
-using Privobex.Web.Controls.Descriptions;
-using Privobex.Web.Controls.Forms;
-using Privobex.Web.Controls.GridControls;
-using Privobex.Web.Controls.ListControls;
-using Privobex.Web.Controls.Primitives;
-using Privobex.Web.Controls.Reporting;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Security;
 

@@ -5,7 +5,6 @@ using Privobex.Otter.WebApplication.Security;
 using Privobex.Otter.WebApplication.Utilities;
 using Privobex.Security;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.Bootstrap;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
