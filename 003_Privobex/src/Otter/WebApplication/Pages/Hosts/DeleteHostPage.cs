@@ -1,4 +1,5 @@
 using System.Web.UI;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using Privobex.Otter.Data;
 using Privobex.Web.PageFree;
 using Privobex.Otter.Web.WebApplication;

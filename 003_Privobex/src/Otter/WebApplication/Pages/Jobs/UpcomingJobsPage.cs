@@ -1,4 +1,6 @@
 using System;
+using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.Data;

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Text;
 using System.Web;
 using Privobex.Documentation;

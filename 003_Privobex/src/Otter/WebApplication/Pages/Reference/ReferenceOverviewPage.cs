@@ -1,4 +1,5 @@
 using Privobex.Web;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Otter.WebApplication.Security;

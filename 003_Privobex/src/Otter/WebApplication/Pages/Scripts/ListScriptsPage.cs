@@ -1,4 +1,5 @@
 using System.Security;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.ScriptLanguages;

@@ -1,4 +1,7 @@
 using System;
+using Layout = Privobex.Web.Controls.Layout;
+using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Linq;
 using Privobex.Otter.Data;
 using Privobex.Web;

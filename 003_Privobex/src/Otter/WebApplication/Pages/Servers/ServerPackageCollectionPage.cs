@@ -1,4 +1,5 @@
 using Privobex.Extensibility;
+using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
 using Privobex.Extensibility.Operations;
 using Privobex.ExecutionEngine;
 using Privobex.Otter.Data;

@@ -1,4 +1,5 @@
 using Privobex.Extensions.Configurations;
+using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Configurations;
 using Privobex.Otter.Web;

@@ -1,4 +1,5 @@
 using Privobex.Otter.Licensing;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using Privobex.Otter.WebApplication.Pages.Executions;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;

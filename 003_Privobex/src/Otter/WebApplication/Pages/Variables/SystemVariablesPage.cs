@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Linq;
 using Privobex.Data;
 using Privobex.Otter.Data;

@@ -1,4 +1,5 @@
 using System;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Threading.Tasks;
 using Privobex.Otter.Data;
 using Privobex.Otter.WebApplication.Controls;

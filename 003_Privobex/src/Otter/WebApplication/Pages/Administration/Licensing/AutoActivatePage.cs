@@ -1,4 +1,5 @@
 using System;
+using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
 using System.Threading.Tasks;
 using Privobex.Documentation;
 using Privobex.Licensing;

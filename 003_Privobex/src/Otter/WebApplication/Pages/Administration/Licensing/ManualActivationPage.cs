@@ -1,4 +1,5 @@
 using Privobex.Documentation;
+using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
 using Privobex.Licensing;
 using Privobex.Otter.Licensing;
 using Privobex.Security;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Linq;
 using System.Web.UI;
 using Privobex.Otter.Data;

@@ -1,4 +1,5 @@
 using System;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;

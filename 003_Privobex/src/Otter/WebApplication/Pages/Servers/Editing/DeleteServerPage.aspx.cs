@@ -1,4 +1,5 @@
 using Privobex.Licensing;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using Privobex.Otter.Data;
 using Privobex.Security;
 using Privobex.Web;

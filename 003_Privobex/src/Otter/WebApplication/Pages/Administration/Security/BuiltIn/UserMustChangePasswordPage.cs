@@ -1,4 +1,5 @@
 using Privobex.Documentation;
+using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
 using Privobex.Extensibility;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;

@@ -1,4 +1,5 @@
 using System.Text;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using Privobex.AgentImplementation;
 using Privobex.AgentImplementation.AppVersions;
 using Privobex.Documentation;
