@@ -11,7 +11,9 @@ namespace Privobex.Web.Controls
         None,
         Integer,
         Double,
-        Date
+        Date,
+        PositiveInteger,
+        NonNegativeInteger
     }
 
     internal interface IModalOpener

@@ -60,6 +60,16 @@ namespace Privobex.Web.Controls
                             return new ValidationResults(false, $"{fieldName} must be an Integer.");
                         break;
 
+                    case ValidationType.PositiveInteger:
+                        if (!int.TryParse(value, out intVal) || intVal <= 0)
+                            return new ValidationResults(false, $"{fieldName} must be a positive Integer.");
+                        break;
+
+                    case ValidationType.NonNegativeInteger:
+                        if (!int.TryParse(value, out intVal) || intVal < 0)
+                            return new ValidationResults(false, $"{fieldName} must be a non-negative Integer.");
+                        break;
+
                     case ValidationType.Double:
                         double dblVal;
                         // Parsing uses the current culture, so "1,5" may pass or fail depending on

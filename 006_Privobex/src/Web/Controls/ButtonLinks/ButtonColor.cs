@@ -7,6 +7,7 @@ namespace Privobex.Web.Controls.ButtonLinks
         Blue,
         Gray,
         LightGray,
+        Navy,
         Green,
         Orange,
         Red,

@@ -550,9 +550,9 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                 return new Output("Edit OtterScript Module", new SimplePageControl(
                     new SlimFormField("Module name:", createTextInput("TemplateName", required: true)),
                     inputArgsTable,
-                    new Div(createButton("Add Argument", "OSVE.AddArgumentNested", Web.Controls.ButtonLinks.ButtonColor.Navy, true)) { Class = "action-button-container" },
+                    new Div(createButton("Add Argument", "OSVE.AddArgumentNested", Privobex.Web.Controls.ButtonLinks.ButtonColor.Navy, true)) { Class = "action-button-container" },
                     outputArgsTable,
-                    new Div(createButton("Add Output Argument", "OSVE.AddOutArgumentNested", Web.Controls.ButtonLinks.ButtonColor.Navy, true)) { Class = "action-button-container" }
+                    new Div(createButton("Add Output Argument", "OSVE.AddOutArgumentNested", Privobex.Web.Controls.ButtonLinks.ButtonColor.Navy, true)) { Class = "action-button-container" }
                 ));
             }
             private static Output ReturnStatement(Input input)

@@ -37,7 +37,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
             MainContent.Add(
                 new SlimFormField("Job Template:", ddlTemplate),
                 new SlimFormField("Name:", txtName),
-                new ActionButtonContainer(btnClone, new Web.Controls.ButtonLinks.CloseModalButtonLink())
+                new ActionButtonContainer(btnClone, new Privobex.Web.Controls.ButtonLinks.CloseModalButtonLink())
             );
 
             void CloneTemplate()

@@ -30,7 +30,7 @@ internal sealed class EditPrivobexPushAgentPage : EditAgentPageBase<TcpAgent>
         var txtPortNumber = new AhTextInput
         {
             Placeholder = "46336",
-            Type = Web.ValidationType.Integer,
+            Type = Privobex.Web.Controls.ValidationType.Integer,
             Value = agent?.Port.ToString()
         };
         // The selection follows the stored agent: AES when it has a key, SSL when SSL is required,
