@@ -11,7 +11,7 @@ public class ControlTreeTests
     [Fact]
     public void TreeIsWrittenWithTextAndAttributesEncoded()
     {
-        ISimpleControl tree = new Div(
+        var tree = new Div(
             "a <b> & c",
             new A("page?x=1&y=\"2\"", "link"),
             new StyledTable(new StyledTableHeaderRow("Name"), new StyledTableRow("<v>"))

@@ -24,11 +24,11 @@ internal static class Extensions
 {
     public static ISimpleControl ToControl(this RichDescription? description) => new LiteralHtml(description?.ToHtml(), false);
 
-    public static StylesheetResource GetSideBySideStyleSheetResource(this SimplePageControl control)
+    public static StylesheetResource GetSideBySideStyleSheetResource(this ISimpleControl control)
     {
         return new StylesheetResource(GetResourcePath(control.GetType()) + ".css");
     }
-    public static JavascriptResource GetSideBySideJavascriptResource(this SimplePageControl control)
+    public static JavascriptResource GetSideBySideJavascriptResource(this ISimpleControl control)
     {
         return new JavascriptResource(GetResourcePath(control.GetType()) + ".js");
     }

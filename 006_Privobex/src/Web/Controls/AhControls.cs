@@ -36,6 +36,17 @@ namespace Privobex.Web.Controls
             settings(element);
             return element;
         }
+        public static TElement Set<TElement>(this TElement element, Action<TElement> settings) where TElement : Control => element.ApplySettings(settings);
+        public static TElement SetClass<TElement>(this TElement element, string className) where TElement : Element
+        {
+            element.Class = className;
+            return element;
+        }
+
+        /// <summary>
+        /// Writes a control where its own WriteHtml for this writer is not accessible.
+        /// </summary>
+        public static void WriteHtml(this ISimpleControl control, SlimHtmlTextWriter writer) => control.WriteHtml(writer);
 
         /// <summary>
         /// Makes a link open its destination in a modal dialog, optionally reloading the page when

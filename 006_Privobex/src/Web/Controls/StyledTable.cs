@@ -20,6 +20,6 @@ namespace Privobex.Web.Controls
         {
         }
 
-        public IList<StyledTableRow> Rows => new ControlList<StyledTableRow>(this.Controls);
+        public ControlList<StyledTableRow> Rows => new ControlList<StyledTableRow>(this.Controls);
     }
 }

@@ -26,7 +26,7 @@ namespace Privobex.Web.Controls
         {
         }
 
-        public IList<StyledTableCell> Cells => new ControlList<StyledTableCell>(this.Controls);
+        public ControlList<StyledTableCell> Cells => new ControlList<StyledTableCell>(this.Controls);
 
         /// <summary>
         /// Strings and controls are single values; other enumerables are expanded, and null gives
