@@ -44,7 +44,7 @@ namespace Privobex.Web.Controls
                     var simpleControl = arg as ISimpleControl;
                     if (simpleControl != null)
                     {
-                        yield return new RenderDelegator(w => simpleControl.WriteHtml(w));
+                        yield return new SimpleControlHost(simpleControl);
                     }
                     else
                     {
