@@ -14,7 +14,7 @@ namespace Privobex.Web.Controls
         public static CssUnit Pixels(int value) => new(value.ToString(CultureInfo.InvariantCulture) + "px");
         public static CssUnit Percentage(double value) => new(value.ToString(CultureInfo.InvariantCulture) + "%");
 
-        public static explicit operator CssUnit(int pixels) => Pixels(pixels);
+        public static implicit operator CssUnit(int pixels) => Pixels(pixels);
 
         public override string ToString() => this.value;
     }
