@@ -1,0 +1,9 @@
+#nullable enable
+namespace Privobex.Documentation;
+
+/// <summary>
+/// A highlighted directory path.
+/// </summary>
+public sealed class DirectoryHilite(string? path) : Hilite(path)
+{
+}

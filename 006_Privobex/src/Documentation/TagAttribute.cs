@@ -1,0 +1,9 @@
+using System;
+
+namespace Privobex.Documentation;
+
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+public sealed class TagAttribute(string tag) : Attribute
+{
+    public string Tag { get; } = tag;
+}

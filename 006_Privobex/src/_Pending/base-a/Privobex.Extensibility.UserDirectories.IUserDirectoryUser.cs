@@ -1,0 +1,7 @@
+// Placeholder until the owner's type lands on main.
+namespace Privobex.Extensibility.UserDirectories;
+
+public interface IUserDirectoryUser
+{
+    string Name { get; }
+}
