@@ -4,7 +4,7 @@ using System;
 namespace Privobex.Diagnostics;
 
 /// <summary>
-/// Helpers that write to an <see cref="ILogSink"/>; a source that is not an <see cref="ILogSink"/> writes to <see cref="Logger"/> under its type name.
+/// Helpers that write to an <see cref="ILogSink"/> or an <see cref="ILogger"/>; a source that is neither writes to <see cref="Logger"/> under its type name.
 /// </summary>
 public static class LogSink
 {
@@ -16,6 +16,11 @@ public static class LogSink
     public static void LogError(this ILogSink sink, string message, Exception? exception = null) => sink.Log(MessageLevel.Error, message, exception?.ToString());
     public static void LogError(this ILogSink sink, Exception exception) => sink.LogError(exception.Message, exception);
 
+    public static void LogDebug(this ILogger logger, string message) => logger.Log(MessageLevel.Debug, message);
+    public static void LogInformation(this ILogger logger, string message) => logger.Log(MessageLevel.Information, message);
+    public static void LogWarning(this ILogger logger, string message) => logger.Log(MessageLevel.Warning, message);
+    public static void LogError(this ILogger logger, string message) => logger.Log(MessageLevel.Error, message);
+
     public static void LogDebug(object source, string message) => Write(source, MessageLevel.Debug, message, null);
     public static void LogWarning(object source, string message) => Write(source, MessageLevel.Warning, message, null);
     public static void LogError(object source, string message, Exception? exception = null) => Write(source, MessageLevel.Error, message, exception?.ToString());
@@ -25,6 +30,8 @@ public static class LogSink
     {
         if (source is ILogSink sink)
             sink.Log(level, message, details);
+        else if (source is ILogger logger)
+            logger.Log(level, message);
         else
             Logger.Log(level, message, source?.GetType().Name, details);
     }
