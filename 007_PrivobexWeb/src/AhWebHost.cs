@@ -60,7 +60,7 @@ public abstract partial class AhWebHost
             }
             catch (Exception ex)
             {
-                Logger.Log(MessageLevel.Warning, "Failed to run Integrated Web Server. " + ex.Message, data: ex.ToString(), ex: ex);
+                Logger.Log(MessageLevel.Warning, "Failed to run Integrated Web Server. " + ex.Message, details: ex.ToString(), exception: ex);
                 Logger.Error(ex.ToString());
                 if (OperatingSystem.IsWindows())
                 {

@@ -21,10 +21,10 @@ public static class LogSink
     public static void LogWarning(this ILogger logger, string message) => logger.Log(MessageLevel.Warning, message);
     public static void LogError(this ILogger logger, string message) => logger.Log(MessageLevel.Error, message);
 
-    public static void LogDebug(object source, string message) => Write(source, MessageLevel.Debug, message, null);
-    public static void LogWarning(object source, string message) => Write(source, MessageLevel.Warning, message, null);
-    public static void LogError(object source, string message, Exception? exception = null) => Write(source, MessageLevel.Error, message, exception?.ToString());
-    public static void LogError(object source, Exception exception) => Write(source, MessageLevel.Error, exception.Message, exception.ToString());
+    public static void LogDebug(this object source, string message) => Write(source, MessageLevel.Debug, message, null);
+    public static void LogWarning(this object source, string message) => Write(source, MessageLevel.Warning, message, null);
+    public static void LogError(this object source, string message, Exception? exception = null) => Write(source, MessageLevel.Error, message, exception?.ToString());
+    public static void LogError(this object source, Exception exception) => Write(source, MessageLevel.Error, exception.Message, exception.ToString());
 
     private static void Write(object source, MessageLevel level, string message, string? details)
     {

@@ -55,7 +55,7 @@ public static class Persistence
         throw new InvalidOperationException($"Persisted object is a {instance.GetType().FullName}, not a {typeof(T).FullName}.");
     }
 
-    public static bool TryDeserializeFromPersistedObjectXml(string? xml, [NotNullWhen(true)] out object? instance, bool allowMissingProperties = true)
+    private static bool TryDeserialize(string? xml, [NotNullWhen(true)] out object? instance, bool allowMissingProperties)
     {
         instance = null;
         if (string.IsNullOrEmpty(xml))
@@ -73,7 +73,7 @@ public static class Persistence
     }
     public static bool TryDeserializeFromPersistedObjectXml<T>(string? xml, [NotNullWhen(true)] out T? instance, bool allowMissingProperties = true)
     {
-        if (TryDeserializeFromPersistedObjectXml(xml, out var value, allowMissingProperties) && value is T t)
+        if (TryDeserialize(xml, out var value, allowMissingProperties) && value is T t)
         {
             instance = t;
             return true;
