@@ -12,7 +12,7 @@ public static class Loupe
     private static Func<bool>? isEnabled;
 
     /// <summary>
-    /// True once <see cref="Enable"/> has started a session, while <c>isEnabled</c> (checked on every use) still returns true.
+    /// True after <see cref="Enable"/> while the condition given to it still holds.
     /// </summary>
     public static bool Enabled
     {
@@ -49,7 +49,7 @@ public static class Loupe
 
     internal static void Write(IMessage message)
     {
-        if (!Enabled)
+        if (isEnabled == null)
             return;
 
         var severity = message.Level switch
