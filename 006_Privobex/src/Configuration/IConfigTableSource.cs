@@ -9,5 +9,7 @@ namespace Privobex.Configuration;
 public interface IConfigTableSource
 {
     static abstract FrozenDictionary<string, string?> GetValues();
+    static abstract string? GetValue(string key);
     static abstract void SetValue(string key, string? value);
+    static abstract void InvalidateCache();
 }
