@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -135,6 +136,13 @@ public static class AH
         while ((count = reader.Read(buffer, 0, buffer.Length)) > 0)
             writer.Write(buffer, 0, count);
     }
+
+    /// <summary>
+    /// The attribute of type <typeparamref name="T"/> applied to <paramref name="element"/>, or null.
+    /// </summary>
+    public static T? GetCustomAttribute<T>(this MemberInfo element) where T : Attribute => CustomAttributeExtensions.GetCustomAttribute<T>(element);
+
+    public static void WriteJson(this TextWriter writer, object? value) => PrivobexLib.Util.JavaScript.WriteJson(writer, value);
 
     public static bool ImplementsInterface(this Type type, Type interfaceType) => interfaceType.IsAssignableFrom(type);
     /// <summary>
