@@ -93,26 +93,26 @@ public static class AH
     }
 
     /// <summary>
-    /// Describes how long ago <paramref name="date"/> was, relative to <paramref name="now"/>, e.g. "5 minutes ago".
+    /// Describes <paramref name="date"/> relative to <paramref name="now"/>, e.g. "5 minutes ago" or "in 2 hours".
     /// </summary>
     public static string RelativeDate(DateTime date, DateTime now)
     {
         var span = now - date;
-        if (span < TimeSpan.Zero)
-            return "in the future";
-        if (span.TotalSeconds < 60)
-            return "just now";
-        if (span.TotalMinutes < 60)
-            return Plural((int)span.TotalMinutes, "minute");
-        if (span.TotalHours < 24)
-            return Plural((int)span.TotalHours, "hour");
-        if (span.TotalDays < 30)
-            return Plural((int)span.TotalDays, "day");
-        if (span.TotalDays < 365)
-            return Plural((int)(span.TotalDays / 30), "month");
-        return Plural((int)(span.TotalDays / 365), "year");
+        var future = span < TimeSpan.Zero;
+        if (future)
+            span = span.Negate();
 
-        static string Plural(int n, string unit) => n == 1 ? $"1 {unit} ago" : $"{n} {unit}s ago";
+        if (span.TotalSeconds < 60)
+            return future ? "in a moment" : "just now";
+
+        var (n, unit) = span.TotalMinutes < 60 ? ((int)span.TotalMinutes, "minute")
+            : span.TotalHours < 24 ? ((int)span.TotalHours, "hour")
+            : span.TotalDays < 30 ? ((int)span.TotalDays, "day")
+            : span.TotalDays < 365 ? ((int)(span.TotalDays / 30), "month")
+            : ((int)(span.TotalDays / 365), "year");
+
+        var amount = n == 1 ? "1 " + unit : $"{n} {unit}s";
+        return future ? "in " + amount : amount + " ago";
     }
 
     public static SortedList<TKey, TSource> ToSortedList<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector) where TKey : notnull => source.ToSortedList(keySelector, s => s);
