@@ -1,7 +1,6 @@
 #nullable enable
-using System;
 using Privobex.Extensibility.UserDirectories;
-using Privobex.SDK;
+using Privobex.Extensibility.Providers;
 
 namespace Privobex.Security;
 
@@ -20,11 +19,11 @@ public sealed class UserContext
     /// <summary>
     /// The context of the current user, or null before the product has configured the SDK.
     /// </summary>
-    public static UserContext? Current => PrivobexSdkConfig.Current?.GetCurrentUser() is { } user ? new UserContext(user) : null;
+    public static UserContext? Current => PrivobexSdkConfig.IsInitialized && PrivobexSdkConfig.Current.GetCurrentUser() is { } user ? new UserContext(user) : null;
     /// <summary>
     /// Built on first use and kept until <see cref="InvalidateCache"/>, so privilege changes apply after it is called.
     /// </summary>
-    public static ITaskChecker CurrentTaskChecker => taskChecker ??= (PrivobexSdkConfig.Current ?? throw new InvalidOperationException("The SDK configuration has not been initialized.")).GetCurrentTaskChecker();
+    public static ITaskChecker CurrentTaskChecker => taskChecker ??= PrivobexSdkConfig.Current.GetCurrentTaskChecker();
 
     public IUserDirectoryUser UserInfo { get; }
     public bool IsAvailable => true;
