@@ -138,9 +138,10 @@ public static class AH
     }
 
     /// <summary>
-    /// The attribute of type <typeparamref name="T"/> applied to <paramref name="element"/>, or null.
+    /// The attribute of type <typeparamref name="T"/> applied to the member or assembly, or null.
     /// </summary>
     public static T? GetCustomAttribute<T>(this MemberInfo element) where T : Attribute => CustomAttributeExtensions.GetCustomAttribute<T>(element);
+    public static T? GetCustomAttribute<T>(this Assembly assembly) where T : Attribute => CustomAttributeExtensions.GetCustomAttribute<T>(assembly);
 
     public static void WriteJson(this TextWriter writer, object? value) => PrivobexLib.Util.JavaScript.WriteJson(writer, value);
 
