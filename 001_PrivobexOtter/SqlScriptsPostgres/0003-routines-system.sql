@@ -46,9 +46,14 @@ LANGUAGE sql STABLE AS $$
     SELECT * FROM "Configuration" WHERE LOWER("Key_Name") = LOWER("@Key_Name");
 $$;
 
+-- A null value removes the key.
 CREATE PROCEDURE "Configuration_SetValue"("@Key_Name" TEXT, "@Value_Text" TEXT)
 LANGUAGE plpgsql AS $$
 BEGIN
+    IF "@Value_Text" IS NULL THEN
+        DELETE FROM "Configuration" WHERE LOWER("Key_Name") = LOWER("@Key_Name");
+        RETURN;
+    END IF;
     UPDATE "Configuration" SET "Value_Text" = "@Value_Text" WHERE LOWER("Key_Name") = LOWER("@Key_Name");
     IF NOT FOUND THEN
         INSERT INTO "Configuration" ("Key_Name", "Value_Text") VALUES ("@Key_Name", "@Value_Text");
