@@ -543,11 +543,12 @@ LANGUAGE sql STABLE AS $$
     SELECT * FROM "Notifications" WHERE "Notification_Id" = "@Notification_Id";
 $$;
 
--- IncludeUnread_Indicator Y (or null) lists unread and read notifications; N lists only read ones.
+-- Y (or null) lists read and unread notifications; N only the unread ones, as the navigation
+-- bar's badge asks.
 CREATE FUNCTION "Notifications_GetNotifications"("@Row_Count" INTEGER, "@IncludeUnread_Indicator" BOOLEAN) RETURNS SETOF "Notifications"
 LANGUAGE sql STABLE AS $$
     SELECT * FROM "Notifications"
-     WHERE COALESCE("@IncludeUnread_Indicator", TRUE) OR "Read_Indicator"
+     WHERE COALESCE("@IncludeUnread_Indicator", TRUE) OR NOT "Read_Indicator"
      ORDER BY "Notification_Id" DESC
      LIMIT "@Row_Count";
 $$;
