@@ -1,5 +1,7 @@
+using System.IO.Compression;
 using System.Text;
 using Privobex.Data;
+using Privobex.DbUpdater;
 using Privobex.Otter.Data;
 using Privobex.Otter.Security.UserDirectories;
 using Xunit;
@@ -7,11 +9,28 @@ using Xunit;
 namespace Otter.Tests.Data;
 
 /// <summary>
-/// Runs against the database named by OTTER_POSTGRES_CONNECTION_STRING after the schema update;
-/// every name written carries a random suffix and is removed again.
+/// Brings the database named by OTTER_POSTGRES_CONNECTION_STRING up to date with the schema tool
+/// (scripts zipped as the service build does), then works through DB.Context; every name written
+/// carries a random suffix and is removed again.
 /// </summary>
 public class DatabaseSchemaTests
 {
+    private static readonly Lazy<Task<int>> schemaUpdate = new(UpdateSchemaAsync);
+
+    private static async Task<int> UpdateSchemaAsync()
+    {
+        var zipPath = Path.Combine(Path.GetTempPath(), $"otter-schema-{Guid.NewGuid():N}.zip");
+        ZipFile.CreateFromDirectory(Path.Combine(AppContext.BaseDirectory, "SqlScriptsPostgres"), zipPath);
+        try
+        {
+            return await ConsoleHost.RunAsync(["update", zipPath, "--platform=pgsql", "--connection-string=" + Environment.GetEnvironmentVariable("OTTER_POSTGRES_CONNECTION_STRING")]);
+        }
+        finally
+        {
+            File.Delete(zipPath);
+        }
+    }
+
     private sealed class PostgresFactAttribute : FactAttribute
     {
         public PostgresFactAttribute()
@@ -22,8 +41,9 @@ public class DatabaseSchemaTests
     }
 
     [PostgresFact]
-    public void SeedRowsMatchTheCode()
+    public async Task SeedRowsMatchTheCode()
     {
+        Assert.Equal(0, await schemaUpdate.Value);
         using var db = new DB.Context();
         var admin = db.Users_GetUsers("Admin").Single();
         Assert.True(BuiltInDirectory.CheckPassword("Admin", admin.Password_Bytes, admin.Salt_Bytes));
@@ -34,8 +54,9 @@ public class DatabaseSchemaTests
     }
 
     [PostgresFact]
-    public void EachFamilyReadsBackWhatItWrote()
+    public async Task EachFamilyReadsBackWhatItWrote()
     {
+        Assert.Equal(0, await schemaUpdate.Value);
         var n = "t" + Guid.NewGuid().ToString("N")[..8];
         using var db = new DB.Context();
 
