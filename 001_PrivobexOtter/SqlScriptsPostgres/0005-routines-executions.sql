@@ -212,14 +212,14 @@ END;
 $$;
 
 -- At service start nothing is executing yet: interrupted executions are completed with an error,
--- their jobs marked faulted, and their exclusive locks released.
+-- their running jobs marked faulted (recurring ones pending again, to keep their schedule), and
+-- their exclusive locks released.
 CREATE PROCEDURE "Executions_ServiceStartCleanup"()
 LANGUAGE plpgsql AS $$
 BEGIN
     UPDATE "Jobs"
-       SET "JobState_Code" = 'F'
-     WHERE "JobState_Code" = 'R'
-       AND "Job_Id" IN (SELECT "Job_Id" FROM "Executions" WHERE "ExecutionRunState_Code" = 'X' AND "Job_Id" IS NOT NULL);
+       SET "JobState_Code" = CASE WHEN "Recurring_Indicator" THEN 'P' ELSE 'F' END
+     WHERE "JobState_Code" = 'R';
 
     UPDATE "Executions"
        SET "ExecutionRunState_Code" = 'C',
