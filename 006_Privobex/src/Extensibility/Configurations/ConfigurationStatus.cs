@@ -1,0 +1,8 @@
+namespace Privobex.Extensibility.Configurations;
+
+public enum ConfigurationStatus
+{
+    Current,
+    Drift,
+    Drifted
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Privobex.Extensibility.Operations;
+
+/// <summary>
+/// An operation that does something when it runs, with no collection or comparison.
+/// </summary>
+public abstract class ExecuteOperation : Operation, IExecutingOperation
+{
+    public abstract Task ExecuteAsync(IOperationExecutionContext context);
+}

@@ -1,0 +1,8 @@
+using System.Threading.Tasks;
+
+namespace Privobex.Extensibility.Operations;
+
+public interface IExecutingOperation
+{
+    Task ExecuteAsync(IOperationExecutionContext context);
+}

@@ -1,0 +1,9 @@
+namespace Privobex.Extensibility.ScriptLanguages;
+
+public enum ScriptParameterType
+{
+    Text,
+    Boolean,
+    Switch,
+    List
+}

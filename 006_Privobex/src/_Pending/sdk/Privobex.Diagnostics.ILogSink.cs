@@ -1,0 +1,10 @@
+// Placeholder until the owner's type lands on main.
+namespace Privobex.Diagnostics;
+
+/// <summary>
+/// Something that log messages can be written to; <see cref="LogSink"/> provides the LogDebug, LogError, ... helpers.
+/// </summary>
+public interface ILogSink
+{
+    void Log(IMessage message);
+}
