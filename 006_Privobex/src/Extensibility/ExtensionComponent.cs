@@ -16,7 +16,7 @@ public sealed class ExtensionComponent
     internal ExtensionComponent(Type componentType, Type baseType, string extensionName)
     {
         this.ComponentType = componentType;
-        this.BaseType = baseType;
+        this.ComponentBaseType = baseType;
         this.ExtensionName = extensionName;
         this.Name = componentType.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? componentType.Name;
         this.Description = componentType.GetCustomAttribute<DescriptionAttribute>()?.Description;
@@ -28,7 +28,7 @@ public sealed class ExtensionComponent
     /// <summary>
     /// The extensible type the component derives from.
     /// </summary>
-    public Type BaseType { get; }
+    public Type ComponentBaseType { get; }
     public string ExtensionName { get; }
     public string Name { get; }
     public string? Description { get; }

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Documentation;
 using Privobex.ExecutionEngine;
+using Privobex.Extensibility.UserDirectories;
 
 namespace Privobex.Extensibility.RaftRepositories;
 

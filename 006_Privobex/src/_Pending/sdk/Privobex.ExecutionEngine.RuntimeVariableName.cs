@@ -1,6 +1,6 @@
 // Placeholder until the owner's type lands on main.
 namespace Privobex.ExecutionEngine;
 
-public readonly struct RuntimeVariableName
+public sealed class RuntimeVariableName
 {
 }

@@ -1,5 +1,5 @@
 // Placeholder until the owner's type lands on main.
-namespace Privobex.ExecutionEngine;
+namespace Privobex.ExecutionEngine.Executer;
 
 public interface IRuntimeVariable
 {

@@ -1,0 +1,6 @@
+namespace Privobex.Extensibility.SecureResources;
+
+public interface IResourceResolutionContext
+{
+    int? ApplicationId { get; }
+}

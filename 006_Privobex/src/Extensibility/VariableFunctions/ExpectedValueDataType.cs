@@ -1,0 +1,10 @@
+namespace Privobex.Extensibility.VariableFunctions;
+
+public enum ExpectedValueDataType
+{
+    String,
+    Integer,
+    Double,
+    Date,
+    Boolean
+}
