@@ -1,0 +1,22 @@
+using System;
+
+namespace Privobex.Agents;
+
+/// <summary>
+/// The unique id a pull agent announces when it connects to the server.
+/// </summary>
+public sealed class PullAgentHostIdentifier : IEquatable<PullAgentHostIdentifier>
+{
+    public PullAgentHostIdentifier(string uniqueId)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(uniqueId);
+        this.UniqueId = uniqueId.Trim();
+    }
+
+    public string UniqueId { get; }
+
+    public bool Equals(PullAgentHostIdentifier other) => other is not null && string.Equals(this.UniqueId, other.UniqueId, StringComparison.OrdinalIgnoreCase);
+    public override bool Equals(object obj) => this.Equals(obj as PullAgentHostIdentifier);
+    public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(this.UniqueId);
+    public override string ToString() => this.UniqueId;
+}
