@@ -1,0 +1,55 @@
+using Xunit;
+using System.Net;
+using System.Net.Sockets;
+using Privobex.Agents;
+
+namespace Otter.Tests.Agents;
+
+public class AgentProtocolTests
+{
+    [Fact]
+    public async Task ClientRunsProcessesAndFileOperationsOnTheAgent()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var handler = new AgentRequestHandler(new AgentHostSettings { BasePath = dir, ExtensionsPath = Path.Combine(dir, "Extensions"), TempPath = dir, InstanceId = "test" });
+            _ = Task.Run(async () =>
+            {
+                var tcp = await listener.AcceptTcpClientAsync();
+                new AgentProtocolConnection(new StreamFrameTransport(tcp.GetStream()), handler.HandleAsync).Start();
+            });
+
+            using var client = new PrivobexAgentClient(AgentType.Hosted, new AgentEndpoint("127.0.0.1", port, null), "test");
+            await client.ConnectAsync();
+            Assert.Equal(OperatingSystem.IsWindows() ? PrivobexAgentPlatform.Windows : PrivobexAgentPlatform.Linux, client.EnvironmentInfo.Platform);
+
+            var fileOps = new RemoteFileOperationsExecuter(client);
+            var file = Path.Combine(dir, "b.txt");
+            await using (var s = await fileOps.OpenFileAsync(file, FileMode.Create, FileAccess.Write))
+                await s.WriteAsync("from the client"u8.ToArray());
+            Assert.Equal("from the client", await File.ReadAllTextAsync(file));
+            Assert.Equal(15, (await fileOps.GetFileInfoAsync(file))!.Size);
+
+            var lines = new List<string>();
+            var process = client.CreateProcess(OperatingSystem.IsWindows()
+                ? new RemoteProcessStartInfo { FileName = "cmd.exe", Arguments = "/c type b.txt", WorkingDirectory = dir }
+                : new RemoteProcessStartInfo { FileName = "/bin/cat", Arguments = "b.txt", WorkingDirectory = dir });
+            process.OutputDataReceived += (s, e) => { lock (lines) lines.Add(e.Data); };
+            process.Start();
+            await process.WaitAsync(CancellationToken.None);
+
+            Assert.Equal(0, process.ExitCode);
+            Assert.Equal(["from the client"], lines);
+            Assert.Equal(Environment.GetEnvironmentVariable("PATH"), await client.GetEnvironmentVariableValueAsync("PATH"));
+        }
+        finally
+        {
+            listener.Stop();
+            Directory.Delete(dir, true);
+        }
+    }
+}
