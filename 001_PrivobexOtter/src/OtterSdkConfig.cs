@@ -4,6 +4,7 @@ using System.Runtime.Caching;
 using Privobex.Configuration;
 using Privobex.Data;
 using Privobex.Extensibility.Providers;
+using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.SecureResources;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
@@ -11,7 +12,7 @@ using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Rafts;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.SDK;
+using static Privobex.SDK;
 
 namespace Privobex.Otter;
 

@@ -1,0 +1,6 @@
+// Placeholder until the owner's type lands on main.
+namespace Privobex.Web.Editors;
+
+public sealed class VariableTemplateContext
+{
+}
