@@ -19,10 +19,11 @@ public abstract class Operation : ILogSink
     /// <summary>
     /// Describes the operation of <paramref name="operationType"/> as <paramref name="statement"/> configures it.
     /// </summary>
-    public static ExtendedRichDescription GetDescription(Type operationType, ActionStatement statement)
+    /// <param name="editorContext">What the description is shown in (an editor), available to the operation as <see cref="IComponentConfiguration.EditorContext"/>.</param>
+    public static ExtendedRichDescription GetDescription(Type operationType, ActionStatement statement, object? editorContext = null)
     {
         ArgumentNullException.ThrowIfNull(statement);
-        return GetDescription(operationType, new StatementConfiguration(operationType, statement));
+        return GetDescription(operationType, new StatementConfiguration(operationType, statement, editorContext));
     }
     public static ExtendedRichDescription GetDescription(Type operationType, IOperationConfiguration config)
     {
@@ -64,9 +65,9 @@ public abstract class Operation : ILogSink
     /// The arguments of a statement, read by property: named by a script alias, or else the first positional argument for the
     /// class's default property.
     /// </summary>
-    private sealed class StatementConfiguration(Type operationType, ActionStatement statement) : IOperationConfiguration
+    private sealed class StatementConfiguration(Type operationType, ActionStatement statement, object? editorContext) : IOperationConfiguration
     {
-        public object EditorContext => statement;
+        public object EditorContext => editorContext ?? statement;
 
         public ComponentConfigurationValue this[string propertyName]
         {
