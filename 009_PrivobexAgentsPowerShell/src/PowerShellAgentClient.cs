@@ -138,7 +138,7 @@ namespace Privobex.Agents.PowerShell
                 foreach (var arg in args)
                     ps.AddParameter(arg.Key, arg.Value);
 
-                var result = await ps.InvokeAsync().ConfigureAwait(false);
+                var result = await PowerShellExtensions.InvokeAsync(ps).ConfigureAwait(false);
                 // Any record in the error stream fails the call, even when output was also
                 // produced.
                 result.ThrowIfAnyErrors();
@@ -157,7 +157,7 @@ namespace Privobex.Agents.PowerShell
                 foreach (var arg in args)
                     ps.AddParameter(arg.Key, arg.Value);
 
-                var result = await ps.InvokeAsync().ConfigureAwait(false);
+                var result = await PowerShellExtensions.InvokeAsync(ps).ConfigureAwait(false);
                 result.ThrowIfAnyErrors();
                 return result.Output;
             }

@@ -13,6 +13,18 @@ public static class PathEx
 
     public static string Combine(string path1, string path2) => Combine([path1, path2]);
     public static string Combine(string path1, string path2, string path3) => Combine([path1, path2, path3]);
+    /// <summary>
+    /// Combines two paths of a machine whose separator is <paramref name="separator"/>.
+    /// </summary>
+    public static string Combine(char separator, string path1, string path2)
+    {
+        ArgumentNullException.ThrowIfNull(path1);
+        ArgumentNullException.ThrowIfNull(path2);
+        if (path1.Length == 0 || IsPathRooted(path2))
+            return path2;
+
+        return path2.Length == 0 ? path1 : path1.TrimEnd(separators) + separator + path2.TrimStart(separators);
+    }
 
     private static string Combine(string[] paths)
     {
