@@ -9,6 +9,9 @@ public interface IUserDirectoryUser : IUserDirectoryPrincipal, IEquatable<IUserD
 {
     string? EmailAddress { get; }
 
-    bool IsMemberOfGroup(string groupName);
+    /// <summary>
+    /// An implementation provides this or <see cref="IsMemberOfGroupAsync"/>; each defaults to the other.
+    /// </summary>
+    bool IsMemberOfGroup(string groupName) => this.IsMemberOfGroupAsync(groupName).AsTask().GetAwaiter().GetResult();
     ValueTask<bool> IsMemberOfGroupAsync(string groupName, CancellationToken cancellationToken = default) => new(this.IsMemberOfGroup(groupName));
 }

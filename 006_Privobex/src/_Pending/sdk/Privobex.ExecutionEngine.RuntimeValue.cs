@@ -14,4 +14,6 @@ public readonly struct RuntimeValue
     public RuntimeValue(IReadOnlyDictionary<string, RuntimeValue> values)
     {
     }
+
+    public static implicit operator RuntimeValue(string value) => new(value);
 }
