@@ -20,6 +20,7 @@ public abstract class PrivobexSdkConfig
     private static PrivobexSdkConfig? current;
 
     public static PrivobexSdkConfig Current => current ?? throw new InvalidOperationException("The SDK has not been initialized.");
+    public static bool IsInitialized => current != null;
 
     public static void Initialize(PrivobexSdkConfig config) => current = config ?? throw new ArgumentNullException(nameof(config));
 
