@@ -62,6 +62,21 @@ public abstract class Operation : ILogSink
     }
 
     /// <summary>
+    /// The configuration type of an <see cref="EnsureOperation{TConfiguration}"/>, whose properties take the statement's
+    /// arguments that the operation itself has no property for.
+    /// </summary>
+    internal static Type? TemplateType(Type operationType)
+    {
+        for (var t = operationType; t != null; t = t.BaseType)
+        {
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(EnsureOperation<>))
+                return t.GetGenericArguments()[0];
+        }
+
+        return null;
+    }
+
+    /// <summary>
     /// The arguments of a statement, read by property: named by a script alias, or else the first positional argument for the
     /// class's default property.
     /// </summary>
@@ -73,7 +88,13 @@ public abstract class Operation : ILogSink
         {
             get
             {
-                var property = operationType.GetProperty(propertyName);
+                var type = operationType;
+                var property = type.GetProperty(propertyName);
+                if (property == null && TemplateType(operationType) is Type templateType)
+                {
+                    type = templateType;
+                    property = type.GetProperty(propertyName);
+                }
                 if (property == null)
                     return default;
 
@@ -84,7 +105,7 @@ public abstract class Operation : ILogSink
                         return new ComponentConfigurationValue(match.Value);
                 }
 
-                var defaultProperty = operationType.GetCustomAttribute<DefaultPropertyAttribute>()?.Name;
+                var defaultProperty = type.GetCustomAttribute<DefaultPropertyAttribute>()?.Name;
                 if (string.Equals(defaultProperty, propertyName, StringComparison.Ordinal) && statement.PositionalArguments.Count > 0)
                     return new ComponentConfigurationValue(statement.PositionalArguments[0]);
 
