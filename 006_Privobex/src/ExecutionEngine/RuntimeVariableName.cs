@@ -1,0 +1,77 @@
+#nullable enable
+using System;
+
+namespace Privobex.ExecutionEngine;
+
+/// <summary>
+/// A variable or function name with its type, written with a sigil: $name, @name or %name.
+/// Names compare ignoring case.
+/// </summary>
+public sealed class RuntimeVariableName : IEquatable<RuntimeVariableName>
+{
+    public RuntimeVariableName(string name, RuntimeValueType type)
+    {
+        if (!IsLegalVariableName(name))
+            throw new ArgumentException($"\"{name}\" is not a valid variable name.", nameof(name));
+
+        this.Name = name;
+        this.Type = type;
+    }
+
+    public string Name { get; }
+    public RuntimeValueType Type { get; }
+
+    public static char GetSigil(RuntimeValueType type) => type switch
+    {
+        RuntimeValueType.Vector => '@',
+        RuntimeValueType.Map => '%',
+        _ => '$'
+    };
+    public static RuntimeValueType? GetValueType(char sigil) => sigil switch
+    {
+        '$' => RuntimeValueType.Scalar,
+        '@' => RuntimeValueType.Vector,
+        '%' => RuntimeValueType.Map,
+        _ => null
+    };
+
+    /// <summary>
+    /// Legal names are letters, digits, underscores, hyphens and dots, not starting with a hyphen
+    /// or dot.
+    /// </summary>
+    public static bool IsLegalVariableName(string? name)
+    {
+        if (string.IsNullOrEmpty(name) || name[0] == '-' || name[0] == '.')
+            return false;
+
+        foreach (var c in name)
+        {
+            if (!IsNameChar(c))
+                return false;
+        }
+
+        return true;
+    }
+    internal static bool IsNameChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '-' || c == '.';
+
+    public static RuntimeVariableName Parse(string text) => TryParse(text) ?? throw new FormatException($"\"{text}\" is not a valid variable name; expected $name, @name or %name.");
+
+    public static RuntimeVariableName? TryParse(string? text)
+    {
+        if (string.IsNullOrEmpty(text) || text.Length < 2)
+            return null;
+
+        var type = GetValueType(text[0]);
+        var name = text[1..];
+        // Allows the ${name} form.
+        if (name.Length > 2 && name[0] == '{' && name[^1] == '}')
+            name = name[1..^1];
+
+        return type != null && IsLegalVariableName(name) ? new RuntimeVariableName(name, type.Value) : null;
+    }
+
+    public bool Equals(RuntimeVariableName? other) => other is not null && this.Type == other.Type && string.Equals(this.Name, other.Name, StringComparison.OrdinalIgnoreCase);
+    public override bool Equals(object? obj) => this.Equals(obj as RuntimeVariableName);
+    public override int GetHashCode() => HashCode.Combine(StringComparer.OrdinalIgnoreCase.GetHashCode(this.Name), this.Type);
+    public override string ToString() => GetSigil(this.Type) + this.Name;
+}

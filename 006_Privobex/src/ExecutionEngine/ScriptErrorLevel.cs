@@ -1,0 +1,7 @@
+namespace Privobex.ExecutionEngine;
+
+public enum ScriptErrorLevel
+{
+    Warning,
+    Error
+}

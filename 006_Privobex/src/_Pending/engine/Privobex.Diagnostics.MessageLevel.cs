@@ -1,0 +1,13 @@
+// Placeholder until the owner's type lands on main.
+namespace Privobex.Diagnostics;
+
+/// <summary>
+/// The severity of a log message; the numeric values are stored in the database.
+/// </summary>
+public enum MessageLevel
+{
+    Debug = 0,
+    Information = 10,
+    Warning = 20,
+    Error = 30
+}
