@@ -24,7 +24,7 @@ public sealed class IterationBlockStatement : Statement
 
     private protected override void WriteStatement(ScriptWriter writer)
     {
-        writer.WriteLine("foreach " + this.IterationVariableName + " in " + ScriptWriter.FormatValue(this.Source, ScriptWriter.ValueContext.Directive));
+        writer.WriteLine("foreach " + this.IterationVariableName + " in " + ScriptWriter.FormatValue(this.Source, ScriptWriter.ValueContext.Block));
         this.Body.WriteBraced(writer);
     }
 }

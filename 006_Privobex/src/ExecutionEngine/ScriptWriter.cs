@@ -110,7 +110,7 @@ public sealed class ScriptWriter
                 case ',' when depth == 0 && context == ValueContext.Argument:
                     return true;
                 case '=' when context == ValueContext.Directive:
-                case ',' when context == ValueContext.Directive:
+                case ',' when context == ValueContext.Directive && depth == 0:
                     return true;
                 case '>' when context == ValueContext.Argument:
                     return true;
@@ -124,6 +124,7 @@ public sealed class ScriptWriter
     {
         Positional,
         Argument,
-        Directive
+        Directive,
+        Block
     }
 }

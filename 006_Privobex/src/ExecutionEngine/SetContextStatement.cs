@@ -25,7 +25,7 @@ public sealed class SetContextStatement : Statement
 
     private protected override void WriteStatement(ScriptWriter writer)
     {
-        writer.WriteLine("for " + this.ContextType + (this.ContextValue == null ? string.Empty : " " + ScriptWriter.FormatValue(this.ContextValue, ScriptWriter.ValueContext.Directive)));
+        writer.WriteLine("for " + this.ContextType + (this.ContextValue == null ? string.Empty : " " + ScriptWriter.FormatValue(this.ContextValue, ScriptWriter.ValueContext.Block)));
         this.Body.WriteBraced(writer);
     }
 }

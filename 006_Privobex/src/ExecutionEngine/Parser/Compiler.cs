@@ -532,6 +532,8 @@ public static class Compiler
                 int close = text.IndexOf(">>", this.pos + 2, StringComparison.Ordinal);
                 if (close < 0)
                     throw this.Error("Unterminated >> value.");
+                while (close + 2 < text.Length && text[close + 2] == '>')
+                    close++;
                 var content = text[(this.pos + 2)..close];
                 this.pos = close + 2;
                 return content;
