@@ -6,7 +6,7 @@ namespace Privobex.ExecutionEngine;
 /// <summary>
 /// The condition of an if statement; ToString gives its OtterScript text.
 /// </summary>
-public abstract partial class Predicate
+public abstract class Predicate
 {
     private protected Predicate()
     {
@@ -21,7 +21,7 @@ public abstract partial class Predicate
     private protected static string FormatOperand(string? value)
     {
         value ??= string.Empty;
-        if (SimpleOperandRegex().IsMatch(value))
+        if (SimpleOperandRegex.IsMatch(value))
             return value;
 
         return "\"" + value.Replace("\"", "`\"") + "\"";
@@ -29,6 +29,5 @@ public abstract partial class Predicate
 
     private protected static string Group(Predicate predicate) => predicate is TruePredicate or EqualityPredicate or InequalityPredicate or NotPredicate ? predicate.ToString() : "(" + predicate + ")";
 
-    [GeneratedRegex(@"^[^\s""(){}!=&|;#,`]+(\([^""{};]*\))?$")]
-    private static partial Regex SimpleOperandRegex();
+    private static readonly Regex SimpleOperandRegex = new(@"^[^\s""(){}!=&|;#,`]+(\([^""{};]*\))?$", RegexOptions.Compiled);
 }

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Privobex.ExecutionEngine.Mapping;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Operations;
 
@@ -29,9 +30,11 @@ public static class ScriptPropertyMapper
         var values = new List<(PropertyInfo Property, string Text)>();
         foreach (var argument in statement.Arguments)
         {
-            var property = FindProperty(type, argument.Key)
-                ?? throw new ExecutionFailureException($"The {statement.ActionName.Name} operation has no argument named {argument.Key}.");
-            values.Add((property, argument.Value));
+            var property = FindProperty(type, argument.Key);
+            if (property != null)
+                values.Add((property, argument.Value));
+            else if (target is not ICustomArgumentMapper)
+                throw new ExecutionFailureException($"The {statement.ActionName.Name} operation has no argument named {argument.Key}.");
         }
 
         if (statement.PositionalArguments.Count > 0)

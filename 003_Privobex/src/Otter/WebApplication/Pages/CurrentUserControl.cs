@@ -1,6 +1,5 @@
 using System.Web;
 using Privobex.ExecutionEngine.Executer;
-using Privobex.ExecutionEngine.Plans;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Extensions.AuthenticationSessions;
 using Privobex.Otter.Licensing;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Privobex.Agents;
 using Privobex.ExecutionEngine;
-using Privobex.ExecutionEngine.Collections;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Operations;
 using Privobex.Extensibility.RaftRepositories;

@@ -1,5 +1,4 @@
 using Privobex.Agents;
-using Privobex.ExecutionEngine.Variables.Output;
 using Privobex.Otter.Data;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions;

@@ -1,7 +1,5 @@
 using Privobex.ExecutionEngine;
 using System.Runtime.InteropServices;
-using Privobex.ExecutionEngine.FileSystem;
-using Privobex.ExecutionEngine.IO;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.Extensibility;
 using Privobex.Extensibility.RaftRepositories;

@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
 using Privobex.ExecutionEngine;
-using Privobex.ExecutionEngine.FileSystem;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.ExecutionEngine.IO;
 using Privobex.Otter.Data;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.ActionImporters;

@@ -1,6 +1,5 @@
 #nullable enable
 using System.Linq;
-using Privobex.ExecutionEngine.Files;
 using Privobex.IO;
 using Privobex.Otter.Extensibility.Security;
 using Privobex.Otter.Web;
