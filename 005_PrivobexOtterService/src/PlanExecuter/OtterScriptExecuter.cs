@@ -871,9 +871,9 @@ namespace Privobex.Otter.Service.PlanExecuter
                     // action Error, otherwise any warning makes it Warning.
                     operation.MessageLogged += (s, e) =>
                     {
-                        if (e.Level >= LogLevel.Error)
+                        if (e.Level >= MessageLevel.Error)
                             errorLogged = true;
-                        else if (e.Level >= LogLevel.Warning)
+                        else if (e.Level >= MessageLevel.Warning)
                             warningLogged = true;
 
                         LogSink.Log(logger, e.Level, e.Message);

@@ -9,6 +9,7 @@ namespace Privobex.Diagnostics;
 public static class LogSink
 {
     public static void Log(this ILogSink sink, MessageLevel level, string message, string? details = null) => sink.Log(new LogMessageEventArgs(level, message, null, details));
+    public static void Log(this ILogSink sink, ExecutionEngine.LogLevel level, string message) => sink.Log((MessageLevel)(int)level, message);
 
     public static void LogDebug(this ILogSink sink, string message, string? details = null) => sink.Log(MessageLevel.Debug, message, details);
     public static void LogInformation(this ILogSink sink, string message, string? details = null) => sink.Log(MessageLevel.Information, message, details);
