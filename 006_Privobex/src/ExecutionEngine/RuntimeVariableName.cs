@@ -36,17 +36,17 @@ public sealed class RuntimeVariableName : IEquatable<RuntimeVariableName>
     };
 
     /// <summary>
-    /// Legal names are letters, digits, underscores, hyphens and dots, not starting with a hyphen
-    /// or dot.
+    /// Legal names have 1 to 50 letters, digits, spaces, dots, underscores or dashes, and no
+    /// leading or trailing space. A name with a space is written ${name}.
     /// </summary>
     public static bool IsLegalVariableName(string? name)
     {
-        if (string.IsNullOrEmpty(name) || name[0] == '-' || name[0] == '.')
+        if (string.IsNullOrEmpty(name) || name.Length > 50 || name[0] == ' ' || name[^1] == ' ')
             return false;
 
         foreach (var c in name)
         {
-            if (!IsNameChar(c))
+            if (!IsNameChar(c) && c != ' ')
                 return false;
         }
 
@@ -73,5 +73,5 @@ public sealed class RuntimeVariableName : IEquatable<RuntimeVariableName>
     public bool Equals(RuntimeVariableName? other) => other is not null && this.Type == other.Type && string.Equals(this.Name, other.Name, StringComparison.OrdinalIgnoreCase);
     public override bool Equals(object? obj) => this.Equals(obj as RuntimeVariableName);
     public override int GetHashCode() => HashCode.Combine(StringComparer.OrdinalIgnoreCase.GetHashCode(this.Name), this.Type);
-    public override string ToString() => GetSigil(this.Type) + this.Name;
+    public override string ToString() => this.Name.Contains(' ') ? GetSigil(this.Type) + "{" + this.Name + "}" : GetSigil(this.Type) + this.Name;
 }

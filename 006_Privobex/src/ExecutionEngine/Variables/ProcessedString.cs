@@ -98,7 +98,7 @@ public sealed class ProcessedString
                 }
 
                 int nameEnd = ScanName(trimmed, 1);
-                if (nameEnd > 1)
+                if (nameEnd > 1 && RuntimeVariableName.IsLegalVariableName(trimmed[1..nameEnd]))
                 {
                     var name = new RuntimeVariableName(trimmed[1..nameEnd], type);
                     if (nameEnd == trimmed.Length)
@@ -243,7 +243,7 @@ public sealed class ProcessedString
                     else
                     {
                         int nameEnd = ScanName(s, i + 1);
-                        if (nameEnd > i + 1)
+                        if (nameEnd > i + 1 && RuntimeVariableName.IsLegalVariableName(s[(i + 1)..nameEnd]))
                         {
                             var name = new RuntimeVariableName(s[(i + 1)..nameEnd], RuntimeValueType.Scalar);
                             int close = nameEnd < s.Length && s[nameEnd] == '(' ? MatchingParen(s, nameEnd) : -1;
