@@ -15,7 +15,7 @@ public sealed class AssignVariableStatement : Statement
         this.Mode = mode;
     }
     public AssignVariableStatement(string targetExpression, string? variableValue, VariableAssignmentMode mode = VariableAssignmentMode.Local)
-        : this(ParseTarget(targetExpression), variableValue, mode)
+        : this(RuntimeVariableName.ParseTarget(targetExpression), variableValue, mode)
     {
     }
 
@@ -23,15 +23,6 @@ public sealed class AssignVariableStatement : Statement
     public string TargetExpression => this.VariableName.ToString();
     public string VariableValue { get; }
     public VariableAssignmentMode Mode { get; }
-
-    /// <summary>
-    /// A target without a sigil names a scalar, so "Name" is read as "$Name".
-    /// </summary>
-    private static RuntimeVariableName ParseTarget(string targetExpression)
-    {
-        var text = targetExpression?.Trim() ?? throw new ArgumentNullException(nameof(targetExpression));
-        return RuntimeVariableName.TryParse(text) ?? new RuntimeVariableName(text, RuntimeValueType.Scalar);
-    }
 
     private protected override void WriteStatement(ScriptWriter writer)
     {

@@ -14,7 +14,7 @@ public sealed class IterationBlockStatement : Statement
         this.Body = Adopt(body, this);
     }
     public IterationBlockStatement(string iterationVariableName, string source, ScopedStatementBlock body)
-        : this(RuntimeVariableName.Parse(iterationVariableName), source, body)
+        : this(RuntimeVariableName.ParseTarget(iterationVariableName), source, body)
     {
     }
 

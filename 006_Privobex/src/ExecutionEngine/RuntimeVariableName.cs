@@ -70,6 +70,16 @@ public sealed class RuntimeVariableName : IEquatable<RuntimeVariableName>
         return type != null && IsLegalVariableName(name) ? new RuntimeVariableName(name, type.Value) : null;
     }
 
+    /// <summary>
+    /// Like <see cref="Parse"/>, but a name without a sigil names a scalar, so "Name" is read as
+    /// "$Name".
+    /// </summary>
+    internal static RuntimeVariableName ParseTarget(string text)
+    {
+        text = text?.Trim() ?? throw new ArgumentNullException(nameof(text));
+        return TryParse(text) ?? new RuntimeVariableName(text, RuntimeValueType.Scalar);
+    }
+
     public bool Equals(RuntimeVariableName? other) => other is not null && this.Type == other.Type && string.Equals(this.Name, other.Name, StringComparison.OrdinalIgnoreCase);
     public override bool Equals(object? obj) => this.Equals(obj as RuntimeVariableName);
     public override int GetHashCode() => HashCode.Combine(StringComparer.OrdinalIgnoreCase.GetHashCode(this.Name), this.Type);

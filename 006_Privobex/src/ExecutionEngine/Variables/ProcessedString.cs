@@ -91,8 +91,11 @@ public sealed class ProcessedString
             if (trimmed.Length >= 2 && (trimmed[0] == '@' || trimmed[0] == '%'))
             {
                 var type = trimmed[0] == '@' ? RuntimeValueType.Vector : RuntimeValueType.Map;
-                if (trimmed[1] == '(' && MatchingParen(trimmed, 1) == trimmed.Length - 1)
+                if (trimmed[1] == '(')
                 {
+                    if (MatchingParen(trimmed, 1) != trimmed.Length - 1)
+                        throw new FormatException($"Invalid {(type == RuntimeValueType.Vector ? "list" : "map")} literal: {trimmed}");
+
                     var inner = new Parser(trimmed[2..^1]);
                     return type == RuntimeValueType.Vector ? new ArrayTextValue(inner.ParseItems()) : new MapTextValue(inner.ParseMapItems());
                 }
