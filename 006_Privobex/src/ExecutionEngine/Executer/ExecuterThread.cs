@@ -249,9 +249,9 @@ public sealed class ExecuterThread
             this.SetStatus(ex.FailFast ? ExecutionStatus.Fault : ExecutionStatus.Error);
             throw ex.FailFast ? new ScriptFaultException() : new ScriptErrorException();
         }
-        catch (FormatException ex)
+        catch (Exception ex) when (ex is not (ScriptErrorException or ScriptFaultException or LoopSignal or OperationCanceledException))
         {
-            log.Log(LogLevel.Error, ex.Message);
+            log.Log(LogLevel.Error, ex is FormatException or ArgumentException ? ex.Message : "Unhandled exception: " + ex);
             this.SetStatus(ExecutionStatus.Error);
             throw new ScriptErrorException();
         }
