@@ -6,7 +6,7 @@ namespace Privobex.ExecutionEngine;
 /// <summary>
 /// An operation or template name with an optional namespace, written Namespace::Name.
 /// </summary>
-public sealed class QualifiedName : IEquatable<QualifiedName>
+public sealed class QualifiedName
 {
     public QualifiedName(string name, string? @namespace = null)
     {
@@ -52,8 +52,5 @@ public sealed class QualifiedName : IEquatable<QualifiedName>
         return true;
     }
 
-    public bool Equals(QualifiedName? other) => other is not null && string.Equals(this.Name, other.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(this.Namespace, other.Namespace, StringComparison.OrdinalIgnoreCase);
-    public override bool Equals(object? obj) => this.Equals(obj as QualifiedName);
-    public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(this.FullName);
     public override string ToString() => this.FullName;
 }

@@ -10,7 +10,7 @@ namespace Privobex.ExecutionEngine;
 /// An OtterScript value: a string (scalar), a list of values (vector) or a map of names to values.
 /// The default value is an empty scalar.
 /// </summary>
-public readonly struct RuntimeValue : IEquatable<RuntimeValue>
+public readonly struct RuntimeValue
 {
     private readonly string? scalar;
     private readonly IReadOnlyList<RuntimeValue>? vector;
@@ -63,21 +63,6 @@ public readonly struct RuntimeValue : IEquatable<RuntimeValue>
     /// Returns the entries of a map, or null for a scalar or vector.
     /// </summary>
     public IReadOnlyDictionary<string, RuntimeValue>? AsDictionary() => this.map;
-
-    public bool Equals(RuntimeValue other)
-    {
-        if (this.ValueType != other.ValueType)
-            return false;
-
-        return this.ValueType switch
-        {
-            RuntimeValueType.Vector => this.vector!.SequenceEqual(other.vector!),
-            RuntimeValueType.Map => this.map!.Count == other.map!.Count && this.map.All(p => other.map.TryGetValue(p.Key, out var v) && p.Value.Equals(v)),
-            _ => string.Equals(this.AsString(), other.AsString(), StringComparison.Ordinal)
-        };
-    }
-    public override bool Equals(object? obj) => obj is RuntimeValue v && this.Equals(v);
-    public override int GetHashCode() => this.ValueType == RuntimeValueType.Scalar ? StringComparer.Ordinal.GetHashCode(this.AsString()!) : (int)this.ValueType;
 
     /// <summary>
     /// Returns a scalar as its text, and a vector or map in OtterScript literal form, e.g. @(a, b)

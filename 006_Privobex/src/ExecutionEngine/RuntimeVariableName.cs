@@ -21,13 +21,13 @@ public sealed class RuntimeVariableName : IEquatable<RuntimeVariableName>
     public string Name { get; }
     public RuntimeValueType Type { get; }
 
-    public static char GetSigil(RuntimeValueType type) => type switch
+    internal static char GetSigil(RuntimeValueType type) => type switch
     {
         RuntimeValueType.Vector => '@',
         RuntimeValueType.Map => '%',
         _ => '$'
     };
-    public static RuntimeValueType? GetValueType(char sigil) => sigil switch
+    internal static RuntimeValueType? GetValueType(char sigil) => sigil switch
     {
         '$' => RuntimeValueType.Scalar,
         '@' => RuntimeValueType.Vector,

@@ -2,22 +2,18 @@
 namespace Privobex.ExecutionEngine.Executer;
 
 /// <summary>
-/// The path of a log scope: each nested block or operation pushes its own name.
+/// The name of a log scope; each nested block or operation pushes its own.
 /// </summary>
 public sealed class ScopeIdentifier
 {
-    private ScopeIdentifier(ScopeIdentifier? parent, string localName)
+    private ScopeIdentifier(string localName)
     {
-        this.Parent = parent;
         this.LocalName = localName;
     }
 
-    public static ScopeIdentifier Root { get; } = new(null, string.Empty);
+    public static ScopeIdentifier Root { get; } = new(string.Empty);
 
-    public ScopeIdentifier? Parent { get; }
     public string LocalName { get; }
 
-    public ScopeIdentifier Push(string localName) => new(this, localName ?? string.Empty);
-
-    public override string ToString() => this.Parent == null || this.Parent.Parent == null ? this.LocalName : this.Parent + " > " + this.LocalName;
+    public ScopeIdentifier Push(string localName) => new(localName ?? string.Empty);
 }
