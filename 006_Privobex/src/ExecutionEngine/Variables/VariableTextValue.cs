@@ -6,7 +6,8 @@ using Privobex.ExecutionEngine.Executer;
 namespace Privobex.ExecutionEngine.Variables;
 
 /// <summary>
-/// A variable reference: $name, @name or %name.
+/// A variable reference: $name, @name or %name. With no variable of that name, a variable
+/// function of that name is called without arguments, so $ServerName works like $ServerName().
 /// </summary>
 public sealed class VariableTextValue : TextValueFragment
 {
@@ -20,6 +21,7 @@ public sealed class VariableTextValue : TextValueFragment
     internal override async ValueTask<RuntimeValue> EvaluateAsync(IVariableEvaluationContext context)
     {
         return await context.TryGetVariableValueAsync(this.VariableName).ConfigureAwait(false)
+            ?? await context.TryEvaluateFunctionAsync(this.VariableName, []).ConfigureAwait(false)
             ?? throw new VariableEvaluationException($"Could not resolve variable {this.VariableName}.");
     }
 
