@@ -107,7 +107,7 @@ public sealed class ExecuterThread
         frame.CancellationToken.ThrowIfCancellationRequested();
 
         ActiveNamedScope? scope = null;
-        if (!string.IsNullOrWhiteSpace(statement.Description) && statement is not ActionStatement)
+        if (!string.IsNullOrWhiteSpace(statement.Description) && statement is AnonymousBlockStatement or SetContextStatement or ContextIterationStatement or IterationBlockStatement or PredicateStatement or TryStatement or ExecutionDirectiveStatement)
         {
             var name = statement.Description.Split('\n')[0].Trim();
             scope = this.host.CreateLogScope(frame.LogScope.Current.Push(name), frame.LogScope);
@@ -190,7 +190,9 @@ public sealed class ExecuterThread
                 case ExecutionDirectiveStatement directive:
                     if (directive.Asynchronous)
                     {
-                        var task = Task.Run(() => this.RunAsyncBlockAsync(directive, frame, log));
+                        var asyncScope = scope;
+                        scope = null;
+                        var task = Task.Run(() => this.RunAsyncBlockAsync(directive, frame, log, asyncScope));
                         lock (this.asyncBlocks)
                             this.asyncBlocks.Add((directive.AsyncToken, task));
                     }
@@ -334,7 +336,7 @@ public sealed class ExecuterThread
             await this.ExecuteStatementAsync(statement, frame).ConfigureAwait(false);
     }
 
-    private async Task RunAsyncBlockAsync(ExecutionDirectiveStatement directive, Frame frame, ActiveNamedScope log)
+    private async Task RunAsyncBlockAsync(ExecutionDirectiveStatement directive, Frame frame, ActiveNamedScope log, ActiveNamedScope? scope)
     {
         try
         {
@@ -346,6 +348,10 @@ public sealed class ExecuterThread
         }
         catch (Exception ex) when (ex is ScriptErrorException or LoopSignal or OperationCanceledException)
         {
+        }
+        finally
+        {
+            scope?.EndScope();
         }
     }
 
