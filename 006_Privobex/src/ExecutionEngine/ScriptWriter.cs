@@ -43,8 +43,9 @@ public sealed class ScriptWriter
     }
 
     /// <summary>
-    /// Writes a value as it is when the script syntax around it allows, otherwise in double quotes
-    /// (quote characters escaped with a backtick) or, for multi-line text, between &gt;&gt; marks.
+    /// Writes a value as it is when the script syntax around it allows, otherwise in double quotes,
+    /// or, when it has quotes or line breaks, between &gt;&gt; marks; the text inside either is
+    /// kept as it is, so its own backtick escapes keep their meaning.
     /// </summary>
     internal static string FormatValue(string? value, ValueContext context)
     {
@@ -52,7 +53,9 @@ public sealed class ScriptWriter
         if (!NeedsQuotes(value, context))
             return value;
 
-        if (value.Contains('\n') && !value.Contains(">>"))
+        if (!value.Contains('"') && !value.Contains('\n'))
+            return "\"" + value + "\"";
+        if (!value.Contains(">>"))
             return ">>" + value + ">>";
 
         var sb = new StringBuilder("\"");
@@ -89,10 +92,16 @@ public sealed class ScriptWriter
                 case '`':
                     i++;
                     break;
+                case '"' when depth > 0:
+                    i++;
+                    while (i < value.Length && value[i] != '"')
+                        i += value[i] == '`' ? 2 : 1;
+                    if (i >= value.Length)
+                        return true;
+                    break;
                 case ';':
                 case '\r':
                 case '\n':
-                case '"':
                 case '{':
                 case '}':
                     return true;

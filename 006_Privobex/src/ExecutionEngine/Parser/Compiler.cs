@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Privobex.ExecutionEngine.Parser.Processor;
+using Privobex.ExecutionEngine.Variables;
 
 namespace Privobex.ExecutionEngine.Parser;
 
@@ -515,7 +516,26 @@ public static class Compiler
             return value;
         }
 
+        /// <summary>
+        /// Reads a value and checks that its list and map literals are well formed.
+        /// </summary>
         private string ReadValue(Terminators terminators)
+        {
+            int start = this.pos;
+            var value = this.ReadRawValue(terminators);
+            try
+            {
+                ProcessedString.Parse(value);
+            }
+            catch (FormatException ex)
+            {
+                throw new ScriptSyntaxException(ex.Message, start);
+            }
+
+            return value;
+        }
+
+        private string ReadRawValue(Terminators terminators)
         {
             this.SkipSpaces();
             if (terminators != Terminators.Positional)
@@ -556,7 +576,7 @@ public static class Compiler
                     continue;
                 }
 
-                if (depth == 0 && this.IsTerminator(c, start, terminators))
+                if ((depth == 0 || (c == ';' && terminators is Terminators.End or Terminators.Positional)) && this.IsTerminator(c, start, terminators))
                     break;
 
                 if (c == '(')
