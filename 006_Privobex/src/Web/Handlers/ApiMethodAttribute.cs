@@ -1,4 +1,5 @@
 using System;
+using Privobex.Web.DP;
 
 namespace Privobex.Web.Handlers
 {

@@ -1,0 +1,15 @@
+namespace System.Web.UI;
+
+public enum HtmlTextWriterAttribute
+{
+    Class,
+    Href,
+    Id,
+    Name,
+    Onclick,
+    Rel,
+    Src,
+    Style,
+    Type,
+    Value
+}

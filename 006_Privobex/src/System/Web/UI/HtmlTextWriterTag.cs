@@ -1,0 +1,13 @@
+namespace System.Web.UI;
+
+public enum HtmlTextWriterTag
+{
+    Unknown,
+    A,
+    Div,
+    Input,
+    Link,
+    Script,
+    Span,
+    Textarea
+}

@@ -1,0 +1,6 @@
+namespace System.Web.UI;
+
+public interface ITextControl
+{
+    string Text { get; set; }
+}

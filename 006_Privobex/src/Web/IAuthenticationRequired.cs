@@ -1,0 +1,6 @@
+namespace Privobex.Web;
+
+public interface IAuthenticationRequired
+{
+    bool AuthenticationRequired { get; }
+}
