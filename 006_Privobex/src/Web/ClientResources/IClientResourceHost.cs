@@ -1,0 +1,6 @@
+namespace Privobex.Web.ClientResources;
+
+public interface IClientResourceHost
+{
+    void IncludeClientResource(IClientResource resource);
+}

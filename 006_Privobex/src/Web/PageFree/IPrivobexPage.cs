@@ -1,0 +1,9 @@
+using System.Web;
+
+namespace Privobex.Web.PageFree;
+
+public interface IPrivobexPage
+{
+    HttpContext Context { get; }
+    string GetHelpUrl();
+}
