@@ -66,7 +66,6 @@ namespace Privobex.Web.PageFree
         /// field and the postback check then compare the same string.
         /// </summary>
         private string FormAuthToken => this.Context?.Request.Cookies[FormsAuthentication.FormsCookieName]?.Value ?? "uninclused";
-        protected abstract FauxMasterPage FauxMasterPage { get; }
         /// <summary>
         /// With PublicationOnly, concurrent first uses may each load the template, but only one
         /// result is kept.
