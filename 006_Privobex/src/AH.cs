@@ -50,6 +50,7 @@ public static class AH
     public static T? NullIf<T>(this T? value, T nullValue) where T : struct, IEquatable<T> => value == null || value.Value.Equals(nullValue) ? null : value;
 
     public static int? ParseInt(this string? value) => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : null;
+    public static int? ParseInt(ReadOnlySpan<char> value) => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : null;
     public static DateTime? ParseDate(string? value) => DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result) ? result : null;
     public static byte[] ParseHex(string value) => Convert.FromHexString(value);
 

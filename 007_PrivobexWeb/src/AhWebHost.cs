@@ -1,9 +1,14 @@
+using System;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using Privobex.Configuration;
 using Privobex.Diagnostics;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.HttpLogging;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http.Features.Authentication;
 using Microsoft.AspNetCore.Authentication;
@@ -15,6 +20,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System.Diagnostics;
 using System.Security.Cryptography;
@@ -60,7 +66,7 @@ public abstract partial class AhWebHost
             }
             catch (Exception ex)
             {
-                Logger.Log(MessageLevel.Warning, "Failed to run Integrated Web Server. " + ex.Message, data: ex.ToString(), ex: ex);
+                Logger.Log(MessageLevel.Warning, "Failed to run Integrated Web Server. " + ex.Message, details: ex.ToString(), exception: ex);
                 Logger.Error(ex.ToString());
                 if (OperatingSystem.IsWindows())
                 {

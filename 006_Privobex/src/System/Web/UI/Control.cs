@@ -11,6 +11,7 @@ public class Control
     private ControlCollection controls;
     private Page page;
     private int nextAutoId;
+    private RenderMethod renderMethod;
 
     public event EventHandler DataBinding;
     public event EventHandler Disposed;
@@ -103,6 +104,11 @@ public class Control
             this.Render(writer);
     }
 
+    /// <summary>
+    /// Makes the control render its children through the delegate instead.
+    /// </summary>
+    public void SetRenderMethodDelegate(RenderMethod renderMethod) => this.renderMethod = renderMethod;
+
     protected virtual ControlCollection CreateControlCollection() => new ControlCollection(this);
     protected virtual void CreateChildControls()
     {
@@ -125,6 +131,12 @@ public class Control
     protected virtual void Render(HtmlTextWriter writer) => this.RenderChildren(writer);
     protected virtual void RenderChildren(HtmlTextWriter writer)
     {
+        if (this.renderMethod != null)
+        {
+            this.renderMethod(writer, this);
+            return;
+        }
+
         if (!this.HasControls())
             return;
 

@@ -1,0 +1,3 @@
+namespace System.Web.UI;
+
+public delegate void RenderMethod(HtmlTextWriter output, Control container);

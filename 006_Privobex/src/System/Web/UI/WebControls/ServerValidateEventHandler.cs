@@ -1,0 +1,3 @@
+namespace System.Web.UI.WebControls;
+
+public delegate void ServerValidateEventHandler(object source, ServerValidateEventArgs args);

@@ -1,0 +1,7 @@
+namespace System.Web.UI.WebControls;
+
+public enum TextAlign
+{
+    Left,
+    Right
+}

@@ -1,0 +1,8 @@
+namespace System.Web.UI.WebControls;
+
+public enum TextBoxMode
+{
+    SingleLine,
+    MultiLine,
+    Password
+}

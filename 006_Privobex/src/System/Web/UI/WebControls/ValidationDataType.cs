@@ -1,0 +1,10 @@
+namespace System.Web.UI.WebControls;
+
+public enum ValidationDataType
+{
+    String,
+    Integer,
+    Double,
+    Date,
+    Currency
+}

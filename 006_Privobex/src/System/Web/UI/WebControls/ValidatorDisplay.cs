@@ -1,0 +1,8 @@
+namespace System.Web.UI.WebControls;
+
+public enum ValidatorDisplay
+{
+    None,
+    Static,
+    Dynamic
+}
