@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace Privobex.Web;
 
@@ -21,7 +22,19 @@ public class HttpException : Exception
         this.HttpCode = httpCode;
     }
 
+    protected HttpException(SerializationInfo info, StreamingContext context)
+        : base(info, context)
+    {
+        this.HttpCode = info.GetInt32(nameof(this.HttpCode));
+    }
+
     public int HttpCode { get; }
 
     public int GetHttpCode() => this.HttpCode;
+
+    public override void GetObjectData(SerializationInfo info, StreamingContext context)
+    {
+        base.GetObjectData(info, context);
+        info.AddValue(nameof(this.HttpCode), this.HttpCode);
+    }
 }

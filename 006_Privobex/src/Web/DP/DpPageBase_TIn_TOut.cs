@@ -6,7 +6,7 @@ using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Newtonsoft.Json;
 
 namespace Privobex.Web.DP

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
-using PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 
 namespace Privobex.Web.DP
 {

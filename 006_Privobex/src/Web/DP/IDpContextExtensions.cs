@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Web;
-using PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Newtonsoft.Json;
 
 namespace Privobex.Web.DP

@@ -40,10 +40,21 @@ public abstract class SimpleHandler : IHttpAsyncHandler, IHttpHandler
         {
             this.ProcessError(context, ex);
         }
+        finally
+        {
+            this.ReleaseHandler(this);
+        }
     }
 
     protected virtual void ProcessRequest(HttpContext context) => this.ProcessRequest((AhHttpContext)context);
     protected virtual void ProcessRequest(AhHttpContext context) => throw new NotImplementedException(this.GetType().FullName + " does not override ProcessRequest.");
+
+    /// <summary>
+    /// Called when the handler is done with; a reusable handler may reset itself here.
+    /// </summary>
+    protected virtual void ReleaseHandler(IHttpHandler handler)
+    {
+    }
 
     protected virtual void ProcessError(HttpContext context, Exception ex) => ExceptionDispatchInfo.Throw(ex);
 }
