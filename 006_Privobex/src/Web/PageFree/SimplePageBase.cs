@@ -270,7 +270,7 @@ namespace Privobex.Web.PageFree
                         post.Key = key;
                     // On a GET, postValues is null and control values are left as they are.
                     if (postValues != null)
-                        post.SetValue(postValues[post.Key]);
+                        post.SetValues(postValues.GetValues(post.Key));
                     this.formRequired = true;
                 }
 

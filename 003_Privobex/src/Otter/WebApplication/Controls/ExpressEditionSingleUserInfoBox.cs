@@ -8,7 +8,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
-using Privobex.Web.Integration;
 
 namespace Privobex.Otter.WebApplication.Controls;
 

@@ -8,7 +8,6 @@ using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
-using Privobex.Web.Rendering;
 using Privobex.PrivobexLib.Util;
 using System.Web;
 

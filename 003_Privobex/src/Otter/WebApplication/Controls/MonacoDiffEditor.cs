@@ -6,7 +6,6 @@ using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Rendering;
 
 namespace Privobex.Otter.WebApplication.Controls
 {

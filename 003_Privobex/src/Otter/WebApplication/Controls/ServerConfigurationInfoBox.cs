@@ -18,8 +18,6 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
-using Privobex.Web.Handlers.WebMethods;
-using Privobex.Web.Rendering;
 
 namespace Privobex.Otter.WebApplication.Controls
 {

@@ -3,6 +3,7 @@ using Privobex.Otter.WebApplication.Pages.Administration;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web;
 
 namespace Privobex.Otter.WebApplication.Controls
 {

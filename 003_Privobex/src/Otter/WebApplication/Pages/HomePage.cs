@@ -23,7 +23,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using static Privobex.Web.PageFree.PageTemplateDirectives;
 
 namespace Privobex.Otter.WebApplication.Pages;
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Web;
+using Privobex.Web;
 
 namespace Privobex.Common.WebApplication.SimpleHandlers.Api
 {

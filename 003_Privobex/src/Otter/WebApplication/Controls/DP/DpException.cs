@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 using System.Web;
+using Privobex.Web;
 
 namespace Privobex.Otter.WebApplication.Controls.DP
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web;
 
 namespace Privobex.Otter.WebApplication.Controls._ToPrivobexLib
 {

@@ -14,8 +14,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.PropertySheets;
-using Privobex.Web.Scripting;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration;
 

@@ -26,10 +26,8 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Editors;
-using Privobex.Web.Handling;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Rendering;
 
 namespace Privobex.Otter.WebApplication.Pages.Jobs
 {

@@ -9,7 +9,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Handling;
 using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Jobs

@@ -9,7 +9,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls.Slim;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Rendering;
 
 namespace Privobex.Otter.WebApplication.Pages.Jobs
 {

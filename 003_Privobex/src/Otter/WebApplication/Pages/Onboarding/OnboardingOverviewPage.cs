@@ -13,7 +13,6 @@ using Privobex.Serialization.Persistence;
 using Privobex.UPack.Protocols.PackageManagement;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
-using Privobex.Web.ClientResources.Providers;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

@@ -32,7 +32,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
         {
             protected override string ResponseContentType => "application/json";
 
-            protected override async Task ProcessRequestAsync(Web.AhHttpContext context)
+            protected override async Task ProcessRequestAsync(Privobex.Web.AhHttpContext context)
             {
                 var ser = JsonSerializer.CreateDefault();
                 var input = ser.Deserialize<Input>(new JsonTextReader(new StreamReader(context.Request.InputStream))) ?? throw new InvalidDataException();
@@ -104,7 +104,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                 var suggestProvider = (ISuggestionProvider)Activator.CreateInstance(suggestProviderType);
                 // ApplicationId is null and EnvironmentId is always null, so providers resolve
                 // credentials and resources without application or environment scope.
-                var asyncResults = suggestProvider.GetSuggestionsAsync(new ComponentConfig(operationType, input.Statement) { ApplicationId = null }, Web.AhHttpContext.Current?.CancellationToken ?? default);
+                var asyncResults = suggestProvider.GetSuggestionsAsync(new ComponentConfig(operationType, input.Statement) { ApplicationId = null }, Privobex.Web.AhHttpContext.Current?.CancellationToken ?? default);
                 var results = await asyncResults.ToListAsync();
 
                 return results;

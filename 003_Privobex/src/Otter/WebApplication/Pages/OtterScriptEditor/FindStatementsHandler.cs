@@ -32,7 +32,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
         internal sealed class FindStatementsHandler : SimpleHandler
         {
             protected override string ResponseContentType => "application/json";
-            protected override void ProcessRequest(Web.AhHttpContext context)
+            protected override void ProcessRequest(Privobex.Web.AhHttpContext context)
             {
                 var serializer = JsonSerializer.CreateDefault();
                 var request = serializer.Deserialize<Input>(new JsonTextReader(new StreamReader(context.Request.InputStream))) ?? throw new InvalidDataException();
@@ -264,7 +264,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
             /// Lists the modules declared inside the working copy of the current script, cached per
             /// script id for 30 seconds. Any failure gives an empty list.
             /// </summary>
-            public static IEnumerable<OsveStatement> GetNestedTemplates(Web.AhHttpContext context, string scriptId)
+            public static IEnumerable<OsveStatement> GetNestedTemplates(Privobex.Web.AhHttpContext context, string scriptId)
             {
                 try
                 {

@@ -18,7 +18,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
         internal sealed class SaveScriptHandler : SimpleHandler
         {
             protected override string ResponseContentType => "application/json";
-            protected override void ProcessRequest(Web.AhHttpContext context)
+            protected override void ProcessRequest(Privobex.Web.AhHttpContext context)
             {
                 var ser = JsonSerializer.CreateDefault();
                 var request = ser.Deserialize<Input>(new JsonTextReader(new StreamReader(context.Request.InputStream))) ?? throw new InvalidDataException();

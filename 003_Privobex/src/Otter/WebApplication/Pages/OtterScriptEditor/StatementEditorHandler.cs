@@ -33,7 +33,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
         internal sealed class StatementEditorHandler : SimpleHandler
         {
             protected override string ResponseContentType => "application/json";
-            protected override void ProcessRequest(Web.AhHttpContext context)
+            protected override void ProcessRequest(Privobex.Web.AhHttpContext context)
             {
                 var ser = JsonSerializer.CreateDefault();
                 var request = ser.Deserialize<Input>(new JsonTextReader(new StreamReader(context.Request.InputStream))) ?? throw new InvalidDataException();
@@ -352,12 +352,12 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                     // A null TemplateParameters makes the comparison false rather than throwing.
                     if (input.Statement.TemplateParameters?.Count() > 0)
                         AddTemplateArguments(input.Statement.TemplateParameters);
-                    else if (VisualPlanEditor2Page.FindStatementsHandler.GetNestedTemplates(Web.AhHttpContext.Current, input.ScriptId).Any(t => t.TemplateName.Equals(input.Statement.TemplateName, StringComparison.OrdinalIgnoreCase)))
+                    else if (VisualPlanEditor2Page.FindStatementsHandler.GetNestedTemplates(Privobex.Web.AhHttpContext.Current, input.ScriptId).Any(t => t.TemplateName.Equals(input.Statement.TemplateName, StringComparison.OrdinalIgnoreCase)))
                     {
                         // GetNestedTemplates is cached per script for 30 seconds, so this second
                         // call normally reuses the first list. Single throws if two nested modules
                         // differ only by case.
-                        var temp = VisualPlanEditor2Page.FindStatementsHandler.GetNestedTemplates(Web.AhHttpContext.Current, input.ScriptId).Single(t => t.TemplateName.Equals(input.Statement.TemplateName, StringComparison.OrdinalIgnoreCase));
+                        var temp = VisualPlanEditor2Page.FindStatementsHandler.GetNestedTemplates(Privobex.Web.AhHttpContext.Current, input.ScriptId).Single(t => t.TemplateName.Equals(input.Statement.TemplateName, StringComparison.OrdinalIgnoreCase));
                         AddTemplateArguments(temp.TemplateParameters);
                     }
                     else

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
         internal sealed class ValidateStatementHandler : SimpleHandler
         {
             protected override string ResponseContentType => "application/json";
-            protected override void ProcessRequest(Web.AhHttpContext context)
+            protected override void ProcessRequest(Privobex.Web.AhHttpContext context)
             {
                 var serializer = JsonSerializer.CreateDefault();
                 var request = serializer.Deserialize<Input>(new JsonTextReader(new StreamReader(context.Request.InputStream))) ?? throw new InvalidDataException();

@@ -15,7 +15,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
-using Privobex.Web.IO;
 using Privobex.Web.PageFree;
 using System;
 using System.Collections.Generic;

@@ -19,10 +19,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.DataBinding;
-using Privobex.Web.Handling;
 using Privobex.Web.Security;
-using Privobex.Web.Security.PageMappings;
 using Privobex.Workflows;
 
 namespace Privobex.Otter.WebApplication.Pages.Rafts;

@@ -17,6 +17,7 @@ using Privobex.Web.Controls.Extensions;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.Otter.WebApplication.Pages.Rafts;
 
@@ -29,7 +30,7 @@ internal sealed class SelectRaftTypePage : OtterSimplePage
     /// <summary>
     /// The URL carries no arguments; the page lists every installed raft repository type.
     /// </summary>
-    public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<SelectRaftTypePage>();
+    public static string BuildUrl() => HttpArgumentProvider.BuildUrl<SelectRaftTypePage>();
 
     protected override void CreateChildControls()
     {

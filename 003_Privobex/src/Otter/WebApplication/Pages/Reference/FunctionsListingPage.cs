@@ -11,6 +11,7 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 namespace Privobex.Otter.WebApplication.Pages.Reference;
 
 [CanonicalUrl("/reference/functions")]
@@ -20,7 +21,7 @@ internal sealed class FunctionsListingPage : ExtensibleReferencePageBase
 {
     protected override string TypeCategory => "functions";
 
-    public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<FunctionsListingPage>();
+    public static string BuildUrl() => HttpArgumentProvider.BuildUrl<FunctionsListingPage>();
 
     protected override IEnumerable<ExtensibleReferencePageBase.ExtensibleItem> EnumerateExtensibleItems(IEnumerable<Type> types)
     {

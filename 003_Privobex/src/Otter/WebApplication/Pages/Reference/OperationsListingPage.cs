@@ -6,6 +6,7 @@ using Privobex.Extensibility;
 using Privobex.Extensibility.Operations;
 using Privobex.Web;
 using Privobex.Web.Controls;
+using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Reference
 {

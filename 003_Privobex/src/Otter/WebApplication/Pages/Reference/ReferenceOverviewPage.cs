@@ -3,6 +3,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Web.ClientResources;
+using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Reference
 {

@@ -4,7 +4,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.OtterHost;
 using Privobex.Web.PageFree;
 using static Privobex.Otter.Data.DB;
 

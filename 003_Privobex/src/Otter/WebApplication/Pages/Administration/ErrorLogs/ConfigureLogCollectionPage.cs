@@ -9,7 +9,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Rendering;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
 {

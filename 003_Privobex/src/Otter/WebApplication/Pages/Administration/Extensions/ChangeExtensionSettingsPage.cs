@@ -2,6 +2,8 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 
@@ -11,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ChangeExtensionSettingsPage : OtterSimplePage
 {
-    public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<ChangeExtensionSettingsPage>();
+    public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ChangeExtensionSettingsPage>();
 
     protected override void CreateChildControls()
     {

@@ -3,6 +3,8 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 
@@ -11,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class DeleteExtensionPage : OtterSimplePage
 {
-    public static string BuildUrl(string extensionName) => HttpArgs.HttpArgumentProvider.BuildUrl<DeleteExtensionPage>(Arg(nameof(ExtensionName), extensionName));
+    public static string BuildUrl(string extensionName) => HttpArgumentProvider.BuildUrl<DeleteExtensionPage>(Arg(nameof(ExtensionName), extensionName));
     [QueryStringArgument]
     public string? ExtensionName { get; set; }
 

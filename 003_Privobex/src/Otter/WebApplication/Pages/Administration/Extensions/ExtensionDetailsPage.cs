@@ -3,6 +3,8 @@ using Privobex.Otter.WebApplication.Controls;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 
@@ -10,7 +12,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class ExtensionDetailsPage : OtterSimplePage
 {
-    public static string BuildUrl(string extensionName) => HttpArgs.HttpArgumentProvider.BuildUrl<ExtensionDetailsPage>(Arg(nameof(ExtensionName), extensionName));
+    public static string BuildUrl(string extensionName) => HttpArgumentProvider.BuildUrl<ExtensionDetailsPage>(Arg(nameof(ExtensionName), extensionName));
     [QueryStringArgument]
     public string? ExtensionName { get; set; }
 

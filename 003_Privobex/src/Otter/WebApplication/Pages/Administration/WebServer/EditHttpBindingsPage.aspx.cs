@@ -10,7 +10,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls.Windows;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.RenderFlags;
 using Option = Privobex.Web.Controls.SimpleHtml.Option;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer

@@ -2,7 +2,6 @@ using Privobex.Otter.Extensibility.Configuration;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Pages.Jobs;
-using Privobex.Web.AspNet;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

@@ -14,9 +14,7 @@ using Privobex.Web.HttpArgs;
 using Privobex.Otter.Security.UserDirectories;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
-using Privobex.Web.HtmlPartGenerators;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Actions;
 using Privobex.Web.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirectories

@@ -14,7 +14,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Plugins;
 using WebSecurity = Privobex.Otter.Web.Security.WebSecurity;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirectories;

@@ -1,0 +1,13 @@
+namespace Privobex.Web.PageFree.Authorization;
+
+/// <summary>
+/// A server's status and configuration status taken together.
+/// </summary>
+public enum ServerConflatedStatus
+{
+    Unknown,
+    Current,
+    Drifted,
+    Disabled,
+    Error
+}
