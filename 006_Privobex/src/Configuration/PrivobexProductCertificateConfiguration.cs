@@ -11,7 +11,7 @@ public sealed class PrivobexProductCertificateConfiguration
     public string CertFile { get; set; }
     public string KeyFile { get; set; }
     public string Password { get; set; }
-    public StoreName Store { get; set; } = StoreName.My;
+    public string Store { get; set; } = nameof(StoreName.My);
     public StoreLocation Location { get; set; } = StoreLocation.LocalMachine;
     public string Thumbprint { get; set; }
     public string Subject { get; set; }
