@@ -5,7 +5,6 @@ using System.Web;
 using Privobex.Otter.Data;
 using Privobex.Serialization;
 using Privobex.Diagnostics;
-using System.Web.Configuration;
 using Privobex.Otter.ApiKeys;
 using Privobex.Otter.WebApplication.SimpleHandlers.Api;
 using Privobex.Otter.Web.Security;
