@@ -4,7 +4,6 @@ using Privobex.Otter.Data;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.Web.Ajax;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
