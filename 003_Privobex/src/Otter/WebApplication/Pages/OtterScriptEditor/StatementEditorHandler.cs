@@ -228,7 +228,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                         Element input;
                         // Collections of strings always get a text area, even when they are not
                         // marked Multiline.
-                        if (param.FieldEditMode == Web.FieldEditMode.Multiline || param.PropertyType.IsAssignableTo(typeof(IEnumerable<string>))) //Using text areas by default for collections now
+                        if (param.FieldEditMode == Privobex.Web.FieldEditMode.Multiline || param.PropertyType.IsAssignableTo(typeof(IEnumerable<string>))) //Using text areas by default for collections now
                         {
                             input = createTextArea(required: param.IsRequired, placeholder: param.PlaceholderText);
                         }
@@ -244,11 +244,11 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                             // property name is then sent back as ListType to the auto-complete
                             // endpoint.
                             input = createTextInput(required: param.IsRequired, pattern: param.ValidationRegEx, placeholder: param.PlaceholderText, builtInAutoCompleteListName: param.HasSuggestionProvider ? param.PropertyName : null, staticAutoCompleteList: param.StaticAutoCompleteList);
-                            if (param.FieldEditMode == Web.FieldEditMode.Password)
+                            if (param.FieldEditMode == Privobex.Web.FieldEditMode.Password)
                                 input.SetTypeAttribute("password");
-                            if (param.FieldEditMode == Web.FieldEditMode.File || param.FieldEditMode == Web.FieldEditMode.Directory)
+                            if (param.FieldEditMode == Privobex.Web.FieldEditMode.File || param.FieldEditMode == Privobex.Web.FieldEditMode.Directory)
                             {
-                                bool getFiles = param.FieldEditMode == Web.FieldEditMode.File;
+                                bool getFiles = param.FieldEditMode == Privobex.Web.FieldEditMode.File;
                                 input.AddDataBind("osve_filebrowser", "{ files: " + (getFiles ? "true" : "false") + " }");
                             }
                         }
@@ -691,7 +691,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                 public string DisplayName => this.property.GetCustomAttribute<System.ComponentModel.DisplayNameAttribute>()?.DisplayName ?? this.property?.Name;
                 public string ScriptAlias => ScriptAliasAttribute.GetPreferredScriptAlias(this.property)?.Alias;
                 public bool IsRequired => this.property.GetCustomAttribute<RequiredAttribute>() != null;
-                public Web.FieldEditMode FieldEditMode => this.property.GetCustomAttribute<Web.FieldEditModeAttribute>()?.EditMode ?? Web.FieldEditMode.None;
+                public Privobex.Web.FieldEditMode FieldEditMode => this.property.GetCustomAttribute<Privobex.Web.FieldEditModeAttribute>()?.EditMode ?? Privobex.Web.FieldEditMode.None;
                 public int DisplayIndex => this.property.GetCustomAttribute<Web.DisplayIndexAttribute>()?.DisplayIndex ?? 0;
                 public string ValidationRegEx
                 {
@@ -726,7 +726,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                         }
                         else
                         {
-                            var suggest = this.property.GetCustomAttribute<Web.SuggestableValueAttribute>();
+                            var suggest = this.property.GetCustomAttribute<Privobex.Web.SuggestableValueAttribute>();
                             if ((suggest?.StaticValues?.Length ?? 0) > 0)
                             {
                                 return suggest.StaticValues;
@@ -736,7 +736,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                         return null;
                     }
                 }
-                public bool HasSuggestionProvider => this.property.GetCustomAttribute<Web.SuggestableValueAttribute>()?.SuggestionProvider != null;
+                public bool HasSuggestionProvider => this.property.GetCustomAttribute<Privobex.Web.SuggestableValueAttribute>()?.SuggestionProvider != null;
                 public string Category => this.property.GetCustomAttribute<System.ComponentModel.CategoryAttribute>()?.Category ?? "General";
                 /// <summary>
                 /// A property counts as the default only when its declaring type carries
