@@ -7,7 +7,7 @@ using Privobex.Configuration;
 using Privobex.Diagnostics;
 using Privobex.IO;
 using Privobex.Otter.Configuration;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 using Privobex.Otter.Licensing;
 
 namespace Privobex.Otter;

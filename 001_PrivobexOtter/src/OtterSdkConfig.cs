@@ -7,7 +7,7 @@ using Privobex.Extensibility.Providers;
 using Privobex.Extensibility.SecureResources;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Rafts;
 using Privobex.Security;
 using Privobex.Web;

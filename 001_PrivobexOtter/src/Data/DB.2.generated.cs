@@ -17,7 +17,7 @@ namespace Privobex.Otter.Data
             /// name. Parameter names, their order and their sizes must stay in step with the
             /// procedure signatures, because nothing in this file checks them.
             /// </summary>
-            private static class ArgFactory
+            private static partial class ArgFactory
             {
                 /// <summary>
                 /// Variable_Id is InputOutput, so callers read the id back from this parameter

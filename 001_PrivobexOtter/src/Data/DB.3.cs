@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Diagnostics;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 
 namespace Privobex.Otter.Data
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Privobex.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using System.Data.Common;
 using System;
 
@@ -162,12 +162,12 @@ namespace Privobex.Otter.Data
                 return ExecuteTableAsync<ApiKeyAccessLogs>("ApiKeys_GetAccessLogs", ArgFactory.ApiKeys_GetAccessLogs(ApiKey_Id: ApiKey_Id, Log_Count: Log_Count));
             }
 
-            public ApiKeys ApiKeys_GetApiKey(int? ApiKey_Id)
+            public Tables.ApiKeys ApiKeys_GetApiKey(int? ApiKey_Id)
             {
                 return ExecuteRow<ApiKeys>("ApiKeys_GetApiKey", ArgFactory.ApiKeys_GetApiKey(ApiKey_Id: ApiKey_Id));
             }
 
-            public Task<ApiKeys> ApiKeys_GetApiKeyAsync(int? ApiKey_Id)
+            public Task<Tables.ApiKeys> ApiKeys_GetApiKeyAsync(int? ApiKey_Id)
             {
                 return ExecuteRowAsync<ApiKeys>("ApiKeys_GetApiKey", ArgFactory.ApiKeys_GetApiKey(ApiKey_Id: ApiKey_Id));
             }
@@ -176,22 +176,22 @@ namespace Privobex.Otter.Data
             /// Looks up by the key text rather than the numeric id, using a separate procedure from
             /// ApiKeys_GetApiKey.
             /// </summary>
-            public ApiKeys ApiKeys_GetApiKeyByName(string ApiKey_Text)
+            public Tables.ApiKeys ApiKeys_GetApiKeyByName(string ApiKey_Text)
             {
                 return ExecuteRow<ApiKeys>("ApiKeys_GetApiKeyByName", ArgFactory.ApiKeys_GetApiKeyByName(ApiKey_Text: ApiKey_Text));
             }
 
-            public Task<ApiKeys> ApiKeys_GetApiKeyByNameAsync(string ApiKey_Text)
+            public Task<Tables.ApiKeys> ApiKeys_GetApiKeyByNameAsync(string ApiKey_Text)
             {
                 return ExecuteRowAsync<ApiKeys>("ApiKeys_GetApiKeyByName", ArgFactory.ApiKeys_GetApiKeyByName(ApiKey_Text: ApiKey_Text));
             }
 
-            public IEnumerable<ApiKeys> ApiKeys_GetApiKeys()
+            public IEnumerable<Tables.ApiKeys> ApiKeys_GetApiKeys()
             {
                 return EnumerateTable<ApiKeys>("ApiKeys_GetApiKeys", ArgFactory.ApiKeys_GetApiKeys());
             }
 
-            public Task<IList<ApiKeys>> ApiKeys_GetApiKeysAsync()
+            public Task<IList<Tables.ApiKeys>> ApiKeys_GetApiKeysAsync()
             {
                 return ExecuteTableAsync<ApiKeys>("ApiKeys_GetApiKeys", ArgFactory.ApiKeys_GetApiKeys());
             }
@@ -300,12 +300,12 @@ namespace Privobex.Otter.Data
             #endregion
 
             #region Configuration
-            public IEnumerable<Configuration> Configuration_GetConfiguration()
+            public IEnumerable<Tables.Configuration> Configuration_GetConfiguration()
             {
                 return EnumerateTable<Configuration>("Configuration_GetConfiguration", ArgFactory.Configuration_GetConfiguration());
             }
 
-            public Task<IList<Configuration>> Configuration_GetConfigurationAsync()
+            public Task<IList<Tables.Configuration>> Configuration_GetConfigurationAsync()
             {
                 return ExecuteTableAsync<Configuration>("Configuration_GetConfiguration", ArgFactory.Configuration_GetConfiguration());
             }
@@ -313,12 +313,12 @@ namespace Privobex.Otter.Data
             /// <summary>
             /// Returns the whole Configuration row for Key_Name, not just the value text.
             /// </summary>
-            public Configuration Configuration_GetValue(string Key_Name)
+            public Tables.Configuration Configuration_GetValue(string Key_Name)
             {
                 return ExecuteRow<Configuration>("Configuration_GetValue", ArgFactory.Configuration_GetValue(Key_Name: Key_Name));
             }
 
-            public Task<Configuration> Configuration_GetValueAsync(string Key_Name)
+            public Task<Tables.Configuration> Configuration_GetValueAsync(string Key_Name)
             {
                 return ExecuteRowAsync<Configuration>("Configuration_GetValue", ArgFactory.Configuration_GetValue(Key_Name: Key_Name));
             }

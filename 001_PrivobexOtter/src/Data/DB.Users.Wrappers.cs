@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using System.Linq;
 using Privobex.Data;
 
@@ -51,13 +51,13 @@ namespace Privobex.Otter.Data
 
         public static  Task<IList<UserGroups>> Users_GetUserGroupsAsync(string User_Name = null) => Context.Default.Users_GetUserGroupsAsync(User_Name: User_Name);
 
-        public static  IList<Users> Users_GetUsers(string User_Name = null) => Context.Default.Users_GetUsers(User_Name: User_Name).ToList();
+        public static  IList<Tables.Users> Users_GetUsers(string User_Name = null) => Context.Default.Users_GetUsers(User_Name: User_Name).ToList();
 
-        public static  Task<IList<Users>> Users_GetUsersAsync(string User_Name = null) => Context.Default.Users_GetUsersAsync(User_Name: User_Name);
+        public static  Task<IList<Tables.Users>> Users_GetUsersAsync(string User_Name = null) => Context.Default.Users_GetUsersAsync(User_Name: User_Name);
 
-        public static  IList<Users> Users_GetUsersInGroup(string Group_Name) => Context.Default.Users_GetUsersInGroup(Group_Name: Group_Name).ToList();
+        public static  IList<Tables.Users> Users_GetUsersInGroup(string Group_Name) => Context.Default.Users_GetUsersInGroup(Group_Name: Group_Name).ToList();
 
-        public static  Task<IList<Users>> Users_GetUsersInGroupAsync(string Group_Name) => Context.Default.Users_GetUsersInGroupAsync(Group_Name: Group_Name);
+        public static  Task<IList<Tables.Users>> Users_GetUsersInGroupAsync(string Group_Name) => Context.Default.Users_GetUsersInGroupAsync(Group_Name: Group_Name);
 
         /// <summary>
         /// Password and salt bytes are passed through to the procedure unchanged; nothing is hashed

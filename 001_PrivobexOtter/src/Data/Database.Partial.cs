@@ -4,7 +4,7 @@ using System.Data;
 using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Diagnostics;
-using Privobex.Otter.TableTypes;
+using static Privobex.Otter.Data.TableTypes;
 
 namespace Privobex.Otter.Data
 {
@@ -44,12 +44,14 @@ namespace Privobex.Otter.Data
                 {
                     // A single result object gathers all five related tables, so callers can join
                     // servers to roles and environments without extra round trips.
-                    var __rs = new DB.Outputs.Servers_SearchServers();
-                    __rs.Servers_Extended = DatabaseContext.ReadAndAdvance<Tables.Servers_Extended>(__r);
-                    __rs.ServerRoleServers_Slim = DatabaseContext.ReadAndAdvance<Tables.ServerRoleServers_Slim>(__r);
-                    __rs.EnvironmentServers = DatabaseContext.ReadAndAdvance<Tables.EnvironmentServers>(__r);
-                    __rs.ServerRoles_Slim = DatabaseContext.ReadAndAdvance<Tables.ServerRoles_Slim>(__r);
-                    __rs.Environments_Slim = DatabaseContext.ReadAndAdvance<Tables.Environments_Slim>(__r);
+                    var __rs = new DB.Outputs.Servers_SearchServers
+                    {
+                        Servers_Extended = DatabaseContext.ReadAndAdvance<Tables.Servers_Extended>(__r),
+                        ServerRoleServers_Slim = DatabaseContext.ReadAndAdvance<Tables.ServerRoleServers_Slim>(__r),
+                        EnvironmentServers = DatabaseContext.ReadAndAdvance<Tables.EnvironmentServers>(__r),
+                        ServerRoles_Slim = DatabaseContext.ReadAndAdvance<Tables.ServerRoles_Slim>(__r),
+                        Environments_Slim = DatabaseContext.ReadAndAdvance<Tables.Environments_Slim>(__r)
+                    };
                     // Output values are copied only after every result set has been read. Output
                     // parameters are generally not filled in until the result stream is consumed,
                     // so moving this call earlier can leave them unset.
@@ -66,14 +68,16 @@ namespace Privobex.Otter.Data
                 // without capturing that context.
                 using (var __r = await this.ExecuteAsync("Servers_SearchServers", __args, DatabaseCommandReturnType.Query).ConfigureAwait(false))
                 {
-                    var __rs = new DB.Outputs.Servers_SearchServers();
-                    // Same order and same one-set-per-read rule as the synchronous version. The
-                    // two methods must change together.
-                    __rs.Servers_Extended = await DatabaseContext.ReadAndAdvanceAsync<Tables.Servers_Extended>(__r).ConfigureAwait(false);
-                    __rs.ServerRoleServers_Slim = await DatabaseContext.ReadAndAdvanceAsync<Tables.ServerRoleServers_Slim>(__r).ConfigureAwait(false);
-                    __rs.EnvironmentServers = await DatabaseContext.ReadAndAdvanceAsync<Tables.EnvironmentServers>(__r).ConfigureAwait(false);
-                    __rs.ServerRoles_Slim = await DatabaseContext.ReadAndAdvanceAsync<Tables.ServerRoles_Slim>(__r).ConfigureAwait(false);
-                    __rs.Environments_Slim = await DatabaseContext.ReadAndAdvanceAsync<Tables.Environments_Slim>(__r).ConfigureAwait(false);
+                    var __rs = new DB.Outputs.Servers_SearchServers
+                    {
+                        // Same order and same one-set-per-read rule as the synchronous version. The
+                        // two methods must change together.
+                        Servers_Extended = await DatabaseContext.ReadAndAdvanceAsync<Tables.Servers_Extended>(__r).ConfigureAwait(false),
+                        ServerRoleServers_Slim = await DatabaseContext.ReadAndAdvanceAsync<Tables.ServerRoleServers_Slim>(__r).ConfigureAwait(false),
+                        EnvironmentServers = await DatabaseContext.ReadAndAdvanceAsync<Tables.EnvironmentServers>(__r).ConfigureAwait(false),
+                        ServerRoles_Slim = await DatabaseContext.ReadAndAdvanceAsync<Tables.ServerRoles_Slim>(__r).ConfigureAwait(false),
+                        Environments_Slim = await DatabaseContext.ReadAndAdvanceAsync<Tables.Environments_Slim>(__r).ConfigureAwait(false)
+                    };
                     // This runs after all awaited reads for the same reason as in the synchronous
                     // version: output values are only reliable once the results are consumed.
                     __r.CopyOutputValues(__args);

@@ -15,7 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.IO;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Utility;
 using Microsoft.Data.SqlClient.Server;
 using Npgsql;

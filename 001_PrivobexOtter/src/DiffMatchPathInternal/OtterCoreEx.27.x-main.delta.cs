@@ -13,8 +13,8 @@ using Privobex.Extensibility.Configurations;
 using Privobex.Extensions.Operations.General;
 using Privobex.Extensions.Scripting;
 using Privobex.IO;
-using Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.TableTypes;
+using static Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.TableTypes;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 

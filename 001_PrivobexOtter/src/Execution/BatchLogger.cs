@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.Diagnostics;
-using Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.TableTypes;
+using static Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.TableTypes;
 
 namespace Privobex.Otter.Execution;
 

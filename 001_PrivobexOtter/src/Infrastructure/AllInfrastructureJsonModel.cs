@@ -5,8 +5,8 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.DB.Outputs;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.DB.Outputs;
+using static Privobex.Otter.Data.Tables;
 
 namespace Privobex.Otter.Infrastructure
 {

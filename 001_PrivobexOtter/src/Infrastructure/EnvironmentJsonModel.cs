@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using Privobex.ExecutionEngine;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 
 namespace Privobex.Otter.Infrastructure
 {
@@ -23,7 +23,7 @@ namespace Privobex.Otter.Infrastructure
         /// <summary>
         /// Copies the id and parent name from the row, which also marks the parent as set.
         /// </summary>
-        public EnvironmentJsonModel(Environments_Slim environment, IEnumerable<Variables> variables)
+        public EnvironmentJsonModel(Environments_Slim environment, IEnumerable<Tables.Variables> variables)
             : base(environment.Environment_Name, variables)
         {
             this.Id = environment.Environment_Id;

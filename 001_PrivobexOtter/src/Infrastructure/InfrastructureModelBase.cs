@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
 using Privobex.ExecutionEngine;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 
 namespace Privobex.Otter.Infrastructure;
 
@@ -18,7 +18,7 @@ public abstract class InfrastructureModelBase
     internal InfrastructureModelBase()
     {
     }
-    internal InfrastructureModelBase(string? name, IEnumerable<Variables>? variables)
+    internal InfrastructureModelBase(string? name, IEnumerable<Tables.Variables>? variables)
     {
         this.Name = name;
         // Duplicate variable names in the source make ToDictionary throw.

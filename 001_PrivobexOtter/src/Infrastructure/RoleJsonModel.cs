@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 
 namespace Privobex.Otter.Infrastructure;
 
@@ -19,7 +19,7 @@ public sealed class RoleJsonModel : InfrastructureModelBase, IEquatable<RoleJson
     public RoleJsonModel(
         ServerRoles_Slim role,
         IEnumerable<ServerRoleDependencies_Extended> deps,
-        IEnumerable<Variables> variables)
+        IEnumerable<Tables.Variables> variables)
         : base(role.ServerRole_Name, variables)
     {
         this.Id = role.ServerRole_Id;

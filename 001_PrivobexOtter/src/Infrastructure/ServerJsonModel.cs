@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 using Privobex.Agents;
 using Privobex.Data;
 using Privobex.Extensions.Credentials;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Extensibility.Operations;
@@ -39,7 +39,7 @@ public sealed class ServerJsonModel : InfrastructureModelBase, IEquatable<Server
         Servers_Slim server,
         IEnumerable<Environments_Slim>? environments,
         IEnumerable<ServerRoles_Slim>? roles,
-        IEnumerable<Variables>? variables
+        IEnumerable<Tables.Variables>? variables
         )
         : base(server.Server_Name, variables)
     {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Variables;
 
 namespace Privobex.Otter.Infrastructure;
@@ -24,7 +24,7 @@ public sealed class VariableValueJsonModel : IEquatable<VariableValueJsonModel>
     public VariableValueJsonModel()
     {
     }
-    public VariableValueJsonModel(Variables variable)
+    public VariableValueJsonModel(Tables.Variables variable)
     {
         this.Value = new OtterVariable(variable).UnprocessedValue;
         this.Sensitive = variable.Sensitive_Indicator;

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using Privobex.Data;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Serialization;
 
 namespace Privobex.Otter.Messaging;

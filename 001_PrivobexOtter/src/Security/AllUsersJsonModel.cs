@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Newtonsoft.Json;
 
 namespace Privobex.Otter.Security;
@@ -30,7 +30,7 @@ public sealed class AllUsersJsonModel : IEquatable<AllUsersJsonModel>
     public AllUsersJsonModel()
     {
     }
-    public AllUsersJsonModel(IList<Users> users, IList<UserGroups> userGroups, IList<Groups> groups, bool hidePasswordBytes = false)
+    public AllUsersJsonModel(IList<Tables.Users> users, IList<UserGroups> userGroups, IList<Groups> groups, bool hidePasswordBytes = false)
     {
         // Users with no membership rows still appear, with an empty Groups array, because
         // GroupJoin keeps every outer element; memberships of names not in the user list are

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Newtonsoft.Json;
 
 namespace Privobex.Otter.Security;
@@ -16,7 +16,7 @@ public sealed class UserJsonModel : IEquatable<UserJsonModel>
     public UserJsonModel()
     {
     }
-    public UserJsonModel(Users u, IEnumerable<UserGroups> groups, bool hidePasswordBytes = false)
+    public UserJsonModel(Tables.Users u, IEnumerable<UserGroups> groups, bool hidePasswordBytes = false)
     {
         this.UserName = u.User_Name;
         // When hidePasswordBytes is set, both byte arrays stay null, so

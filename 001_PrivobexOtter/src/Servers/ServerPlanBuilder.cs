@@ -6,8 +6,8 @@ using Privobex.ExecutionEngine.Parser;
 using Privobex.ExecutionEngine.Parser.Processor;
 using Privobex.Extensibility;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.Tables;
 
 namespace Privobex.Otter.Servers;
 

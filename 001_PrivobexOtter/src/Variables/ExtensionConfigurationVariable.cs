@@ -3,7 +3,7 @@ using System.Reflection;
 using Privobex.Extensibility;
 using Privobex.Extensibility.VariableFunctions;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 
 #nullable enable
 

@@ -1,6 +1,6 @@
 using Privobex.Extensibility.Operations;
-using Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.Tables;
 
 namespace Privobex.Otter.Execution.ResourcePools;
 

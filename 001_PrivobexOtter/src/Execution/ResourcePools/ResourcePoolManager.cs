@@ -1,6 +1,6 @@
 using Privobex.Diagnostics;
 using Privobex.Extensibility.Operations;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 
 namespace Privobex.Otter.Execution.ResourcePools;
 

@@ -1,6 +1,6 @@
 using System.Xml.Linq;
 using Privobex.Diagnostics;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 using Privobex.Otter.Execution;
 using Privobex.Otter.GeneralExecutions;
 using Privobex.Otter.Security;

@@ -3,7 +3,7 @@ using System.Security;
 using Privobex.Documentation;
 using Privobex.Extensibility.Agents;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Serialization;
 
 namespace Privobex.Otter.Extensibility.Agents

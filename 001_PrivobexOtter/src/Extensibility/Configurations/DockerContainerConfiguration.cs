@@ -1,5 +1,5 @@
 using System;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Serialization;
 
 namespace Privobex.Otter.Extensibility.Configurations

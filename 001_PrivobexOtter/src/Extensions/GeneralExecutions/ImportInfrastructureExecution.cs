@@ -1,7 +1,7 @@
 using Privobex.Data;
 using Privobex.Diagnostics;
-using Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Execution;
 using Privobex.Otter.GeneralExecutions;
 using Privobex.Otter.Infrastructure;

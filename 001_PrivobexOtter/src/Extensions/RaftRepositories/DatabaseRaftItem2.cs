@@ -1,5 +1,5 @@
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 
 namespace Privobex.Otter.Extensions.RaftRepositories;
 

@@ -5,8 +5,8 @@ using Privobex.Data;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.UserDirectories;
-using Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Serialization;
 
 namespace Privobex.Otter.Extensions.RaftRepositories;

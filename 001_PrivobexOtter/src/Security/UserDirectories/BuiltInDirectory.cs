@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 
 namespace Privobex.Otter.Security.UserDirectories;
 
@@ -177,7 +177,7 @@ public class BuiltInDirectory : UserDirectory
         /// Groups are fixed when the object is built, so lazyGroups stays null and membership
         /// checks use the base class.
         /// </summary>
-        public BuiltInUser(Users user, IEnumerable<UserGroups> groups)
+        public BuiltInUser(Tables.Users user, IEnumerable<UserGroups> groups)
             : base(
                   string.Intern(user.User_Name),
                   user.Display_Name,

@@ -7,7 +7,7 @@ using Privobex.Diagnostics;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Licensing;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Licensing;
 using Privobex.Security;
 using Privobex.Web;

@@ -4,7 +4,7 @@ using Privobex.Applications.Web;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Licensing;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Security;
 using Privobex.Otter.Security.UserDirectories;

@@ -1,7 +1,7 @@
 using System.Runtime.Caching;
 using Privobex.Applications.Web;
 using Privobex.Extensibility.UserDirectories;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Security;
 using Privobex.Security;
 using Privobex.Web;

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Agents;
 using Privobex.Documentation;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Serialization;
 

@@ -5,7 +5,7 @@ using Privobex.Extensibility;
 using Privobex.Extensibility.Configurations;
 using Privobex.Extensibility.Operations;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Serialization;
 

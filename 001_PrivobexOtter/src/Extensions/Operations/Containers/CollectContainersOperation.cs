@@ -12,7 +12,7 @@ using Privobex.Extensibility;
 using Privobex.Extensibility.Configurations;
 using Privobex.Extensibility.Operations;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.TableTypes;
+using static Privobex.Otter.Data.TableTypes;
 using Privobex.Otter.Extensibility.Configurations;
 using Privobex.Serialization;
 using Newtonsoft.Json;

@@ -163,32 +163,4 @@ public abstract class InvokeOtterScriptOperationBase : ExecuteOperation
             context.SetVariableValue(variable.Name, variable.GetValue());
         }
     }
-
-    /// <summary>
-    /// Holds a variable passed to or captured from the nested script. Once it holds a value, later
-    /// assignments must keep the same value type.
-    /// </summary>
-    private sealed class NestedRuntimeVariable(RuntimeVariableName name, RuntimeValue? initialValue = null) : ISettableRuntimeVariable
-    {
-        private readonly object syncLock = new();
-        private RuntimeValue? value = initialValue;
-
-        public RuntimeVariableName Name { get; } = name;
-
-        /// <summary>
-        /// An unset variable reads as the default RuntimeValue.
-        /// </summary>
-        public RuntimeValue GetValue() => this.value ?? default;
-
-        public void SetValue(RuntimeValue value)
-        {
-            lock (this.syncLock)
-            {
-                if (this.value != null && value.ValueType != this.value.Value.ValueType)
-                    throw new ArgumentException($"Cannot assign a {value.ValueType} value to a {this.value.Value.ValueType} variable.");
-
-                this.value = value;
-            }
-        }
-    }
 }

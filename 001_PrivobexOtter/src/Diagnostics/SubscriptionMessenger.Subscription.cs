@@ -1,0 +1,13 @@
+using Privobex.Diagnostics;
+
+namespace Privobex.Otter.Diagnostics;
+
+public sealed partial class SubscriptionMessenger
+{
+    private sealed partial class Subscription
+    {
+        private readonly List<IMessage> messages = [];
+
+        public DateTime LastUsed { get; private set; } = DateTime.UtcNow;
+    }
+}
