@@ -18,4 +18,6 @@ internal class ConfigSource : IConfigTableSource
     /// </summary>
     public static FrozenDictionary<string, string?> GetValues() => DB.Context.Default.Configuration_GetConfiguration().ToFrozenDictionary(c => c.Key_Name, c => c.Value_Text, StringComparer.OrdinalIgnoreCase);
     public static void SetValue(string key, string? value) => DB.Configuration_SetValue(key, value);
+    public static string? GetValue(string key) => DB.Configuration_GetValue(key)?.Value_Text;
+    public static void InvalidateCache() => CachedConfigValues.InvalidateCache();
 }

@@ -23,7 +23,7 @@ namespace Privobex.Otter.Data
             /// Forwards keepConnection to the base context, so a context built this way can hold
             /// one connection across several procedure calls instead of opening one per call.
             /// </summary>
-            private Context(bool keepConnection) : base(keepConnection)
+            public Context(bool keepConnection) : base(keepConnection)
             {
             }
 
