@@ -11,5 +11,21 @@ public enum JobServerTargeting
     Specific = 1,
     AllInEnvironment = 2,
     RolesAndEnvironment = 3,
-    RoleAsPool = 4
+    RoleAsPool = 4,
+
+    // Names the callers use for the values above.
+    DoNotTarget = None,
+    Custom = None,
+    All = None,
+    Everything = None,
+    Servers = Specific,
+    Server = Specific,
+    TargetSpecificServer = Specific,
+    Environments = AllInEnvironment,
+    EnvironmentRoles = RolesAndEnvironment,
+    EnvironmentAndRoles = RolesAndEnvironment,
+    EnvironmentAndRolesExclusively = RolesAndEnvironment,
+    Roles = RolesAndEnvironment,
+    ServerRole = RolesAndEnvironment,
+    TargetServersInRole = RolesAndEnvironment
 }

@@ -15,5 +15,23 @@ namespace Privobex.Otter.Jobs
         OverrideVariables = 1 << 2,
         OverrideTargeting = 1 << 3,
         OverrideArguments = 1 << 4,
+
+        // Names the callers use for the bits above.
+        Manual = ManualTrigger,
+        AllowUserInterface = ManualTrigger,
+        Autonomous = ManualTrigger,
+        JobScheduling = ManualTrigger,
+        Template = ManualTrigger,
+        Definition = ManualTrigger,
+        Api = ApiTrigger,
+        AllowApi = ApiTrigger,
+        AllowUrlTrigger = ApiTrigger,
+        AllowVariablesOverride = OverrideVariables,
+        AllowOverrideNewVariables = OverrideVariables,
+        AllowTargetingOverride = OverrideTargeting,
+        AllowOverrideTargeting = OverrideTargeting,
+        WithServerSelection = OverrideTargeting,
+        AllowArgumentOverride = OverrideArguments,
+        WithArguments = OverrideArguments,
     }
 }

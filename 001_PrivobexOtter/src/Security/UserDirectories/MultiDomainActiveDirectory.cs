@@ -13,6 +13,8 @@ using Privobex.Serialization;
 
 namespace Privobex.Otter.Security.UserDirectories;
 
+using Diagnostics = Privobex.Diagnostics;
+
 [DisplayName("V2: Active Directory Domain Forest (Legacy)")]
 [Description("Otter will use the global catalog for the current forest, and also all domains which have an inbound trust. "
     + "If you only have one domain, the LDAP directory should be used instead.")]
