@@ -152,15 +152,15 @@ namespace Privobex.Otter
                     ComponentFilter = c => c.ComponentType.GetCustomAttribute<AppliesToAttribute>()?.Products.HasFlag(PrivobexProduct.Otter) != false,
                     ExtensibleTypes =
                     [
-                        typeof(Extensibility.Agents.Agent),
-                        typeof(Extensibility.Credentials.SecureCredentials),
-                        typeof(Extensibility.SecureResources.SecureResource),
+                        typeof(Privobex.Extensibility.Agents.Agent),
+                        typeof(Privobex.Extensibility.Credentials.SecureCredentials),
+                        typeof(Privobex.Extensibility.SecureResources.SecureResource),
                         typeof(ScriptLanguageInfo),
                         typeof(Operation),
-                        typeof(Extensibility.RaftRepositories.RaftRepository2),
-                        typeof(Extensibility.UserDirectories.UserDirectory),
+                        typeof(Privobex.Extensibility.RaftRepositories.RaftRepository2),
+                        typeof(Privobex.Extensibility.UserDirectories.UserDirectory),
                         typeof(VariableFunction),
-                        typeof(Extensibility.VariableTemplates.VariableTemplateType),
+                        typeof(Privobex.Extensibility.VariableTemplates.VariableTemplateType),
                     ]
                 }
             );

@@ -8,7 +8,6 @@ using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
 using Privobex.Otter.Extensions.RaftRepositories;
 using Privobex.Otter.Rafts;
-using Privobex.Otter.Security.Permissions;
 using Privobex.Serialization;
 
 namespace Privobex.Otter

@@ -3,7 +3,6 @@ using Privobex.Extensibility.Operations;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
 using Privobex.Otter.Extensions.RaftRepositories;
-using Privobex.Otter.Security.Permissions;
 using Privobex.Serialization;
 
 namespace Privobex.Otter

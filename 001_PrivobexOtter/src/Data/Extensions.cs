@@ -5,7 +5,6 @@ using Privobex.Otter.Extensions;
 using Privobex.Otter.Extensions.Agents;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.Extensions.Agents.Ssh;
-using Privobex.Otter.Extensions.Agents.WinRm;
 using Privobex.Otter.Rafts;
 using Privobex.Serialization;
 
@@ -19,7 +18,7 @@ namespace Privobex.Otter.Data
         public static bool HasNullAgent(this Tables.IServer raft) => Persistence.IsExactType<NullAgent>(raft.Agent_Configuration);
         public static bool HasLocalAgent(this Tables.IServer raft) => Persistence.IsExactType<LocalAgent>(raft.Agent_Configuration);
         public static RaftId RaftId(this Tables.Rafts raft) => new(raft.Raft_Id, raft.Raft_Name);
-        public static bool IsDefaultRaft(this Tables.Rafts raft) => string.Equals(raft?.Raft_Name, Extensibility.RaftRepositories.RaftRepository2.DefaultName, StringComparison.OrdinalIgnoreCase);
+        public static bool IsDefaultRaft(this Tables.Rafts raft) => string.Equals(raft?.Raft_Name, Privobex.Extensibility.RaftRepositories.RaftRepository2.DefaultName, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// Lets a Servers_GetServer result be unpacked as (server, roles, environments); server is

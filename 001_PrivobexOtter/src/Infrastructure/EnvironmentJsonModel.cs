@@ -23,7 +23,7 @@ namespace Privobex.Otter.Infrastructure
         /// <summary>
         /// Copies the id and parent name from the row, which also marks the parent as set.
         /// </summary>
-        public EnvironmentJsonModel(Environments_Slim environment, IEnumerable<Tables.Variables> variables)
+        public EnvironmentJsonModel(Environments_Slim environment, IEnumerable<Data.Tables.Variables> variables)
             : base(environment.Environment_Name, variables)
         {
             this.Id = environment.Environment_Id;

@@ -18,7 +18,7 @@ public abstract class InfrastructureModelBase
     internal InfrastructureModelBase()
     {
     }
-    internal InfrastructureModelBase(string? name, IEnumerable<Tables.Variables>? variables)
+    internal InfrastructureModelBase(string? name, IEnumerable<Data.Tables.Variables>? variables)
     {
         this.Name = name;
         // Duplicate variable names in the source make ToDictionary throw.

@@ -19,7 +19,7 @@ public sealed class RoleJsonModel : InfrastructureModelBase, IEquatable<RoleJson
     public RoleJsonModel(
         ServerRoles_Slim role,
         IEnumerable<ServerRoleDependencies_Extended> deps,
-        IEnumerable<Tables.Variables> variables)
+        IEnumerable<Data.Tables.Variables> variables)
         : base(role.ServerRole_Name, variables)
     {
         this.Id = role.ServerRole_Id;

@@ -15,7 +15,6 @@ using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.Extensions.Agents.PowerShell;
 using Privobex.Otter.Extensions.Agents.Ssh;
 using Privobex.Otter.Extensions.Agents.Tcp;
-using Privobex.Otter.Extensions.Credentials;
 using Privobex.Serialization;
 
 namespace Privobex.Otter.Infrastructure;
@@ -39,7 +38,7 @@ public sealed class ServerJsonModel : InfrastructureModelBase, IEquatable<Server
         Servers_Slim server,
         IEnumerable<Environments_Slim>? environments,
         IEnumerable<ServerRoles_Slim>? roles,
-        IEnumerable<Tables.Variables>? variables
+        IEnumerable<Data.Tables.Variables>? variables
         )
         : base(server.Server_Name, variables)
     {

@@ -24,7 +24,7 @@ public sealed class VariableValueJsonModel : IEquatable<VariableValueJsonModel>
     public VariableValueJsonModel()
     {
     }
-    public VariableValueJsonModel(Tables.Variables variable)
+    public VariableValueJsonModel(Data.Tables.Variables variable)
     {
         this.Value = new OtterVariable(variable).UnprocessedValue;
         this.Sensitive = variable.Sensitive_Indicator;

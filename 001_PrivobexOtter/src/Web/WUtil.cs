@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using Privobex.Otter.Extensions.Providers;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Users;
 using Privobex.Web;

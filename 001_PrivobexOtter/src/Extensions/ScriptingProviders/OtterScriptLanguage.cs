@@ -36,7 +36,7 @@ public sealed class OtterScriptLanguage : ScriptLanguageInfo
     /// Any compile or read failure is reported through the returned ScriptInfo, not thrown to the
     /// caller.
     /// </summary>
-    protected override ScriptInfo ParseScriptInfo(Extensibility.RaftRepositories.RaftItem2 script)
+    protected override ScriptInfo ParseScriptInfo(Privobex.Extensibility.RaftRepositories.RaftItem2 script)
     {
         try
         {
