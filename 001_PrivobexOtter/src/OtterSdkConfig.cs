@@ -11,7 +11,7 @@ using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Rafts;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.SDK;
+using static Privobex.SDK;
 
 namespace Privobex.Otter;
 

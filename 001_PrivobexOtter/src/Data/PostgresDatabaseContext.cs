@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.IO;
 using static Privobex.Otter.Data.Tables;
-using Privobex.Utility;
 using Microsoft.Data.SqlClient.Server;
 using Npgsql;
 using NpgsqlTypes;

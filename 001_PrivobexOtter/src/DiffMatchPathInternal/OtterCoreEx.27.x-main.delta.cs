@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Documentation;
-using Privobex.Drawing;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Configurations;
 using Privobex.Extensions.Operations.General;

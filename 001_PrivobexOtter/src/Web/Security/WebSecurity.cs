@@ -1,6 +1,5 @@
 using System.Runtime.Caching;
 using System.Xml.Linq;
-using Privobex.Applications.Web;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Licensing;

@@ -1,5 +1,4 @@
 using System.Runtime.Caching;
-using Privobex.Applications.Web;
 using Privobex.Extensibility.UserDirectories;
 using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Security;
