@@ -144,7 +144,7 @@ public static class OtterSdkConfig
         public override IEnumerable<EnvironmentInfo> GetEnvironments() => DB.Environments_GetEnvironments().Select(e => new EnvironmentInfo(e.Environment_Id, e.Environment_Name, e.Parent_Environment_Id.GetValueOrDefault()));
         public override IEnumerable<ServerRoleInfo> GetServerRoles() => DB.ServerRoles_GetServerRolesSlim().Select(r => new ServerRoleInfo(r.ServerRole_Id, r.ServerRole_Name));
         public override IEnumerable<ServerInfo> GetServers(bool includeInactive) => DB.Servers_GetServersSlim((YNIndicator)includeInactive).Select(s => new ServerInfo(s.Server_Id, s.Server_Name, s.Active_Indicator));
-        public override IEnumerable<ServerInfo> GetServersInEnvironment(int environmentId) => DB.Servers_SearchServers(environmentId: environmentId).Servers_Extended.Select(s => new ServerInfo(s.Server_Id, s.Server_Name, s.Active_Indicator));
+        public override IEnumerable<ServerInfo> GetServersInEnvironment(int environmentId) => DB.Servers_SearchServers(In_Environment_Id: environmentId).Servers_Extended.Select(s => new ServerInfo(s.Server_Id, s.Server_Name, s.Active_Indicator));
         public override IEnumerable<ServerInfo> GetServersInRole(int roleId)
         {
             using (var db = new DB.Context())

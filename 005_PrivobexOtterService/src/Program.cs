@@ -60,7 +60,7 @@ public sealed partial class Program : IConsoleCommandContainer
 
         // Configuration has to be loaded before command dispatch, because every command below
         // reads connection strings or settings from it.
-        SharedConfig.Initialize(isService: false);
+        SharedConfig.Initialize(force: false);
 
         // Legacy slash-style arguments are rewritten first so older service command lines still
         // parse under the current command model.

@@ -54,14 +54,14 @@ public sealed class DatabaseMessenger : IMessenger
             // are stored as null.
             var ctx = message.ContextData as IOtterLogContext;
             DB.LogMessages_AddMessage(
-                message: message.Message,
-                sequence: (int)message.Level,
-                category: AH.NullIf(message.Category, string.Empty),
-                details: string.IsNullOrEmpty(message.Details) ? null : PrivobexLib.UTF8Encoding.GetBytes(message.Details),
-                showHeaderNotification: ((YNIndicator?)ctx?.ShowHeaderNotification),
-                jobId: ctx?.JobId,
-                serverId: ctx?.ServerId,
-                environmentId: ctx?.EnvironmentId
+                Message_Text: message.Message,
+                Message_Level: (int)message.Level,
+                Category_Name: AH.NullIf(message.Category, string.Empty),
+                Details_Bytes: string.IsNullOrEmpty(message.Details) ? null : PrivobexLib.UTF8Encoding.GetBytes(message.Details),
+                ShowNotification_Indicator: ((YNIndicator?)ctx?.ShowHeaderNotification),
+                Job_Id: ctx?.JobId,
+                Server_Id: ctx?.ServerId,
+                Environment_Id: ctx?.EnvironmentId
             );
         }
         catch

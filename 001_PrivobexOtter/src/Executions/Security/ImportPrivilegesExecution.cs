@@ -102,11 +102,11 @@ public sealed class ImportPrivilegesExecution : GeneralExecution
                     
                     await db.Security_AddPrivilegeAsync(
                         Privilege_Id: null,
-                        Name: privilege.PrincipalName,
-                        PrivilegeType: privilege.IsUser ? "U" : "G",
+                        Principal_Name: privilege.PrincipalName,
+                        PrincipalType_Code: privilege.IsUser ? "U" : "G",
                         Role_Id: roleId,
                         Environment_Id: environmentId,
-                        PermissionType: privilege.Restrict ? "D" : "G"
+                        PrivilegeType_Code: privilege.Restrict ? "D" : "G"
                     );
                 }
 

@@ -62,7 +62,7 @@ namespace Privobex.Otter.Extensibility.Agents
                 throw new ArgumentNullException(nameof(serverName));
 
             // A missing server throws InvalidOperationException rather than returning null.
-            var info = DB.Servers_GetServerSlim(serverName: serverName) ?? throw new InvalidOperationException($"Server {serverName} does not exist.");
+            var info = DB.Servers_GetServerSlim(Server_Name: serverName) ?? throw new InvalidOperationException($"Server {serverName} does not exist.");
 
             return Create(info, simulated);
         }

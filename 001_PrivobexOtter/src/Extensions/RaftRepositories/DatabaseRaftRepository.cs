@@ -62,19 +62,19 @@ public sealed class DatabaseRaftRepository : RaftRepository2
     public override bool DeleteVariable(RuntimeVariableName name) => false;
 
     public override IEnumerable<RaftItem2> GetRaftItems()
-        => this.DbContext.Rafts_GetRaftItems(raftId: this.RaftId, includeContents: true).Select(ToRaftItem).ToList();
+        => this.DbContext.Rafts_GetRaftItems(Raft_Id: this.RaftId, IncludeContents_Indicator: true).Select(ToRaftItem).ToList();
     public override IEnumerable<RaftItem2> GetRaftItems(RaftItemType type)
-        => this.DbContext.Rafts_GetRaftItems(raftId: this.RaftId, raftItemTypeCode: (int)type, includeContents: true).Select(ToRaftItem).ToList();
+        => this.DbContext.Rafts_GetRaftItems(Raft_Id: this.RaftId, RaftItemType_Code: (int)type, IncludeContents_Indicator: true).Select(ToRaftItem).ToList();
     public override async IAsyncEnumerable<RaftItem2> GetRaftItemsAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // The query is awaited in full before the first item is yielded, and the cancellation
         // token is not passed to it.
-        foreach (var item in await this.DbContext.Rafts_GetRaftItemsAsync(raftId: this.RaftId, includeContents: true).ConfigureAwait(false))
+        foreach (var item in await this.DbContext.Rafts_GetRaftItemsAsync(Raft_Id: this.RaftId, IncludeContents_Indicator: true).ConfigureAwait(false))
             yield return ToRaftItem(item);
     }
     public override async IAsyncEnumerable<RaftItem2> GetRaftItemsAsync(RaftItemType type, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        foreach (var item in await this.DbContext.Rafts_GetRaftItemsAsync(raftId: this.RaftId, raftItemTypeCode: (int)type, includeContents: true).ConfigureAwait(false))
+        foreach (var item in await this.DbContext.Rafts_GetRaftItemsAsync(Raft_Id: this.RaftId, RaftItemType_Code: (int)type, IncludeContents_Indicator: true).ConfigureAwait(false))
             yield return ToRaftItem(item);
     }
 
@@ -92,7 +92,7 @@ public sealed class DatabaseRaftRepository : RaftRepository2
 
         // Versions are matched by comparing their number as text, so "3" matches version 3 but
         // "03" matches nothing and yields null.
-        var versionData = this.DbContext.Rafts_GetRaftItemVersions(raftItemId: item.RaftItem_Id).FirstOrDefault(v => v.RaftItemVersion_Number.ToString() == version);
+        var versionData = this.DbContext.Rafts_GetRaftItemVersions(RaftItem_Id: item.RaftItem_Id).FirstOrDefault(v => v.RaftItemVersion_Number.ToString() == version);
         if (versionData == null)
             return null;
 
@@ -108,7 +108,7 @@ public sealed class DatabaseRaftRepository : RaftRepository2
             return ToRaftItem(item);
 
 
-        var versionData = (await this.DbContext.Rafts_GetRaftItemVersionsAsync(raftItemId: item.RaftItem_Id).ConfigureAwait(false)).FirstOrDefault(v => v.RaftItemVersion_Number.ToString() == version);
+        var versionData = (await this.DbContext.Rafts_GetRaftItemVersionsAsync(RaftItem_Id: item.RaftItem_Id).ConfigureAwait(false)).FirstOrDefault(v => v.RaftItemVersion_Number.ToString() == version);
         if (versionData == null)
             return null;
 
@@ -121,7 +121,7 @@ public sealed class DatabaseRaftRepository : RaftRepository2
         if (item == null)
             return [];
 
-        return this.DbContext.Rafts_GetRaftItemVersions(raftItemId: item.RaftItem_Id)
+        return this.DbContext.Rafts_GetRaftItemVersions(RaftItem_Id: item.RaftItem_Id)
             .Select(v => new DatabaseRaftItem2(type, item.RaftItem_Name, v))
             .ToList();
     }
@@ -131,31 +131,29 @@ public sealed class DatabaseRaftRepository : RaftRepository2
         if (item == null)
             yield break;
 
-        foreach (var v in await this.DbContext.Rafts_GetRaftItemVersionsAsync(raftItemId: item.RaftItem_Id).ConfigureAwait(false))
+        foreach (var v in await this.DbContext.Rafts_GetRaftItemVersionsAsync(RaftItem_Id: item.RaftItem_Id).ConfigureAwait(false))
             yield return new DatabaseRaftItem2(type, item.RaftItem_Name, v);
     }
 
     public override void WriteRaftItem(RaftItemType type, string name, byte[]? content, DateTimeOffset? timestamp = null, string? userName = null)
     {
         this.DbContext.Rafts_CreateOrUpdateRaftItem(
-            raftId: this.RaftId,
-            raftItemTypeCode: (int)type,
-            raftItemName: name,
-            timestamp: (timestamp ?? DateTimeOffset.Now).UtcDateTime,
-            userName: userName ?? Privobex.Security.UserContext.Current?.UserInfo?.Name ?? "SYSTEM",
-            content: content ?? [],
-            contentLength: null);
+            Raft_Id: this.RaftId,
+            RaftItemType_Code: (int)type,
+            RaftItem_Name: name,
+            ModifiedOn_Date: (timestamp ?? DateTimeOffset.Now).UtcDateTime,
+            ModifiedBy_User_Name: userName ?? Privobex.Security.UserContext.Current?.UserInfo?.Name ?? "SYSTEM",
+            Content_Bytes: content ?? []);
     }
     public override Task WriteRaftItemAsync(RaftItemType type, string name, byte[]? content, DateTimeOffset? timestamp = null, string? userName = null, CancellationToken cancellationToken = default)
     {
         return this.DbContext.Rafts_CreateOrUpdateRaftItemAsync(
-            raftId: this.RaftId,
-            raftItemTypeCode: (int)type,
-            raftItemName: name,
-            timestamp: (timestamp ?? DateTimeOffset.Now).UtcDateTime,
-            userName: userName ?? Privobex.Security.UserContext.Current?.UserInfo?.Name ?? "SYSTEM",
-            content: content ?? [],
-            contentLength: null);
+            Raft_Id: this.RaftId,
+            RaftItemType_Code: (int)type,
+            RaftItem_Name: name,
+            ModifiedOn_Date: (timestamp ?? DateTimeOffset.Now).UtcDateTime,
+            ModifiedBy_User_Name: userName ?? Privobex.Security.UserContext.Current?.UserInfo?.Name ?? "SYSTEM",
+            Content_Bytes: content ?? []);
     }
 
     public override void DeleteRaftItem(RaftItemType type, string name)
@@ -164,13 +162,13 @@ public sealed class DatabaseRaftRepository : RaftRepository2
         if (item != null)
         {
             // The stored type code and name from the lookup are passed, rather than the arguments,
-            // and deleteVersions is false, so earlier versions stay in the history. A missing item
+            // and PurgeHistory_Indicator is false, so earlier versions stay in the history. A missing item
             // is silently ignored.
             this.DbContext.Rafts_DeleteRaftItem(
-                raftId: this.RaftId,
-                raftItemTypeCode: item.RaftItemType_Code,
-                raftItemName: item.RaftItem_Name,
-                deleteVersions: false
+                Raft_Id: this.RaftId,
+                RaftItemType_Code: item.RaftItemType_Code,
+                RaftItem_Name: item.RaftItem_Name,
+                PurgeHistory_Indicator: false
             );
 
         }
@@ -181,10 +179,10 @@ public sealed class DatabaseRaftRepository : RaftRepository2
         if (item != null)
         {
             await this.DbContext.Rafts_DeleteRaftItemAsync(
-                raftId: this.RaftId,
-                raftItemTypeCode: item.RaftItemType_Code,
-                raftItemName: item.RaftItem_Name,
-                deleteVersions: false
+                Raft_Id: this.RaftId,
+                RaftItemType_Code: item.RaftItemType_Code,
+                RaftItem_Name: item.RaftItem_Name,
+                PurgeHistory_Indicator: false
             ).ConfigureAwait(false);
         }
     }
@@ -197,8 +195,8 @@ public sealed class DatabaseRaftRepository : RaftRepository2
             // Renames by id, so the item keeps its version history; nothing happens when no item
             // with the old name exists.
             await this.DbContext.Rafts_RenameRaftItemAsync(
-                raftItemId: item.RaftItem_Id, 
-                newRaftItemName: newName
+                RaftItem_Id: item.RaftItem_Id, 
+                RaftItem_Name: newName
             ).ConfigureAwait(false);
         }
     }

@@ -23,12 +23,12 @@ namespace Privobex.Otter.WebApplication
         {
             PrivobexLib.ApplicationName = "Otter";
             PrivobexLib.ApplicationVersion = typeof(Program).Assembly.GetName().Version!;
-            SharedConfig.Initialize(reInitializing: false);
+            SharedConfig.Initialize(force: false);
             return Task.CompletedTask;
         }
         protected override Task ReInitializationAsync(CancellationToken cancellationToken)
         {
-            SharedConfig.Initialize(reInitializing: true);
+            SharedConfig.Initialize(force: true);
             return Task.CompletedTask;
         }
         protected override IAhWebModule CreateModule(IServiceProvider services) => new OtterHttpModule(services.GetRequiredService<IHttpClientFactory>());

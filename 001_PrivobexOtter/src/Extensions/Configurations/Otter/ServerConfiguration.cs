@@ -117,7 +117,7 @@ public sealed class ServerConfiguration : PersistedConfiguration, IExistential
         // than failing.
         string agentConfigurationXml = Persistence.SerializeToPersistedObjectXml(GetAgentInstance(logger, config, server));
 
-        DB.Servers_CreateOrUpdateServer(serverName, routineExecutionType, serverRolesCsv, environmentsCsv, agentConfigurationXml, serverId: server?.Server_Id);
+        DB.Servers_CreateOrUpdateServer(serverName, routineExecutionType, serverRolesCsv, environmentsCsv, agentConfigurationXml, Server_Id: server?.Server_Id);
     }
     private static IEnumerable<Difference> ServerCompare(ServerConfiguration template, ServerConfiguration actual)
     {
