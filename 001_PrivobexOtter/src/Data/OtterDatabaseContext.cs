@@ -26,7 +26,7 @@ public abstract class OtterDatabaseContext : VirtualDatabaseContext
             }
             catch (ObjectDisposedException) { }
 
-            var context = Security.UserContext.Current;
+            var context = Privobex.Security.UserContext.Current;
             var effectiveUsername = context?.UserInfo?.Name;
             if (!string.IsNullOrEmpty(effectiveUsername))
                 return effectiveUsername;
