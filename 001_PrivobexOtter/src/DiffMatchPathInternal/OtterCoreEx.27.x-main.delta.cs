@@ -7,14 +7,13 @@ using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Documentation;
-using Privobex.Drawing;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Configurations;
 using Privobex.Extensions.Operations.General;
 using Privobex.Extensions.Scripting;
 using Privobex.IO;
-using Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.TableTypes;
+using static Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.TableTypes;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 
