@@ -14,5 +14,5 @@ internal sealed class OtterWebService : BackgroundService
     /// <summary>
     /// Runs the web application with no command-line arguments until the host's stop token fires.
     /// </summary>
-    protected override Task ExecuteAsync(CancellationToken stoppingToken) => Program.RunAsync([], stoppingToken);
+    protected override Task ExecuteAsync(CancellationToken stoppingToken) => WebApplication.Program.RunAsync([], stoppingToken);
 }

@@ -267,6 +267,9 @@ public sealed partial class Program : IConsoleCommandContainer
             result = await ConsoleHost.RunAsync(["update", Path.Combine(AppContext.BaseDirectory, "SqlScriptsPostgres.zip"), "--platform=pgsql", "--connection-string=" + SharedConfig.PostgresConnectionString]);
         }
 
+        if (result == 0)
+            OtterConfig.Diagnostics.DbVersion = typeof(Program).Assembly.GetName().Version!.ToString();
+
         // Seeding from .initconfig.json applies only to Windows SQL Server installs, and it never
         // overwrites values that are already set.
         if (OperatingSystem.IsWindows() && !SharedConfig.PostgresEnabled)

@@ -2,7 +2,7 @@ using System.ComponentModel;
 using ConsoleMan;
 using Privobex.Serialization;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Security.UserDirectories;
 
 namespace Privobex.Otter.Service;

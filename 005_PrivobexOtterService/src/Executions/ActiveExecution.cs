@@ -3,7 +3,7 @@ using Gibraltar.Agent.Metrics;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Execution;
 using Privobex.Otter.Jobs;
 using Privobex.Serialization;

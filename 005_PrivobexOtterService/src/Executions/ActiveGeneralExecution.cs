@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using Privobex.Diagnostics;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Execution;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.GeneralExecutions;

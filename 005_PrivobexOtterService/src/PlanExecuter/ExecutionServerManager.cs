@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.Servers;

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Privobex.Diagnostics;
 using Privobex.Otter.ClusterManagement;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Service.Executions;
 
 namespace Privobex.Otter.Service.TaskRunners;

@@ -5,9 +5,9 @@ namespace Privobex.Otter.Service.TaskRunners;
 
 [DisplayName("Proxy Configuration")]
 [Description("Verifies that HTTP proxy settings are correct.")]
-internal sealed class ProxyConfigurationRunner : TaskRunnerWithLoupe
+internal sealed class ProxyConfigurationRunner : TaskRunner
 {
-    public override TimeSpan? TimedInterval => TimeSpan.FromHours(1);
+    public override TimeSpan TimedInterval => TimeSpan.FromHours(1);
     /// <summary>
     /// Proxy defaults are per process, so every node applies them, not only the primary.
     /// </summary>

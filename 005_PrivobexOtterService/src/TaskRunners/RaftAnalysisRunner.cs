@@ -1,7 +1,7 @@
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.TableTypes;
+using static Privobex.Otter.Data.TableTypes;
 using Privobex.Otter.Rafts;
 
 namespace Privobex.Otter.Service.TaskRunners;

@@ -60,7 +60,7 @@ internal sealed class RecurringJobDispatcherRunner : TaskRunner
     private DateTimeOffset? GetNextRunTime(DateTimeOffset expectedNow, JobConfiguration jobConfig)
     {
         // Asks for only the first fire time at or after the start of the window.
-        var fireTimes = Quartz.Extensibility.TriggerFireTimes.Compute((Quartz.Extensibility.IOperableTrigger)TriggerBuilder.Create().WithCronSchedule(jobConfig.CronSchedule).StartAt(expectedNow).Build(), null, 1);
+        var fireTimes = TriggerUtils.ComputeFireTimes((Quartz.Spi.IOperableTrigger)TriggerBuilder.Create().WithCronSchedule(jobConfig.CronSchedule).StartAt(expectedNow).Build(), null, 1);
         if (!fireTimes.Any())
             return null;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Diagnostics;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Messaging;
 using Privobex.Otter.Service.Executions;

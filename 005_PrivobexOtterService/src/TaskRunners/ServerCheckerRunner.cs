@@ -4,7 +4,7 @@ using Privobex.Diagnostics;
 using Privobex.Extensibility;
 using Privobex.IO;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Diagnostics;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Extensions.Agents.Local;
