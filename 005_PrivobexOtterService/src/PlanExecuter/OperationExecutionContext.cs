@@ -1,7 +1,6 @@
 using Privobex.Agents;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
-using Privobex.Extensibility.Agents;
 using Privobex.Extensibility.Operations;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.VariableFunctions;
@@ -46,7 +45,7 @@ internal sealed class OperationExecutionContext : IOperationExecutionContext, IO
     public string EnvironmentName => this.executer.DefaultRootContext?.EnvironmentName!;
     public RaftRepository2 Raft => this.executer.DefaultRootContext?.Raft!;
 
-    Agent IOperationCollectionContext.Agent => this.Agent!;
+    global::Privobex.Extensibility.Agents.Agent IOperationCollectionContext.Agent => this.Agent!;
     int? IOtterContext.ExecutionId => this.ExecutionId;
     int? IVariableFunctionContext.ProjectId => null;
 

@@ -1,5 +1,6 @@
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Parser;
+using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.TableTypes;
 using Privobex.Otter.Rafts;
