@@ -6,6 +6,7 @@ using Privobex.Extensions.Credentials;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Extensions.Agents;
 using Privobex.Otter.Extensions.Agents.Ssh;
+using Privobex.Ssh;
 
 namespace Privobex.Otter.Service.Agents;
 
