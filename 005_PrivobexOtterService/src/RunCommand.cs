@@ -54,6 +54,7 @@ public sealed partial class Program
                 // no longer added by default in .NET 8 :(
                 supervisorHostBuilder.Services.AddHttpClient();
                 // In web-only mode the supervisor has no hosted service to run.
+                SupervisorService.ModeArgument = "--mode=" + mode;
                 if (mode != WebServerMode.WebOnly)
                     supervisorHostBuilder.Services.AddHostedService<SupervisorService>();
 

@@ -21,6 +21,7 @@ internal sealed partial class SupervisorService : BackgroundService
     private static string? importDatabaseFile;
     private static bool importDatabaseRequested;
     private static Task? monitorPostgresTask;
+    internal static string? ModeArgument;
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -212,6 +213,8 @@ internal sealed partial class SupervisorService : BackgroundService
         psi.ArgumentList.Add("--unsupervised");
         // The child receives this process's id through its arguments.
         psi.ArgumentList.Add($"--supervisorPid={Environment.ProcessId}");
+        if (ModeArgument != null)
+            psi.ArgumentList.Add(ModeArgument);
         // Both the flag and a non-blank file name are required; after being passed once they are
         // cleared so the import is never repeated on later restarts.
         if (SupervisorService.importDatabaseRequested && !string.IsNullOrWhiteSpace(SupervisorService.importDatabaseFile))
