@@ -1,7 +1,0 @@
-// Placeholder until the owner's type lands on main.
-namespace Privobex.Web.ClientResources;
-
-public interface IClientResourceHost
-{
-    void IncludeClientResource(IClientResource resource);
-}

@@ -1,8 +1,0 @@
-// Placeholder until the owner's type lands on main.
-namespace System.Web.UI;
-
-public interface IAttributeAccessor
-{
-    string GetAttribute(string key);
-    void SetAttribute(string key, string value);
-}

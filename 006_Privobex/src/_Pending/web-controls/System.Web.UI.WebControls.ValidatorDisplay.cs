@@ -1,9 +1,0 @@
-// Placeholder until the owner's type lands on main.
-namespace System.Web.UI.WebControls;
-
-public enum ValidatorDisplay
-{
-    None,
-    Static,
-    Dynamic
-}
