@@ -3,7 +3,7 @@ using System.Security;
 using Privobex.Documentation;
 using Privobex.Extensibility.Agents;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Serialization;
 
 namespace Privobex.Otter.Extensibility.Agents
@@ -62,7 +62,7 @@ namespace Privobex.Otter.Extensibility.Agents
                 throw new ArgumentNullException(nameof(serverName));
 
             // A missing server throws InvalidOperationException rather than returning null.
-            var info = DB.Servers_GetServerSlim(serverName: serverName) ?? throw new InvalidOperationException($"Server {serverName} does not exist.");
+            var info = DB.Servers_GetServerSlim(Server_Name: serverName) ?? throw new InvalidOperationException($"Server {serverName} does not exist.");
 
             return Create(info, simulated);
         }

@@ -1,5 +1,4 @@
 using Privobex.Agents;
-using Privobex.ExecutionEngine.Variables.Output;
 using Privobex.Otter.Data;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions;
@@ -13,7 +12,6 @@ using Privobex.Serialization.Persistence;
 using Privobex.UPack.Protocols.PackageManagement;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
-using Privobex.Web.ClientResources.Providers;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

@@ -1,6 +1,5 @@
 #nullable enable
 using System.Linq;
-using Privobex.ExecutionEngine.Files;
 using Privobex.IO;
 using Privobex.Otter.Extensibility.Security;
 using Privobex.Otter.Web;
@@ -14,9 +13,7 @@ using Privobex.Web.HttpArgs;
 using Privobex.Otter.Security.UserDirectories;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
-using Privobex.Web.HtmlPartGenerators;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Actions;
 using Privobex.Web.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirectories
