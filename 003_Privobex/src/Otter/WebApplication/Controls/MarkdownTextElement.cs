@@ -5,7 +5,6 @@ using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.TabControl;
 
 namespace Privobex.Otter.WebApplication.Controls
 {

@@ -31,7 +31,6 @@ using Privobex.Otter.WebApplication.Pages.Assets;
 using Privobex.Otter.WebApplication.Pages.Jobs;
 using Privobex.Otter.WebApplication.Pages.Plans.Editor;
 using Privobex.Otter.WebApplication.Security.Plans;
-using Privobex.Web.Controls.ButtonLinks.HandlerRemote;
 using Privobex.Otter.WebApplication.Pages.Servers;
 using Tuple = System.ValueTuple<string, string>;
 

@@ -11,7 +11,6 @@ using Privobex.Otter.Web.Security;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.Extensions;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;

@@ -7,7 +7,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.Windows;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Option = Privobex.Web.Controls.SimpleHtml.Option;

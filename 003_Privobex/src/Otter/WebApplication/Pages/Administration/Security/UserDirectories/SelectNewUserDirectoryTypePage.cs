@@ -8,7 +8,6 @@ using Privobex.Otter.Web.Controls.Extensions;
 using Privobex.Otter.Web.Controls.Tree;
 using Privobex.Security;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.Extensions;
 using Privobex.Web.HttpArgs;
 using Privobex.Otter.Security.UserDirectories;
 using Privobex.Web.Controls.ButtonLinks;
