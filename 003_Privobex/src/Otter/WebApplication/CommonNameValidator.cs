@@ -1,5 +1,6 @@
 using System.Linq;
 using Privobex.Web;
+using ValidationResults = Privobex.Web.Controls.ValidationResults;
 
 namespace Privobex.Otter.WebApplication
 {

@@ -2,6 +2,7 @@ using System.Linq;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.Otter.WebApplication.Controls.DP;
 using Privobex.Web;
+using ValidationResults = Privobex.Web.Controls.ValidationResults;
 
 namespace Privobex.Otter.WebApplication
 {

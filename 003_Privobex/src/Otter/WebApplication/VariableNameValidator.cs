@@ -2,6 +2,7 @@ using System;
 using Privobex.ExecutionEngine;
 using Privobex.Otter.WebApplication.Controls.DP;
 using Privobex.Web;
+using ValidationResults = Privobex.Web.Controls.ValidationResults;
 
 namespace Privobex.Otter.WebApplication
 {

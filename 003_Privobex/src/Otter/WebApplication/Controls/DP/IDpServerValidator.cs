@@ -1,5 +1,6 @@
 using System.Web;
 using Privobex.Web;
+using ValidationResults = Privobex.Web.Controls.ValidationResults;
 
 namespace Privobex.Otter.WebApplication.Controls.DP
 {
