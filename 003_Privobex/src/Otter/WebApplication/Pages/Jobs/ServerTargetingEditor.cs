@@ -181,7 +181,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
         /// <summary>
         /// Only the list belonging to the chosen mode must be non-empty; Custom always passes.
         /// </summary>
-        private ValidationResults Validate()
+        public ValidationResults Validate()
         {
             var targeting = this.ServerTargeting;
             ValidationResults results;
