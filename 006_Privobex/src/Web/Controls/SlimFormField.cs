@@ -24,6 +24,14 @@ namespace Privobex.Web.Controls
         }
 
         public string Label { get; }
+        /// <summary>
+        /// The group the field is shown in, written as its data-category attribute.
+        /// </summary>
+        public string Category
+        {
+            get => this.Attributes["data-category"];
+            set => this.Attributes["data-category"] = value;
+        }
 
         protected override void AddRequiredClientResources(Privobex.Web.ClientResources.IClientResourceHost host)
         {

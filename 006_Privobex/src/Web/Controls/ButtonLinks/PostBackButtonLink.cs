@@ -14,15 +14,15 @@ namespace Privobex.Web.Controls.ButtonLinks
         public PostBackButtonLink()
         {
         }
-        public PostBackButtonLink(string text, Action click)
+        public PostBackButtonLink(string text, Action callback)
         {
             this.InnerText = text;
-            this.Click = click;
+            this.Click = callback;
         }
-        public PostBackButtonLink(string text, Func<Task> clickAsync)
+        public PostBackButtonLink(string text, Func<Task> doAction)
         {
             this.InnerText = text;
-            this.ClickAsync = clickAsync;
+            this.ClickAsync = doAction;
         }
 
         public Action Click { get; set; }
