@@ -29,16 +29,16 @@ namespace Privobex.Web.Controls
         {
             foreach (var control in controls.ToList())
             {
-                if (control is Element element)
-                    await element.RunInitializeAsync();
+                if (control is SimplePageControl simple)
+                    await simple.RunInitializeAsync();
 
                 await InitializeAsync(control.Controls);
             }
         }
         public static async Task BeforeWriteHtmlAsync(ControlCollection controls)
         {
-            foreach (var element in Descendants(controls).OfType<Element>().ToList())
-                await element.RunBeforeWriteHtmlAsync();
+            foreach (var simple in Descendants(controls).OfType<SimplePageControl>().ToList())
+                await simple.RunBeforeWriteHtmlAsync();
         }
         public static IEnumerable<ClientResource> GetClientResources(ControlCollection controls)
         {

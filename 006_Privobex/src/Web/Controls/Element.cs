@@ -14,7 +14,7 @@ namespace Privobex.Web.Controls
     /// Generic HTML element that can be rendered through the page lifecycle or written standalone
     /// with WriteHtml/ToString.
     /// </summary>
-    public partial class Element : Control, IAttributeAccessor, IMandatoryClientIdPolicyContainer, ISimpleControl, ISimpleControlContainer
+    public partial class Element : SimplePageControl, IAttributeAccessor, IMandatoryClientIdPolicyContainer, ISimpleControl, ISimpleControlContainer
     {
         public Element(string elementType)
         {
