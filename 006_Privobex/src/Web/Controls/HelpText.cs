@@ -47,6 +47,13 @@ namespace Privobex.Web.Controls
         {
             return FromString(text);
         }
+        public static implicit operator HelpText(LiteralHtml html)
+        {
+            if (html == null)
+                return null;
+
+            return html.WriteEncoded ? FromString(html.Text) : FromHtml(html.Text);
+        }
         public static implicit operator Control(HelpText helpText)
         {
             if (IsNullOrEmpty(helpText))

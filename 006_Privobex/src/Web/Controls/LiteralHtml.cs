@@ -46,5 +46,13 @@ namespace Privobex.Web.Controls
         {
             return new LiteralHtml(value.Text);
         }
+        public static explicit operator LiteralHtml(string html)
+        {
+            return new LiteralHtml(html);
+        }
+        public static implicit operator string(LiteralHtml value)
+        {
+            return value?.Text;
+        }
     }
 }
