@@ -6,7 +6,8 @@ using System.Web.UI;
 namespace Privobex.Web.Controls
 {
     /// <summary>
-    /// A typed view of a control collection: changes to it are changes to the collection.
+    /// A typed view of a control collection: changes to it are changes to the collection. Other
+    /// controls can be added through it too; they are written but not enumerated.
     /// </summary>
     public sealed class ControlList<T> : IList<T> where T : Control
     {
@@ -24,7 +25,8 @@ namespace Privobex.Web.Controls
         }
 
         public void Add(T item) => this.controls.Add(item);
-        public void AddRange(IEnumerable<T> items)
+        public void Add(Control item) => this.controls.Add(item);
+        public void AddRange(IEnumerable<Control> items)
         {
             foreach (var item in items)
                 this.controls.Add(item);
@@ -35,8 +37,8 @@ namespace Privobex.Web.Controls
         public void Clear() => this.controls.Clear();
         public bool Contains(T item) => this.controls.Contains(item);
         public int IndexOf(T item) => this.controls.IndexOf(item);
-        public void CopyTo(T[] array, int arrayIndex) => this.controls.Cast<T>().ToList().CopyTo(array, arrayIndex);
-        public IEnumerator<T> GetEnumerator() => this.controls.Cast<T>().GetEnumerator();
+        public void CopyTo(T[] array, int arrayIndex) => this.controls.OfType<T>().ToList().CopyTo(array, arrayIndex);
+        public IEnumerator<T> GetEnumerator() => this.controls.OfType<T>().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
     }
 }

@@ -15,6 +15,7 @@ namespace Privobex.Web.Controls
         public static CssUnit Percentage(double value) => new(value.ToString(CultureInfo.InvariantCulture) + "%");
 
         public static implicit operator CssUnit(int pixels) => Pixels(pixels);
+        public static implicit operator CssUnit(System.Web.UI.WebControls.Unit unit) => new(unit.ToString());
 
         public override string ToString() => this.value;
     }

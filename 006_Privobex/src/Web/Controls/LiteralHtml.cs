@@ -14,10 +14,10 @@ namespace Privobex.Web.Controls
             this.Text = text;
         }
 
-        public LiteralHtml(string text, bool writeEncoded)
+        public LiteralHtml(string text, bool encode)
         {
             this.Text = text;
-            this.WriteEncoded = writeEncoded;
+            this.WriteEncoded = encode;
         }
 
         public string Text { get; set; }
@@ -46,7 +46,7 @@ namespace Privobex.Web.Controls
         {
             return new LiteralHtml(value.Text);
         }
-        public static explicit operator LiteralHtml(string html)
+        public static implicit operator LiteralHtml(string html)
         {
             return new LiteralHtml(html);
         }

@@ -1,28 +1,28 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.Web.Controls
 {
     /// <summary>
     /// A table row: content that is not already a cell goes into a cell of its own.
     /// </summary>
-    public class StyledTableRow : Element
+    public class StyledTableRow : Tr
     {
         public StyledTableRow()
-            : base("tr")
         {
         }
         public StyledTableRow(object content)
-            : base("tr", ToCells(content, c => new StyledTableCell(c)))
+            : base(ToCells(content, c => new StyledTableCell(c)))
         {
         }
         public StyledTableRow(params object[] content)
-            : base("tr", ToCells(content, c => new StyledTableCell(c)))
+            : base(ToCells(content, c => new StyledTableCell(c)))
         {
         }
         private protected StyledTableRow(IEnumerable<StyledTableCell> cells)
-            : base("tr", cells)
+            : base(cells)
         {
         }
 

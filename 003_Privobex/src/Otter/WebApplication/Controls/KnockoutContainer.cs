@@ -8,7 +8,7 @@ using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using System.Web;
 
 namespace Privobex.Otter.WebApplication.Controls

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Otter.WebApplication.Resources.ClientResources;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
