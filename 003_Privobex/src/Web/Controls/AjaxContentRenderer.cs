@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Otter.WebApplication.Controls;
 
 namespace Privobex.Web.Controls
 {

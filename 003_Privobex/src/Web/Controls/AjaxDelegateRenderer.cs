@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Web;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
+using Privobex.Otter.WebApplication.Controls;
 
 #nullable enable
 

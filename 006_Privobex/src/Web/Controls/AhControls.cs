@@ -28,6 +28,18 @@ namespace Privobex.Web.Controls
             }
         }
 
+        /// <summary>
+        /// Adds content to a typed list of controls the way element constructors take it.
+        /// </summary>
+        public static void Add<T>(this IList<T> controls, object content) where T : Control
+        {
+            if (content == null)
+                return;
+
+            foreach (var control in CExtensions.GetControls(content, null))
+                controls.Add((T)control);
+        }
+
         public static ControlCollection WrapCollection<T>(SimpleControlCollection<T> controls) where T : Control => controls;
         public static IList<T> UnwrapCollection<T>(ControlCollection controls) where T : Control => new ControlList<T>(controls);
 

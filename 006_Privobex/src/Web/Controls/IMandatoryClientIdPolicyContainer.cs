@@ -9,5 +9,15 @@ namespace Privobex.Web.Controls
         /// Nullable, so it has three states: true, false and null for unspecified.
         /// </summary>
         bool? IsIdRequired { get; }
+        /// <summary>
+        /// The container's ID, where it keeps one.
+        /// </summary>
+        string ID
+        {
+            get => null;
+            set
+            {
+            }
+        }
     }
 }

@@ -50,9 +50,5 @@ namespace Privobex.Web.Controls
         {
             return new LiteralHtml(html);
         }
-        public static implicit operator string(LiteralHtml value)
-        {
-            return value?.Text;
-        }
     }
 }

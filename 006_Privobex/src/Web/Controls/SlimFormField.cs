@@ -22,8 +22,18 @@ namespace Privobex.Web.Controls
         {
             this.Label = label ?? string.Empty;
         }
+        public SlimFormField(LiteralHtml label, object content)
+            : this(TextOf(label), content)
+        {
+        }
+        public SlimFormField(LiteralHtml label, params object[] content)
+            : this(TextOf(label), content)
+        {
+        }
 
         public string Label { get; }
+
+        private static string TextOf(LiteralHtml label) => label == null || label.WriteEncoded ? label?.Text : HttpUtility.HtmlDecode(label.Text);
         /// <summary>
         /// The group the field is shown in, written as its data-category attribute.
         /// </summary>
