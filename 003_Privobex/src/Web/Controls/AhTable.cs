@@ -16,7 +16,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls.ToPrivobexLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Privobex.Otter.WebApplication.Controls;
 
 namespace Privobex.Web.Controls
 {

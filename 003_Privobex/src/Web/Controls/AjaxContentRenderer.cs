@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Otter.WebApplication.Controls;
 
 namespace Privobex.Web.Controls
 {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Web;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
-using Privobex.Otter.WebApplication.Controls;
 
 #nullable enable
 
