@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Web.UI;
 
@@ -13,6 +14,11 @@ namespace Privobex.Web.Controls
         /// The names of the class attribute; blank names are not added.
         /// </summary>
         public IList<string> Classes => new ClassList(this);
+
+        /// <summary>
+        /// Raised as the attributes are written, so a handler can change or remove them.
+        /// </summary>
+        public event EventHandler<AttributeMungeEventArgs> AttributeMunge;
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {

@@ -277,6 +277,7 @@ namespace Privobex.Web.Controls
             // An explicit ID is always written; a generated one only when the policy requires it.
             if (!string.IsNullOrEmpty(this.ID) || (!string.IsNullOrEmpty(this.ClientID) && this.IsClientIdRequired()))
                 writer.AddAttribute("id", this.ClientID);
+            this.AttributeMunge?.Invoke(this, new AttributeMungeEventArgs(this.Attributes));
             foreach (var key in this.Attributes.AllKeys)
             {
                 var value = this.Attributes[key];
