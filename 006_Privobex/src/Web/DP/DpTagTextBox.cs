@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Web;
 using Privobex.Web.ClientResources;
+using Privobex.Web.Controls;
 
 namespace Privobex.Web.DP
 {

@@ -18,8 +18,8 @@ namespace Privobex.Web.PageFree
     public abstract class PrivobexPageBase : Page, IPrivobexPage, IClientResourceHost, IMandatoryClientIdPolicyContainer
     {
         private IClientResourceManager ctlClientResourceManager = new ClientResourceManager();
-        private Control ctlHeadContent = new Element();
-        private Control ctlMainContent = new Element();
+        private Control ctlHeadContent = new SimpleControlCollection();
+        private Control ctlMainContent = new SimpleControlCollection();
 
         /// <summary>
         /// Subclasses must build their content here and add it to HeadContent and MainContent;
