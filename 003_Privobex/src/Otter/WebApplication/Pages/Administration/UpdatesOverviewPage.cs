@@ -37,7 +37,7 @@ internal sealed class UpdatesOverviewPage : OtterSimplePage
                     () =>
                     {
                         OtterConfig.Updates.CheckPolicy = ddlPolicy.SelectedValue;
-                        this.CloseModalWindow(refreshPage: true);
+                        this.CloseModalWindow(true);
                     }
                 ),
                 new CloseModalButtonLink()

@@ -125,7 +125,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials
                         context.CommitTransaction();
                         // The modal closes only after a successful commit. On failure the rollback
                         // runs and the exception is rethrown, so the page shows the error.
-                        this.CloseModalWindow(refreshParent: false);
+                        this.CloseModalWindow(false);
                     }
                     catch
                     {

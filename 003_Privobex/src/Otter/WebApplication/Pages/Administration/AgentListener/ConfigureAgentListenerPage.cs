@@ -80,7 +80,7 @@ internal sealed class ConfigureAgentListenerPage : OtterSimplePage
 
                         // The parent is reloaded so the dashboard's status and port text reflect
                         // the new settings.
-                        this.CloseModalWindow(reloadParent: true);
+                        this.CloseModalWindow(true);
                     }
                 ),
                 new CloseModalButtonLink()

@@ -158,7 +158,7 @@ internal sealed class EditApiKeyPage : OtterSimplePage
 
                     // The modal closes only after the write succeeds, so the parent list reloads
                     // with the saved key.
-                    this.CloseModalWindow(reloadParent: true);
+                    this.CloseModalWindow(true);
                 }
                 catch (Exception ex)
                 {

@@ -66,7 +66,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
                 // Deletes by the query string id, not by the loaded record, so the row removed is
                 // whichever one the id names at postback time.
                 DB.Credentials_DeleteCredential(this.CredentialId);
-                this.CloseModalWindow(refreshParent: true);
+                this.CloseModalWindow(true);
             };
 
             this.MainContent.Add(

@@ -149,7 +149,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
                     if (this.ReturnUrl != null && IsLocalUrl(this.ReturnUrl))
                         this.RedirectAndCompleteRequest(this.ReturnUrl);
                     else
-                        this.CloseModalWindow(refreshParent: true);
+                        this.CloseModalWindow(true);
                 }
             );
 

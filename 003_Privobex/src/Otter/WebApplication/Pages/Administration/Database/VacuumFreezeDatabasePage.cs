@@ -46,7 +46,7 @@ internal sealed class VacuumFreezeDatabasePage : OtterSimplePage
                     await DatabaseMan.VacuumFreezeAsync();
                     // The modal closes only after the vacuum finishes, and the refresh reloads the
                     // parent.
-                    this.CloseModalWindow(refresh: true);
+                    this.CloseModalWindow(true);
                 }),
                 new CloseModalButtonLink()
             )

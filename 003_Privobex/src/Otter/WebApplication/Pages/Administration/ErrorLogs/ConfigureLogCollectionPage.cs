@@ -47,7 +47,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
                             OtterServiceMessenger.RunExecuter("Service Heartbeat", null); // trigger out-of-band heartbeat to service, awaiting reply
                             // Page unload is disabled so closing the modal does not trigger a
                             // leave-page prompt after the postback.
-                            this.CloseModalWindow(disablePageUnload: true);
+                            this.CloseModalWindow(true);
                         })
                         { Color = ButtonColor.Red },
                         new CloseModalButtonLink()
@@ -82,7 +82,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
                             // Same out-of-band heartbeat as on disable, so the service learns of
                             // the change without waiting.
                             OtterServiceMessenger.RunExecuter("Service Heartbeat", null); // trigger out-of-band heartbeat to service, awaiting reply
-                            this.CloseModalWindow(disablePageUnload: true);
+                            this.CloseModalWindow(true);
                         }),
                         new CloseModalButtonLink()
                     )

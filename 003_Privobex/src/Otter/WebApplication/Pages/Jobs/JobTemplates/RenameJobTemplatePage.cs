@@ -37,7 +37,7 @@ internal sealed class RenameJobTemplatePage : OtterSimplePage
         // If the template is gone, the modal closes and the parent page refreshes.
         if (!this.templateInfo.Value.Exists)
         {
-            this.CloseModalWindow(refreshParent: true);
+            this.CloseModalWindow(true);
             return;
         }
 

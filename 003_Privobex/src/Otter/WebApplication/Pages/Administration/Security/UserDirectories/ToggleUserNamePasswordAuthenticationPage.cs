@@ -32,7 +32,7 @@ internal sealed class ToggleUserNamePasswordAuthenticationPage : OtterSimplePage
             OtterConfig.InvalidateCache();
 
             // Closing with a reload refreshes the parent page so it reflects the new setting.
-            this.CloseModalWindow(reload: true);
+            this.CloseModalWindow(true);
         })
         {
             Color = OtterConfig.Web.UsernamePasswordAuthenticationEnabled ? ButtonColor.Red : ButtonColor.Green,
