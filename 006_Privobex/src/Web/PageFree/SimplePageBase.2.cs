@@ -108,9 +108,9 @@ public abstract partial class SimplePageBase : IHttpAsyncHandler, IClientResourc
     {
     }
 
-    protected StylesheetResource GetSideBySideStyleSheetResource() => new(this.GetSideBySidePath() + ".css");
-    protected JavascriptResource GetSideBySideJavascriptResource() => new(this.GetSideBySidePath() + ".js");
-    protected StylesheetResource GetSideBySideDarkModeStyleSheetResource() => new(this.GetSideBySidePath() + ".darkmode.css");
+    protected StylesheetResource GetSideBySideStyleSheetResource() => new(PrivobexPageExtensions.GetSideBySidePath(this.GetType()) + ".css");
+    protected JavascriptResource GetSideBySideJavascriptResource() => new(PrivobexPageExtensions.GetSideBySidePath(this.GetType()) + ".js");
+    protected StylesheetResource GetSideBySideDarkModeStyleSheetResource() => new(PrivobexPageExtensions.GetSideBySidePath(this.GetType()) + ".darkmode.css");
 
     protected virtual string GetProductVersionText() => this.GetType().Assembly.GetName().Version?.ToString();
 
@@ -159,14 +159,6 @@ public abstract partial class SimplePageBase : IHttpAsyncHandler, IClientResourc
         this.WriteInitModal(new HtmlTextWriter(sw));
         sw.Write("});</script>");
         return sw.ToString();
-    }
-
-    private string GetSideBySidePath()
-    {
-        var typeName = this.GetType().FullName;
-        int index = typeName.IndexOf(".Pages.", StringComparison.Ordinal);
-        var path = index >= 0 ? typeName[(index + 1)..] : typeName;
-        return "/" + path.Replace('.', '/').Replace('+', '/').ToLowerInvariant() + ".cs";
     }
 
     private static string ToHtml(ISimpleControl control)
