@@ -43,8 +43,13 @@ public abstract class PrivobexHttpModule : IAhWebModule
                     await this.AuthorizeRequestAsync(app);
                 if (!IsEnded(context))
                     await this.PostMapRequestHandlerAsync(app);
-                if (!IsEnded(context) && context.Handler != null)
+                if (!IsEnded(context))
+                {
+                    if (context.Handler == null)
+                        throw new HttpException(404, "There is no page or resource at " + context.Request.Path);
+
                     await context.Handler.ProcessRequestAsync(context);
+                }
             }
             catch (Exception ex) when (!nativeContext.RequestAborted.IsCancellationRequested)
             {
@@ -52,7 +57,8 @@ public abstract class PrivobexHttpModule : IAhWebModule
                 await this.ErrorAsync(app);
                 if (context.Error != null)
                 {
-                    Logger.Error("Unhandled error in the web application: " + context.Error);
+                    if ((context.Error as HttpException)?.HttpCode is null or >= 500)
+                        Logger.Error("Unhandled error in the web application: " + context.Error);
                     context.Response.Clear();
                     WriteTextException(context.Response, context.Error);
                 }
