@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.Http;
 using Privobex.Web;
 using Privobex.Web.Handlers;
+using Privobex.Web.HttpArgs;
+using Privobex.Web.PageFree;
 using Privobex.Web.Security;
 using Xunit;
 
@@ -17,8 +19,37 @@ public class WebPipelineTests
     [AjaxMethod]
     private static string WhoAmI(AhHttpContext context) => context.User?.Identity?.Name;
 
+    [AjaxMethod]
+    private static string Bind(AhHttpContext context)
+    {
+        var page = new ArgumentsPage();
+        HttpArgumentProvider.InitializeArguments(page, context);
+        return page.ServerId + "/" + page.Name;
+    }
+
     private sealed class Module : PrivobexHttpModule
     {
+    }
+
+    [CanonicalUrl("/servers/details")]
+    private sealed class ArgumentsPage
+    {
+        [QueryStringArgument]
+        public int ServerId { get; set; }
+        [QueryStringArgument(IsOptional = true)]
+        public string Name { get; set; }
+    }
+
+    [Fact]
+    public async Task PageArgumentsRoundTripThroughTheUrl()
+    {
+        DynamicHttpHandling.AddDelegateHandlingAssembly(typeof(WebPipelineTests).Assembly);
+        var pageUrl = HttpArgumentProvider.BuildUrl<ArgumentsPage>(new KeyValuePair<string, object>("ServerId", 7), new KeyValuePair<string, object>("Name", "web 1"));
+
+        var response = await SendAsync(Ajax.GetUrl(new Func<AhHttpContext, string>(Bind)) + pageUrl[pageUrl.IndexOf('?')..]);
+
+        Assert.Equal("/servers/details?ServerId=7&Name=web%201", pageUrl);
+        Assert.Equal("\"7/web 1\"", ReadBody(response));
     }
 
     [Fact]

@@ -6,14 +6,14 @@ public sealed class GetHandlerParams
     {
         this.Context = context;
         this.RequestType = requestType ?? context?.Request.HttpMethod;
-        this.Url = url ?? context?.Request.Path;
+        this.Url = url ?? context?.NativeContext.Request.Path.Value;
         this.PathTranslated = pathTranslated;
     }
 
     public AhHttpContext Context { get; }
     public string RequestType { get; }
     /// <summary>
-    /// The request path, without the query string.
+    /// The request path within the application, without the query string.
     /// </summary>
     public string Url { get; }
     public string PathTranslated { get; }
