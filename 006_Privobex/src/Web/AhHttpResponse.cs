@@ -38,7 +38,6 @@ public class AhHttpResponse
     }
     public bool BufferOutput { get; set; } = true;
     public bool IsRequestBeingRedirected { get; private set; }
-    public bool IsRequestCompleted { get; private set; }
     public bool SuppressContent { get; set; }
     public HttpCachePolicy Cache { get; }
     public AhHttpCookieCollection Cookies => this.cookies ??= new AhHttpCookieCollection(this.native.Cookies);
@@ -81,13 +80,9 @@ public class AhHttpResponse
     }
 
     /// <summary>
-    /// Redirects and ends the request: the module skips the rest of the handler's work.
+    /// Redirects and ends the request: pages stop before rendering once redirected.
     /// </summary>
-    public void RedirectAndCompleteRequest(string url)
-    {
-        this.Redirect(url);
-        this.IsRequestCompleted = true;
-    }
+    public void RedirectAndCompleteRequest(string url) => this.Redirect(url);
 
     /// <summary>
     /// Sends the buffered output; headers can no longer change afterwards.
