@@ -13,7 +13,7 @@ namespace Privobex.Web.Handlers;
 /// Invokes an [AjaxMethod] method: a context parameter gets the request's context, the others
 /// are read by name from the form or the query string. A result is written as JSON.
 /// </summary>
-internal sealed class DelegateHandler : IDelegatingHttpHandler
+internal sealed class DelegateHandler : IDelegatingHttpHandler, IHttpAsyncHandler
 {
     public DelegateHandler(MethodInfo method) => this.Method = method;
 

@@ -5,7 +5,7 @@ namespace Privobex.Web.Handlers;
 /// <summary>
 /// A handler that answers by invoking a method; its attributes govern the request.
 /// </summary>
-public interface IDelegatingHttpHandler : IHttpAsyncHandler
+public interface IDelegatingHttpHandler
 {
     MethodInfo Method { get; }
 }

@@ -5,34 +5,32 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
+using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Privobex.Serialization;
 
 namespace Privobex.Web.Handlers.Api;
 
 /// <summary>
 /// The native JSON API: ".../MethodName" invokes the database wrapper method of that name (a
 /// stored procedure that is not internal) with the arguments from the query string, the form or
-/// a JSON body, and answers its result as JSON. The request needs an API key that allows the
-/// native API.
+/// a JSON body, and answers its result as JSON. The API key must allow the native API.
 /// </summary>
-[WriteExceptionsAsText]
-public abstract class JsonApiHandlerBase : IHttpAsyncHandler
+public abstract class JsonApiHandlerBase : ApiKeySecuredHandler
 {
     private static readonly Dictionary<Type, Dictionary<string, MethodInfo>> methodsByType = new();
 
-    protected abstract NativeApiData GetNativeApiData();
-    protected abstract Task LogRequestAsync(LogRequestInput request);
-    protected abstract bool TryGetApiKey(string name, out IApiKeyData key);
+    protected virtual NativeApiData GetNativeApiData() => DefaultNativeApiData ?? throw new InvalidOperationException("The native API has not been initialized.");
 
-    public async Task ProcessRequestAsync(AhHttpContext context)
+    protected override async Task ProcessRequestInternalAsync(AhHttpContext context, LoggedResponseStream output, WrappedApiKey apiKey)
     {
         StandardApiHandler.EnsureMethod(context, "GET", "POST");
+        if (apiKey.Key == null)
+            throw new HttpException(403, "A valid API key is required.");
+        if (!apiKey.Key.AllowNativeApi)
+            throw new HttpException(403, "The API key does not allow the native API.");
 
-        var requestDate = DateTimeOffset.Now;
         var args = new Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase);
         foreach (var source in new[] { context.Request.QueryString, context.Request.Form })
         {
@@ -43,23 +41,15 @@ public abstract class JsonApiHandlerBase : IHttpAsyncHandler
             }
         }
 
-        string requestBody = null;
         if (context.Request.ContentType?.Contains("application/json", StringComparison.OrdinalIgnoreCase) == true)
         {
-            using var reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding);
-            requestBody = await reader.ReadToEndAsync();
-            if (!string.IsNullOrWhiteSpace(requestBody))
+            var body = await new StreamReader(context.Request.InputStream, context.Request.ContentEncoding, leaveOpen: true).ReadToEndAsync();
+            if (!string.IsNullOrWhiteSpace(body))
             {
-                foreach (var property in JObject.Parse(requestBody).Properties())
+                foreach (var property in JObject.Parse(body).Properties())
                     args[property.Name] = property.Value;
             }
         }
-
-        var keyText = AH.CoalesceString(context.Request.Headers["X-ApiKey"], (string)args.GetValueOrDefault("key"), (string)args.GetValueOrDefault("API_Key"));
-        if (string.IsNullOrEmpty(keyText) || !this.TryGetApiKey(keyText, out var keyData))
-            throw new HttpException(403, "A valid API key is required.");
-        if (Persistence.DeserializeFromPersistedObjectXml(keyData.ApiKey_Configuration) is not ApiKey apiKey || !apiKey.AllowNativeApi)
-            throw new HttpException(403, "The API key does not allow the native API.");
 
         var methodName = Uri.UnescapeDataString(context.Request.Url.AbsolutePath.TrimEnd('/').Split('/')[^1]);
         if (!this.GetMethods().TryGetValue(methodName, out var method))
@@ -102,27 +92,12 @@ public abstract class JsonApiHandlerBase : IHttpAsyncHandler
             result = method.ReturnType.IsGenericType ? method.ReturnType.GetProperty("Result").GetValue(task) : null;
         }
 
-        string responseBody = null;
         if (result != null)
         {
-            responseBody = JsonConvert.SerializeObject(result);
             context.Response.ContentType = "application/json";
-            context.Response.Write(responseBody);
+            using var writer = new StreamWriter(output, new UTF8Encoding(false), 4096, true);
+            JsonSerializer.CreateDefault().Serialize(writer, result);
         }
-
-        await this.LogRequestAsync(
-            new LogRequestInput
-            {
-                ApiKey = keyText,
-                RequestDate = requestDate,
-                RequestUrl = context.Request.RawUrl,
-                RequestMethod = context.Request.HttpMethod,
-                RequestIpAddress = context.Request.UserHostAddress,
-                RequestBody = apiKey.DoNotLogRequest ? null : requestBody,
-                ResponseStatusCode = context.Response.StatusCode,
-                ResponseBody = apiKey.DoNotLogResponse ? null : responseBody
-            }
-        );
     }
 
     private Dictionary<string, MethodInfo> GetMethods()
