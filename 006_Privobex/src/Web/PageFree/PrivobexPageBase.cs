@@ -26,7 +26,7 @@ namespace Privobex.Web.PageFree
         /// nothing else fills them.
         /// </summary>
         protected abstract override void CreateChildControls();
-        protected abstract FauxMasterPage FauxMasterPage { get; }
+        protected virtual FauxMasterPage FauxMasterPage => this.IsModal() ? FauxMasterPages.ModalPage : FauxMasterPages.NonModalPage;
 
         public ControlCollection HeadContent => ctlHeadContent.Controls;
         public ControlCollection MainContent => ctlMainContent.Controls;

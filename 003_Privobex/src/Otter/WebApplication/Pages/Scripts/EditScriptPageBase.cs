@@ -8,6 +8,7 @@ using Privobex.Otter.WebApplication.Resources;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
+using Privobex.Web.PageFree;
 using Privobex.Web.ClientResources;
 using Privobex.Web.HttpArgs;
 
