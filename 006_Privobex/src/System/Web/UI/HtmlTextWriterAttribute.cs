@@ -2,14 +2,8 @@ namespace System.Web.UI;
 
 public enum HtmlTextWriterAttribute
 {
-    Class,
     Href,
-    Id,
-    Name,
     Onclick,
     Rel,
-    Src,
-    Style,
-    Type,
-    Value
+    Type
 }

@@ -2,7 +2,6 @@ namespace System.Web.UI;
 
 public enum HtmlTextWriterTag
 {
-    Unknown,
     A,
     Div,
     Input,
