@@ -2,9 +2,10 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Globalization;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
@@ -93,26 +94,26 @@ public static class AH
     }
 
     /// <summary>
-    /// Describes how long ago <paramref name="date"/> was, relative to <paramref name="now"/>, e.g. "5 minutes ago".
+    /// Describes <paramref name="date"/> relative to <paramref name="now"/>, e.g. "5 minutes ago" or "in 2 hours".
     /// </summary>
     public static string RelativeDate(DateTime date, DateTime now)
     {
         var span = now - date;
-        if (span < TimeSpan.Zero)
-            return "in the future";
-        if (span.TotalSeconds < 60)
-            return "just now";
-        if (span.TotalMinutes < 60)
-            return Plural((int)span.TotalMinutes, "minute");
-        if (span.TotalHours < 24)
-            return Plural((int)span.TotalHours, "hour");
-        if (span.TotalDays < 30)
-            return Plural((int)span.TotalDays, "day");
-        if (span.TotalDays < 365)
-            return Plural((int)(span.TotalDays / 30), "month");
-        return Plural((int)(span.TotalDays / 365), "year");
+        var future = span < TimeSpan.Zero;
+        if (future)
+            span = span.Negate();
 
-        static string Plural(int n, string unit) => n == 1 ? $"1 {unit} ago" : $"{n} {unit}s ago";
+        if (span.TotalSeconds < 60)
+            return future ? "in a moment" : "just now";
+
+        var (n, unit) = span.TotalMinutes < 60 ? ((int)span.TotalMinutes, "minute")
+            : span.TotalHours < 24 ? ((int)span.TotalHours, "hour")
+            : span.TotalDays < 30 ? ((int)span.TotalDays, "day")
+            : span.TotalDays < 365 ? ((int)(span.TotalDays / 30), "month")
+            : ((int)(span.TotalDays / 365), "year");
+
+        var amount = n == 1 ? "1 " + unit : $"{n} {unit}s";
+        return future ? "in " + amount : amount + " ago";
     }
 
     public static SortedList<TKey, TSource> ToSortedList<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector) where TKey : notnull => source.ToSortedList(keySelector, s => s);
@@ -136,6 +137,14 @@ public static class AH
         while ((count = reader.Read(buffer, 0, buffer.Length)) > 0)
             writer.Write(buffer, 0, count);
     }
+
+    /// <summary>
+    /// The attribute of type <typeparamref name="T"/> applied to the member or assembly, or null.
+    /// </summary>
+    public static T? GetCustomAttribute<T>(this MemberInfo element) where T : Attribute => CustomAttributeExtensions.GetCustomAttribute<T>(element);
+    public static T? GetCustomAttribute<T>(this Assembly assembly) where T : Attribute => CustomAttributeExtensions.GetCustomAttribute<T>(assembly);
+
+    public static void WriteJson(this TextWriter writer, object? value) => PrivobexLib.Util.JavaScript.WriteJson(writer, value);
 
     public static bool ImplementsInterface(this Type type, Type interfaceType) => interfaceType.IsAssignableFrom(type);
     /// <summary>

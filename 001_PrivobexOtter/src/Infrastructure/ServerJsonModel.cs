@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 using Privobex.Agents;
 using Privobex.Data;
 using Privobex.Extensions.Credentials;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Extensibility.Operations;
@@ -15,7 +15,6 @@ using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.Extensions.Agents.PowerShell;
 using Privobex.Otter.Extensions.Agents.Ssh;
 using Privobex.Otter.Extensions.Agents.Tcp;
-using Privobex.Otter.Extensions.Credentials;
 using Privobex.Serialization;
 
 namespace Privobex.Otter.Infrastructure;
@@ -39,7 +38,7 @@ public sealed class ServerJsonModel : InfrastructureModelBase, IEquatable<Server
         Servers_Slim server,
         IEnumerable<Environments_Slim>? environments,
         IEnumerable<ServerRoles_Slim>? roles,
-        IEnumerable<Variables>? variables
+        IEnumerable<Data.Tables.Variables>? variables
         )
         : base(server.Server_Name, variables)
     {

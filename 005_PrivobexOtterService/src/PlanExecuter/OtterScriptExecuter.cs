@@ -19,8 +19,6 @@ using Privobex.Extensibility.Configurations;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.Operations;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Extensibility.Securables;
-using Privobex.Extensibility.UserAccounts;
 using Privobex.Extensions.Credentials;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
@@ -871,9 +869,9 @@ namespace Privobex.Otter.Service.PlanExecuter
                     // action Error, otherwise any warning makes it Warning.
                     operation.MessageLogged += (s, e) =>
                     {
-                        if (e.Level >= LogLevel.Error)
+                        if (e.Level >= MessageLevel.Error)
                             errorLogged = true;
-                        else if (e.Level >= LogLevel.Warning)
+                        else if (e.Level >= MessageLevel.Warning)
                             warningLogged = true;
 
                         LogSink.Log(logger, e.Level, e.Message);

@@ -1,7 +1,5 @@
 using Privobex.ExecutionEngine;
 using System.Runtime.InteropServices;
-using Privobex.ExecutionEngine.FileSystem;
-using Privobex.ExecutionEngine.IO;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.Extensibility;
 using Privobex.Extensibility.RaftRepositories;
@@ -13,7 +11,6 @@ using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
-using Privobex.Web.Controls.Extensions;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
