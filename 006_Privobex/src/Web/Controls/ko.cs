@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Web.UI;
+using Privobex.Web.DP;
 
 namespace Privobex.Web.Controls
 {
