@@ -1,0 +1,82 @@
+using System.Text;
+using Microsoft.AspNetCore.Http;
+using Privobex.Web;
+using Privobex.Web.Controls;
+using Privobex.Web.Controls.ButtonLinks;
+using Privobex.Web.Handlers;
+using Privobex.Web.PageFree;
+using Xunit;
+
+namespace Otter.Tests.Web;
+
+public class SimplePageTests
+{
+    private static readonly Lazy<bool> routed = new(() =>
+    {
+        DynamicHttpHandling.AddHandler(new Router());
+        return true;
+    });
+
+    [Fact]
+    public async Task PagePostsBackBindsValidatesAndRunsItsButton()
+    {
+        var get = await SendAsync("GET", null);
+        var html = ReadBody(get);
+        Assert.Contains("<title>Save test</title>", html);
+        Assert.Contains("<form method=\"post\">", html);
+
+        SavePage.Saved = null;
+        await SendAsync("POST", "PRIVOBEXAUTH=uninclused&dp0=&dp1=1");
+        Assert.Null(SavePage.Saved);
+
+        await SendAsync("POST", "PRIVOBEXAUTH=uninclused&dp0=hello&dp1=1");
+        Assert.Equal("hello", SavePage.Saved);
+    }
+
+    private static async Task<HttpResponse> SendAsync(string method, string form)
+    {
+        _ = routed.Value;
+        var context = new DefaultHttpContext();
+        context.Request.Method = method;
+        context.Request.Path = "/tests/save";
+        if (form != null)
+        {
+            context.Request.ContentType = "application/x-www-form-urlencoded";
+            context.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(form));
+        }
+        context.Response.Body = new MemoryStream();
+
+        await ((IAhWebModule)new Module()).ProcessRequestAsync(context);
+        return context.Response;
+    }
+
+    private static string ReadBody(HttpResponse response)
+    {
+        response.Body.Position = 0;
+        return new StreamReader(response.Body).ReadToEnd();
+    }
+
+    private sealed class Module : PrivobexHttpModule
+    {
+    }
+
+    private sealed class Router : PageFreeHandler2
+    {
+        protected override Dictionary<string, HandlerFactory> GetSimpleHandlers() => new() { ["/tests/save"] = new HandlerFactory<SavePage>() };
+        protected override HandlerFactory[] GetConditionalUrls() => [];
+    }
+
+    [PageTitle("Save test")]
+    [CanonicalUrl("/tests/save")]
+    private sealed class SavePage : SimplePageBase
+    {
+        public static string Saved;
+
+        protected override Task InitializeAsync()
+        {
+            var txtName = new AhTextInput { Required = true };
+            this.MainContent.Add(txtName, new PostBackButtonLink("Save", () => Saved = txtName.Value));
+            return base.InitializeAsync();
+        }
+    }
+}
