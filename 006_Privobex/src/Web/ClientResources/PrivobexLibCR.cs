@@ -38,6 +38,14 @@ namespace Privobex.Web.ClientResources
         {
             get { return new JavascriptResource("jQuery/jquery-1.11.3.min.js"); }
         }
+        public static IClientResource AH
+        {
+            get { return new JavascriptResource("/resources/scripts/AH.js", jquery); }
+        }
+        public static IClientResource AhHideable
+        {
+            get { return new JavascriptResource("/resources/scripts/AhHideable.js", jquery); }
+        }
         public static IClientResource jquery_timepicker
         {
             // The timepicker's stylesheet is attached as a dependency of its script, so requesting
