@@ -24,7 +24,7 @@ public class AhHttpRequest
     public string RequestType => this.native.Method;
     public string Path => this.native.PathBase.Add(this.native.Path).Value;
     public string RawUrl => this.native.PathBase.Add(this.native.Path).Value + this.native.QueryString.Value;
-    public Uri Url => new(this.native.GetEncodedUrl());
+    public Uri Url => new(this.native.Host.HasValue ? this.native.GetEncodedUrl() : UriHelper.BuildAbsolute(this.native.Scheme, new HostString("localhost"), this.native.PathBase, this.native.Path, this.native.QueryString));
     public Uri UrlReferrer => Uri.TryCreate(this.native.Headers.Referer.ToString(), UriKind.Absolute, out var uri) ? uri : null;
     public string UserAgent => this.native.Headers.UserAgent.ToString() is { Length: > 0 } ua ? ua : null;
     public string UserHostAddress => this.native.HttpContext.Connection.RemoteIpAddress?.ToString();
