@@ -87,15 +87,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor
             {
                 case RaftItemType.BuildPlan:
                 case RaftItemType.DeploymentPlan:
-                    Otter.Web.Security.WebUserContext.ValidatePrivileges(OtterSecuredTask.ManagePipelines);
+                    Otter.Web.Security.WebUserContext.ValidatePrivileges(OtterSecuredTask.OrchestrationPlans_Manage);
                     break;
-                // A script only needs ManagePipelines when its language is OtterScript. Other
+                // A script only needs OrchestrationPlans_Manage when its language is OtterScript. Other
                 // languages, or missing script info, fall through to the exception.
                 case RaftItemType.Script when Scripting.GetScriptInfo(this.ScriptId)?.Language?.LanguageName == "OtterScript":
-                    Otter.Web.Security.WebUserContext.ValidatePrivileges(OtterSecuredTask.ManagePipelines);
+                    Otter.Web.Security.WebUserContext.ValidatePrivileges(OtterSecuredTask.OrchestrationPlans_Manage);
                     break;
                 case RaftItemType.Extension:
-                    Otter.Web.Security.WebUserContext.ValidatePrivileges(OtterSecuredTask.ManageExtensions);
+                    Otter.Web.Security.WebUserContext.ValidatePrivileges(OtterSecuredTask.Admin_ConfigureOtter);
                     break;
                 default:
                     throw new InvalidOperationException("Cannot validate privileges, invalid plan type: " + this.ScriptId.ItemType);
