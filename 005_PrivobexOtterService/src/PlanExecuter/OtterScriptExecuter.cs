@@ -19,8 +19,6 @@ using Privobex.Extensibility.Configurations;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.Operations;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Extensibility.Securables;
-using Privobex.Extensibility.UserAccounts;
 using Privobex.Extensions.Credentials;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;

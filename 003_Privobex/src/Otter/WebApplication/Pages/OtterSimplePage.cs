@@ -1,5 +1,4 @@
 using System.Reflection;
-using Privobex.Extensibility.WebApplications;
 using Privobex.Licensing;
 using Privobex.Otter.Web.WUtil;
 using Privobex.Otter.Users;

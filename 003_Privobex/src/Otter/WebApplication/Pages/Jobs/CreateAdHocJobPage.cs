@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Privobex.Agents.WorkItems;
 using Privobex.Extensibility;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.ScriptLanguages;

@@ -8,7 +8,6 @@ using Privobex.Agents;
 using Privobex.Diagnostics;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Configurations;
-using Privobex.Extensibility.Files;
 using Privobex.Extensibility.Operations;
 using Privobex.IO;
 using Privobex.Otter.Extensibility;

@@ -8,7 +8,6 @@ using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.Extensibility;
-using Privobex.Extensibility.FileSystems;
 using Privobex.Extensibility.Operations;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.VariableFunctions;
