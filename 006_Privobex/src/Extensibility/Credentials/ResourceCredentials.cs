@@ -1,14 +1,16 @@
 #nullable enable
 using System;
+using Privobex.Extensibility.SecureResources;
 using Privobex.Serialization;
 
 namespace Privobex.Extensibility.Credentials;
 
 /// <summary>
-/// Credentials of the older kind, stored with a type name; they are converted to <see cref="SecureCredentials"/> in use.
+/// Credentials of the older kind, stored with a type name. Some also describe the resource they were for; converting them
+/// splits them into secure credentials and a secure resource.
 /// </summary>
 [Serializable]
-public abstract class ResourceCredentials
+public abstract class ResourceCredentials : SecureCredentials
 {
     public static ResourceCredentials Create(string configurationXml)
     {
@@ -27,7 +29,11 @@ public abstract class ResourceCredentials
     public string? Name { get; set; }
 
     /// <summary>
-    /// The same credentials as <see cref="SecureCredentials"/>, or null when there is no such type.
+    /// The credentials part, or null when these credentials hold none.
     /// </summary>
-    public virtual SecureCredentials? ToSecureCredentials() => null;
+    public virtual SecureCredentials? ToSecureCredentials() => this;
+    /// <summary>
+    /// The resource part, or null when these credentials describe no resource.
+    /// </summary>
+    public virtual SecureResource? ToSecureResource() => null;
 }

@@ -13,7 +13,7 @@ namespace Privobex.Extensions.Credentials;
 [Description("A user name and a private key (PEM), with the passphrase that protects the key, if any.")]
 [ScriptAlias("PrivateKey")]
 [Serializable]
-public sealed class PrivateKeyCredentials : SecureCredentials
+public sealed class PrivateKeyCredentials : ResourceCredentials
 {
     [Persistent]
     [DisplayName("User name")]

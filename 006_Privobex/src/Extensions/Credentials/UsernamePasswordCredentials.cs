@@ -13,7 +13,7 @@ namespace Privobex.Extensions.Credentials;
 [Description("A user name and a password.")]
 [ScriptAlias("UsernamePassword")]
 [Serializable]
-public sealed class UsernamePasswordCredentials : SecureCredentials
+public sealed class UsernamePasswordCredentials : ResourceCredentials
 {
     [Persistent]
     [DisplayName("User name")]

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Web.UI.WebControls;
 using Privobex.Extensibility.Credentials;
+using Privobex.Extensions.Credentials;
 using Privobex.Otter.Data;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Controls;

@@ -8,6 +8,7 @@ using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;
+using Privobex.Extensions.Credentials;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.IO;
 using Privobex.Otter.Data;

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;
+using Privobex.Extensions.Credentials;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web.HttpArgs;
