@@ -1,5 +1,7 @@
 #nullable enable
 using System;
+using System.Linq;
+using Privobex.Extensibility.Providers;
 using Privobex.Extensibility.SecureResources;
 using Privobex.Serialization;
 
@@ -12,17 +14,23 @@ namespace Privobex.Extensibility.Credentials;
 [Serializable]
 public abstract class ResourceCredentials : SecureCredentials
 {
-    public static ResourceCredentials Create(string configurationXml)
+    /// <summary>
+    /// The stored legacy credentials of type <paramref name="typeName"/> named <paramref name="name"/> in the environment
+    /// (null: not environment-specific), or null when there are none.
+    /// </summary>
+    public static ResourceCredentials? Create(string? typeName, string name, int? environmentId)
     {
-        ArgumentException.ThrowIfNullOrEmpty(configurationXml);
-        return Persistence.DeserializeFromPersistedObjectXml(configurationXml) as ResourceCredentials
-            ?? throw new InvalidOperationException("The configuration is not of a resource credential type.");
-    }
-    public static ResourceCredentials Create(Type type, string name, string? configurationXml)
-    {
-        ArgumentNullException.ThrowIfNull(type);
-        var credentials = string.IsNullOrEmpty(configurationXml) ? (ResourceCredentials)Activator.CreateInstance(type)! : Create(configurationXml);
-        credentials.Name = name;
+        var info = PrivobexSdkConfig.Current.GetCredentials().FirstOrDefault(c =>
+            string.Equals(c.LegacyResourceCredentialTypeName, typeName, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)
+            && c.EnvironmentId == environmentId);
+        if (info == null || string.IsNullOrEmpty(info.ConfigurationXml))
+            return null;
+
+        var credentials = Persistence.DeserializeFromPersistedObjectXml(info.ConfigurationXml) as ResourceCredentials;
+        if (credentials != null)
+            credentials.Name = info.Name;
+
         return credentials;
     }
 
