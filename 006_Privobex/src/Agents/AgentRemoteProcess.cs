@@ -49,8 +49,16 @@ internal sealed class AgentRemoteProcess(PrivobexAgentClient client, RemoteProce
         if (this.completion == null)
             throw new InvalidOperationException("The process has not been started.");
 
-        var r = await this.completion.WaitAsync(cancellationToken).ConfigureAwait(false);
-        this.ExitCode = r.ReadInt32();
+        try
+        {
+            var r = await this.completion.WaitAsync(cancellationToken).ConfigureAwait(false);
+            this.ExitCode = r.ReadInt32();
+        }
+        catch (OperationCanceledException)
+        {
+            this.Terminate();
+            throw;
+        }
     }
     public Task SendInputAsync(string line) => throw new NotSupportedException("Standard input is not forwarded to processes on an agent.");
     public void Terminate() => this.channel?.Dispose();
