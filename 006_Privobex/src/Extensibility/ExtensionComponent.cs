@@ -30,6 +30,7 @@ public sealed class ExtensionComponent
     /// </summary>
     public Type ComponentBaseType { get; }
     public string ExtensionName { get; }
+    public string ExtensionAssemblyName => this.ComponentType.Assembly.GetName().Name ?? this.ExtensionName;
     public string Name { get; }
     public string? Description { get; }
     public IReadOnlyList<string> Tags { get; }
