@@ -3,6 +3,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Privobex.Diagnostics;
 using Privobex.Documentation;
 using Privobex.ExecutionEngine;
@@ -15,6 +16,11 @@ namespace Privobex.Extensibility.Operations;
 public abstract class Operation : ILogSink
 {
     public event EventHandler<LogMessageEventArgs>? MessageLogged;
+
+    /// <summary>
+    /// A completed task, for operations that finish synchronously.
+    /// </summary>
+    protected static Task Complete => Task.CompletedTask;
 
     /// <summary>
     /// Describes the operation of <paramref name="operationType"/> as <paramref name="statement"/> configures it.
