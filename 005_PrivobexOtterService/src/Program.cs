@@ -60,7 +60,7 @@ public sealed partial class Program : IConsoleCommandContainer
 
         // Configuration has to be loaded before command dispatch, because every command below
         // reads connection strings or settings from it.
-        SharedConfig.Initialize(isService: false);
+        SharedConfig.Initialize(force: false);
 
         // Legacy slash-style arguments are rewritten first so older service command lines still
         // parse under the current command model.
@@ -266,6 +266,9 @@ public sealed partial class Program : IConsoleCommandContainer
         {
             result = await ConsoleHost.RunAsync(["update", Path.Combine(AppContext.BaseDirectory, "SqlScriptsPostgres.zip"), "--platform=pgsql", "--connection-string=" + SharedConfig.PostgresConnectionString]);
         }
+
+        if (result == 0)
+            OtterConfig.Diagnostics.DbVersion = typeof(Program).Assembly.GetName().Version!.ToString();
 
         // Seeding from .initconfig.json applies only to Windows SQL Server installs, and it never
         // overwrites values that are already set.

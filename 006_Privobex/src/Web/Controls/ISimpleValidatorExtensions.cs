@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 
 namespace Privobex.Web.Controls
 {
@@ -58,6 +58,16 @@ namespace Privobex.Web.Controls
                         int intVal;
                         if (!int.TryParse(value, out intVal))
                             return new ValidationResults(false, $"{fieldName} must be an Integer.");
+                        break;
+
+                    case ValidationType.PositiveInteger:
+                        if (!int.TryParse(value, out intVal) || intVal <= 0)
+                            return new ValidationResults(false, $"{fieldName} must be a positive Integer.");
+                        break;
+
+                    case ValidationType.NonNegativeInteger:
+                        if (!int.TryParse(value, out intVal) || intVal < 0)
+                            return new ValidationResults(false, $"{fieldName} must be a non-negative Integer.");
                         break;
 
                     case ValidationType.Double:

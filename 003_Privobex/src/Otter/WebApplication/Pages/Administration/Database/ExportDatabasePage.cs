@@ -1,14 +1,13 @@
 using System;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Threading.Tasks;
 using Privobex.Otter.Data;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.Web.Ajax;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
-using Privobex.Web.Documentation;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
