@@ -26,16 +26,26 @@ public sealed class MetaAgentClient : IDisposable
     /// Sends the agent build of <paramref name="package"/> (installed when the agent restarts), the extension package files
     /// <paramref name="updateExtensions"/>, and the names of extensions to delete.
     /// </summary>
-    public async Task UpdateAgentAsync(AgentType agentType, AgentUpdatePackage? package, IEnumerable<string> updateExtensions, IEnumerable<string> deleteExtensions, string? instanceId = null)
+    public Task UpdateAgentAsync(AgentType agentType, AgentUpdatePackage? package, IEnumerable<string> updateExtensions, IEnumerable<string> deleteExtensions, string? instanceId = null)
+        => this.UpdateAgentAsync(agentType, package?.Files.Select(f => (f.Key, f.Value)).ToList() ?? [], package?.ContentDigest, updateExtensions, deleteExtensions, instanceId);
+    /// <summary>
+    /// Sends the agent files <paramref name="agentFiles"/> (installed, by file name, when the agent restarts) and the extensions.
+    /// </summary>
+    public Task UpdateAgentAsync(AgentType agentType, IEnumerable<string> agentFiles, IEnumerable<string> updateExtensions, IEnumerable<string> deleteExtensions, string? instanceId = null)
+        => this.UpdateAgentAsync(agentType, (agentFiles ?? []).Select(p => (Path.GetFileName(p), p)).ToList(), null, updateExtensions, deleteExtensions, instanceId);
+
+    public void Dispose() => this.client.Dispose();
+
+    private async Task UpdateAgentAsync(AgentType agentType, List<(string Path, string LocalPath)> agentFiles, string? digest, IEnumerable<string> updateExtensions, IEnumerable<string> deleteExtensions, string? instanceId)
     {
-        var packageFiles = package?.Files.Select(f => (f.Key, File.ReadAllBytes(f.Value))).ToList() ?? [];
+        var packageFiles = agentFiles.Select(f => (f.Path, File.ReadAllBytes(f.LocalPath))).ToList();
         var extensions = (updateExtensions ?? []).Select(p => (Path.GetFileName(p), File.GetLastWriteTimeUtc(p), File.ReadAllBytes(p))).ToList();
 
         await this.client.RequestAsync("update", w =>
         {
             w.Write((byte)agentType);
             w.WriteNullable(instanceId);
-            w.WriteNullable(package?.ContentDigest);
+            w.WriteNullable(digest);
             w.Write(packageFiles.Count);
             foreach (var (path, content) in packageFiles)
             {
@@ -52,6 +62,4 @@ public sealed class MetaAgentClient : IDisposable
             w.WriteStrings((deleteExtensions ?? []).ToArray());
         }).ConfigureAwait(false);
     }
-
-    public void Dispose() => this.client.Dispose();
 }
