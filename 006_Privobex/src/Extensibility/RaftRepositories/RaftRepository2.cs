@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Documentation;
@@ -59,6 +60,20 @@ public abstract class RaftRepository2 : IDisposable
     }
     public virtual Task WriteRaftItemAsync(RaftItemType type, string name, byte[]? content, DateTimeOffset? timestamp = null, string? userName = null, CancellationToken cancellationToken = default)
         => Task.Run(() => this.WriteRaftItem(type, name, content, timestamp, userName), cancellationToken);
+    /// <summary>
+    /// Writes text as the item's content (UTF-8).
+    /// </summary>
+    public void WriteRaftItem(RaftItemType type, string name, string? content, DateTimeOffset? timestamp = null, string? userName = null)
+        => this.WriteRaftItem(type, name, content == null ? null : Encoding.UTF8.GetBytes(content), timestamp, userName);
+    public Task WriteRaftItemAsync(RaftItemType type, string name, string? content, DateTimeOffset? timestamp = null, string? userName = null, CancellationToken cancellationToken = default)
+        => this.WriteRaftItemAsync(type, name, content == null ? null : Encoding.UTF8.GetBytes(content), timestamp, userName, cancellationToken);
+    public async Task WriteRaftItemAsync(RaftItemType type, string name, Stream content, DateTimeOffset? timestamp = null, string? userName = null, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(content);
+        using var buffer = new MemoryStream();
+        await content.CopyToAsync(buffer, cancellationToken).ConfigureAwait(false);
+        await this.WriteRaftItemAsync(type, name, buffer.ToArray(), timestamp, userName, cancellationToken).ConfigureAwait(false);
+    }
     public virtual Task DeleteRaftItemAsync(RaftItemType type, string name, CancellationToken cancellationToken = default)
         => Task.Run(() => this.DeleteRaftItem(type, name), cancellationToken);
 
