@@ -12,7 +12,7 @@ namespace Privobex.Agents;
 /// </summary>
 internal static class AgentWire
 {
-    private static readonly JsonSerializerSettings Settings = new() { TypeNameHandling = TypeNameHandling.None };
+    private static readonly JsonSerializerSettings Settings = new() { TypeNameHandling = TypeNameHandling.None, Converters = [new DriveInfoConverter()] };
 
     public static void WriteNullable(this BinaryWriter writer, string? value)
     {
@@ -57,5 +57,15 @@ internal static class AgentWire
         var parameterTypes = reader.ReadStrings().Select(t => Type.GetType(t, true)!).ToArray();
         return type.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance, null, parameterTypes, null)
             ?? throw new MissingMethodException(type.FullName, name);
+    }
+
+    /// <summary>
+    /// A drive crosses as its name; the other side describes the drive of that name.
+    /// </summary>
+    private sealed class DriveInfoConverter : JsonConverter<DriveInfo>
+    {
+        public override void WriteJson(JsonWriter writer, DriveInfo? value, JsonSerializer serializer) => writer.WriteValue(value?.Name);
+        public override DriveInfo? ReadJson(JsonReader reader, Type objectType, DriveInfo? existingValue, bool hasExistingValue, JsonSerializer serializer)
+            => reader.Value is string name ? new DriveInfo(name) : null;
     }
 }

@@ -45,6 +45,7 @@ public class AgentProtocolTests
             Assert.Equal(0, process.ExitCode);
             Assert.Equal(["from the client"], lines);
             Assert.Equal(Environment.GetEnvironmentVariable("PATH"), await client.GetEnvironmentVariableValueAsync("PATH"));
+            Assert.Equal(DriveInfo.GetDrives().Select(d => d.Name), (await RemoteMethodExecuter.InvokeFuncAsync(client, DriveInfo.GetDrives)).Select(d => d.Name));
         }
         finally
         {
