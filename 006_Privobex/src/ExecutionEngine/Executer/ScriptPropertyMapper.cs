@@ -27,31 +27,41 @@ public static class ScriptPropertyMapper
         ArgumentNullException.ThrowIfNull(context);
 
         var type = target.GetType();
-        var values = new List<(PropertyInfo Property, string Text)>();
+        // An ensure operation's configuration properties are on its template.
+        var template = (target as EnsureOperation)?.GetConfigurationTemplate();
+        var values = new List<(object Owner, PropertyInfo Property, string Text)>();
         foreach (var argument in statement.Arguments)
         {
             var property = FindProperty(type, argument.Key);
             if (property != null)
-                values.Add((property, argument.Value));
+                values.Add((target, property, argument.Value));
+            else if (template != null && FindProperty(template.GetType(), argument.Key) is { } templateProperty)
+                values.Add((template, templateProperty, argument.Value));
             else if (target is not ICustomArgumentMapper)
                 throw new ExecutionFailureException($"The {statement.ActionName.Name} operation has no argument named {argument.Key}.");
         }
 
         if (statement.PositionalArguments.Count > 0)
         {
+            object owner = target;
             var defaultName = type.GetCustomAttribute<DefaultPropertyAttribute>()?.Name;
-            var property = string.IsNullOrEmpty(defaultName) ? null : type.GetProperty(defaultName);
+            if (string.IsNullOrEmpty(defaultName) && template != null)
+            {
+                owner = template;
+                defaultName = template.GetType().GetCustomAttribute<DefaultPropertyAttribute>()?.Name;
+            }
+            var property = string.IsNullOrEmpty(defaultName) ? null : owner.GetType().GetProperty(defaultName);
             if (property == null)
                 throw new ExecutionFailureException($"The {statement.ActionName.Name} operation does not take a default argument.");
             if (!values.Any(v => v.Property == property))
-                values.Add((property, statement.PositionalArguments[0]));
+                values.Add((owner, property, statement.PositionalArguments[0]));
         }
 
-        foreach (var (property, text) in values)
+        foreach (var (owner, property, text) in values)
         {
             var value = CoerceValue(await context.EvaluateAsync(text).ConfigureAwait(false), property);
             inputState?.Add(property.Name, value);
-            property.SetValue(target, value);
+            property.SetValue(owner, value);
         }
     }
 
