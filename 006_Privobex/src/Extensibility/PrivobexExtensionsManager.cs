@@ -210,7 +210,8 @@ public sealed class PrivobexExtensionsManager
                 if (this.config.RedirectedAssemblyNames.Contains(assemblyName, StringComparer.OrdinalIgnoreCase))
                     continue;
 
-                assemblies.Add(AssemblyLoadContext.Default.LoadFromAssemblyPath(path));
+                var loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => string.Equals(a.GetName().Name, assemblyName, StringComparison.OrdinalIgnoreCase));
+                assemblies.Add(loaded ?? AssemblyLoadContext.Default.LoadFromAssemblyPath(path));
             }
 
             var main = assemblies.FirstOrDefault(a => string.Equals(a.GetName().Name, name, StringComparison.OrdinalIgnoreCase)) ?? assemblies.FirstOrDefault()
