@@ -2,6 +2,7 @@ using Xunit;
 using System.Net;
 using System.Net.Sockets;
 using Privobex.Agents;
+using Privobex.Agents.Hosting;
 
 namespace Otter.Tests.Agents;
 
@@ -52,5 +53,36 @@ public class AgentProtocolTests
             listener.Stop();
             Directory.Delete(dir, true);
         }
+    }
+
+    [Fact]
+    public async Task TheAgentProgramServesClientsOfItsInstance()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _ = Task.Factory.StartNew(() => HostedAgentProcess.Run([$"--port={port}", "--instance=one"]), TaskCreationOptions.LongRunning);
+
+        using var client = new PrivobexAgentClient(AgentType.Otter, new AgentEndpoint("127.0.0.1", port, null), "one");
+        for (int i = 0; ; i++)
+        {
+            try
+            {
+                await client.ConnectAsync();
+                break;
+            }
+            catch (AgentConnectionException) when (i < 50)
+            {
+                await Task.Delay(100);
+            }
+        }
+
+        var status = await client.GetAgentStatusAsync();
+        Assert.Contains(status.Assemblies, a => a.StartsWith("Privobex,"));
+
+        using var other = new PrivobexAgentClient(AgentType.Otter, new AgentEndpoint("127.0.0.1", port, null), "two");
+        var ex = await Assert.ThrowsAsync<AgentConnectionException>(other.ConnectAsync);
+        Assert.Equal(AgentConnectionError.IncorrectInstance, ex.Reason);
     }
 }
