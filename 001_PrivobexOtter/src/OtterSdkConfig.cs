@@ -4,6 +4,7 @@ using System.Runtime.Caching;
 using Privobex.Configuration;
 using Privobex.Data;
 using Privobex.Extensibility.Providers;
+using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.SecureResources;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
@@ -164,7 +165,7 @@ public static class OtterSdkConfig
         public override IEnumerable<RaftItemInfo> GetRaftItems(RaftItemType type, object? context)
         {
             // Only the default raft is listed, whatever context is passed in.
-            foreach (var i in RaftItems.GetItems(RaftId.DefaultRaftId, type))
+            foreach (var i in Rafts.RaftItems.GetItems(RaftId.DefaultRaftId, type))
             {
                 var id = i.RaftItemId;
                 yield return new RaftItemInfo(id.ToString(), id.ToScopedString(), id.ItemType, i.Item.ReadAllText());
@@ -178,7 +179,7 @@ public static class OtterSdkConfig
             if (id == null)
                 return null;
 
-            var i = RaftItems.GetItem(id);
+            var i = Rafts.RaftItems.GetItem(id);
             if (!i.Exists)
             {
                 return null;

@@ -146,7 +146,7 @@ public partial class PostgresDatabaseContext : DatabaseContext
                 batch.BatchCommands.Add(batchCmd);
             }
             batch.Prepare();
-            foreach (var batchCmd in batch.BatchCommands)
+            foreach (NpgsqlBatchCommand batchCmd in batch.BatchCommands)
                 CopyParameters(parameters, batchCmd.Parameters);
 
             return new PostgresBatchCommand(batch, storedProcName);

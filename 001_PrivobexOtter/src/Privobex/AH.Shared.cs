@@ -192,7 +192,7 @@ namespace Privobex.Otter
             // the database.
             DB.Configuration_SetValue(scopedKey, value);
             InternalConfig.Cache.Invalidate();
-            OtterConfig.OnCacheInvalidated();
+            OtterConfig.InvalidateCache();
         }
 
         private static string BuildScope()

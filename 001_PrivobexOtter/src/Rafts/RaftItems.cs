@@ -14,7 +14,7 @@ namespace Privobex.Otter.Rafts
         {
             // Each call opens and disposes its own source; Detach must run before the using scope
             // ends, while the item can still be read.
-            using var client = new RaftItemSource(attached: true); 
+            using var client = new RaftItemSource(fetch: true); 
             var item = client.GetItem(itemId, version);
             return item.Detach();
         }
@@ -27,7 +27,7 @@ namespace Privobex.Otter.Rafts
 
         public static async Task<RaftItemLoadResults> GetItemAsync(RaftItemId itemId, string? version = null)
         {
-            using var client = new RaftItemSource(attached: true); 
+            using var client = new RaftItemSource(fetch: true); 
             var item = await client.GetItemAsync(itemId, version).ConfigureAwait(false);
             return item.Detach();
         }
@@ -79,9 +79,9 @@ namespace Privobex.Otter.Rafts
 
         public static void DeleteItem(RaftItemId itemId)
         {
-            // Delete and write use an attached source, as single-item reads do; the listing
+            // Delete and write use a source that fetches, as single-item reads do; the listing
             // methods do not.
-            using var client = new RaftItemSource(attached: true);
+            using var client = new RaftItemSource(fetch: true);
             client.DeleteItem(itemId);
         }
         public static void DeleteItem(RaftItemType itemType, string scopedName)
@@ -90,7 +90,7 @@ namespace Privobex.Otter.Rafts
         }
         public static async Task DeleteItemAsync(RaftItemId itemId)
         {
-            using var client = new RaftItemSource(attached: true);
+            using var client = new RaftItemSource(fetch: true);
             await client.DeleteItemAsync(itemId).ConfigureAwait(false);
         }
         public static Task DeleteItemAsync(RaftItemType itemType, string scopedName)
@@ -100,7 +100,7 @@ namespace Privobex.Otter.Rafts
 
         public static void WriteItem(RaftItemId itemId, string content)
         {
-            using var client = new RaftItemSource(attached: true);
+            using var client = new RaftItemSource(fetch: true);
             client.WriteItem(itemId, content);
         }
         public static void WriteItem(RaftItemType itemType, string scopedName, string contents)
@@ -109,7 +109,7 @@ namespace Privobex.Otter.Rafts
         }
         public static async Task WriteItemAsync(RaftItemId itemId, string content)
         {
-            using var client = new RaftItemSource(attached: true);
+            using var client = new RaftItemSource(fetch: true);
             await client.WriteItemAsync(itemId, content).ConfigureAwait(false);
         }
         public static Task WriteItemAsync(RaftItemType itemType, string scopedName, string contents)

@@ -36,7 +36,7 @@ public sealed class AllPrivilegesJsonModel : IEquatable<AllPrivilegesJsonModel>
                 privileges,
                 roleGroups => roleGroups.Key.Role_Id,
                 p => p.Role_Id,
-                (roleGroups, privs) => new TaskJsonModel(roleGroups.Key.Role_Name, roleGroups.Key.Role_Description, Privileges: privs.ToArray(), RoleTasks: roleGroups.ToArray())
+                (roleGroups, privs) => new TaskJsonModel(roleGroups.Key.Role_Name, roleGroups.Key.Role_Description, privileges_Extendeds: privs.ToArray(), roleTasks_Extendeds: roleGroups.ToArray())
             )
             .ToArray();
     }

@@ -7,6 +7,7 @@ namespace Privobex.Otter.Web
     {
         Full,
         Short,
-        Relative
+        Relative,
+        Long
     }
 }

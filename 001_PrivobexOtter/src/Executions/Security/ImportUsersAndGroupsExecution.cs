@@ -105,7 +105,7 @@ public sealed class ImportUsersAndGroupsExecution : GeneralExecution
                 if (!string.IsNullOrWhiteSpace(user.Password))
                 {
                     scope.LogDebug("Setting password for " + user.UserName);
-                    BuiltInDirectory.SetPassword(user.UserName, user.Password, fromChangePasswordPage: false, db);
+                    BuiltInDirectory.SetPassword(user.UserName, user.Password, clearChangePasswordFlag: false, db);
                 }
                 else
                 {

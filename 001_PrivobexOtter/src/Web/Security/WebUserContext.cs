@@ -142,7 +142,7 @@ public static class WebUserContext
     public static void ValidatePrivileges(OtterSecuredTask task, IEnumerable<int> environmentIds)
     {
         if (!environmentIds.Any())
-            ValidatePrivileges(task, null);
+            ValidatePrivileges(task);
 
         foreach (var e in environmentIds)
             ValidatePrivileges(task, e);
