@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
 using Privobex.ExecutionEngine;
-using Privobex.ExecutionEngine.FileSystem;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.ExecutionEngine.IO;
 using Privobex.Otter.Data;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.ActionImporters;
@@ -17,6 +15,7 @@ using Privobex.Web.Controls.Extensions;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.Otter.WebApplication.Pages.Rafts;
 
@@ -29,7 +28,7 @@ internal sealed class SelectRaftTypePage : OtterSimplePage
     /// <summary>
     /// The URL carries no arguments; the page lists every installed raft repository type.
     /// </summary>
-    public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<SelectRaftTypePage>();
+    public static string BuildUrl() => HttpArgumentProvider.BuildUrl<SelectRaftTypePage>();
 
     protected override void CreateChildControls()
     {

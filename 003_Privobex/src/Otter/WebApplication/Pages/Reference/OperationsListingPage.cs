@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Text;
 using System.Web;
 using Privobex.Documentation;
@@ -6,6 +7,7 @@ using Privobex.Extensibility;
 using Privobex.Extensibility.Operations;
 using Privobex.Web;
 using Privobex.Web.Controls;
+using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Reference
 {

@@ -1,8 +1,10 @@
 using Privobex.Web;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Web.ClientResources;
+using Privobex.Web.PageFree;
 
 namespace Privobex.Otter.WebApplication.Pages.Reference
 {

@@ -2,7 +2,6 @@ using Privobex.Otter.Extensibility.Configuration;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Pages.Jobs;
-using Privobex.Web.AspNet;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
@@ -37,7 +36,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
             MainContent.Add(
                 new SlimFormField("Job Template:", ddlTemplate),
                 new SlimFormField("Name:", txtName),
-                new ActionButtonContainer(btnClone, new Web.Controls.ButtonLinks.CloseModalButtonLink())
+                new ActionButtonContainer(btnClone, new Privobex.Web.Controls.ButtonLinks.CloseModalButtonLink())
             );
 
             void CloneTemplate()
