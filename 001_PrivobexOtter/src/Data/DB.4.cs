@@ -164,12 +164,12 @@ namespace Privobex.Otter.Data
 
             public Tables.ApiKeys ApiKeys_GetApiKey(int? ApiKey_Id)
             {
-                return ExecuteRow<ApiKeys>("ApiKeys_GetApiKey", ArgFactory.ApiKeys_GetApiKey(ApiKey_Id: ApiKey_Id));
+                return ExecuteRow<Tables.ApiKeys>("ApiKeys_GetApiKey", ArgFactory.ApiKeys_GetApiKey(ApiKey_Id: ApiKey_Id));
             }
 
             public Task<Tables.ApiKeys> ApiKeys_GetApiKeyAsync(int? ApiKey_Id)
             {
-                return ExecuteRowAsync<ApiKeys>("ApiKeys_GetApiKey", ArgFactory.ApiKeys_GetApiKey(ApiKey_Id: ApiKey_Id));
+                return ExecuteRowAsync<Tables.ApiKeys>("ApiKeys_GetApiKey", ArgFactory.ApiKeys_GetApiKey(ApiKey_Id: ApiKey_Id));
             }
 
             /// <summary>
@@ -178,22 +178,22 @@ namespace Privobex.Otter.Data
             /// </summary>
             public Tables.ApiKeys ApiKeys_GetApiKeyByName(string ApiKey_Text)
             {
-                return ExecuteRow<ApiKeys>("ApiKeys_GetApiKeyByName", ArgFactory.ApiKeys_GetApiKeyByName(ApiKey_Text: ApiKey_Text));
+                return ExecuteRow<Tables.ApiKeys>("ApiKeys_GetApiKeyByName", ArgFactory.ApiKeys_GetApiKeyByName(ApiKey_Text: ApiKey_Text));
             }
 
             public Task<Tables.ApiKeys> ApiKeys_GetApiKeyByNameAsync(string ApiKey_Text)
             {
-                return ExecuteRowAsync<ApiKeys>("ApiKeys_GetApiKeyByName", ArgFactory.ApiKeys_GetApiKeyByName(ApiKey_Text: ApiKey_Text));
+                return ExecuteRowAsync<Tables.ApiKeys>("ApiKeys_GetApiKeyByName", ArgFactory.ApiKeys_GetApiKeyByName(ApiKey_Text: ApiKey_Text));
             }
 
             public IEnumerable<Tables.ApiKeys> ApiKeys_GetApiKeys()
             {
-                return EnumerateTable<ApiKeys>("ApiKeys_GetApiKeys", ArgFactory.ApiKeys_GetApiKeys());
+                return EnumerateTable<Tables.ApiKeys>("ApiKeys_GetApiKeys", ArgFactory.ApiKeys_GetApiKeys());
             }
 
             public Task<IList<Tables.ApiKeys>> ApiKeys_GetApiKeysAsync()
             {
-                return ExecuteTableAsync<ApiKeys>("ApiKeys_GetApiKeys", ArgFactory.ApiKeys_GetApiKeys());
+                return ExecuteTableAsync<Tables.ApiKeys>("ApiKeys_GetApiKeys", ArgFactory.ApiKeys_GetApiKeys());
             }
 
             /// <summary>
@@ -302,12 +302,12 @@ namespace Privobex.Otter.Data
             #region Configuration
             public IEnumerable<Tables.Configuration> Configuration_GetConfiguration()
             {
-                return EnumerateTable<Configuration>("Configuration_GetConfiguration", ArgFactory.Configuration_GetConfiguration());
+                return EnumerateTable<Tables.Configuration>("Configuration_GetConfiguration", ArgFactory.Configuration_GetConfiguration());
             }
 
             public Task<IList<Tables.Configuration>> Configuration_GetConfigurationAsync()
             {
-                return ExecuteTableAsync<Configuration>("Configuration_GetConfiguration", ArgFactory.Configuration_GetConfiguration());
+                return ExecuteTableAsync<Tables.Configuration>("Configuration_GetConfiguration", ArgFactory.Configuration_GetConfiguration());
             }
 
             /// <summary>
@@ -315,12 +315,12 @@ namespace Privobex.Otter.Data
             /// </summary>
             public Tables.Configuration Configuration_GetValue(string Key_Name)
             {
-                return ExecuteRow<Configuration>("Configuration_GetValue", ArgFactory.Configuration_GetValue(Key_Name: Key_Name));
+                return ExecuteRow<Tables.Configuration>("Configuration_GetValue", ArgFactory.Configuration_GetValue(Key_Name: Key_Name));
             }
 
             public Task<Tables.Configuration> Configuration_GetValueAsync(string Key_Name)
             {
-                return ExecuteRowAsync<Configuration>("Configuration_GetValue", ArgFactory.Configuration_GetValue(Key_Name: Key_Name));
+                return ExecuteRowAsync<Tables.Configuration>("Configuration_GetValue", ArgFactory.Configuration_GetValue(Key_Name: Key_Name));
             }
 
             /// <summary>
