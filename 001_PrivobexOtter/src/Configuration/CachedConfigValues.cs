@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Frozen;
 using Privobex.Configuration;
+using static Privobex.Configuration.ConfigTable;
 
 namespace Privobex.Otter.Configuration
 {
