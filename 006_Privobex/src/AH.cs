@@ -92,6 +92,10 @@ public static class AH
             Marshal.ZeroFreeGlobalAllocUnicode(ptr);
         }
     }
+    /// <summary>
+    /// A value stored as plain text, as the installer writes the shared configuration file's encryption key, is returned as it is.
+    /// </summary>
+    public static string? Unprotect(string? value) => value;
 
     /// <summary>
     /// Describes <paramref name="date"/> relative to <paramref name="now"/>, e.g. "5 minutes ago" or "in 2 hours".

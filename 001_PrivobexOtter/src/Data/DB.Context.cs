@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Privobex.Data;
 using static Privobex.Otter.Data.TableTypes;
 using static Privobex.Otter.Data.Tables;
-using Privobex.Otter.Extensibility.Operations;
 using static Privobex.Otter.Data.DB;
 using Outputs = Privobex.Otter.Data.DB.Outputs;
 

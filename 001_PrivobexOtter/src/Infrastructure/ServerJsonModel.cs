@@ -10,7 +10,6 @@ using Privobex.Extensions.Credentials;
 using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Extensibility.Agents;
-using Privobex.Otter.Extensibility.Operations;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.Extensions.Agents.PowerShell;
 using Privobex.Otter.Extensions.Agents.Ssh;
