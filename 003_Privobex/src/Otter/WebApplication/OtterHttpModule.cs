@@ -596,7 +596,7 @@ public sealed class OtterHttpModule : PrivobexHttpModule
     [GeneratedPageFreeHandler]
     private static Handler CreatePageFreeHandler()
     {
-        return new Privobex.Otter.WebApplication.PageFreeHttpHandler();
+        return new OtterPageRouter();
     }
 
     private static IUserDirectoryUser LoadUserFromCache(AhHttpApplication app)

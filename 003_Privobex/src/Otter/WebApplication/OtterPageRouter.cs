@@ -205,7 +205,7 @@ internal sealed class OtterPageRouter : PageFreeHandler2
             ["/osve/rebuild-statement"] = new HandlerFactory<VisualPlanEditor2Page.ValidateStatementHandler>(),
             ["/osve"] = new HandlerFactory<Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor.VisualPlanEditor2Page>(),
             ["/plans/create"] = new HandlerFactory<CreatePlanPage>(),
-            ["/rafts/items/compare"] = new HandlerFactory<CompareRaftItemVersionsPage>(),
+            ["/rafts/items/compare"] = new HandlerFactory<Pages.Rafts.CompareRaftItemVersionsPage>(),
             ["/rafts/create-folder"] = new HandlerFactory<CreateRaftFolderPage>(),
             ["/rafts/delete-folder"] = new HandlerFactory<DeleteRaftFolderPage>(),
             ["/administration/rafts/delete"] = new HandlerFactory<DeleteRaftPage>(),

@@ -24,7 +24,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.Otter.WebApplication.Pages.Administration;
 
 [PageTitle("Service Status")]
-[SecuredTaskRequired(SecuredTasks.AdministrateRead)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/service-status")]
 internal sealed class ServiceMonitorPage : OtterSimplePage
 {
@@ -72,11 +72,11 @@ internal sealed class ServiceMonitorPage : OtterSimplePage
     }
 
     [AjaxMethod]
-    [SecuredTaskRequired(SecuredTasks.AdministrateRead)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     private static void RestartWebApp() => RestartMan.RestartProcess();
 
     [AjaxMethod]
-    [SecuredTaskRequired(SecuredTasks.AdministrateRead)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     private static async Task<object?> GetServiceStatus(string sessionId)
     {
         var subscriptionId = Guid.Parse(sessionId);
@@ -123,7 +123,7 @@ internal sealed class ServiceMonitorPage : OtterSimplePage
     }
 
     [AjaxMethod]
-    [SecuredTaskRequired(SecuredTasks.AdministrateRead)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     private static void RunExecuter(AhHttpContext context)
     {
         var name = context.Request.QueryString["name"];

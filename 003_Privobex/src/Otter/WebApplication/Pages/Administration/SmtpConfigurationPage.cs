@@ -15,7 +15,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration;
 
 [ModalPage]
 [PageTitle("SMTP Configuration")]
-[SecuredTaskRequired(SecuredTasks.AdministrateRead)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 [CanonicalUrl("/administration/smtp")]
 internal sealed class SmtpConfigurationPage : OtterSimplePage
 {

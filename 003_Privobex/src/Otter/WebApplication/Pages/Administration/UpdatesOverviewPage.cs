@@ -13,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration;
 [ModalPage]
 [PageTitle("Otter Software Updates")]
 [CanonicalUrl("/administration/updates")]
-[SecuredTaskRequired(SecuredTasks.AdministrateRead)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class UpdatesOverviewPage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<UpdatesOverviewPage>();

@@ -24,7 +24,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
 {
     [PageTitle("Desired Configuration")]
     [CanonicalUrl("/roles/role/desired-configuration")]
-    [SecuredTaskRequired(SecuredTasks.ViewServerRoles)]
+    [SecuredTaskRequired(OtterSecuredTask.Servers_View)]
     internal sealed class ServerRoleDesiredConfigurationPage : ServerRolePageBase
     {
         public static string BuildUrl(string serverRoleName) => HttpArgumentProvider.BuildUrl<ServerRoleDesiredConfigurationPage>(Arg("ServerRoleName", serverRoleName));

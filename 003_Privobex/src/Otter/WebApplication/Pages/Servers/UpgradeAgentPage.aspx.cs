@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers;
 /// </summary>
 [ModalPage]
 [CanonicalUrl("/servers/upgrade-agents")]
-[SecuredTaskRequired(Tasks.ManageServerConfiguration)]
+[SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
 [PageTitle("Upgrade Agents")]
 internal sealed class UpgradeAgentPage : OtterSimplePage
 {
