@@ -15,7 +15,7 @@ using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 
 namespace Privobex.Otter.WebApplication.Controls
 {

@@ -1,14 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Privobex.PrivobexLib;
-using Privobex.Otter.WebApplication.Resources.ClientResources;
+using static Privobex.PrivobexLib;
+using static Privobex.Otter.WebApplication.Resources.ClientResources;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using System.Web;
 
 namespace Privobex.Otter.WebApplication.Controls

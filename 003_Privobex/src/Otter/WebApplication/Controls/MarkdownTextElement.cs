@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Web;
-using Privobex.Otter.WebApplication.Resources.ClientResources;
+using static Privobex.Otter.WebApplication.Resources.ClientResources;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

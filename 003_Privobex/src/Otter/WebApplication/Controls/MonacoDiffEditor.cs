@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Web;
 using Privobex.Extensions;
-using Privobex.Otter.WebApplication.Resources.ClientResources;
+using static Privobex.Otter.WebApplication.Resources.ClientResources;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

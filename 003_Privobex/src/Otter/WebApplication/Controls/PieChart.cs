@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.PrivobexLib.Util;
-using Privobex.Otter.WebApplication.Resources.ClientResources;
+using static Privobex.PrivobexLib.Util;
+using static Privobex.Otter.WebApplication.Resources.ClientResources;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;

@@ -1,6 +1,6 @@
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Rafts;
-using Privobex.Otter.WebApplication.Extensions;
+using static Privobex.Otter.WebApplication.Extensions;
 using Privobex.Otter.WebApplication.Pages.Scripts;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -2,7 +2,7 @@
 
 using System;
 using System.Web;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;

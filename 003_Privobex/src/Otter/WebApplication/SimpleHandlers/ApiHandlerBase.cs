@@ -13,7 +13,7 @@ using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using System.IO.Compression;
 using Privobex.IO;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Web;
 
 namespace Privobex.Otter.WebApplication.SimpleHandlers

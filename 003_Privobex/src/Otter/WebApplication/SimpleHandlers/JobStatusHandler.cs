@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using Privobex.Data;
 using Privobex.Otter.ApiKeys;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Jobs;
 using Privobex.Web;
 using Privobex.Web.Handlers;

@@ -8,7 +8,7 @@ using Privobex.Web.Handlers.Api;
 using Privobex.Diagnostics;
 using Privobex.Otter.ApiKeys;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Web.Pages;
 using Privobex.Web.Controls;

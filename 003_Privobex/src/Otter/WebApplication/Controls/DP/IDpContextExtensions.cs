@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Newtonsoft.Json;
 
 namespace Privobex.Otter.WebApplication.Controls.DP

@@ -5,7 +5,7 @@ using System.Web.UI;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.RaftRepositories;
 using Privobex.Web.Controls;

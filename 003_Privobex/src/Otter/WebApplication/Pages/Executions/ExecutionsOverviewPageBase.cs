@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Web;

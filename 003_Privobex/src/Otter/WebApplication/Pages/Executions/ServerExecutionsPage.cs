@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Privobex.Otter.Web;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Pages.Servers;
 using Privobex.Otter.WebApplication.Security;

@@ -6,7 +6,7 @@ using System.Web.UI.WebControls;
 using Privobex.Data;
 using Privobex.Otter.Data;
 using Privobex.Otter.Data.DB.Outputs;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Variables;
 using Privobex.Otter.WebApplication.Controls;

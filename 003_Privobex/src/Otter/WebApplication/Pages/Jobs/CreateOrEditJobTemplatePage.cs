@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Web.UI.WebControls;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.WebApplication.Controls.Configurers;
 using Privobex.Otter.WebApplication.Controls.Jobs;

@@ -14,7 +14,7 @@ using Privobex.Web.PageFree;
 using Privobex.Security;
 using Privobex.Otter.Extensions;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.WebApplication.Controls.Tabs;
 

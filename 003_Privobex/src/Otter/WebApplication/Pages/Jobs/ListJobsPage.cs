@@ -1,6 +1,6 @@
 using Privobex.Data;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Web;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Schedules;
 using Privobex.Otter.WebApplication.Controls;

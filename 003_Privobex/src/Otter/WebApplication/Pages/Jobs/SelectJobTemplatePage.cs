@@ -1,5 +1,5 @@
 using System.Linq;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Extensions;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.WebApplication.Controls.Jobs;

@@ -7,7 +7,7 @@ using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;
-using Privobex.Serialization.Persistence;
+using static Privobex.Serialization.Persistence;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;

@@ -8,7 +8,7 @@ using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Otter.WebApplication.Onboarding;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;
-using Privobex.Serialization.Persistence;
+using static Privobex.Serialization.Persistence;
 using Privobex.UPack.Protocols.PackageManagement;
 using Privobex.Web;
 using Privobex.Web.ClientResources;

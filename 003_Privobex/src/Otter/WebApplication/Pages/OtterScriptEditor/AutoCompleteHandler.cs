@@ -16,7 +16,7 @@ using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
 using Newtonsoft.Json;
 using Privobex.ExecutionEngine;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Extensions.Credentials;
 
 namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor

@@ -6,7 +6,7 @@ using System.Web.UI.WebControls;
 using Privobex.Agents;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication;
 using Privobex.Otter.WebApplication.Controls;

@@ -23,7 +23,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Web;
 using Privobex.Otter.WebApplication.Linking;
 using Privobex.Otter.WebApplication.Pages.Administration.Plans;

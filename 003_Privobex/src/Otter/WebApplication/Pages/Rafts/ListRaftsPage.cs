@@ -1,7 +1,7 @@
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Hosting;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Controls.Layout;

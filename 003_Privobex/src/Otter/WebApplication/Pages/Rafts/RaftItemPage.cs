@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Privobex.ExecutionEngine.Variables;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 using Privobex.Otter.Data.Security;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Controls;

@@ -12,7 +12,7 @@ using Privobex.Extensibility.FileSystems;
 using Privobex.Extensibility.Operations;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.VariableFunctions;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Otter.Data;
 using Privobex.Otter.Extensions;
 using Privobex.Otter.Rafts;

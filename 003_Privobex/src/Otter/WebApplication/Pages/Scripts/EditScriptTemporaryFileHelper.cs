@@ -2,7 +2,7 @@ using System.Collections.Immutable;
 using System.Linq;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Parser;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Otter.Data;
 using Privobex.Otter.Rafts;
 

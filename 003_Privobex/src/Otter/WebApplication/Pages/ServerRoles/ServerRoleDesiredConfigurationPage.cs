@@ -9,7 +9,7 @@ using Privobex.Otter.WebApplication.Pages.Plans.Editor;
 using Privobex.Otter.WebApplication.Pages.Rafts;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.Security;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 using Tables = Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;

@@ -11,7 +11,7 @@ using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.IO;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Extensibility.Credentials;

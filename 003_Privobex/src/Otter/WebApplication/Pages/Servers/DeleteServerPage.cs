@@ -1,6 +1,6 @@
 using System;
 using System.Web.UI.WebControls;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 using Privobex.Licensing;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Documentation;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Extensions.Agents.Local;

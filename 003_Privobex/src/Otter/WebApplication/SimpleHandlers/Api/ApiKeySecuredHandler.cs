@@ -1,6 +1,6 @@
 using System;
 using Privobex.IO;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Otter.ApiKeys;
 using Privobex.Otter.Data;
 using Privobex.Web;

@@ -1,10 +1,10 @@
 using System;
-using Privobex.AH;
+using static Privobex.AH;
 using Privobex.Otter.ClusterManagement;
 using Privobex.Otter.Data;
 using Privobex.Otter.WebApplication;
 using Privobex.Security;
-using Privobex.Serialization.Persistence;
+using static Privobex.Serialization.Persistence;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

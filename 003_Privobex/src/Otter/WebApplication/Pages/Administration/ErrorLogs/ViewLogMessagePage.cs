@@ -10,7 +10,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
 {

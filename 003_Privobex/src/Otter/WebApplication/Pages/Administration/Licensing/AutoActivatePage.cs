@@ -14,7 +14,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Licensing
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Otter.Data;
 using Privobex.Otter.Data.Tables;
 using Privobex.Web;

@@ -8,7 +8,7 @@ using Privobex.Agents;
 using Privobex.Otter.ApiKeys;
 using Privobex.Otter.Configurations;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Serialization;

@@ -1,6 +1,6 @@
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 using Privobex.Otter.Data.DB.Outputs;
 using Privobex.Otter.Data.Tables;
 using Privobex.Web.Controls;
