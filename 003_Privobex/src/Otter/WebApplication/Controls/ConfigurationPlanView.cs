@@ -88,7 +88,7 @@ namespace Privobex.Otter.WebApplication.Controls
         private void InitializeError(string itemName)
         {
             // The "configure rafts" link is hidden unless the user may manage rafts.
-            this.Controls.Add(new TitledContainer(new TitledContainerHeading("Configuration Plan", new A { InnerText = "configure rafts", Href = RaftsOverviewPage.BuildUrl(), Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter) }),
+            this.Controls.Add(new TitledContainer(new TitledContainerHeading("Configuration Plan", new A { InnerText = "configure rafts", Href = Pages.Rafts.ListRaftsPage.BuildUrl(), Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Admin_ConfigureOtter) }),
                 InfoBox.Error(itemName, " is not associated with a raft, and there is no default raft.")
             ));
         }

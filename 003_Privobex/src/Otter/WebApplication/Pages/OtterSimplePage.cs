@@ -1,7 +1,7 @@
 using System.Reflection;
 using Privobex.Extensibility.WebApplications;
 using Privobex.Licensing;
-using Privobex.Otter.Web.WUtil;
+using static Privobex.Otter.Web.WUtil;
 using Privobex.Otter.Users;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

@@ -1,5 +1,5 @@
 using Privobex.Otter.WebApplication.Security;
-using Privobex.Otter.Web.WUtil;
+using static Privobex.Otter.Web.WUtil;
 using Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;

@@ -10,7 +10,6 @@ using Privobex.Otter.ApiKeys;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Jobs;
-using Privobex.Otter.Web.Pages;
 using Privobex.Web.Controls;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;

@@ -6,7 +6,6 @@ using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Otter.WebApplication.Resources;
-using Privobex.Otter.WebApplication.Controls.Widgets;
 using Newtonsoft.Json.Linq;
 
 namespace Privobex.Otter.WebApplication.Controls.DP

@@ -1,6 +1,6 @@
 using Privobex.Otter.Data;
 using Privobex.Otter.Web.Security;
-using Privobex.Otter.Web.WUtil;
+using static Privobex.Otter.Web.WUtil;
 using Privobex.Otter.WebApplication.Pages;
 using Privobex.Otter.WebApplication.Pages.Administration;
 using Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn;

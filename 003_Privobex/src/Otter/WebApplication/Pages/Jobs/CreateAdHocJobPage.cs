@@ -9,7 +9,6 @@ using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Onboarding;
-using Privobex.Otter.WebApplication.Pages.Agents;
 using Privobex.Otter.WebApplication.Pages.Executions;
 using Privobex.Security;
 using Privobex.Serialization;

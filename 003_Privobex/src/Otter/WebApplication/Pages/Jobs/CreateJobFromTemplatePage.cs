@@ -16,7 +16,6 @@ using Privobex.Otter.Extensions;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Metadata;
 using Privobex.Otter.Rafts;
-using Privobex.Otter.Web.Controls.Pagination;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Onboarding;
 using Privobex.Security;

@@ -3,7 +3,6 @@ using System.Web.UI.WebControls;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Jobs;
-using Privobex.Otter.WebApplication.Controls.Configurers;
 using Privobex.Otter.WebApplication.Controls.Jobs;
 using Privobex.Security;
 using Privobex.Web.Controls;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Privobex.Otter.Data;
 using Privobex.Otter.WebApplication.Controls;
-using Privobex.Otter.WebApplication.Jobs;
 using Privobex.Otter.WebApplication.SimpleHandlers;
 using Privobex.Web;
 using Privobex.Web.Controls;

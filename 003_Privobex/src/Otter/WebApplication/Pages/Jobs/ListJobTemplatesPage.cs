@@ -7,7 +7,6 @@ using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.Web;
 using Privobex.Otter.Web.Security;
-using Privobex.Otter.WebApplication.Controls.Executions;
 using Privobex.Otter.WebApplication.Onboarding;
 using Privobex.Otter.WebApplication.Pages.Executions;
 using Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates;

@@ -14,8 +14,6 @@ using Privobex.IO;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Extensibility.Configurations;
 using Privobex.Otter.Extensibility.RaftRepositories;
-using Privobex.Otter.Web.Agents;
-using Privobex.Otter.Web.Code;
 using Privobex.Otter.WebApi;
 using Privobex.Security;
 using Privobex.Web;

@@ -154,7 +154,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
                     ),
                     new P(
                         "To add a configuration plan, add it directly to the desired ",
-                        new A("server") { Href = ServersOverviewPage.BuildUrl() },
+                        new A("server") { Href = ListServersPage.BuildUrl() },
                         " or ",
                         new A("server role") { Href = ServerRolesOverviewPage.BuildUrl() },
                         "."

@@ -5,7 +5,6 @@ using Privobex.Otter.Data;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web.Controls;
 using Privobex.Otter.Web.Controls.Extensions;
-using Privobex.Otter.Web.Helpers;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

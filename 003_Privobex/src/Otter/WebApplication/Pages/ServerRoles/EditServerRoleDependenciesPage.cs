@@ -6,7 +6,6 @@ using Privobex.Otter.Data;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web.Controls;
 using Privobex.Otter.Web.Controls.Extensions;
-using Privobex.Otter.Web.Controls.Security;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

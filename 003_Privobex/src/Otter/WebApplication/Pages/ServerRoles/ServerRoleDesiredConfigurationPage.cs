@@ -78,7 +78,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
                             "Configuration Plan",
                             new A()
                             {
-                                Visible = WebUserContext.CanPerformTask(SecuredTasks.ManageRafts, null),
+                                Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage, null),
                                 InnerText = "configure rafts",
                                 Href = ListRaftsPage.BuildUrl()
                             }
@@ -176,8 +176,8 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
                 {
                     // The environment list is filled here but not used later in this method.
                     environments = context.Environments_GetEnvironmentsForContext(null, this.serverRoleId).Select(e => e.Environment_Id).ToList();
-                    canView = WebUserContext.CanPerformTask(SecuredTasks.ViewConfigurationPlans);
-                    canManage = WebUserContext.CanPerformTask(SecuredTasks.ManageConfigurationPlans);
+                    canView = WebUserContext.CanPerformTask(OtterSecuredTask.ConfigurationPlans_View);
+                    canManage = WebUserContext.CanPerformTask(OtterSecuredTask.ConfigurationPlans_Manage);
 
                     // ensure the user has permission and raft is assigned
                     if (!canView || (raft = context.Rafts_GetRaft(raftId)) == null)

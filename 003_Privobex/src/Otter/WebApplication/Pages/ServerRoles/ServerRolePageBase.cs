@@ -7,7 +7,6 @@ using Privobex.Otter.Data;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Rafts;
-using Privobex.Otter.WebApplication.Code;
 using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Otter.WebApplication.Onboarding;
 using Privobex.Otter.WebApplication.Pages.Executions;

@@ -6,7 +6,6 @@ using Privobex.Otter.Web;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Otter.WebApplication.Pages.Executions;
-using Privobex.Otter.WebApplication.Pages.Packages;
 using Privobex.Security;
 using Privobex.UPack;
 using Privobex.Web.Controls;

@@ -57,7 +57,7 @@ internal sealed class UniversalPackageDetailsPage : OtterSimplePage, IPrivileges
 
         // Raw package details are shown only if the user may view raw data in at least one of the
         // server's environments. Otherwise the modal closes without any message.
-        if (!WebUserContext.CanPerformTaskInAnyEnvironments(Tasks.ViewApplicationRawData, envIds))
+        if (!WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Servers_View, envIds))
         {
             this.CloseModalWindow();
             return;

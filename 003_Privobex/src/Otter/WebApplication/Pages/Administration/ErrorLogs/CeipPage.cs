@@ -41,7 +41,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
                 new OtterAdminBanner("Customer Experience & Improvement"),
                 new ContentContainer(
                     new UnderlinedTabs(
-                        new Tab("Log Messages", ErrorLogPage.BuildUrl()),
+                        new Tab("Log Messages", DiagnosticCenterPage.BuildUrl()),
                         new Tab("Customer Experience & Improvement", BuildUrl(), true),
                         new Tab("SQL Index Status", IndexStatusPage.BuildUrl())
                     ),

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Extensibility;
 using Privobex.Otter.Den;
-using Privobex.Otter.WebApplication.Areas.Administration.Pages;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.Otter.WebApplication.Areas.Administration.Pages;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -1,4 +1,3 @@
-using Privobex.Otter.WebApplication.Areas.Administration.Pages;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;

@@ -1,4 +1,3 @@
-using Privobex.Otter.WebApplication.Areas.Administration.Pages;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

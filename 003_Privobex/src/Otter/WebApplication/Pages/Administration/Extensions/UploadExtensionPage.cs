@@ -1,6 +1,5 @@
 using System.IO;
 using Privobex.IO;
-using Privobex.Otter.WebApplication.Areas.Administration.Pages;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

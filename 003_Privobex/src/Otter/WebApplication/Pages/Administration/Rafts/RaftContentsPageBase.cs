@@ -6,7 +6,6 @@ using Privobex.Extensibility.RaftRepositories;
 using Privobex.IO;
 using Privobex.Otter.Data;
 using Privobex.Otter.Extensions.RaftRepositories;
-using Privobex.Otter.WebApplication.Models;
 using Privobex.Otter.WebApplication.Resources;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Web;
@@ -59,7 +58,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Rafts
                         new ContentContainer(
                             InfoBox.Error(
                                 new B("No rafts are configured."),
-                                new P("Please go to the ", new A(RaftsOverviewPage.BuildUrl(), "Manage Rafts"), " page to configure a raft.")
+                                new P("Please go to the ", new A(Pages.Rafts.ListRaftsPage.BuildUrl(), "Manage Rafts"), " page to configure a raft.")
                              )
                            )
                     );

@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography.X509Certificates;
 using Privobex.Configuration;
 using Privobex.Diagnostics;
-using Privobex.Otter.WebApplication.Assmilia;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;

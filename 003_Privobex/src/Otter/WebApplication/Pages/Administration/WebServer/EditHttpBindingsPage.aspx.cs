@@ -1,6 +1,4 @@
 using System.Linq;
-using Privobex.Otter.WebApplication.Controls.Administration.WebServer;
-using Privobex.Otter.WebApplication.Controls.Configuration;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

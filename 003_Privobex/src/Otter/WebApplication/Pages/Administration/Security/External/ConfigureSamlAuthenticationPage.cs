@@ -2,7 +2,6 @@ using System.Security.Cryptography.X509Certificates;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Security;
-using Privobex.Otter.WebApplication.Utilities;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

@@ -5,7 +5,6 @@ using Privobex.Otter.Extensibility.Security;
 using Privobex.Otter.Web;
 using Privobex.Otter.Web.Controls;
 using Privobex.Otter.Web.Controls.Extensions;
-using Privobex.Otter.Web.Controls.Tree;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Extensions;

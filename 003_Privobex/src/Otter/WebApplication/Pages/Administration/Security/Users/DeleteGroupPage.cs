@@ -1,5 +1,4 @@
 using Privobex.Otter.Data;
-using Privobex.Otter.WebApplication.Models;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;
 using Privobex.Web.Controls;

@@ -1,7 +1,6 @@
 using System;
 using Privobex.Otter.Data;
 using Privobex.Otter.Models;
-using Privobex.Otter.WebApplication.Models;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;
 using Privobex.Web.Controls;
