@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Privobex.Otter.Data;
 using Privobex.Otter.WebApplication.Controls;
-using Privobex.Otter.WebApplication.Jobs;
 using Privobex.Otter.WebApplication.SimpleHandlers;
 using Privobex.Web;
 using Privobex.Web.Controls;
@@ -14,7 +13,7 @@ using Privobex.Web.PageFree;
 using Privobex.Security;
 using Privobex.Otter.Extensions;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.WebApplication.Controls.Tabs;
 
