@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Privobex.PrivobexLib;
-using Privobex.Otter.WebApplication.Resources.ClientResources;
+using static Privobex.PrivobexLib;
+using static Privobex.Otter.WebApplication.Resources.ClientResources;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
