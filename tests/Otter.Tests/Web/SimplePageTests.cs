@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
+using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
 using Xunit;
@@ -23,7 +24,7 @@ public class SimplePageTests
         var get = await SendAsync("GET", null);
         var html = ReadBody(get);
         Assert.Contains("<title>Save test</title>", html);
-        Assert.Contains("<form method=\"post\">", html);
+        Assert.Contains("<form method=\"post\" enctype=\"multipart/form-data\">", html);
 
         SavePage.Saved = null;
         await SendAsync("POST", "PRIVOBEXAUTH=uninclused&dp0=&dp1=1");
@@ -33,12 +34,21 @@ public class SimplePageTests
         Assert.Equal("hello", SavePage.Saved);
     }
 
-    private static async Task<HttpResponse> SendAsync(string method, string form)
+    [Fact]
+    public async Task ControlsAreInitializedAndPreparedBeforeTheyAreWritten()
+    {
+        var html = ReadBody(await SendAsync("GET", null, "/tests/prepared"));
+
+        Assert.Contains("<p>initialized, page valid</p>", html);
+        Assert.Contains("/resources/tests/prepared.js", html);
+    }
+
+    private static async Task<HttpResponse> SendAsync(string method, string form, string path = "/tests/save")
     {
         _ = routed.Value;
         var context = new DefaultHttpContext();
         context.Request.Method = method;
-        context.Request.Path = "/tests/save";
+        context.Request.Path = path;
         if (form != null)
         {
             context.Request.ContentType = "application/x-www-form-urlencoded";
@@ -62,7 +72,11 @@ public class SimplePageTests
 
     private sealed class Router : PageFreeHandler2
     {
-        protected override Dictionary<string, HandlerFactory> GetSimpleHandlers() => new() { ["/tests/save"] = new HandlerFactory<SavePage>() };
+        protected override Dictionary<string, HandlerFactory> GetSimpleHandlers() => new()
+        {
+            ["/tests/save"] = new HandlerFactory<SavePage>(),
+            ["/tests/prepared"] = new HandlerFactory<PreparedPage>()
+        };
         protected override HandlerFactory[] GetConditionalUrls() => [];
     }
 
@@ -78,5 +92,32 @@ public class SimplePageTests
             this.MainContent.Add(txtName, new PostBackButtonLink("Save", () => Saved = txtName.Value));
             return base.InitializeAsync();
         }
+    }
+
+    [CanonicalUrl("/tests/prepared")]
+    private sealed class PreparedPage : SimplePageBase
+    {
+        protected override Task InitializeAsync()
+        {
+            this.MainContent.Add(new PreparedControl());
+            return base.InitializeAsync();
+        }
+    }
+
+    private sealed class PreparedControl : SimplePageControl
+    {
+        private string state = "new";
+
+        protected override Task InitializeAsync()
+        {
+            this.state = "initialized";
+            return base.InitializeAsync();
+        }
+        protected override Task BeforeWriteHtmlAsync()
+        {
+            this.Controls.Add(new P(this.state + (this.Page.IsValid ? ", page valid" : "")));
+            return base.BeforeWriteHtmlAsync();
+        }
+        protected override IEnumerable<Privobex.Web.ClientResources.ClientResource> GetClientResources() => [new(typeof(PreparedControl).Assembly, "/resources/tests/prepared.js")];
     }
 }

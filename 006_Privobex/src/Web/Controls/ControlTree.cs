@@ -12,29 +12,13 @@ namespace Privobex.Web.Controls
     /// </summary>
     internal static class ControlTree
     {
-        public static IEnumerable<object> Descendants(ControlCollection controls)
-        {
-            foreach (var control in controls.ToList())
-            {
-                foreach (var node in Descendants(control))
-                    yield return node;
-            }
-        }
+        public static IEnumerable<object> Descendants(ControlCollection controls) => Descendants(Children(controls));
 
         /// <summary>
         /// Initializes each element before walking its children, so children that an element adds
         /// while it initializes are initialized too.
         /// </summary>
-        public static async Task InitializeAsync(ControlCollection controls)
-        {
-            foreach (var control in controls.ToList())
-            {
-                if (control is SimplePageControl simple)
-                    await simple.RunInitializeAsync();
-
-                await InitializeAsync(control.Controls);
-            }
-        }
+        public static Task InitializeAsync(ControlCollection controls) => InitializeAsync(Children(controls));
         public static async Task BeforeWriteHtmlAsync(ControlCollection controls)
         {
             foreach (var simple in Descendants(controls).OfType<SimplePageControl>().ToList())
@@ -49,28 +33,41 @@ namespace Privobex.Web.Controls
                 .Where(r => r != null);
         }
 
-        private static IEnumerable<object> Descendants(object node)
+        /// <summary>
+        /// The children of a node: a control's controls, with a hosted simple control in place of
+        /// its host, or a simple container's child controls.
+        /// </summary>
+        public static IEnumerable<object> ChildrenOf(object node)
         {
-            yield return node;
-
             if (node is Control control)
-            {
-                if (control is SimpleControlHost host)
-                {
-                    foreach (var n in Descendants(host.Content))
-                        yield return n;
-                }
+                return Children(control.Controls);
+            if (node is ISimpleControlContainer container)
+                return container.GetChildControls() ?? Enumerable.Empty<ISimpleControl>();
 
-                foreach (var n in Descendants(control.Controls))
-                    yield return n;
-            }
-            else if (node is ISimpleControlContainer container)
+            return Enumerable.Empty<object>();
+        }
+
+        private static IEnumerable<object> Children(ControlCollection controls) => controls.Select(c => c is SimpleControlHost host ? host.Content : (object)c);
+
+        private static async Task InitializeAsync(IEnumerable<object> nodes)
+        {
+            foreach (var node in nodes.ToList())
             {
-                foreach (var child in container.GetChildControls() ?? Enumerable.Empty<ISimpleControl>())
-                {
-                    foreach (var n in Descendants(child))
-                        yield return n;
-                }
+                if (node is SimplePageControl simple)
+                    await simple.RunInitializeAsync();
+
+                await InitializeAsync(ChildrenOf(node));
+            }
+        }
+
+        private static IEnumerable<object> Descendants(IEnumerable<object> nodes)
+        {
+            foreach (var node in nodes.ToList())
+            {
+                yield return node;
+
+                foreach (var n in Descendants(ChildrenOf(node)))
+                    yield return n;
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Web;
@@ -7,6 +8,7 @@ using System.Web.UI;
 using Privobex.Diagnostics;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
+using Privobex.Web.Controls.ToPrivobexLib;
 using Privobex.Web.HttpArgs;
 
 namespace Privobex.Web.PageFree;
@@ -21,7 +23,7 @@ public abstract partial class SimplePageBase : IHttpAsyncHandler, IClientResourc
     private Task initialization;
 
     public bool IsModal => this.GetType().IsDefined(typeof(ModalPageAttribute), true);
-    public bool IsPostBack => string.Equals(this.Context?.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase) && !this.IsPartialRender();
+    public bool IsPostBack => string.Equals(this.Context?.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase) && !this.IsPartialRender() && !this.IsCallback();
     public virtual bool IsDarkModeEnabled => false;
 
     protected virtual string PageLanguage => "en";
@@ -39,10 +41,17 @@ public abstract partial class SimplePageBase : IHttpAsyncHandler, IClientResourc
         HttpArgumentProvider.InitializeArguments(this, httpContext);
         this.initialization = this.InitializeAsync();
         await this.initialization;
-        this.ProcessRequest(httpContext);
+        this.Initialize();
+        await this.ProcessInitializedRequestAsync();
     }
 
     public bool IsPartialRender() => !string.IsNullOrEmpty(this.Context?.Request.Headers["ah-partialrender"]);
+    /// <summary>
+    /// A callback is a request that a control's script makes back to the page: the "ah-callback"
+    /// header names the control's client ID and "ah-callback-event" the event, and the posted
+    /// "ah-callback-argument" field carries the argument.
+    /// </summary>
+    public bool IsCallback() => !string.IsNullOrEmpty(this.Context?.Request.Headers["ah-callback"]);
 
     public void IncludeClientResource(string path)
     {
@@ -133,6 +142,23 @@ public abstract partial class SimplePageBase : IHttpAsyncHandler, IClientResourc
     }
 
     protected virtual void PartialRender(SlimHtmlTextWriter writer, string data) => this.PartialRender(writer as HtmlTextWriter ?? new HtmlTextWriter(writer), data);
+
+    /// <summary>
+    /// Lets the post processors read the posted form, then has the control that the callback names
+    /// answer it.
+    /// </summary>
+    private async Task ProcessCallbackAsync()
+    {
+        var request = this.Context.Request;
+        var nodes = ControlTree.Descendants(this.MainContent).ToList();
+        foreach (var processor in nodes.OfType<ISimplePostProcessor>())
+            processor.ProcessPost(request.Form);
+
+        var id = request.Headers["ah-callback"];
+        var handler = nodes.OfType<ISimpleCallbackHandler>().FirstOrDefault(h => (h as Control)?.ClientID == id)
+            ?? throw new HttpException(404, "No control answers callbacks under the ID " + id + ".");
+        await handler.ProcessRequestAsync(this.Context, request.Headers["ah-callback-event"], request.Form["ah-callback-argument"]);
+    }
 
     /// <summary>
     /// Puts the navigation bar, the notification bar and the current user's control above the

@@ -3,11 +3,14 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 using System.Web.Security;
 using System.Web.UI;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
+using Privobex.Web.Controls.ButtonLinks;
+using Privobex.Web.Controls.ToPrivobexLib;
 using Privobex.Web.HttpArgs;
 
 namespace Privobex.Web.PageFree
@@ -38,6 +41,8 @@ namespace Privobex.Web.PageFree
                 this.ctlClientResourceManager,
                 this.ctlAdditionalHeadContent
             );
+            this.ctlMainContent.Page = this;
+            this.ctlAdditionalHeadContent.Page = this;
         }
 
         /// <summary>
@@ -97,6 +102,12 @@ namespace Privobex.Web.PageFree
             HttpArgumentProvider.InitializeArguments(this, this.Context);
 
             this.Initialize();
+            this.ProcessInitializedRequestAsync().GetAwaiter().GetResult();
+        }
+
+        private async Task ProcessInitializedRequestAsync()
+        {
+            var context = this.Context;
 
             // The initialized flag is set only through the base Initialize, so an override that
             // skips it fails here.
@@ -105,16 +116,25 @@ namespace Privobex.Web.PageFree
             // A redirect issued during Initialize ends the request without rendering.
             if (this.Context.Response.IsRequestBeingRedirected)
                 return;
+
+            // Controls are initialized before posted values are loaded into them.
+            await ControlTree.InitializeAsync(this.MainContent);
             this.IncludePageClientResources();
 
             // This must run before ProcessPostBack. It assigns keys, loads posted values and sets
             // formRequired.
             this.ProcessControlTree();
+            if (this.IsCallback())
+            {
+                await this.ProcessCallbackAsync();
+                return;
+            }
+
             if (this.formRequired)
             {
                 if (this.IsPostBack)
                 {
-                    this.ProcessPostBack();
+                    await this.ProcessPostBackAsync();
                 }
 
                 // The client-side validation script is added only when a post control exists.
@@ -122,6 +142,13 @@ namespace Privobex.Web.PageFree
                     new RenderJQueryDocReadyDelegator(w => w.Write("AhValidation.InitializeForms();"))
                 );
             }
+            if (this.Context.Response.IsRequestBeingRedirected)
+                return;
+
+            await ControlTree.BeforeWriteHtmlAsync(this.MainContent);
+            foreach (var resource in ControlTree.GetClientResources(this.MainContent))
+                this.IncludeClientResource(resource);
+            this.ctlMainContent.SetClientResources(this);
 
             // Output is buffered so that Clear can discard a partly rendered page when rendering
             // throws.
@@ -150,6 +177,7 @@ namespace Privobex.Web.PageFree
                 content = new Element(
                     "form",
                     new ElementAttribute("method", "post"),
+                    new ElementAttribute("enctype", "multipart/form-data"),
                     new Element(
                         "input",
                         new ElementAttribute("type", "hidden"),
@@ -247,20 +275,20 @@ namespace Privobex.Web.PageFree
         /// Names come from positions in the tree, so inserting or reordering controls changes
         /// generated IDs and post keys. A key looks like "dp1~dp0" and an ID like "dp1_dp0".
         /// </summary>
-        private void ProcessControls(ControlCollection controls, bool? idPolicy, string parentId, string parentKey, NameValueCollection postValues)
+        private void ProcessControls(IEnumerable<object> controls, bool? idPolicy, string parentId, string parentKey, NameValueCollection postValues)
         {
-            for (int i = 0; i < controls.Count; i++)
+            int i = 0;
+            foreach (var c in controls.ToList())
             {
-                Control c = controls[i];
-
                 string id = MakeName(i, "_", parentId);
                 string key = MakeName(i, "~", parentKey);
+                i++;
 
                 // A container that states a policy overrides the inherited one, and the result is
                 // passed down to children.
                 idPolicy = (c as IMandatoryClientIdPolicyContainer)?.IsIdRequired ?? idPolicy;
-                if (idPolicy == true && string.IsNullOrEmpty(c.ID))
-                    c.ID = id;
+                if (idPolicy == true && c is Control control && string.IsNullOrEmpty(control.ID))
+                    control.ID = id;
 
                 var post = c as ISimplePostControl;
                 if (post != null)
@@ -274,58 +302,39 @@ namespace Privobex.Web.PageFree
                     this.formRequired = true;
                 }
 
-                ProcessControls(c.Controls, idPolicy, id, key, postValues);
+                ProcessControls(ControlTree.ChildrenOf(c), idPolicy, id, key, postValues);
             }
         }
         private void ProcessControlTree()
         {
-            this.ProcessControls(this.MainContent, false, null, null, this.IsPostBack ? this.Context.Request.Form : null);
+            this.ProcessControls(ControlTree.ChildrenOf(this.ctlMainContent), false, null, null, this.IsPostBack ? this.Context.Request.Form : null);
         }
-        private void ProcessPostBack()
+        private async Task ProcessPostBackAsync()
         {
+            var form = this.Context.Request.Form;
             // A token mismatch throws before any validation or processing runs.
-            if (this.Context.Request.Form[FormsAuthentication.FormsCookieName] != this.FormAuthToken)
-                throw new InvalidOperationException($"POST validation failed with token \"{this.Context.Request.Form[FormsAuthentication.FormsCookieName]}\".");
+            if (form[FormsAuthentication.FormsCookieName] != this.FormAuthToken)
+                throw new InvalidOperationException($"POST validation failed with token \"{form[FormsAuthentication.FormsCookieName]}\".");
+
+            foreach (var processor in ControlTree.Descendants(this.MainContent).OfType<ISimplePostProcessor>().ToList())
+                processor.ProcessPost(form);
 
             this.validationResults = new List<ValidationResults>();
 
-            Action<ControlCollection> doValidate = null;
-            doValidate =
-                col =>
-                {
-                    // Every validator runs, even after one fails, so all results are collected.
-                    foreach (Control c in col)
-                    {
-                        if (c is ISimpleValidator)
-                        {
-                            var results = ((ISimpleValidator)c).Validate();
-                            this.validationResults.Add(results);
-                        }
+            // Every validator runs, even after one fails, so all results are collected.
+            foreach (var validator in ControlTree.Descendants(this.MainContent).OfType<ISimpleValidator>().ToList())
+                this.validationResults.Add(await validator.ValidateAsync());
 
-                        doValidate(c.Controls);
-                    }
-                };
+            var postControls = ControlTree.Descendants(this.MainContent).OfType<ISimplePostControl>().ToList();
+            var trigger = postControls.OfType<PostBackButtonLink>().FirstOrDefault(b => ((ISimplePostControl)b).Key is { } key && form[key] != null);
+            foreach (var listener in ControlTree.Descendants(this.MainContent).OfType<ISimplePostListener>().ToList())
+                listener.ProcessPost(this.validationResults, trigger);
 
-            doValidate(this.MainContent);
             // ProcessValidPost is called only when every validator passed.
             if (this.IsValid)
             {
-                Action<ControlCollection> processPost = null;
-                processPost =
-                    col =>
-                    {
-                        foreach (Control c in col)
-                        {
-                            if (c is ISimplePostControl)
-                            {
-                                ((ISimplePostControl)c).ProcessValidPost();
-                            }
-
-                            processPost(c.Controls);
-                        }
-                    };
-
-                processPost(this.MainContent);
+                foreach (var control in postControls)
+                    control.ProcessValidPost();
             }
         }
     }
