@@ -14,13 +14,18 @@ namespace Privobex.Web.ClientResources;
 /// </summary>
 public class ClientResource : IClientResource
 {
-    private readonly Assembly assembly;
     private readonly string assemblyName;
-    private readonly ClientResource[] dependencies;
+    private readonly ClientResource[] dependencies = [];
 
+    /// <summary>
+    /// For the script and stylesheet files, which keep their own path and dependencies.
+    /// </summary>
+    protected ClientResource()
+    {
+    }
     public ClientResource(Assembly embeddedIn, string relativePath, params ClientResource[] dependencies)
     {
-        this.assembly = embeddedIn;
+        this.EmbeddedIn = embeddedIn;
         this.RelativePath = relativePath ?? throw new ArgumentNullException(nameof(relativePath));
         this.dependencies = dependencies ?? [];
     }
@@ -30,14 +35,15 @@ public class ClientResource : IClientResource
         this.assemblyName = assemblyName;
     }
 
-    public string RelativePath { get; }
+    public string RelativePath { get; protected set; }
+    protected Assembly EmbeddedIn { get; set; }
 
     /// <summary>
     /// Opens the embedded resource, or else the file that the manager maps the path to.
     /// </summary>
     public Stream Open(ClientResourceManager resourceManager)
     {
-        var asm = this.assembly ?? AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == this.assemblyName);
+        var asm = this.EmbeddedIn ?? AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == this.assemblyName);
         if (asm != null)
         {
             var suffix = "." + this.RelativePath.TrimStart('~', '/').Replace('/', '.');

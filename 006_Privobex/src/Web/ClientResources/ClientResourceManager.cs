@@ -68,7 +68,8 @@ public sealed class ClientResourceManager : IClientResourceManager, IClientResou
 
     private void Write(HtmlTextWriter writer, IClientResource resource, HashSet<string> written)
     {
-        if (!written.Add(resource.GetKey(this) ?? string.Empty))
+        // Keys are compared as resolved paths, so "x.js" and "/resources/x.js" are one resource.
+        if (!written.Add(this.ResolveResourcePath(resource.GetKey(this) ?? string.Empty)))
             return;
 
         foreach (var dependency in resource.GetDependencies(this) ?? [])

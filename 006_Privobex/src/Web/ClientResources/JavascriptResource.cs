@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Web;
 using System.Web.UI;
@@ -21,6 +22,12 @@ namespace Privobex.Web.ClientResources
             this.ResourcePath = resourcePath;
             foreach (var d in dependencies ?? new IClientResource[0])
                 this.Dependencies.Add(d);
+        }
+
+        public JavascriptResource(Assembly embeddedIn, string resourcePath, params IClientResource[] dependencies)
+            : this(resourcePath, dependencies)
+        {
+            this.EmbeddedIn = embeddedIn;
         }
 
         public string CharSet { get; set; }

@@ -46,7 +46,7 @@ namespace Privobex.Web.ClientResources
         {
             get { return new JavascriptResource("/resources/scripts/AhHideable.js", jquery); }
         }
-        public static IClientResource jquery_timepicker
+        public static ClientResource jquery_timepicker
         {
             // The timepicker's stylesheet is attached as a dependency of its script, so requesting
             // the script also brings the CSS.

@@ -8,7 +8,7 @@ namespace Privobex.Web.ClientResources
     /// <summary>
     /// Base class for all client resources that refer to files, such as script and stylesheet files.
     /// </summary>
-    public abstract class ScriptFileResource : IClientResource
+    public abstract class ScriptFileResource : ClientResource, IClientResource
     {
         /// <summary>
         /// Filled by constructors and initializers. Callers read it through GetDependencies, which
@@ -21,7 +21,11 @@ namespace Privobex.Web.ClientResources
         {
         }
 
-        public string ResourcePath { get; set; }
+        public string ResourcePath
+        {
+            get => this.RelativePath;
+            set => this.RelativePath = value;
+        }
 
         protected abstract void Render(HtmlTextWriter writer, IClientResourceManager resourceManager);
 

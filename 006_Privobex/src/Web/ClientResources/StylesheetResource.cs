@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Web.UI;
 
 namespace Privobex.Web.ClientResources
@@ -17,6 +18,12 @@ namespace Privobex.Web.ClientResources
             this.ResourcePath = resourcePath;
             foreach (var d in dependencies ?? new IClientResource[0])
                 this.Dependencies.Add(d);
+        }
+
+        public StylesheetResource(Assembly embeddedIn, string resourcePath)
+            : this(resourcePath)
+        {
+            this.EmbeddedIn = embeddedIn;
         }
 
         protected override void Render(HtmlTextWriter writer, IClientResourceManager resourceManager)

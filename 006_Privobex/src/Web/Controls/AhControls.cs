@@ -31,13 +31,13 @@ namespace Privobex.Web.Controls
         /// <summary>
         /// Adds content to a typed list of controls the way element constructors take it.
         /// </summary>
-        public static void Add<T>(this IList<T> controls, object content) where T : Control
+        public static void Add<T>(this IList<T> controls, object content) where T : class
         {
             if (content == null)
                 return;
 
             foreach (var control in CExtensions.GetControls(content, null))
-                controls.Add((T)control);
+                controls.Add(control as T ?? (T)(object)(control as SimpleControlHost)?.Content ?? (T)(object)control);
         }
 
         public static ControlCollection WrapCollection<T>(SimpleControlCollection<T> controls) where T : Control => controls;

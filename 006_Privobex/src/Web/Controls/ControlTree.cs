@@ -47,7 +47,7 @@ namespace Privobex.Web.Controls
             return Enumerable.Empty<object>();
         }
 
-        private static IEnumerable<object> Children(ControlCollection controls) => controls.Select(c => c is SimpleControlHost host ? host.Content : (object)c);
+        private static IEnumerable<object> Children(ControlCollection controls) => controls.Select<Control, object>(c => c is SimpleControlHost host ? host.Content : (object)c);
 
         private static async Task InitializeAsync(IEnumerable<object> nodes)
         {

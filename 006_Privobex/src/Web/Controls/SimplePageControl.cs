@@ -61,7 +61,7 @@ namespace Privobex.Web.Controls
         /// </summary>
         protected virtual void WriteInnerHtml(SlimHtmlTextWriter writer)
         {
-            foreach (var child in this.Controls.ToList())
+            foreach (var child in this.Controls.ToList<Control>())
             {
                 if (child is ISimpleControl simple)
                     simple.WriteHtml(writer);

@@ -35,8 +35,9 @@ public sealed partial class FauxMasterPage
         return new FauxMasterPage(reader.ReadToEnd());
     }
 
-    public void Render(HtmlTextWriter writer, object replacements, object additionalReplacements = null)
+    public void Render(SlimHtmlTextWriter slimWriter, object replacements, object additionalReplacements = null)
     {
+        var writer = slimWriter as HtmlTextWriter ?? new HtmlTextWriter(slimWriter);
         var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         foreach (var source in new[] { replacements, additionalReplacements })
         {

@@ -85,7 +85,7 @@ public class Control
         if (string.IsNullOrEmpty(id) || !this.HasControls())
             return null;
 
-        foreach (var child in this.controls.ToList())
+        foreach (var child in this.controls.ToList<Control>())
         {
             if (child.ID == id)
                 return child;
@@ -110,6 +110,12 @@ public class Control
     public void SetRenderMethodDelegate(RenderMethod renderMethod) => this.renderMethod = renderMethod;
 
     protected virtual ControlCollection CreateControlCollection() => new ControlCollection(this);
+    /// <summary>
+    /// Called once a child has been added at the index.
+    /// </summary>
+    protected internal virtual void AddedControl(Control control, int index)
+    {
+    }
     protected virtual void CreateChildControls()
     {
     }
@@ -140,7 +146,7 @@ public class Control
         if (!this.HasControls())
             return;
 
-        foreach (var child in this.controls.ToList())
+        foreach (var child in this.controls.ToList<Control>())
             child.RenderControl(writer);
     }
 

@@ -1,9 +1,15 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
+using Privobex.Web.Controls;
 
 namespace System.Web.UI;
 
-public class ControlCollection : IList<Control>
+/// <summary>
+/// The children of a control. It is also a list of simple controls, where a hosted simple control
+/// stands in place of its host, and a child that is no simple control reads as null.
+/// </summary>
+public class ControlCollection : IList<Control>, IList<ISimpleControl>
 {
     private readonly List<Control> items = new();
 
@@ -25,6 +31,7 @@ public class ControlCollection : IList<Control>
             this.Adopt(value);
             this.items[index].Parent = null;
             this.items[index] = value;
+            this.Owner?.AddedControl(value, index);
         }
     }
 
@@ -33,12 +40,14 @@ public class ControlCollection : IList<Control>
         ArgumentNullException.ThrowIfNull(child);
         this.Adopt(child);
         this.items.Add(child);
+        this.Owner?.AddedControl(child, this.items.Count - 1);
     }
     public virtual void AddAt(int index, Control child)
     {
         ArgumentNullException.ThrowIfNull(child);
         this.Adopt(child);
         this.items.Insert(index, child);
+        this.Owner?.AddedControl(child, index);
     }
     public void Insert(int index, Control item) => this.AddAt(index, item);
     public virtual void Clear()
@@ -61,6 +70,29 @@ public class ControlCollection : IList<Control>
 
     public IEnumerator<Control> GetEnumerator() => this.items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => this.items.GetEnumerator();
+
+    ISimpleControl IList<ISimpleControl>.this[int index]
+    {
+        get => AsSimpleControl(this.items[index]);
+        set => this[index] = AsControl(value);
+    }
+    void ICollection<ISimpleControl>.Add(ISimpleControl item) => this.Add(AsControl(item));
+    void IList<ISimpleControl>.Insert(int index, ISimpleControl item) => this.AddAt(index, AsControl(item));
+    int IList<ISimpleControl>.IndexOf(ISimpleControl item) => this.items.FindIndex(c => AsSimpleControl(c) == item);
+    bool ICollection<ISimpleControl>.Contains(ISimpleControl item) => ((IList<ISimpleControl>)this).IndexOf(item) >= 0;
+    bool ICollection<ISimpleControl>.Remove(ISimpleControl item)
+    {
+        int index = ((IList<ISimpleControl>)this).IndexOf(item);
+        if (index < 0)
+            return false;
+        this.RemoveAt(index);
+        return true;
+    }
+    void ICollection<ISimpleControl>.CopyTo(ISimpleControl[] array, int arrayIndex) => this.items.Select(AsSimpleControl).ToList().CopyTo(array, arrayIndex);
+    IEnumerator<ISimpleControl> IEnumerable<ISimpleControl>.GetEnumerator() => this.items.Select(AsSimpleControl).GetEnumerator();
+
+    private static ISimpleControl AsSimpleControl(Control control) => control is SimpleControlHost host ? host.Content : control as ISimpleControl;
+    private static Control AsControl(ISimpleControl control) => control as Control ?? new SimpleControlHost(control);
 
     private void Adopt(Control child)
     {

@@ -459,7 +459,7 @@ namespace Privobex.Otter.WebApplication.Controls.DP
         }
         protected virtual void RenderCloseWindow(SlimHtmlTextWriter writer, CloseModalOptions options)
         {
-            Privobex.Web.Controls.FauxMasterPages.CloseModalPage.Render(
+            FauxMasterPages.CloseModalPage.Render(
                 writer,
                 new
                 {
