@@ -302,7 +302,7 @@ namespace Privobex.Web.Controls
             innerStrategy(writer);
         }
 
-        protected sealed override void Render(HtmlTextWriter writer)
+        protected override void Render(HtmlTextWriter writer)
         {
             this.Write(writer, this.RenderChildren);
         }

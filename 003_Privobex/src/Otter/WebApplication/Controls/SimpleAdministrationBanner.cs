@@ -28,7 +28,7 @@ namespace Privobex.Otter.WebApplication.Controls
             this.Controls.Add(banner);
         }
 
-        public override void WriteHtml(SlimHtmlTextWriter writer)
+        protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
             this.WriteInnerHtml(writer);
         }

@@ -98,7 +98,7 @@ namespace Privobex.Otter.WebApplication.Controls.Layout
         {
             this.Add(text, null);
         }
-        public override void WriteHtml(SlimHtmlTextWriter writer)
+        protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
             this.WriteInnerHtml(writer);
         }
