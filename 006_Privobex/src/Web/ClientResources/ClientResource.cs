@@ -69,7 +69,7 @@ public class ClientResource : IClientResource
     }
 
     public override bool Equals(object obj) => obj is ClientResource other && string.Equals(this.RelativePath, other.RelativePath, StringComparison.OrdinalIgnoreCase);
-    public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(this.RelativePath);
+    public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(this.RelativePath ?? string.Empty);
     public override string ToString() => this.RelativePath;
 
     string IClientResource.GetKey(IClientResourceManager resourceManager) => this.RelativePath;

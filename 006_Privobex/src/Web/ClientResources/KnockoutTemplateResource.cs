@@ -11,9 +11,13 @@ namespace Privobex.Web.ClientResources
     /// Emits a Knockout template as a script block of type text/html, keyed by Id and having no
     /// dependencies.
     /// </summary>
-    public sealed class KnockoutTemplateResource : IClientResource
+    public sealed class KnockoutTemplateResource : ClientResource, IClientResource
     {
         public KnockoutTemplateResource()
+        {
+        }
+        public KnockoutTemplateResource(Assembly embeddedIn, string relativePath)
+            : base(embeddedIn, relativePath)
         {
         }
 

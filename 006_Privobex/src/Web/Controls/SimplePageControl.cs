@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -12,7 +13,7 @@ namespace Privobex.Web.Controls
     /// with a SlimHtmlTextWriter outside the Web Forms lifecycle, and initialized and prepared
     /// asynchronously by the simple page before it is written.
     /// </summary>
-    public class SimplePageControl : Control, ISimpleControl, ISimpleClientResourceConsumer
+    public class SimplePageControl : Control, ISimpleControl, ISimpleClientResourceConsumer, IEnumerable
     {
         private SimplePageBase page;
 
@@ -38,6 +39,13 @@ namespace Privobex.Web.Controls
             get => this.page ?? (this.Parent as SimplePageControl)?.Page;
             set => this.page = value;
         }
+
+        /// <summary>
+        /// Adds content as the constructors take it, so a control's content may also be given in a
+        /// collection initializer.
+        /// </summary>
+        public void Add(object content) => this.Controls.Add(content);
+        IEnumerator IEnumerable.GetEnumerator() => this.Controls.GetEnumerator();
 
         void ISimpleControl.WriteHtml(SlimHtmlTextWriter writer) => this.WriteHtml(writer);
         IEnumerable<ClientResource> ISimpleClientResourceConsumer.GetClientResources() => this.GetClientResources();
@@ -83,6 +91,10 @@ namespace Privobex.Web.Controls
         /// </summary>
         protected virtual Task BeforeWriteHtmlAsync() => Task.CompletedTask;
         protected virtual IEnumerable<ClientResource> GetClientResources() => Enumerable.Empty<ClientResource>();
+
+        protected StylesheetResource GetSideBySideStyleSheetResource() => new(this.GetType().GetResourcePath() + ".css");
+        protected JavascriptResource GetSideBySideJavascriptResource() => new(this.GetType().GetResourcePath() + ".js");
+        protected StylesheetResource GetSideBySideDarkModeStyleSheetResource() => new(this.GetType().GetResourcePath() + ".darkmode.css");
 
         protected override void Render(HtmlTextWriter writer) => this.WriteHtml(writer);
     }

@@ -14,11 +14,5 @@ public static class PrivobexPageExtensions
     public static StylesheetResource GetSideBySideStyleSheetResource(this IPrivobexPage page) => new(GetSideBySidePath(page.GetType()) + ".css");
     public static JavascriptResource GetSideBySideJavascriptResource(this IPrivobexPage page) => new(GetSideBySidePath(page.GetType()) + ".js");
 
-    internal static string GetSideBySidePath(Type pageType)
-    {
-        var typeName = pageType.FullName;
-        int index = typeName.IndexOf(".Pages.", StringComparison.Ordinal);
-        var path = index >= 0 ? typeName[(index + 1)..] : typeName;
-        return "/" + path.Replace('.', '/').Replace('+', '/').ToLowerInvariant() + ".cs";
-    }
+    internal static string GetSideBySidePath(Type pageType) => pageType.GetResourcePath();
 }
