@@ -6,15 +6,15 @@ namespace Privobex.Web.ClientResources
     /// </summary>
     public static class PrivobexLibCR2
     {
-        public static IClientResource dp_content
+        public static ClientResource dp_content
         {
             get { return new JavascriptResource("/resources/scripts/dp-content.js", PrivobexLibCR.DP_Component); }
         }
-        public static IClientResource AH
+        public static ClientResource AH
         {
             get { return new JavascriptResource("/resources/scripts/AH.js", PrivobexLibCR.DP_Component); }
         }
-        public static IClientResource inedojq_simplefilter
+        public static ClientResource inedojq_simplefilter
         {
             get { return new JavascriptResource("/resources/scripts/inedojq_simplefilter.js", PrivobexLibCR.DP_Component); }
         }
@@ -22,6 +22,6 @@ namespace Privobex.Web.ClientResources
         /// Same ResourcePath and key as PrivobexLibCR.dp_formfield, but it additionally depends on
         /// inedojq_formfield.
         /// </summary>
-        public static IClientResource dp_formfield = new JavascriptResource("/resources/scripts/dp-formfield.js", PrivobexLibCR.DP_Component, PrivobexLibCR.inedojq_formfield);
+        public static ClientResource dp_formfield = new JavascriptResource("/resources/scripts/dp-formfield.js", PrivobexLibCR.DP_Component, PrivobexLibCR.inedojq_formfield);
     }
 }

@@ -49,6 +49,16 @@ namespace Privobex.Web.Controls
             return element;
         }
         public static TElement Set<TElement>(this TElement element, Action<TElement> settings) where TElement : Control => element.ApplySettings(settings);
+        /// <summary>
+        /// Sets an attribute for each property of the object, with underscores in the names written
+        /// as hyphens: new { data_bind = "text: Name" } sets data-bind.
+        /// </summary>
+        public static Element AddAttributes(this Element element, object attributes)
+        {
+            foreach (var property in attributes.GetType().GetProperties())
+                element.Attributes[property.Name.Replace('_', '-')] = property.GetValue(attributes)?.ToString();
+            return element;
+        }
         public static TElement SetClass<TElement>(this TElement element, string className) where TElement : Element
         {
             element.Class = className;

@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using Newtonsoft.Json;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.Controls.ToPrivobexLib;
 using static Privobex.PrivobexLib.Util;
 
 namespace Privobex.Web.Controls
 {
-    public class SimpleInput : Element, ISimplePostControl, ISimpleValidatorEx
+    public class SimpleInput : Element, ISimplePostControl, ISimpleValidatorEx, ISimpleCallbackHandler
     {
         /// <summary>
         /// An input element cannot hold children, so the collection accepts none.
@@ -35,6 +40,10 @@ namespace Privobex.Web.Controls
             get;
             set;
         }
+        /// <summary>
+        /// Suggests values for the term typed so far, through the page's "autocomplete" callback.
+        /// </summary>
+        public Func<string, Task<IEnumerable<string>>> GetAutoCompleteValues { get; set; }
         public string Value
         {
             get 
@@ -83,6 +92,8 @@ namespace Privobex.Web.Controls
             // or a second render of this control, makes this fail.
             this.Attributes.Add("type", "text");
             this.Attributes.Add("placeholder", this.DefaultText);
+            if (this.GetAutoCompleteValues != null)
+                this.Attributes["data-callback"] = "autocomplete";
             base.AddAttributesToRender(writer);
         }
 
@@ -103,6 +114,15 @@ namespace Privobex.Web.Controls
         /// Unlike ValidatingTextBox, the ServerValidate delegate is not run here; only DoValidate
         /// decides the result.
         /// </summary>
+        async Task ISimpleCallbackHandler.ProcessRequestAsync(HttpContext context, string eventName, string eventArgument)
+        {
+            if (eventName != "autocomplete")
+                throw new InvalidOperationException("Expected event code autocomplete.");
+
+            var values = this.GetAutoCompleteValues != null ? await this.GetAutoCompleteValues(eventArgument) : this.AutoCompleteValues;
+            context.Response.ContentType = "application/json";
+            context.Response.Write(JsonConvert.SerializeObject(values ?? Enumerable.Empty<string>()));
+        }
         ValidationResults ISimpleValidator.Validate()
         {
             var results = this.DoValidate();

@@ -52,6 +52,8 @@ public static class HttpArgumentProvider
         }
     }
 
+    public static string BuildUrl<TPage>() => BuildUrl<TPage>(Array.Empty<KeyValuePair<string, object>>());
+    public static string BuildUrl<TPage>(params (string Name, object Value)[] args) => BuildUrl<TPage>(args.Select(a => new KeyValuePair<string, object>(a.Name, a.Value)).ToArray());
     /// <summary>
     /// Returns the canonical URL of TPage with the arguments whose values are not null.
     /// </summary>

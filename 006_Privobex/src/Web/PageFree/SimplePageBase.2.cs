@@ -64,7 +64,7 @@ public abstract partial class SimplePageBase : IHttpAsyncHandler, IClientResourc
     }
 
     public void CloseModalWindow() => this.CloseModalWindow(false, null, null);
-    public void CloseModalWindow(bool triggerRefresh) => this.CloseModalWindow(triggerRefresh, null, null);
+    public void CloseModalWindow(bool forceRefresh) => this.CloseModalWindow(forceRefresh, null, null);
     public void CloseModalWindow(string redirectParentUrl) => this.CloseModalWindow(false, redirectParentUrl, null);
     public void CloseModalWindow(bool triggerRefresh, string redirectParentUrl, object closeModalArgs)
     {

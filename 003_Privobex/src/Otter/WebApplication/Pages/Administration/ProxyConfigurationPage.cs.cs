@@ -78,7 +78,7 @@ internal sealed class ProxyConfigurationPage : OtterSimplePage
 
         var txtPort = new AhTextInput()
         {
-            Type = ValidationType.IntegerNumber,
+            Type = ValidationType.Integer,
             Value = OtterConfig.Proxy.Port.ToString()
         };
 

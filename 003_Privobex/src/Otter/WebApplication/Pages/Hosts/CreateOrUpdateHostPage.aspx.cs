@@ -34,7 +34,7 @@ namespace Privobex.Otter.WebApplication.Pages.Hosts
             {
                 InnerText = "Save"
             };
-            btnSave.Click += (s, e) =>
+            btnSave.Click += () =>
             {
                 // The same call serves both cases; HostId is null when the page was opened without
                 // one. The dialog closes only after the save returns.

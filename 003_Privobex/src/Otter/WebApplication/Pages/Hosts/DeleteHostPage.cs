@@ -27,7 +27,7 @@ namespace Privobex.Otter.WebApplication.Pages.Hosts
         protected override void CreateChildControls()
         {
             var btnDelete = new PostBackButtonLink() { InnerText = "Delete Host" };
-            btnDelete.Click += (s, e) =>
+            btnDelete.Click += () =>
             {
                 DB.Hosts_DeleteHost(HostId);
                 this.CloseModalWindow();

@@ -11,6 +11,7 @@ public class TextBox : WebControl, ITextControl, IPostBackDataHandler
     public virtual TextBoxMode TextMode { get; set; }
     public virtual bool ReadOnly { get; set; }
     public virtual int MaxLength { get; set; }
+    public virtual int Rows { get; set; }
 
     protected override HtmlTextWriterTag TagKey => this.TextMode == TextBoxMode.MultiLine ? HtmlTextWriterTag.Textarea : HtmlTextWriterTag.Input;
 
@@ -24,6 +25,10 @@ public class TextBox : WebControl, ITextControl, IPostBackDataHandler
                 writer.AddAttribute("value", this.Text);
             if (this.MaxLength > 0)
                 writer.AddAttribute("maxlength", this.MaxLength.ToString());
+        }
+        else if (this.Rows > 0)
+        {
+            writer.AddAttribute("rows", this.Rows.ToString());
         }
         if (this.ReadOnly)
             writer.AddAttribute("readonly", "readonly");

@@ -61,7 +61,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
 
             lnkDelete.Classes.Add("red");
 
-            lnkDelete.Click += (s, e) =>
+            lnkDelete.Click += () =>
             {
                 // Deletes by the query string id, not by the loaded record, so the row removed is
                 // whichever one the id names at postback time.

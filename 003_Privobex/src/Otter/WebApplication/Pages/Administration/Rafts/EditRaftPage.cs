@@ -124,7 +124,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Rafts
                     )
                 );
 
-                btnSave.Click += (s, e) =>
+                btnSave.Click += () =>
                 {
                     // A fresh instance receives the editor values so that only what the editor
                     // writes gets serialized, not state left on the loaded instance.

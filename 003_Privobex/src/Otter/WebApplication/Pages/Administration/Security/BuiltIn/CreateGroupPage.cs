@@ -63,7 +63,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
             }
 
             var btnSubmit = new PostBackButtonLink { InnerText = string.IsNullOrEmpty(groupName) ? "Create Group" : "Save Changes" };
-            btnSubmit.Click += (s, e) =>
+            btnSubmit.Click += () =>
             {
                 // Members are sent as compact XML, for example
                 // <users><username>a</username><username>b</username></users>. With no tags

@@ -36,7 +36,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
         {
             // The variable name says user, but this button deletes the group named by GroupName.
             var btnDeleteUser = new PostBackButtonLink { InnerText = "Delete Group", Class = "button solid red" };
-            btnDeleteUser.Click += (s, e) => 
+            btnDeleteUser.Click += () => 
             {
                 // GroupName is read from the query string on the postback, so the group deleted is
                 // the one in the URL, not one chosen elsewhere on the page.

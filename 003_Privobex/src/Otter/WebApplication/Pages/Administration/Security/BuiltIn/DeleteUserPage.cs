@@ -44,7 +44,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
             // The warning and the error box use opposite Visible values, so exactly one of them is
             // displayed.
             var btnDeleteUser = new PostBackButtonLink { Class = "button solid red", InnerText = "Delete User", Visible = !isCurrentUser };
-            btnDeleteUser.Click += (s, e) => 
+            btnDeleteUser.Click += () => 
             {
                 // The Username is read from the query string at click time.
                 DB.Users_DeleteUser(this.Username);

@@ -95,7 +95,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
             };
             // Each test first copies the box texts into the directory, so it runs against unsaved
             // values rather than the stored ones.
-            btnTestSearch.Click += (s, e) =>
+            btnTestSearch.Click += () =>
             {
                 try
                 {
@@ -129,7 +129,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
                 InnerText = "Test",
                 Style = "float: right;"
             };
-            btnTestGetPrincipal.Click += (s, e) =>
+            btnTestGetPrincipal.Click += () =>
             {
                 try
                 {
@@ -163,7 +163,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
                 InnerText = "Test",
                 Style = "float: right;"
             };
-            btnTestIsMemberOfGroup.Click += (s, e) =>
+            btnTestIsMemberOfGroup.Click += () =>
             {
                 try
                 {
@@ -193,7 +193,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
             };
             // Save has no try/catch, so a conversion or database exception is not turned into the
             // error box, and the window stays open.
-            btnSave.Click += (s, e) =>
+            btnSave.Click += () =>
             {
                 foreach (var p in properties)
                     p.Property.SetValue(userDirectory, Convert.ChangeType(p.TextBox.Text, p.Property.PropertyType), null);
