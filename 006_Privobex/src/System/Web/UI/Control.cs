@@ -111,7 +111,7 @@ public class Control
 
     protected virtual ControlCollection CreateControlCollection() => new ControlCollection(this);
     /// <summary>
-    /// Called once a child has been added at the index.
+    /// Called after a child is added to <see cref="Controls"/> at the given index.
     /// </summary>
     protected internal virtual void AddedControl(Control control, int index)
     {

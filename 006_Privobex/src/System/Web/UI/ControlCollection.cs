@@ -31,7 +31,6 @@ public class ControlCollection : IList<Control>, IList<ISimpleControl>
             this.Adopt(value);
             this.items[index].Parent = null;
             this.items[index] = value;
-            this.Owner?.AddedControl(value, index);
         }
     }
 
@@ -40,14 +39,14 @@ public class ControlCollection : IList<Control>, IList<ISimpleControl>
         ArgumentNullException.ThrowIfNull(child);
         this.Adopt(child);
         this.items.Add(child);
-        this.Owner?.AddedControl(child, this.items.Count - 1);
+        this.Owner.AddedControl(child, this.items.Count - 1);
     }
     public virtual void AddAt(int index, Control child)
     {
         ArgumentNullException.ThrowIfNull(child);
         this.Adopt(child);
         this.items.Insert(index, child);
-        this.Owner?.AddedControl(child, index);
+        this.Owner.AddedControl(child, index);
     }
     public void Insert(int index, Control item) => this.AddAt(index, item);
     public virtual void Clear()
