@@ -31,13 +31,16 @@ namespace Privobex.Web.Controls
         /// <summary>
         /// Adds content to a typed list of controls the way element constructors take it.
         /// </summary>
-        public static void Add<T>(this IList<T> controls, object content) where T : class
+        public static void Add<T>(this IList<T> controls, params object[] content) where T : class
         {
-            if (content == null)
-                return;
+            foreach (var item in content ?? [])
+            {
+                if (item == null)
+                    continue;
 
-            foreach (var control in CExtensions.GetControls(content, null))
-                controls.Add(control as T ?? (T)(object)(control as SimpleControlHost)?.Content ?? (T)(object)control);
+                foreach (var control in CExtensions.GetControls(item, null))
+                    controls.Add(control as T ?? (T)(object)(control as SimpleControlHost)?.Content ?? (T)(object)control);
+            }
         }
 
         public static ControlCollection WrapCollection<T>(SimpleControlCollection<T> controls) where T : Control => controls;

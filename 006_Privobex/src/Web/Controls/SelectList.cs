@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -114,7 +115,12 @@ namespace Privobex.Web.Controls
         }
 
         public event EventHandler SelectedValueChanged;
+        /// <summary>
+        /// Runs on a valid post that changed the selected value.
+        /// </summary>
+        public Func<Task> SelectedValueChangedAsync { get; set; }
         public string SelectedValue { get; set; }
+        private bool postedValueChanged;
 
         protected override void AddRequiredClientResources(ClientResources.IClientResourceHost host)
         {
@@ -160,8 +166,9 @@ namespace Privobex.Web.Controls
 
             writer.Write("<script type=\"text/javascript\">");
             writer.Write("$('#{0}').inedojq_comboselect({{", this.ClientID);
+            // A simple page has no Web Forms page; its select posts the form it is in.
             if (this.AutoPostBack)
-                writer.Write("doPostBackToEval: '" + HttpUtility.JavaScriptStringEncode(((Control)this).Page.ClientScript.GetPostBackEventReference(this, "")) + "'");
+                writer.Write("doPostBackToEval: '" + HttpUtility.JavaScriptStringEncode(((Control)this).Page?.ClientScript.GetPostBackEventReference(this, "") ?? "$('#" + this.ClientID + "').closest('form').submit()") + "'");
             writer.Write("});");
             writer.Write("</script>");
         }
@@ -181,10 +188,13 @@ namespace Privobex.Web.Controls
         }
         void ISimplePostControl.SetValue(string value)
         {
+            this.postedValueChanged = this.SelectedValue != value;
             this.SelectedValue = value;
         }
         void ISimplePostControl.ProcessValidPost()
         {
+            if (this.postedValueChanged)
+                this.SelectedValueChangedAsync?.Invoke().GetAwaiter().GetResult();
         }
     }
 }

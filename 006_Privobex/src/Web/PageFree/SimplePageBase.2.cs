@@ -27,7 +27,7 @@ public abstract partial class SimplePageBase : IHttpAsyncHandler, IClientResourc
     public virtual bool IsDarkModeEnabled => false;
 
     protected virtual string PageLanguage => "en";
-    protected ClientResourceManager ClientResourceManager => (ClientResourceManager)this.ctlClientResourceManager;
+    public ClientResourceManager ClientResourceManager => (ClientResourceManager)this.ctlClientResourceManager;
     protected virtual FauxMasterPage FauxMasterPage => this.IsModal ? FauxMasterPages.ModalPage : FauxMasterPages.NonModalPage;
 
     public virtual ISimpleControl GetNavigationBar() => null;

@@ -15,7 +15,7 @@ internal sealed class ScriptIconHandler : SimpleAsyncHandler, IPrivilegesValidat
     [QueryStringArgument(IsOptional = true)]
     public string? ScriptExtension { get; set; }
 
-    public static string BuildUrl(string scriptExtension) => HttpArgumentProvider.BuildUrl<ScriptIconHandler>(new("ScriptExtension", scriptExtension));
+    public static string BuildUrl(string scriptExtension) => HttpArgumentProvider.BuildUrl<ScriptIconHandler>(("ScriptExtension", scriptExtension));
 
     /// <summary>
     /// Serves the icon for a script extension, falling back to the generic file icon when the
