@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls.Layout;
-using Privobex.Otter.WebApplication.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.Web.Controls

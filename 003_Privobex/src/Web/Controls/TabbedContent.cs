@@ -1,6 +1,5 @@
 using System;
 using Privobex.Web.Controls.Layout;
-using Privobex.Otter.WebApplication.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.Web.Controls
