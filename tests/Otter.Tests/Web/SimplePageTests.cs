@@ -43,10 +43,20 @@ public class SimplePageTests
         Assert.Contains("/resources/tests/prepared.js", html);
     }
 
-    private static async Task<HttpResponse> SendAsync(string method, string form, string path = "/tests/save")
+    [Fact]
+    public async Task CallbackIsAnsweredByTheControlItNames()
+    {
+        var response = await SendAsync("POST", "ah-callback-argument=ab", "/tests/prepared", ("ah-callback", "dp1"), ("ah-callback-event", "select2"));
+
+        Assert.Equal("{\"results\":[{\"id\":\"ab1\",\"text\":\"ab1\"}]}", ReadBody(response));
+    }
+
+    private static async Task<HttpResponse> SendAsync(string method, string form, string path = "/tests/save", params (string Name, string Value)[] headers)
     {
         _ = routed.Value;
         var context = new DefaultHttpContext();
+        foreach (var header in headers)
+            context.Request.Headers[header.Name] = header.Value;
         context.Request.Method = method;
         context.Request.Path = path;
         if (form != null)
@@ -99,7 +109,7 @@ public class SimplePageTests
     {
         protected override Task InitializeAsync()
         {
-            this.MainContent.Add(new PreparedControl());
+            this.MainContent.Add(new PreparedControl(), new Select2 { GetOptionsAsync = (term, _) => new[] { new Option(term + "1", term + "1") }.ToAsyncEnumerable() });
             return base.InitializeAsync();
         }
     }
