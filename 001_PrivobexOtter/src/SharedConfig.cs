@@ -82,9 +82,8 @@ public static partial class SharedConfig
             EnableRequestLogging = ReadEnableRequestLogging() ?? configFile?.EnableRequestLogging;
             RequestLoggingDirectory = ReadRequestLoggingDirectory() ?? configFile?.RequestLoggingDirectory;
 
-            // A key taken from the environment is used as is. Only the config-file value goes
-            // through AH.Unprotect.
-            var encryptionKey = ReadEncryptionKey() ?? AH.Unprotect(configFile?.EncryptionKey);
+            // A key taken from the environment wins over the config file's.
+            var encryptionKey = ReadEncryptionKey() ?? configFile?.EncryptionKey;
             ConfigureEncryption(encryptionKey);
 
             // Set last, so an exception above leaves the class uninitialized and the next call

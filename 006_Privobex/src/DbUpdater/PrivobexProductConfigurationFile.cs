@@ -54,7 +54,7 @@ public sealed class PrivobexProductConfigurationFile
     /// </summary>
     public bool? PostgresEnabled => (bool?)this.Root.Element(nameof(this.PostgresConnectionString))?.Attribute("Enabled");
     /// <summary>
-    /// As stored: possibly protected, see AH.Unprotect.
+    /// The key of the data encrypter, as 32 hex digits (written by the installer).
     /// </summary>
     public string? EncryptionKey
     {
