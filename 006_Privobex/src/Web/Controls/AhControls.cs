@@ -28,6 +28,18 @@ namespace Privobex.Web.Controls
             }
         }
 
+        /// <summary>
+        /// Adds content to a typed list of controls the way element constructors take it.
+        /// </summary>
+        public static void Add<T>(this IList<T> controls, object content) where T : Control
+        {
+            if (content == null)
+                return;
+
+            foreach (var control in CExtensions.GetControls(content, null))
+                controls.Add((T)control);
+        }
+
         public static ControlCollection WrapCollection<T>(SimpleControlCollection<T> controls) where T : Control => controls;
         public static IList<T> UnwrapCollection<T>(ControlCollection controls) where T : Control => new ControlList<T>(controls);
 
@@ -36,6 +48,17 @@ namespace Privobex.Web.Controls
             settings(element);
             return element;
         }
+        public static TElement Set<TElement>(this TElement element, Action<TElement> settings) where TElement : Control => element.ApplySettings(settings);
+        public static TElement SetClass<TElement>(this TElement element, string className) where TElement : Element
+        {
+            element.Class = className;
+            return element;
+        }
+
+        /// <summary>
+        /// Writes a control where its own WriteHtml for this writer is not accessible.
+        /// </summary>
+        public static void WriteHtml(this ISimpleControl control, SlimHtmlTextWriter writer) => control.WriteHtml(writer);
 
         /// <summary>
         /// Makes a link open its destination in a modal dialog, optionally reloading the page when

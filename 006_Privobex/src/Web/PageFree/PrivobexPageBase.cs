@@ -18,15 +18,15 @@ namespace Privobex.Web.PageFree
     public abstract class PrivobexPageBase : Page, IPrivobexPage, IClientResourceHost, IMandatoryClientIdPolicyContainer
     {
         private IClientResourceManager ctlClientResourceManager = new ClientResourceManager();
-        private Control ctlHeadContent = new Element();
-        private Control ctlMainContent = new Element();
+        private Control ctlHeadContent = new SimpleControlCollection();
+        private Control ctlMainContent = new SimpleControlCollection();
 
         /// <summary>
         /// Subclasses must build their content here and add it to HeadContent and MainContent;
         /// nothing else fills them.
         /// </summary>
         protected abstract override void CreateChildControls();
-        protected abstract FauxMasterPage FauxMasterPage { get; }
+        protected virtual FauxMasterPage FauxMasterPage => this.IsModal() ? FauxMasterPages.ModalPage : FauxMasterPages.NonModalPage;
 
         public ControlCollection HeadContent => ctlHeadContent.Controls;
         public ControlCollection MainContent => ctlMainContent.Controls;

@@ -1,11 +1,10 @@
 using System.Collections.Generic;
 using System.Web;
-using Privobex.Otter.WebApplication.Resources.ClientResources;
+using static Privobex.Otter.WebApplication.Resources.ClientResources;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.TabControl;
 
 namespace Privobex.Otter.WebApplication.Controls
 {

@@ -6,7 +6,7 @@ using System.Web.UI.WebControls;
 using Privobex.Agents;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication;
 using Privobex.Otter.WebApplication.Controls;
@@ -154,7 +154,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
                     ),
                     new P(
                         "To add a configuration plan, add it directly to the desired ",
-                        new A("server") { Href = ServersOverviewPage.BuildUrl() },
+                        new A("server") { Href = ListServersPage.BuildUrl() },
                         " or ",
                         new A("server role") { Href = ServerRolesOverviewPage.BuildUrl() },
                         "."

@@ -1,13 +1,10 @@
 using System.Linq;
-using Privobex.Otter.WebApplication.Controls.Administration.WebServer;
-using Privobex.Otter.WebApplication.Controls.Configuration;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.Windows;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Option = Privobex.Web.Controls.SimpleHtml.Option;
