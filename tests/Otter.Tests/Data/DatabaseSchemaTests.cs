@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text;
 using Privobex.Data;
 using Privobex.DbUpdater;
+using Privobex.Otter;
 using Privobex.Otter.Data;
 using Privobex.Otter.Security.UserDirectories;
 using Xunit;
@@ -19,6 +20,7 @@ public class DatabaseSchemaTests
 
     private static async Task<int> UpdateSchemaAsync()
     {
+        SharedConfig.Initialize();
         var zipPath = Path.Combine(Path.GetTempPath(), $"otter-schema-{Guid.NewGuid():N}.zip");
         ZipFile.CreateFromDirectory(Path.Combine(AppContext.BaseDirectory, "SqlScriptsPostgres"), zipPath);
         try
