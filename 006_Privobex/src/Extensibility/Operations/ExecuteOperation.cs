@@ -8,4 +8,9 @@ namespace Privobex.Extensibility.Operations;
 public abstract class ExecuteOperation : Operation, IExecutingOperation
 {
     public abstract Task ExecuteAsync(IOperationExecutionContext context);
+
+    /// <summary>
+    /// The finished task, for an ExecuteAsync that completes synchronously.
+    /// </summary>
+    protected static Task Complete => Task.CompletedTask;
 }
