@@ -1,9 +1,12 @@
 #nullable enable
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Reflection;
 using Privobex.Documentation;
 using Privobex.Extensibility.IssueSources;
+using Privobex.Web;
+using Privobex.Web.Controls;
 using Privobex.Web.Editors;
 
 namespace Privobex.Extensibility.VariableTemplates;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
@@ -181,7 +181,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
         /// <summary>
         /// Only the list belonging to the chosen mode must be non-empty; Custom always passes.
         /// </summary>
-        private ValidationResults Validate()
+        public ValidationResults Validate()
         {
             var targeting = this.ServerTargeting;
             ValidationResults results;

@@ -23,15 +23,11 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Privobex.Otter.Data.Domains;
+using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Web;
-using Privobex.Otter.WebApplication.Linking;
-using Privobex.Otter.WebApplication.Pages.Administration.Plans;
 using Privobex.Otter.WebApplication.Pages.Assets;
 using Privobex.Otter.WebApplication.Pages.Jobs;
 using Privobex.Otter.WebApplication.Pages.Plans.Editor;
-using Privobex.Otter.WebApplication.Security.Plans;
-using Privobex.Web.Controls.ButtonLinks.HandlerRemote;
 using Privobex.Otter.WebApplication.Pages.Servers;
 using Tuple = System.ValueTuple<string, string>;
 

@@ -9,7 +9,7 @@ using Privobex.Otter.WebApplication.Pages.Plans.Editor;
 using Privobex.Otter.WebApplication.Pages.Rafts;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.Security;
-using Privobex.Otter.Data.DB;
+using static Privobex.Otter.Data.DB;
 using Tables = Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;
@@ -24,7 +24,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
 {
     [PageTitle("Desired Configuration")]
     [CanonicalUrl("/roles/role/desired-configuration")]
-    [SecuredTaskRequired(SecuredTasks.ViewServerRoles)]
+    [SecuredTaskRequired(OtterSecuredTask.Servers_View)]
     internal sealed class ServerRoleDesiredConfigurationPage : ServerRolePageBase
     {
         public static string BuildUrl(string serverRoleName) => HttpArgumentProvider.BuildUrl<ServerRoleDesiredConfigurationPage>(Arg("ServerRoleName", serverRoleName));
@@ -78,7 +78,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
                             "Configuration Plan",
                             new A()
                             {
-                                Visible = WebUserContext.CanPerformTask(SecuredTasks.ManageRafts, null),
+                                Visible = WebUserContext.CanPerformTask(OtterSecuredTask.Assets_Manage, null),
                                 InnerText = "configure rafts",
                                 Href = ListRaftsPage.BuildUrl()
                             }
@@ -176,8 +176,8 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
                 {
                     // The environment list is filled here but not used later in this method.
                     environments = context.Environments_GetEnvironmentsForContext(null, this.serverRoleId).Select(e => e.Environment_Id).ToList();
-                    canView = WebUserContext.CanPerformTask(SecuredTasks.ViewConfigurationPlans);
-                    canManage = WebUserContext.CanPerformTask(SecuredTasks.ManageConfigurationPlans);
+                    canView = WebUserContext.CanPerformTask(OtterSecuredTask.ConfigurationPlans_View);
+                    canManage = WebUserContext.CanPerformTask(OtterSecuredTask.ConfigurationPlans_Manage);
 
                     // ensure the user has permission and raft is assigned
                     if (!canView || (raft = context.Rafts_GetRaft(raftId)) == null)
