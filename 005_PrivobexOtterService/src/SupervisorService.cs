@@ -61,7 +61,7 @@ internal sealed partial class SupervisorService : BackgroundService
         try
         {
             // perform graceful DB shutdown
-            if (EmbeddedDatabaseMan.IsConfigured && await EmbeddedDatabaseMan.GetDatabaseStatusAsync() is EmbeddedDatabaseStatus.Running)
+            if (EmbeddedDatabaseMan.IsConfigured && await EmbeddedDatabaseMan.GetDatabaseStatusAsync() is EmbeddedDatabaseStatus.OK)
                 await EmbeddedDatabaseMan.StopDatabaseAsync();
         }
         catch (Exception ex)
@@ -245,7 +245,7 @@ internal sealed partial class SupervisorService : BackgroundService
                 {
                     // A failed start is retried after 5 seconds; after a successful start or while
                     // the database is running, the next check comes 30 seconds later.
-                    if (!stoppingToken.IsCancellationRequested && await EmbeddedDatabaseMan.GetDatabaseStatusAsync() != EmbeddedDatabaseStatus.Running)
+                    if (!stoppingToken.IsCancellationRequested && await EmbeddedDatabaseMan.GetDatabaseStatusAsync() != EmbeddedDatabaseStatus.OK)
                     {
                         var result = await EmbeddedDatabaseMan.StartDatabaseAsync();
                         if (result.ExitCode != 0)

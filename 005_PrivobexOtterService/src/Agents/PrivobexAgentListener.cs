@@ -53,7 +53,7 @@ internal sealed class PrivobexAgentListener : PrivobexPullAgentServer
     /// </summary>
     protected override async Task ValidateConnectionAsync(PullAgentHostIdentifier hostIdentifier, IPullConnection connection, CancellationToken cancellationToken)
     {
-        var agents = await DB.Servers_GetServersAsync(inactiveAdjustmentMode: YNIndicator.No);
+        var agents = await DB.Servers_GetServersAsync(IncludeInactive_Indicator: YNIndicator.No);
         foreach (var a in agents.Where(s => s.Agent_Configuration.Contains(typeof(PullTcpAgent).FullName!, StringComparison.Ordinal)).ToList())
         {
             using var extenion = OtterAgent.Create(a);

@@ -82,8 +82,8 @@ internal sealed class ActiveRoutineConfigurationExecution : ActiveOtterScriptExe
         // mark initial execution IDs (always marks Last, marks LastWithStatements when CollectAndExecute)
         DB.Executions_SetLatestOnServers(
             serverId.ToString(),
-            lastExecutionId: executionId,
-            lastWithStatementsExecutionId: configurationPlanMode == PlanExecutionMode.CollectAndExecute
+            LatestCollection_Execution_Id: executionId,
+            LatestRemediation_Execution_Id: configurationPlanMode == PlanExecutionMode.CollectAndExecute
                 ? executionId 
                 : null
         );

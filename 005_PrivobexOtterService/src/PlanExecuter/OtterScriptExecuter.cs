@@ -515,7 +515,7 @@ namespace Privobex.Otter.Service.PlanExecuter
             if (context.ExecuterContext!.GetContainingScopes().Select(s => s.Parent)
                 .OfType<ExecutionDirectiveStatement>()
                 .Select(b => b.GetExecutionPolicy())
-                .FirstOrDefault(p => p != null) == ExecutionPolicy.Always)
+                .FirstOrDefault(p => p != null) == ExecutionPolicy.AlwaysExecute)
             {
                 return true;
             }

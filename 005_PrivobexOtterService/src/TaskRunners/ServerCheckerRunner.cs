@@ -125,7 +125,7 @@ internal sealed class ServerCheckerRunner : TaskRunnerWithSubtasks<int>
 
     protected override async Task RunAsync(object args, CancellationToken cancellationToken)
     {
-        var servers = await DB.Servers_GetServersAsync(includeOfflineAgents: false);
+        var servers = await DB.Servers_GetServersAsync(IncludeInactive_Indicator: false);
         this.LogDebug("Checking servers...");
 
         if (OtterConfig.Service.HighAvailabilityMode)
