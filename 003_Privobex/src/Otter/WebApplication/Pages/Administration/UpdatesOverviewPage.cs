@@ -13,7 +13,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration;
 [ModalPage]
 [PageTitle("Otter Software Updates")]
 [CanonicalUrl("/administration/updates")]
-[SecuredTaskRequired(SecuredTasks.AdministrateRead)]
+[SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
 internal sealed class UpdatesOverviewPage : OtterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<UpdatesOverviewPage>();
@@ -37,7 +37,7 @@ internal sealed class UpdatesOverviewPage : OtterSimplePage
                     () =>
                     {
                         OtterConfig.Updates.CheckPolicy = ddlPolicy.SelectedValue;
-                        this.CloseModalWindow(refreshPage: true);
+                        this.CloseModalWindow(true);
                     }
                 ),
                 new CloseModalButtonLink()

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Privobex.Agents.WorkItems;
 using Privobex.Extensibility;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.ScriptLanguages;
@@ -9,7 +8,6 @@ using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Onboarding;
-using Privobex.Otter.WebApplication.Pages.Agents;
 using Privobex.Otter.WebApplication.Pages.Executions;
 using Privobex.Security;
 using Privobex.Serialization;
