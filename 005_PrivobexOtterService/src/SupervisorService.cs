@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
+using Privobex.Diagnostics;
 using Privobex.Otter.Data.Embedded;
 using Microsoft.Extensions.Hosting;
 
@@ -66,7 +67,7 @@ internal sealed partial class SupervisorService : BackgroundService
         }
         catch (Exception ex)
         {
-            Diagnostics.Logger.Error($"Unable to shut down PostgreSQL: {ex}");
+            Logger.Error($"Unable to shut down PostgreSQL: {ex}");
         }
     }
 
@@ -250,7 +251,7 @@ internal sealed partial class SupervisorService : BackgroundService
                         var result = await EmbeddedDatabaseMan.StartDatabaseAsync();
                         if (result.ExitCode != 0)
                         {
-                            Diagnostics.Logger.Error("Unable to start PostgreSQL: " + string.Join(Environment.NewLine, result.Lines.Select(l => l.Text)));
+                            Logger.Error("Unable to start PostgreSQL: " + string.Join(Environment.NewLine, result.Lines.Select(l => l.Text)));
                             await Task.Delay(5000, stoppingToken);
                         }
                         else
@@ -265,7 +266,7 @@ internal sealed partial class SupervisorService : BackgroundService
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    Diagnostics.Logger.Error($"Unhandled exception monitoring PostgreSQL: {ex}");
+                    Logger.Error($"Unhandled exception monitoring PostgreSQL: {ex}");
                     await Task.Delay(30000, stoppingToken);
                 }
             }

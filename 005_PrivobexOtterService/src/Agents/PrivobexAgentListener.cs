@@ -87,7 +87,7 @@ internal sealed class PrivobexAgentListener : PrivobexPullAgentServer
     {
         if (connection.TryGetValue("id", out var value) && value is int id)
         {
-            DB.AgentConnections_UpdateConnection(id, DateTime.UtcNow, "D");
+            DB.AgentConnections_UpdateConnection(id, DateTime.UtcNow, "D", null);
         }
     }
 

@@ -57,9 +57,9 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
 
         var jobConfig = JobConfiguration.CreateFromJob(job);
 
-        // A ConfigureServers job brings servers back to their configured roles. Every other job
+        // A RemediateDrift job brings servers back to their configured roles. Every other job
         // type runs the chosen script, template or plan.
-        var executer = jobConfig.JobType == JobType.ConfigureServers /* remediation job*/
+        var executer = jobConfig.JobType == JobType.RemediateDrift /* remediation job*/
             ? await BuildRemediationExecuter(executionId, job, jobConfig, log)
             : await BuildOrchestrationExecuter(executionId, job, jobConfig, log);
 
@@ -89,7 +89,7 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
             //names were given, target them with all roles
             LogSink.LogDebug(log, $"Remediating all roles on {jobConfig.ServerNames.Count} servers.");
             var serverNamesList = string.Join(",", jobConfig.ServerNames);
-            serverSearch = await db.Servers_SearchServersAsync(serverNames: serverNamesList);
+            serverSearch = await db.Servers_SearchServersAsync(Server_NamesCsv: serverNamesList);
 
             // If any requested name is missing, the job does not run at all. For example, 3 names
             // with 2 found means nothing runs, so a partial set of servers is never remediated.
@@ -110,8 +110,8 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
             var environmentNames = string.Join(",", jobConfig.EnvironmentNames);
             // An empty joined list becomes null, so that filter is left out of the search.
             serverSearch = await db.Servers_SearchServersAsync(
-                serverRoleNames: roleNames.NullIf(string.Empty),
-                environmentNames: environmentNames.NullIf(string.Empty)
+                Has_ServerRole_NamesCsv: roleNames.NullIf(string.Empty),
+                In_Environment_NamesCsv: environmentNames.NullIf(string.Empty)
             );
 
             LogSink.LogDebug(log, $"Found {serverSearch.Servers_Extended.Count} server(s) to target.");
@@ -198,8 +198,8 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
         // A leading NormalStatement is placed before the role statements inside the server lock.
         roleStatements.Insert(0, new NormalStatement());
         var rootStatement = new ScopedStatementBlock(new SetContextStatement("serverlock", null, new ScopedStatementBlock(roleStatements)));
-        var context = new OtterContext(job: job.Job_Id);
-        return new OtterScriptExecuter(executionId, rootStatement, PlanExecutionMode.Remediate, jobConfig.Simulation, raftName, context, targeted, log.GetMessages(), roleIds);
+        var context = new OtterContext(jobId: job.Job_Id);
+        return new OtterScriptExecuter(executionId, rootStatement, PlanExecutionMode.CollectAndExecute, jobConfig.Simulation, raftName, context, targeted, log.GetMessages(), roleIds);
     }
 
     /// <summary>
@@ -209,7 +209,7 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
     /// </summary>
     private static async Task<OtterScriptExecuter?> BuildOrchestrationExecuter(int executionId, Jobs_Extended job, JobConfiguration jobConfig, ProvisionalLogger log)
     {
-        var script = await RaftItems.GetItemAsync(jobConfig.ScriptId);
+        var script = await Rafts.RaftItems.GetItemAsync(jobConfig.ScriptId);
         if (script.Error != null || !script.Exists)
         {
             LogSink.LogError(log, $"Error processing job script \"{script}\": {script.Error ?? "not found"}.");
@@ -245,9 +245,9 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
                         if (jobConfig.Variables.TryGetValue(v.Name, out var value))
                             switch (v.Usage)
                             {
-                                case TemplateVariableUsage.Script: scriptVars[v.Name] = value; break;
-                                case TemplateVariableUsage.Call: callVars[v.Name] = value; break;
-                                case TemplateVariableUsage.Job: jobVars[v.Name] = value; break;
+                                case TemplateVariableUsage.Input: scriptVars[v.Name] = value; break;
+                                case TemplateVariableUsage.Arguments: callVars[v.Name] = value; break;
+                                case TemplateVariableUsage.Environment: jobVars[v.Name] = value; break;
                             }
                     }
                 }
@@ -336,7 +336,7 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
             LogSink.LogDebug(log, $"Searching servers in {jobConfig.ServerRoleNames.Count} roles(s) and/or {jobConfig.EnvironmentNames.Count} environment(s)...");
             var taggings = string.Join(",", jobConfig.ServerRoleNames).NullIf(string.Empty);
             var environments = string.Join(",", jobConfig.EnvironmentNames).NullIf(string.Empty);
-            var serverSearch = DB.Servers_SearchServers(serverRoleNames: taggings, environmentNames: environments);
+            var serverSearch = DB.Servers_SearchServers(Has_ServerRole_NamesCsv: taggings, In_Environment_NamesCsv: environments);
 
             var statements = new List<Statement>(jobConfig.ServerRoleNames.Count);
             foreach (var roleName in jobConfig.ServerRoleNames)
@@ -397,7 +397,7 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
             // environment targeting
             LogSink.LogDebug(log, $"Searching servers in {jobConfig.EnvironmentNames.Count} environment(s)...");
             var environments = string.Join(",", jobConfig.EnvironmentNames);
-            var serverSearch = DB.Servers_SearchServers(environmentNames: environments);
+            var serverSearch = DB.Servers_SearchServers(In_Environment_NamesCsv: environments);
             // there's no need to cross-apply an environment server relationship with the server table; key thing is the server ID, and don't regularly query on environment names
             targetedServers = serverSearch.Servers_Extended.Select(s => s.Server_Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
             if (targetedServers.Count > 0)
@@ -463,10 +463,10 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
         return new OtterScriptExecuter(
             executionId,
             InjectVariablesIntoScriptOrPlan(rootStatement, variables),
-            PlanExecutionMode.Orchestrate,
+            PlanExecutionMode.ExecuteOnly,
             jobConfig.Simulation,
             jobConfig.ScriptId.RaftId.Name,
-            new OtterContext(job: job.Job_Id), 
+            new OtterContext(jobId: job.Job_Id), 
             targetedServers,
             log.GetMessages()
         );

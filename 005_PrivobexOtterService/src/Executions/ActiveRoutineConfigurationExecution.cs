@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
+using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Otter.Data;
 using Privobex.Otter.Service.PlanExecuter;

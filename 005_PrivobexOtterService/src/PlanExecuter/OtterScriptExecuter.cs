@@ -70,7 +70,7 @@ namespace Privobex.Otter.Service.PlanExecuter
             IOtterContext rootContext,
             IEnumerable<string>? allowedServerContexts,
             IEnumerable<IMessage> initialMessages,
-            IEnumerable<int>? limitCollectionToRoleIds
+            IEnumerable<int>? limitCollectionToRoleIds = null
         )
         {
             this.ExecutionId = executionId;
@@ -1065,7 +1065,7 @@ namespace Privobex.Otter.Service.PlanExecuter
 
                     var nestedAgent = agent.GetNestedAgent(
                         isolated: isolation,
-                        username: resolvedCredentials?.UserName,
+                        userName: resolvedCredentials?.UserName,
                         password: resolvedCredentials?.Password
                     );
 

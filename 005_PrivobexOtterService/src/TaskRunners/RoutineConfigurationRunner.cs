@@ -54,7 +54,7 @@ internal sealed class RoutineConfigurationRunner : TaskRunner
             }
         }
 
-        LogDebug("Getting list of servers for collection...");
+        this.LogDebug("Getting list of servers for collection...");
 
         var servers = (await db.Servers_GetServersAsync())
             .Where(s => s.RoutineConfigurationUsage_Code != "N")
@@ -68,7 +68,7 @@ internal sealed class RoutineConfigurationRunner : TaskRunner
             // quietly without logging an error.
             if (!LicensingInformation.ConfigurationDriftSupported)
             {
-                LogError("Configuration Drift Detection & Remediation is not supported in Otter Basic.");
+                this.LogError("Configuration Drift Detection & Remediation is not supported in Otter Basic.");
                 return;
             }
             foreach (var server in servers)
@@ -77,11 +77,11 @@ internal sealed class RoutineConfigurationRunner : TaskRunner
                 // in progress.
                 if (ActiveRoutineConfigurationExecution.AddToActiveList(server.Server_Id))
                 {
-                    await db.Executions_CreateExecutionAsync(ExecutionType_Code: "C", ScheduledStart_Date: null, Server_Name: null, ServerRole_Name: null, Environment_Name: null, Execution_Id: null, Server_Id: server.Server_Id, RunExclusive_Indicator: null, ScriptName: null, Job_Id: null);
+                    await db.Executions_CreateExecutionAsync(ExecutionType_Code: "C", Server_Id: server.Server_Id);
                 }
                 else
                 {
-                    LogDebug($"Routine configuration is already executing for server ID={server.Server_Id}.");
+                    this.LogDebug($"Routine configuration is already executing for server ID={server.Server_Id}.");
                 }
             }
 

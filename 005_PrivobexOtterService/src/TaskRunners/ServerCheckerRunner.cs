@@ -215,7 +215,7 @@ internal sealed class ServerCheckerRunner : TaskRunnerWithSubtasks<int>
 
     private async Task CheckAgentAsync(Servers_Extended server)
     {
-        var agent = Serialization.Persistence.DeserializeFromPersistedObjectXml<OtterAgent>(server.Agent_Configuration, ignoreErrors: true);
+        var agent = Serialization.Persistence.DeserializeFromPersistedObjectXml<OtterAgent>(server.Agent_Configuration, allowMissingProperties: true);
         if (agent is PrivobexAgentBase privobexAgent)
         {
             await this.RunSubtaskAsync(

@@ -20,29 +20,45 @@ public abstract class TaskRunnerWithSubtasks<TKey> : TaskRunner where TKey : not
     /// </summary>
     protected bool StartSubtask(TKey id, Func<SubtaskContext, Task> run, string? description, object? contextData = null)
     {
+        var context = this.TryAddSubtask(id, run, description, contextData);
+        if (context == null)
+            return false;
+
+        _ = Task.Run(() => this.ExecuteSubtaskAsync(id, context, run));
+        return true;
+    }
+
+    /// <summary>
+    /// Like <see cref="StartSubtask"/>, but completes when the subtask has ended (at once if one with the same <paramref name="id"/> is still running).
+    /// </summary>
+    protected Task RunSubtaskAsync(TKey id, Func<SubtaskContext, Task> run, string? description, object? contextData = null)
+    {
+        var context = this.TryAddSubtask(id, run, description, contextData);
+        return context == null ? Task.CompletedTask : this.ExecuteSubtaskAsync(id, context, run);
+    }
+
+    private SubtaskContext? TryAddSubtask(TKey id, Func<SubtaskContext, Task> run, string? description, object? contextData)
+    {
         ArgumentNullException.ThrowIfNull(run);
 
         var context = new SubtaskContext(id.ToString() ?? string.Empty, description, Logger.CreateTemplate(this.Name, contextData));
-        if (!this.subtasks.TryAdd(id, context))
-            return false;
+        return this.subtasks.TryAdd(id, context) ? context : null;
+    }
 
-        _ = Task.Run(async () =>
+    private async Task ExecuteSubtaskAsync(TKey id, SubtaskContext context, Func<SubtaskContext, Task> run)
+    {
+        try
         {
-            try
-            {
-                await run(context).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                context.LogError($"Unhandled exception in {context.Description ?? context.Id}: {ex.Message}", ex);
-            }
-            finally
-            {
-                this.subtasks.TryRemove(id, out _);
-            }
-        });
-
-        return true;
+            await run(context).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            context.LogError($"Unhandled exception in {context.Description ?? context.Id}: {ex.Message}", ex);
+        }
+        finally
+        {
+            this.subtasks.TryRemove(id, out _);
+        }
     }
 
     private protected override IEnumerable<TaskRunnerSubtaskStatus> GetSubtaskStatus() => this.subtasks.Values.Select(c => new TaskRunnerSubtaskStatus(c.Id, c.StartTime, c.Description)).ToArray();
