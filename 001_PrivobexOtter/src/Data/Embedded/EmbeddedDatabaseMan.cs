@@ -234,7 +234,7 @@ public static partial class EmbeddedDatabaseMan
     {
         var startInfo = new ProcessStartInfo
         {
-            FileName = OperatingSystem.IsWindows() ? Path.Combine(GetPostgresBinDirectory(), GetExeName("pg_dump")) : "gosu",
+            FileName = OperatingSystem.IsWindows() ? Path.Combine(GetPostgresBinDirectory(), GetExeName("pg_dump")) : IsConfigured ? "gosu" : "pg_dump",
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             EnvironmentVariables =
@@ -243,19 +243,20 @@ public static partial class EmbeddedDatabaseMan
             }
         };
 
-        if (OperatingSystem.IsLinux())
+        if (OperatingSystem.IsLinux() && IsConfigured)
         {
             startInfo.ArgumentList.Add("postgres");
             startInfo.ArgumentList.Add(Path.Combine(GetPostgresBinDirectory(), GetExeName("pg_dump")));
         }
 
         startInfo.ArgumentList.Add("-Fc");
-        startInfo.ArgumentList.Add("--host=127.0.0.1");
-        startInfo.ArgumentList.Add("--port=5728");
-        startInfo.ArgumentList.Add("--username=otter");
+        var connection = new NpgsqlConnectionStringBuilder(SharedConfig.PostgresConnectionString);
+        startInfo.ArgumentList.Add("--host=" + connection.Host);
+        startInfo.ArgumentList.Add("--port=" + connection.Port);
+        startInfo.ArgumentList.Add("--username=" + connection.Username);
         startInfo.ArgumentList.Add("--verbose");
         startInfo.ArgumentList.Add("--no-password");
-        startInfo.ArgumentList.Add("otter");
+        startInfo.ArgumentList.Add(connection.Database!);
 
         using var process = new Process { StartInfo = startInfo };
         using var cts = new CancellationTokenSource();
@@ -299,7 +300,7 @@ public static partial class EmbeddedDatabaseMan
     {
         var startInfo = new ProcessStartInfo
         {
-            FileName = OperatingSystem.IsWindows() ? Path.Combine(GetPostgresBinDirectory(), GetExeName("pg_restore")) : "gosu",
+            FileName = OperatingSystem.IsWindows() ? Path.Combine(GetPostgresBinDirectory(), GetExeName("pg_restore")) : IsConfigured ? "gosu" : "pg_restore",
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             EnvironmentVariables =
@@ -308,20 +309,21 @@ public static partial class EmbeddedDatabaseMan
             }
         };
 
-        if (OperatingSystem.IsLinux())
+        if (OperatingSystem.IsLinux() && IsConfigured)
         {
             startInfo.ArgumentList.Add("postgres");
             startInfo.ArgumentList.Add(Path.Combine(GetPostgresBinDirectory(), GetExeName("pg_restore")));
         }
 
         startInfo.ArgumentList.Add("-Fc");
-        startInfo.ArgumentList.Add("--host=127.0.0.1");
-        startInfo.ArgumentList.Add("--port=5728");
-        startInfo.ArgumentList.Add("--username=otter");
+        var connection = new NpgsqlConnectionStringBuilder(SharedConfig.PostgresConnectionString);
+        startInfo.ArgumentList.Add("--host=" + connection.Host);
+        startInfo.ArgumentList.Add("--port=" + connection.Port);
+        startInfo.ArgumentList.Add("--username=" + connection.Username);
         startInfo.ArgumentList.Add("--verbose");
         startInfo.ArgumentList.Add("--no-password");
         startInfo.ArgumentList.Add("--clean");
-        startInfo.ArgumentList.Add("--dbname=otter");
+        startInfo.ArgumentList.Add("--dbname=" + connection.Database);
         startInfo.ArgumentList.Add(backupFileName);
 
         using var process = new Process { StartInfo = startInfo };
