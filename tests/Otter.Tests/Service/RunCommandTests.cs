@@ -24,7 +24,7 @@ public class RunCommandTests
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Otter.sln")))
             root = Path.GetDirectoryName(root)!;
-        var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Parent!.Name;
+        var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var otter = Path.Combine(root, "005_PrivobexOtterService", "bin", config, "net10.0", "otter.dll");
         if (!File.Exists(Path.ChangeExtension(otter, ".runtimeconfig.json")))
             return;
