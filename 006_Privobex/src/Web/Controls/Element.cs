@@ -14,7 +14,7 @@ namespace Privobex.Web.Controls
     /// Generic HTML element that can be rendered through the page lifecycle or written standalone
     /// with WriteHtml/ToString.
     /// </summary>
-    public partial class Element : Control, IAttributeAccessor, IMandatoryClientIdPolicyContainer, ISimpleControl, ISimpleControlContainer
+    public partial class Element : SimplePageControl, IAttributeAccessor, IMandatoryClientIdPolicyContainer, ISimpleControl, ISimpleControlContainer
     {
         public Element(string elementType)
         {
@@ -277,6 +277,7 @@ namespace Privobex.Web.Controls
             // An explicit ID is always written; a generated one only when the policy requires it.
             if (!string.IsNullOrEmpty(this.ID) || (!string.IsNullOrEmpty(this.ClientID) && this.IsClientIdRequired()))
                 writer.AddAttribute("id", this.ClientID);
+            this.AttributeMunge?.Invoke(this, new AttributeMungeEventArgs(this.Attributes));
             foreach (var key in this.Attributes.AllKeys)
             {
                 var value = this.Attributes[key];
