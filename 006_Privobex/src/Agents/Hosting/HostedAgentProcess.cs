@@ -13,7 +13,8 @@ namespace Privobex.Agents.Hosting;
 
 /// <summary>
 /// The agent program: serves the agent protocol on this machine. Modes (arguments):
-/// <c>--port=N</c> listens for the server (push, the default, on port 46336);
+/// <c>--port=N</c> listens for the server (push, the default, on port 46336), with <c>--key=HEX</c> the AES key that
+/// encrypts its connections (as the server's agent endpoint has it);
 /// <c>--server=host:port --id=UniqueId</c> connects to the server's agent listener over TLS (pull);
 /// <c>--stdio</c> serves the process that started it through standard input and output (hosted).
 /// <c>--instance=ID</c> limits the agent to clients of that server instance.
@@ -73,7 +74,11 @@ public static class HostedAgentProcess
             else if (option("server") is string server)
                 RunPullAsync(handler, server, option("id") ?? Environment.MachineName, stop.Token).GetAwaiter().GetResult();
             else
-                RunListenerAsync(handler, int.TryParse(option("port"), out var port) ? port : DefaultPort, stop.Token).GetAwaiter().GetResult();
+            {
+                var port = int.TryParse(option("port"), out var p) ? p : DefaultPort;
+                var key = option("key") is string k ? AgentEndpoint.ParseEncryptionKey(k) : null;
+                RunListenerAsync(handler, new AgentEndpoint("localhost", port, key), stop.Token).GetAwaiter().GetResult();
+            }
 
             return restart ? RestartExitCode : 0;
         }
@@ -84,17 +89,32 @@ public static class HostedAgentProcess
         }
     }
 
-    private static async Task RunListenerAsync(AgentRequestHandler handler, int port, CancellationToken cancellationToken)
+    private static async Task RunListenerAsync(AgentRequestHandler handler, AgentEndpoint endpoint, CancellationToken cancellationToken)
     {
-        var listener = new TcpListener(IPAddress.Any, port);
+        var listener = new TcpListener(IPAddress.Any, endpoint.Port);
         listener.Start();
-        Console.WriteLine($"Listening on port {port}...");
+        Console.WriteLine($"Listening on port {endpoint.Port}{(endpoint.EncryptionKey != null ? " (AES)" : string.Empty)}...");
         try
         {
             while (!cancellationToken.IsCancellationRequested)
             {
                 var tcp = await listener.AcceptTcpClientAsync(cancellationToken).ConfigureAwait(false);
-                _ = ServeAsync(new StreamFrameTransport(tcp.GetStream()), handler);
+                _ = Task.Run(async () =>
+                {
+                    try
+                    {
+                        var stream = await endpoint.Security.GetSecureStreamAsync(endpoint, tcp.GetStream()).ConfigureAwait(false);
+                        await ServeAsync(new StreamFrameTransport(stream), handler).ConfigureAwait(false);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.Error.WriteLine($"Connection from {tcp.Client.RemoteEndPoint} failed: {ex.Message}");
+                    }
+                    finally
+                    {
+                        tcp.Dispose();
+                    }
+                });
             }
         }
         catch (OperationCanceledException)

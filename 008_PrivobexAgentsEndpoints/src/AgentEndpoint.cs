@@ -2,6 +2,8 @@
 using System;
 using Privobex.Agents.Endpoints;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Privobex")]
+
 namespace Privobex.Agents;
 
 /// <summary>

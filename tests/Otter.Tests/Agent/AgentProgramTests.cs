@@ -1,0 +1,153 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Privobex.Agents;
+using Privobex.Diagnostics;
+using Privobex.Otter.Extensions.Agents.Tcp;
+using Xunit;
+
+namespace Otter.Tests.Agent;
+
+/// <summary>
+/// The agent program (Otter.Agent) as a child process, reached the ways the service reaches it.
+/// </summary>
+public class AgentProgramTests
+{
+    [Fact]
+    public async Task TcpAgentWithAKeyRunsAProcessAndAFileOperationOnTheProgram()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var key = RandomNumberGenerator.GetBytes(16);
+        var port = FreePort();
+        using var agentProcess = StartAgent(null, $"--port={port}", $"--key={AgentEndpoint.FormatEncryptionKey(key)}", $"--temp={dir}");
+        try
+        {
+            var agent = new TcpAgent { HostName = "127.0.0.1", Port = port, EncryptionKey = key };
+            using var client = new PrivobexAgentClient(AgentType.Otter, agent.GetEndpoint(), null);
+            await ConnectWithRetryAsync(client.ConnectAsync);
+            var status = await client.GetAgentStatusAsync();
+            Assert.Contains(status.Assemblies, a => a.StartsWith("Otter.Agent,"));
+
+            var file = Path.Combine(dir, "a.txt");
+            var fileOps = new RemoteFileOperationsExecuter(client);
+            await using (var s = await fileOps.OpenFileAsync(file, FileMode.Create, FileAccess.Write))
+                await s.WriteAsync("written through the agent"u8.ToArray());
+            await using (var s = await fileOps.OpenFileAsync(file, FileMode.Open, FileAccess.Read))
+                Assert.Equal("written through the agent", await new StreamReader(s).ReadToEndAsync());
+
+            Assert.Equal(["written through the agent"], await RunAsync(client, "a.txt", dir));
+
+            using var wrongKey = new PrivobexAgentClient(AgentType.Otter, new AgentEndpoint("127.0.0.1", port, RandomNumberGenerator.GetBytes(16)), null);
+            await Assert.ThrowsAnyAsync<Exception>(wrongKey.ConnectAsync);
+        }
+        finally
+        {
+            agentProcess.Kill();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public async Task PullAgentProgramDialsTheServersListener()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("localhost");
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var trusted = Path.Combine(dir, "trusted.pem");
+        File.WriteAllText(trusted, certificate.ExportCertificatePem());
+
+        var port = FreePort();
+        using var server = new TestPullServer(port, X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null));
+        server.Start();
+        using var agentProcess = StartAgent(trusted, $"--server=localhost:{port}", "--id=pull-1", $"--temp={dir}");
+        try
+        {
+            PrivobexAgentClient client = null;
+            await ConnectWithRetryAsync(async () =>
+            {
+                client = server.GetAgent(AgentType.Otter, new PullAgentHostIdentifier("pull-1"));
+                await client.ConnectAsync();
+            });
+
+            File.WriteAllText(Path.Combine(dir, "b.txt"), "pulled");
+            Assert.Equal(["pulled"], await RunAsync(client, "b.txt", dir));
+        }
+        finally
+        {
+            agentProcess.Kill();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    private static async Task<List<string>> RunAsync(PrivobexAgentClient client, string fileName, string dir)
+    {
+        var lines = new List<string>();
+        using var process = client.CreateProcess(OperatingSystem.IsWindows()
+            ? new RemoteProcessStartInfo { FileName = "cmd.exe", Arguments = "/c type " + fileName, WorkingDirectory = dir }
+            : new RemoteProcessStartInfo { FileName = "/bin/cat", Arguments = fileName, WorkingDirectory = dir });
+        process.OutputDataReceived += (s, e) => { lock (lines) lines.Add(e.Data); };
+        process.Start();
+        await process.WaitAsync(CancellationToken.None);
+        Assert.Equal(0, process.ExitCode);
+        return lines;
+    }
+
+    private static Process StartAgent(string trustedCertificates, params string[] args)
+    {
+        var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Otter.Agent.dll"));
+        foreach (var a in args)
+            startInfo.ArgumentList.Add(a);
+        if (trustedCertificates != null)
+            startInfo.Environment["SSL_CERT_FILE"] = trustedCertificates;
+
+        var process = Process.Start(startInfo)!;
+        process.OutputDataReceived += (s, e) => { };
+        process.ErrorDataReceived += (s, e) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    private static async Task ConnectWithRetryAsync(Func<Task> connect)
+    {
+        for (int i = 0; ; i++)
+        {
+            try
+            {
+                await connect();
+                return;
+            }
+            catch (AgentConnectionException) when (i < 150)
+            {
+                await Task.Delay(200);
+            }
+        }
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private sealed class TestPullServer(int port, X509Certificate2 certificate) : PrivobexPullAgentServer(IPAddress.Loopback, port)
+    {
+        public override void Log(IMessage message)
+        {
+        }
+        protected override X509Certificate GetCertificate() => certificate;
+        protected override Task ValidateConnectionAsync(PullAgentHostIdentifier hostIdentifier, IPullConnection connection, CancellationToken cancellationToken)
+            => hostIdentifier.UniqueId == "pull-1" ? Task.CompletedTask : throw new UnauthorizedAccessException();
+    }
+}
