@@ -163,6 +163,16 @@ namespace Privobex.Agents.PowerShell
             }
         }
 
+        /// <summary>
+        /// WinRM hosts are Windows machines; the temporary path is the one this client was given.
+        /// </summary>
+        public async Task<AgentEnvironmentInfo> GetEnvironmentInfoAsync()
+        {
+            var output = await this.ExecuteScriptAsync("[Environment]::OSVersion.VersionString; [System.Runtime.InteropServices.RuntimeInformation]::FrameworkDescription; [Environment]::MachineName").ConfigureAwait(false);
+            string line(int index) => output.Count > index ? output[index]?.BaseObject?.ToString() : null;
+            return new AgentEnvironmentInfo(PrivobexAgentPlatform.Windows, line(0), line(1), line(2), this.TempPath);
+        }
+
         internal AgentPowerShellSession CreateBasicSession() => pool.OpenBasicSession();
 
         internal AgentPowerShellSession CreateHostedSession() => pool.OpenHostedSession();

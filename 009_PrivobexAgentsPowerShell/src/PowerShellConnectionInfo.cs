@@ -39,5 +39,22 @@ namespace Privobex.Agents.PowerShell
             // With no user name, PSCredential.Empty is passed and the password is ignored.
             return new PowerShellConnectionInfo(new WSManConnectionInfo(uri, "http://schemas.microsoft.com/powershell/Microsoft.PowerShell", !string.IsNullOrEmpty(userName) ? new PSCredential(userName, password) : PSCredential.Empty), tempPath);
         }
+        public static PowerShellConnectionInfo Create(string hostName, string userName, SecureString password, string tempPath, TimeSpan timeout) => Create(hostName, userName, password, tempPath).WithTimeout(timeout);
+        public static PowerShellConnectionInfo Create(Uri uri, string userName, SecureString password, string tempPath, TimeSpan timeout) => Create(uri, userName, password, tempPath).WithTimeout(timeout);
+
+        /// <summary>
+        /// Limits both opening the connection and each operation on it; a timeout that is not positive keeps the defaults.
+        /// </summary>
+        private PowerShellConnectionInfo WithTimeout(TimeSpan timeout)
+        {
+            if (timeout > TimeSpan.Zero)
+            {
+                var milliseconds = (int)Math.Min(timeout.TotalMilliseconds, int.MaxValue);
+                this.WSManConnectionInfo.OpenTimeout = milliseconds;
+                this.WSManConnectionInfo.OperationTimeout = milliseconds;
+            }
+
+            return this;
+        }
     }
 }

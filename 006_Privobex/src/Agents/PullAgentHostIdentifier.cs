@@ -13,10 +13,18 @@ public sealed class PullAgentHostIdentifier : IEquatable<PullAgentHostIdentifier
         this.UniqueId = uniqueId.Trim();
     }
 
+    /// <summary>
+    /// A pull agent's secret key, as the agent presents it: base64 text.
+    /// </summary>
+    public PullAgentHostIdentifier(byte[] uniqueId)
+        : this(Convert.ToBase64String(uniqueId ?? throw new ArgumentNullException(nameof(uniqueId))))
+    {
+    }
+
     public string UniqueId { get; }
 
-    public bool Equals(PullAgentHostIdentifier other) => other is not null && string.Equals(this.UniqueId, other.UniqueId, StringComparison.OrdinalIgnoreCase);
+    public bool Equals(PullAgentHostIdentifier other) => other is not null && string.Equals(this.UniqueId, other.UniqueId, StringComparison.Ordinal);
     public override bool Equals(object obj) => this.Equals(obj as PullAgentHostIdentifier);
-    public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(this.UniqueId);
+    public override int GetHashCode() => StringComparer.Ordinal.GetHashCode(this.UniqueId);
     public override string ToString() => this.UniqueId;
 }

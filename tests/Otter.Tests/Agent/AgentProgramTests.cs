@@ -63,16 +63,17 @@ public class AgentProgramTests
         var trusted = Path.Combine(dir, "trusted.pem");
         File.WriteAllText(trusted, certificate.ExportCertificatePem());
 
+        var key = RandomNumberGenerator.GetBytes(16);
         var port = FreePort();
-        using var server = new TestPullServer(port, X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null));
+        using var server = new TestPullServer(port, X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null), key);
         server.Start();
-        using var agentProcess = StartAgent(trusted, $"--server=localhost:{port}", "--id=pull-1", $"--temp={dir}");
+        using var agentProcess = StartAgent(trusted, $"--server=localhost:{port}", $"--id={Convert.ToBase64String(key)}", $"--temp={dir}");
         try
         {
             PrivobexAgentClient client = null;
             await ConnectWithRetryAsync(async () =>
             {
-                client = server.GetAgent(AgentType.Otter, new PullAgentHostIdentifier("pull-1"));
+                client = server.GetAgent(AgentType.Otter, new PullAgentHostIdentifier(key));
                 await client.ConnectAsync();
             });
 
@@ -141,13 +142,13 @@ public class AgentProgramTests
         return port;
     }
 
-    private sealed class TestPullServer(int port, X509Certificate2 certificate) : PrivobexPullAgentServer(IPAddress.Loopback, port)
+    private sealed class TestPullServer(int port, X509Certificate2 certificate, byte[] key) : PrivobexPullAgentServer(IPAddress.Loopback, port)
     {
         public override void Log(IMessage message)
         {
         }
         protected override X509Certificate GetCertificate() => certificate;
         protected override Task ValidateConnectionAsync(PullAgentHostIdentifier hostIdentifier, IPullConnection connection, CancellationToken cancellationToken)
-            => hostIdentifier.UniqueId == "pull-1" ? Task.CompletedTask : throw new UnauthorizedAccessException();
+            => hostIdentifier.Equals(new PullAgentHostIdentifier(key)) ? Task.CompletedTask : throw new UnauthorizedAccessException();
     }
 }

@@ -15,7 +15,8 @@ namespace Privobex.Agents.Hosting;
 /// The agent program: serves the agent protocol on this machine. Modes (arguments):
 /// <c>--port=N</c> listens for the server (push, the default, on port 46336), with <c>--key=HEX</c> the AES key that
 /// encrypts its connections (as the server's agent endpoint has it);
-/// <c>--server=host:port --id=UniqueId</c> connects to the server's agent listener over TLS (pull);
+/// <c>--server=host:port --id=KEY</c> connects to the server's agent listener over TLS (pull; KEY: the base64 secret key
+/// of the server's pull agent);
 /// <c>--stdio</c> serves the process that started it through standard input and output (hosted).
 /// <c>--instance=ID</c> limits the agent to clients of that server instance.
 /// </summary>
