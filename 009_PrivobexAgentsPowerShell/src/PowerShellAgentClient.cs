@@ -7,6 +7,8 @@ using System.Management.Automation.Runspaces;
 using System.Threading.Tasks;
 using Privobex.IO;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Otter.Tests")]
+
 namespace Privobex.Agents.PowerShell
 {
     /// <summary>
@@ -20,10 +22,18 @@ namespace Privobex.Agents.PowerShell
         /// </summary>
         private AgentRunspacePool pool;
 
-        private PowerShellAgentClient(AgentRunspacePool pool, string tempPath)
+        internal PowerShellAgentClient(AgentRunspacePool pool, string tempPath)
         {
             this.pool = pool;
-            this.TempPath = tempPath;
+            try
+            {
+                this.TempPath = !string.IsNullOrEmpty(tempPath) ? tempPath : this.GetDefaultTempPath();
+            }
+            catch
+            {
+                pool.Dispose();
+                throw;
+            }
         }
 
         public string TempPath { get; }
@@ -171,6 +181,19 @@ namespace Privobex.Agents.PowerShell
             var output = await this.ExecuteScriptAsync("[Environment]::OSVersion.VersionString; [System.Runtime.InteropServices.RuntimeInformation]::FrameworkDescription; [Environment]::MachineName").ConfigureAwait(false);
             string line(int index) => output.Count > index ? output[index]?.BaseObject?.ToString() : null;
             return new AgentEnvironmentInfo(PrivobexAgentPlatform.Windows, line(0), line(1), line(2), this.TempPath);
+        }
+
+        /// <summary>
+        /// PrivobexAgent in the remote user's temporary directory, as the agent program chooses for itself.
+        /// </summary>
+        private string GetDefaultTempPath()
+        {
+            using (var session = this.CreateBasicSession())
+            {
+                var output = session.PowerShell.AddScript("Join-Path ([System.IO.Path]::GetTempPath()) 'PrivobexAgent'").InvokeSync();
+                output.ThrowIfAnyErrors();
+                return (string)output.Output[0].BaseObject;
+            }
         }
 
         internal AgentPowerShellSession CreateBasicSession() => pool.OpenBasicSession();

@@ -13,15 +13,6 @@ namespace Privobex.Agents.PowerShell
     /// </summary>
     internal sealed class PowerShellHostedService : IRemoteMethodExecuter
     {
-        private const string Script = @"param($bin, $type, $method, $paramTypes, $argJson)
-Get-ChildItem -Path $bin -Filter *.dll | ForEach-Object { try { [void][System.Reflection.Assembly]::LoadFrom($_.FullName) } catch { } }
-$t = [Type]::GetType($type, $true)
-$types = [Type[]]@($paramTypes | ForEach-Object { [Type]::GetType($_, $true) })
-$m = $t.GetMethod($method, $types)
-$values = New-Object object[] $types.Length
-for ($i = 0; $i -lt $types.Length; $i++) { $values[$i] = [Newtonsoft.Json.JsonConvert]::DeserializeObject($argJson[$i], $types[$i]) }
-[Newtonsoft.Json.JsonConvert]::SerializeObject($m.Invoke($null, $values))";
-
         private readonly PowerShellAgentClient client;
 
         public PowerShellHostedService(PowerShellAgentClient client) => this.client = client;
@@ -34,7 +25,7 @@ for ($i = 0; $i -lt $types.Length; $i++) { $values[$i] = [Newtonsoft.Json.JsonCo
                 throw new NotSupportedException("Only static methods can be run through PowerShell.");
 
             var results = await this.client.ExecuteScriptAsync(
-                Script,
+                Scripts.InvokeMethod,
                 new KeyValuePair<string, object>("bin", System.IO.Path.Combine(this.client.TempPath, "Agent", "bin")),
                 new KeyValuePair<string, object>("type", method.DeclaringType.AssemblyQualifiedName),
                 new KeyValuePair<string, object>("method", method.Name),

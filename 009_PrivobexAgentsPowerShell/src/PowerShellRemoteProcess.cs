@@ -1,31 +1,28 @@
 using System;
-using System.IO;
-using System.Linq;
+using System.Collections.Generic;
+using System.Management.Automation;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace Privobex.Agents.PowerShell
 {
     /// <summary>
-    /// A process run on the remote host through PowerShell. Its output lines are raised when the process has exited.
+    /// A process run on the remote host through PowerShell: its output lines arrive as the script reads them, and each
+    /// line of input is left as a numbered file in the process's input directory, which the script passes on in order.
     /// </summary>
     internal sealed class PowerShellRemoteProcess : IRemoteProcess
     {
-        private const string Script = @"param($f, $a, $wd, $env)
-$psi = New-Object System.Diagnostics.ProcessStartInfo($f, $a)
-$psi.UseShellExecute = $false
-$psi.RedirectStandardOutput = $true
-$psi.RedirectStandardError = $true
-if ($wd) { $psi.WorkingDirectory = $wd }
-foreach ($k in $env.Keys) { $psi.EnvironmentVariables[$k] = $env[$k] }
-$p = [System.Diagnostics.Process]::Start($psi)
-$err = $p.StandardError.ReadToEndAsync()
-$out = $p.StandardOutput.ReadToEnd()
-$p.WaitForExit()
-@($p.ExitCode, $out, $err.Result)";
+        private const string SendInputScript = @"param($tempPath, $inputId, $name, $text)
+$dir = [System.IO.Path]::Combine($tempPath, 'Input', $inputId)
+[void][System.IO.Directory]::CreateDirectory($dir)
+$tmp = [System.IO.Path]::Combine($dir, $name + '.tmp')
+[System.IO.File]::WriteAllText($tmp, $text)
+[System.IO.File]::Move($tmp, [System.IO.Path]::Combine($dir, $name))";
 
         private readonly PowerShellAgentClient client;
         private readonly RemoteProcessStartInfo startInfo;
+        private readonly string inputId = Guid.NewGuid().ToString("N");
+        private int inputCount;
         private AgentPowerShellSession session;
         private Task completion;
 
@@ -44,44 +41,68 @@ $p.WaitForExit()
         {
             this.session = this.client.CreateBasicSession();
             var ps = this.session.PowerShell;
-            ps.AddScript(Script)
-                .AddArgument(this.startInfo.FileName)
-                .AddArgument(this.startInfo.Arguments ?? string.Empty)
-                .AddArgument(this.startInfo.WorkingDirectory)
-                .AddArgument(new System.Collections.Hashtable(this.startInfo.EnvironmentVariables));
+            ps.AddScript(Scripts.ExecuteProcess)
+                .AddParameter("fileName", this.startInfo.FileName)
+                .AddParameter("arguments", this.startInfo.Arguments ?? string.Empty)
+                .AddParameter("workingDirectory", this.startInfo.WorkingDirectory)
+                .AddParameter("environment", new System.Collections.Hashtable(this.startInfo.EnvironmentVariables))
+                .AddParameter("tempPath", this.client.TempPath)
+                .AddParameter("inputId", this.inputId);
 
-            this.completion = this.RunAsync(ps);
+            var output = new PSDataCollection<PSObject>();
+            output.DataAdded += (s, e) =>
+            {
+                foreach (var item in output.ReadAll())
+                    this.OnOutput(item?.BaseObject as string);
+            };
+
+            this.completion = this.RunAsync(ps, output);
         }
-        public Task WaitAsync(CancellationToken cancellationToken)
+        public async Task WaitAsync(CancellationToken cancellationToken)
         {
             if (this.completion == null)
                 throw new InvalidOperationException("The process has not been started.");
 
             using (cancellationToken.Register(this.Terminate))
-                return this.completion.WaitAsync(cancellationToken);
+                await this.completion.WaitAsync(cancellationToken).ConfigureAwait(false);
         }
-        public Task SendInputAsync(string line) => throw new NotSupportedException("Standard input is not forwarded to processes run through PowerShell.");
+        public Task SendInputAsync(string line)
+        {
+            var name = (Interlocked.Increment(ref this.inputCount) - 1).ToString();
+            return this.client.ExecuteScriptAsync(
+                SendInputScript,
+                new KeyValuePair<string, object>("tempPath", this.client.TempPath),
+                new KeyValuePair<string, object>("inputId", this.inputId),
+                new KeyValuePair<string, object>("name", name),
+                new KeyValuePair<string, object>("text", line ?? string.Empty)
+            );
+        }
         public void Terminate() => this.session?.PowerShell.Stop();
         public void Dispose() => this.session?.Dispose();
 
-        private async Task RunAsync(System.Management.Automation.PowerShell ps)
+        private async Task RunAsync(System.Management.Automation.PowerShell ps, PSDataCollection<PSObject> output)
         {
-            var output = await PowerShellExtensions.InvokeAsync(ps).ConfigureAwait(false);
-            output.ThrowIfAnyErrors();
-
-            var values = output.Output.Select(o => o?.BaseObject).ToList();
-            this.ExitCode = Convert.ToInt32(values[0]);
-            Raise(this.OutputDataReceived, values.ElementAtOrDefault(1) as string);
-            Raise(this.ErrorDataReceived, values.ElementAtOrDefault(2) as string);
+            await Task.Factory.FromAsync(ps.BeginInvoke<PSObject, PSObject>(null, output), ps.EndInvoke).ConfigureAwait(false);
+            new PowerShellOutput([], ps.Streams).ThrowIfAnyErrors();
         }
-        private void Raise(EventHandler<ProcessDataReceivedEventArgs> handler, string text)
+        private void OnOutput(string text)
         {
-            if (handler == null || string.IsNullOrEmpty(text))
+            if (string.IsNullOrEmpty(text))
                 return;
 
-            using var reader = new StringReader(text);
-            while (reader.ReadLine() is string line)
-                handler(this, new ProcessDataReceivedEventArgs(line));
+            var data = text.Substring(1);
+            switch (text[0])
+            {
+                case 'O':
+                    this.OutputDataReceived?.Invoke(this, new ProcessDataReceivedEventArgs(data));
+                    break;
+                case 'E':
+                    this.ErrorDataReceived?.Invoke(this, new ProcessDataReceivedEventArgs(data));
+                    break;
+                case 'X':
+                    this.ExitCode = int.Parse(data);
+                    break;
+            }
         }
     }
 }

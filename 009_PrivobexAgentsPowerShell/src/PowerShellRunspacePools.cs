@@ -142,12 +142,12 @@ namespace Privobex.Agents.PowerShell
         }
 
         /// <summary>
-        /// Opens a runspace with the same WSMan settings as the first one; open errors go to the
-        /// caller while the lock is held.
+        /// Opens a runspace with the same WSMan settings as the first one (with none: on this machine); open errors go
+        /// to the caller while the lock is held.
         /// </summary>
         private Runspace CreateRunspace()
         {
-            var runspace = RunspaceFactory.CreateRunspace(this.connectionInfo.WSManConnectionInfo);
+            var runspace = this.connectionInfo == null ? RunspaceFactory.CreateRunspace() : RunspaceFactory.CreateRunspace(this.connectionInfo.WSManConnectionInfo);
             runspace.Open();
             return runspace;
         }

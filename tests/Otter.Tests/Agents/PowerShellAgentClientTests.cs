@@ -1,0 +1,54 @@
+using System.Management.Automation.Runspaces;
+using Privobex.Agents;
+using Privobex.Agents.PowerShell;
+using Xunit;
+
+namespace Otter.Tests.Agents;
+
+/// <summary>
+/// The PowerShell agent client's scripts, run in a runspace on this machine (WinRM remoting needs a Windows host).
+/// </summary>
+public class PowerShellAgentClientTests
+{
+    [Fact]
+    public async Task ProcessesStreamTheirOutputAndTakeInputAndZipsRoundTrip()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var runspace = RunspaceFactory.CreateRunspace();
+        runspace.Open();
+        using var client = new PowerShellAgentClient(new AgentRunspacePool(runspace, null), dir);
+        try
+        {
+            var lines = new List<string>();
+            using var process = ((IRemoteProcessExecuter)client).CreateProcess(OperatingSystem.IsWindows()
+                ? new RemoteProcessStartInfo { FileName = "findstr.exe", Arguments = "x*" }
+                : new RemoteProcessStartInfo { FileName = "/bin/cat" });
+            process.OutputDataReceived += (s, e) => { lock (lines) lines.Add(e.Data); };
+            process.Start();
+            await process.SendInputAsync("first");
+            await process.SendInputAsync("second");
+            for (int i = 0; i < 100 && lines.Count < 2; i++)
+                await Task.Delay(100);
+            Assert.Equal(["first", "second"], lines);
+            process.Terminate();
+
+            var echo = ((IRemoteProcessExecuter)client).CreateProcess(OperatingSystem.IsWindows()
+                ? new RemoteProcessStartInfo { FileName = "cmd.exe", Arguments = "/c exit 3" }
+                : new RemoteProcessStartInfo { FileName = "/bin/sh", Arguments = "-c \"exit 3\"" });
+            echo.Start();
+            await echo.WaitAsync(CancellationToken.None);
+            Assert.Equal(3, echo.ExitCode);
+
+            var fileOps = client.GetFileOps();
+            Directory.CreateDirectory(Path.Combine(dir, "src", "sub"));
+            File.WriteAllText(Path.Combine(dir, "src", "sub", "a.txt"), "zipped");
+            await fileOps.CreateZipFileAsync(Path.Combine(dir, "src"), Path.Combine(dir, "a.zip"));
+            await fileOps.ExtractZipFileAsync(Path.Combine(dir, "a.zip"), Path.Combine(dir, "out"), true);
+            Assert.Equal("zipped", File.ReadAllText(Path.Combine(dir, "out", "sub", "a.txt")));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+}
