@@ -17,6 +17,7 @@ namespace Privobex.Agents;
 internal sealed class AgentRequestHandler(AgentHostSettings settings)
 {
     private readonly LocalFileOperationsExecuter fileOps = new AgentFileOperationsExecuter(settings.TempPath);
+    private readonly Lazy<string> ownDigest = new(() => ComputeOwnDigest(settings));
 
     public async Task HandleAsync(AgentProtocolConnection connection, int channel, string op, BinaryReader r, CancellationToken cancellationToken)
     {
@@ -79,7 +80,7 @@ internal sealed class AgentRequestHandler(AgentHostSettings settings)
 
     private Task StatusAsync(AgentProtocolConnection connection, int channel)
     {
-        var digest = File.Exists(settings.DigestFileName) ? File.ReadAllText(settings.DigestFileName).Trim() : null;
+        var digest = File.Exists(settings.DigestFileName) ? File.ReadAllText(settings.DigestFileName).Trim() : this.ownDigest.Value;
         var assemblies = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).Select(a => a.FullName ?? string.Empty).Order().ToArray();
         var extensions = Directory.Exists(settings.ExtensionsPath) ? new DirectoryInfo(settings.ExtensionsPath).GetFiles() : [];
 
@@ -266,6 +267,21 @@ internal sealed class AgentRequestHandler(AgentHostSettings settings)
 
         await connection.SendAsync(channel, AgentMessageKind.Response, _ => { }).ConfigureAwait(false);
         settings.RestartRequested?.Invoke();
+    }
+
+    /// <summary>
+    /// The digest of the agent's own files (as <see cref="AgentUpdatePackage"/> computes it for a build directory), for an
+    /// agent that was installed rather than updated: its own state (extensions, instance id, staged update) left out.
+    /// </summary>
+    private static string ComputeOwnDigest(AgentHostSettings settings)
+    {
+        var own = new[] { settings.ExtensionsPath, settings.StagingPath, settings.DigestFileName, settings.InstanceIdFileName }.Select(Path.GetFullPath).ToList();
+        var files = Directory.EnumerateFiles(settings.BasePath, "*", SearchOption.AllDirectories)
+            .Where(f => !own.Any(o => f == o || f.StartsWith(o + Path.DirectorySeparatorChar, StringComparison.Ordinal)))
+            .Select(f => new KeyValuePair<string, string>(Path.GetRelativePath(settings.BasePath, f).Replace('\\', '/'), f))
+            .OrderBy(f => f.Key, StringComparer.Ordinal);
+
+        return AgentUpdatePackage.ComputeDigest(files);
     }
 
     private static string SafeCombine(string root, string relativePath)

@@ -60,7 +60,8 @@ public sealed class AgentUpdatePackage : IDisposable
     {
     }
 
-    private static string ComputeDigest(IEnumerable<KeyValuePair<string, string>> files)
+    /// <param name="files">Relative path (with '/') and full local path of each file, in ordinal order of the paths.</param>
+    internal static string ComputeDigest(IEnumerable<KeyValuePair<string, string>> files)
     {
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         foreach (var f in files)
