@@ -47,7 +47,17 @@ internal sealed class AesGcmStream : Stream
         await inner.FlushAsync().ConfigureAwait(false);
 
         var remote = new byte[NonceSize];
-        await inner.ReadExactlyAsync(remote).ConfigureAwait(false);
+        using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+        {
+            try
+            {
+                await inner.ReadExactlyAsync(remote, timeout.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                throw new IOException("The other side did not begin the encrypted exchange; it may have no encryption key.");
+            }
+        }
         if (remote.AsSpan().SequenceEqual(local))
             throw new InvalidDataException("The other side sent back this side's nonce.");
 
