@@ -38,6 +38,19 @@ namespace Privobex.Agents.PowerShell
 
         public string TempPath { get; }
 
+        /// <summary>
+        /// PrivobexAgent in the remote user's temporary directory, as the agent program chooses for itself.
+        /// </summary>
+        private string GetDefaultTempPath()
+        {
+            using (var session = this.CreateBasicSession())
+            {
+                var output = session.PowerShell.AddScript("Join-Path ([System.IO.Path]::GetTempPath()) 'PrivobexAgent'").InvokeSync();
+                output.ThrowIfAnyErrors();
+                return (string)output.Output[0].BaseObject;
+            }
+        }
+
         public IFileOperationsExecuter GetFileOps() => new PowerShellFileOperationsExecuter(this);
         
         public IRemoteMethodExecuter GetRemoteService() => new PowerShellHostedService(this);
@@ -181,19 +194,6 @@ namespace Privobex.Agents.PowerShell
             var output = await this.ExecuteScriptAsync("[Environment]::OSVersion.VersionString; [System.Runtime.InteropServices.RuntimeInformation]::FrameworkDescription; [Environment]::MachineName").ConfigureAwait(false);
             string line(int index) => output.Count > index ? output[index]?.BaseObject?.ToString() : null;
             return new AgentEnvironmentInfo(PrivobexAgentPlatform.Windows, line(0), line(1), line(2), this.TempPath);
-        }
-
-        /// <summary>
-        /// PrivobexAgent in the remote user's temporary directory, as the agent program chooses for itself.
-        /// </summary>
-        private string GetDefaultTempPath()
-        {
-            using (var session = this.CreateBasicSession())
-            {
-                var output = session.PowerShell.AddScript("Join-Path ([System.IO.Path]::GetTempPath()) 'PrivobexAgent'").InvokeSync();
-                output.ThrowIfAnyErrors();
-                return (string)output.Output[0].BaseObject;
-            }
         }
 
         internal AgentPowerShellSession CreateBasicSession() => pool.OpenBasicSession();
