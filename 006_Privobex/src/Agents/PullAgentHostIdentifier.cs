@@ -23,8 +23,8 @@ public sealed class PullAgentHostIdentifier : IEquatable<PullAgentHostIdentifier
 
     public string UniqueId { get; }
 
-    public bool Equals(PullAgentHostIdentifier other) => other is not null && string.Equals(this.UniqueId, other.UniqueId, StringComparison.OrdinalIgnoreCase);
+    public bool Equals(PullAgentHostIdentifier other) => other is not null && string.Equals(this.UniqueId, other.UniqueId, StringComparison.Ordinal);
     public override bool Equals(object obj) => this.Equals(obj as PullAgentHostIdentifier);
-    public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(this.UniqueId);
+    public override int GetHashCode() => StringComparer.Ordinal.GetHashCode(this.UniqueId);
     public override string ToString() => this.UniqueId;
 }
