@@ -4,7 +4,7 @@ using System.Web.UI;
 using Privobex.Otter.Data;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Extensions.RaftRepositories;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Pages.Administration.Rafts;
 using Privobex.Otter.WebApplication.Pages.Plans;
 using Privobex.Otter.WebApplication.Pages.Plans.Editor;

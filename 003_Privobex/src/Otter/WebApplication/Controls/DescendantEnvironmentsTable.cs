@@ -1,4 +1,4 @@
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Environments;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Pages.Environments;

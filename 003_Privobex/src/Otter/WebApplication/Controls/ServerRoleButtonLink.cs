@@ -1,4 +1,4 @@
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Pages.ServerRoles;
 using Privobex.Web.Controls.ButtonLinks;
 

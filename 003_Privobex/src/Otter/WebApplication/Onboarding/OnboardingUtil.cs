@@ -3,7 +3,7 @@ using System.Reflection;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Licensing;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.Extensions.RaftRepositories;
 using Privobex.Otter.Licensing;

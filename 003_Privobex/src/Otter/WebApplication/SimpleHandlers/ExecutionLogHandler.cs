@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;
 using Privobex.Web;

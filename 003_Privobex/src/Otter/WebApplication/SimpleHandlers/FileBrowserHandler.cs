@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Agents;
 using Privobex.IO;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Extensibility.Files;
 using Privobex.Otter.Web.Security;

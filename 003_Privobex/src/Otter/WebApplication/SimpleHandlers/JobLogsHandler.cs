@@ -2,7 +2,7 @@ using Privobex.Diagnostics;
 using Privobex.IO;
 using Privobex.Otter.ApiKeys;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Web;
 using Privobex.Web.Handlers;

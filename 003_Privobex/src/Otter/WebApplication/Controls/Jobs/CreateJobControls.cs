@@ -6,7 +6,7 @@ using Privobex.Diagnostics;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.RaftRepositories;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;

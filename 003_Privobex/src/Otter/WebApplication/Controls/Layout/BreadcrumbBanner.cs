@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Web.UI;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Pages.Administration.Rafts;
 using Privobex.Otter.WebApplication.Pages.Assets;
 using Privobex.Otter.WebApplication.Pages.Executions;

@@ -1,6 +1,6 @@
 using System.Linq;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Variables;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Pages.Variables;

@@ -3,7 +3,7 @@ using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
 using Privobex.Otter;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Diagnostics;
 using Privobex.Otter.Extensions;
 using Privobex.Otter.Web;

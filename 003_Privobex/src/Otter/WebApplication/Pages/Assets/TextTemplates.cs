@@ -8,7 +8,7 @@ using System.Web.UI.WebControls;
 using Privobex.Data;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.RaftRepositories;
 using Privobex.Otter.WebApplication;
 using Privobex.Otter.WebApplication.Controls;

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Web.UI.WebControls;
 using Privobex.Extensibility.Credentials;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredentials;
 using Privobex.Serialization;

@@ -4,7 +4,7 @@ using Privobex.Data;
 using Privobex.Documentation;
 using Privobex.Extensibility.Credentials;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Web;
 using Privobex.Security;

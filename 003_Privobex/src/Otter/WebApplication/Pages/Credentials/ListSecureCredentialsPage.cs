@@ -5,7 +5,7 @@ using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Web;
 using Privobex.Otter.Web.Security;

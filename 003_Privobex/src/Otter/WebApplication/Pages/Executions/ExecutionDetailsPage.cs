@@ -3,7 +3,7 @@ using System.Web;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Otter.WebApplication.SimpleHandlers;

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Execution;
 
 namespace Privobex.Otter.WebApplication.Pages.Executions;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Web;
 using Privobex.Web.Controls;

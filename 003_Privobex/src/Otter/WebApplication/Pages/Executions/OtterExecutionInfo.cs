@@ -1,5 +1,5 @@
 using System;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Pages.Servers;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Common.WebApplication.Pages.Executions;

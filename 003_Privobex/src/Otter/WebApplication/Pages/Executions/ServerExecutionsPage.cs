@@ -3,7 +3,7 @@ using System.Linq;
 using Privobex.Otter.Web;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Pages.Servers;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;

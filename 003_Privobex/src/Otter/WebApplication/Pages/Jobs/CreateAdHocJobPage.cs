@@ -5,7 +5,7 @@ using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.ScriptLanguages;
 using Privobex.Extensibility.VariableTemplates;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Onboarding;

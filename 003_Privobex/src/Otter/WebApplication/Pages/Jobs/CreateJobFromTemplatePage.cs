@@ -8,7 +8,7 @@ using Privobex.Extensibility.Operations;
 using Privobex.Extensibility.ScriptLanguages;
 using Privobex.Extensibility.VariableTemplates;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Extensibility.Configurations;
 using Privobex.Otter.Extensibility.Operations;

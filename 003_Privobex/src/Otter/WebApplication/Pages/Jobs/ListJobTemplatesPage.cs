@@ -1,6 +1,6 @@
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Otter.Jobs;

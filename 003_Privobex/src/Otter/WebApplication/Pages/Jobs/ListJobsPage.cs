@@ -1,7 +1,7 @@
 using Privobex.Data;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Web;
 using Privobex.Otter.WebApplication.Controls;

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Extensibility.RaftRepositories;
 using static Privobex.PrivobexLib.Util;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.Web.Security;

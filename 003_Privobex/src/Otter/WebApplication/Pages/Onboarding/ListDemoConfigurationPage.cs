@@ -1,7 +1,7 @@
 using Privobex.Agents;
 using Privobex.Extensibility.Configurations;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Controls.Layout;

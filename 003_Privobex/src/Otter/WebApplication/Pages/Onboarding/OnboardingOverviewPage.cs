@@ -1,6 +1,6 @@
 using Privobex.Agents;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.WebApplication.Controls;

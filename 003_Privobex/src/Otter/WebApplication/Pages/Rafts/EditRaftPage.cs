@@ -3,7 +3,7 @@ using System.Linq;
 using Privobex.Data;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Rafts;
 using Privobex.Security;
 using Privobex.Serialization;

@@ -4,7 +4,7 @@ using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.ActionImporters;
 using Privobex.Otter.Web;
 using Privobex.Otter.Web.Security;

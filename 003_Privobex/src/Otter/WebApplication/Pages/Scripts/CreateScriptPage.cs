@@ -5,7 +5,7 @@ using Privobex.Extensibility;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.Web.Controls;
 using Privobex.Security;

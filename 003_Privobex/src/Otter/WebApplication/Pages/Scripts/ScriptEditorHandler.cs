@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Web;

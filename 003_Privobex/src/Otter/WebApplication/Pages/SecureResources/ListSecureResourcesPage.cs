@@ -4,7 +4,7 @@ using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.SecureResources;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Onboarding;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.RaftRepositories;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;

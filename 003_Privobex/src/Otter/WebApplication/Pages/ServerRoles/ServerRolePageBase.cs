@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Controls.Layout;

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Reflection;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Web.Controls;
 
 namespace Privobex.Otter.WebApplication.Pages.Servers;

@@ -12,7 +12,7 @@ using Privobex.Extensibility.RaftRepositories;
 using Privobex.IO;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Extensibility.Credentials;
 using Privobex.Otter.Extensions.Agents.Local;

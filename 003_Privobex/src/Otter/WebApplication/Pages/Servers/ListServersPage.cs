@@ -1,7 +1,7 @@
 using Privobex.Data;
 using Privobex.Licensing;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.Extensions.Agents.PowerShell;

@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using Privobex.ExecutionEngine;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Servers;
 using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Security;

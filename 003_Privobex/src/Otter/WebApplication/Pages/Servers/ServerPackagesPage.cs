@@ -1,6 +1,6 @@
 using Privobex.Extensions.Configurations;
 using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Configurations;
 using Privobex.Otter.Web;
 using Privobex.Otter.Web.Security;

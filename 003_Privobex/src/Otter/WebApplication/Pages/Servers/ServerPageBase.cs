@@ -1,5 +1,5 @@
 using static Privobex.Otter.Data.DB.Outputs;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Web;

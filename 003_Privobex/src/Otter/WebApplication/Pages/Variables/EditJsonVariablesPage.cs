@@ -6,7 +6,7 @@ using System.Linq;
 using Privobex.Data;
 using Privobex.ExecutionEngine;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Infrastructure;
 using Privobex.Otter.Users;
 using Privobex.Security;

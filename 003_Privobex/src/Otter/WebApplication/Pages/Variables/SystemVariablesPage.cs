@@ -4,7 +4,7 @@ using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Linq;
 using Privobex.Data;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;

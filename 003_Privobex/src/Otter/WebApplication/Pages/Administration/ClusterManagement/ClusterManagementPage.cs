@@ -1,6 +1,6 @@
 using Privobex.Otter.ClusterManagement;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Web;
 using Privobex.Otter.Web.Security;

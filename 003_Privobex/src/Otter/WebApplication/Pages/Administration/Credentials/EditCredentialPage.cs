@@ -11,7 +11,7 @@ using Privobex.Data;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Environments;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;

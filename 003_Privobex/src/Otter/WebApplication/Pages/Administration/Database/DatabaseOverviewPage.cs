@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Onboarding;

@@ -15,7 +15,7 @@ using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Variables;
 using System.Threading.Tasks;
 

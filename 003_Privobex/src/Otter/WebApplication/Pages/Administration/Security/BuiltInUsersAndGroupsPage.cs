@@ -1,7 +1,7 @@
 #nullable enable
 
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Security.UserDirectories;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Controls;

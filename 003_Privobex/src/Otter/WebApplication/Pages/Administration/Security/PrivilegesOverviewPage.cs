@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static Privobex.PrivobexLib;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.DP;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Pages.Administration.Security.Privileges;

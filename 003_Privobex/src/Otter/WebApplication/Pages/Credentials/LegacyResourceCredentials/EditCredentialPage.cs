@@ -8,7 +8,7 @@ using Privobex.Data;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.Web;
 using Privobex.Otter.WebApplication;

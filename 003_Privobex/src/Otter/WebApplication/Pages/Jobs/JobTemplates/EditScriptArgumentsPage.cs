@@ -1,5 +1,5 @@
 using Privobex.Extensibility.ScriptLanguages;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Controls;

@@ -1,4 +1,4 @@
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Controls.Layout;

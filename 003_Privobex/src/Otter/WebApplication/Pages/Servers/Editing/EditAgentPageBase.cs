@@ -1,6 +1,6 @@
 using Privobex.Data;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Serialization;
 using Privobex.Web.Controls;

@@ -1,4 +1,4 @@
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Security;
 using Privobex.Web.Controls;

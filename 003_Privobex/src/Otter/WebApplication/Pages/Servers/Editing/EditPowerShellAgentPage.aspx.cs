@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.Agents.PowerShell;
 using Privobex.Security;
 using Privobex.Web;

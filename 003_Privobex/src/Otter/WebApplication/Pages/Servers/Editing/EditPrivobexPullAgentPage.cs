@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Privobex.Agents;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.Agents.Tcp;
 using Privobex.Otter.WebApplication.Pages.Administration.AgentListener;
 using Privobex.Security;

@@ -1,6 +1,6 @@
 using Privobex.Agents;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.Agents.Tcp;
 using Privobex.Security;
 using Privobex.Web;

@@ -4,7 +4,7 @@ using System.Linq;
 using Privobex.Otter.Data;
 using Privobex.Otter.Data.DB.Outputs;
 using Privobex.Otter.Data.QueryParameters;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Web.HttpArgs;
 

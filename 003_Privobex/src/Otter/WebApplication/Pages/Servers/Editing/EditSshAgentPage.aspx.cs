@@ -3,7 +3,7 @@ using System.Linq;
 using System.Reflection;
 using Privobex.Extensions.Credentials;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.Agents.Ssh;
 using Privobex.Otter.WebApplication.Pages.Credentials;
 using Privobex.Security;

@@ -1,5 +1,5 @@
 using System;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Newtonsoft.Json;
 
 namespace Privobex.Otter.WebApplication.SimpleHandlers.Api.Configuration

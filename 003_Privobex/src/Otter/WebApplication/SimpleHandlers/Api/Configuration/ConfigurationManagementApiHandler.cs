@@ -9,7 +9,7 @@ using Privobex.Otter.ApiKeys;
 using Privobex.Otter.Configurations;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Serialization;
 using Privobex.Web;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Otter.ApiKeys;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Configurations;
 using Privobex.Web;
 using Privobex.Web.Handlers;

@@ -1,7 +1,7 @@
 using System;
 using Privobex.Data;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using System.Threading.Tasks;
 
 namespace Privobex.Otter.WebApplication.SimpleHandlers.Api.Variables

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Web;
 
 namespace Privobex.Otter.WebApplication.SimpleHandlers.Api.Variables

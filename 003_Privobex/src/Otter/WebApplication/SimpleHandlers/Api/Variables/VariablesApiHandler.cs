@@ -5,7 +5,7 @@ using Privobex.ExecutionEngine;
 using Privobex.Extensibility.SecureResources;
 using Privobex.Otter.ApiKeys;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Web;
 using Privobex.Web.Handlers;
 using Privobex.Web.Handlers.Api;

@@ -3,7 +3,7 @@ using Privobex.Extensibility.UserDirectories;
 using Privobex.Licensing;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Security.UserDirectories;
 using Privobex.Otter.Web.Security;

@@ -1,7 +1,7 @@
 using System.Linq;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Licensing;
 using Privobex.Security;
 using Privobex.Web.Controls;

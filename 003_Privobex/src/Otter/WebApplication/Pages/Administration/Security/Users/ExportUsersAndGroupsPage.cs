@@ -12,7 +12,7 @@ using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using System.IO;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Users
 {
