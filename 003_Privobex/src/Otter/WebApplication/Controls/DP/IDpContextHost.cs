@@ -23,6 +23,6 @@ namespace Privobex.Otter.WebApplication.Controls.DP
 
         DpContextInvocation GetDpContextInvocation();
 
-        Web.Controls.ISimpleControl CreateMainContentControl();
+        Privobex.Web.Controls.ISimpleControl CreateMainContentControl();
     }
 }

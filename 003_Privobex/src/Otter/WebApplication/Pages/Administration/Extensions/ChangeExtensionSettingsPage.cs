@@ -4,6 +4,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
 using Privobex.Web.HttpArgs;
+using Privobex.Security;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions;
 

@@ -1,4 +1,5 @@
 using Privobex.Extensibility;
+using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

@@ -1,5 +1,6 @@
 using Privobex.Extensibility;
 using Privobex.Otter.WebApplication.Controls;
+using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

@@ -76,7 +76,7 @@ internal sealed class BuiltInUsersAndGroupsPage : SecurityPageBase
         );
     }
 
-    private static AhTable CreateUsersTable(IList<Users> usersList, IList<UserGroups> groupsList)
+    private static AhTable CreateUsersTable(IList<Tables.Users> usersList, IList<UserGroups> groupsList)
     {
         // The group join keeps users with no group memberships, giving them an empty UserGroups
         // list rather than dropping their row.
@@ -160,7 +160,7 @@ internal sealed class BuiltInUsersAndGroupsPage : SecurityPageBase
         return table;
     }
 
-    private static AhTable CreateGroupsTable(IList<Users> usersList, IList<UserGroups> groupsList)
+    private static AhTable CreateGroupsTable(IList<Tables.Users> usersList, IList<UserGroups> groupsList)
     {
         // Groups come from their own query rather than from the membership rows, so a group with
         // no members still gets a row with an empty Users list.

@@ -12,7 +12,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using UTF8Encoding = Privobex.PrivobexLib.UTF8Encoding;
+using static Privobex.PrivobexLib;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer;
 
