@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Web.UI.WebControls;
 using Privobex.Extensibility.Credentials;
+using Privobex.Extensions.Credentials;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Controls;
@@ -125,7 +126,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials
                         context.CommitTransaction();
                         // The modal closes only after a successful commit. On failure the rollback
                         // runs and the exception is rethrown, so the page shows the error.
-                        this.CloseModalWindow(refreshParent: false);
+                        this.CloseModalWindow(false);
                     }
                     catch
                     {

@@ -28,7 +28,6 @@ using Privobex.Otter.Web;
 using Privobex.Otter.WebApplication.Pages.Assets;
 using Privobex.Otter.WebApplication.Pages.Jobs;
 using Privobex.Otter.WebApplication.Pages.Plans.Editor;
-using Privobex.Web.Controls.ButtonLinks.HandlerRemote;
 using Privobex.Otter.WebApplication.Pages.Servers;
 using Tuple = System.ValueTuple<string, string>;
 
