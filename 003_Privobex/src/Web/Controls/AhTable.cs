@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
 using Privobex.Diagnostics;
-using Privobex.Disposables;
 using Privobex.Documentation;
 using Privobex.IO;
 using Privobex.Serialization;

@@ -1,4 +1,3 @@
-using Privobex.Otter.Pages;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Pages.Administration;
 using Privobex.Web.Controls;

@@ -6,7 +6,7 @@ using System.Web;
 using System.Web.UI;
 using static Privobex.Otter.Data.DB;
 using static Privobex.Otter.Data.Domains;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web;
 using Privobex.Otter.WebApplication.Pages.Executions;
 using Privobex.Otter.WebApplication.Pages.Jobs;

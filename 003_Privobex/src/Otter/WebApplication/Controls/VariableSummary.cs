@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.UI;
 using Privobex.Otter.Data;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Variables;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Web.Controls.SimpleHtml;

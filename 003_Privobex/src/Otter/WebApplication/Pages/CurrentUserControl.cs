@@ -1,7 +1,6 @@
 using System.Web;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Extensibility.UserDirectories;
-using Privobex.Otter.Extensions.AuthenticationSessions;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Controls;

@@ -1,5 +1,4 @@
 using Privobex.Diagnostics;
-using Privobex.Otter.Extensions.AuthenticationSessions;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Security;

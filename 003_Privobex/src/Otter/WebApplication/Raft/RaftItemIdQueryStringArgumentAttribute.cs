@@ -2,7 +2,7 @@ using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Rafts;
 using Privobex.Web.HttpArgs;
 
-namespace Privobex.Otter.WebApplication.Raft
+namespace Privobex.Otter.Rafts
 {
     public sealed class RaftItemIdQueryStringArgumentAttribute : QueryStringArgumentAttribute
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace Privobex.Otter.WebApplication.Security
+namespace Privobex.Security
 {
     /// <summary>
     /// Indicates the method should always have manual validation for a task request.

@@ -5,7 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Privobex.Diagnostics;
 using Privobex.Otter.Data;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.UserDirectories;
 
 namespace Privobex.Otter.WebApplication.Security

@@ -1,9 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Otter.Extensibility.Rafts;
 using Privobex.Otter.Rafts;
-using Privobex.Otter.Rafts.Logic;
 using Privobex.Otter.Web.Controls;
 using Privobex.Security;
 using Privobex.Web;

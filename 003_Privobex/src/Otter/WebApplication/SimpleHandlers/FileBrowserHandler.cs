@@ -6,7 +6,6 @@ using Privobex.Agents;
 using Privobex.IO;
 using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
-using Privobex.Otter.Extensibility.Files;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;
 using Privobex.Web;

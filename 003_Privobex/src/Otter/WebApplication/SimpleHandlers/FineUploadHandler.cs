@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Otter.Extensibility.Rafts;
 using Privobex.Otter.Rafts;
-using Privobex.Otter.Rafts.Logic;
 using Privobex.Otter.Web;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;

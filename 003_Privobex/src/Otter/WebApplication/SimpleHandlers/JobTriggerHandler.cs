@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Encodings.Web;
-using Privobex.Otter.Jobs.Parameters;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.HttpArgs;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Privobex.Extensibility;
 using Privobex.Otter.Extensibility;
 
 namespace Privobex.Otter.Web.Controls

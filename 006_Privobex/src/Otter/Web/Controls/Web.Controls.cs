@@ -143,11 +143,11 @@ namespace Privobex.Otter.Web.Controls.Plans
             this.ArgInfo = argInfo;
             // Null when the property carries no FieldEditModeAttribute, which makes
             // BuildEditorHtml fall through to a plain text input.
-            this.EditMode = this.Property?.GetCustomAttribute<Otter.Extensions.FieldEditModeAttribute>()?.EditMode;
+            this.EditMode = this.Property?.GetCustomAttribute<Privobex.Web.FieldEditModeAttribute>()?.EditMode;
         }
         
         protected internal IOperationEditorContext EditorContext { get; internal set; }
-        protected Otter.Extensions.FieldEditMode? EditMode { get; }
+        protected Privobex.Web.FieldEditMode? EditMode { get; }
         protected System.Reflection.PropertyInfo Property => this.ArgInfo.Property;
         /// <summary>
         /// The trailing colon makes the label read as "Name:" in the form field.

@@ -7,7 +7,6 @@ using Privobex.Extensibility;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Licensing;
 using Privobex.Otter.Data;
-using Privobex.Otter.DataContracts;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Pages.Administration;

@@ -1,14 +1,12 @@
+using Privobex.Extensions.Credentials;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.Converters;
 using Privobex.Data;
-using Privobex.DependencyInjection;
 using Privobex.ExecutionEngine;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.DB;
 using static Privobex.Otter.Data.Domains;
-using Privobex.Otter.Extensions.Credentials;
 using Privobex.Otter.Infrastructure;
 using Privobex.Otter.Web.Controls;
 using Privobex.Web.Controls;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Privobex.Otter.Data;
 using Privobex.Otter.Web;
-using Privobex.Otter.Web.WebApplication;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Pages.Executions;
 using Privobex.Otter.WebApplication.Security;
@@ -66,11 +65,11 @@ namespace Privobex.Otter.WebApplication.Pages.Administration
                 Messages = (msgs ?? new Messaging.ServiceLogMessage[0])
                   .Select(m => new
                   {
-                      Level = AH.Switch<Diagnostics.MessageLevel, string>(m.Level)
-                          .Case(Diagnostics.MessageLevel.Debug, "debug")
-                          .Case(Diagnostics.MessageLevel.Information, "info")
-                          .Case(Diagnostics.MessageLevel.Warning, "warning")
-                          .Case(Diagnostics.MessageLevel.Error, "error")
+                      Level = AH.Switch<Privobex.Diagnostics.MessageLevel, string>(m.Level)
+                          .Case(Privobex.Diagnostics.MessageLevel.Debug, "debug")
+                          .Case(Privobex.Diagnostics.MessageLevel.Information, "info")
+                          .Case(Privobex.Diagnostics.MessageLevel.Warning, "warning")
+                          .Case(Privobex.Diagnostics.MessageLevel.Error, "error")
                           .Default(string.Empty)
                           .End(),
                       Message = m.Message,

@@ -1,8 +1,8 @@
+using Privobex.Extensibility.RaftRepositories;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using Privobex.Otter.Extensibility.RaftRepositories;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Pages.Administration.Rafts;
 using Privobex.Otter.WebApplication.Security;

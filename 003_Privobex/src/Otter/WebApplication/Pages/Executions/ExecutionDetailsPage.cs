@@ -72,8 +72,8 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
                         Ajax.GetUrl(ExecutionInProgressPage.CancelExecution) + "?executionId=" + this.ExecutionId : string.Empty,
                     executionId = this.ExecutionId,
                     canViewDebugLogs = WebUserContext.CanPerformTask(OtterSecuredTask.Executions_ViewDebugLogs),
-                    downloadUrl = ExecutionLogHandler.BuildUrl(this.ExecutionId, level: Diagnostics.MessageLevel.Debug, download: true),
-                    viewTextUrl = ExecutionLogHandler.BuildUrl(this.ExecutionId, level: Diagnostics.MessageLevel.Debug, download: false),
+                    downloadUrl = ExecutionLogHandler.BuildUrl(this.ExecutionId, level: Privobex.Diagnostics.MessageLevel.Debug, download: true),
+                    viewTextUrl = ExecutionLogHandler.BuildUrl(this.ExecutionId, level: Privobex.Diagnostics.MessageLevel.Debug, download: false),
                 }
             };
 
@@ -85,7 +85,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
         }
 
         [AjaxMethod]
-        [Security.ForceManualTaskValidation]
+        [Privobex.Security.ForceManualTaskValidation]
         private async static Task<object> GetLogEntriesAsync(int executionId, int scopeSequence)
         {
             if (!WebUserContext.CanPerformTask(OtterSecuredTask.Executions_View))
@@ -204,7 +204,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
             /// <summary>
             /// Only Error and Warning get an icon class; other levels or a null level get none.
             /// </summary>
-            private string GetCssClass(Diagnostics.MessageLevel? m) => m switch
+            private string GetCssClass(Privobex.Diagnostics.MessageLevel? m) => m switch
             {
                 MessageLevel.Error => "error",
                 MessageLevel.Warning => "warn",

@@ -16,7 +16,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using PrivobexLib.Web;
 using static Privobex.Web.ClientResources.PrivobexLibWebCR;
 using DB = Privobex.Otter.Data.DB;
 

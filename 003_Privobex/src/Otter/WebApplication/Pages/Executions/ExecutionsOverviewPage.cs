@@ -13,7 +13,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using PrivobexLib.Web;
 
 #nullable enable
 

@@ -2,7 +2,6 @@ using System.Web.UI;
 using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using Privobex.Otter.Data;
 using Privobex.Web.PageFree;
-using Privobex.Otter.Web.WebApplication;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

@@ -1,7 +1,6 @@
 using System.Web.UI;
 using Privobex.Otter.Data;
 using Privobex.Web.PageFree;
-using Privobex.Otter.Web.WebApplication;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;

@@ -14,7 +14,6 @@ using Privobex.Otter.Extensibility.Configurations;
 using Privobex.Otter.Extensibility.Operations;
 using Privobex.Otter.Extensions;
 using Privobex.Otter.Jobs;
-using Privobex.Otter.Metadata;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Onboarding;

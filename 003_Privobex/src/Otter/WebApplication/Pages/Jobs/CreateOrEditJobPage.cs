@@ -5,7 +5,7 @@ using System.Linq;
 using System.Web.UI.WebControls;
 using Privobex.Data;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.DB.Outputs;
+using static Privobex.Otter.Data.DB.Outputs;
 using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Variables;

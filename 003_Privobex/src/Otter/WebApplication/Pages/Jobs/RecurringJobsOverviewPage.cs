@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static Privobex.Otter.Data.DB;
 using static Privobex.Otter.Data.Domains;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Schedules;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Controls.Tabs;

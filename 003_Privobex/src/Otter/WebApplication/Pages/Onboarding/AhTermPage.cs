@@ -1,3 +1,4 @@
+using Privobex.Extensibility.RaftRepositories;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,8 +13,6 @@ using Privobex.Extensibility.Operations;
 using Privobex.IO;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Extensibility.Configurations;
-using Privobex.Otter.Extensibility.RaftRepositories;
-using Privobex.Otter.WebApi;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;

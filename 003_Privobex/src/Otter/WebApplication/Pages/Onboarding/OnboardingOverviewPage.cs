@@ -9,7 +9,6 @@ using Privobex.Otter.WebApplication.Onboarding;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;
 using static Privobex.Serialization.Persistence;
-using Privobex.UPack.Protocols.PackageManagement;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

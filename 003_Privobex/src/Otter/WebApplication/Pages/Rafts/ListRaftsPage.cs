@@ -1,5 +1,4 @@
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Hosting;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.DB;
 using Privobex.Otter.Rafts;

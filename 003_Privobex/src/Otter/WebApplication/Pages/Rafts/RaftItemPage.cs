@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using Privobex.ExecutionEngine.Variables;
 using Privobex.Extensibility.RaftRepositories;
 using static Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.Security;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Controls.Layout;
@@ -17,7 +16,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Security;
-using Privobex.Workflows;
 
 namespace Privobex.Otter.WebApplication.Pages.Rafts;
 

@@ -5,7 +5,6 @@ using Privobex.ExecutionEngine.Parser;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Tables;
-using Privobex.Otter.Extensibility.ActionImporters;
 using Privobex.Otter.Web;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;

@@ -16,6 +16,7 @@ using Privobex.Web.HttpArgs;
 using Privobex.Otter.WebApplication;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Pages.Servers;
+using Privobex.Otter.WebApplication.SimpleHandlers.Api;
 using Privobex.Web.PageFree;
 using Privobex.Security;
 using Privobex.Web.ClientResources;

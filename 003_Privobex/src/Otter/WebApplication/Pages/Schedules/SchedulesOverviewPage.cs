@@ -1,6 +1,5 @@
 using System.Linq;
 using Privobex.Otter.Data;
-using Privobex.Otter.Schedules;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Pages.Administration;
 using Privobex.Otter.WebApplication.Pages.Jobs;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.Diagnostics;
-using Privobex.Otter.Controls;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Pages.Plans.Editor;

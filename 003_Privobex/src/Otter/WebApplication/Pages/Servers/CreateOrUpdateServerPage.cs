@@ -15,7 +15,6 @@ using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
 using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Agents;
-using Privobex.Otter.Extensibility.Credentials;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.Extensions.Agents.PowerShell;
 using Privobex.Otter.Extensions.Agents.Ssh;

@@ -7,7 +7,7 @@ using Privobex.Extensibility.Agents;
 using Privobex.Otter.Extensibility.Agents;
 using Privobex.Otter.Data;
 using Privobex.Otter.Data.Domains;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.Extensions.Agents.PowerShell;
 using Privobex.Otter.Extensions.Agents.Ssh;

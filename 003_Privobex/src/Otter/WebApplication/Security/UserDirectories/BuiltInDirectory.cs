@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Otter.Data;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility.Configurations;
 using Privobex.Otter.Extensibility.UserDirectories;
 using Privobex.Web;

@@ -1,5 +1,5 @@
+using Privobex.Extensibility.Credentials;
 using System;
-using Privobex.Otter.Extensibility.Credentials;
 
 namespace Privobex.Otter.Web.Controls.Extensions
 {

@@ -1,11 +1,12 @@
+using Privobex.Extensibility.Credentials;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using Privobex.Documentation;
+using Privobex.Extensibility;
 using Privobex.Otter.Extensibility;
-using Privobex.Otter.Extensibility.Credentials;
 using Privobex.Otter.Extensions;
 using Privobex.Otter.Web.Controls.Extensions.PropertyEditors;
 using Privobex.Serialization;

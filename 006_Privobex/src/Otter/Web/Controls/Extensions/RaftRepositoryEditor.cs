@@ -1,5 +1,5 @@
+using Privobex.Extensibility.RaftRepositories;
 using System;
-using Privobex.Otter.Extensibility.RaftRepositories;
 using Privobex.Web.Controls;
 
 namespace Privobex.Otter.Web.Controls.Extensions

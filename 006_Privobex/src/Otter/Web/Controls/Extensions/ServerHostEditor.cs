@@ -1,5 +1,4 @@
 using System;
-using Privobex.Otter.Extensibility.ServerHosts;
 
 namespace Privobex.Otter.Web.Controls.Extensions
 {

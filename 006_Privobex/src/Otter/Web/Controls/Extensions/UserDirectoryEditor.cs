@@ -1,5 +1,5 @@
+using Privobex.Extensibility.UserDirectories;
 using System;
-using Privobex.Otter.Extensibility.UserDirectories;
 using Privobex.Web.Controls;
 
 namespace Privobex.Otter.Web.Controls.Extensions

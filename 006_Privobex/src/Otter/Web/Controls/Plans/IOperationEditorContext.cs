@@ -1,4 +1,4 @@
-using Privobex.Otter.Extensibility.RaftRepositories;
+using Privobex.Extensibility.RaftRepositories;
 
 namespace Privobex.Otter.Web.Controls.Plans
 {

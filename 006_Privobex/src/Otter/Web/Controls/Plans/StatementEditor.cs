@@ -2,7 +2,6 @@ using Privobex.Otter.Extensions;
 using Privobex.Otter.Web.Controls.Plans.ArgumentEditors;
 using Privobex.Web.Controls;
 using Privobex.Web.DP;
-using Privobex.Otter.Extensions.Plans;
 using Util;
 
 namespace Privobex.Otter.Web.Controls.Plans

@@ -6,7 +6,7 @@ using System.Web;
 using Privobex.Data;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data.DB;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Extensions.RaftRepositories;
 using Privobex.Otter.WebApplication.Controls;

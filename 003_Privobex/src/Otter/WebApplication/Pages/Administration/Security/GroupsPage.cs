@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Security.UserDirectories;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Security;

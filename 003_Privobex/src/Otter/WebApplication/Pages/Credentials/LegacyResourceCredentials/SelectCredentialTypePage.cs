@@ -18,7 +18,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Otter.WebApplication.Security;
-using Privobex.Security.Encryption;
 
 namespace Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredentials
 {

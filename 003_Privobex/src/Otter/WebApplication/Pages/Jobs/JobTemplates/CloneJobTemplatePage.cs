@@ -1,4 +1,3 @@
-using Privobex.Otter.Extensibility.Configuration;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Pages.Jobs;

@@ -8,7 +8,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
-using ValidationResults = Privobex.Web.ValidationResults;
 using ValidationResults = Privobex.Web.Controls.ValidationResults;
 
 namespace Privobex.Otter.WebApplication.Pages.Servers.Editing;

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Privobex.Agents;
 using Privobex.Otter.ApiKeys;
-using Privobex.Otter.Configurations;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Domains;
 using static Privobex.Otter.Data.Tables;

@@ -1,10 +1,10 @@
+using Privobex.Extensibility.Credentials;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Privobex.Otter.Data;
 using Privobex.Otter.Extensibility;
-using Privobex.Otter.Extensibility.Credentials;
 using Privobex.Web.Controls;
 
 namespace Privobex.Otter.Web.Controls.Extensions.PropertyEditors

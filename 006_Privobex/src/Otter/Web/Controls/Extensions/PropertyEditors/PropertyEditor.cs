@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Reflection;
 using Privobex.Documentation;
+using Privobex.Extensibility;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Extensions;
 using Privobex.Web.Controls;

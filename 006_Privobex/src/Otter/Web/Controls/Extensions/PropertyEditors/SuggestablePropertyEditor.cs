@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Privobex.Documentation;
+using Privobex.Extensibility;
 using Privobex.Otter.Extensibility;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;

@@ -3,7 +3,6 @@ using System.Reflection;
 using Privobex.Otter.Web.Controls.Extensions;
 using Privobex.Web.Controls;
 using Privobex.Web.DP;
-using Util;
 
 namespace Privobex.Otter.Web.Controls.Plans.ArgumentEditors
 {

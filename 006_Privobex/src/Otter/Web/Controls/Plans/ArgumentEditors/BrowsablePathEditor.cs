@@ -6,7 +6,6 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
-using PrivobexLib.Util;
 
 namespace Privobex.Otter.Web.Controls.Plans.ArgumentEditors
 {

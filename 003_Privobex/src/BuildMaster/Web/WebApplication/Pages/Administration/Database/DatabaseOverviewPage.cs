@@ -6,7 +6,7 @@ using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
 using Privobex.Otter;
 using Privobex.Otter.Data;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility;
 using Privobex.Web;
 using Privobex.Web.Controls;

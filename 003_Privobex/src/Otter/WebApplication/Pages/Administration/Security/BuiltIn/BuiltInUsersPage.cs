@@ -3,7 +3,7 @@ using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Privobex.Otter.Data;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Web;
 using Privobex.Web.Controls;

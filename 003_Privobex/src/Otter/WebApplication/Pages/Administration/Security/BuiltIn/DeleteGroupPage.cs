@@ -1,7 +1,7 @@
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using static Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.DB.Outputs;
+using static Privobex.Otter.Data.DB.Outputs;
 using static Privobex.Otter.Data.Tables;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

@@ -1,6 +1,6 @@
 using Privobex.Otter.Data.DB;
 using Privobex.Otter.Data.DB.Outputs;
-using static Privobex.Otter.Data.Tables;
+using Privobex.Otter.Data.Tables;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

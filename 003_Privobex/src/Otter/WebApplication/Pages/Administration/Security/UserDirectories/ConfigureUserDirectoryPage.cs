@@ -1,3 +1,4 @@
+using Privobex.Extensibility.UserDirectories;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -10,7 +11,6 @@ using Privobex.ExecutionEngine.Executer;
 using Privobex.Serialization;
 using Privobex.Otter;
 using Privobex.Otter.Data;
-using Privobex.Otter.Extensibility.UserDirectories;
 using Privobex.Otter.WebApplication;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Web;

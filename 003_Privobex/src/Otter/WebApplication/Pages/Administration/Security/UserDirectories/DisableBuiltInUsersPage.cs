@@ -13,7 +13,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Web.Security;
-using PrivobexLib;
 
 namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirectories;
 

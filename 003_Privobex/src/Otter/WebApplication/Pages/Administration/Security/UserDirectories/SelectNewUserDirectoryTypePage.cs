@@ -1,7 +1,6 @@
 #nullable enable
 using System.Linq;
 using Privobex.IO;
-using Privobex.Otter.Extensibility.Security;
 using Privobex.Otter.Web;
 using Privobex.Otter.Web.Controls;
 using Privobex.Otter.Web.Controls.Extensions;

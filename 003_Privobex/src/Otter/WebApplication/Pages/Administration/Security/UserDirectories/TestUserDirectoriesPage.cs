@@ -1,7 +1,5 @@
 using System.Text;
 using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
-using Privobex.AgentImplementation;
-using Privobex.AgentImplementation.AppVersions;
 using Privobex.Documentation;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;

@@ -1,6 +1,5 @@
 using System;
 using Privobex.Otter.Data;
-using Privobex.Otter.Models;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;
 using Privobex.Web.Controls;
