@@ -9,5 +9,6 @@ namespace Privobex.Web.Controls
         /// Nullable, so it has three states: true, false and null for unspecified.
         /// </summary>
         bool? IsIdRequired { get; }
+        string ID { get; set; }
     }
 }

@@ -69,31 +69,6 @@ namespace Privobex.Otter.WebApplication.Controls
             base.AddAttributesToRender(writer);
         }
     }
-    /// <summary>
-    /// Div wrapper for row action buttons, used by the admin tables for edit, delete and create.
-    /// </summary>
-    public class ActionButtonContainer : Div
-    {
-        public ActionButtonContainer()
-        {
-        }
-
-        public ActionButtonContainer(params object[] content)
-            : base(content)
-        {
-        }
-        public ActionButtonContainer(object content)
-            : base(content)
-        {
-        }
-
-        protected override void AddAttributesToRender(System.Web.UI.HtmlTextWriter writer)
-        {
-            this.AddClass("action-button-container", true);
-
-            base.AddAttributesToRender(writer);
-        }
-    }
 }
 
 namespace Privobex.Otter.WebApplication.Controls

@@ -110,6 +110,12 @@ public class Control
     public void SetRenderMethodDelegate(RenderMethod renderMethod) => this.renderMethod = renderMethod;
 
     protected virtual ControlCollection CreateControlCollection() => new ControlCollection(this);
+    /// <summary>
+    /// Called after a child is added to <see cref="Controls"/> at the given index.
+    /// </summary>
+    protected internal virtual void AddedControl(Control control, int index)
+    {
+    }
     protected virtual void CreateChildControls()
     {
     }

@@ -33,12 +33,14 @@ public class ControlCollection : IList<Control>
         ArgumentNullException.ThrowIfNull(child);
         this.Adopt(child);
         this.items.Add(child);
+        this.Owner.AddedControl(child, this.items.Count - 1);
     }
     public virtual void AddAt(int index, Control child)
     {
         ArgumentNullException.ThrowIfNull(child);
         this.Adopt(child);
         this.items.Insert(index, child);
+        this.Owner.AddedControl(child, index);
     }
     public void Insert(int index, Control item) => this.AddAt(index, item);
     public virtual void Clear()

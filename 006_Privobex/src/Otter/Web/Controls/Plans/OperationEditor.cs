@@ -1,3 +1,5 @@
+using Privobex.Extensibility.Credentials;
+using Privobex.Extensibility.RaftRepositories;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
