@@ -57,7 +57,7 @@ namespace Privobex.Otter.WebApplication
         /// Unlike the other calls this one does not catch, so send failures reach the caller;
         /// clusterNodeId is not used for routing.
         /// </summary>
-        public static async Task<ActiveExecutionStatus?> GetExecutionStatusAsync(int executionId, int? clusterNodeId)
+        public static async Task<ActiveExecutionStatus?> GetExecutionStatusAsync(int executionId, int? clusterNodeId = null)
         {
             var response = await Client.Value.SendMessageWithResponseAsync(new GetExecutionStatusMessage(executionId)).ConfigureAwait(false);
             // The cast fails if the service replies with a non-null object of another type.
@@ -152,7 +152,7 @@ namespace Privobex.Otter.WebApplication
         /// Lazy so the node id lookup and queue listener start on first use only; GetResult blocks
         /// the first caller until the web id is known.
         /// </summary>
-        static readonly Lazy<MessengerClient> Client = new(() => new MessengerClient(OtterConfig.Service.HighAvailabilityMode ? ClusterNodeConfiguration.GetOrUpdateWebId(ignoreHttpContext: false).AsTask().GetAwaiter().GetResult() : null));
+        static readonly Lazy<MessengerClient> Client = new(() => new MessengerClient(OtterConfig.Service.HighAvailabilityMode ? ClusterNodeConfiguration.GetOrUpdateWebId(false).AsTask().GetAwaiter().GetResult() : null));
 
         public sealed record Info(ExtendedServiceStatus Status, string? ErrorText);
 
