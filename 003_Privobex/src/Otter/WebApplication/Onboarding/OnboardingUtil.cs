@@ -92,8 +92,8 @@ internal sealed class OnboardingUtil
 
         // Scripts and job templates are always read from the default raft, so demo items saved to
         // any other raft are not detected.
-        this.scripts = new(() => RaftItems.GetItems(RaftId.DefaultRaftId, RaftItemType.Script));
-        this.jobTemplates = new(() => RaftItems.GetItems(RaftId.DefaultRaftId, RaftItemType.JobTemplate));
+        this.scripts = new(() => Privobex.Otter.Rafts.RaftItems.GetItems(RaftId.DefaultRaftId, RaftItemType.Script));
+        this.jobTemplates = new(() => Privobex.Otter.Rafts.RaftItems.GetItems(RaftId.DefaultRaftId, RaftItemType.JobTemplate));
         this.allServers = new(() => [.. DB.Servers_GetServersSlim(null)]);
         // The localhost lookup ignores case, so "LOCALHOST" also matches; if several servers
         // match, the first is used.
@@ -231,11 +231,11 @@ internal sealed class OnboardingUtil
     {
         // Writes the embedded script into the raft under the same name that DemoPsScript and the
         // job-history check look for; changing either name breaks step tracking.
-        RaftItems.WriteItem(RaftItemType.Script, "PowerShellDemo.ps1", GetFileContents("PowerShellDemo.ps1"));
+        Privobex.Otter.Rafts.RaftItems.WriteItem(RaftItemType.Script, "PowerShellDemo.ps1", GetFileContents("PowerShellDemo.ps1"));
     }
     public static void CreateDemoOtterScript()
     {
-        RaftItems.WriteItem(RaftItemType.Script, "OtterScriptDemo.otter", GetFileContents("OtterScriptDemo.otter"));
+        Privobex.Otter.Rafts.RaftItems.WriteItem(RaftItemType.Script, "OtterScriptDemo.otter", GetFileContents("OtterScriptDemo.otter"));
     }
     /// <summary>
     /// Creates the three environments and six demo servers in one transaction, so a failure rolls
@@ -346,7 +346,7 @@ internal sealed class OnboardingUtil
                 // use.
                 using var stream = typeof(OnboardingUtil).Assembly.GetManifestResourceStream(typeof(OnboardingUtil), name + ".otter")!;
                 using var sr = new StreamReader(stream);
-                RaftItems.WriteItem(RaftItemType.RoleConfigurationScript, name, sr.ReadToEnd());
+                Privobex.Otter.Rafts.RaftItems.WriteItem(RaftItemType.RoleConfigurationScript, name, sr.ReadToEnd());
                 return svrRoleId;
             }
         }

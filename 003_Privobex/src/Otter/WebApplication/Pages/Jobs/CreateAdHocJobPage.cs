@@ -40,7 +40,7 @@ internal sealed class CreateAdHocJobPage : OtterSimplePage
 
     protected override void CreateChildControls()
     {
-        var scriptItem = RaftItems.GetItem(this.ScriptId);
+        var scriptItem = Privobex.Otter.Rafts.RaftItems.GetItem(this.ScriptId);
         if (!scriptItem.Exists)
         {
             this.MainContent.Add(InfoBox.Error($"{this.ScriptId} cannot be found."));

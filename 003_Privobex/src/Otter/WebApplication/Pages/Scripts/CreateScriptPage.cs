@@ -101,7 +101,7 @@ internal sealed class CreateScriptPage : OtterSimplePage
 
                 // The existence check uses no raft, so it does not look at the raft or folder the
                 // item will be written to.
-                var item = RaftItems.GetItem(itemType, val, null);
+                var item = Privobex.Otter.Rafts.RaftItems.GetItem(itemType, val, null);
                 if (item.Exists)
                     return new ValidationResults(false, $"A {itemType} with that name already exists.");
                 
@@ -140,7 +140,7 @@ internal sealed class CreateScriptPage : OtterSimplePage
                 string folderName = string.IsNullOrEmpty(this.Path) ? "" : (this.Path + "/");
                 
                 var id = new RaftItemId(new(raftId), scriptType, folderName + name);
-                RaftItems.WriteItem(id, sw.ToString());
+                Privobex.Otter.Rafts.RaftItems.WriteItem(id, sw.ToString());
                 this.CloseModalWindow(true);
             }
         });

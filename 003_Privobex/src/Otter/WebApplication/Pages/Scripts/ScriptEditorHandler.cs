@@ -42,7 +42,7 @@ internal sealed class ScriptEditorHandler : SimpleHandler, IPrivilegesValidator
         var itemId = new RaftItemId(rid, this.PlanType, this.PlanName);
         if (itemId.ItemType == RaftItemType.Binary)
         {
-            var file = RaftItems.GetItem(itemId);
+            var file = Privobex.Otter.Rafts.RaftItems.GetItem(itemId);
             if (!file.Exists)
                 throw new HttpException(404, "The specified raft item was not found.");
             using var stream = file.Item.OpenRead();

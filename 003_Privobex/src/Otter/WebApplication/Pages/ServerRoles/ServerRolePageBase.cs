@@ -125,7 +125,7 @@ internal abstract class ServerRolePageBase : OtterSimplePage, IScopedByEnvironme
 
             // With no desired configuration there is nothing to compare against, so collection and
             // drift states are not shown.
-            if (!RaftItems.GetItem(validationItem, null).Exists)
+            if (!Privobex.Otter.Rafts.RaftItems.GetItem(validationItem, null).Exists)
             {
                 box.BoxType = InfoBoxType.Default;
                 contextText.Controls.Add("No desired configuration has been specified.");

@@ -64,7 +64,7 @@ namespace Privobex.Otter.WebApplication.Pages.Variables
                     new BorderBox(this.ctlVariables),
                     new ActionButtonContainer(
                         new LeftAlignedButtonContainer(new ButtonLinks.OpenModalButtonLink { Href = EditJsonVariablesPage.BuildUrl(), InnerText = "Edit as JSON", UpdateOnClose = this.ctlVariables, Class = "button solid grey" }), 
-                        new ButtonLinks.OpenModalButtonLink { Href = CreateOrEditVariablePage.BuildUrl(addNew: true), InnerText = "Add Variable", UpdateOnClose = this.ctlVariables }
+                        new ButtonLinks.OpenModalButtonLink { Href = CreateOrEditVariablePage.BuildUrl(), InnerText = "Add Variable", UpdateOnClose = this.ctlVariables }
                     )
                 )
             );

@@ -24,7 +24,7 @@ internal sealed class InstallExtensionsPage : OtterSimplePage
     [QueryStringArgument(IsOptional = true)]
     public string Extensions { get; set; }
 
-    public static string BuildUrl(string extensions)
+    public static string BuildUrl(string extensions = null)
     {
         return HttpArgumentProvider.BuildUrl<InstallExtensionsPage>(
             Arg(nameof(Extensions), extensions)

@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers.Editing;
 /// </summary>
 [ModalPage]
 [LicenseNotRequired]
-[SecuredTaskRequired(Tasks.ManageServerConfiguration)]
+[SecuredTaskRequired(OtterSecuredTask.Servers_Manage)]
 [CanonicalUrl("/servers/delete")]
 [PageTitle("Delete Server")]
 internal sealed class DeleteServerPage : EditServerPageBase
