@@ -14,6 +14,7 @@ public sealed class SecuredTaskDeniedException : NotAuthorizedException
     }
 
     public OtterSecuredTask SecuredTask { get; }
+    public string SecuredTaskName => this.SecuredTask.ToString();
     public string? UserName { get; }
     /// <summary>
     /// The privilege that explicitly denies the task, or null when the task was simply not granted.

@@ -373,7 +373,7 @@ public sealed class OtterHttpModule : PrivobexHttpModule
             else
             {
                 foreach (var a in attrs)
-                    WebUserContext.ValidatePrivileges((OtterSecuredTask)a.Task, null);
+                    WebUserContext.ValidatePrivileges((OtterSecuredTask)a.Task);
             }
         }
     }

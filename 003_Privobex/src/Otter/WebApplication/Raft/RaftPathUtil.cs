@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 
-namespace Privobex.Otter.WebApplication.Raft;
+namespace Privobex.Otter.Rafts;
 
 internal static class RaftPathUtil
 {

@@ -4,7 +4,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web;
 
-namespace Privobex.Otter.WebApplication.Controls._ToPrivobexLib
+namespace Privobex.Web.Controls.Layout
 {
     public class TabsAndButtonContainer : Div
     {

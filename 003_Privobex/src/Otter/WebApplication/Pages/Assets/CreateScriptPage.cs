@@ -1,5 +1,6 @@
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Extensions.RaftRepositories;
+using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;

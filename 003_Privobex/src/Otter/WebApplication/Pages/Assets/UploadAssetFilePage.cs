@@ -1,3 +1,4 @@
+using Privobex.Otter.Web.Security;
 using System;
 using System.IO;
 using Privobex.Extensibility.RaftRepositories;

@@ -1,3 +1,4 @@
+using Privobex.Otter.Web.Security;
 using System;
 using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Pages.Servers;

@@ -1,3 +1,4 @@
+using Privobex.Otter.Data;
 using System.Linq;
 using static Privobex.Otter.Data.Domains;
 using Privobex.Otter.Extensions;

@@ -1,6 +1,7 @@
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Otter.WebApplication.Security;
+using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;

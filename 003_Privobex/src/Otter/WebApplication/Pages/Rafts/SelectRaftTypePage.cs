@@ -1,3 +1,4 @@
+using Privobex.Web.Controls.ButtonLinks;
 using System;
 using System.Linq;
 using Privobex.ExecutionEngine;

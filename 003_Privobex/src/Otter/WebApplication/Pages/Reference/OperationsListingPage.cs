@@ -1,3 +1,4 @@
+using Privobex.Web.HttpArgs;
 using System.Runtime.CompilerServices;
 using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Text;

@@ -1,3 +1,4 @@
+using Privobex.Web.HttpArgs;
 using Privobex.Web;
 using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls;

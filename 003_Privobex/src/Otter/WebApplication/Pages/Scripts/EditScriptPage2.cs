@@ -1,3 +1,4 @@
+using Privobex.Web.ClientResources;
 using System.ComponentModel;
 using System.Reflection;
 using System.Text;

@@ -1,3 +1,4 @@
+using Privobex.Web.ClientResources;
 using System;
 using System.Reflection;
 using System.Threading.Tasks;

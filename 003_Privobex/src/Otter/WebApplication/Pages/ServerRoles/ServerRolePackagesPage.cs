@@ -1,3 +1,5 @@
+using Privobex.Otter.Data;
+using Privobex.Otter.Web.Security;
 using System;
 using System.Linq;
 using System.Web;

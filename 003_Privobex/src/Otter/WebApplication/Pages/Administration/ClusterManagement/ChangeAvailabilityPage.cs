@@ -44,7 +44,7 @@ internal sealed class ChangeAvailabilityPage : OtterSimplePage
                     this.HighAvailability,
                     currentSetting,
                     false,
-                    !Licensing.LicensingInformation.IsFreeEditionOrInvalid,
+                    !Privobex.Otter.Licensing.LicensingInformation.IsFreeEditionOrInvalid,
                     Ajax.GetUrl(ChangeMode),
                     Ajax.GetUrl(Ping)
                 )

@@ -1,3 +1,5 @@
+using Privobex.Otter.Web.Controls.Extensions;
+using Privobex.Otter.Web.Security;
 using System;
 using System.Collections.Generic;
 using System.Linq;

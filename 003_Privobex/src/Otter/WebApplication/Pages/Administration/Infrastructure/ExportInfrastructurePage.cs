@@ -35,7 +35,7 @@ internal sealed class ExportInfrastructurePage : OtterSimplePage
                 Mode = "json",
                 Height = 400,
                 ReadOnly = true,
-                DarkMode = Users.UserConfig.DarkMode
+                DarkMode = Privobex.Otter.Users.UserConfig.DarkMode
             },
             new ActionButtonContainer(
                 new ButtonLink(Ajax.GetUrl(DownloadInfrastructureAsync), "Download"),

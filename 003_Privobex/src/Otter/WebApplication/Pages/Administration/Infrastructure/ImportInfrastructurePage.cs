@@ -35,7 +35,7 @@ internal sealed class ImportInfrastructurePage : OtterSimplePage
             Text = model1.ToString(),
             Mode = "json",
             Height = 400,
-            DarkMode = Users.UserConfig.DarkMode
+            DarkMode = Privobex.Otter.Users.UserConfig.DarkMode
         };
 
         // Mirror and dry-run both default on: deletion is requested but nothing is saved until

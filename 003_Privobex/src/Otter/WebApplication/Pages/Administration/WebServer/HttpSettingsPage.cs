@@ -61,7 +61,7 @@ internal sealed partial class HttpSettingsPage : OtterSimplePage
         var isLinux = this.IsLinux ?? OperatingSystem.IsLinux();
         // Without enterprise features this is always true, so the bindings table stays hidden and
         // the load-balancing notice is shown instead.
-        var haLbConfigured = this.HaLbEnabled ?? (!Licensing.LicensingInformation.HasEnterpriseFeatures || OtterConfig.Service.HighAvailabilityMode);
+        var haLbConfigured = this.HaLbEnabled ?? (!Privobex.Otter.Licensing.LicensingInformation.HasEnterpriseFeatures || OtterConfig.Service.HighAvailabilityMode);
         // Both lists are taken from one read of the configured URLs; the cell helpers and the
         // multiple-binding check below all rely on these snapshots.
         var httpBindings = SharedConfig.WebServerUrls23.Where(u => !u.IsHttps).ToList();

@@ -1,3 +1,4 @@
+using Privobex.Otter.Web.Controls.Extensions;
 using System;
 using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Collections.Generic;

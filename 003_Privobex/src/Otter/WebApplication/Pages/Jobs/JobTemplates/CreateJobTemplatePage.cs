@@ -127,7 +127,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
                     // variable's initial value.
                     if (template.JobConfiguration.ScriptId.ItemType == RaftItemType.Module)
                     {
-                        var script = Rafts.RaftItems.GetItem(template.JobConfiguration.ScriptId);
+                        var script = Privobex.Otter.Rafts.RaftItems.GetItem(template.JobConfiguration.ScriptId);
                         using (var reader = script.Item.OpenTextReader())
                         {
                             var processedScript = Privobex.ExecutionEngine.Parser.Compiler.Compile(reader);

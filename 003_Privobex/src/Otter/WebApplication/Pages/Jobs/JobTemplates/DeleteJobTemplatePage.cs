@@ -37,7 +37,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
                    // under the same template id.
                    DB.TemporaryFiles_DeleteFile(JobTemplateEditorPage.GetWorkingFilePath(this.JobTemplateId));
 
-                   Rafts.RaftItems.DeleteItem(this.JobTemplateId);
+                   Privobex.Otter.Rafts.RaftItems.DeleteItem(this.JobTemplateId);
                    // Returns to the template list because the overview page for this id no longer
                    // exists.
                    this.CloseModalWindow(ListJobTemplatesPage.BuildUrl());

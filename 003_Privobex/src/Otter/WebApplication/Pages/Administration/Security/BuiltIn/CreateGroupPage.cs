@@ -1,3 +1,4 @@
+using Privobex.Otter.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -65,7 +65,7 @@ internal sealed class ConfigureSamlPingIdAuthenticationPage : OtterSimplePage
 
         // Without enterprise features, the settings can still be saved, but the warning says they
         // won't be used at log-in.
-        if (!Licensing.LicensingInformation.HasEnterpriseFeatures)
+        if (!Privobex.Otter.Licensing.LicensingInformation.HasEnterpriseFeatures)
         {
             controls.Add(
                 InfoBox.Warning(
