@@ -1,10 +1,11 @@
+using Privobex.Otter.Web.Controls.Extensions;
 using System.ComponentModel;
 using System.Reflection;
 using Privobex.Data;
 using Privobex.Documentation;
 using Privobex.Extensibility.Credentials;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensibility;
 using Privobex.Otter.Web;
 using Privobex.Security;

@@ -1,11 +1,11 @@
+using Privobex.Web.Controls.ButtonLinks;
 using System;
 using System.Linq;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
-using Privobex.Otter.Extensibility.ActionImporters;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web;
 using Privobex.Otter.Web.Security;
 using Privobex.Security;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Web;
@@ -42,7 +42,7 @@ internal sealed class ScriptEditorHandler : SimpleHandler, IPrivilegesValidator
         var itemId = new RaftItemId(rid, this.PlanType, this.PlanName);
         if (itemId.ItemType == RaftItemType.Binary)
         {
-            var file = RaftItems.GetItem(itemId);
+            var file = Privobex.Otter.Rafts.RaftItems.GetItem(itemId);
             if (!file.Exists)
                 throw new HttpException(404, "The specified raft item was not found.");
             using var stream = file.Item.OpenRead();

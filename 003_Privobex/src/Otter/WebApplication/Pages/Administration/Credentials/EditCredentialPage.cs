@@ -1,3 +1,5 @@
+using Privobex.Otter.Web.Controls.Extensions;
+using Privobex.Otter.Web.Security;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +13,7 @@ using Privobex.Data;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Environments;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;
