@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
+using Privobex.Diagnostics;
 using Privobex.Otter.Data.Embedded;
 using Microsoft.Extensions.Hosting;
 
@@ -61,12 +62,12 @@ internal sealed partial class SupervisorService : BackgroundService
         try
         {
             // perform graceful DB shutdown
-            if (EmbeddedDatabaseMan.IsConfigured && await EmbeddedDatabaseMan.GetDatabaseStatusAsync() is EmbeddedDatabaseStatus.Running)
+            if (EmbeddedDatabaseMan.IsConfigured && await EmbeddedDatabaseMan.GetDatabaseStatusAsync() is EmbeddedDatabaseStatus.OK)
                 await EmbeddedDatabaseMan.StopDatabaseAsync();
         }
         catch (Exception ex)
         {
-            Diagnostics.Logger.Error($"Unable to shut down PostgreSQL: {ex}");
+            Logger.Error($"Unable to shut down PostgreSQL: {ex}");
         }
     }
 
@@ -245,12 +246,12 @@ internal sealed partial class SupervisorService : BackgroundService
                 {
                     // A failed start is retried after 5 seconds; after a successful start or while
                     // the database is running, the next check comes 30 seconds later.
-                    if (!stoppingToken.IsCancellationRequested && await EmbeddedDatabaseMan.GetDatabaseStatusAsync() != EmbeddedDatabaseStatus.Running)
+                    if (!stoppingToken.IsCancellationRequested && await EmbeddedDatabaseMan.GetDatabaseStatusAsync() != EmbeddedDatabaseStatus.OK)
                     {
                         var result = await EmbeddedDatabaseMan.StartDatabaseAsync();
                         if (result.ExitCode != 0)
                         {
-                            Diagnostics.Logger.Error("Unable to start PostgreSQL: " + string.Join(Environment.NewLine, result.Lines.Select(l => l.Text)));
+                            Logger.Error("Unable to start PostgreSQL: " + string.Join(Environment.NewLine, result.Lines.Select(l => l.Text)));
                             await Task.Delay(5000, stoppingToken);
                         }
                         else
@@ -265,7 +266,7 @@ internal sealed partial class SupervisorService : BackgroundService
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    Diagnostics.Logger.Error($"Unhandled exception monitoring PostgreSQL: {ex}");
+                    Logger.Error($"Unhandled exception monitoring PostgreSQL: {ex}");
                     await Task.Delay(30000, stoppingToken);
                 }
             }

@@ -4,7 +4,7 @@ using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.ScriptLanguages;
 using Privobex.Extensibility.VariableTemplates;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Jobs;
 using Privobex.Otter.Rafts;
 using Privobex.Otter.WebApplication.Onboarding;
@@ -40,7 +40,7 @@ internal sealed class CreateAdHocJobPage : OtterSimplePage
 
     protected override void CreateChildControls()
     {
-        var scriptItem = RaftItems.GetItem(this.ScriptId);
+        var scriptItem = Privobex.Otter.Rafts.RaftItems.GetItem(this.ScriptId);
         if (!scriptItem.Exists)
         {
             this.MainContent.Add(InfoBox.Error($"{this.ScriptId} cannot be found."));

@@ -4,7 +4,7 @@ using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Linq;
 using Privobex.Data;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;
@@ -64,7 +64,7 @@ namespace Privobex.Otter.WebApplication.Pages.Variables
                     new BorderBox(this.ctlVariables),
                     new ActionButtonContainer(
                         new LeftAlignedButtonContainer(new ButtonLinks.OpenModalButtonLink { Href = EditJsonVariablesPage.BuildUrl(), InnerText = "Edit as JSON", UpdateOnClose = this.ctlVariables, Class = "button solid grey" }), 
-                        new ButtonLinks.OpenModalButtonLink { Href = CreateOrEditVariablePage.BuildUrl(addNew: true), InnerText = "Add Variable", UpdateOnClose = this.ctlVariables }
+                        new ButtonLinks.OpenModalButtonLink { Href = CreateOrEditVariablePage.BuildUrl(), InnerText = "Add Variable", UpdateOnClose = this.ctlVariables }
                     )
                 )
             );

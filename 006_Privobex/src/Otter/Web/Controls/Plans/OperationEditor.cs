@@ -1,3 +1,5 @@
+using Privobex.Extensibility.Credentials;
+using Privobex.Extensibility.RaftRepositories;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -7,10 +9,9 @@ using System.Threading.Tasks;
 using System.Web;
 using Privobex.ExecutionEngine;
 using Privobex.Otter.Data;
+using Privobex.Extensibility;
 using Privobex.Otter.Extensibility;
-using Privobex.Otter.Extensibility.Credentials;
 using Privobex.Otter.Extensibility.Operations;
-using Privobex.Otter.Extensibility.RaftRepositories;
 using Privobex.Otter.Web.Controls.Extensions;
 using Privobex.Web;
 using Privobex.Web.Controls;
