@@ -82,6 +82,11 @@ namespace Privobex.Web.Controls
                     this.Text = null;
             }
         }
+        public TimeOnly? Time
+        {
+            get => this.TimeFromMidnight is { } time ? TimeOnly.FromTimeSpan(time) : null;
+            set => this.TimeFromMidnight = value?.ToTimeSpan();
+        }
 
         public string TimeFormat { get; set; }
         private static readonly Regex TimeFormatRegex;

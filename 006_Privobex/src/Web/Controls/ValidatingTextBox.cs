@@ -315,9 +315,13 @@ namespace Privobex.Web.Controls
             set { this.Text = value; }
         }
         string ISimplePostControl.Key { get; set; }
+        /// <summary>
+        /// The box requires a client ID unless this is set to false.
+        /// </summary>
+        public bool? IsIdRequired { get; set; }
         bool? IMandatoryClientIdPolicyContainer.IsIdRequired
         {
-            get { return true; }
+            get { return this.IsIdRequired ?? true; }
         }
 
         /// <summary>
