@@ -39,7 +39,7 @@ namespace Privobex.Web.Controls
             else
             {
                 writer.WriteStartTag("a");
-                foreach (var attr in this.wrappedLink.Attributes)
+                foreach (var attr in this.wrappedLink.Attributes.AllKeys.Select(k => new KeyValuePair<string, string>(k, this.wrappedLink.Attributes[k])))
                 {
                     // Dropping onclick and href leaves an anchor that keeps its styling attributes
                     // but cannot navigate or run script.

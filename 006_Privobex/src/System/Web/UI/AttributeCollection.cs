@@ -6,7 +6,7 @@ namespace System.Web.UI;
 /// <summary>
 /// The HTML attributes of a control, by case-insensitive name.
 /// </summary>
-public sealed class AttributeCollection : IEnumerable<KeyValuePair<string, string>>
+public sealed class AttributeCollection
 {
     private readonly Dictionary<string, string> items = new(StringComparer.OrdinalIgnoreCase);
 
@@ -20,7 +20,4 @@ public sealed class AttributeCollection : IEnumerable<KeyValuePair<string, strin
 
     public void Add(string key, string value) => this.items[key] = value;
     public void Remove(string key) => this.items.Remove(key);
-
-    public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => this.items.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
 }
