@@ -6,42 +6,6 @@ using Privobex.Web.Controls.SimpleHtml;
 namespace Privobex.Otter.WebApplication.Controls
 {
     /// <summary>
-    /// Collection-initializer friendly tab strip rendered with classes "tabs hollow".
-    /// </summary>
-    internal sealed class HollowTabs : Ul, IEnumerable
-    {
-        public HollowTabs()
-        {
-            this.Class = "tabs hollow";
-        }
-        public HollowTabs(System.Collections.Generic.IEnumerable<Tab> tabs)
-            : base(tabs)
-        {
-            this.Class = "tabs hollow";
-        }
-        public HollowTabs(params Tab[] tabs)
-            : base(tabs)
-        {
-            this.Class = "tabs hollow";
-        }
-
-        /// <summary>
-        /// The current flag marks the selected tab; it defaults to false.
-        /// </summary>
-        public void Add(string text, string href, bool current = false)
-        {
-            this.Controls.Add(new Tab(text, href, current));
-        }
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return this.Controls.GetEnumerator();
-        }
-    }
-}
-
-namespace Privobex.Otter.WebApplication.Controls
-{
-    /// <summary>
     /// Span that lays out buttons inline; Small adds the "small" class alongside
     /// "inline-button-container".
     /// </summary>
