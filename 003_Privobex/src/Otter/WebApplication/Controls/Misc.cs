@@ -54,4 +54,3 @@ namespace Privobex.Otter.WebApplication.Controls
         }
     }
 }
-
