@@ -32,6 +32,8 @@ namespace Privobex.Web.ClientResources
 
         public string CharSet { get; set; }
 
+        public static JavascriptResource Create(string resourcePath) => new(resourcePath);
+
         protected override void Render(HtmlTextWriter writer, IClientResourceManager resourceManager)
         {
             writer.Write(@"<script type=""text/javascript"" src=""{0}""", HttpUtility.HtmlAttributeEncode(resourceManager.ResolveResourcePath(this.ResourcePath)));
