@@ -33,6 +33,7 @@ public sealed class DatabaseFixture : IDisposable
         NpgsqlConnection.ClearAllPools();
         Execute(this.serverConnectionString, $"DROP DATABASE IF EXISTS \"{this.databaseName}\" WITH (FORCE)");
         Environment.SetEnvironmentVariable(Variable, this.previousConnectionString);
+        SharedConfig.Initialize(force: true);
     }
 
     private static void Execute(string connectionString, string sql)
