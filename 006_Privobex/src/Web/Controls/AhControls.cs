@@ -62,6 +62,11 @@ namespace Privobex.Web.Controls
                 element.Attributes[property.Name.Replace('_', '-')] = property.GetValue(attributes)?.ToString();
             return element;
         }
+        public static TElement WithClass<TElement>(this TElement element, string className) where TElement : Element
+        {
+            element.Classes.Add(className);
+            return element;
+        }
         public static TElement SetClass<TElement>(this TElement element, string className) where TElement : Element
         {
             element.Class = className;
