@@ -88,6 +88,15 @@ namespace Privobex.Web.Controls
             return element;
         }
         /// <summary>
+        /// Makes a link open its destination in a modal dialog, going to the URL when the dialog
+        /// closes.
+        /// </summary>
+        public static TElement ToModalLink<TElement>(this TElement element, string redirectToOnClose) where TElement : Element
+        {
+            element.Attributes["onclick"] = BuildOpenModalScript(false, redirectToOnClose, null, null, null);
+            return element;
+        }
+        /// <summary>
         /// Makes a link open its destination in a modal dialog, rendering the targets again when
         /// the dialog closes.
         /// </summary>

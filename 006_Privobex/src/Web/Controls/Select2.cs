@@ -37,7 +37,7 @@ namespace Privobex.Web.Controls
             get => this.PlaceHolder;
             set => this.PlaceHolder = value;
         }
-        public IEnumerable<string> SelectedValues { get; set; }
+        public string[] SelectedValues { get; set; }
         public Func<string, AhHttpContext, IAsyncEnumerable<Option>> GetOptionsAsync { get; set; }
 
         void ISimplePostControl.SetValues(string[] values)

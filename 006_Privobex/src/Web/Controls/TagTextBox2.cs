@@ -27,7 +27,7 @@ namespace Privobex.Web.Controls
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
-            this.SelectedValues = this.SelectedTags;
+            this.SelectedValues = this.SelectedTags.ToArray();
             this.AllowOptionCreation = this.AllowTagCreation;
             base.WriteHtml(writer);
         }
