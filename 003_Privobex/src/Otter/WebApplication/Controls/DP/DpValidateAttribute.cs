@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Privobex.Web;
+using Privobex.Web.Controls;
 
 namespace Privobex.Otter.WebApplication.Controls.DP
 {
