@@ -10,9 +10,9 @@ using Xunit;
 namespace Otter.Tests.Data;
 
 /// <summary>
-/// Brings the database named by OTTER_POSTGRES_CONNECTION_STRING up to date with the schema tool
-/// (scripts zipped as the service build does), then works through DB.Context; every name written
-/// carries a random suffix and is removed again.
+/// Brings the database that SharedConfig names (from OTTER_POSTGRES_CONNECTION_STRING) up to date
+/// with the schema tool (scripts zipped as the service build does), then works through DB.Context;
+/// every name written carries a random suffix and is removed again.
 /// </summary>
 public class DatabaseSchemaTests
 {
@@ -20,12 +20,12 @@ public class DatabaseSchemaTests
 
     private static async Task<int> UpdateSchemaAsync()
     {
-        SharedConfig.Initialize();
+        SharedConfig.Initialize(force: true);
         var zipPath = Path.Combine(Path.GetTempPath(), $"otter-schema-{Guid.NewGuid():N}.zip");
         ZipFile.CreateFromDirectory(Path.Combine(AppContext.BaseDirectory, "SqlScriptsPostgres"), zipPath);
         try
         {
-            return await ConsoleHost.RunAsync(["update", zipPath, "--platform=pgsql", "--connection-string=" + Environment.GetEnvironmentVariable("OTTER_POSTGRES_CONNECTION_STRING")]);
+            return await ConsoleHost.RunAsync(["update", zipPath, "--platform=pgsql", "--connection-string=" + SharedConfig.PostgresConnectionString]);
         }
         finally
         {
