@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
+using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Otter.Data;
 using Privobex.Otter.Service.PlanExecuter;
@@ -82,8 +83,8 @@ internal sealed class ActiveRoutineConfigurationExecution : ActiveOtterScriptExe
         // mark initial execution IDs (always marks Last, marks LastWithStatements when CollectAndExecute)
         DB.Executions_SetLatestOnServers(
             serverId.ToString(),
-            lastExecutionId: executionId,
-            lastWithStatementsExecutionId: configurationPlanMode == PlanExecutionMode.CollectAndExecute
+            LatestCollection_Execution_Id: executionId,
+            LatestRemediation_Execution_Id: configurationPlanMode == PlanExecutionMode.CollectAndExecute
                 ? executionId 
                 : null
         );

@@ -31,13 +31,16 @@ namespace Privobex.Web.Controls
         /// <summary>
         /// Adds content to a typed list of controls the way element constructors take it.
         /// </summary>
-        public static void Add<T>(this IList<T> controls, object content) where T : Control
+        public static void Add<T>(this IList<T> controls, params object[] content) where T : class
         {
-            if (content == null)
-                return;
+            foreach (var item in content ?? [])
+            {
+                if (item == null)
+                    continue;
 
-            foreach (var control in CExtensions.GetControls(content, null))
-                controls.Add((T)control);
+                foreach (var control in CExtensions.GetControls(item, null))
+                    controls.Add(control as T ?? (T)(object)(control as SimpleControlHost)?.Content ?? (T)(object)control);
+            }
         }
 
         public static ControlCollection WrapCollection<T>(SimpleControlCollection<T> controls) where T : Control => controls;
@@ -49,6 +52,16 @@ namespace Privobex.Web.Controls
             return element;
         }
         public static TElement Set<TElement>(this TElement element, Action<TElement> settings) where TElement : Control => element.ApplySettings(settings);
+        /// <summary>
+        /// Sets an attribute for each property of the object, with underscores in the names written
+        /// as hyphens: new { data_bind = "text: Name" } sets data-bind.
+        /// </summary>
+        public static Element AddAttributes(this Element element, object attributes)
+        {
+            foreach (var property in attributes.GetType().GetProperties())
+                element.Attributes[property.Name.Replace('_', '-')] = property.GetValue(attributes)?.ToString();
+            return element;
+        }
         public static TElement SetClass<TElement>(this TElement element, string className) where TElement : Element
         {
             element.Class = className;

@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Web.UI;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Pages.Administration.Rafts;
 using Privobex.Otter.WebApplication.Pages.Assets;
 using Privobex.Otter.WebApplication.Pages.Executions;
@@ -98,7 +98,7 @@ namespace Privobex.Otter.WebApplication.Controls.Layout
         {
             this.Add(text, null);
         }
-        public override void WriteHtml(SlimHtmlTextWriter writer)
+        protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
             this.WriteInnerHtml(writer);
         }

@@ -1,6 +1,6 @@
 using Privobex.Agents;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Extensions;
 using Privobex.Otter.Extensions.Agents.Local;
 using Privobex.Otter.WebApplication.Controls;
@@ -9,7 +9,6 @@ using Privobex.Otter.WebApplication.Onboarding;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;
 using static Privobex.Serialization.Persistence;
-using Privobex.UPack.Protocols.PackageManagement;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

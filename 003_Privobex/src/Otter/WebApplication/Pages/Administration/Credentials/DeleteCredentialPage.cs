@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web.Controls;
@@ -61,7 +61,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
 
             lnkDelete.Classes.Add("red");
 
-            lnkDelete.Click += (s, e) =>
+            lnkDelete.Click += () =>
             {
                 // Deletes by the query string id, not by the loaded record, so the row removed is
                 // whichever one the id names at postback time.

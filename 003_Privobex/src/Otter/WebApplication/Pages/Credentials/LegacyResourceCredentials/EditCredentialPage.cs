@@ -1,3 +1,4 @@
+using Privobex.Otter.Web.Controls.Extensions;
 using System;
 using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using System.Collections.Generic;
@@ -8,7 +9,7 @@ using Privobex.Data;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;
 using Privobex.Otter.Data;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Web.Security;
 using Privobex.Otter.Web;
 using Privobex.Otter.WebApplication;

@@ -1,11 +1,12 @@
+using Privobex.Otter.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using static Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.DB.Outputs;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.DB.Outputs;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
@@ -63,7 +64,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
             }
 
             var btnSubmit = new PostBackButtonLink { InnerText = string.IsNullOrEmpty(groupName) ? "Create Group" : "Save Changes" };
-            btnSubmit.Click += (s, e) =>
+            btnSubmit.Click += () =>
             {
                 // Members are sent as compact XML, for example
                 // <users><username>a</username><username>b</username></users>. With no tags

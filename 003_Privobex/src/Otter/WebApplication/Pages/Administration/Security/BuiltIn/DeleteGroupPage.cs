@@ -1,8 +1,8 @@
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using static Privobex.Otter.Data.DB;
-using Privobex.Otter.Data.DB.Outputs;
-using Privobex.Otter.Data.Tables;
+using static Privobex.Otter.Data.DB.Outputs;
+using static Privobex.Otter.Data.Tables;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
@@ -36,7 +36,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
         {
             // The variable name says user, but this button deletes the group named by GroupName.
             var btnDeleteUser = new PostBackButtonLink { InnerText = "Delete Group", Class = "button solid red" };
-            btnDeleteUser.Click += (s, e) => 
+            btnDeleteUser.Click += () => 
             {
                 // GroupName is read from the query string on the postback, so the group deleted is
                 // the one in the URL, not one chosen elsewhere on the page.
