@@ -25,7 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
 {
     [CanonicalUrl("/administration/database")]
     [PageTitle("Software & Database Overview Page")]
-    [SecuredTaskRequired(OtterSecuredTask.ManageUsers)]
+    [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
     internal sealed class DatabaseOverviewPage : OtterSimplePage
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<DatabaseOverviewPage>();
@@ -131,7 +131,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
         [Privobex.Web.PageFree.ModalPage(Height = 250)]
         [CanonicalUrl("/administration/database/update-statistics")]
         [PageTitle("Update Database Statistics")]
-        [SecuredTaskRequired(OtterSecuredTask.ManageUsers)]
+        [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         internal sealed class UpdateStatisticsPage : OtterSimplePage
         {
             public static string BuildUrl() => HttpArgumentProvider.BuildUrl<UpdateStatisticsPage>();
