@@ -30,6 +30,6 @@ namespace Privobex.Otter.WebApplication.Pages
         /// Sealed so every page shares the same notification and navigation bars.
         /// </summary>
         public sealed override ISimpleControl GetNotificationBar() => new NotificationBar();
-        public sealed override ISimpleControl GetNavigationBar() => new TopNavigationBar();
+        public sealed override ISimpleControl GetNavigationBar() => new TopNavigationBar(this.Context);
     }
 }

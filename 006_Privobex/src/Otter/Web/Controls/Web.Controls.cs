@@ -86,10 +86,10 @@ namespace Privobex.Otter.Web.Controls.Plans
         /// Falls back to the property name when no DisplayName is given.
         /// </summary>
         public string DisplayName => this.property?.GetCustomAttribute<System.ComponentModel.DisplayNameAttribute>()?.DisplayName ?? this.property?.Name;
-        public string Alias => this.property?.GetCustomAttribute<Otter.Extensibility.ScriptAliasAttribute>()?.Alias;
-        public bool IsOutput => this.property?.GetCustomAttribute<Otter.Extensibility.OutputAttribute>() != null;
+        public string Alias => this.property?.GetCustomAttribute<Privobex.Extensibility.ScriptAliasAttribute>()?.Alias;
+        public bool IsOutput => this.property?.GetCustomAttribute<Privobex.Extensibility.OutputAttribute>() != null;
         public bool IsRequired => this.property?.GetCustomAttribute<Documentation.RequiredAttribute>() != null;
-        public bool IsKey => this.property?.GetCustomAttribute<Otter.Extensibility.Configurations.ConfigurationKeyAttribute>() != null;
+        public bool IsKey => this.property?.GetCustomAttribute<Privobex.Extensibility.Configurations.ConfigurationKeyAttribute>() != null;
         public string Category => this.property?.GetCustomAttribute<System.ComponentModel.CategoryAttribute>()?.Category;
         public bool IsDefault
         {
@@ -165,7 +165,7 @@ namespace Privobex.Otter.Web.Controls.Plans
             Privobex.Web.Controls.Element el;
             switch(this.EditMode)
             {
-                case Otter.Extensions.FieldEditMode.Multiline:
+                case Privobex.Web.FieldEditMode.Multiline:
                     el = new Privobex.Web.Controls.Element("textarea")
                     {
                         Attributes =
@@ -174,7 +174,7 @@ namespace Privobex.Otter.Web.Controls.Plans
                         }
                     };
                     break;
-                case Otter.Extensions.FieldEditMode.SecretText:
+                case Privobex.Web.FieldEditMode.Password:
                     el = new Privobex.Web.Controls.Element("input")
                     {
                         Attributes =

@@ -1,3 +1,4 @@
+using Privobex.Otter.Web.Controls.Extensions;
 using System.ComponentModel;
 using System.Reflection;
 using Privobex.Documentation;

@@ -62,7 +62,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration
                                         Description = t.Description
                                     })
                                 }),
-                Messages = (msgs ?? new Messaging.ServiceLogMessage[0])
+                Messages = (msgs ?? new Privobex.Messaging.ServiceLogMessage[0])
                   .Select(m => new
                   {
                       Level = AH.Switch<Privobex.Diagnostics.MessageLevel, string>(m.Level)

@@ -8,6 +8,7 @@ using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;
 using static Privobex.Serialization.Persistence;
+using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;

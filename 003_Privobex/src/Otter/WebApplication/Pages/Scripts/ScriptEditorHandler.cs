@@ -51,14 +51,14 @@ internal sealed class ScriptEditorHandler : SimpleHandler, IPrivilegesValidator
         }
         else if (itemId.ItemType == RaftItemType.TextFile)
         {
-            context.Response.Redirect(Pages.OtterScriptEditor.EditScriptPage2.BuildUrl(itemId));
+            context.Response.Redirect(Pages.Scripts.EditScriptPage2.BuildUrl(itemId));
         }
         else if (itemId.ItemType == RaftItemType.Script)
         {
             var scriptInfo = Scripting.GetScriptInfo(itemId);
             if (scriptInfo.Language?.LanguageName != "OtterScript")
             {
-                context.Response.Redirect(Pages.OtterScriptEditor.EditScriptPage2.BuildUrl(itemId));
+                context.Response.Redirect(Pages.Scripts.EditScriptPage2.BuildUrl(itemId));
                 return;
             }
 
@@ -83,7 +83,7 @@ internal sealed class ScriptEditorHandler : SimpleHandler, IPrivilegesValidator
         }
         else
         {
-            context.Response.Redirect(Pages.OtterScriptEditor.EditScriptPage2.BuildUrl(scriptId));
+            context.Response.Redirect(Pages.Scripts.EditScriptPage2.BuildUrl(scriptId));
         }
     }
 

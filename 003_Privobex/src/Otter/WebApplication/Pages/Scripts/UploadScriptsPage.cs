@@ -26,7 +26,7 @@ namespace Privobex.Otter.WebApplication.Pages.Scripts
         [IdQueryStringArgument(IsOptional = true)]
         public RaftId RaftId { get; set; }
 
-        public static string BuildUrl(string path, RaftId raftId) => Web.HttpArgs.HttpArgumentProvider.BuildUrl<UploadScriptsPage>(
+        public static string BuildUrl(string path, RaftId raftId) => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<UploadScriptsPage>(
             SimplePageBase.Arg("Path", path),
             SimplePageBase.Arg("RaftId", raftId)
         );

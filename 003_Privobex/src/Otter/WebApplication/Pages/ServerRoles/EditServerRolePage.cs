@@ -201,7 +201,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
                                 }
                                 catch(Exception ex)
                                 {
-                                    Diagnostics.LogSink.LogError(this, "Failed to rename configuration plan: " + ex.Message, ex);
+                                    Privobex.Diagnostics.LogSink.LogError(this, "Failed to rename configuration plan: " + ex.Message, ex);
                                 }
                             }
                         }

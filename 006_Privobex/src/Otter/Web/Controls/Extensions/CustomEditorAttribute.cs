@@ -6,7 +6,7 @@ namespace Privobex.Otter.Web.Controls.Extensions
     /// At most one per class or property, and subclasses do not inherit it.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property, AllowMultiple = false, Inherited = false)]
-    public sealed class CustomEditorAttribute : Attribute
+    public class CustomEditorAttribute : Attribute
     {
         /// <summary>
         /// A null editorType is stored as-is, with no check.

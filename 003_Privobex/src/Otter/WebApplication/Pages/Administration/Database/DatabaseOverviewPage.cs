@@ -51,7 +51,7 @@ internal sealed class DatabaseOverviewPage : OtterSimplePage
         if (!isPosgres)
         {
             container.Controls.Add(
-                new Onboarding.CuteInfoBox(
+                new Privobex.Otter.WebApplication.Onboarding.CuteInfoBox(
                     "PostgreSQL Backend",
                     new SimplePageControl(
                         new P("BuildMaster includes an embedded database engine (PostgreSQL).\nThis engine can replace Microsoft SQL Server and make BuildMaster even easier to maintain."),

@@ -58,7 +58,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer
 
             var txtHttpPort = new AhTextInput()
             {
-                Type = Web.ValidationType.Integer,
+                Type = Privobex.Web.Controls.ValidationType.Integer,
                 Placeholder = "8624",
                 Value = httpBinding?.Port.ToString(),
             };
@@ -79,7 +79,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer
 
             var txtHttpsPort = new AhTextInput()
             {
-                Type = Web.ValidationType.Integer,
+                Type = Privobex.Web.Controls.ValidationType.Integer,
                 Placeholder = "8625",
                 Value = httpsBinding?.Port.ToString(),
             };

@@ -140,7 +140,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
                     }
                     else if (template.JobConfiguration.ScriptId.ItemType == RaftItemType.Script)
                     {
-                        var script = Rafts.Scripting.GetScriptInfo(template.JobConfiguration.ScriptId);
+                        var script = Privobex.Otter.Rafts.Scripting.GetScriptInfo(template.JobConfiguration.ScriptId);
                         if (script != null)
                         {
                             // A script's summary replaces whatever description the user typed, but

@@ -1,3 +1,4 @@
+using Privobex.Otter.WebApplication.Controls;
 using System.DirectoryServices.ActiveDirectory;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Licensing;
@@ -49,7 +50,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
 
             foreach (var dbDirectory in dirs)
             {
-                Extensibility.UserDirectories.UserDirectory? directory;
+                Privobex.Extensibility.UserDirectories.UserDirectory? directory;
                 object description;
 
                 try
@@ -284,7 +285,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
             ).ToModalLink(),
 
             new A(
-                Credentials.ListSecureCredentialsPage.BuildUrl(),
+                Pages.Credentials.ListSecureCredentialsPage.BuildUrl(),
                 "Domain Credentials"
             )
         );
