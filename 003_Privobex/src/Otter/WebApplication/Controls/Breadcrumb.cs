@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 
-namespace Privobex.Otter.WebApplication.Controls
+namespace Privobex.Web.Controls
 {
     /// <summary>
     /// Implementing IEnumerable with an Add(string, string) method lets callers fill the breadcrumb

@@ -5,7 +5,7 @@ using System.Web.UI;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 
-namespace Privobex.Otter.WebApplication.Controls
+namespace Privobex.Web.Controls
 {
     /// <summary>
     /// Container with exactly two children, Left and Right; any other child is rejected.
@@ -55,7 +55,7 @@ namespace Privobex.Otter.WebApplication.Controls
     }
 }
 
-namespace Privobex.Otter.WebApplication.Controls
+namespace Privobex.Web.Controls
 {
     /// <summary>
     /// Collection-initializer friendly tab strip rendered with classes "tabs underlined".
@@ -88,7 +88,7 @@ namespace Privobex.Otter.WebApplication.Controls
     }
 }
 
-namespace Privobex.Otter.WebApplication.Controls
+namespace Privobex.Web.Controls
 {
     /// <summary>
     /// Collection-initializer friendly tab strip; it uses the same "tabs hollow" classes as

@@ -5,7 +5,7 @@ using System.Web.UI;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 
-namespace Privobex.Otter.WebApplication.Controls
+namespace Privobex.Web.Controls.Layout
 {
     public class PickListItem : Li
     {

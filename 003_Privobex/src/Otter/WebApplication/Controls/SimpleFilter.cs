@@ -6,7 +6,7 @@ using static Privobex.PrivobexLib.Util;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 
-namespace Privobex.Otter.WebApplication.Controls
+namespace Privobex.Web.Controls
 {
     /// <summary>
     /// Allows wiring query string params to simple text boxes to be declared with a minimal amount of code. 

@@ -1,6 +1,6 @@
 using Privobex.Web.Controls.SimpleHtml;
 
-namespace Privobex.Otter.WebApplication.Controls
+namespace Privobex.Web.Controls
 {
     /// <summary>
     /// A list item wrapping a link; a current tab gets the "current-tab" class so it can be styled

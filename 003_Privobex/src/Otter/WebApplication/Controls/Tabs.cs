@@ -3,7 +3,7 @@ using System.Collections;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 
-namespace Privobex.Otter.WebApplication.Controls
+namespace Privobex.Web.Controls
 {
     /// <summary>
     /// Collection-initializer friendly tab strip rendered with classes "tabs hollow".
@@ -39,7 +39,7 @@ namespace Privobex.Otter.WebApplication.Controls
     }
 }
 
-namespace Privobex.Otter.WebApplication.Controls
+namespace Privobex.Web.Controls
 {
     /// <summary>
     /// Span that lays out buttons inline; Small adds the "small" class alongside

@@ -4,7 +4,7 @@ using System.Web.UI.WebControls;
 
 using Privobex.Web.Controls;
 
-namespace Privobex.Otter.WebApplication.Pages.Administration.Security
+namespace Privobex.Web.Controls
 {
     /// <summary>
     /// Renders as a bare label/input pair through ISimpleControl and takes its checked state from
