@@ -1,3 +1,4 @@
+using Privobex.Otter.WebApplication.Resources;
 using System.Collections.Generic;
 using System.Linq;
 using static Privobex.PrivobexLib.Util;

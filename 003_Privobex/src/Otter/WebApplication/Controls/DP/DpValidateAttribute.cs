@@ -1,3 +1,4 @@
+using Privobex.Web.Controls;
 using System;
 using System.Collections.Generic;
 using Privobex.Web;

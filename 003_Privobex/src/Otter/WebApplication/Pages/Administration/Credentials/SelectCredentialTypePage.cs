@@ -1,3 +1,4 @@
+using Privobex.Otter.WebApplication.Pages.Credentials;
 using System;
 using System.Linq;
 using Privobex.Extensibility;

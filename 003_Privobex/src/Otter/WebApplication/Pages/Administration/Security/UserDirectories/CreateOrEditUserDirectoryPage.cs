@@ -1,4 +1,5 @@
 #nullable enable
+using Privobex.Otter.Web.Controls.Extensions;
 using System;
 using System.ComponentModel;
 using System.Linq;
