@@ -70,7 +70,7 @@ namespace Privobex.Otter.Service.PlanExecuter
             IOtterContext rootContext,
             IEnumerable<string>? allowedServerContexts,
             IEnumerable<IMessage> initialMessages,
-            IEnumerable<int>? limitCollectionToRoleIds
+            IEnumerable<int>? limitCollectionToRoleIds = null
         )
         {
             this.ExecutionId = executionId;
@@ -515,7 +515,7 @@ namespace Privobex.Otter.Service.PlanExecuter
             if (context.ExecuterContext!.GetContainingScopes().Select(s => s.Parent)
                 .OfType<ExecutionDirectiveStatement>()
                 .Select(b => b.GetExecutionPolicy())
-                .FirstOrDefault(p => p != null) == ExecutionPolicy.Always)
+                .FirstOrDefault(p => p != null) == ExecutionPolicy.AlwaysExecute)
             {
                 return true;
             }
@@ -1065,7 +1065,7 @@ namespace Privobex.Otter.Service.PlanExecuter
 
                     var nestedAgent = agent.GetNestedAgent(
                         isolated: isolation,
-                        username: resolvedCredentials?.UserName,
+                        userName: resolvedCredentials?.UserName,
                         password: resolvedCredentials?.Password
                     );
 

@@ -85,7 +85,7 @@ public class Control
         if (string.IsNullOrEmpty(id) || !this.HasControls())
             return null;
 
-        foreach (var child in this.controls.ToList())
+        foreach (var child in this.controls.ToList<Control>())
         {
             if (child.ID == id)
                 return child;
@@ -146,7 +146,7 @@ public class Control
         if (!this.HasControls())
             return;
 
-        foreach (var child in this.controls.ToList())
+        foreach (var child in this.controls.ToList<Control>())
             child.RenderControl(writer);
     }
 
