@@ -5,7 +5,6 @@ using Privobex.Otter.Data;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Extensions.RaftRepositories;
 using static Privobex.Otter.Data.Tables;
-using Privobex.Otter.WebApplication.Pages.Administration.Rafts;
 using Privobex.Otter.WebApplication.Pages.Plans;
 using Privobex.Otter.WebApplication.Pages.Plans.Editor;
 using Privobex.Security;

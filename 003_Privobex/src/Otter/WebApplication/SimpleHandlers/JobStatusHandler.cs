@@ -30,7 +30,7 @@ internal sealed class JobStatusHandler : ApiKeySecuredHandler
         {
             throw new HttpException(400, "Missing \"token\" argument.");
         }
-        else if(!int.TryParse(tokenString, out int jobId) || jobId <= 0)
+        if(!int.TryParse(tokenString, out int jobId) || jobId <= 0)
         {
             throw new HttpException(400, "Invalid \"token\" argument.");
         }

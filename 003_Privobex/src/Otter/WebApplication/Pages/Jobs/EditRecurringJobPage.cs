@@ -51,7 +51,7 @@ internal sealed class EditRecurringJobPage : OtterSimplePage
         // Custom targeting is offered only for configuration scripts, identified by raft item type
         // or by an ".otter" name suffix. The check runs once, when the controls are built, using
         // the initially selected script.
-        var scriptIsConfigScript = ddlScript.SelectedScriptId?.ItemType == RaftRepositories.RaftItemType.ConfigurationScript
+        var scriptIsConfigScript = ddlScript.SelectedScriptId?.ItemType == Privobex.Extensibility.RaftRepositories.RaftItemType.ConfigurationScript
             || ddlScript.SelectedScriptId?.ItemName?.EndsWith(".otter") == true;
 
         var ctlServerTagets = new ServerTargetingEditor(jobConfig)

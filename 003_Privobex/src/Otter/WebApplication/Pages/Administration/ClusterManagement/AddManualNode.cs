@@ -1,3 +1,4 @@
+using Privobex.Serialization;
 using System;
 using static Privobex.AH;
 using Privobex.Otter.ClusterManagement;

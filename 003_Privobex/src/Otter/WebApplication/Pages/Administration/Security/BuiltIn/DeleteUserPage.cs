@@ -1,3 +1,4 @@
+using Privobex.Otter.Data;
 using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;

@@ -1,3 +1,4 @@
+using Privobex.Web;
 using System;
 using System.Collections.Generic;
 using System.Linq;
