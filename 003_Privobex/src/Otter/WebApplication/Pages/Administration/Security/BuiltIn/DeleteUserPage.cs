@@ -1,4 +1,3 @@
-using Privobex.Otter.Data;
 using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;

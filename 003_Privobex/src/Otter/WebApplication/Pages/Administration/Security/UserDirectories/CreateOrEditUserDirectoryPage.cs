@@ -44,7 +44,7 @@ internal sealed class CreateOrEditUserDirectoryPage : OtterSimplePage
     {
         UserDirectory? instance = null;
         Data.Tables.UserDirectories dbUserDirectory = null;
-        ExtensionEditor editor;
+        Privobex.Otter.Web.Controls.Extensions.ExtensionEditor editor;
 
         if (this.UserDirectoryId != null)
         {
