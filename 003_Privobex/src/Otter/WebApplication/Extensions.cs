@@ -90,7 +90,7 @@ public sealed class IdQueryStringArgumentAttribute : QueryStringArgumentAttribut
 
         // Only the numeric Id is written. An invalid RaftId yields null.
         if (value is RaftId raftId)
-            return (raftId.Valid ? raftId.Id : null)?.ToString();
+            return (raftId.Valid ? (int?)raftId.Id : null)?.ToString();
 
         if (value is int || value is int?)
             return value.ToString()!;

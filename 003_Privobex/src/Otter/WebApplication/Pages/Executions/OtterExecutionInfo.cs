@@ -27,7 +27,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
                 CanReExecute = false,
                 CanViewDebugLogs = WebUserContext.CanPerformTask(OtterSecuredTask.Executions_ViewDebugLogs),
                 ServerName = exec.Server_Name,
-                ServerUrl = exec.Server_Id == null? null : ServerDetailsPage.BuildUrl(exec.Server_Id.Value),
+                ServerUrl = exec.Server_Id == null? null : ServerDetailsPage.BuildUrl(exec.Server_Name),
                 DriftDetected = (bool?)exec.DriftDetected_Indicator,
                 PageTitle = "Execution #" + exec.Execution_Id
             };
