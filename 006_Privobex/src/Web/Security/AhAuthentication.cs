@@ -19,16 +19,16 @@ public static class AhAuthentication
     /// <summary>
     /// Signs the user in for the rest of the session, or for two weeks when persistent.
     /// </summary>
-    public static void SetAuthCookie(string userName, bool createPersistentCookie)
+    public static void SetAuthCookie(string userName, bool persistCookie)
     {
         ArgumentException.ThrowIfNullOrEmpty(userName);
 
-        var expires = DateTime.UtcNow + (createPersistentCookie ? PersistentLifetime : SessionLifetime);
+        var expires = DateTime.UtcNow + (persistCookie ? PersistentLifetime : SessionLifetime);
         var ticket = expires.Ticks.ToString(CultureInfo.InvariantCulture) + "|" + userName;
         GetContext().Response.Cookies.Add(
             new AhHttpCookie(FormsCookieName, Protector.Value.Protect(ticket))
             {
-                Expires = createPersistentCookie ? expires : null
+                Expires = persistCookie ? expires : null
             }
         );
     }

@@ -8,7 +8,7 @@ namespace Privobex.Web.Controls
     /// </summary>
     internal sealed class Tab : Li
     {
-        public Tab(string text, string href, bool current = false)
+        public Tab(string text, string href, bool isActive = false)
             : base(
                 new A(text)
                 {
@@ -16,14 +16,14 @@ namespace Privobex.Web.Controls
                 }
             )
         {
-            if (current)
+            if (isActive)
                 this.Class = "current-tab";
         }
 
-        public Tab(A a, bool current = false)
+        public Tab(A a, bool isActive = false)
             : base(a)
         {
-            if (current)
+            if (isActive)
                 this.Class = "current-tab";
         }
     }

@@ -195,7 +195,7 @@ namespace Privobex.Otter.WebApplication.Pages
             {
                 dictionary.Add(
                     new TabbedContent(
-                        new Tab("Username/password", "#", useContextParameters: false)
+                        new Tab("Username/password", "#")
                         {
                             ID = "username_password_tab"
                         },

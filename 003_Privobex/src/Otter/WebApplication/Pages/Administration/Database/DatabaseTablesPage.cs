@@ -44,7 +44,7 @@ internal sealed class DatabaseTablesPage : OtterSimplePage
         var tabs = new ContentContainer(
             new SolidTabs(
                 new Tab("Overview", DatabaseOverviewPage.BuildUrl()),
-                new Tab("Tables & Data Storage", DatabaseTablesPage.BuildUrl(), selected: true)
+                new Tab("Tables & Data Storage", DatabaseTablesPage.BuildUrl(), true)
             )
         );
 
@@ -56,7 +56,7 @@ internal sealed class DatabaseTablesPage : OtterSimplePage
             new ContentContainer(
                 new SolidTabs(
                     new Tab("Overview", DatabaseOverviewPage.BuildUrl()),
-                    new Tab("Tables & Data Storage", DatabaseTablesPage.BuildUrl(), selected: true)
+                    new Tab("Tables & Data Storage", DatabaseTablesPage.BuildUrl(), true)
                 ),
                 new AhTable(
                     new AhTableHeaderRow(
