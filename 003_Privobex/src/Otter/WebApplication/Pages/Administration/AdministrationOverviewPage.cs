@@ -355,7 +355,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration
                     new H2("Notifications"),
                     new AhTable(notifications.Select(l => new AhTableRow(
                         AhControls.ToModalLink(new A(ViewNotificationPage.BuildUrl(l.Notification_Id), l.Subject_Text.Length > 100 ? l.Subject_Text.Substring(0, 97) + "..." : l.Subject_Text)),
-                        new AhTableCell(WUtil.FormatUtcDateTime(l.Created_Date)) { Style = "text-align: right;" }))) { Visible = notifications.Count > 0 },
+                        new AhTableCell(WUtil.FormatUtcDateTime(l.Created_Date)) { Style = "text-align: right;" })).ToArray()) { Visible = notifications.Count > 0 },
                     new InfoBlock("There are no notifications.") { BlockType = InfoBlockType.Information, Visible = notifications.Count == 0, Solid = false },
                     new ActionButtonContainer(new ButtonLink(NotificationsOverviewPage.BuildUrl(), "View All").ApplySettings(a => a.Classes.Add("grey"))) { Visible = notifications.Count > 0 }
                 );
