@@ -220,9 +220,9 @@ internal sealed class InfrastructureApiHandler : ApiKeySecuredHandler
         public static Entry Get(string entryType, string? entryName, AllInfrastructureJsonModel allInfrastructure, JsonTextReader? reader, Context db)
         {
             var entry = AH.Switch<string, Entry?>(entryType, StringComparer.OrdinalIgnoreCase)
-                .Case(ENTRY_TYPE_SERVERS, () => new Server())
-                .Case(ENTRY_TYPE_ENVIRONMENTS, () => new Environment())
-                .Case(ENTRY_TYPE_ROLES, () => new Role())
+                .Case(ENTRY_TYPE_SERVERS, new Server())
+                .Case(ENTRY_TYPE_ENVIRONMENTS, new Environment())
+                .Case(ENTRY_TYPE_ROLES, new Role())
                 .Default(null)
                 .End();
 
