@@ -422,7 +422,7 @@ namespace Privobex.Otter.WebApplication.Controls.DP
                 PlanName = AH.NullIf(context.Request.QueryString["planName"], "")
             };
 
-            var values = await suggestionProvider.GetSuggestionsAsync(config);
+            var values = await suggestionProvider.GetSuggestionsAsync(config).ToListAsync();
 
             var serializer = JsonSerializer.CreateDefault();
             context.Response.ContentType = "application/json";

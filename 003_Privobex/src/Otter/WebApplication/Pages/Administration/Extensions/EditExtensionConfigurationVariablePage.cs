@@ -67,7 +67,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions
                 var provider = (ISuggestionProvider)Activator.CreateInstance(variable.SuggestionProvider);
                 // Config answers every property with its default and has no editor context, so
                 // providers get suggestions without any component settings.
-                suggestions = await provider.GetSuggestionsAsync(new Config());
+                suggestions = await provider.GetSuggestionsAsync(new Config()).ToListAsync();
             }
 
             // The empty-valued first item means "any"; AH.ParseInt on the empty string feeds the
