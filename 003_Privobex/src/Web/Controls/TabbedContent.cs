@@ -31,7 +31,7 @@ namespace Privobex.Web.Controls
                 throw new ArgumentNullException(nameof(tabName));
 
             // A Tab passed in is used as is; any other name becomes a tab linking to "#".
-            this.Tab = (tabName as Tab) ?? new Tab(tabName, "#", false);
+            this.Tab = (tabName as Tab) ?? new Tab(tabName.ToString(), "#", false);
             // All content objects are placed in one div, which forms this tab's panel.
             this.Contents = new Div(contents);
         }

@@ -109,9 +109,10 @@ namespace Privobex.Otter.WebApplication.Controls.Layout
         public Breadcrumb Breadcrumb { get; }
         public H1 Heading { get; }
 
-        public void Add(string name, string href)
+        public OtterBanner Add(string name, string href)
         {
             ctlBreadcrumb.Add(name, href);
+            return this;
         }
 
         IEnumerator IEnumerable.GetEnumerator()
