@@ -15,5 +15,7 @@ public readonly struct VarBinaryInput
 
     public static implicit operator VarBinaryInput(byte[]? value) => new(value);
 
+    public static implicit operator VarBinaryInput(string? value) => new(value == null ? null : System.Text.Encoding.UTF8.GetBytes(value));
+
     public object ToSqlValue() => (object?)this.value ?? DBNull.Value;
 }

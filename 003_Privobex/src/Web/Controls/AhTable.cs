@@ -94,6 +94,10 @@ namespace Privobex.Web.Controls
         {
             this.Body.Rows.Add(row);
         }
+        public void AddRow(string label, AhTableCell cell)
+        {
+            this.AddRow(new AhTableRow(label, cell));
+        }
 
         public void AddHeaderRow(AhTableRow row)
         {

@@ -1,5 +1,6 @@
 #nullable enable
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.Providers;
@@ -14,6 +15,11 @@ namespace Privobex.Extensibility.SecureResources;
 public abstract class SecureResource
 {
     public string? CredentialName { get; set; }
+
+    /// <summary>
+    /// The credential types this resource can be accessed with.
+    /// </summary>
+    public virtual IReadOnlyList<Type> CompatibleCredentials => [typeof(SecureCredentials)];
 
     public static SecureResource? TryCreate(string? name, IResourceResolutionContext? context) => TryCreate(SecureResourceType.General, name, context);
     /// <summary>

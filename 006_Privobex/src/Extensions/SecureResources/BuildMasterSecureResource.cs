@@ -1,5 +1,6 @@
 #nullable enable
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using Privobex.Extensibility.SecureResources;
 using Privobex.Serialization;
@@ -14,4 +15,6 @@ public sealed class BuildMasterSecureResource : SecureResource
     [Persistent]
     [DisplayName("BuildMaster server URL")]
     public string? ServerUrl { get; set; }
+
+    public override IReadOnlyList<Type> CompatibleCredentials => [typeof(Credentials.TokenCredentials)];
 }

@@ -1,3 +1,4 @@
+using System.Web;
 using Privobex.Extensibility.ScriptLanguages;
 using Privobex.Extensions.Scripting;
 using Privobex.Otter.Rafts;

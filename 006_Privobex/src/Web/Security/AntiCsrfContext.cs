@@ -1,0 +1,8 @@
+#nullable enable
+
+namespace Privobex.Web.Security;
+
+public static class AntiCsrfContext
+{
+    public static bool EnableAntiCsrfTokenValidation { get; set; }
+}
