@@ -6,6 +6,7 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
+using static Privobex.PrivobexLib.Util;
 
 namespace Privobex.Otter.Web.Controls.Plans.ArgumentEditors
 {
