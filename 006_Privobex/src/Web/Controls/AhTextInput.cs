@@ -41,7 +41,7 @@ namespace Privobex.Web.Controls
         /// <summary>
         /// Gives the suggestions for the current value when the input is written.
         /// </summary>
-        public Func<string, AhHttpContext, IEnumerable<string>> GetAutoCompleteValues { get; set; }
+        public Func<string, AhHttpContext, IAsyncEnumerable<string>> GetAutoCompleteValues { get; set; }
         public Func<string, ValidationResults> ServerValidate { get; set; }
         /// <summary>
         /// Runs ServerValidate on an empty value too; otherwise an empty value that is not
@@ -86,6 +86,16 @@ namespace Privobex.Web.Controls
             return Task.FromResult(this.DoValidate());
         }
 
+        private List<string> autoCompleteValues;
+
+        protected override async Task BeforeWriteHtmlAsync()
+        {
+            if (this.AutoCompleteValues == null && this.GetAutoCompleteValues != null)
+                this.autoCompleteValues = await this.GetAutoCompleteValues(this.Value, AhHttpContext.Current).ToListAsync();
+
+            await base.BeforeWriteHtmlAsync();
+        }
+
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
             if (!this.Visible)
@@ -106,7 +116,7 @@ namespace Privobex.Web.Controls
             if (this.Width != null)
                 this.Style = $"width: {this.Width}px;" + this.Style;
 
-            var suggestions = this.AutoCompleteValues ?? this.GetAutoCompleteValues?.Invoke(this.Value, AhHttpContext.Current);
+            var suggestions = this.AutoCompleteValues ?? this.autoCompleteValues;
             if (suggestions == null)
             {
                 base.WriteHtml(writer);

@@ -30,6 +30,11 @@ namespace Privobex.Web.Controls
                 targetElement.IsIdRequired = true;
         }
 
+        public SimpleFilter(params Control[] targets)
+            : this(new PartialRenderDirective(targets))
+        {
+        }
+
         /// <summary>
         /// Each query string param maps to exactly one element; adding the same name twice throws
         /// InvalidOperationException.

@@ -809,7 +809,7 @@ internal sealed class OnboardingUtil
                         })
                 ]));
 
-                yield return HideItemPickListScript();
+                yield return new SimplePageControl(HideItemPickListScript());
                 yield return psBox;
                 yield break;
             }
@@ -834,7 +834,7 @@ internal sealed class OnboardingUtil
                         })
                 ]));
 
-                yield return HideItemPickListScript();
+                yield return new SimplePageControl(HideItemPickListScript());
                 yield return otterBox;
                 yield break;
             }

@@ -1,3 +1,4 @@
+using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;
 using System;
 using System.Collections.Generic;

@@ -16,10 +16,10 @@ namespace Privobex.Otter.Web.Controls.Extensions.PropertyEditors
             this.Property = property;
             this.EditorControl = editorControl;
 
-            this.EditMode = this.Property.GetCustomAttribute<FieldEditModeAttribute>()?.EditMode;
+            this.EditMode = this.Property.GetCustomAttribute<Privobex.Web.FieldEditModeAttribute>()?.EditMode;
         }
 
-        protected FieldEditMode? EditMode { get; }
+        protected Privobex.Web.FieldEditMode? EditMode { get; }
         protected ISimplePostControl EditorControl { get; }
         protected internal PropertyInfo Property { get; }
         protected virtual string EditorLabel => (this.Property.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? this.Property.Name) + ":";

@@ -33,11 +33,11 @@ namespace Privobex.Otter.Web.Controls.Extensions.PropertyEditors
                 // single-line default.
                 switch (editMode.GetValueOrDefault())
                 {
-                    case FieldEditMode.Multiline:
+                    case Privobex.Web.FieldEditMode.Multiline:
                         this.EditorControl.TextMode = TextBoxMode.MultiLine;
                         this.EditorControl.Rows = 3;
                         break;
-                    case FieldEditMode.Password:
+                    case Privobex.Web.FieldEditMode.Password:
                         this.EditorControl.DefaultText = "unchanged";
                         this.EditorControl.TextMode = TextBoxMode.Password;
                         break;

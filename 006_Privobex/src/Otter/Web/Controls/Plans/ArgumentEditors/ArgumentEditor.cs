@@ -78,7 +78,7 @@ namespace Privobex.Otter.Web.Controls.Plans.ArgumentEditors
                     editorElement = new Element("textarea", new ElementAttribute("rows", "3"));
                     break;
 
-                case FieldEditMode.MaskedPassword:
+                case FieldEditMode.Password:
                     editorElement = new Element("input", new ElementAttribute("type", "password"));
                     break;
 
