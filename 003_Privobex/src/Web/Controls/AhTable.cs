@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Privobex.Diagnostics;
@@ -56,6 +57,7 @@ namespace Privobex.Web.Controls
             set => this.Attributes["data-emptyRowsMessage"] = value;
         }
         public Func<(int? skip, int? take, string orderBy, bool descending), Task<IEnumerable<AhTableRow>>> GetRows { get; set; }
+        public Func<AhTableFilter, CancellationToken, IAsyncEnumerable<AhTableRow>> GetRowsAsync { get; set; }
         public string[] SelectedValues { get; set; }
         /// <summary>
         /// The client id must always be emitted because the init script and the paging links refer
@@ -193,13 +195,23 @@ namespace Privobex.Web.Controls
 
             try
             {
-                if (this.GetRows == null) throw new InvalidOperationException("GetRows is not set");
+                if (this.GetRows == null && this.GetRowsAsync == null) throw new InvalidOperationException("GetRows is not set");
 
                 var data = JsonConvert.DeserializeObject<JObject>(eventArgument);
                 // Every key must be present: a missing skip, take or orderBy throws, and so does a
                 // missing or null descending, because its value is read as a non-nullable bool.
                 // The error ends up as the error row.
-                var rows = await this.GetRows((data["skip"].Value<int?>(), data["take"].Value<int?>(), data["orderBy"].Value<string>(), data["descending"].Value<bool>()));
+                var (skip, take, orderBy, descending) = (data["skip"].Value<int?>(), data["take"].Value<int?>(), data["orderBy"].Value<string>(), data["descending"].Value<bool>());
+                IEnumerable<AhTableRow> rows;
+                if (this.GetRowsAsync != null)
+                {
+                    var all = this.GetRowsAsync(new AhTableFilter(orderBy, descending), context.CancellationToken).Skip(skip ?? 0);
+                    rows = await (take != null ? all.Take(take.Value) : all).ToListAsync(context.CancellationToken);
+                }
+                else
+                {
+                    rows = await this.GetRows((skip, take, orderBy, descending));
+                }
                 if (this.AllowSelecting)
                 {
                     foreach (var row in rows)
