@@ -15,6 +15,7 @@ namespace Privobex.Otter.WebApplication.Controls
         public string OriginalText { get; set; }
         public string ModifiedText { get; set; }
         public bool SideBySide { get; set; } = true;
+        public System.Web.UI.WebControls.Unit? Height { get; set; }
 
         public MonacoDiffEditor(string originalText, string modifiedText)
         {
