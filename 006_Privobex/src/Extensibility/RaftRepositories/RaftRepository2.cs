@@ -109,6 +109,22 @@ public abstract class RaftRepository2 : IDisposable
         return buffer;
     }
 
+    /// <summary>
+    /// Writes every item to a zip archive as &lt;item type&gt;/&lt;item name&gt;, the layout of a directory raft.
+    /// </summary>
+    public async Task SaveToZipAsync(Stream output, CancellationToken cancellationToken = default)
+    {
+        using var zip = new System.IO.Compression.ZipArchive(output, System.IO.Compression.ZipArchiveMode.Create, true);
+        await foreach (var item in this.GetRaftItemsAsync(cancellationToken).ConfigureAwait(false))
+        {
+            var entry = zip.CreateEntry(item.ItemType + "/" + item.ItemName);
+            entry.LastWriteTime = item.LastWriteTime;
+            using var source = item.OpenRead();
+            using var target = entry.Open();
+            await source.CopyToAsync(target, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
     public virtual IReadOnlyDictionary<RuntimeVariableName, string?> GetVariables() => new Dictionary<RuntimeVariableName, string?>();
     public Task<IReadOnlyDictionary<RuntimeVariableName, string?>> GetVariablesAsync() => Task.Run(this.GetVariables);
     public virtual void SetVariable(RuntimeVariableName name, string? value) => throw new NotSupportedException($"{this.GetType().Name} does not store variables.");
