@@ -407,10 +407,10 @@ namespace Privobex.Otter.Web.Controls.Plans
             // Loads the provider type named in the request and only creates it if it implements
             // ISuggestionProvider.
             var suggestionProviderType = Type.GetType(context.Request.QueryString["type"], true);
-            if (!typeof(ISuggestionProvider).IsAssignableFrom(suggestionProviderType))
+            if (!typeof(Privobex.Web.ISuggestionProvider).IsAssignableFrom(suggestionProviderType))
                 throw new ArgumentException(suggestionProviderType.FullName + " does not implement ISuggestionProvider.");
 
-            var suggestionProvider = (ISuggestionProvider)Activator.CreateInstance(suggestionProviderType);
+            var suggestionProvider = (Privobex.Web.ISuggestionProvider)Activator.CreateInstance(suggestionProviderType);
 
             // Form fields are the other settings as currently entered, so a provider can base its
             // suggestions on them.
@@ -423,7 +423,7 @@ namespace Privobex.Otter.Web.Controls.Plans
                 PlanName = AH.NullIf(context.Request.QueryString["planName"], "")
             };
 
-            var values = await suggestionProvider.GetSuggestionsAsync(config);
+            var values = await suggestionProvider.GetSuggestionsAsync(config).ToListAsync();
             var js = JsonSerializer.CreateDefault();
             context.Response.ContentType = "application/json";
             js.Serialize(context.Response.Output, values);

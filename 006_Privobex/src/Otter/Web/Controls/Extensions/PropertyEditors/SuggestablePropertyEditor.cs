@@ -63,8 +63,8 @@ namespace Privobex.Otter.Web.Controls.Extensions.PropertyEditors
                 // ignoring case, and an empty term returns every suggestion.
                 this.GetAutoCompleteValues = async (string term) =>
                 {
-                    var provider = (ISuggestionProvider)Activator.CreateInstance(suggestionProvider);
-                    var suggestions = (await provider.GetSuggestionsAsync(this.config).ConfigureAwait(false)).ToList();
+                    var provider = (Privobex.Web.ISuggestionProvider)Activator.CreateInstance(suggestionProvider);
+                    var suggestions = await provider.GetSuggestionsAsync(this.config).ToListAsync().ConfigureAwait(false);
 
                     if (string.IsNullOrEmpty(term))
                         return suggestions;
