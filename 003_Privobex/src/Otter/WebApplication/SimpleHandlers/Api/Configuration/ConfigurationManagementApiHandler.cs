@@ -272,14 +272,14 @@ namespace Privobex.Otter.WebApplication.SimpleHandlers.Api.Configuration
         protected override Task LogRequestAsync(LogRequestInput request)
         {
             return ApiKeys_LogRequestAsync(
-                apiKey: request.ApiKey,
-                requestDate: request.RequestDate.UtcDateTime,
-                requestUrl: request.RequestUrl,
-                requestMethod: request.RequestMethod,
-                requestIpAddress: request.RequestIpAddress,
-                responseStatusCode: request.ResponseStatusCode,
-                requestBody: request.RequestBody,
-                responseBody: request.ResponseBody
+                request.ApiKey,
+                request.RequestDate.UtcDateTime,
+                request.RequestUrl,
+                request.RequestMethod,
+                request.RequestIpAddress,
+                request.ResponseStatusCode,
+                request.RequestBody,
+                request.ResponseBody
             );
         }
         /// <summary>
