@@ -95,6 +95,8 @@ namespace Privobex.Web.Controls
             this.Body.Rows.Add(row);
         }
 
+        public void AddRow(params object[] cells) => this.AddRow(new AhTableRow(cells));
+
         public void AddHeaderRow(AhTableRow row)
         {
             this.Head.Rows.Add((object)row);

@@ -20,6 +20,12 @@ namespace Privobex.Web.Controls
             
         }
 
+        public int? Width
+        {
+            get => AH.ParseInt(this.Attributes["width"]);
+            set => this.Attributes["width"] = value?.ToString();
+        }
+
         public string OrderByKey
         {
             get => this.Attributes["data-orderby"];

@@ -139,6 +139,6 @@ internal sealed class ServiceMonitorPage : OtterSimplePage
 
     protected override void AddSideBySideResources()
     {
-        this.IncludeClientResource(JavascriptResource.Create("/pages/administration/servicemonitorpage.cs.js"));
+        this.IncludeClientResource(new JavascriptResource("/pages/administration/servicemonitorpage.cs.js"));
     }
 }

@@ -93,7 +93,7 @@ internal sealed class AgentListenerDashboard : OtterSimplePage
             if (connection.ConnectionStatus_Code == "A")
                 statusMessage = InfoBlock.Success("Active for " + FormatTimeSpan(totalTime));
             else if (connection.ConnectionStatus_Code == "D")
-                statusMessage = InfoBlock.Info("Disconnected since " + Web.WUtil.FormatUtcDateTime(connection.Disconnected_Date, Web.DateTimeFormat.DateTimeWithSeconds));
+                statusMessage = InfoBlock.Info("Disconnected since " + Web.WUtil.FormatUtcDateTime(connection.Disconnected_Date, Web.DateTimeFormat.Long));
             else
                 statusMessage = InfoBlock.Error("Rejected", new LiteralHtml("<br/>"), connection.Details_Text);
 
@@ -102,7 +102,7 @@ internal sealed class AgentListenerDashboard : OtterSimplePage
             tblConnections.Rows.Add(
                 new StyledTableRow(
                     connection.FromAddress_Text,
-                    Web.WUtil.FormatUtcDateTime(connection.Established_Date, Web.DateTimeFormat.DateTimeWithSeconds),
+                    Web.WUtil.FormatUtcDateTime(connection.Established_Date, Web.DateTimeFormat.Long),
                     statusMessage,
                     new ActionButtonContainer(
                         new SmallDeleteActionButton(ActionHandlerDirective.Create(DeleteConnection, connection.AgentConnection_Id))

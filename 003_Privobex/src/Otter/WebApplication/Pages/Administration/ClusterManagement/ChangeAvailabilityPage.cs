@@ -40,7 +40,7 @@ internal sealed class ChangeAvailabilityPage : OtterSimplePage
         this.MainContent.Add(
             new KnockoutContainer(this)
             {
-                InputArguments = new(
+                InputArguments = (
                     this.HighAvailability,
                     currentSetting,
                     false,

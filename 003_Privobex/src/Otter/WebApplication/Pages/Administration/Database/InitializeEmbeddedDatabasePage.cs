@@ -186,11 +186,11 @@ internal sealed class InitializeEmbeddedDatabasePage : OtterSimplePage
                 return;
             }
 
-            // Only IsUp and IsDown are handled. Any other status adds no content beyond the hidden
+            // Only OK and Stopped are handled. Any other status adds no content beyond the hidden
             // error controls.
             switch (await EmbeddedDatabaseMan.GetDatabaseStatusAsync())
             {
-                case EmbeddedDatabaseStatus.IsUp:
+                case EmbeddedDatabaseStatus.OK:
                     this.MainContent.Add(
                         InfoBox.Success("Embedded database is online."),
                         new ActionButtonContainer(
@@ -199,7 +199,7 @@ internal sealed class InitializeEmbeddedDatabasePage : OtterSimplePage
                     );
                     break;
 
-                case EmbeddedDatabaseStatus.IsDown:
+                case EmbeddedDatabaseStatus.Stopped:
                     this.MainContent.Add(
                         InfoBox.Warning("Embedded database is stopped."),
                         new ActionButtonContainer(

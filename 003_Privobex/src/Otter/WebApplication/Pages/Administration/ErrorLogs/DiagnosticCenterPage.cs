@@ -150,7 +150,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
         [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         private static void DeleteLogMessage(int id)
         {
-            DB.LogMessages_DeleteMessages(messageId: id, category: null);
+            DB.LogMessages_DeleteMessages(LogMessage_Id: id, Category_Name: null);
         }
         [AjaxMethod]
         [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
@@ -158,7 +158,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.ErrorLogs
         {
             // Passing null for both id and category deletes every message, including those hidden
             // by the current filters.
-            DB.LogMessages_DeleteMessages(messageId: null, category: null);
+            DB.LogMessages_DeleteMessages(LogMessage_Id: null, Category_Name: null);
         }
 
         private Element CreateTable()

@@ -208,8 +208,8 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer
                             // confirmation page, which applies them.
                             this.Context.Response.Redirect(
                                 ConfirmHttpBindingsPage.BuildUrl(
-                                    withHttp: withHttp,
-                                    withHttps: withHttps,
+                                    httpEnabled: withHttp,
+                                    httpsEnabled: withHttps,
                                     httpHostname: !withHttp ? null : ddlBindingType.SelectedValue == "port" ? "*" : txtHttpHostName.Value ?? "*",
                                     httpPort: !withHttp ? null : AH.ParseInt(txtHttpPort.Value) ?? 8624,
                                     httpsHostname: !withHttps ? null : ddlBindingType.SelectedValue == "port" ? "*" : txtHttpsHostName.Value ?? "*",

@@ -284,5 +284,5 @@ internal sealed partial class HttpSettingsPage : OtterSimplePage
         return details;
     }
 
-    protected override void AddSideBySideResources() => this.IncludeClientResource(new DynamicCssResource("/pages/administration/webserver/httpsettingspage.cs.css"));
+    protected override void AddSideBySideResources() => this.IncludeClientResource(new StylesheetResource("/pages/administration/webserver/httpsettingspage.cs.css"));
 }

@@ -180,7 +180,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
                     new H2("Only the Built-in user directory will be used."),
                     new P("Only the Built-in user directory and the username/password login option are supported in the free edition of Otter. ",
                     "You can configure other user directories and login options, but they won't actually be used to authenticate users and log-in. ")
-                ) { Visible = LicensingInformation.Current.LicenseKey?.LicenseType == OtterLicenseType.Free && WebSecurity.UserDirectories.Value.Any(d => d.DbDirectory.Enabled_Indicator == true && d.Directory is not BuiltInDirectory) },
+                ) { Visible = LicensingInformation.Current.LicenseKey?.LicenseType == OtterLicenseType.Free && WebSecurity.UserDirectories.Value.Any(d => d.DbValue.Enabled_Indicator == true && d.Instance is not BuiltInDirectory) },
 
                 new TwoColumnContainer(
                     new TitledContainer("Built-in User Sign-on",
