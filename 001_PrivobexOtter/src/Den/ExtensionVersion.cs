@@ -38,6 +38,8 @@ public sealed record ExtensionVersion(int Major, int Minor, int Patch, string? P
         return string.CompareOrdinal(this.Prerelease, other.Prerelease);
     }
 
+    public static implicit operator ExtensionVersion?(Version? v) => v is null ? null : new(v.Major, v.Minor, Math.Max(v.Build, 0));
+
     public static bool operator <(ExtensionVersion? a, ExtensionVersion? b) => Compare(a, b) < 0;
     public static bool operator >(ExtensionVersion? a, ExtensionVersion? b) => Compare(a, b) > 0;
 

@@ -16,7 +16,7 @@ namespace Privobex.Otter.Web
         /// </summary>
         /// <param name="size">Size to be formatted.</param>
         /// <returns>Formatted size.</returns>
-        public static string FormatSize(long size)
+        public static string FormatSize(this long size)
         {
             // Each unit covers values up to ten of that unit and is then shown in the next unit.
             // For example, 20,480 bytes shows as "20 KB" and 5,368,709,120 bytes as "5,120 MB".
@@ -63,7 +63,7 @@ namespace Privobex.Otter.Web
         /// </summary>
         public static string FormatCount(int count)
             => count == 0 ? "0" : count.ToString("N0");
-        public static string FormatCount(long count)
+        public static string FormatCount(this long count)
             => count == 0 ? "0" : count.ToString("N0");
         /// <summary>
         /// Converts a date and time in UTC to local time convenient for rendering in the web interface.
@@ -71,7 +71,7 @@ namespace Privobex.Otter.Web
         /// <param name="dateTime">Date and time to be converted to user-friendly format.</param>
         /// <param name="format">Format to return date and time in.</param>
         /// <returns>Converted date and time.</returns>
-        public static string? FormatUtcDateTime(DateTime? dateTime, DateTimeFormat format = DateTimeFormat.Full)
+        public static string? FormatUtcDateTime(this DateTime? dateTime, DateTimeFormat format = DateTimeFormat.Full)
         {
             if (dateTime == null)
                 return null;

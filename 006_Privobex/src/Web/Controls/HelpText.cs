@@ -14,7 +14,7 @@ namespace Privobex.Web.Controls
         private string text;
         private bool encode;
 
-        private HelpText(string text, bool encode)
+        public HelpText(string text, bool encode)
         {
             this.text = text;
             this.encode = encode;

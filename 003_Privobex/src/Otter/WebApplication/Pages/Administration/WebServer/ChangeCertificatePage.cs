@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Privobex.Configuration;
 using Privobex.Diagnostics;
@@ -225,6 +226,28 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer
                     new CloseModalButtonLink()
                 )
             );
+        }
+
+        /// <summary>
+        /// Creates a certificate for this machine's name and localhost, signed by itself, and adds
+        /// it with its private key to the current user's personal store under the subject that
+        /// the self-signed setting names.
+        /// </summary>
+        private void GenerateSelfSignedCertificate()
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=OtterSelfSigned", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddDnsName(Environment.MachineName);
+            names.AddDnsName("localhost");
+            request.CertificateExtensions.Add(names.Build());
+            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
+
+            using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
+            using var persisted = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.UserKeySet);
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(persisted);
         }
 
         private List<string> GetCertificatesForStore(string key)

@@ -214,7 +214,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer
                                     httpPort: !withHttp ? null : AH.ParseInt(txtHttpPort.Value) ?? 8624,
                                     httpsHostname: !withHttps ? null : ddlBindingType.SelectedValue == "port" ? "*" : txtHttpsHostName.Value ?? "*",
                                     httpsPort: !withHttps ? null : AH.ParseInt(txtHttpsPort.Value) ?? 8625,
-                                    redirectToHttps: !withHttps ? null : chkUseHttpsRedirection.Checked
+                                    httpsRedirection: !withHttps ? null : chkUseHttpsRedirection.Checked
                                 )
                             );
                         }

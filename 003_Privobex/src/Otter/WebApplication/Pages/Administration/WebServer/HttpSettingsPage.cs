@@ -220,6 +220,68 @@ internal sealed partial class HttpSettingsPage : OtterSimplePage
     }
 
     /// <summary>
+    /// Loads the configured certificate as the web server does and returns true when it is
+    /// unusable: not found, without a usable private key, outside its validity dates, or not
+    /// trusted. The reasons are listed in errors.
+    /// </summary>
+    private static bool ValidateCertificateWithErrors(out Element? errors, out bool certificateGeneratedByOtter)
+    {
+        var config = SharedConfig.WebServerCertificate!;
+        certificateGeneratedByOtter = string.IsNullOrWhiteSpace(config.CertFile) && config.Subject == "OtterSelfSigned";
+        var reasons = new List<string>();
+        try
+        {
+            using var certificate = LoadCertificate();
+            if (certificate == null)
+            {
+                reasons.Add("The certificate was not found.");
+            }
+            else
+            {
+                if (!certificate.HasPrivateKey || !ValidateCertificate(() => (AsymmetricAlgorithm?)certificate.GetRSAPrivateKey() ?? (AsymmetricAlgorithm?)certificate.GetECDsaPrivateKey() ?? certificate.GetDSAPrivateKey()!))
+                    reasons.Add("The certificate's private key can not be used.");
+                if (certificate.NotBefore > DateTime.Now || certificate.NotAfter < DateTime.Now)
+                    reasons.Add($"The certificate is valid only from {certificate.NotBefore} to {certificate.NotAfter}.");
+                using var chain = new X509Chain();
+                if (!chain.Build(certificate))
+                    reasons.AddRange(chain.ChainStatus.Select(s => s.StatusInformation.Trim()));
+            }
+        }
+        catch (Exception ex)
+        {
+            reasons.Add(ex.Message);
+        }
+
+        errors = reasons.Count == 0 ? null : new Ul(reasons.Select(r => new Li(r)));
+        return reasons.Count > 0;
+    }
+
+    private static X509Certificate2? LoadCertificate()
+    {
+        var config = SharedConfig.WebServerCertificate!;
+        if (!string.IsNullOrWhiteSpace(config.CertFile))
+        {
+            if (config.CertFile.EndsWith(".pem"))
+            {
+                return string.IsNullOrWhiteSpace(config.Password)
+                    ? X509Certificate2.CreateFromPemFile(config.CertFile, config.KeyFile)
+                    : X509Certificate2.CreateFromEncryptedPemFile(config.CertFile, config.Password, config.KeyFile);
+            }
+
+            return string.IsNullOrWhiteSpace(config.Password)
+                ? X509CertificateLoader.LoadCertificateFromFile(config.CertFile)
+                : X509CertificateLoader.LoadPkcs12FromFile(config.CertFile, config.Password);
+        }
+
+        using var store = new X509Store(config.Store, config.Location);
+        store.Open(OpenFlags.OpenExistingOnly);
+        var found = string.IsNullOrWhiteSpace(config.Thumbprint)
+            ? store.Certificates.Find(X509FindType.FindBySubjectName, config.Subject!, false)
+            : store.Certificates.Find(X509FindType.FindByThumbprint, config.Thumbprint, false);
+        return found.OrderByDescending(c => c.HasPrivateKey).ThenByDescending(c => c.NotAfter).FirstOrDefault();
+    }
+
+    /// <summary>
     /// Checks that the private key is usable by a round trip: RSA encrypts and decrypts a fixed
     /// string, DSA and ECDsa sign and verify it. Any other non-null key type passes untested.
     /// Exceptions from the key or the operations propagate to the caller. The key is disposed on

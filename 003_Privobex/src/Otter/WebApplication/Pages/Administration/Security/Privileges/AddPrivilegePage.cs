@@ -104,7 +104,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.Privileges
 
                     // Only the values of the box that matches the chosen type are used; selections
                     // left in the hidden box are ignored.
-                    var users = AH.Switch<string, string[]>(ddlUserGroup.SelectedValue)
+                    var users = AH.Switch<string, IEnumerable<string>>(ddlUserGroup.SelectedValue)
                         .Case("U", ddlUser.SelectedValues)
                         .Case("G", ddlGroup.SelectedValues)
                         .Default(new[] { ddlUserGroup.SelectedValue })

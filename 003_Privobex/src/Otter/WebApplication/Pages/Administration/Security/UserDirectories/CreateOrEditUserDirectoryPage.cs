@@ -260,7 +260,7 @@ internal sealed class CreateOrEditUserDirectoryPage : OtterSimplePage
                 _ = DB.UserDirectories_CreateOrUpdateDirectory(
                     name,
                     Persistence.SerializeToPersistedObjectXml(instance),
-                    directoryId: this.UserDirectoryId
+                    UserDirectory_Id: this.UserDirectoryId
                 ).Value;
 
                 // After a save the page goes to ReturnUrl if one was passed, otherwise it closes
