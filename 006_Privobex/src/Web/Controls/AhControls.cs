@@ -62,6 +62,11 @@ namespace Privobex.Web.Controls
                 element.Attributes[property.Name.Replace('_', '-')] = property.GetValue(attributes)?.ToString();
             return element;
         }
+        public static TElement WithClass<TElement>(this TElement element, string className) where TElement : Element
+        {
+            element.Classes.Add(className);
+            return element;
+        }
         public static TElement SetClass<TElement>(this TElement element, string className) where TElement : Element
         {
             element.Class = className;
@@ -80,6 +85,15 @@ namespace Privobex.Web.Controls
         public static TElement ToModalLink<TElement>(this TElement element, bool reload = false) where TElement : Element
         {
             element.Attributes["onclick"] = BuildOpenModalScript(reload, null, null, null, null);
+            return element;
+        }
+        /// <summary>
+        /// Makes a link open its destination in a modal dialog, going to the URL when the dialog
+        /// closes.
+        /// </summary>
+        public static TElement ToModalLink<TElement>(this TElement element, string redirectToOnClose) where TElement : Element
+        {
+            element.Attributes["onclick"] = BuildOpenModalScript(false, redirectToOnClose, null, null, null);
             return element;
         }
         /// <summary>
