@@ -107,16 +107,6 @@ namespace Privobex.Web.Controls
         }
 
         /// <summary>
-        /// Makes a link open its destination in a modal dialog, going to the given URL when the
-        /// dialog closes.
-        /// </summary>
-        public static TElement ToModalLink<TElement>(this TElement element, string redirectToOnClose) where TElement : Element
-        {
-            element.Attributes["onclick"] = BuildOpenModalScript(false, redirectToOnClose, null, null, null);
-            return element;
-        }
-
-        /// <summary>
         /// The onclick script that opens the link's href in a modal dialog; one close behaviour is
         /// sent: refresh wins over redirect, and redirect over partial update.
         /// </summary>
