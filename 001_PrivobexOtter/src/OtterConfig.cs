@@ -140,6 +140,14 @@ public static partial class OtterConfig
             set => WriteValue(value);
         }
 
+        [Description("Customer experience improvement program enrollment: 0 is disabled with the opt-in notification shown, -1 is disabled without it, 1 is enabled.")]
+        [DefaultValue(0)]
+        public static int CeipEnabled
+        {
+            get => ReadValue<int>() ?? 0;
+            set => WriteValue(value);
+        }
+
         [Undisclosed]
         public static string DbVersion
         {
@@ -934,6 +942,13 @@ public static partial class OtterConfig
                 
                 WriteValue(value);
             }
+        }
+        [Description("The user directory that users log in with; 1 is the built-in directory.")]
+        [DefaultValue(1)]
+        public static int UserDirectoryId
+        {
+            get => ReadValue<int>() ?? 1;
+            set => WriteValue(value);
         }
         [Undisclosed, DefaultValue(true)]
         public static bool UsernamePasswordAuthenticationEnabled

@@ -88,7 +88,7 @@ namespace Privobex.Otter.Data
             return Context.Default.Executions_GetLogEntries(Execution_Id, Scope_Sequence, Minimum_Scope_HighestLogEntry_Level, IncludeDebug_Indicator).ToList();
         }
 
-        public static Task<IList<Tables.ScopedExecutionLogEntries>> Executions_GetLogEntriesAsync(int? Execution_Id, int? Scope_Sequence, int? Minimum_Scope_HighestLogEntry_Level, YNIndicator? IncludeDebug_Indicator)
+        public static Task<IList<Tables.ScopedExecutionLogEntries>> Executions_GetLogEntriesAsync(int? Execution_Id, int? Scope_Sequence = null, int? Minimum_Scope_HighestLogEntry_Level = null, YNIndicator? IncludeDebug_Indicator = null)
         {
             return Context.Default.Executions_GetLogEntriesAsync(Execution_Id, Scope_Sequence, Minimum_Scope_HighestLogEntry_Level, IncludeDebug_Indicator);
         }

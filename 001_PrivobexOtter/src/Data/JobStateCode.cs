@@ -12,6 +12,7 @@ public static partial class Domains
         public const string Pending = "P"; // "Pending"
         public const string Running = "R"; // "Running"
         public const string Completed = "C"; // "Completed"
+        public const string CompletedSuccess = Completed;
         public const string Faulted = "F"; // "Faulted"
         public const string Disabled = "D"; // "Disabled"
         /// <summary>

@@ -11,6 +11,7 @@ namespace Privobex.Otter.Variables
         Global = 0,
         Environment = 1,
         ServerRole = 1 << 1,
-        Server = 1 << 3
+        Server = 1 << 3,
+        Inherited = 1 << 4
     }
 }

@@ -8,6 +8,13 @@ namespace Privobex.Otter.Web
         Full,
         Short,
         Relative,
-        Long
+        Long,
+        General,
+        Time,
+        DateAndTime,
+        FriendlyWithTime,
+        NoSeconds,
+        DateTimeWithSeconds,
+        YearMonthDayHoursMinutesSeconds
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Web;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Users;
@@ -92,12 +93,23 @@ namespace Privobex.Otter.Web
                 dt = dt.ToLocalTime();
             }
 
-            // Short and Long always include the date. Full, the default, picks a relative form
-            // below.
-            if (format == DateTimeFormat.Short)
-                return GetShortDateString(dt) + " " + GetShortTimeString(dt);
-            else if (format == DateTimeFormat.Long)
-                return GetShortDateString(dt) + " " + GetLongTimeString(dt);
+            // The fixed formats always include the date (Time shows only the time). Full, the
+            // default, and FriendlyWithTime pick a relative form below.
+            switch (format)
+            {
+                case DateTimeFormat.Short:
+                case DateTimeFormat.General:
+                case DateTimeFormat.DateAndTime:
+                case DateTimeFormat.NoSeconds:
+                    return GetShortDateString(dt) + " " + GetShortTimeString(dt);
+                case DateTimeFormat.Long:
+                case DateTimeFormat.DateTimeWithSeconds:
+                    return GetShortDateString(dt) + " " + GetLongTimeString(dt);
+                case DateTimeFormat.Time:
+                    return GetLongTimeString(dt);
+                case DateTimeFormat.YearMonthDayHoursMinutesSeconds:
+                    return dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            }
 
             // Compared with server-local now, even when a user time zone was applied above.
             var now = DateTime.Now;
@@ -111,10 +123,10 @@ namespace Privobex.Otter.Web
                     return GetShortTimeString(dt);
 
                 if (dt.DayOfYear == now.DayOfYear - 1)
-                    return "yesterday";
+                    return format == DateTimeFormat.FriendlyWithTime ? "yesterday " + GetShortTimeString(dt) : "yesterday";
             }
 
-            return GetShortDateString(dt);
+            return format == DateTimeFormat.FriendlyWithTime ? GetShortDateString(dt) + " " + GetShortTimeString(dt) : GetShortDateString(dt);
         }
         /// <summary>
         /// Converts a date and time in UTC to local time convenient for rendering in the web interface.

@@ -5,5 +5,7 @@ public enum EmbeddedDatabaseStatus
     /// <summary>
     /// Reported state of the embedded database.
     /// </summary>
-    OK, Stopped, Error
+    OK, Stopped, Error,
+    IsUp = OK,
+    IsDown = Stopped
 }

@@ -47,7 +47,7 @@ internal sealed class ExecutionLogHandler : SimpleAsyncHandler
 
         var viewAllLogs = WebUserContext.CanPerformTask(OtterSecuredTask.Executions_ViewDebugLogs);
 
-        var entries = db.Executions_GetLogEntries(execution.Execution_Id, showDebuggingEntries: viewAllLogs && minimumLevel <= 0)
+        var entries = db.Executions_GetLogEntries(execution.Execution_Id, null, null, viewAllLogs && minimumLevel <= 0)
             .Where(e => e.LogEntry_Level >= minimumLevel);
 
         using var stream = context.GetOutputStreamWithCompression();

@@ -93,7 +93,7 @@ internal sealed class VariableSummary : Div
         {
             // A row is editable only when the variable has a single scope and is defined at this
             // scope rather than inherited.
-            var canEditRow = canEdit && !variable.HasMultipleScopes && variable.Scope != VariableScope.Inherited;
+            var canEditRow = canEdit && !variable.HasMultipleScopes && variable.Scope != OtterVariableScope.Inherited;
 
             this.Cells.Add(new StyledTableCell(variable.Name));
 

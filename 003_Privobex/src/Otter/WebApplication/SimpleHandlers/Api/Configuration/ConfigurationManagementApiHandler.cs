@@ -272,14 +272,14 @@ namespace Privobex.Otter.WebApplication.SimpleHandlers.Api.Configuration
         protected override Task LogRequestAsync(LogRequestInput request)
         {
             return ApiKeys_LogRequestAsync(
-                apiKey: request.ApiKey,
-                requestDate: request.RequestDate.UtcDateTime,
-                requestUrl: request.RequestUrl,
-                requestMethod: request.RequestMethod,
-                requestIpAddress: request.RequestIpAddress,
-                responseStatusCode: request.ResponseStatusCode,
-                requestBody: request.RequestBody,
-                responseBody: request.ResponseBody
+                ApiKey_Text: request.ApiKey,
+                Request_Date: request.RequestDate.UtcDateTime,
+                Request_Url: request.RequestUrl,
+                Request_Method: request.RequestMethod,
+                Request_Ip_Address: request.RequestIpAddress,
+                Response_StatusCode: request.ResponseStatusCode,
+                Request_Body: request.RequestBody,
+                Response_Body: request.ResponseBody
             );
         }
         /// <summary>

@@ -82,15 +82,13 @@ namespace Privobex.Otter.WebApplication.SimpleHandlers.Api.Variables
                 valueType = "S";
 
             return db.Variables_CreateOrUpdateVariableAsync(
-                variableName: this.Name,
-                valueType: valueType,
-                value: PrivobexLib.UTF8Encoding.GetBytes(value),
-                server_Id: this.ServerId,
-                environment_Id: this.EnvironmentId,
-                serverRole_Id: this.RoleId,
-                sensitive: sensitive,
-                isDeleted: false,
-                updater: null
+                Variable_Name: this.Name,
+                ValueType_Code: valueType,
+                Variable_Value: PrivobexLib.UTF8Encoding.GetBytes(value),
+                Server_Id: this.ServerId,
+                Environment_Id: this.EnvironmentId,
+                ServerRole_Id: this.RoleId,
+                Sensitive_Indicator: sensitive
             );
         }
     }

@@ -115,7 +115,7 @@ namespace Privobex.Otter.WebApplication.SimpleHandlers.Api.Variables
         private SortedList<int, string> GetServers()
         {
             // Inactive servers are included so variables scoped to them still resolve.
-            return this.db.Servers_GetServersSlim(includeInactive: true)
+            return this.db.Servers_GetServersSlim(IncludeInactive_Indicator: true)
                 .ToSortedList(s => s.Server_Id, s => s.Server_Name);
         }
         private SortedList<int, string> GetRoles()
