@@ -15,6 +15,8 @@ namespace Privobex.Otter.Web
         FriendlyWithTime,
         NoSeconds,
         DateTimeWithSeconds,
-        YearMonthDayHoursMinutesSeconds
+        YearMonthDayHoursMinutesSeconds,
+        Date,
+        RelativeWithTooltip
     }
 }

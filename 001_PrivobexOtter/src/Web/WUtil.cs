@@ -93,8 +93,8 @@ namespace Privobex.Otter.Web
                 dt = dt.ToLocalTime();
             }
 
-            // The fixed formats always include the date (Time shows only the time). Full, the
-            // default, and FriendlyWithTime pick a relative form below.
+            // The fixed formats show the date, the time or both. Full, the default, Relative,
+            // RelativeWithTooltip and FriendlyWithTime pick a relative form below.
             switch (format)
             {
                 case DateTimeFormat.Short:
@@ -107,6 +107,8 @@ namespace Privobex.Otter.Web
                     return GetShortDateString(dt) + " " + GetLongTimeString(dt);
                 case DateTimeFormat.Time:
                     return GetLongTimeString(dt);
+                case DateTimeFormat.Date:
+                    return GetShortDateString(dt);
                 case DateTimeFormat.YearMonthDayHoursMinutesSeconds:
                     return dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
@@ -116,7 +118,7 @@ namespace Privobex.Otter.Web
 
             // A time from today shows only the time and one from the previous day shows
             // "yesterday", but only when both fall in the same calendar year. Anything else shows
-            // only the date.
+            // only the date. FriendlyWithTime adds the time to "yesterday" and to the date.
             if (dt.Year == now.Year)
             {
                 if (dt.DayOfYear == now.DayOfYear)

@@ -272,7 +272,7 @@ internal sealed class OnboardingUtil
                 var envId = environments.FirstOrDefault(e => e.Environment_Name.Equals(envName, StringComparison.OrdinalIgnoreCase))?.Environment_Id;
 
                 if (envId == null)
-                    envId = db.Environments_CreateOrUpdateEnvironment(envName);
+                    envId = db.Environments_CreateOrUpdateEnvironment(envName, null, null);
 
                 // An existing server with the same name, in any case, is left untouched, so
                 // repeated calls never duplicate or reset servers. The environment is still
