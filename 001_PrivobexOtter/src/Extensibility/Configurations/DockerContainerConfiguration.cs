@@ -16,7 +16,15 @@ namespace Privobex.Otter.Extensibility.Configurations
             Restarting,
             Dead,
             Created,
-            Exited
+            Exited,
+            /// <summary>
+            /// The names the container list colours states by: a created container is starting, a
+            /// paused one stopping, a dead one in error and an exited one stopped.
+            /// </summary>
+            Starting = Created,
+            Stopping = Paused,
+            Error = Dead,
+            Stopped = Exited
         }
 
         [Persistent]
