@@ -41,7 +41,15 @@ public sealed record ExtensionVersion(int Major, int Minor, int Patch, string? P
     public static bool operator <(ExtensionVersion? a, ExtensionVersion? b) => Compare(a, b) < 0;
     public static bool operator >(ExtensionVersion? a, ExtensionVersion? b) => Compare(a, b) > 0;
 
+    /// <summary>
+    /// Compares with an installed assembly's version by its first three parts.
+    /// </summary>
+    public static bool operator <(ExtensionVersion? a, Version? b) => Compare(a, FromVersion(b)) < 0;
+    public static bool operator >(ExtensionVersion? a, Version? b) => Compare(a, FromVersion(b)) > 0;
+
     public override string ToString() => $"{this.Major}.{this.Minor}.{this.Patch}" + (this.Prerelease == null ? string.Empty : "-" + this.Prerelease);
+
+    private static ExtensionVersion? FromVersion(Version? v) => v is null ? null : new ExtensionVersion(v.Major, v.Minor, Math.Max(v.Build, 0));
 
     private static int Compare(ExtensionVersion? a, ExtensionVersion? b) => a is null ? (b is null ? 0 : -1) : a.CompareTo(b);
 }
