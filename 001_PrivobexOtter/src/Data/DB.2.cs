@@ -593,6 +593,11 @@ namespace Privobex.Otter.Data
             return Context.Default.Rafts_GetRaftsAsync();
         }
 
+        public static Task<IList<Tables.DiscoveredRaftItems_Extended>> Rafts_GetDiscoveredItemsAsync()
+        {
+            return Context.Default.Rafts_GetDiscoveredItemsAsync();
+        }
+
         /// <summary>
         /// This is generic so that any entry type implementing TableTypes.IDiscoveredRaftItemEntry
         /// can be passed without first copying it to a common type. The type argument is forwarded

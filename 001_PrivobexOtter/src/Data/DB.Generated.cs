@@ -441,6 +441,11 @@ namespace Privobex.Otter.Data
                 return ExecuteTableAsync<Tables.Rafts>("Rafts_GetRafts", ArgFactory.Rafts_GetRafts());
             }
 
+            public Task<IList<Tables.DiscoveredRaftItems_Extended>> Rafts_GetDiscoveredItemsAsync()
+            {
+                return ExecuteTableAsync<Tables.DiscoveredRaftItems_Extended>("Rafts_GetDiscoveredItems", Array.Empty<GenericDbParameter>());
+            }
+
             /// <summary>
             /// The generic constraint lets callers pass any sequence whose element type implements
             /// IDiscoveredRaftItemEntry. The whole sequence is handed to the argument factory as a
