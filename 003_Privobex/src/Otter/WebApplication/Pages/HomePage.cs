@@ -159,7 +159,7 @@ internal sealed class HomePage : OtterSimplePage, IPrivilegesValidator
                         ? ExecutionDetailsPage.BuildUrl(e.Latest_Execution_Id.GetValueOrDefault(), true)
                         : ExecutionInProgressPage.BuildUrl(e.Latest_Execution_Id.GetValueOrDefault())
                     : ListJobsPage.BuildUrl(),
-                InnerText = e.Job_Name + " (" + (WUtil.FormatUtcDateTime(e.Latest_Execution_Start_Date, DateTimeFormat.FriendlyWithTime) ?? "not yet run") + ")"
+                InnerText = e.Job_Name + " (" + (WUtil.FormatUtcDateTime(e.Latest_Execution_Start_Date, DateTimeFormat.Full) ?? "not yet run") + ")"
             };
 
             return new Div(

@@ -103,10 +103,10 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials
                             context.Credentials_CreateOrUpdateCredential(
                                 txtCredentialName.Value,
                                 Environment_Id: data.Environment_Id,
-                                Description: null,
-                                Credentials_Xml: Persistence.SerializeToPersistedObjectXml(secCred),
+                                LegacyResourceCredentialType_Name: null,
+                                Configuration_Xml: Persistence.SerializeToPersistedObjectXml(secCred),
                                 AllowFunctionAccess_Indicator: data.AllowFunctionAccess_Indicator,
-                                Override_Logging_Level: null
+                                Credential_Id: null
                             );
                         }
 
@@ -117,7 +117,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials
                             // typed for the new credential.
                             context.SecureResources_CreateOrUpdateSecureResource(
                                 txtResourceName.Value,
-                                null,
+                                null, "G",
                                 Persistence.SerializeToPersistedObjectXml(resource),
                                 data.Credential_Name
                             );

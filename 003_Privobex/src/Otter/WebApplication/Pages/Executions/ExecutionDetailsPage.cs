@@ -221,7 +221,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
                 this.level = entry.LogEntry_Level;
                 // Text is HTML-encoded here, so the client can insert it as markup.
                 this.text = HttpUtility.HtmlEncode(PrivobexLib.UTF8Encoding.GetString(entry.LogEntry_Text));
-                this.date = WUtil.FormatUtcDateTime(entry.LogEntry_Date, DateTimeFormat.Time);
+                this.date = WUtil.FormatUtcDateTime(entry.LogEntry_Date, DateTimeFormat.Long);
                 this.cssClass = GetCssClass((MessageLevel)entry.LogEntry_Level);
             }
 

@@ -45,7 +45,7 @@ internal sealed class ExecutionsOverviewPage : ExecutionsOverviewPageBase, IPriv
         var rows = visibleExecutions.Select(
             e => new StyledTableRow(
                 new A(ExecutionDetailsPage.BuildUrl(e.Execution_Id), GetExecutionModeName(e)),
-                WUtil.FormatUtcDateTime(e.Start_Date, Web.DateTimeFormat.YearMonthDayHoursMinutesSeconds),
+                WUtil.FormatUtcDateTime(e.Start_Date, Web.DateTimeFormat.Long),
                 FormatDuration(e.Start_Date, e.End_Date),
                 new InlineButtonContainer(e.Server_Id == null ? "-" : new ServerButtonLink
                 (

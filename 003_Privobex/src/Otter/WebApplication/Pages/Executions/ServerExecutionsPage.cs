@@ -69,7 +69,7 @@ internal sealed class ServerExecutionsPage : ExecutionsOverviewPageBase, IScoped
             table.Rows.Add(
                 new StyledTableRow(
                     new A(ExecutionDetailsPage.BuildUrl(e.Execution_Id), GetExecutionModeName(e)),
-                    WUtil.FormatUtcDateTime(e.Start_Date, DateTimeFormat.DateAndTime),
+                    WUtil.FormatUtcDateTime(e.Start_Date, DateTimeFormat.Short),
                     FormatDuration(e.Start_Date, e.End_Date),
                     new LiteralHtml(e.Job_Name, true),
                     GetStatusBlock(e),

@@ -160,7 +160,7 @@ internal sealed class CreateAdHocJobPage : OtterSimplePage
                 {
                     Simulation = chkSimulation.Checked,
                     Async = chkAsync.Checked,
-                    JobType = JobType.AdHoc,
+                    JobType = JobType.Orchestration,
                     ScriptId = this.ScriptId,
                     Variables = showTextVariables
                         ? variables
@@ -177,8 +177,8 @@ internal sealed class CreateAdHocJobPage : OtterSimplePage
                     // The job name falls back to "Run " plus the scoped script name when the name
                     // box is left blank.
                     var jobId = DB.Jobs_CreateRecurringJob(
-                        jobName: AH.CoalesceString(txtJobName.Value, "Run " + ScriptId.ToScopedString()),
-                        jobConfiguration: Persistence.SerializeToPersistedObjectXml(jobConfiguration)
+                        Job_Name: AH.CoalesceString(txtJobName.Value, "Run " + ScriptId.ToScopedString()),
+                        Job_Configuration: Persistence.SerializeToPersistedObjectXml(jobConfiguration)
                     );
 
                     this.CloseModalWindow(ListJobsPage.BuildUrl());
@@ -186,11 +186,11 @@ internal sealed class CreateAdHocJobPage : OtterSimplePage
                 else
                 {
                     var jobId = DB.Jobs_CreateNonRecurringJob(
-                        scriptNameOrCode: this.ScriptId.ToScopedString(),
-                        jobConfiguration: Persistence.SerializeToPersistedObjectXml(jobConfiguration),
-                        sourceExecutionId: null,
-                        date: ctlRunOnceSchedule.StartDate,
-                        createdUserName: UserContext.Current?.UserInfo?.Name
+                        Job_Name: this.ScriptId.ToScopedString(),
+                        Job_Configuration: Persistence.SerializeToPersistedObjectXml(jobConfiguration),
+                        Execution_Id: null,
+                        Start_Date: ctlRunOnceSchedule.StartDate,
+                        CreatedBy_User_Name: UserContext.Current?.UserInfo?.Name
                     );
 
                     // Wakes the dispatcher so a job due now is picked up without waiting for its

@@ -103,11 +103,11 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 // The template's scoped name serves as both the job name and the template name, so
                 // the name typed into the job name box is not used.
                 var id = DB.Jobs_CreateNonRecurringJob(
-                    jobName: templateInfo.ScopedName,
-                    jobConfig: Persistence.SerializeToPersistedObjectXml(config),
-                    jobTemplateName: templateInfo.ScopedName,
-                    startDate: ctlRunOnceSchedule.StartDate?.ToUniversalTime(),
-                    createdByUserName: UserContext.Current?.UserInfo?.Name
+                    Job_Name: templateInfo.ScopedName,
+                    Job_Configuration: Persistence.SerializeToPersistedObjectXml(config),
+                    TriggeredByTemplate_Name: templateInfo.ScopedName,
+                    Start_Date: ctlRunOnceSchedule.StartDate?.ToUniversalTime(),
+                    CreatedBy_User_Name: UserContext.Current?.UserInfo?.Name
                 );
 
                 // Ensure the job runs

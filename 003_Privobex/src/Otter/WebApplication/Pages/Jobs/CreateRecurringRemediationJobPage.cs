@@ -56,7 +56,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 var jobConfig = new JobConfiguration
                 {
                     Async = true,
-                    JobType = JobType.Remediate,
+                    JobType = JobType.RemediateDrift,
                     CronSchedule = ctlSchedule.CronExpressionValue,
                 };
 
@@ -65,8 +65,8 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 // The new id is not used; the dialog goes back to the job list instead of an
                 // execution page.
                 var id = DB.Jobs_CreateRecurringJob(
-                    jobName: txtJobName.Value,
-                    jobConfig: Persistence.SerializeToPersistedObjectXml(jobConfig)
+                    Job_Name: txtJobName.Value,
+                    Job_Configuration: Persistence.SerializeToPersistedObjectXml(jobConfig)
                 );
                 this.CloseModalWindow(ListJobsPage.BuildUrl());
             });

@@ -53,7 +53,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
 
             if (this.ServerRoleId is not null)
             {
-                var environments = DB.Environments_GetEnvironmentsForContext(serverRoleId: this.ServerRoleId);
+                var environments = DB.Environments_GetEnvironmentsForContext(ServerRole_Id: this.ServerRoleId);
                 var environmentIds = environments.Select(e => e.Environment_Id);
 
                 if (WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Jobs_Manage, environmentIds))
@@ -102,7 +102,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 var jobConfig = new JobConfiguration()
                 {
                     Async = true,
-                    JobType = JobType.Remediate,
+                    JobType = JobType.RemediateDrift,
                     ServerTargeting = this.ServerId.HasValue ? JobServerTargeting.EnvironmentAndRoles : JobServerTargeting.EnvironmentAndRolesExclusively,
                     EnvironmentNames = ctlEnvironmentFilter.SelectedEnvironmentNames,
                     Simulation = chkSimulation.Checked
@@ -120,10 +120,10 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                     try
                     {
                         var jobId = cn.Jobs_CreateNonRecurringJob(
-                            jobName: $"Remediate drift on {serverName ?? serverRoleName}",
-                            jobConfig: Persistence.SerializeToPersistedObjectXml(jobConfig),
-                            startDate: ctlRunOnceSchedule.StartDate,
-                            createdByUserName: UserContext.Current?.UserInfo?.Name
+                            Job_Name: $"Remediate drift on {serverName ?? serverRoleName}",
+                            Job_Configuration: Persistence.SerializeToPersistedObjectXml(jobConfig),
+                            Start_Date: ctlRunOnceSchedule.StartDate,
+                            CreatedBy_User_Name: UserContext.Current?.UserInfo?.Name
                         );
                         if (this.ServerId != null)
                             cn.Executions_SetLatestOnServers(this.ServerId.ToString(), jobId, jobId);

@@ -65,7 +65,7 @@ internal sealed class EditRecurringRemediationJobPage : OtterSimplePage
                 var config = new JobConfiguration
                 {
                     Async = true,
-                    JobType = JobType.Remediation,
+                    JobType = JobType.RemediateDrift,
                     CronSchedule = ctlSchedule.CronExpressionValue
                 };
                 ctlServerTagets.WriteToInstance(config);

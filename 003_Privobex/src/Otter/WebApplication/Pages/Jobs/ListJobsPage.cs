@@ -40,9 +40,9 @@ internal sealed class ListJobsPage : OtterSimplePage
 
         // Every state except CompletedSuccess is listed, so finished successful jobs appear only
         // on the history page.
-        var stateCodes = string.Join(",", from v in JobStateCode.GetValues() where v != JobStateCode.CompletedSuccess select v);
+        var stateCodes = string.Join(",", from v in JobStateCode.GetValues() where v != JobStateCode.Completed select v);
 
-        foreach (var job in DB.Jobs_GetJobs(null, null, stateCodes: stateCodes))
+        foreach (var job in DB.Jobs_GetJobs(null, null, JobState_CodesCsv: stateCodes))
         {
             object? description;
             AbstractControl linkContent;
@@ -53,10 +53,10 @@ internal sealed class ListJobsPage : OtterSimplePage
             try
             {
                 config = JobConfiguration.CreateFromJob(job);
-                var jobType = config.JobType == JobType.Remediation ? "Remediate drift" : "Run script";
+                var jobType = config.JobType == JobType.RemediateDrift ? "Remediate drift" : "Run script";
                 if (job.Recurring_Indicator)
                 {
-                    if (config.JobType == JobType.Remediation)
+                    if (config.JobType == JobType.RemediateDrift)
                     {
                         linkContent = new ModalHyperLink(EditRecurringRemediationJobPage.BuildUrl(job.Job_Id), job.Job_Name)
                         {

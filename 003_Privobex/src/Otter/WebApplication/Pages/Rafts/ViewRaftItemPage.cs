@@ -40,7 +40,7 @@ internal sealed class ViewRaftItemPage : RaftItemPage
         this.MainContent.AhControls().Add(
             new StyledTable(
                     new StyledTableRow("Item:", this.Title),
-                    new StyledTableRow("Modified:", WUtil.FormatFriendlyUserActionTime(loadResult.ModifiedByUser, loadResult.LastWriteTime.UtcDateTime, DateTimeFormat.NoSeconds))
+                    new StyledTableRow("Modified:", WUtil.FormatFriendlyUserActionTime(loadResult.ModifiedByUser, loadResult.LastWriteTime.UtcDateTime, DateTimeFormat.Short))
                 ),
             
             new Element("pre", loadResult.Exists ? loadResult.Item.ReadAllText() : "Item not found")

@@ -162,7 +162,7 @@ namespace Privobex.Otter.WebApplication.Pages.ServerRoles
                             // Existing dependencies are passed back as a comma-separated id list
                             // so the update keeps them; a new role passes null.
                             var serverRoleDependencies = role == null ? null : string.Join(",", context.ServerRoles_GetServerRoleDependencies(this.ServerRoleId).Select(d => d.DependsOn_ServerRole_Id));
-                            await context.ServerRoles_CreateOrUpdateServerRoleAsync(txtName.Value.Trim(), txtDescription.Value, raftId, ServerRoleDependencies: serverRoleDependencies, ServerRole_Id: this.ServerRoleId);
+                            await context.ServerRoles_CreateOrUpdateServerRoleAsync(txtName.Value.Trim(), txtDescription.Value, raftId, DependsOnServerRoleIds_Csv: serverRoleDependencies, ServerRole_Id: this.ServerRoleId);
 
                             if (isDatabaseRaft && newRaft is DatabaseRaftRepository rDb)
                             {

@@ -45,7 +45,7 @@ internal sealed class ServerRoleCollectedConfigurationPage : ServerRolePageBase
                                 new InlineButtonContainer(new ServerButtonLink(c.Server_Name)) { Small = true },
                                 new ModalHyperLink(ConfigurationDetailsPage.BuildUrl(c.Server_Id, g.Key, c.ServerConfigurationKey_Name), c.ServerConfigurationKey_Name),
                                 c.DriftDetected_Indicator ? InfoBlock.Drifted("Drifted") : InfoBlock.Success("Current"),
-                                new A(ExecutionDetailsPage.BuildUrl(c.CollectedOn_Execution_Id), WUtil.FormatUtcDateTime(c.CollectedOn_Execution_Start_Date, DateTimeFormat.General))
+                                new A(ExecutionDetailsPage.BuildUrl(c.CollectedOn_Execution_Id), WUtil.FormatUtcDateTime(c.CollectedOn_Execution_Start_Date, DateTimeFormat.Full))
                             )
                         )
                     )

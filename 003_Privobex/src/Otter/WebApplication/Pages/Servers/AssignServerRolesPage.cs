@@ -56,14 +56,14 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                 // Name, usage code and agent configuration are passed back unchanged so that only
                 // the role assignment differs from what is stored.
                 Servers_CreateOrUpdateServer(
-                    Name: server.Server_Name,
-                    RoutineConfigurationUsage: server.RoutineConfigurationUsage_Code,
-                    ServerRoleIdCsv: string.Join(",", txtServerRoles.SelectedValues),
-                    AllowApplicationDuringResourceRemediationCsv: null,
-                    AgentConfigurationData: server.Agent_Configuration,
-                    AllowDuplicateName: null,
-                    ProgressiveChangeConstraint: null,
-                    ExistingServerId: server.Server_Id);
+                    Server_Name: server.Server_Name,
+                    RoutineConfigurationUsage_Code: server.RoutineConfigurationUsage_Code,
+                    ServerRoleIds_Csv: string.Join(",", txtServerRoles.SelectedValues),
+                    EnvironmentIds_Csv: null,
+                    Agent_Configuration: server.Agent_Configuration,
+                    Active_Indicator: null,
+                    CollectOperations_Csv: null,
+                    Server_Id: server.Server_Id);
 
                 // Only this server is targeted; role and environment are left null.
                 await OtterServiceMessenger.TriggerRoutineConfigurationRunnerAsync(

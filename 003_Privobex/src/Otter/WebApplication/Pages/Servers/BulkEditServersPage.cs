@@ -86,7 +86,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                         {
                             // A null drift choice keeps each server's current code, so only the
                             // changed field is rewritten.
-                            fragment.Servers_CreateOrUpdateServer(server.Server_Name, newDriftRemediation ?? server.RoutineConfigurationUsage_Code, serverOperatingSystem: null, environmentNames: newEnvironment, roleNames: null, null, null, serverId: server.Server_Id);
+                            fragment.Servers_CreateOrUpdateServer(server.Server_Name, newDriftRemediation ?? server.RoutineConfigurationUsage_Code, ServerRoleIds_Csv: null, EnvironmentIds_Csv: newEnvironment, Agent_Configuration: null, null, null, Server_Id: server.Server_Id);
                         }
                         fragment.CommitTransaction();
                     }

@@ -69,7 +69,7 @@ internal sealed class ServerConfigurationDetailsPage : ServerPageBase
                                 new A()
                                 {
                                     Href = ExecutionDetailsPage.BuildUrl(c.CollectedOn_Execution_Id),
-                                    InnerText = WUtil.FormatUtcDateTime(c.CollectedOn_Execution_Start_Date, DateTimeFormat.General)
+                                    InnerText = WUtil.FormatUtcDateTime(c.CollectedOn_Execution_Start_Date, DateTimeFormat.Full)
                                 }
                             )
                         )

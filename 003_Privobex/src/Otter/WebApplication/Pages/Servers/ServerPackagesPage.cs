@@ -195,7 +195,7 @@ internal sealed class ServerPackagesPage : ServerPageBase
                         container.Container_Name,
                         AH.CoalesceString(container.Image_Tag_Name, formatDigest(container.Image_Id)),
                         status_IB,
-                        container.CollectedOn_Execution_Id == null ? "-" : new A(ExecutionDetailsPage.BuildUrl(container.CollectedOn_Execution_Id!.Value), WUtil.FormatUtcDateTime(container.CollectedOn_Execution_Start_Date, DateTimeFormat.Date)) { Target = "_blank" }
+                        container.CollectedOn_Execution_Id == null ? "-" : new A(ExecutionDetailsPage.BuildUrl(container.CollectedOn_Execution_Id!.Value), WUtil.FormatUtcDateTime(container.CollectedOn_Execution_Start_Date, DateTimeFormat.Full)) { Target = "_blank" }
                     )
                 );
             }

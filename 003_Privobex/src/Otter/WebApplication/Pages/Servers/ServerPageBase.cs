@@ -27,18 +27,18 @@ internal abstract class ServerPageBase : OtterSimplePage, IScopedByEnvironments
             var serverName = this.ServerName;
             // Lookup is by name from the query string; the packages and containers queries depend
             // on this result for the server id.
-            return Otter.Data.DB.Servers_GetServer(serverName: serverName);
+            return Otter.Data.DB.Servers_GetServer(Server_Name: serverName);
         });
 
         this.getPackages = new Lazy<IList<ServerPackages_Extended>>(() =>
         {
-            return Otter.Data.DB.ServerPackages_GetPackages(serverId: this.Server.Server_Id);
+            return Otter.Data.DB.ServerPackages_GetPackages(Server_Id: this.Server.Server_Id);
         });
 
 
         this.getContainers = new Lazy<IList<ServerContainers_Extended>>(() =>
         {
-            return Otter.Data.DB.ServerContainers_GetContainers(serverId: this.Server.Server_Id);
+            return Otter.Data.DB.ServerContainers_GetContainers(Server_Id: this.Server.Server_Id);
         });
     }
 

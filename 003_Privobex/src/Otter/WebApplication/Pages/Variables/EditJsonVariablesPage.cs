@@ -68,7 +68,7 @@ namespace Privobex.Otter.WebApplication.Pages.Variables
                                 Environment_Id: this.EnvironmentId,
                                 ServerRole_Id: this.ServerRoleId,
                                 Sensitive_Indicator: add.Value.Sensitive,
-                                Overwrite_Indicator: false,
+                                EvaluateVariables_Indicator: false,
                                 Variable_Id: null
                             );
                         }
@@ -85,7 +85,7 @@ namespace Privobex.Otter.WebApplication.Pages.Variables
                                 Environment_Id: modified.Key.Environment_Id,
                                 ServerRole_Id: modified.Key.ServerRole_Id,
                                 Sensitive_Indicator: modified.Value.Sensitive,
-                                Overwrite_Indicator: modified.Key.EvaluateVariables_Indicator,
+                                EvaluateVariables_Indicator: modified.Key.EvaluateVariables_Indicator,
                                 Variable_Id: modified.Key.Variable_Id
                             );
                         }

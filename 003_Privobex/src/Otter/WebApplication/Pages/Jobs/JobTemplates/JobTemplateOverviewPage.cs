@@ -175,7 +175,7 @@ internal sealed class JobTemplateOverviewPage : JobTemplateEditorPage
     private void CreateTemplateDetails()
     {
         var modifiedText = this.RaftTemplateInfo.Exists
-            ? WUtil.FormatFriendlyUserActionTime(this.RaftTemplateInfo.ModifiedByUser!, this.RaftTemplateInfo.LastWriteTime!, DateTimeFormat.RelativeWithTooltip)
+            ? WUtil.FormatFriendlyUserActionTime(this.RaftTemplateInfo.ModifiedByUser!, this.RaftTemplateInfo.LastWriteTime!, DateTimeFormat.Relative)
             : "new";
 
         // With no script id, an error block is shown instead of a link.

@@ -103,12 +103,12 @@ internal abstract class EditAgentPageBase<TAgent> : EditServerPageBase
                         environmentValue = AH.NullIf(string.Join(",", ddlMultipleEnvironments.SelectedValues), "");
 
                     DB.Servers_CreateOrUpdateServer(
-                        serverName: this.txtServerName.Value.Trim(),
-                        driftRemediationBehavior: this.Server?.RoutineConfigurationUsage_Code ?? "N",
-                        environmentNames: environmentValue,
-                        agentConfiguration: Persistence.SerializeToPersistedObjectXml(createAgent()),
-                        active: chkActive.Checked,
-                        serverId: this.ServerId
+                        Server_Name: this.txtServerName.Value.Trim(),
+                        RoutineConfigurationUsage_Code: this.Server?.RoutineConfigurationUsage_Code ?? "N",
+                        EnvironmentIds_Csv: environmentValue,
+                        Agent_Configuration: Persistence.SerializeToPersistedObjectXml(createAgent()),
+                        Active_Indicator: chkActive.Checked,
+                        Server_Id: this.ServerId
                     );
 
                     // Starts a server check so the details page shows fresh status. The fixed

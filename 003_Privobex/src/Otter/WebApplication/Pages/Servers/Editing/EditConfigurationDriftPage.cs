@@ -68,13 +68,12 @@ internal sealed class EditConfigurationDriftPage : EditServerPageBase
             // Nulls leave environments, agent configuration, active state and description
             // unchanged. Only the drift code is written.
             DB.Servers_CreateOrUpdateServer(
-                serverName: this.Server.Server_Name, 
-                driftRemediationBehavior: chkDetectDrift.Checked ? ddlDriftRemediation.SelectedValue : "N", 
-                environmentNames: null, 
-                agentConfiguration: null, 
-                active: null, 
-                description: null, 
-                serverId: this.ServerId
+                Server_Name: this.Server.Server_Name, 
+                RoutineConfigurationUsage_Code: chkDetectDrift.Checked ? ddlDriftRemediation.SelectedValue : "N", 
+                EnvironmentIds_Csv: null, 
+                Agent_Configuration: null, 
+                Active_Indicator: null, 
+                Server_Id: this.ServerId
             );
             this.CloseModalWindow();
         });
