@@ -38,14 +38,14 @@ internal sealed class ListJobsPage : OtterSimplePage
             )
         );
 
-        // Every state except CompletedSuccess is listed, so finished successful jobs appear only
+        // Every state except Completed is listed, so finished successful jobs appear only
         // on the history page.
         var stateCodes = string.Join(",", from v in JobStateCode.GetValues() where v != JobStateCode.Completed select v);
 
         foreach (var job in DB.Jobs_GetJobs(null, null, JobState_CodesCsv: stateCodes))
         {
             object? description;
-            AbstractControl linkContent;
+            Element linkContent;
             JobConfiguration? config = null;
 
             // A job whose configuration cannot be read still gets a row, with its name shown as an

@@ -60,7 +60,7 @@ internal sealed class RecurringScheduleEditor : SimplePageControl
                             {
                                 // Only a custom expression goes to Quartz here; the strings built
                                 // for the other choices are not checked.
-                                CronExpression.Parse(this.txtCron.Value.Trim());
+                                CronExpression.ValidateExpression(this.txtCron.Value.Trim());
                                 return true;
                             }
                             catch (Exception ex)

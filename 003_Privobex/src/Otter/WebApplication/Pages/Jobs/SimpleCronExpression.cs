@@ -116,7 +116,7 @@ internal struct SimpleCronExpression
 
         // Quartz parsing is the sole validity test; everything after only classifies an expression
         // already known to parse.
-        this.isValid = !string.IsNullOrEmpty(chronExpression) && QRTZ::CronExpression.TryParse(chronExpression, out _);
+        this.isValid = !string.IsNullOrEmpty(chronExpression) && QRTZ::CronExpression.IsValidExpression(chronExpression);
         if (!this.IsValid)
             return;
 

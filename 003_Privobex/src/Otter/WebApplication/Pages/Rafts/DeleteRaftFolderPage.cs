@@ -39,7 +39,7 @@ internal sealed class DeleteRaftFolderPage : OtterSimplePage, IPrivilegesValidat
 
         var btnDelete = new PostBackButtonLink("Delete Folder", async () =>
         {
-            using var raft = await this.Factory.CreateRaftAsync(this.RaftId);
+            using var raft = await Factory.CreateRaftAsync(this.RaftId);
 
             // Script folders also take in the additional script types, so deleting a script folder
             // clears those items too.

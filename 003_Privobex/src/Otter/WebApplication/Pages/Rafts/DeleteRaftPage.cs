@@ -36,7 +36,7 @@ internal sealed class DeleteRaftPage : OtterSimplePage
     protected override async Task CreateChildControlsAsync()
     {
         // The raft is disposed when the method returns, including on the early close below.
-        using var raft = await this.Factory.CreateRaftAsync(this.RaftId);
+        using var raft = await Factory.CreateRaftAsync(this.RaftId);
 
         // A raft id that no longer resolves closes the dialog instead of rendering an empty
         // confirmation.

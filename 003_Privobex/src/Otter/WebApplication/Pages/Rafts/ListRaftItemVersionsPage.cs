@@ -69,7 +69,7 @@ internal sealed class ListRaftItemVersionsPage : RaftItemPage, IPrivilegesValida
                         "#" + item.ItemVersion
                     ),
                     Math.Ceiling(item.ItemSize.GetValueOrDefault() / 1024d) + "k",
-                    item.ModifiedByUser.FormatFriendlyUserActionTime(item.LastWriteTime.UtcDateTime),
+                    WUtil.FormatFriendlyUserActionTime(item.ModifiedByUser, item.LastWriteTime.UtcDateTime),
                     new A(CompareRaftItemVersionsPage.BuildUrl(this.RaftItemId, item.ItemVersion, itemsList[0].ItemVersion), "compare with current")
                     {
                         Visible = i > 0

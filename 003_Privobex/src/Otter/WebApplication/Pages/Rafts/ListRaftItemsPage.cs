@@ -59,7 +59,7 @@ internal sealed class ListRaftItemsPage : OtterSimplePage
                 item.ItemType,
                 new A(ListRaftItemVersionsPage.BuildUrl(RaftItemId.FromRaftItem(item, RaftId), ListRaftItemVersionsViewSource.Admin), item.ItemVersion),
                 Math.Ceiling(item.ItemSize.GetValueOrDefault() / 1024d) + "k",
-                item.ModifiedByUser.FormatFriendlyUserActionTime(item.LastWriteTime.UtcDateTime)
+                WUtil.FormatFriendlyUserActionTime(item.ModifiedByUser, item.LastWriteTime.UtcDateTime)
             ));
         }
 

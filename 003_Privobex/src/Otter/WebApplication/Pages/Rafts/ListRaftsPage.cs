@@ -127,7 +127,7 @@ internal sealed class ListRaftsPage : OtterSimplePage
     {
         try
         {
-            var instance = Otter.Rafts.Factory.CreateRaft(raft);
+            var instance = Otter.Factory.CreateRaft(raft);
             return (instance, null);
         }
         catch (Exception ex)

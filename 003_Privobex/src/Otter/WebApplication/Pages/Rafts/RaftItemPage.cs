@@ -35,7 +35,7 @@ internal abstract class RaftItemPage : OtterSimplePage
     /// <summary>
     /// May complete with null, so callers must handle a raft that cannot be resolved.
     /// </summary>
-    protected Task<RaftRepository2?> CreateRaftAsync() => Privobex.Otter.Rafts.Factory.CreateRaftAsync(this.RaftId);
+    protected Task<RaftRepository2?> CreateRaftAsync() => Privobex.Otter.Factory.CreateRaftAsync(this.RaftId);
 
     /// <summary>
     /// Builds breadcrumbs that match the section the user came from, so the same item page can sit

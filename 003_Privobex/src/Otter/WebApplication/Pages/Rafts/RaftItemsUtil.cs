@@ -14,6 +14,11 @@ namespace Privobex.Otter.WebApplication.Pages.Rafts;
 internal static class RaftItemsUtil
 {
     /// <summary>
+    /// The item types listed with scripts besides Script itself: legacy OtterScript and the "other" (binary file and text template) items.
+    /// </summary>
+    public static readonly RaftItemType[] AdditionalScriptTypes = [RaftItemType.LegacyOrchestration, RaftItemType.LegacyModule, RaftItemType.File, RaftItemType.TextTemplate];
+
+    /// <summary>
     /// Throws for any item type not listed, so adding a new type without a case here makes folder
     /// pages fail rather than skip the check.
     /// </summary>

@@ -37,7 +37,7 @@ namespace Privobex.Otter.WebApplication.Pages.Reference
                 new StyledTableHeaderRow("", "Input", "Output")
             );
             var query = new GetStoredProcInfo();
-            var storedProcInfos = query.GetSProcInfo().Where(dr => (dr.Internal_Indicator == "N"));
+            var storedProcInfos = query.GetSProcInfo().Where(dr => (!dr.Internal_Indicator));
             foreach (var info in storedProcInfos)
             {
                 var name = info.StoredProc_Name;

@@ -441,9 +441,9 @@ internal sealed class EditScriptPage2 : EditScriptPageBase
             this.Arguments = from p in c.ComponentType.GetProperties()
                              let info = p.GetCustomAttribute<VariableFunctionParameterAttribute>()
                              where info != null
-                             let name = p.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? ScriptAliasAttribute.GetPreferredScriptAlias(p)?.Alias ?? p.Name
+                             let argName = p.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? ScriptAliasAttribute.GetPreferredScriptAlias(p)?.Alias ?? p.Name
                              orderby info.Index
-                             select new ArgInfo(name, p.GetCustomAttribute<DescriptionAttribute>()?.Description, info.Optional, false);
+                             select new ArgInfo(argName, p.GetCustomAttribute<DescriptionAttribute>()?.Description, info.Optional, false);
 
             if (variadicParam != null)
             {

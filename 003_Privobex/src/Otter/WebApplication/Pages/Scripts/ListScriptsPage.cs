@@ -284,7 +284,7 @@ internal sealed class ListScriptsPage : OtterSimplePage
         if (rafts.Count > 1)
         {
             this.HeadContent.Add(
-                new SimpleFilter(buttons, tblRaftItems)
+                new SimpleFilter(new PartialRenderDirective(buttons, tblRaftItems))
                 {
                     { nameof(RaftId), raftFilter },
                 }
@@ -292,7 +292,7 @@ internal sealed class ListScriptsPage : OtterSimplePage
         }
 
         this.HeadContent.Add(
-            new SimpleFilter(buttons, tblRaftItems)
+            new SimpleFilter(new PartialRenderDirective(buttons, tblRaftItems))
             {
                 { nameof(Type), typeFilter },
             }

@@ -173,11 +173,11 @@ internal sealed class ServerPackagesPage : ServerPageBase
                     {
                         BlockType = stateInt switch
                         {
-                            DockerContainerConfiguration.SimpleState.Starting => InfoBlockType.Information,
-                            DockerContainerConfiguration.SimpleState.Stopping => InfoBlockType.Warning,
-                            DockerContainerConfiguration.SimpleState.Restarting => InfoBlockType.Warning2,
-                            DockerContainerConfiguration.SimpleState.Error => InfoBlockType.Error,
-                            DockerContainerConfiguration.SimpleState.Stopped => InfoBlockType.Information,
+                            DockerContainerConfiguration.SimpleState.Created => InfoBlockType.Information,
+                            DockerContainerConfiguration.SimpleState.Paused => InfoBlockType.Warning,
+                            DockerContainerConfiguration.SimpleState.Restarting => InfoBlockType.Warning,
+                            DockerContainerConfiguration.SimpleState.Dead => InfoBlockType.Error,
+                            DockerContainerConfiguration.SimpleState.Exited => InfoBlockType.Information,
                             DockerContainerConfiguration.SimpleState.Running => InfoBlockType.Success,
                             _ => InfoBlockType.Unknown
                         }

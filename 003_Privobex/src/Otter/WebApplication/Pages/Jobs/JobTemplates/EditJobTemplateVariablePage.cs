@@ -53,7 +53,7 @@ internal sealed class EditJobTemplateVariablePage : JobTemplateEditorPage
         var variable = this.VariableIndex is not null ? this.WorkingTemplate.JobVariables[this.VariableIndex.Value] : null;
 
         var scriptLanguage = this.ScriptInfo?.Language;
-        var extensions = this.ExtensionsManager.GetComponentsByBaseClass<VariableTemplateType>();
+        var extensions = ExtensionsManager.GetComponentsByBaseClass<VariableTemplateType>();
 
         var ddlType = new Select(
             new Option("Constant (do not prompt)", "Constant"),
@@ -132,12 +132,12 @@ internal sealed class EditJobTemplateVariablePage : JobTemplateEditorPage
         };
         var chkEnvironment = new AhCheckboxInput("Set Environment Variable")
         {
-            Checked = variable?.Usage.HasFlag(TemplateVariableUsage.EnvironmentVariable) ?? false,
+            Checked = variable?.Usage.HasFlag(TemplateVariableUsage.Environment) ?? false,
             Visible = scriptLanguage?.ParameterUsage.HasFlag(ScriptParameterUsage.EnvironmentVariable) != false
         };
         var chkArguments = new AhCheckboxInput("Use in Arguments string")
         {
-            Checked = variable?.Usage.HasFlag(TemplateVariableUsage.ParameterTemplate) ?? scriptLanguage?.ParameterUsage.HasFlag(ScriptParameterUsage.ParameterTemplate) == true,
+            Checked = variable?.Usage.HasFlag(TemplateVariableUsage.Arguments) ?? scriptLanguage?.ParameterUsage.HasFlag(ScriptParameterUsage.ParameterTemplate) == true,
             Visible = scriptLanguage?.ParameterUsage.HasFlag(ScriptParameterUsage.ParameterTemplate) != false
         };
 
@@ -174,8 +174,8 @@ internal sealed class EditJobTemplateVariablePage : JobTemplateEditorPage
             variable.Description = txtDescription.Value.Trim();
             variable.Usage =
                 (chkInput.Checked ? TemplateVariableUsage.Input : 0)
-                | (chkEnvironment.Checked ? TemplateVariableUsage.EnvironmentVariable : 0)
-                | (chkArguments.Checked ? TemplateVariableUsage.ParameterTemplate : 0);
+                | (chkEnvironment.Checked ? TemplateVariableUsage.Environment : 0)
+                | (chkArguments.Checked ? TemplateVariableUsage.Arguments : 0);
             variable.Type = ddlType.SelectedValue switch
             {
                 "Constant" => VariableTemplateType.Constant,

@@ -279,7 +279,7 @@ internal sealed class JobTemplateOverviewPage : JobTemplateEditorPage
                     }
 
                     object usage = variable.Usage;
-                    if (variable.Usage == TemplateVariableUsage.AdvancedOnly)
+                    if (variable.Usage == TemplateVariableUsage.None)
                         usage = new InfoBlock(variable.Usage) { BlockType = InfoBlockType.Warning, Solid = false };
 
                     return new StyledTableRow(
