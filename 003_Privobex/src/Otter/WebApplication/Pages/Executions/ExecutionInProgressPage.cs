@@ -39,7 +39,7 @@ internal sealed class ExecutionInProgressPage : ExecutionPageBase
     protected override void IncludePageClientResources()
     {
         base.IncludePageClientResources();
-        ((IClientResourceHost)this).IncludeClientResources(jqui_core);
+        ((IClientResourceHost)this).IncludeClientResources(jqui);
     }
 
     protected override async Task CreateChildControlsAsync()

@@ -19,7 +19,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
             {
                 Id = exec.Execution_Id,
                 RunStateCode = exec.ExecutionRunState_Code,
-                ModeCode = exec.ExecutionMode_Code,
+                ModeCode = exec.ExecutionType_Code,
                 StatusCode = exec.ExecutionStatus_Code,
                 StartDate = exec.Start_Date,
                 EndDate = exec.End_Date,

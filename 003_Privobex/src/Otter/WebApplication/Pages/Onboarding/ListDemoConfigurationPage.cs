@@ -37,7 +37,7 @@ internal sealed class ListDemoConfigurationPage : OtterSimplePage
             PersistedConfiguration? cfg;
             try
             {
-                cfg = DBEntityPersistence.DeserializeFromPersistedObjectXml<PersistedConfiguration>(item.ServerConfiguration_Configuration, true);
+                cfg = DeserializeFromPersistedObjectXml<PersistedConfiguration>(item.ServerConfiguration_Configuration, true);
             }
             catch
             {

@@ -69,7 +69,7 @@ internal sealed class ConfigurationDetailsPage : OtterSimplePage, IPrivilegesVal
         // single "does not exist" row instead of failing.
         if (!string.IsNullOrEmpty(info.ServerConfiguration_Configuration))
         {
-            config = Serialization.Persistence.DeserializeFromPersistedObjectXml<global::Privobex.Extensibility.Configurations.PersistedConfiguration>(info.ServerConfiguration_Configuration, zlibCompressed: true);
+            config = Serialization.Persistence.DeserializeFromPersistedObjectXml<global::Privobex.Extensibility.Configurations.PersistedConfiguration>(info.ServerConfiguration_Configuration, allowMissingProperties: true);
         }
         // The link only appears while values are still masked, the item has encrypted properties,
         // and the user may see them. Following it reloads the page with DisplayEncrypted set to

@@ -64,13 +64,13 @@ internal abstract class ServerRolePageBase : OtterSimplePage, IScopedByEnvironme
         // The status box, onboarding controls and any extra elements from subclasses are
         // re-rendered together whenever the status box refreshes, so onboarding hints stay
         // consistent with the role's state.
-        var onboardingRefresher = new PartialRenderSetRegistration([configurationStatus, onboardingElements, .. this.GetAdditionalElementsToAjaxRefresh()], new AjaxRefreshElementScript(configurationStatus));
+        var onboardingRefresher = new PartialRenderSetRegistration([configurationStatus, onboardingElements, .. this.GetAdditionalElementsToAjaxRefresh()]);
 
-        this.HeadContent.Add(onboardingRefresher);
+        AhControls.Add(this.HeadContent, onboardingRefresher, new AjaxRefreshElementScript(configurationStatus));
 
         var controls = this.MainContent;
-        var banner = new OtterBanner(this.Title).Add("Server Roles", ListServerRolesPage.BuildUrl())
-                                                .Add(this.ServerRoleName, ServerRoleDetailsPage.BuildUrl(this.ServerRoleName));
+        var banner = new OtterBanner(this.Title) { { "Server Roles", ListServerRolesPage.BuildUrl() },
+                                                   { this.ServerRoleName, ServerRoleDetailsPage.BuildUrl(this.ServerRoleName) } };
 
         var tabs = new UnderlinedTabs(
             new Tab(new A(ServerRoleDetailsPage.BuildUrl(this.ServerRoleName), "Overview"), this is ServerRoleDetailsPage),

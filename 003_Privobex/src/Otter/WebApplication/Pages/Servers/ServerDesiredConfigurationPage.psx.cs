@@ -72,8 +72,9 @@ internal sealed class ServerDesiredConfigurationPage : ServerPageBase
                     Height = (CssUnit)500,
                     ReadOnly = true,
                     DarkMode = this.IsDarkModeEnabled,
-                    Mode = "otterscript"
-                }.AddClass("overflow-auto"))
+                    Mode = "otterscript",
+                    Class = "overflow-auto"
+                })
             )
         );
     }

@@ -207,7 +207,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
             AhControls.Add
             (
                 this.MainContent,
-                new OtterBanner(server.Server_Name).Add("Servers", ListServersPage.BuildUrl()),
+                new OtterBanner(server.Server_Name) { { "Servers", ListServersPage.BuildUrl() } },
                 new ContentContainer(
                     onboarding,
                     new ServerTabs(this),

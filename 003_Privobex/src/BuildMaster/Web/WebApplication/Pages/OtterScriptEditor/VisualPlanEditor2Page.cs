@@ -72,8 +72,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor
                 new KnockoutContainer(this)
                 {
                     EntryPoint = "VisualPlanEditor2Page.Init",
-                    InputArguments = (ScriptId.ToString(), ScriptId.ItemName)
-                }.WithClass("flex-popup-editor")
+                    InputArguments = (ScriptId.ToString(), ScriptId.ItemName),
+                    Class = "flex-popup-editor"
+                }
             );
             
             this.MainContent.Add(form);
