@@ -144,7 +144,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 ctlRunOnceSchedule,
 
                 ctlTargeting,
-                new ServerTargetingView(jobConfig ?? template.JobConfiguration)
+                new ServerTargetingView(jobConfig ?? template.JobConfiguration, false)
                 {
                     Visible = !template.TemplateUsage.HasFlag(JobTemplateUsage.WithServerSelection)
                 },

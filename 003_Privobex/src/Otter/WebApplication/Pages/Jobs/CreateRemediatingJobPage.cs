@@ -89,7 +89,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
 
             var ctlEnvironmentFilter = new Controls.EnvironmentTagTextBox()
             {
-                Placeholder = "all environments"
+                DefaultText = "all environments"
             };
 
             var ctlRunOnceSchedule = new RunOnceScheduleSelector();

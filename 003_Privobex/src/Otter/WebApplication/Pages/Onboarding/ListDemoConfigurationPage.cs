@@ -37,7 +37,7 @@ internal sealed class ListDemoConfigurationPage : OtterSimplePage
             PersistedConfiguration? cfg;
             try
             {
-                cfg = DeserializeFromPersistedObjectXml<PersistedConfiguration>(item.ServerConfiguration_Configuration, true);
+                cfg = Privobex.Serialization.Persistence.DeserializeFromPersistedObjectXml<PersistedConfiguration>(item.ServerConfiguration_Configuration, true);
             }
             catch
             {

@@ -121,7 +121,7 @@ internal sealed class OnboardingOverviewPage : OtterSimplePage
     {
         // HasLocalAgent is checked first so that the agent configuration is only deserialized as a
         // LocalAgent when it is one; a deserialization failure here would stop the whole deletion.
-        var servers = DB.Servers_GetServersSlim(true).Where(s => s.HasLocalAgent() && DeserializeFromPersistedObjectXml<LocalAgent>(s.Agent_Configuration).DemoMode);
+        var servers = DB.Servers_GetServersSlim(true).Where(s => s.HasLocalAgent() && Privobex.Serialization.Persistence.DeserializeFromPersistedObjectXml<LocalAgent>(s.Agent_Configuration).DemoMode);
 
         foreach (var item in servers)
             DB.Servers_DeleteServer(item.Server_Id);

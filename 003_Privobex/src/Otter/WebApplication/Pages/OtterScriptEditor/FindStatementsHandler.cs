@@ -172,7 +172,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                     {
                         StatementType = "ActionStatement",
                         ActionName = name.ToString(),
-                        Tags = ConcatLists(operation.Operation.Tags, [operation.Operation.ExtensionAssemblyName, operation.Namespace]),
+                        Tags = ConcatLists([.. operation.Operation.Tags], [operation.Operation.ExtensionAssemblyName, operation.Namespace]),
                         ShortDescription = operation.Operation.Name,
                         LongDescription = new RichDescription(operation.Operation.Description).ToHtml(),
                         IconUrl = operation.Operation.ExtensionName == "OtterCoreEx" ? null : operation.Operation.Extension.IconUrl,

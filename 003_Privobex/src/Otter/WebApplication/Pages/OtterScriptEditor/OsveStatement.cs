@@ -223,7 +223,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                     return;
 
                 // If the property has no script alias, the value is silently discarded.
-                var name = opType.GetProperty(propName).GetPreferredScriptAlias()?.Alias;
+                var name = ScriptAliasAttribute.GetPreferredScriptAlias(opType.GetProperty(propName))?.Alias;
                 if (string.IsNullOrEmpty(name))
                     return;
 
