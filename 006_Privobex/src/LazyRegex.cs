@@ -19,5 +19,6 @@ public sealed class LazyRegex
 
     public Match Match(string input) => this.regex.Value.Match(input);
     public string Replace(string input, string replacement) => this.regex.Value.Replace(input, replacement);
+    public string Replace(string input, MatchEvaluator evaluator) => this.regex.Value.Replace(input, evaluator);
     public string[] Split(string input) => this.regex.Value.Split(input);
 }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Privobex.Diagnostics;
@@ -56,6 +57,7 @@ namespace Privobex.Web.Controls
             set => this.Attributes["data-emptyRowsMessage"] = value;
         }
         public Func<(int? skip, int? take, string orderBy, bool descending), Task<IEnumerable<AhTableRow>>> GetRows { get; set; }
+        public Func<AhTableFilter, CancellationToken, IAsyncEnumerable<AhTableRow>> GetRowsAsync { get; set; }
         public string[] SelectedValues { get; set; }
         /// <summary>
         /// The client id must always be emitted because the init script and the paging links refer
@@ -189,13 +191,16 @@ namespace Privobex.Web.Controls
 
             try
             {
-                if (this.GetRows == null) throw new InvalidOperationException("GetRows is not set");
+                if (this.GetRows == null && this.GetRowsAsync == null) throw new InvalidOperationException("GetRows is not set");
 
                 var data = JsonConvert.DeserializeObject<JObject>(eventArgument);
                 // Every key must be present: a missing skip, take or orderBy throws, and so does a
                 // missing or null descending, because its value is read as a non-nullable bool.
                 // The error ends up as the error row.
-                var rows = await this.GetRows((data["skip"].Value<int?>(), data["take"].Value<int?>(), data["orderBy"].Value<string>(), data["descending"].Value<bool>()));
+                var filter = (data["skip"].Value<int?>(), data["take"].Value<int?>(), data["orderBy"].Value<string>(), data["descending"].Value<bool>());
+                var rows = this.GetRowsAsync != null
+                    ? await this.GetRowsAsync(new AhTableFilter(filter.Item1, filter.Item2, filter.Item3, filter.Item4), default).ToListAsync()
+                    : await this.GetRows(filter);
                 if (this.AllowSelecting)
                 {
                     foreach (var row in rows)

@@ -229,7 +229,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                 tss.ScriptArguments = removeArg("Arguments");
                 tss.ScriptEnvironmentVariables = removeArgAsMapText("EnvironmentVariables");
                 tss.ScriptInputVariables = removeArgAsMapText("InputVariables");
-                tss.ScriptOutputVariables = removeArgAsMapText("OutputVariables");
+                tss.ScriptOutputVariables = (ProcessedString.Parse(removeArg("OutputVariables") ?? string.Empty).Value as ArrayTextValue)?.Items.Select(i => i.ToString());
                 tss.ScriptParameters = removeArgAsMapText("Parameters");
             }
 
