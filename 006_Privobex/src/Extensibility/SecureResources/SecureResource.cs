@@ -14,6 +14,10 @@ namespace Privobex.Extensibility.SecureResources;
 public abstract class SecureResource
 {
     public string? CredentialName { get; set; }
+    /// <summary>
+    /// The credential types the resource can be accessed with; any secure credentials unless a resource narrows it.
+    /// </summary>
+    public virtual Type[] CompatibleCredentials => [typeof(SecureCredentials)];
 
     public static SecureResource? TryCreate(string? name, IResourceResolutionContext? context) => TryCreate(SecureResourceType.General, name, context);
     /// <summary>

@@ -175,7 +175,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                         Tags = ConcatLists([.. operation.Operation.Tags], [operation.Operation.ExtensionAssemblyName, operation.Namespace]),
                         ShortDescription = operation.Operation.Name,
                         LongDescription = new RichDescription(operation.Operation.Description).ToHtml(),
-                        IconUrl = operation.Operation.ExtensionName == "OtterCoreEx" ? null : operation.Operation.Extension.IconUrl,
+                        IconUrl = operation.Operation.ExtensionName == "OtterCoreEx" ? null : ExtensionsManager.GetExtensions().FirstOrDefault(e => e.Name == operation.Operation.ExtensionName)?.IconUrl,
                         IconClass = "otterscript " + operation.Operation.ExtensionAssemblyName,
                     };
                 }
