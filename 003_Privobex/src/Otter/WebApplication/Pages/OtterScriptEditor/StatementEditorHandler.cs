@@ -692,7 +692,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                 public string ScriptAlias => ScriptAliasAttribute.GetPreferredScriptAlias(this.property)?.Alias;
                 public bool IsRequired => this.property.GetCustomAttribute<RequiredAttribute>() != null;
                 public Privobex.Web.FieldEditMode FieldEditMode => this.property.GetCustomAttribute<Privobex.Web.FieldEditModeAttribute>()?.EditMode ?? Privobex.Web.FieldEditMode.None;
-                public int DisplayIndex => this.property.GetCustomAttribute<Web.DisplayIndexAttribute>()?.DisplayIndex ?? 0;
+                public int DisplayIndex => this.property.GetCustomAttribute<Privobex.Web.DisplayIndexAttribute>()?.DisplayIndex ?? 0;
                 public string ValidationRegEx
                 {
                     get
