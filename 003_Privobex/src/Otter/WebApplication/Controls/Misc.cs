@@ -5,7 +5,7 @@ using System.Web.UI;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 
-namespace Privobex.Web.Controls
+namespace Privobex.Otter.WebApplication.Controls
 {
     /// <summary>
     /// Container with exactly two children, Left and Right; any other child is rejected.
@@ -51,73 +51,6 @@ namespace Privobex.Web.Controls
         {
             this.AddClass("two-column-container");
             base.AddAttributesToRender(writer);
-        }
-    }
-}
-
-namespace Privobex.Web.Controls
-{
-    /// <summary>
-    /// Collection-initializer friendly tab strip rendered with classes "tabs underlined".
-    /// </summary>
-    internal sealed class UnderlinedTabs : Ul, IEnumerable
-    {
-        public UnderlinedTabs()
-        {
-            this.Class = "tabs underlined";
-        }
-        public UnderlinedTabs(System.Collections.Generic.IEnumerable<Tab> tabs)
-            : base(tabs)
-        {
-            this.Class = "tabs underlined";
-        }
-        public UnderlinedTabs(params Tab[] tabs)
-            : base(tabs)
-        {
-            this.Class = "tabs underlined";
-        }
-
-        public void Add(string text, string href, bool current = false)
-        {
-            this.Controls.Add(new Tab(text, href, current));
-        }
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return this.Controls.GetEnumerator();
-        }
-    }
-}
-
-namespace Privobex.Web.Controls
-{
-    /// <summary>
-    /// Collection-initializer friendly tab strip; it uses the same "tabs hollow" classes as
-    /// HollowTabs.
-    /// </summary>
-    internal sealed class SolidTabs : Ul, IEnumerable
-    {
-        public SolidTabs()
-        {
-            this.Class = "tabs hollow";
-        }
-        public SolidTabs(System.Collections.Generic.IEnumerable<Tab> tabs)
-            : base(tabs)
-        {
-            this.Class = "tabs hollow";
-        }
-        public SolidTabs(params Tab[] tabs)
-            : base(tabs)
-        {
-            this.Class = "tabs hollow";
-        }
-
-        public void Add(string text, string href, bool current = false)
-        {
-            this.Controls.Add(new Tab(text, href, current));
-        }
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return this.Controls.GetEnumerator();
         }
     }
 }

@@ -2,6 +2,7 @@ using Privobex.Web.Controls;
 using System;
 using System.Collections.Generic;
 using Privobex.Web;
+using Privobex.Web.Controls;
 
 namespace Privobex.Otter.WebApplication.Controls.DP
 {
