@@ -32,6 +32,11 @@ public sealed class ScriptInfo
     public string FileName { get; internal set; } = string.Empty;
 
     /// <summary>
+    /// The arguments string a new job template starts with: each argument parameter passed as its variable; null when there are none.
+    /// </summary>
+    public string? DefaultArgumentsFormat => string.Join(" ", this.Parameters.Where(p => p.Usage.HasFlag(ScriptParameterUsage.Argument)).Select(p => "$" + p.Name)) is { Length: > 0 } args ? args : null;
+
+    /// <summary>
     /// Text that shows how the script is run with <paramref name="arguments"/>.
     /// </summary>
     public string GetCommandLineInstructions(string? arguments)
