@@ -15,6 +15,10 @@ namespace Privobex.Extensibility.SecureResources;
 public abstract class SecureResource
 {
     public string? CredentialName { get; set; }
+    /// <summary>
+    /// The credential types the resource can be accessed with; any secure credentials unless a resource narrows it.
+    /// </summary>
+    public virtual Type[] CompatibleCredentials => [typeof(SecureCredentials)];
 
     /// <summary>
     /// The credential types this resource can be accessed with.

@@ -173,11 +173,11 @@ internal sealed class ServerPackagesPage : ServerPageBase
                     {
                         BlockType = stateInt switch
                         {
-                            DockerContainerConfiguration.SimpleState.Starting => InfoBlockType.Information,
-                            DockerContainerConfiguration.SimpleState.Stopping => InfoBlockType.Warning,
-                            DockerContainerConfiguration.SimpleState.Restarting => InfoBlockType.Warning2,
-                            DockerContainerConfiguration.SimpleState.Error => InfoBlockType.Error,
-                            DockerContainerConfiguration.SimpleState.Stopped => InfoBlockType.Information,
+                            DockerContainerConfiguration.SimpleState.Created => InfoBlockType.Information,
+                            DockerContainerConfiguration.SimpleState.Paused => InfoBlockType.Warning,
+                            DockerContainerConfiguration.SimpleState.Restarting => InfoBlockType.Warning,
+                            DockerContainerConfiguration.SimpleState.Dead => InfoBlockType.Error,
+                            DockerContainerConfiguration.SimpleState.Exited => InfoBlockType.Information,
                             DockerContainerConfiguration.SimpleState.Running => InfoBlockType.Success,
                             _ => InfoBlockType.Unknown
                         }
@@ -195,7 +195,7 @@ internal sealed class ServerPackagesPage : ServerPageBase
                         container.Container_Name,
                         AH.CoalesceString(container.Image_Tag_Name, formatDigest(container.Image_Id)),
                         status_IB,
-                        container.CollectedOn_Execution_Id == null ? "-" : new A(ExecutionDetailsPage.BuildUrl(container.CollectedOn_Execution_Id!.Value), WUtil.FormatUtcDateTime(container.CollectedOn_Execution_Start_Date, DateTimeFormat.Date)) { Target = "_blank" }
+                        container.CollectedOn_Execution_Id == null ? "-" : new A(ExecutionDetailsPage.BuildUrl(container.CollectedOn_Execution_Id!.Value), WUtil.FormatUtcDateTime(container.CollectedOn_Execution_Start_Date, DateTimeFormat.Full)) { Target = "_blank" }
                     )
                 );
             }
