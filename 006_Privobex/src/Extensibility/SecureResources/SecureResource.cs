@@ -16,11 +16,6 @@ public abstract class SecureResource
 {
     public string? CredentialName { get; set; }
     /// <summary>
-    /// The credential types the resource can be accessed with; any secure credentials unless a resource narrows it.
-    /// </summary>
-    public virtual Type[] CompatibleCredentials => [typeof(SecureCredentials)];
-
-    /// <summary>
     /// The credential types this resource can be accessed with.
     /// </summary>
     public virtual IReadOnlyList<Type> CompatibleCredentials => [typeof(SecureCredentials)];
