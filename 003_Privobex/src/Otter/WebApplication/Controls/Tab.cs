@@ -1,6 +1,6 @@
 using Privobex.Web.Controls.SimpleHtml;
 
-namespace Privobex.Otter.WebApplication.Controls
+namespace Privobex.Web.Controls
 {
     /// <summary>
     /// A list item wrapping a link; a current tab gets the "current-tab" class so it can be styled
@@ -8,7 +8,7 @@ namespace Privobex.Otter.WebApplication.Controls
     /// </summary>
     internal sealed class Tab : Li
     {
-        public Tab(string text, string href, bool current = false)
+        public Tab(string text, string href, bool isActive = false)
             : base(
                 new A(text)
                 {
@@ -16,14 +16,14 @@ namespace Privobex.Otter.WebApplication.Controls
                 }
             )
         {
-            if (current)
+            if (isActive)
                 this.Class = "current-tab";
         }
 
-        public Tab(A a, bool current = false)
+        public Tab(A a, bool isActive = false)
             : base(a)
         {
-            if (current)
+            if (isActive)
                 this.Class = "current-tab";
         }
     }

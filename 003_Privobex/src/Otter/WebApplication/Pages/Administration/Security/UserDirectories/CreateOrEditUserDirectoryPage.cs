@@ -1,4 +1,5 @@
 #nullable enable
+using Privobex.Otter.Web.Controls.Extensions;
 using System;
 using System.ComponentModel;
 using System.Linq;
@@ -43,7 +44,7 @@ internal sealed class CreateOrEditUserDirectoryPage : OtterSimplePage
     {
         UserDirectory? instance = null;
         Data.Tables.UserDirectories dbUserDirectory = null;
-        ExtensionEditor editor;
+        Privobex.Otter.Web.Controls.Extensions.ExtensionEditor editor;
 
         if (this.UserDirectoryId != null)
         {
