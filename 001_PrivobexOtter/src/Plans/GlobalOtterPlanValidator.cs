@@ -1,4 +1,3 @@
-// Placeholder until the owner's type lands on main.
 namespace Privobex.Otter.Plans;
 
 public static class GlobalOtterPlanValidator
