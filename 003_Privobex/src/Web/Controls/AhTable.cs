@@ -101,6 +101,8 @@ namespace Privobex.Web.Controls
             this.AddRow(new AhTableRow(label, cell));
         }
 
+        public void AddRow(params object[] cells) => this.AddRow(new AhTableRow(cells));
+
         public void AddHeaderRow(AhTableRow row)
         {
             this.Head.Rows.Add((object)row);

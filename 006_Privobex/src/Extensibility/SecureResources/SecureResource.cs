@@ -15,7 +15,6 @@ namespace Privobex.Extensibility.SecureResources;
 public abstract class SecureResource
 {
     public string? CredentialName { get; set; }
-
     /// <summary>
     /// The credential types this resource can be accessed with.
     /// </summary>

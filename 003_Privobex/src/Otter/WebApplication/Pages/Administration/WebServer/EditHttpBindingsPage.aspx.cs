@@ -208,13 +208,13 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.WebServer
                             // confirmation page, which applies them.
                             this.Context.Response.Redirect(
                                 ConfirmHttpBindingsPage.BuildUrl(
-                                    withHttp: withHttp,
-                                    withHttps: withHttps,
+                                    httpEnabled: withHttp,
+                                    httpsEnabled: withHttps,
                                     httpHostname: !withHttp ? null : ddlBindingType.SelectedValue == "port" ? "*" : txtHttpHostName.Value ?? "*",
                                     httpPort: !withHttp ? null : AH.ParseInt(txtHttpPort.Value) ?? 8624,
                                     httpsHostname: !withHttps ? null : ddlBindingType.SelectedValue == "port" ? "*" : txtHttpsHostName.Value ?? "*",
                                     httpsPort: !withHttps ? null : AH.ParseInt(txtHttpsPort.Value) ?? 8625,
-                                    redirectToHttps: !withHttps ? null : chkUseHttpsRedirection.Checked
+                                    httpsRedirection: !withHttps ? null : chkUseHttpsRedirection.Checked
                                 )
                             );
                         }

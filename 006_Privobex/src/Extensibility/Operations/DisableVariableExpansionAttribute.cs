@@ -1,0 +1,6 @@
+namespace Privobex.Extensibility.Operations;
+
+[System.AttributeUsage(System.AttributeTargets.Property)]
+public sealed class DisableVariableExpansionAttribute : System.Attribute
+{
+}
