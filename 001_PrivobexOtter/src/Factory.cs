@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Agents;
+using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Otter.Data;
@@ -82,6 +83,16 @@ namespace Privobex.Otter
 
             // The lookup goes through the name overload, which resolves the ID from the name.
             return CreateRaft((string)RaftId.DefaultRaftId);
+        }
+
+        public static ResourceCredentials CreateResourceCredentials(Data.Tables.Credentials_Extended c)
+        {
+            if (c == null)
+                throw new ArgumentNullException(nameof(c));
+
+            var credentials = Persistence.DeserializeFromPersistedObjectXml<ResourceCredentials>(c.Configuration_Xml, true);
+            credentials.Name = c.Credential_Name;
+            return credentials;
         }
 
         public static RaftRepository2 CreateRaft(Data.Tables.Rafts r)

@@ -284,9 +284,9 @@ internal sealed class OnboardingUtil
                 {
                     DemoMode = true
                 };
-                var svrId = db.Servers_CreateOrUpdateServer(svrName, osType: "V",
-                    environmentId: envId.ToString()!,
-                    agentConfiguration: Persistence.SerializeToPersistedObjectXml(agent)!
+                var svrId = db.Servers_CreateOrUpdateServer(svrName, RoutineConfigurationUsage_Code: "V",
+                    EnvironmentIds_Csv: envId.ToString()!,
+                    Agent_Configuration: Persistence.SerializeToPersistedObjectXml(agent)!
                 );
                 // The status is set to "R" right after creation; without it the new server would
                 // keep whatever status the create call gives it.
@@ -340,7 +340,7 @@ internal sealed class OnboardingUtil
             {
                 // Desired servers are passed as a comma-separated id list, for example ids 4, 5
                 // and 9 become "4,5,9"; with no demo servers the list is an empty string.
-                var svrRoleId = db.ServerRoles_CreateOrUpdateServerRole(name, desc, desiredServerIds: string.Join(",", servers.Select(s => s.Server_Id.ToString())));
+                var svrRoleId = db.ServerRoles_CreateOrUpdateServerRole(name, desc, ServerIds_Csv: string.Join(",", servers.Select(s => s.Server_Id.ToString())));
                 // The role's OtterScript configuration is the embedded resource named after the
                 // role plus ".otter"; the name must match one of the files the download methods
                 // use.
@@ -1052,7 +1052,7 @@ internal sealed class OnboardingUtil
                         // existing id, so the server record is updated and no duplicate is
                         // created. Each server is a separate call with no transaction, so a
                         // failure can leave the servers partly switched.
-                        DB.Servers_CreateOrUpdateServer(demoSvr.Server_Name, osType: "M", serverId: demoSvr.Server_Id);
+                        DB.Servers_CreateOrUpdateServer(demoSvr.Server_Name, RoutineConfigurationUsage_Code: "M", Server_Id: demoSvr.Server_Id);
                     }
                     this.page.Context.Response.Redirect(this.page.Context.Request.RawUrl);
                 })));

@@ -28,9 +28,9 @@ internal static class ClientResources
 
     public static ClientResource RestartMan_js { get; } = new JavascriptResource("/resources/scripts/restartman.js");
 
-    public static ClientResource PlanEditor => new JavascriptResource("/Resources/PlanEditor/PlanEditor.js", PrivobexLibWebCR.jqui, new StylesheetResource("/Resources/PlanEditor/PlanEditor.css"));
+    public static ClientResource PlanEditor => new JavascriptResource("/Resources/PlanEditor/PlanEditor.js", PrivobexLibWebCR.knockout);
 
-    public static ClientResource OtterDpPage => new JavascriptResource("/Resources/OtterDpPage/OtterDpPage.js");
+    public static ClientResource OtterDpPage => new JavascriptResource("/Resources/Scripts/OtterDpPage.js", PrivobexLibCR.DP);
 
     public static class monaco
     {

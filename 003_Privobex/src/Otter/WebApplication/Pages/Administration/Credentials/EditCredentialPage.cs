@@ -76,7 +76,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Credentials
             var c = DB.Credentials_GetCredential(this.CredentialId);
             if (c != null)
             {
-                this.Title = "Edit " + c.Credential_Name + " " + c.CredentialType_Name + " Credential";
+                this.Title = "Edit " + c.Credential_Name + " " + c.LegacyResourceCredentialType_Name + " Credential";
             }
 
             var txtName = new SimpleInput()

@@ -8,6 +8,7 @@ using Privobex.Otter.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 

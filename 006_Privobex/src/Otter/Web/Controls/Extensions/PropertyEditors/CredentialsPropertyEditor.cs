@@ -72,7 +72,7 @@ namespace Privobex.Otter.Web.Controls.Extensions.PropertyEditors
                 this.Items.Add(new SelectListItem("Select...", "", true));
                 this.Items.AddRange(
                     from c in DB.Credentials_GetCredentials()
-                    where string.Equals(c.CredentialType_Name, this.credentialTypeName, StringComparison.OrdinalIgnoreCase)
+                    where string.Equals(c.LegacyResourceCredentialType_Name, this.credentialTypeName, StringComparison.OrdinalIgnoreCase)
                     select new SelectListItem(c.Credential_Name, c.Credential_Name)
                 );
             }
