@@ -67,7 +67,7 @@ namespace Privobex.Otter.WebApplication.Controls
                 text = PlanText;
             }
 
-            var builder = new ModelBuilder(this.PlanName, text, false, true);
+            var builder = new ModelBuilder(this.PlanName, text, false, true, this.RaftId, this.PlanType, null);
             // The result of TryBuild is not checked; build failures show up in ValidationErrors.
             builder.TryBuild(this.PlanType);
 
