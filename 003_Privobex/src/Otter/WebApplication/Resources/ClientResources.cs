@@ -28,6 +28,10 @@ internal static class ClientResources
 
     public static ClientResource RestartMan_js { get; } = new JavascriptResource("/resources/scripts/restartman.js");
 
+    public static ClientResource PlanEditor => new JavascriptResource("/Resources/PlanEditor/PlanEditor.js", PrivobexLibWebCR.knockout);
+
+    public static ClientResource OtterDpPage => new JavascriptResource("/Resources/Scripts/OtterDpPage.js", PrivobexLibCR.DP);
+
     public static class monaco
     {
         public static ClientResource monacoJs => new JavascriptResource("/Resources/Monaco/vs/loader.js", new JavascriptResource("/Resources/Monaco/Monaco.OtterScriptLanguageConfig.js"));

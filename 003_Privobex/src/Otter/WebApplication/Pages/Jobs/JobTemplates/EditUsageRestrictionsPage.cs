@@ -64,6 +64,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates
                 Value = this.WorkingTemplate.RestrictToApiKey,
                 GetAutoCompleteValues = (val, ctx) => DB.ApiKeys_GetApiKeys()
                     .Select(k => k.ApiKey_Text)
+                    .ToAsyncEnumerable()
             };
 
             var btnSave = new PostBackButtonLink(
