@@ -274,6 +274,13 @@ public static partial class OtterConfig
             set => WriteValue(value);
         }
 
+        [Description("The temporary path used for extensions by the web application.")]
+        public static string? WebTempPath
+        {
+            get => ReadPath();
+            set => WriteValue(value);
+        }
+
         [Description("Overrides the default extension extension cache location.")]
         [Undisclosed]
         public static string? CommonCachePath

@@ -111,16 +111,14 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Extensions
                     if (!string.IsNullOrEmpty(txtValue.Text))
                     {
                         DB.Variables_CreateOrUpdateVariable(
-                            variableName: this.VariableName,
-                            variableType: VariableValueType.Scalar,
-                            variableValue: UTF8Encoding.GetBytes(txtValue.Text),
-                            serverId: AH.ParseInt(ddlServer.SelectedValue),
-                            environmentId: AH.ParseInt(ddlEnvironment.SelectedValue),
-                            serverRoleId: AH.ParseInt(ddlServerRole.SelectedValue),
-                            inheritingEnvironmentId: null,
-                            sensitive: false,
-                            encrypted: false,
-                            variableId: v?.Variable_Id
+                            Variable_Name: this.VariableName,
+                            ValueType_Code: VariableValueType.Scalar,
+                            Variable_Value: UTF8Encoding.GetBytes(txtValue.Text),
+                            Server_Id: AH.ParseInt(ddlServer.SelectedValue),
+                            Environment_Id: AH.ParseInt(ddlEnvironment.SelectedValue),
+                            ServerRole_Id: AH.ParseInt(ddlServerRole.SelectedValue),
+                            Sensitive_Indicator: false,
+                            Variable_Id: v?.Variable_Id
                         );
                     }
                     else if (v != null && !this.ExpandScopes)
