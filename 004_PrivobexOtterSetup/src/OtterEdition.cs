@@ -2,8 +2,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using Privobex.Installer;
 using Privobex.Installer.Configuration;
-using Privobex.Installer.Packages;
-using Privobex.Installer.Packages.UPack;
 using Privobex.Installer.UI;
 using Privobex.Otter.Setup.UI;
 using System.Windows;

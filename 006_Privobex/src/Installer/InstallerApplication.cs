@@ -1,12 +1,9 @@
 #nullable enable
 using System;
-using System.IO;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
-using Privobex.Installer.Packages.UPack;
 using Privobex.UPack;
 
 namespace Privobex.Installer;
@@ -36,10 +33,6 @@ public abstract class InstallerApplication : Application
         options.Parse(args);
         Options = options;
         CreateTask = () => new TTask { Options = options };
-
-        var package = Directory.EnumerateFiles(AppContext.BaseDirectory, "*.upack").FirstOrDefault();
-        if (package != null)
-            UniversalPackageExtractor.ExtractToTemp(package);
 
         if (options.Silent)
         {

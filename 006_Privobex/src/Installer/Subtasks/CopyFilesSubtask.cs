@@ -1,11 +1,11 @@
 #nullable enable
+using System;
 using System.IO;
-using Privobex.Installer.Packages;
 
 namespace Privobex.Installer.Subtasks;
 
 /// <summary>
-/// Copies a folder of the installer's package (relative to its root) to the target, overwriting files.
+/// Copies a folder beside the installer to the target, overwriting files.
 /// </summary>
 public sealed class CopyFilesSubtask : InstallationSubtask
 {
@@ -14,7 +14,7 @@ public sealed class CopyFilesSubtask : InstallationSubtask
 
     protected internal override void Execute(InstallationTask task)
     {
-        var source = Path.Combine(InstallationPackage.RootPath, this.SourceDirectory);
+        var source = Path.Combine(AppContext.BaseDirectory, this.SourceDirectory);
         task.LogDebug($"Copying {source} to {this.TargetDirectory}...");
         foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
         {
