@@ -25,7 +25,7 @@ namespace Privobex.Otter
             {
                 var args = Environment.GetCommandLineArgs();
                 // A missing --mode argument is treated the same as --mode=both.
-                return args.Contains("run") && (args.Contains("--mode=both") || !args.Any(a => a.StartsWith("--mode=")));
+                return args.Contains("run") && (args.Contains("--mode=both", StringComparer.OrdinalIgnoreCase) || !args.Any(a => a.StartsWith("--mode=")));
             }
         }
         public static CancellationToken RestartToken => cancellationRequest.Token;
