@@ -53,10 +53,8 @@ public sealed partial class Program
                 var supervisorHostBuilder = CreateHostBuilder();
                 // no longer added by default in .NET 8 :(
                 supervisorHostBuilder.Services.AddHttpClient();
-                // In web-only mode the supervisor has no hosted service to run.
                 SupervisorService.ModeArgument = "--mode=" + mode;
-                if (mode != WebServerMode.WebOnly)
-                    supervisorHostBuilder.Services.AddHostedService<SupervisorService>();
+                supervisorHostBuilder.Services.AddHostedService<SupervisorService>();
 
                 await supervisorHostBuilder.Build().RunAsync(cancellationToken);
             }
@@ -109,6 +107,7 @@ public sealed partial class Program
             // Added after the schema update, so this messenger only runs against an upgraded
             // database.
             Logger.TryAddMessenger<SubscriptionMessenger>(); // after upgrading
+            Logger.TryAddMessenger<DatabaseMessenger>();
 
             if (importMode)
             {
