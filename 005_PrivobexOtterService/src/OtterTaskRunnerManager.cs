@@ -9,7 +9,7 @@ internal sealed class OtterTaskRunnerManager : Privobex.TaskRunnerManager
     private bool isHighAvailability = false;
     private OtterTaskRunnerManager(params Privobex.TaskRunner[] taskRunners) : base(taskRunners)
     {
-
+        this.Add(new FailoverDetectionRunner(this));
     }
 
     /// <summary>
@@ -26,6 +26,8 @@ internal sealed class OtterTaskRunnerManager : Privobex.TaskRunnerManager
     public static OtterTaskRunnerManager Create()
     {
         return new OtterTaskRunnerManager(
+            new ServiceHeartbeatRunner(),
+            new ProxyConfigurationRunner(),
             new RecurringJobDispatcherRunner(),
             new RoutineConfigurationRunner(),
             new ServerCheckerRunner(),

@@ -12,19 +12,24 @@ namespace Privobex;
 /// </summary>
 public abstract class TaskRunnerManager : IDisposable
 {
-    private readonly TaskRunner[] taskRunners;
+    private readonly List<TaskRunner> taskRunners;
     private readonly CancellationTokenSource cancellation = new();
     private Task[] loops = [];
 
     protected TaskRunnerManager(params TaskRunner[] taskRunners)
     {
-        this.taskRunners = taskRunners ?? throw new ArgumentNullException(nameof(taskRunners));
+        this.taskRunners = [.. taskRunners ?? throw new ArgumentNullException(nameof(taskRunners))];
     }
 
     /// <summary>
     /// Whether this node runs the task runners that run only on the primary node.
     /// </summary>
     public virtual bool IsPrimary => true;
+
+    /// <summary>
+    /// Adds a task runner that needs the manager itself; call before <see cref="Start"/>.
+    /// </summary>
+    protected void Add(TaskRunner taskRunner) => this.taskRunners.Add(taskRunner);
 
     public void Start()
     {

@@ -13,6 +13,7 @@ namespace Privobex.Otter.Service.TaskRunners;
 internal sealed class ServiceHeartbeatRunner : TaskRunner
 {
     public override TimeSpan TimedInterval => TimeSpan.FromMinutes(5);
+    public override bool ExecuteOnlyWhenPrimary => false;
 
     protected override async Task RunAsync(object? arguments, CancellationToken cancellationToken)
     {
