@@ -74,8 +74,8 @@ public static partial class SharedConfig
             // gives no explicit flag.
             PostgresEnabled = getIsPostgresEnabled(configFile);
 
-            WebServerUrls = ReadUrls() ?? appConfigOverride?.Prefixes ?? configFile?.WebServerUrls;
-            WebServerUrls23 = ProcessUrls(ReadUrls() ?? appConfigOverride?.Prefixes ?? configFile?.WebServerUrls).ToList();
+            WebServerUrls = ReadUrls() ?? appConfigOverride?.Prefixes ?? configFile?.WebServerUrls ?? ["http://*:8626/"];
+            WebServerUrls23 = ProcessUrls(WebServerUrls).ToList();
             WebServerCertificate = ReadServerEndpoint() ?? configFile?.WebServerCertificate;
             IntegratedAuthenticationEnabled = ReadIntegratedAuthenticationEnabled() ?? configFile?.IntegratedAuthenticationEnabled;
             UseHttpsRedirection = ReadUseHttpsRedirection() ?? configFile?.UseHttpsRedirection;
