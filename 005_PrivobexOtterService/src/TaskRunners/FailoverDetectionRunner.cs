@@ -23,6 +23,7 @@ internal sealed partial class FailoverDetectionRunner : TaskRunner
     /// 30 seconds.
     /// </summary>
     public override TimeSpan TimedInterval => new(0, 0, OtterConfig.Service.FailoverHeartbeat);
+    public override TimeSpan StartupDelay => TimeSpan.Zero;
     public override bool ExecuteOnlyWhenPrimary => false;
 
     protected override async Task RunAsync(object? arguments, CancellationToken cancellationToken)
