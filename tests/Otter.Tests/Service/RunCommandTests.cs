@@ -8,7 +8,8 @@ public class RunCommandTests
     private static readonly string[] RunnerNames =
     [
         "Job Dispatcher", "Routine Configuration", "Server Checker", "Execution Dispatcher",
-        "Update Checker", "Infrastrucure Sync", "Log Retention", "Raft Analyzer"
+        "Update Checker", "Infrastrucure Sync", "Log Retention", "Raft Analyzer",
+        "Failover Detection", "Service Heartbeat", "Proxy Configuration"
     ];
 
     /// <summary>
