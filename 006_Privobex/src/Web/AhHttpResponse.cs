@@ -134,16 +134,16 @@ public class AhHttpResponse
     {
         private readonly Stream inner;
         public UnclosableStream(Stream inner) => this.inner = inner;
-        public override bool CanRead => false;
-        public override bool CanSeek => false;
+        public override bool CanRead => this.inner.CanRead;
+        public override bool CanSeek => this.inner.CanSeek;
         public override bool CanWrite => true;
         public override long Length => this.inner.Length;
-        public override long Position { get => this.inner.Position; set => throw new NotSupportedException(); }
+        public override long Position { get => this.inner.Position; set => this.inner.Position = value; }
         public override void Flush()
         {
         }
-        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override int Read(byte[] buffer, int offset, int count) => this.inner.Read(buffer, offset, count);
+        public override long Seek(long offset, SeekOrigin origin) => this.inner.Seek(offset, origin);
         public override void SetLength(long value) => throw new NotSupportedException();
         public override void Write(byte[] buffer, int offset, int count) => this.inner.Write(buffer, offset, count);
         public override void Write(ReadOnlySpan<byte> buffer) => this.inner.Write(buffer);

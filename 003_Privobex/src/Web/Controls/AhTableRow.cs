@@ -28,6 +28,8 @@ namespace Privobex.Web.Controls
         /// </summary>
         public AhTable ParentTable => this.Parent?.Parent as AhTable;
 
+        public override void Add(object content) => this.Controls.AddRange(ExpandToCells(content, c => new AhTableCell(c)));
+
         public IList<AhTableCell> Cells => AhControls.UnwrapCollection<AhTableCell>(this.Controls);
         protected override System.Web.UI.ControlCollection CreateControlCollection() => AhControls.WrapCollection<AhTableCell>(new SimpleControlCollection<AhTableCell>(this, false));
         /// <summary>

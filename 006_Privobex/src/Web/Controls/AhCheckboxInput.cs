@@ -30,6 +30,7 @@ namespace Privobex.Web.Controls
             set => this.Attributes["name"] = value;
         }
 
+        bool ISimplePostControl.IsParticipatingInPost => !this.Disabled;
         void ISimplePostControl.SetValue(string value) => this.Checked = value != null;
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)

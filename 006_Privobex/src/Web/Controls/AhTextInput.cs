@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using static Privobex.PrivobexLib.Util;
 
 namespace Privobex.Web.Controls
 {
@@ -74,9 +75,15 @@ namespace Privobex.Web.Controls
             return this;
         }
 
+        bool ISimplePostControl.IsParticipatingInPost => !this.Disabled;
         void ISimplePostControl.SetValue(string value) => this.Value = value;
-        ValidationResults ISimpleValidator.Validate() => this.ValidateAsync().GetAwaiter().GetResult();
-        Task<ValidationResults> ISimpleValidator.ValidateAsync() => this.ValidateAsync();
+        ValidationResults ISimpleValidator.Validate() => ((ISimpleValidator)this).ValidateAsync().GetAwaiter().GetResult();
+        async Task<ValidationResults> ISimpleValidator.ValidateAsync()
+        {
+            var results = await this.ValidateAsync();
+            this.Attributes["inedojq-validationresults"] = JavaScript.ToJson(results);
+            return results;
+        }
 
         protected virtual Task<ValidationResults> ValidateAsync()
         {

@@ -49,7 +49,9 @@ namespace Privobex.Web.Controls
     {
         string Key { get; set; }
         bool IsParticipatingInPost => true;
-        void SetValue(string value) => this.SetValues(value == null ? null : new[] { value });
+        void SetValue(string value)
+        {
+        }
         void SetValues(string[] values) => this.SetValue(values?.FirstOrDefault());
         void ProcessValidPost()
         {

@@ -56,8 +56,6 @@ namespace Privobex.Web.Controls
             set { this.data = value; }
         }
 
-        public bool HasTargets => this.Target != null;
-
         public IEnumerable<string> GetTargetIds() => (this.targets ?? new[] { this.Target }).Where(t => t != null).Select(t => t.ClientID);
 
         public string GetSelector()

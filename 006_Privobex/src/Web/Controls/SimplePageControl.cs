@@ -44,7 +44,7 @@ namespace Privobex.Web.Controls
         /// Adds content as the constructors take it, so a control's content may also be given in a
         /// collection initializer.
         /// </summary>
-        public void Add(object content) => this.Controls.Add(content);
+        public virtual void Add(object content) => this.Controls.Add(content);
         IEnumerator IEnumerable.GetEnumerator() => this.Controls.GetEnumerator();
 
         void ISimpleControl.WriteHtml(SlimHtmlTextWriter writer) => this.WriteHtml(writer);

@@ -57,7 +57,7 @@ internal sealed class DelegateHandler : IDelegatingHttpHandler, IHttpAsyncHandle
     private static object GetArgument(ParameterInfo parameter, AhHttpContext context)
     {
         var type = parameter.ParameterType;
-        if (type.IsInstanceOfType(context))
+        if (typeof(AhHttpContext).IsAssignableFrom(type))
             return context;
         if (type == typeof(CancellationToken))
             return context.CancellationToken;
@@ -70,7 +70,7 @@ internal sealed class DelegateHandler : IDelegatingHttpHandler, IHttpAsyncHandle
             return type.IsValueType ? Activator.CreateInstance(type) : null;
         }
 
-        if (type == typeof(string))
+        if (type == typeof(string) || type == typeof(object))
             return value;
 
         var underlying = Nullable.GetUnderlyingType(type);

@@ -296,8 +296,9 @@ namespace Privobex.Web.PageFree
                     // An explicitly set key is kept, and only blank keys get the generated one.
                     if (string.IsNullOrEmpty(post.Key))
                         post.Key = key;
-                    // On a GET, postValues is null and control values are left as they are.
-                    if (postValues != null)
+                    // On a GET, postValues is null and control values are left as they are; so are
+                    // those of controls a browser does not post (disabled ones).
+                    if (postValues != null && post.IsParticipatingInPost)
                         post.SetValues(postValues.GetValues(post.Key));
                     this.formRequired = true;
                 }
