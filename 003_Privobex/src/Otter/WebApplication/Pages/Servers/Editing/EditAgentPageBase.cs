@@ -95,12 +95,12 @@ internal abstract class EditAgentPageBase<TAgent> : EditServerPageBase
             new ActionButtonContainer(
                 new PostBackButtonLink("Save", () =>
                 {
-                    // An empty selection becomes null, so the server is saved with no environment.
-                    // The same applies when "..." is chosen with nothing picked in the
-                    // multi-select box.
-                    string environmentValue = AH.NullIf(ddlSingleEnvironment.SelectedValue, "");
+                    // An empty selection is an empty list, so the server is saved with no
+                    // environment (null would keep the stored ones). The same applies when "..."
+                    // is chosen with nothing picked in the multi-select box.
+                    string environmentValue = ddlSingleEnvironment.SelectedValue ?? "";
                     if (ddlSingleEnvironment.SelectedValue == "...")
-                        environmentValue = AH.NullIf(string.Join(",", ddlMultipleEnvironments.SelectedValues), "");
+                        environmentValue = string.Join(",", ddlMultipleEnvironments.SelectedValues);
 
                     DB.Servers_CreateOrUpdateServer(
                         Server_Name: this.txtServerName.Value.Trim(),
