@@ -5,7 +5,8 @@ namespace Privobex.Web.Controls
         extension(PartialRenderDirective directive)
         {
             /// <summary>
-            /// False for a null directive too, so a control whose UpdateOnClose is never set updates nothing.
+            /// False for a null directive too, so a control whose UpdateOnClose is never set
+            /// updates nothing.
             /// </summary>
             public bool HasTargets => directive?.Target != null;
         }
