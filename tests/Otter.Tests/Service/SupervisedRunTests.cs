@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Otter.Tests.Core;
 using Privobex.Otter;
 using Privobex.Otter.Data;
@@ -17,6 +19,32 @@ public class SupervisedRunTests
     public async Task WebOnlyModeServesTheWebApplication()
     {
         await RunAsync(["--mode=webonly"], async (client, _) => (await client.GetAsync("/log-in")).IsSuccessStatusCode);
+    }
+
+    /// <summary>
+    /// The web application's messages reach the service in the supervised child: a server added after the service's
+    /// start-up check is checked (its agent refuses the connection) as soon as "Refresh Statuses" is clicked on /servers.
+    /// </summary>
+    [Fact]
+    public async Task RefreshStatusesChecksANewServerAtOnce()
+    {
+        int? serverId = null;
+        var agent = $"<Privobex.Otter.Extensions.Agents.Tcp.TcpAgent Assembly=\"OtterCoreEx\"><Properties HostName=\"127.0.0.1\" Port=\"{GetFreePort()}\" /></Privobex.Otter.Extensions.Agents.Tcp.TcpAgent>";
+        await RunAsync([], async (client, output) =>
+        {
+            if (serverId == null)
+            {
+                lock (output)
+                {
+                    if (!output.Any(l => l.Contains("Server Checker: Checking servers")))
+                        return false;
+                }
+                serverId = DB.Servers_CreateOrUpdateServer("refresh-" + Guid.NewGuid().ToString("N")[..8], "N", Agent_Configuration: agent, Active_Indicator: Privobex.Data.YNIndicator.Yes);
+                await PostAsync(client, "/log-in", "Log In", "Admin");
+                await PostAsync(client, "/servers", "Refresh Statuses", null);
+            }
+            return DB.Servers_GetServerSlim(serverId).AgentStatus_Code == "E";
+        });
     }
 
     /// <summary>
@@ -63,7 +91,7 @@ public class SupervisedRunTests
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        using var client = new HttpClient { BaseAddress = new Uri(url), Timeout = TimeSpan.FromSeconds(10) };
+        using var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url), Timeout = TimeSpan.FromSeconds(10) };
         try
         {
             var until = DateTime.UtcNow.AddMinutes(2);
@@ -90,10 +118,29 @@ public class SupervisedRunTests
         }
     }
 
+    /// <summary>
+    /// Posts the page's form back with the named button, as a browser would; text and password boxes get <paramref name="text"/>.
+    /// </summary>
+    private static async Task PostAsync(HttpClient client, string path, string button, string? text)
+    {
+        var html = await client.GetStringAsync(path);
+        using var content = new MultipartFormDataContent();
+        foreach (Match input in Regex.Matches(html, "<input[^>]*name=\"([^\"]+)\"[^>]*>"))
+        {
+            var type = Regex.Match(input.Value, "type=\"([^\"]*)\"").Groups[1].Value;
+            if (type is not ("submit" or "checkbox" or "radio"))
+                content.Add(new StringContent(text != null && type is "text" or "password" ? text : WebUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value)), input.Groups[1].Value);
+        }
+        var clicked = Regex.Match(html, "<button[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"[^>]*>\\s*" + Regex.Escape(button));
+        Assert.True(clicked.Success, $"no button '{button}' on {path}");
+        content.Add(new StringContent(clicked.Groups[2].Value), clicked.Groups[1].Value);
+        (await client.PostAsync(path, content)).EnsureSuccessStatusCode();
+    }
+
     private static int GetFreePort()
     {
-        using var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
