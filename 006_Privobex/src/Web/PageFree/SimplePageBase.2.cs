@@ -170,7 +170,10 @@ public abstract partial class SimplePageBase : IHttpAsyncHandler, IClientResourc
         foreach (var control in new[] { this.GetNavigationBar(), this.GetNotificationBar(), this.GetCurrentUserControl() })
         {
             if (control != null)
+            {
+                (control as Element)?.SetClientResources(this);
                 this.MainContent.AddAt(index++, new LiteralControl(ToHtml(control)));
+            }
         }
 
         var version = this.GetProductVersionText();

@@ -149,6 +149,7 @@ namespace Privobex.Web.PageFree
             foreach (var resource in ControlTree.GetClientResources(this.MainContent))
                 this.IncludeClientResource(resource);
             this.ctlMainContent.SetClientResources(this);
+            this.ctlAdditionalHeadContent.SetClientResources(this);
 
             // Output is buffered so that Clear can discard a partly rendered page when rendering
             // throws.

@@ -130,5 +130,5 @@ internal sealed class OnboardingOverviewPage : OtterSimplePage
     /// <summary>
     /// Adds the page's own stylesheet, which styles the table marked with the "demo-servers" class.
     /// </summary>
-    protected override void AddSideBySideResources() => IncludeClientResource(new StylesheetResource("onboardingoverviewpage.cs.css"));
+    protected override void AddSideBySideResources() => IncludeClientResource(this.GetSideBySideStyleSheetResource());
 }

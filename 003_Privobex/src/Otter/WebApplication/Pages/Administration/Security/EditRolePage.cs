@@ -91,8 +91,8 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security
 
         protected override void AddSideBySideResources()
         {
-            this.IncludeClientResource(new StylesheetResource("EditRolePage.cs.css"));
-            this.IncludeClientResource(new JavascriptResource("EditRolePage.cs.js"));
+            this.IncludeClientResource(this.GetSideBySideStyleSheetResource());
+            this.IncludeClientResource(this.GetSideBySideJavascriptResource());
         }
 
         private sealed class GroupedTaskCheckBoxList : Div

@@ -245,5 +245,5 @@ internal sealed class ConfigureSamlPingIdAuthenticationPage : OtterSimplePage
         return baseUrl;
     }
 
-    protected override void AddSideBySideResources() => this.IncludeClientResource("configuresamlpingidauthenticationpage.cs");
+    protected override void AddSideBySideResources() => this.IncludeClientResource(this.GetSideBySideJavascriptResource());
 }
