@@ -1,6 +1,7 @@
 /* inedojq_simplefilter({ElementMapping: {param: elementId}, AutoApply, QueryStringAjax: {Selector,
-   Data}}): a change of a filter input puts its value in the page's query string and renders the
-   Selector element again with the ah-partialrender header Data (or reloads without a Selector). */
+   Data}}): each filter input starts with its query-string argument; a change puts its value in the
+   page's query string and renders the Selector element again with the ah-partialrender header Data
+   (or reloads without a Selector). */
 function inedojq_simplefilter(options) {
     'use strict';
     var $ = jQuery;
@@ -16,7 +17,7 @@ function inedojq_simplefilter(options) {
         return $.isArray(v) ? v.join(',') : v || '';
     }
 
-    function apply() {
+    function queryString() {
         var params = {};
         $.each(window.location.search.replace(/^\?/, '').split('&'), function (i, pair) {
             if (!pair)
@@ -24,6 +25,11 @@ function inedojq_simplefilter(options) {
             var parts = pair.split('=');
             params[decodeURIComponent(parts[0])] = decodeURIComponent((parts[1] || '').replace(/\+/g, ' '));
         });
+        return params;
+    }
+
+    function apply() {
+        var params = queryString();
         $.each(mapping, function (param, id) {
             var v = value(document.getElementById(id));
             if (v)
@@ -42,8 +48,11 @@ function inedojq_simplefilter(options) {
         AhWeb.PartialRender(ajax.Selector, ajax.Data);
     }
 
+    var initial = queryString();
     $.each(mapping, function (param, id) {
         var el = $(document.getElementById(id));
+        if (initial[param] && !value(el[0]) && el.is('input[type=text],input:not([type]),textarea'))
+            el.val(initial[param]);
         el.on('change', apply);
         el.on('keydown', function (e) {
             if (e.which === 13) {
