@@ -3,7 +3,7 @@
 const { run, check } = require('./library-client');
 
 run(async ({ page }, base) => {
-    for (const url of ['/servers', '/environments', '/administration']) {
+    for (const url of ['/', '/servers', '/environments', '/administration']) {
         const response = await page.goto(base + url);
         check(response.status() === 200, `${url} answers 200`);
         await page.waitForLoadState('networkidle');
