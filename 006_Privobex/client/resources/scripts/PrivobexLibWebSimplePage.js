@@ -47,12 +47,10 @@
                 return $.Deferred().reject().promise();
 
             var ids = [el.id];
-            if (data == null) {
-                $.each(partialRenderSets, function (i, set) {
-                    if ($.inArray(el.id, set) >= 0)
-                        ids = set;
-                });
-            }
+            $.each(partialRenderSets, function (i, set) {
+                if ($.inArray(el.id, set) >= 0)
+                    ids = set;
+            });
 
             return $.when.apply($, $.map(ids, function (id) {
                 var target = id === el.id ? el : document.getElementById(id);
