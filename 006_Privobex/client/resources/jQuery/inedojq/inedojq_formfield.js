@@ -1,4 +1,4 @@
-/* Form fields: a field's help text opens and closes when its label is clicked. */
+/* Form fields: a field's help text hides and shows again when its label is clicked. */
 (function ($) {
     'use strict';
 
@@ -11,7 +11,7 @@
             field.data('ahFormField', true);
             field.addClass('has-help');
             field.find('.label').first().on('click', function () {
-                field.toggleClass('help-open');
+                field.toggleClass('help-closed');
             });
         });
     };
