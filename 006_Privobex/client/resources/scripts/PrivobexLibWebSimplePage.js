@@ -71,6 +71,11 @@
         RegisterPartialRenderSet: function (ids) {
             if (ids && ids.length)
                 partialRenderSets.push(ids.slice(0));
+        },
+
+        /* Applies the hideable rules of the parts under root, e.g. after a script adds them. */
+        InitializeHideables: function (root) {
+            initializeHideables(root || document);
         }
     };
 
