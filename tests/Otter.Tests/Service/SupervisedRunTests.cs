@@ -2,23 +2,21 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using Otter.Tests.Core;
-using Privobex.Otter;
-using Privobex.Otter.Data;
+using Npgsql;
 using Xunit;
 
 namespace Otter.Tests.Service;
 
 /// <summary>
-/// Runs the built service as a user does, "otter run" with its supervisor, over the fixture's new database.
+/// Runs the built service as a user does, "otter run" with its supervisor, over a new database of its own (which
+/// "otter upgradedb" fills, as a user's first run would).
 /// </summary>
-[Collection(DatabaseCollection.Name)]
 public class SupervisedRunTests
 {
     [Fact]
     public async Task WebOnlyModeServesTheWebApplication()
     {
-        await RunAsync(["--mode=webonly"], async (client, _) => (await client.GetAsync("/log-in")).IsSuccessStatusCode);
+        await RunAsync(["--mode=webonly"], null, async (client, _, _) => (await client.GetAsync("/log-in")).IsSuccessStatusCode);
     }
 
     /// <summary>
@@ -28,9 +26,9 @@ public class SupervisedRunTests
     [Fact]
     public async Task RefreshStatusesChecksANewServerAtOnce()
     {
-        int? serverId = null;
+        object? serverId = null;
         var agent = $"<Privobex.Otter.Extensions.Agents.Tcp.TcpAgent Assembly=\"OtterCoreEx\"><Properties HostName=\"127.0.0.1\" Port=\"{GetFreePort()}\" /></Privobex.Otter.Extensions.Agents.Tcp.TcpAgent>";
-        await RunAsync([], async (client, output) =>
+        await RunAsync([], null, async (client, output, db) =>
         {
             if (serverId == null)
             {
@@ -39,11 +37,11 @@ public class SupervisedRunTests
                     if (!output.Any(l => l.Contains("Server Checker: Checking servers")))
                         return false;
                 }
-                serverId = DB.Servers_CreateOrUpdateServer("refresh-" + Guid.NewGuid().ToString("N")[..8], "N", Agent_Configuration: agent, Active_Indicator: Privobex.Data.YNIndicator.Yes);
+                serverId = Sql(db, "SELECT \"@Server_Id\" FROM \"Servers_CreateOrUpdateServer\"('refresh', 'N', NULL, NULL, $1::xml, TRUE, NULL, NULL)", agent);
                 await PostAsync(client, "/log-in", "Log In", "Admin");
-                await PostAsync(client, "/servers", "Refresh Statuses", null);
             }
-            return DB.Servers_GetServerSlim(serverId).AgentStatus_Code == "E";
+            await PostAsync(client, "/servers", "Refresh Statuses", null);
+            return (string?)Sql(db, "SELECT \"AgentStatus_Code\" FROM \"Servers\" WHERE \"Server_Id\" = $1", serverId) == "E";
         });
     }
 
@@ -54,44 +52,48 @@ public class SupervisedRunTests
     [Fact]
     public async Task HighAvailabilityNodeBecomesPrimaryAndTheServiceLogsItsErrors()
     {
-        OtterConfig.Service.HighAvailabilityMode = true;
-        try
-        {
-            await RunAsync(["--mode=serviceonly"], (_, _) => Task.FromResult(
-                DB.ClusterNodes_GetNodes("S").Any(n => n.Primary_Indicator == true)
-                && DB.LogMessages_GetMessages(10, Category_Name: "Update Checker").Any(m => DB.LogMessages_GetMessage(m.LogMessage_Id).Details_Bytes != null)));
-        }
-        finally
-        {
-            OtterConfig.Service.HighAvailabilityMode = false;
-        }
+        await RunAsync(["--mode=serviceonly"], "CALL \"Configuration_SetValue\"('Service.HighAvailabilityMode', 'True')", (_, _, db) => Task.FromResult(
+            Sql(db, "SELECT 1 FROM \"ClusterNodes\" WHERE \"NodeType_Code\" = 'S' AND \"Primary_Indicator\"") != null
+            && Sql(db, "SELECT 1 FROM \"LogMessages\" WHERE \"Category_Name\" = 'Update Checker' AND \"Details_Bytes\" IS NOT NULL") != null));
     }
 
-    private static async Task RunAsync(string[] args, Func<HttpClient, List<string>, Task<bool>> done)
+    private static async Task RunAsync(string[] args, string? setUp, Func<HttpClient, List<string>, string, Task<bool>> done)
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Otter.sln")))
             root = Path.GetDirectoryName(root)!;
         var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var otter = Path.Combine(root, "005_PrivobexOtterService", "bin", config, "net10.0", "otter");
-        if (!File.Exists(otter))
+        var server = Environment.GetEnvironmentVariable("OTTER_POSTGRES_CONNECTION_STRING");
+        if (!File.Exists(otter) || string.IsNullOrEmpty(server))
             return;
 
+        var name = "otter_test_" + Guid.NewGuid().ToString("N")[..12];
+        Sql(server, $"CREATE DATABASE \"{name}\"");
+        var db = new NpgsqlConnectionStringBuilder(server) { Database = name }.ConnectionString;
         var url = "http://127.0.0.1:" + GetFreePort();
-        var startInfo = new ProcessStartInfo(otter) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(otter)! };
-        startInfo.ArgumentList.Add("run");
-        foreach (var arg in args)
-            startInfo.ArgumentList.Add(arg);
-        startInfo.Environment["ASPNETCORE_URLS"] = url;
-
         var output = new List<string>();
-        using var process = new Process { StartInfo = startInfo };
-        process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
-        process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
-        process.Start();
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        using var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url), Timeout = TimeSpan.FromSeconds(10) };
+        Process Start(params string[] arguments)
+        {
+            var startInfo = new ProcessStartInfo(otter, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(otter)! };
+            startInfo.Environment["POSTGRES_CONNECTION_STRING"] = db;
+            startInfo.Environment["ASPNETCORE_URLS"] = url;
+            var process = new Process { StartInfo = startInfo };
+            process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        using (var upgrade = Start("upgradedb"))
+            await upgrade.WaitForExitAsync();
+        if (setUp != null)
+            Sql(db, setUp);
+
+        using var process = Start(["run", .. args]);
+        using var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url), Timeout = TimeSpan.FromSeconds(20) };
         try
         {
             var until = DateTime.UtcNow.AddMinutes(2);
@@ -101,10 +103,12 @@ public class SupervisedRunTests
                 await Task.Delay(1000);
                 try
                 {
-                    ok = await done(client, output);
+                    ok = await done(client, output, db);
                 }
-                catch (HttpRequestException)
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
                 {
+                    lock (output)
+                        output.Add(ex.Message);
                 }
             }
 
@@ -115,7 +119,19 @@ public class SupervisedRunTests
         {
             process.Kill(true);
             await process.WaitForExitAsync();
+            NpgsqlConnection.ClearAllPools();
+            Sql(server, $"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)");
         }
+    }
+
+    private static object? Sql(string connectionString, string sql, object? value = null)
+    {
+        using var connection = new NpgsqlConnection(connectionString);
+        connection.Open();
+        using var command = new NpgsqlCommand(sql, connection);
+        if (value != null)
+            command.Parameters.Add(new NpgsqlParameter { Value = value });
+        return command.ExecuteScalar();
     }
 
     /// <summary>
