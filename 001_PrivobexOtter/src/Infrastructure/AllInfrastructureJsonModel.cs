@@ -13,6 +13,7 @@ namespace Privobex.Otter.Infrastructure
     /// <summary>
     /// Represents all infrastructure information including servers, environments, server roles, variables, and more.
     /// </summary>
+    [Newtonsoft.Json.JsonObject(NamingStrategyType = typeof(Newtonsoft.Json.Serialization.CamelCaseNamingStrategy), ItemNullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
     public sealed class AllInfrastructureJsonModel : IEquatable<AllInfrastructureJsonModel>
     {
         public AllInfrastructureJsonModel()

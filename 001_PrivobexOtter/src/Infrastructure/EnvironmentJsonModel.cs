@@ -34,6 +34,7 @@ namespace Privobex.Otter.Infrastructure
         /// Gets or sets the name of the environment's parent.
         /// </summary>
         [JsonPropertyName("parentName")]
+        [Newtonsoft.Json.JsonProperty("parentName")]
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string ParentEnvironmentName
         {
@@ -51,6 +52,7 @@ namespace Privobex.Otter.Infrastructure
         /// Not written to JSON; only records whether the setter ran.
         /// </summary>
         [JsonIgnore]
+        [Newtonsoft.Json.JsonIgnore]
         public bool ParentEnvironmentSet { get; private set; }
 
         public static bool Equals(EnvironmentJsonModel environment1, EnvironmentJsonModel environment2)

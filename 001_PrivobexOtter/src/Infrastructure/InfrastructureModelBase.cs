@@ -13,6 +13,7 @@ namespace Privobex.Otter.Infrastructure;
 /// Shared base for exported fleet entries: a name plus a map of variable names to values; Id is
 /// never serialized.
 /// </summary>
+[Newtonsoft.Json.JsonObject(NamingStrategyType = typeof(Newtonsoft.Json.Serialization.CamelCaseNamingStrategy), ItemNullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
 public abstract class InfrastructureModelBase
 {
     internal InfrastructureModelBase()
@@ -26,6 +27,7 @@ public abstract class InfrastructureModelBase
     }
 
     [JsonIgnore]
+    [Newtonsoft.Json.JsonIgnore]
     public int Id { get; set; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

@@ -14,6 +14,7 @@ namespace Privobex.Otter.Infrastructure;
 /// "sensitive".
 /// </summary>
 [JsonConverter(typeof(Converter))]
+[Newtonsoft.Json.JsonConverter(typeof(NewtonsoftConverter))]
 public sealed class VariableValueJsonModel : IEquatable<VariableValueJsonModel>
 {
     /// <summary>
@@ -123,6 +124,21 @@ public sealed class VariableValueJsonModel : IEquatable<VariableValueJsonModel>
                 writer.WriteStringValue(value.Value ?? string.Empty);
             }
         }
+    }
+
+    /// <summary>
+    /// The same forms through Newtonsoft.Json, read and written by <see cref="Converter"/>.
+    /// </summary>
+    public sealed class NewtonsoftConverter : Newtonsoft.Json.JsonConverter<VariableValueJsonModel>
+    {
+        private static readonly JsonSerializerOptions options = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+        public override VariableValueJsonModel? ReadJson(Newtonsoft.Json.JsonReader reader, Type objectType, VariableValueJsonModel? existingValue, bool hasExistingValue, Newtonsoft.Json.JsonSerializer serializer)
+        {
+            var token = Newtonsoft.Json.Linq.JToken.Load(reader);
+            return token.Type == Newtonsoft.Json.Linq.JTokenType.Null ? null : JsonSerializer.Deserialize<VariableValueJsonModel>(token.ToString(Newtonsoft.Json.Formatting.None));
+        }
+        public override void WriteJson(Newtonsoft.Json.JsonWriter writer, VariableValueJsonModel? value, Newtonsoft.Json.JsonSerializer serializer) => writer.WriteRawValue(JsonSerializer.Serialize(value, options));
     }
 
     /// <summary>

@@ -40,8 +40,8 @@ public class RemoteFileOperationsExecuter : IFileOperationsExecuter
     public Task ClearDirectoryAsync(string path) => this.CallAsync<object>(nameof(ClearDirectoryAsync), path);
     public Task CopyFileAsync(string sourcePath, string targetPath, bool overwrite) => this.CallAsync<object>(nameof(CopyFileAsync), sourcePath, targetPath, overwrite);
     public Task CreateZipFileAsync(string sourcePath, string targetFileName) => this.CallAsync<object>(nameof(CreateZipFileAsync), sourcePath, targetFileName);
-    public Task DeleteDirectoriesAsync(string[] directoryNames) => this.CallAsync<object>(nameof(DeleteDirectoriesAsync), directoryNames);
-    public Task DeleteFilesAsync(string[] fileNames) => this.CallAsync<object>(nameof(DeleteFilesAsync), fileNames);
+    public Task DeleteDirectoriesAsync(string[] directoryNames) => this.CallAsync<object>(nameof(DeleteDirectoriesAsync), (object)directoryNames);
+    public Task DeleteFilesAsync(string[] fileNames) => this.CallAsync<object>(nameof(DeleteFilesAsync), (object)fileNames);
     public Task ExtractZipFileAsync(string sourceFileName, string targetPath, bool overwrite) => this.CallAsync<object>(nameof(ExtractZipFileAsync), sourceFileName, targetPath, overwrite);
     public Task FileCopyBatchAsync(string sourceDirName, string[] sourceFileNames, string destDirName, string[] destFileNames, bool overwrite, bool createDirectory)
         => this.CallAsync<object>(nameof(FileCopyBatchAsync), sourceDirName, sourceFileNames, destDirName, destFileNames, overwrite, createDirectory);

@@ -29,10 +29,10 @@ public static class Persistence
     private static readonly ConcurrentDictionary<(Type, bool), PropertyInfo[]> persistentProperties = new();
     private static readonly ConcurrentDictionary<string, Type?> resolvedTypes = new(StringComparer.OrdinalIgnoreCase);
 
-    public static IEnumerable<PropertyInfo> GetPersistentProperties(this Type type, bool includeEncrypted = true)
+    public static IEnumerable<PropertyInfo> GetPersistentProperties(this Type type, bool includeNonPublic = true)
     {
         ArgumentNullException.ThrowIfNull(type);
-        return persistentProperties.GetOrAdd((type, includeEncrypted), static k => FindPersistentProperties(k.Item1, k.Item2));
+        return persistentProperties.GetOrAdd((type, includeNonPublic), static k => FindPersistentProperties(k.Item1, k.Item2));
     }
 
     [return: NotNullIfNotNull(nameof(instance))]
@@ -288,19 +288,19 @@ public static class Persistence
         throw new InvalidOperationException($"Persistent property {property.DeclaringType?.FullName}.{property.Name} cannot be set.");
     }
 
-    private static PropertyInfo[] FindPersistentProperties(Type type, bool includeEncrypted)
+    private static PropertyInfo[] FindPersistentProperties(Type type, bool includeNonPublic)
     {
         var result = new List<PropertyInfo>();
         var names = new HashSet<string>(StringComparer.Ordinal);
         for (var t = type; t != null && t != typeof(object); t = t.BaseType)
         {
-            foreach (var p in t.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            foreach (var p in t.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly | (includeNonPublic ? BindingFlags.NonPublic : 0)))
             {
                 if (p.GetIndexParameters().Length > 0 || !names.Add(p.Name))
                     continue;
 
                 var attr = p.GetCustomAttribute<PersistentAttribute>(true);
-                if (attr != null && (includeEncrypted || !attr.Encrypted))
+                if (attr != null)
                     result.Add(p);
             }
         }

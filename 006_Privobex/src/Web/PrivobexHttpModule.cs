@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 using Privobex.Diagnostics;
 using Privobex.Web.Handlers;
 using Privobex.Web.Security;
@@ -30,7 +31,10 @@ public abstract class PrivobexHttpModule : IAhWebModule
         try
         {
             if (nativeContext.Request.HasFormContentType)
+            {
+                nativeContext.Request.EnableBuffering();
                 await nativeContext.Request.ReadFormAsync(nativeContext.RequestAborted);
+            }
 
             try
             {

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.UI;
@@ -97,5 +98,12 @@ namespace Privobex.Web.Controls
         protected StylesheetResource GetSideBySideDarkModeStyleSheetResource() => new(this.GetType().GetResourcePath() + ".darkmode.css");
 
         protected override void Render(HtmlTextWriter writer) => this.WriteHtml(writer);
+
+        public override string ToString()
+        {
+            using var writer = new StringWriter();
+            this.WriteHtml(new SlimHtmlTextWriter(writer));
+            return writer.ToString();
+        }
     }
 }

@@ -42,8 +42,6 @@ public static class HttpArgumentProvider
             }
             catch (Exception ex) when (ex is not HttpException)
             {
-                if (attribute.IsOptional)
-                    continue;
                 throw new HttpArgumentException(property.Name, $"Invalid value for argument {property.Name}: {ex.Message}");
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
+using System.Linq;
 
 namespace Privobex.Web.HttpArgs;
 
@@ -23,6 +24,14 @@ public class QueryStringArgumentAttribute : Attribute
             return value;
         if (string.IsNullOrEmpty(value))
             return null;
+        if (type.IsArray)
+        {
+            var items = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var array = Array.CreateInstance(type.GetElementType(), items.Length);
+            for (int i = 0; i < items.Length; i++)
+                array.SetValue(this.ConvertFromString(type.GetElementType(), items[i]), i);
+            return array;
+        }
 
         return TypeDescriptor.GetConverter(type).ConvertFromString(null, CultureInfo.InvariantCulture, value);
     }
@@ -30,6 +39,8 @@ public class QueryStringArgumentAttribute : Attribute
     {
         if (value == null)
             return null;
+        if (value is Array array)
+            return string.Join(",", array.Cast<object>().Select(this.ConvertToString));
 
         return TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value);
     }

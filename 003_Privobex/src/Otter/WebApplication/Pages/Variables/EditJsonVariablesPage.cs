@@ -191,9 +191,9 @@ namespace Privobex.Otter.WebApplication.Pages.Variables
                     // OrdinalIgnoreCase; an entry that differs from the stored name only in letter
                     // case counts as the same variable.
                     var nv = newVariables.GetValueOrDefault(ev.Variable_Name);
-                    // A missing name yields a default model whose Value is null, and so does a
-                    // JSON entry whose value is null; both are treated as a deletion.
-                    if (nv.Value == null)
+                    // A missing name, or a JSON entry whose value is null, is treated as a
+                    // deletion.
+                    if (nv?.Value == null)
                     {
                         // exists but not specified
                         differences.Deleted.Add(ev);
