@@ -47,6 +47,11 @@ public class AgentProtocolTests
             Assert.Equal(["from the client"], lines);
             Assert.Equal(Environment.GetEnvironmentVariable("PATH"), await client.GetEnvironmentVariableValueAsync("PATH"));
             Assert.Equal(DriveInfo.GetDrives().Select(d => d.Name), (await RemoteMethodExecuter.InvokeFuncAsync(client, DriveInfo.GetDrives)).Select(d => d.Name));
+
+            Directory.CreateDirectory(Path.Combine(dir, "_E1", "sub"));
+            await fileOps.DeleteDirectoryAsync(Path.Combine(dir, "_E1"));
+            await fileOps.DeleteFileAsync(file);
+            Assert.False(Directory.Exists(Path.Combine(dir, "_E1")) || File.Exists(file));
         }
         finally
         {
