@@ -7,7 +7,8 @@ namespace Privobex.Web.HttpArgs;
 
 /// <summary>
 /// Binds a page or handler property to the request argument of the same name (see
-/// HttpArgumentProvider). A missing argument fails the request unless IsOptional is set.
+/// HttpArgumentProvider). A missing argument fails the request unless IsOptional is set; an
+/// array argument is written as its items separated by commas.
 /// </summary>
 [AttributeUsage(AttributeTargets.Property, Inherited = true)]
 public class QueryStringArgumentAttribute : Attribute
