@@ -1,0 +1,22 @@
+// Each page whose template and script issue 21 (part A) added opens with no script error and
+// binds its view model.
+const { run } = require('./client-pages-common');
+
+const pages = [
+    ['/administration/all-settings', '.advanced-settings tbody tr'],
+    ['/administration/service-status', '.service-monitor .service-status'],
+    ['/administration/high-availability/configure?HighAvailability=Y', '.change-availability b'],
+    ['/administration/extensions/install/status', '.install-extensions-status'],
+    ['/variables/edit', '.create-or-edit-variable input[type=hidden][name]'],
+    ['/scripts/upload-scripts', '.qq-uploader'],
+    ['/reference/operations', '.doc-item-link']
+];
+
+run('client-pages-open', async (base, page) => {
+    for (const [url, selector] of pages) {
+        const response = await page.goto(base + url);
+        if (response.status() !== 200)
+            throw new Error(url + ' answered ' + response.status());
+        await page.waitForSelector(selector, { state: 'attached', timeout: 10000 });
+    }
+});
