@@ -57,7 +57,7 @@ internal sealed class DelegateHandler : IDelegatingHttpHandler, IHttpAsyncHandle
     private static object GetArgument(ParameterInfo parameter, AhHttpContext context)
     {
         var type = parameter.ParameterType;
-        if (type.IsInstanceOfType(context))
+        if (type != typeof(object) && type.IsInstanceOfType(context))
             return context;
         if (type == typeof(CancellationToken))
             return context.CancellationToken;
