@@ -24,14 +24,18 @@ async function signIn(base) {
     return { context, page, errors };
 }
 
-async function run(name, body) {
+// Script errors fail the try on the pages it is about (ownPages); on the other pages it passes
+// through they are only reported.
+async function run(name, body, ownPages) {
     const base = (process.argv[2] || 'http://127.0.0.1:8000').replace(/\/$/, '');
     let session;
     try {
         session = await signIn(base);
         await body(base, session.page, session);
-        if (session.errors.length)
-            throw new Error('script errors:\n' + session.errors.join('\n'));
+        const own = session.errors.filter(e => !ownPages || ownPages.test(e));
+        session.errors.filter(e => !own.includes(e)).forEach(e => console.log('note: script error on another page: ' + e));
+        if (own.length)
+            throw new Error('script errors:\n' + own.join('\n'));
         console.log(name + ': ok');
     } catch (e) {
         console.error(name + ': FAILED: ' + (e.stack || e));

@@ -3,6 +3,7 @@ var ExecutionInProgressPage = {
         var nextSeq = 0;
         var model = {
             detailsUrl: o.DetailsUrl,
+            redirectUrl: o.RedirectUrl,
             cancelUrl: o.CancelUrl,
             state: ko.observable('Loading...'),
             startDate: ko.observable(''),
@@ -38,7 +39,7 @@ var ExecutionInProgressPage = {
                     nextSeq = data.nextMinimumEntrySeq;
 
                 if (data.executionRunState === 'C')
-                    setTimeout(function () { window.location.href = o.RedirectUrl || o.DetailsUrl; }, 2000);
+                    setTimeout(function () { window.location.href = o.DetailsUrl; }, 2000);
                 else
                     setTimeout(update, 1000);
             }).fail(function (xhr) {
