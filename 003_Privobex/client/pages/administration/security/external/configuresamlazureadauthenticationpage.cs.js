@@ -1,0 +1,13 @@
+var ConfigureSamlAzureAdAuthenticationPage = {
+    Init: function () {
+        $(function () {
+            var $tab = $('#step2_tab a');
+            if (!$tab.length || !$.fn.inedojq_TabbedContainer)
+                return;
+            $('#btnStep1OfTheNext').click(function () {
+                $tab.click();
+                return false;
+            });
+        });
+    }
+};

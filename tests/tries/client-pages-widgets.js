@@ -1,0 +1,29 @@
+// The smaller page scripts of issue 21 (part A): the home page's pie charts, the onboarding
+// terminal, automatic activation (refused behind the licence check), and a reference item opened
+// on /reference/operations.
+const { run } = require('./client-pages-common');
+
+run('client-pages-widgets', async (base, page) => {
+    await page.goto(base + '/roles/edit');
+    await page.fill('input[type=text]', 'try-role-' + Date.now());
+    await Promise.all([page.waitForNavigation(), page.click('text=Save Server Role')]);
+    await page.goto(base + '/');
+    await page.waitForFunction(() => Array.from(document.querySelectorAll('canvas')).some(c => window.Chart && Chart.getChart(c)));
+
+    await page.goto(base + '/demo/ahterm?ServerName=try');
+    await page.waitForSelector('.ahterm-output :text("Welcome to DemoTerm!")');
+    await page.fill('.ahterm-input', 'echo hello terminal');
+    await page.press('.ahterm-input', 'Enter');
+    await page.waitForSelector('.ahterm-output div:text-is("hello terminal")');
+
+    await page.goto(base + '/administration/licensing/activate');
+    await page.waitForSelector('#ctlStatusImg :text("Activate manually")', { timeout: 30000 });
+
+    await page.goto(base + '/reference/operations');
+    const link = page.locator('.doc-item-link').first();
+    const title = await link.innerText();
+    await link.click();
+    await page.waitForSelector(`.ui-dialog:visible h1, .ui-dialog:visible :text("${title}")`);
+    if (!/\/reference\/operations$/.test(page.url()))
+        throw new Error('the reference link left the page: ' + page.url());
+}, /\/(\?|$)|\/demo\/ahterm|\/administration\/licensing\/activate|\/reference\/operations/);
