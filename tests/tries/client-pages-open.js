@@ -17,6 +17,6 @@ run('client-pages-open', async (base, page) => {
         const response = await page.goto(base + url);
         if (response.status() !== 200)
             throw new Error(url + ' answered ' + response.status());
-        await page.waitForSelector(selector, { state: 'attached', timeout: 10000 }, new RegExp(pages.map(p => p[0].split('?')[0]).join('|')));
+        await page.waitForSelector(selector, { state: 'attached', timeout: 10000 });
     }
 }, new RegExp(pages.map(p => p[0].split('?')[0]).join('|')));

@@ -9,9 +9,9 @@ run('client-pages-settings-variable', async (base, page) => {
     const value = String(100 + Date.now() % 900);
     await cell.fill(value);
     await cell.press('Tab');
-    const row = page.locator('tr', { has: page.locator(`td[data-setting="${name}"]`) }, /\/(administration\/all-settings|variables\/edit)/);
+    const row = page.locator('tr', { has: page.locator(`td[data-setting="${name}"]`) });
     await row.locator('a.save-setting').click();
-    await row.locator('.saved').waitFor({ state: 'visible' }, /\/(administration\/all-settings|variables\/edit)/);
+    await row.locator('.saved').waitFor({ state: 'visible' });
     await page.reload();
     const after = await page.locator(`td[data-setting="${name}"] input`).inputValue();
     if (after !== value)

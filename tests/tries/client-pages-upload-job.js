@@ -1,6 +1,6 @@
-// A script uploaded through /scripts/upload-scripts runs as a job from /jobs/create-job: the
-// in-progress page shows its live log, then the execution details page shows its log. Needs the
-// service (start-behind.sh PORT DB service).
+// A script uploaded through /scripts/upload-scripts into a folder runs as a job
+// from /jobs/create-job: the in-progress page shows its live log, then the execution
+// details page shows its log. Needs the service (start-behind.sh PORT DB service).
 const { run } = require('./client-pages-common');
 const fs = require('fs');
 const os = require('os');
@@ -12,18 +12,19 @@ run('client-pages-upload-job', async (base, page) => {
     fs.writeFileSync(file, 'Log-Information "hello from ' + name + '";\n');
 
     await page.goto(base + '/scripts/upload-scripts');
+    await page.fill('#txtSubdirectory', 'tries');
     await page.setInputFiles('.qq-upload-button input[type=file]', file);
     await page.click('#uploadFiles');
-    await page.waitForSelector('.qq-upload-success', { timeout: 20000 }, /\/(scripts\/upload-scripts|executions\/)/);
+    await page.waitForSelector('.qq-upload-success', { timeout: 20000 });
 
-    await page.goto(base + '/jobs/create-job?ScriptId=' + encodeURIComponent('Default::Script::' + name) + '&Recurring=false');
+    await page.goto(base + '/jobs/create-job?ScriptId=' + encodeURIComponent('Default::Script::tries/' + name) + '&Recurring=false');
     await page.selectOption('select:has(option[value=None])', 'None');
     await Promise.all([
         page.waitForURL(/execution-in-progress/, { timeout: 20000 }),
         page.click('text=Create Job')
     ]);
-    await page.waitForSelector('.live-log div:has-text("hello from ' + name + '")', { timeout: 60000 }, /\/(scripts\/upload-scripts|executions\/)/);
-    await page.waitForURL(/execution-details/, { timeout: 60000 }, /\/(scripts\/upload-scripts|executions\/)/);
+    await page.waitForSelector('.live-log div:has-text("hello from ' + name + '")', { timeout: 60000 });
+    await page.waitForURL(/execution-details/, { timeout: 60000 });
     await page.click('.execution-log a.scope-name:has-text("Execution")');
-    await page.waitForSelector('.execution-log .log-text:has-text("hello from ' + name + '")', { timeout: 20000 }, /\/(scripts\/upload-scripts|executions\/)/);
+    await page.waitForSelector('.execution-log .log-text:has-text("hello from ' + name + '")', { timeout: 20000 });
 }, /\/(scripts\/upload-scripts|executions\/)/);
