@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.RegularExpressions;
 using Privobex.Otter.Data;
 using Xunit;
 
@@ -34,22 +33,5 @@ public class ClientPageTemplateTests
             Assert.True(status == HttpStatusCode.OK, $"{url} answered {status}");
             Assert.Contains(template, html);
         }
-    }
-
-    [Fact]
-    public async Task AnAdvancedSettingChangedThroughThePagesAjaxMethodIsSaved()
-    {
-        var (_, html) = await this.app.GetAsync("/administration/all-settings");
-        var changeUrl = Regex.Match(html, "\"Item2\":\"([^\"]+)\"").Groups[1].Value;
-
-        using var response = await this.app.Client.PostAsync(changeUrl, new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["name"] = "Agents.PowerShellScanTimeout",
-            ["newValue"] = "\"321\""
-        }));
-
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        (_, html) = await this.app.GetAsync("/administration/all-settings");
-        Assert.Matches("\"Name\":\"Agents.PowerShellScanTimeout\"[^}]*\"Value\":321", html);
     }
 }

@@ -26,7 +26,7 @@ var AdvancedSettingsPage = {
                 $.ajax({
                     type: 'POST',
                     url: changeUrl,
-                    data: { name: self.name, newValue: JSON.stringify(value) }
+                    data: { name: self.name, newValue: String(value) }
                 }).done(function () {
                     self.savedValue(value);
                     self.saved(true);
