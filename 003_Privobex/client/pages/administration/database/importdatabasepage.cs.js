@@ -3,7 +3,9 @@ var ImportDatabasePage = {
         var $error = $('#' + o.errorBlock);
         var $button = $('#' + o.importButton);
 
-        function showError(text) {
+        function showError(xhr) {
+            var title = /<title>([^<]*)<\/title>/i.exec(xhr.responseText || '');
+            var text = title ? $('<div>').html(title[1]).text() : (xhr.responseText || xhr.statusText);
             $('#status').hide();
             $error.text(text).show();
             $button.show();
@@ -50,9 +52,7 @@ var ImportDatabasePage = {
             $('#upload-status').text('Restarting Otter to import the database...');
             $.ajax({ url: o.restartUrl, data: { path: result.filename }, cache: false })
                 .done(function () { setTimeout(waitForRestart, 2000); })
-                .fail(function (xhr) { showError(xhr.responseText || xhr.statusText); });
-        }).fail(function (xhr) {
-            showError(xhr.responseText || xhr.statusText);
-        });
+                .fail(showError);
+        }).fail(showError);
     }
 };
