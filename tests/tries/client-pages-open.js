@@ -1,5 +1,5 @@
-// Each page whose template and script issue 21 (part A) added opens with no script error and
-// binds its view model.
+// Each page whose template or script issue 21 (part A) added opens with no script error and
+// binds its view model or starts its script.
 const { run } = require('./client-pages-common');
 
 const pages = [
@@ -9,7 +9,13 @@ const pages = [
     ['/administration/extensions/install/status', '.install-extensions-status'],
     ['/variables/edit', '.create-or-edit-variable input[type=hidden][name]'],
     ['/scripts/upload-scripts', '.qq-uploader'],
-    ['/reference/operations', '.doc-item-link']
+    ['/reference/operations', '.doc-item-link'],
+    ['/administration/licensing/activate', '#ctlStatusImg'],
+    ['/administration/database/import', '#btn-import-button'],
+    ['/administration/security/tasks/edit', '.role-task-container'],
+    ['/administration/security/external/configure-saml-azure-ad', '#btnStep1OfTheNext'],
+    ['/administration/security/external/configure-saml-ping-id', '#btnStep1OfTheNext'],
+    ['/demo/ahterm?ServerName=try', '.ahterm-input']
 ];
 
 run('client-pages-open', async (base, page) => {

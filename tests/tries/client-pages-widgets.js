@@ -1,6 +1,6 @@
 // The smaller page scripts of issue 21 (part A): the home page's pie charts, the onboarding
-// terminal, automatic activation (refused behind the licence check), and a reference item opened
-// on /reference/operations.
+// terminal, automatic activation (refused behind the licence check), the SAML pages' next step,
+// the role editor's built-in note, and a reference item opened on /reference/operations.
 const { run } = require('./client-pages-common');
 
 run('client-pages-widgets', async (base, page) => {
@@ -19,6 +19,16 @@ run('client-pages-widgets', async (base, page) => {
     await page.goto(base + '/administration/licensing/activate');
     await page.waitForSelector('#ctlStatusImg :text("Activate manually")', { timeout: 30000 });
 
+    for (const saml of ['configure-saml-azure-ad', 'configure-saml-ping-id']) {
+        await page.goto(base + '/administration/security/external/' + saml + '?Step=1');
+        await page.click('#btnStep1OfTheNext');
+        await page.locator('input[placeholder]').first().waitFor({ state: 'visible' });
+    }
+
+    await page.goto(base + '/administration/security/tasks/edit');
+    await page.fill('.slim-form-field input[type=text]', 'Administer');
+    await page.locator('.info-box:has-text("is a built-in task")').waitFor({ state: 'visible' });
+
     await page.goto(base + '/reference/operations');
     const link = page.locator('.doc-item-link').first();
     const title = await link.innerText();
@@ -26,4 +36,4 @@ run('client-pages-widgets', async (base, page) => {
     await page.waitForSelector(`.ui-dialog:visible h1, .ui-dialog:visible :text("${title}")`);
     if (!/\/reference\/operations$/.test(page.url()))
         throw new Error('the reference link left the page: ' + page.url());
-}, /\/(\?|$)|\/demo\/ahterm|\/administration\/licensing\/activate|\/reference\/operations/);
+}, /\/(\?|$)|\/demo\/ahterm|\/administration\/(licensing\/activate|security\/)|\/reference\/operations/);
