@@ -1,6 +1,6 @@
 // Each page whose template or script issue 21 (part A) added opens with no script error and
 // binds its view model or starts its script.
-const { run } = require('./client-pages-common');
+const { run } = require('./library-client');
 
 const pages = [
     ['/administration/all-settings', '.advanced-settings tbody tr'],
@@ -18,11 +18,11 @@ const pages = [
     ['/demo/ahterm?ServerName=try', '.ahterm-input']
 ];
 
-run('client-pages-open', async (base, page) => {
+run(async ({ page }, base) => {
     for (const [url, selector] of pages) {
         const response = await page.goto(base + url);
         if (response.status() !== 200)
             throw new Error(url + ' answered ' + response.status());
         await page.waitForSelector(selector, { state: 'attached', timeout: 10000 });
     }
-}, new RegExp(pages.map(p => p[0].split('?')[0]).join('|')));
+});

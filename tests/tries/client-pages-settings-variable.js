@@ -1,8 +1,8 @@
 // An advanced setting changed on /administration/all-settings shows changed after a reload; a
 // variable made on /variables/edit is saved.
-const { run } = require('./client-pages-common');
+const { run } = require('./library-client');
 
-run('client-pages-settings-variable', async (base, page) => {
+run(async ({ page }, base) => {
     await page.goto(base + '/administration/all-settings');
     const name = 'Agents.PowerShellScanTimeout';
     const cell = page.locator(`td[data-setting="${name}"] input`);
@@ -25,4 +25,4 @@ run('client-pages-settings-variable', async (base, page) => {
     await page.goto(base + '/variables');
     if (!(await page.content()).includes(variable))
         throw new Error(variable + ' is not listed on /variables');
-}, /\/(administration\/all-settings|variables\/edit)/);
+});

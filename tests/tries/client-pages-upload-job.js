@@ -1,12 +1,12 @@
 // A script uploaded through /scripts/upload-scripts into a folder runs as a job
 // from /jobs/create-job: the in-progress page shows its live log, then the execution
 // details page shows its log. Needs the service (start-behind.sh PORT DB service).
-const { run } = require('./client-pages-common');
+const { run } = require('./library-client');
 const fs = require('fs');
 const os = require('os');
 const path = require('path');
 
-run('client-pages-upload-job', async (base, page) => {
+run(async ({ page }, base) => {
     const name = 'try-' + Date.now() + '.otter';
     const file = path.join(fs.mkdtempSync(path.join(os.tmpdir(), 'try-upload-')), name);
     fs.writeFileSync(file, 'Log-Information "hello from ' + name + '";\n');
@@ -27,4 +27,4 @@ run('client-pages-upload-job', async (base, page) => {
     await page.waitForURL(/execution-details/, { timeout: 60000 });
     await page.click('.execution-log a.scope-name:has-text("Execution")');
     await page.waitForSelector('.execution-log .log-text:has-text("hello from ' + name + '")', { timeout: 20000 });
-}, /\/(scripts\/upload-scripts|executions\/)/);
+});

@@ -1,9 +1,9 @@
 // The smaller page scripts of issue 21 (part A): the home page's pie charts, the onboarding
 // terminal, automatic activation (refused behind the licence check), the SAML pages' next step,
 // the role editor's built-in note, and a reference item opened on /reference/operations.
-const { run } = require('./client-pages-common');
+const { run } = require('./library-client');
 
-run('client-pages-widgets', async (base, page) => {
+run(async ({ page }, base) => {
     await page.goto(base + '/roles/edit');
     await page.fill('input[type=text]', 'try-role-' + Date.now());
     await Promise.all([page.waitForNavigation(), page.click('text=Save Server Role')]);
@@ -36,4 +36,4 @@ run('client-pages-widgets', async (base, page) => {
     await page.waitForSelector(`.ui-dialog:visible h1, .ui-dialog:visible :text("${title}")`);
     if (!/\/reference\/operations$/.test(page.url()))
         throw new Error('the reference link left the page: ' + page.url());
-}, /\/(\?|$)|\/demo\/ahterm|\/administration\/(licensing\/activate|security\/)|\/reference\/operations/);
+});
