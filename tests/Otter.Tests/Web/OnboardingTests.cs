@@ -1,0 +1,35 @@
+using System.Net;
+using Privobex.ExecutionEngine.Parser;
+using Privobex.Extensibility.RaftRepositories;
+using Privobex.Otter;
+using Privobex.Otter.Data;
+using Xunit;
+
+namespace Otter.Tests.Web;
+
+[Collection(WebAppCollection.Name)]
+public class OnboardingTests(WebAppFixture app)
+{
+    [Fact]
+    public async Task AddScriptPageCreatesTheDemoScriptsFromTheEmbeddedFiles()
+    {
+        Assert.Equal(HttpStatusCode.OK, (await app.PostFormAsync("/scripts/add", [], "Create Demo PowerShell Script")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await app.PostFormAsync("/scripts/add", [], "Create Demo OtterScript")).StatusCode);
+
+        using var raft = Factory.CreateDefaultRaft();
+        Assert.Contains(".PARAMETER YourName", raft.GetRaftItem(RaftItemType.Script, "PowerShellDemo.ps1", null)!.ReadAllText());
+        var otterScript = Compiler.Compile(new StringReader(raft.GetRaftItem(RaftItemType.Script, "OtterScriptDemo.otter", null)!.ReadAllText()));
+        Assert.Empty(otterScript.Errors);
+        Assert.Contains("Run Demo PowerShell With Ad-hoc Job</h2>", (await app.GetAsync("/")).Html);
+    }
+
+    [Fact]
+    public async Task DemoInfrastructureCreatesEachEnvironmentOnce()
+    {
+        var response = await app.PostFormAsync("/servers", [], "Create Demo Infrastructure");
+
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal(["Integration", "Production", "Testing"], DB.Environments_GetEnvironments().Select(e => e.Environment_Name).Where(n => n is "Integration" or "Production" or "Testing"));
+        Assert.Equal(6, DB.Servers_GetServersSlim().Count(s => s.Server_Name.StartsWith("Demo")));
+    }
+}
