@@ -40,7 +40,7 @@ namespace Privobex.Web.Controls
                 onClose.Add("refreshOnClose", this.RefreshOnClose);
             else if (!string.IsNullOrEmpty(this.RedirectToOnClose))
                 onClose.Add("redirectToOnClose", this.RedirectToOnClose);
-            else if (this.UpdateOnClose?.HasTargets == true)
+            else if (this.UpdateOnClose.HasTargets)
                 onClose.Add("updateOnClose", new JArray(this.UpdateOnClose.GetTargetIds()));
 
             JObject modalArgs = new JObject();
