@@ -24,12 +24,16 @@ public class OnboardingTests(WebAppFixture app)
     }
 
     [Fact]
-    public async Task DemoInfrastructureCreatesEachEnvironmentOnce()
+    public async Task DemoInfrastructureAndTheSecurePortsRoleWithItsConfigurationAreCreated()
     {
         var response = await app.PostFormAsync("/servers", [], "Create Demo Infrastructure");
 
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.Equal(["Integration", "Production", "Testing"], DB.Environments_GetEnvironments().Select(e => e.Environment_Name).Where(n => n is "Integration" or "Production" or "Testing"));
         Assert.Equal(6, DB.Servers_GetServersSlim().Count(s => s.Server_Name.StartsWith("Demo")));
+
+        Assert.Equal(HttpStatusCode.Redirect, (await app.PostFormAsync("/roles", [], "Create Demo Role")).StatusCode);
+        var role = (await app.GetAsync("/roles/role?ServerRoleName=demo-secure-ports")).Html;
+        Assert.Contains("Configuration has not been collected for all servers to this role.", role);
     }
 }

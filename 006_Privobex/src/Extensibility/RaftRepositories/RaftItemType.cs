@@ -1,7 +1,8 @@
 namespace Privobex.Extensibility.RaftRepositories;
 
 /// <summary>
-/// The kind of a raft item; the values are stored in the database.
+/// The kind of a raft item; the values are stored in the database. A role's desired configuration goes by several
+/// names (the role pages, its editor, the service's plan builder, the onboarding): they are one kind.
 /// </summary>
 public enum RaftItemType
 {
@@ -17,7 +18,7 @@ public enum RaftItemType
     OrchestrationPlan = 10,
     ModulesScript = 11,
     TextFile = 12,
-    ServerRoles = 13,
+    ServerRoles = ServerRole,
     ServerRole = 14,
     ServerConfiguration = 15,
     Server = 16,
@@ -30,7 +31,7 @@ public enum RaftItemType
     StateConfiguration = 23,
     Settings = 24,
     Servers = 25,
-    Role = 26,
+    Role = ServerRole,
     ReleaseTemplate = 27,
     PowerShellScript = 28,
     Pipeline = 29,
@@ -40,13 +41,13 @@ public enum RaftItemType
     GlobalOperation = 33,
     EnvironmentTemplate = 34,
     DeploymentPlan = 35,
-    ConfigurationScript = 36,
+    ConfigurationScript = ServerRole,
     Configuration = 37,
     AppWorkflow = 38,
     iOtterResource = 39,
     UpstreamPackage = 40,
     ServerConfig = 41,
-    RoleConfigurationScript = 42,
+    RoleConfigurationScript = ServerRole,
     RoleConfig = 43,
     ProfileSettingsScript = 44,
     ParameterizedScript = 45,

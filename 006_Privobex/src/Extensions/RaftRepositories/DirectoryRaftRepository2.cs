@@ -29,7 +29,7 @@ public sealed class DirectoryRaftRepository2 : RaftRepository2
 
     public override RichDescription GetDescription() => new("Directory: ", new Hilite(this.RepositoryPath ?? string.Empty));
 
-    public override IEnumerable<RaftItem2> GetRaftItems() => Enum.GetValues<RaftItemType>().SelectMany(this.GetRaftItems);
+    public override IEnumerable<RaftItem2> GetRaftItems() => Enum.GetValues<RaftItemType>().Distinct().SelectMany(this.GetRaftItems);
     public override IEnumerable<RaftItem2> GetRaftItems(RaftItemType type)
     {
         var dir = this.GetTypePath(type);
