@@ -2,7 +2,7 @@ namespace Privobex.Extensibility.RaftRepositories;
 
 /// <summary>
 /// The kind of a raft item; the values are stored in the database. A role's desired configuration goes by several
-/// names (the role pages, its editor, the service's plan builder, the onboarding): they are one kind.
+/// names (the role pages, the script editor, the service's plan builder, the onboarding): they are one kind.
 /// </summary>
 public enum RaftItemType
 {
@@ -28,7 +28,7 @@ public enum RaftItemType
     LegacyOrchestration = 20,
     LegacyModule = 21,
     Variables = 22,
-    StateConfiguration = 23,
+    StateConfiguration = ServerRole,
     Settings = 24,
     Servers = 25,
     Role = ServerRole,
