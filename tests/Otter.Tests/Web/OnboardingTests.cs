@@ -36,4 +36,12 @@ public class OnboardingTests(WebAppFixture app)
         var role = (await app.GetAsync("/roles/role?ServerRoleName=demo-secure-ports")).Html;
         Assert.Contains("Configuration has not been collected for all servers to this role.", role);
     }
+
+    [Fact]
+    public async Task JobTemplatePageOffersAScriptMadeOnTheCreateScriptPage()
+    {
+        await app.PostFormAsync("/scripts/create", new() { ["dp0~dp0"] = ".otter", ["dp3~dp0"] = "template-me" }, "Create a Blank Script");
+
+        Assert.Contains("value=\"Default::Script::template-me.otter\"", (await app.GetAsync("/jobs/templates/create")).Html);
+    }
 }

@@ -11,7 +11,7 @@ using Privobex.Web.Controls.SimpleHtml;
 namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates;
 
 /// <summary>
-/// Dropdown of plan, module and pipeline task group scripts, grouped by script type. It reports an
+/// Dropdown of plan, module and script (/scripts/create's kind) items, grouped by script type. It reports an
 /// error only when Required is set and nothing is selected.
 /// </summary>
 internal sealed class ScriptSelector : SimplePageControl, ISimpleValidator
@@ -42,7 +42,7 @@ internal sealed class ScriptSelector : SimplePageControl, ISimpleValidator
 
         using var source = new RaftItemSource();
         this.ddlScripts.Controls.Add(
-            from r in source.GetAllItems(RaftItemType.Plan, RaftItemType.Module, RaftItemType.PipelineTaskGroup)
+            from r in source.GetAllItems(RaftItemType.Plan, RaftItemType.Module, RaftItemType.Script)
             where !r.ItemName.EndsWith("#")
             select selectOptions(r)
         );
