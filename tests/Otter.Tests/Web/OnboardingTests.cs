@@ -44,4 +44,14 @@ public class OnboardingTests(WebAppFixture app)
 
         Assert.Contains("value=\"Default::Script::template-me.otter\"", (await app.GetAsync("/jobs/templates/create")).Html);
     }
+
+    [Fact]
+    public async Task DemoPageRecreatesAnExistingDemoRole()
+    {
+        const string recreate = "/0x44/Otter.WebApplication/Privobex.Otter.WebApplication.Pages.Onboarding.OnboardingOverviewPage/CreateProfitCalcAppRoleAsync";
+
+        Assert.Equal(HttpStatusCode.OK, (await app.GetAsync(recreate)).Status);
+        Assert.Equal(HttpStatusCode.OK, (await app.GetAsync(recreate)).Status);
+        Assert.Single(DB.ServerRoles_GetServerRoles(), r => r.ServerRole_Name == "demo-profitcalc-app");
+    }
 }
