@@ -51,9 +51,9 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 var servers = Servers_GetServers().Where(s => WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Jobs_Manage, environmentServers[s.Server_Id])).ToList();
 
                 this.lstServers = new TagTextBox2(servers.Select(s => s.Server_Name));
-                // When the only visible server is LOCALHOST, it is preselected so a single-server
-                // install needs no extra input.
-                if (servers.Count==1 && servers[0].Server_Name=="LOCALHOST")
+                // When the only visible server is the local server (named "localhost" by its page,
+                // in any case), it is preselected so a single-server install needs no extra input.
+                if (servers.Count==1 && string.Equals(servers[0].Server_Name, "localhost", StringComparison.OrdinalIgnoreCase))
                 {
                     this.lstServers.SelectedTags.Add(servers[0].Server_Name);
                 }
