@@ -35,7 +35,7 @@ internal static class ClientResources
     public static class monaco
     {
         public static ClientResource monacoJs => new JavascriptResource("/Resources/Monaco/vs/loader.js", new JavascriptResource("/Resources/Monaco/Monaco.OtterScriptLanguageConfig.js"));
-        public static ClientResource monacoCss => new JavascriptResource("/Resources/Monaco/vs/editor/editor.main.css");
+        public static ClientResource monacoCss => new StylesheetResource("/Resources/Monaco/vs/editor/editor.main.css");
     }
 
     public static class Marked
