@@ -59,11 +59,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor
             // OSVE.js.
             base.IncludeClientResource(new JavascriptResource("/Pages/OtterScriptEditor/OSVE_kobindings.js"));
 
-            base.IncludeClientResource(new StylesheetResource("/controls/_toinedolib/ahtable.cs.css"));
+            base.IncludeClientResource(new StylesheetResource("/controls/_ToPrivobexLib/ahtable.cs.css"));
             // The dark-mode sheet is added after the base table sheet, so its rules come later in
             // the cascade.
             if (this.IsDarkModeEnabled)
-                base.IncludeClientResource(new StylesheetResource("/controls/_toinedolib/ahtable.cs.darkmode.css"));
+                base.IncludeClientResource(new StylesheetResource("/controls/_ToPrivobexLib/ahtable.cs.darkmode.css"));
         }
         protected override void CreateChildControls()
         {
