@@ -89,6 +89,21 @@ var OtterScriptLanguageConfig = {
                     return { suggestions: suggestions };
                 }
 
+                var param = OtterScriptLanguageConfig.findParameter(operations, model.getValueInRange(new monaco.Range(1, 1, position.lineNumber, word.startColumn)));
+                if (param && param.Suggestions) {
+                    var values = function (list) {
+                        return {
+                            suggestions: $.map(list || [], function (v) {
+                                return { label: v, kind: monaco.languages.CompletionItemKind.Value, insertText: v, range: range };
+                            })
+                        };
+                    };
+                    if ($.isArray(param.Suggestions))
+                        return values(param.Suggestions);
+                    if (options.SuggestionsUrl)
+                        return $.getJSON(options.SuggestionsUrl + '?' + $.param({ type: param.Suggestions })).then(values, function () { return values([]); });
+                }
+
                 operations.forEach(function (o) {
                     if (!o.Name)
                         return;
@@ -105,5 +120,24 @@ var OtterScriptLanguageConfig = {
                 return { suggestions: suggestions };
             }
         });
+    },
+    // The named parameter whose value the text before the cursor ends in ("Operation(... Name: "),
+    // or null.
+    findParameter: function (operations, before) {
+        var name = /([A-Za-z_][\w-]*)\s*:\s*$/.exec(before);
+        var calls = before.match(/[A-Za-z_][\w-]*(?:::[A-Za-z_][\w-]*)?\s*\(/g);
+        if (!name || !calls)
+            return null;
+        var call = calls[calls.length - 1].replace(/\s*\($/, '').toLowerCase();
+        var found = null;
+        $.each(operations, function (i, o) {
+            if (o.Name && (o.Name.toLowerCase() === call || (o.Namespace + '::' + o.Name).toLowerCase() === call)) {
+                $.each(o.NamedParams || [], function (j, p) {
+                    if (p.Name.toLowerCase() === name[1].toLowerCase())
+                        found = p;
+                });
+            }
+        });
+        return found;
     }
 };
