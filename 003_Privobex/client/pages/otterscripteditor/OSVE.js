@@ -107,11 +107,23 @@ var OSVE = {
     DeletePredicate: function (predicate) {
         OSVE.removePredicate(OSVE.editing.Predicates, predicate);
     },
-    DropPredicate: function (predicate, target) {
+    // A drop on a group reaches the lists around it too, outermost first: the predicate moves once
+    // they all have it, into the innermost.
+    DropPredicate: function (predicate, target, event) {
         if (!predicate || !predicate.Predicates || OSVE.contains(predicate, target))
             return;
-        OSVE.removePredicate(OSVE.editing.Predicates, predicate);
-        target.Predicates.push(predicate);
+        var pending = OSVE.pendingDrop;
+        if (pending && pending.event === event.originalEvent) {
+            if (OSVE.contains(pending.target, target))
+                pending.target = target;
+            return;
+        }
+        OSVE.pendingDrop = pending = { event: event.originalEvent, target: target };
+        setTimeout(function () {
+            OSVE.pendingDrop = null;
+            OSVE.removePredicate(OSVE.editing.Predicates, predicate);
+            pending.target.Predicates.push(predicate);
+        }, 0);
     },
     AddPredicateGroup: function (target) {
         target.Predicates.push(OSVE.predicate({ PredicateType: 'AndGroup', Predicates: [] }));
