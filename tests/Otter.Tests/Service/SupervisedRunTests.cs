@@ -1,0 +1,162 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using Npgsql;
+using Xunit;
+
+namespace Otter.Tests.Service;
+
+/// <summary>
+/// Runs the built service as a user does, "otter run" with its supervisor, over a new database of its own (which
+/// "otter upgradedb" fills, as a user's first run would).
+/// </summary>
+public class SupervisedRunTests
+{
+    [Fact]
+    public async Task WebOnlyModeServesTheWebApplication()
+    {
+        await RunAsync(["--mode=webonly"], null, async (client, _, _) => (await client.GetAsync("/log-in")).IsSuccessStatusCode);
+    }
+
+    /// <summary>
+    /// The web application's messages reach the service in the supervised child: a server added after the service's
+    /// start-up check is checked (its agent refuses the connection) as soon as "Refresh Statuses" is clicked on /servers.
+    /// </summary>
+    [Fact]
+    public async Task RefreshStatusesChecksANewServerAtOnce()
+    {
+        object? serverId = null;
+        var agent = $"<Privobex.Otter.Extensions.Agents.Tcp.TcpAgent Assembly=\"OtterCoreEx\"><Properties HostName=\"127.0.0.1\" Port=\"{GetFreePort()}\" /></Privobex.Otter.Extensions.Agents.Tcp.TcpAgent>";
+        await RunAsync([], null, async (client, output, db) =>
+        {
+            if (serverId == null)
+            {
+                lock (output)
+                {
+                    if (!output.Any(l => l.Contains("Server Checker: Checking servers")))
+                        return false;
+                }
+                serverId = Sql(db, "SELECT \"@Server_Id\" FROM \"Servers_CreateOrUpdateServer\"('refresh', 'N', NULL, NULL, $1::xml, TRUE, NULL, NULL)", agent);
+                await PostAsync(client, "/log-in", "Log In", "Admin");
+            }
+            await PostAsync(client, "/servers", "Refresh Statuses", null);
+            return (string?)Sql(db, "SELECT \"AgentStatus_Code\" FROM \"Servers\" WHERE \"Server_Id\" = $1", serverId) == "E";
+        });
+    }
+
+    /// <summary>
+    /// With high availability on, the node becomes primary, so the primary-only Update Checker runs; its error (the
+    /// vendor's update feed does not resolve here) reaches the error log with its detail, from the service alone.
+    /// </summary>
+    [Fact]
+    public async Task HighAvailabilityNodeBecomesPrimaryAndTheServiceLogsItsErrors()
+    {
+        await RunAsync(["--mode=serviceonly"], "CALL \"Configuration_SetValue\"('Service.HighAvailabilityMode', 'True')", (_, _, db) => Task.FromResult(
+            Sql(db, "SELECT 1 FROM \"ClusterNodes\" WHERE \"NodeType_Code\" = 'S' AND \"Primary_Indicator\"") != null
+            && Sql(db, "SELECT 1 FROM \"LogMessages\" WHERE \"Category_Name\" = 'Update Checker' AND \"Details_Bytes\" IS NOT NULL") != null));
+    }
+
+    private static async Task RunAsync(string[] args, string? setUp, Func<HttpClient, List<string>, string, Task<bool>> done)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Otter.sln")))
+            root = Path.GetDirectoryName(root)!;
+        var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+        var otter = Path.Combine(root, "005_PrivobexOtterService", "bin", config, "net10.0", "otter");
+        var server = Environment.GetEnvironmentVariable("OTTER_POSTGRES_CONNECTION_STRING");
+        if (!File.Exists(otter) || string.IsNullOrEmpty(server))
+            return;
+
+        var name = "otter_test_" + Guid.NewGuid().ToString("N")[..12];
+        Sql(server, $"CREATE DATABASE \"{name}\"");
+        var db = new NpgsqlConnectionStringBuilder(server) { Database = name }.ConnectionString;
+        var url = "http://127.0.0.1:" + GetFreePort();
+        var output = new List<string>();
+        Process Start(params string[] arguments)
+        {
+            var startInfo = new ProcessStartInfo(otter, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(otter)! };
+            startInfo.Environment["POSTGRES_CONNECTION_STRING"] = db;
+            startInfo.Environment["ASPNETCORE_URLS"] = url;
+            var process = new Process { StartInfo = startInfo };
+            process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        using (var upgrade = Start("upgradedb"))
+            await upgrade.WaitForExitAsync();
+        if (setUp != null)
+            Sql(db, setUp);
+
+        using var process = Start(["run", .. args]);
+        using var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url), Timeout = TimeSpan.FromSeconds(20) };
+        try
+        {
+            var until = DateTime.UtcNow.AddMinutes(2);
+            var ok = false;
+            while (!ok && DateTime.UtcNow < until && !process.HasExited)
+            {
+                await Task.Delay(1000);
+                try
+                {
+                    ok = await done(client, output, db);
+                }
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+                {
+                    lock (output)
+                        output.Add(ex.Message);
+                }
+            }
+
+            lock (output)
+                Assert.True(ok, string.Join(Environment.NewLine, output));
+        }
+        finally
+        {
+            process.Kill(true);
+            await process.WaitForExitAsync();
+            NpgsqlConnection.ClearAllPools();
+            Sql(server, $"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)");
+        }
+    }
+
+    private static object? Sql(string connectionString, string sql, object? value = null)
+    {
+        using var connection = new NpgsqlConnection(connectionString);
+        connection.Open();
+        using var command = new NpgsqlCommand(sql, connection);
+        if (value != null)
+            command.Parameters.Add(new NpgsqlParameter { Value = value });
+        return command.ExecuteScalar();
+    }
+
+    /// <summary>
+    /// Posts the page's form back with the named button, as a browser would; text and password boxes get <paramref name="text"/>.
+    /// </summary>
+    private static async Task PostAsync(HttpClient client, string path, string button, string? text)
+    {
+        var html = await client.GetStringAsync(path);
+        using var content = new MultipartFormDataContent();
+        foreach (Match input in Regex.Matches(html, "<input[^>]*name=\"([^\"]+)\"[^>]*>"))
+        {
+            var type = Regex.Match(input.Value, "type=\"([^\"]*)\"").Groups[1].Value;
+            if (type is not ("submit" or "checkbox" or "radio"))
+                content.Add(new StringContent(text != null && type is "text" or "password" ? text : WebUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value)), input.Groups[1].Value);
+        }
+        var clicked = Regex.Match(html, "<button[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"[^>]*>\\s*" + Regex.Escape(button));
+        Assert.True(clicked.Success, $"no button '{button}' on {path}");
+        content.Add(new StringContent(clicked.Groups[2].Value), clicked.Groups[1].Value);
+        (await client.PostAsync(path, content)).EnsureSuccessStatusCode();
+    }
+
+    private static int GetFreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+}
