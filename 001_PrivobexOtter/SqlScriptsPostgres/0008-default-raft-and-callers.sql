@@ -1,6 +1,7 @@
 -- What the code reads from every database, new or updated: the Default raft (a database raft,
 -- OtterSdkConfig.DefaultRaftName), raft item contents when one item is read by name, the native
--- API's procedure catalogue, refused role dependency loops, and jobs that follow their execution.
+-- API's procedure catalogue, refused role dependency loops, jobs that follow their execution, and
+-- environments and server roles created under an existing name updating it.
 -- Scripts run once per database, so routines changed here are replaced rather than edited in place.
 
 INSERT INTO "Rafts" ("Raft_Name", "Raft_Configuration")
@@ -48,10 +49,16 @@ LANGUAGE sql STABLE AS $$
      ORDER BY P.proname;
 $$;
 
+-- Creating a server role under a name that exists updates that role: the onboarding's demo roles are upserted by
+-- name (OnboardingUtil.CreateDemoRolesAsync), and /demo "recreates" them while they exist. A dependency loop is refused.
 CREATE OR REPLACE FUNCTION "ServerRoles_CreateOrUpdateServerRole"("@ServerRole_Name" TEXT, "@Description_Text" TEXT, "@Raft_Id" INTEGER, "@ServerIds_Csv" TEXT,
                                                                   "@DependsOnServerRoleIds_Csv" TEXT, "@CollectOperations_Csv" TEXT, INOUT "@ServerRole_Id" INTEGER)
 LANGUAGE plpgsql AS $$
 BEGIN
+    IF "@ServerRole_Id" IS NULL THEN
+        SELECT "ServerRole_Id" INTO "@ServerRole_Id" FROM "ServerRoles" WHERE "ServerRole_Name" = "@ServerRole_Name";
+    END IF;
+
     IF "@ServerRole_Id" IS NULL THEN
         INSERT INTO "ServerRoles" ("ServerRole_Name", "Description_Text", "Raft_Id", "CollectOperations_Csv")
         VALUES ("@ServerRole_Name", "@Description_Text", "@Raft_Id", "@CollectOperations_Csv")
@@ -112,4 +119,38 @@ LANGUAGE sql AS $$
      WHERE X."Execution_Id" = "@Execution_Id"
        AND J."Job_Id" = X."Job_Id"
        AND J."JobState_Code" IN ('P', 'R');
+$$;
+
+-- Creating an environment under a name that exists updates that environment: the onboarding's demo servers ask for
+-- "Testing" and "Production" once per server, from a list read before the first was created.
+
+CREATE OR REPLACE FUNCTION "Environments_CreateOrUpdateEnvironment"("@Environment_Name" TEXT, "@ServerIds_Csv" TEXT, "@Parent_Environment_Id" INTEGER, INOUT "@Environment_Id" INTEGER)
+LANGUAGE plpgsql AS $$
+BEGIN
+    IF "@Environment_Id" IS NULL THEN
+        SELECT "Environment_Id" INTO "@Environment_Id" FROM "Environments" WHERE "Environment_Name" = "@Environment_Name";
+    END IF;
+
+    IF "@Environment_Id" IS NULL THEN
+        INSERT INTO "Environments" ("Environment_Name", "Parent_Environment_Id")
+        VALUES ("@Environment_Name", "@Parent_Environment_Id")
+        RETURNING "Environment_Id" INTO "@Environment_Id";
+    ELSE
+        UPDATE "Environments"
+           SET "Environment_Name" = COALESCE("@Environment_Name", "Environment_Name"),
+               "Parent_Environment_Id" = "@Parent_Environment_Id"
+         WHERE "Environment_Id" = "@Environment_Id";
+    END IF;
+
+    IF "@ServerIds_Csv" IS NOT NULL THEN
+        DELETE FROM "EnvironmentServers"
+         WHERE "Environment_Id" = "@Environment_Id"
+           AND "Server_Id" NOT IN (SELECT "Csv_ToIntegers"("@ServerIds_Csv"));
+        INSERT INTO "EnvironmentServers" ("Environment_Id", "Server_Id")
+        SELECT "@Environment_Id", S."Server_Id"
+          FROM "Servers" S
+         WHERE S."Server_Id" IN (SELECT "Csv_ToIntegers"("@ServerIds_Csv"))
+        ON CONFLICT DO NOTHING;
+    END IF;
+END;
 $$;
