@@ -39,6 +39,9 @@ internal static class RaftItemsUtil
             case RaftItemType.Script:
                 WebUserContext.ValidatePrivileges(OtterSecuredTask.Assets_Manage);
                 break;
+            case RaftItemType.JobTemplate:
+                WebUserContext.ValidatePrivileges(OtterSecuredTask.Jobs_Manage);
+                break;
             default:
                 throw new ArgumentException();
         }
