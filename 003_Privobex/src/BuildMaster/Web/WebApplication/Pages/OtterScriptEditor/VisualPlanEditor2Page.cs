@@ -83,7 +83,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor
         public void ValidatePrivileges()
         {
             // Build and deployment plans need ManagePipelines. Extensions need ManageExtensions.
-            // Any other type throws.
+            // Role configurations need Jobs_Manage, as their script editor does. Any other type throws.
             switch (this.ScriptId.ItemType)
             {
                 case RaftItemType.BuildPlan:
@@ -97,6 +97,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor
                     break;
                 case RaftItemType.Extension:
                     Otter.Web.Security.WebUserContext.ValidatePrivileges(OtterSecuredTask.Admin_ConfigureOtter);
+                    break;
+                case RaftItemType.ServerRole:
+                    Otter.Web.Security.WebUserContext.ValidatePrivileges(OtterSecuredTask.Jobs_Manage);
                     break;
                 default:
                     throw new InvalidOperationException("Cannot validate privileges, invalid plan type: " + this.ScriptId.ItemType);
