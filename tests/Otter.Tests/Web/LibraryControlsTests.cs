@@ -1,6 +1,7 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using Privobex.Otter.Data;
 using Xunit;
 
 namespace Otter.Tests.Web;
@@ -81,6 +82,18 @@ public sealed class LibraryControlsTests
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("inedojq_closeModal", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task TagBoxOfAnExistingDependencyIsCleared()
+    {
+        var name = "t" + Guid.NewGuid().ToString("N")[..8];
+        var dbId = DB.ServerRoles_CreateOrUpdateServerRole(name + "db", null);
+        var webId = DB.ServerRoles_CreateOrUpdateServerRole(name + "web", null, DependsOnServerRoleIds_Csv: dbId.ToString());
+
+        await this.app.PostFormAsync("/roles/edit-dependencies?ServerRoleId=" + webId, new() { ["dp2~dp0"] = "" }, "Save");
+
+        Assert.Empty(DB.ServerRoles_GetServerRoleDependencies(webId));
     }
 
     [Fact]

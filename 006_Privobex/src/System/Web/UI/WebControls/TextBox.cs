@@ -7,7 +7,7 @@ namespace System.Web.UI.WebControls;
 /// </summary>
 public class TextBox : WebControl, ITextControl, IPostBackDataHandler
 {
-    public virtual string Text { get; set; }
+    public virtual string Text { get; set; } = string.Empty;
     public virtual TextBoxMode TextMode { get; set; }
     public virtual bool ReadOnly { get; set; }
     public virtual int MaxLength { get; set; }
