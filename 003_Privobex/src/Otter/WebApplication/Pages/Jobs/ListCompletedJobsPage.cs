@@ -75,13 +75,13 @@ internal sealed class ListCompletedJobsPage : OtterSimplePage, IPrivilegesValida
                     e.Job_Name,
                     getInfoBlock(e),
                     e.TriggeredBy_Template_Name != null
-                        ? new ModalHyperLink(CreateJobFromTemplatePage.BuildUrl(RaftItemId.Parse(RaftItemType.JobTemplate, e.TriggeredBy_Template_Name), e.Job_Id))
+                        ? new ModalHyperLink(CreateJobFromTemplatePage.BuildUrl(RaftItemId.Parse(RaftItemType.JobTemplate, e.TriggeredBy_Template_Name), e.Job_Id), "")
                         {
                             Class = "icon run",
                             Title = "Rerun job template..."
                         }
                         : Persistence.TryDeserializeFromPersistedObjectXml<JobConfiguration>(e.Job_Configuration, out var configuration)  && configuration?.ScriptId != null
-                            ? new ModalHyperLink(CreateAdHocJobPage.BuildUrl(configuration.ScriptId, false, e.Job_Id))
+                            ? new ModalHyperLink(CreateAdHocJobPage.BuildUrl(configuration.ScriptId, false, e.Job_Id), "")
                             {
                             Class = "icon run",
                                 Title = string.IsNullOrWhiteSpace(configuration.CronSchedule) ? "Rerun ad-hoc job..." : "Rerun recurring job..."
