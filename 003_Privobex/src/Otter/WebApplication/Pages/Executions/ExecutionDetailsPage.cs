@@ -129,8 +129,9 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
                 foreach (var scope in allScopes)
                 {
                     // A scope holding level 20 or higher entries forces every ancestor open and
-                    // loads its entries, so the path to the problem is visible on load. Ancestors
-                    // shared by several such scopes are fetched again each time.
+                    // loads its entries, so the path to the problem is visible on load. The root and
+                    // ancestors shared by several such scopes are fetched again; the repeats are
+                    // dropped below.
                     if (scope.HighestLogEntry_Level >= 20)
                     {
                         var currentId = scope.Parent_Scope_Sequence;
@@ -146,9 +147,9 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
                     }
                 }
 
-                // Entries are grouped by scope so each scope's constructor gets only its own
-                // entries.
-                warningLogsByScope = logEntries.Select(e => new ScopedExecutionLogEntryData(e)).ToLookup(e => e.scopeSeq);
+                // Each entry is kept once and grouped by scope so each scope's constructor gets only
+                // its own entries.
+                warningLogsByScope = logEntries.DistinctBy(e => e.LogEntry_Sequence).Select(e => new ScopedExecutionLogEntryData(e)).ToLookup(e => e.scopeSeq);
             }
 
             var scopesByParent = allScopes.Select(s => new ScopedExecutionLogData(s, warningLogsByScope[s.Scope_Sequence], forcedExpandedScopes)).ToLookup(l => l.parentSeq);
