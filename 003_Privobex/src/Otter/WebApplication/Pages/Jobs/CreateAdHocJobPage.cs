@@ -189,7 +189,7 @@ internal sealed class CreateAdHocJobPage : OtterSimplePage
                         Job_Name: this.ScriptId.ToScopedString(),
                         Job_Configuration: Persistence.SerializeToPersistedObjectXml(jobConfiguration),
                         Execution_Id: null,
-                        Start_Date: ctlRunOnceSchedule.StartDate,
+                        Start_Date: ctlRunOnceSchedule.StartDate?.ToUniversalTime(),
                         CreatedBy_User_Name: UserContext.Current?.UserInfo?.Name
                     );
 

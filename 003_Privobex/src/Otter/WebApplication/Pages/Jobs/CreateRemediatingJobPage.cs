@@ -122,7 +122,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                         var jobId = cn.Jobs_CreateNonRecurringJob(
                             Job_Name: $"Remediate drift on {serverName ?? serverRoleName}",
                             Job_Configuration: Persistence.SerializeToPersistedObjectXml(jobConfig),
-                            Start_Date: ctlRunOnceSchedule.StartDate,
+                            Start_Date: ctlRunOnceSchedule.StartDate?.ToUniversalTime(),
                             CreatedBy_User_Name: UserContext.Current?.UserInfo?.Name
                         );
                         if (this.ServerId != null)
