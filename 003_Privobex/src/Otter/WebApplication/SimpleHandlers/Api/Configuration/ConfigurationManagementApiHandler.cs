@@ -123,6 +123,7 @@ namespace Privobex.Otter.WebApplication.SimpleHandlers.Api.Configuration
                     var jobConfig = new JobConfiguration()
                     {
                         Async = true,
+                        JobType = JobType.RemediateDrift,
                         Simulation = string.Equals(context.Request.QueryString["simulate"], "true", StringComparison.OrdinalIgnoreCase)
                     };
 
