@@ -1,0 +1,69 @@
+using System.Text;
+using System.Text.RegularExpressions;
+using Privobex.Data;
+using Privobex.Extensibility.RaftRepositories;
+using Privobex.Otter;
+using Privobex.Otter.Data;
+using Privobex.Otter.Jobs;
+using Privobex.Otter.Rafts;
+using Privobex.Serialization;
+using Xunit;
+
+namespace Otter.Tests.Web;
+
+/// <summary>
+/// Jobs as the pages and the API make and show them: rerun links of the history, a job scheduled for later, the
+/// execution log, and remediation asked for through the API.
+/// </summary>
+[Collection(WebAppCollection.Name)]
+public class JobPagesTests(WebAppFixture app)
+{
+    private readonly string name = "t" + Guid.NewGuid().ToString("N")[..8];
+
+    [Fact]
+    public async Task HistoryRerunLinkLeadsToTheAdHocJobPage()
+    {
+        var configuration = new JobConfiguration { ScriptId = new RaftItemId(RaftId.DefaultRaftId, RaftItemType.Script, this.name + ".otter") };
+        DB.Jobs_CreateNonRecurringJob(this.name, Persistence.SerializeToPersistedObjectXml(configuration));
+
+        Assert.Contains($"href=\"/jobs/create-job?ScriptId=Default%3A%3AScript%3A%3A{this.name}.otter&amp;Recurring=False", (await app.GetAsync("/jobs/history")).Html);
+    }
+
+    [Fact]
+    public async Task AdHocJobForLaterIsQueuedForTheTimePicked()
+    {
+        RaftItems.WriteItem(RaftItemType.Script, this.name + ".otter", "Log-Information hello;");
+        var later = new Dictionary<string, string> { ["dp3~dp0~dp0~dp0"] = "later", ["dp3~dp0~dp1~dp0~dp0"] = "2030-01-02", ["dp3~dp0~dp1~dp0~dp2"] = "03:04", ["dp5~dp0~dp0"] = "None" };
+
+        await app.PostFormAsync($"/jobs/create-job?ScriptId=Default::Script::{this.name}.otter&Recurring=false", later, "Create Job");
+
+        Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 0).ToUniversalTime(), DB.Jobs_GetJobHistory(1, null, null).Single().Start_Date);
+    }
+
+    [Fact]
+    public async Task ExecutionDetailsShowEachLogEntryOnce()
+    {
+        var executionId = DB.Jobs_CreateNonRecurringJob(this.name, "<Job />");
+        DB.Executions_BeginExecution(executionId);
+        var root = DB.Executions_CreateLogScope(executionId, (VarBinaryInput)Array.Empty<byte>(), null, DateTime.UtcNow);
+        DB.Executions_AddLogEntry(executionId, root, 10, (VarBinaryInput)Encoding.UTF8.GetBytes(this.name), DateTime.UtcNow);
+        var nested = DB.Executions_CreateLogScope(executionId, (VarBinaryInput)Encoding.UTF8.GetBytes("nested"), root, DateTime.UtcNow);
+        DB.Executions_AddLogEntry(executionId, nested, 20, (VarBinaryInput)Encoding.UTF8.GetBytes("warning"), DateTime.UtcNow);
+        DB.Executions_CompleteLogScope(executionId, nested, null);
+        DB.Executions_CompleteExecution(executionId, null, "W");
+
+        Assert.Single(Regex.Matches((await app.GetAsync("/executions/execution-details?ExecutionId=" + executionId)).Html, this.name));
+    }
+
+    [Fact]
+    public async Task RemediationThroughTheApiQueuesARemediationJob()
+    {
+        DB.ApiKeys_CreateOrUpdateApiKey(this.name, null, """<Privobex.Otter.ApiKeys.ApiKey Assembly="Otter.Core"><Properties AllowConfigurationManagementApi="True" /></Privobex.Otter.ApiKeys.ApiKey>""");
+        DB.Servers_CreateOrUpdateServer(this.name, "M", Agent_Configuration: """<Privobex.Otter.Extensions.Agents.Local.LocalAgent Assembly="Otter.Core"><Properties /></Privobex.Otter.Extensions.Agents.Local.LocalAgent>""");
+
+        using var response = await app.Client.PostAsync($"/api/configuration/remediate/server/{this.name}?key={this.name}", null);
+
+        var execution = DB.Executions_GetExecution(int.Parse(await response.Content.ReadAsStringAsync()));
+        Assert.Equal(JobType.RemediateDrift, JobConfiguration.CreateFromJob(DB.Jobs_GetJob(execution.Job_Id)).JobType);
+    }
+}
