@@ -14,7 +14,7 @@ namespace Otter.Tests.Web;
 /// licence check: as in the tries, licence details are placed in the process cache that the web requests read
 /// (no key is made or verified; the check itself stays in force for every other caller).
 /// </summary>
-public sealed class WebAppFixture : IAsyncLifetime
+public class WebAppFixture : IAsyncLifetime
 {
     private readonly DatabaseFixture database = new();
     private readonly CancellationTokenSource stop = new();
@@ -23,10 +23,12 @@ public sealed class WebAppFixture : IAsyncLifetime
 
     public HttpClient Client { get; private set; } = null!;
     public string BaseUrl { get; } = "http://127.0.0.1:" + GetFreePort();
+    protected virtual bool BehindLicenceCheck => true;
 
     public async Task InitializeAsync()
     {
-        this.behind = this.KeepBehindLicenceCheckAsync();
+        if (this.BehindLicenceCheck)
+            this.behind = this.KeepBehindLicenceCheckAsync();
         Environment.SetEnvironmentVariable("ASPNETCORE_URLS", this.BaseUrl);
         this.run = Privobex.Otter.WebApplication.Program.RunAsync([], this.stop.Token);
         this.Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(this.BaseUrl) };
@@ -135,6 +137,14 @@ public sealed class WebAppFixture : IAsyncLifetime
         listener.Start();
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
+}
+
+/// <summary>
+/// The web application as a new installation starts it, with no licence: no licence details in the process cache.
+/// </summary>
+public sealed class UnlicensedWebAppFixture : WebAppFixture
+{
+    protected override bool BehindLicenceCheck => false;
 }
 
 /// <summary>

@@ -205,7 +205,7 @@ public sealed class OtterHttpModule : PrivobexHttpModule
 
     protected override Task AuthorizeRequestAsync(AhHttpApplication app)
     {
-        if (DatabaseMan.DatabaseUninclused || SkipAuthentication(app.Context.Request.Url.AbsolutePath))
+        if (DatabaseMan.DatabaseUninclused || SkipAuthentication(app.Context.Request.Url.AbsolutePath) || app.Context.User == UnknownPrincipal)
         {
             app.Context.Items["OtterUserInfo"] = UserDirectory.AnonymousUser;
             return Task.CompletedTask;
@@ -398,7 +398,8 @@ public sealed class OtterHttpModule : PrivobexHttpModule
         }
 
         bool checkLicense = (app.Context.Handler as ILicenseable)?.LicenseRequired ?? true;
-        if (app.Context.Handler.GetType().IsDefined(typeof(LicenseNotRequiredAttribute)))
+        if (app.Context.Handler.GetType().IsDefined(typeof(LicenseNotRequiredAttribute))
+            || (app.Context.Handler as IDelegatingHttpHandler)?.Method?.DeclaringType?.IsDefined(typeof(LicenseNotRequiredAttribute)) == true)
             checkLicense = false;
 
         try
