@@ -8,7 +8,8 @@ namespace Otter.Tests.Web;
 
 /// <summary>
 /// Pages and handlers of the web application that call the library as they are written: array
-/// arguments, statement editor HTML, credential secrets, form-encoded API bodies and variable JSON.
+/// arguments, statement editor HTML, credential secrets, form-encoded API bodies, variable JSON and the native
+/// API's yes/no columns.
 /// </summary>
 [Collection(WebAppCollection.Name)]
 public class LibraryAnswersPagesTests(WebAppFixture app)
@@ -74,6 +75,16 @@ public class LibraryAnswersPagesTests(WebAppFixture app)
 
         var variable = Assert.Single(DB.Variables_GetVariablesForScope(serverId));
         Assert.Equal(("b", "3", true), (variable.Variable_Name, Encoding.UTF8.GetString(variable.Variable_Value), (bool)variable.Sensitive_Indicator));
+    }
+
+    [Fact]
+    public async Task NativeApiWritesYesNoColumnsAsBooleans()
+    {
+        DB.ApiKeys_CreateOrUpdateApiKey(this.name, null, """<Privobex.Otter.ApiKeys.ApiKey Assembly="Otter.Core"><Properties AllowNativeApi="True" /></Privobex.Otter.ApiKeys.ApiKey>""");
+
+        var (_, json) = await app.GetAsync("/api/json/UserDirectories_GetDirectories?key=" + this.name);
+
+        Assert.Contains("\"Enabled_Indicator\":true", json);
     }
 
     [Fact]

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Privobex.Data;
 
 namespace Privobex.Web.Handlers.Api;
 
@@ -96,7 +97,7 @@ public abstract class JsonApiHandlerBase : ApiKeySecuredHandler
         {
             context.Response.ContentType = "application/json";
             using var writer = new StreamWriter(output, new UTF8Encoding(false), 4096, true);
-            JsonSerializer.CreateDefault().Serialize(writer, result);
+            JsonSerializer.CreateDefault(new JsonSerializerSettings { Converters = { new YNIndicatorConverter() } }).Serialize(writer, result);
         }
     }
 
@@ -149,5 +150,11 @@ public abstract class JsonApiHandlerBase : ApiKeySecuredHandler
         }
 
         return token.ToObject(type);
+    }
+
+    private sealed class YNIndicatorConverter : JsonConverter<YNIndicator>
+    {
+        public override void WriteJson(JsonWriter writer, YNIndicator value, JsonSerializer serializer) => writer.WriteValue((bool)value);
+        public override YNIndicator ReadJson(JsonReader reader, Type objectType, YNIndicator existingValue, bool hasExistingValue, JsonSerializer serializer) => throw new NotSupportedException();
     }
 }
