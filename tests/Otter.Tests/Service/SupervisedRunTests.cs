@@ -19,16 +19,21 @@ public class SupervisedRunTests
         await RunAsync(["--mode=webonly"], null, async (client, _, _) => (await client.GetAsync("/log-in")).IsSuccessStatusCode);
     }
 
+    private const string HighAvailability = "CALL \"Configuration_SetValue\"('Service.HighAvailabilityMode', 'True')";
+
     /// <summary>
-    /// The web application's messages reach the service in the supervised child: a server added after the service's
-    /// start-up check is checked (its agent refuses the connection) as soon as "Refresh Statuses" is clicked on /servers.
+    /// The web application's messages reach the service in the supervised child, through the database in high
+    /// availability: a server added after the service's start-up check is checked (its agent refuses the connection)
+    /// as soon as "Refresh Statuses" is clicked on /servers.
     /// </summary>
-    [Fact]
-    public async Task RefreshStatusesChecksANewServerAtOnce()
+    [Theory]
+    [InlineData(null)]
+    [InlineData(HighAvailability)]
+    public async Task RefreshStatusesChecksANewServerAtOnce(string? setUp)
     {
         object? serverId = null;
         var agent = $"<Privobex.Otter.Extensions.Agents.Tcp.TcpAgent Assembly=\"OtterCoreEx\"><Properties HostName=\"127.0.0.1\" Port=\"{GetFreePort()}\" /></Privobex.Otter.Extensions.Agents.Tcp.TcpAgent>";
-        await RunAsync([], null, async (client, output, db) =>
+        await RunAsync([], setUp, async (client, output, db) =>
         {
             if (serverId == null)
             {
@@ -52,7 +57,7 @@ public class SupervisedRunTests
     [Fact]
     public async Task HighAvailabilityNodeBecomesPrimaryAndTheServiceLogsItsErrors()
     {
-        await RunAsync(["--mode=serviceonly"], "CALL \"Configuration_SetValue\"('Service.HighAvailabilityMode', 'True')", (_, _, db) => Task.FromResult(
+        await RunAsync(["--mode=serviceonly"], HighAvailability, (_, _, db) => Task.FromResult(
             Sql(db, "SELECT 1 FROM \"ClusterNodes\" WHERE \"NodeType_Code\" = 'S' AND \"Primary_Indicator\"") != null
             && Sql(db, "SELECT 1 FROM \"LogMessages\" WHERE \"Category_Name\" = 'Update Checker' AND \"Details_Bytes\" IS NOT NULL") != null));
     }
