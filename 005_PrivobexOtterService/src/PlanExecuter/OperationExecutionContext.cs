@@ -43,7 +43,7 @@ internal sealed class OperationExecutionContext : IOperationExecutionContext, IO
     public int? EnvironmentId => this.executer.DefaultRootContext?.EnvironmentId;
     public int? JobId => this.executer.DefaultRootContext?.JobId;
     public string EnvironmentName => this.executer.DefaultRootContext?.EnvironmentName!;
-    public RaftRepository2 Raft => this.executer.DefaultRootContext?.Raft!;
+    public RaftRepository2 Raft => this.executer.Raft!;
 
     global::Privobex.Extensibility.Agents.Agent IOperationCollectionContext.Agent => this.Agent!;
     int? IOtterContext.ExecutionId => this.ExecutionId;

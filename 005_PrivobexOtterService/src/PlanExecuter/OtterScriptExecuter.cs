@@ -50,6 +50,7 @@ namespace Privobex.Otter.Service.PlanExecuter
         private readonly SortedSet<int> driftedRoles = [];
         private readonly SortedSet<int> skippedRoles = [];
         private readonly string defaultRaftName;
+        private readonly Lazy<RaftRepository2?> raft;
         private readonly Lazy<ILookup<string, (int id, string name)>> roleDependenciesLookup = new(GetAllRoleDepenencies);
         private readonly ScopedExecutionLog rootExecutionLog;
         private readonly ConcurrentDictionary<string, int> acquiredGlobalLocks = new(StringComparer.OrdinalIgnoreCase);
@@ -84,6 +85,7 @@ namespace Privobex.Otter.Service.PlanExecuter
             this.DefaultRootContext = rootContext;
             // A null raft name falls back to the default raft.
             this.defaultRaftName = defaultRaftName ?? RaftRepository2.DefaultName;
+            this.raft = new(() => Factory.CreateRaft(this.defaultRaftName));
 
             this.rootExecutionLog = ScopedExecutionLog.Create(executionId);
 
@@ -110,6 +112,7 @@ namespace Privobex.Otter.Service.PlanExecuter
             this.allowedServerContexts = parent.allowedServerContexts;
             this.DefaultRootContext = context;
             this.defaultRaftName = parent.defaultRaftName;
+            this.raft = parent.raft;
             this.limitCollectionToRoleIds = parent.limitCollectionToRoleIds;
             // A nested executer logs under the scope of the calling operation, so its context must
             // carry a ServiceScopedLogger.
@@ -121,6 +124,7 @@ namespace Privobex.Otter.Service.PlanExecuter
         public PlanExecutionMode Mode { get; }
         public ExecutionServerManager ServerManager { get; } = new();
         public IOtterContext? DefaultRootContext { get; }
+        public RaftRepository2? Raft => this.raft.Value;
         object? IExecutionHostEnvironment.DefaultExternalContext => this.rootContext;
 
         ScriptProcessorOutput? INestedOtterScript.CompiledScript => this.nestedOutput;
@@ -260,6 +264,8 @@ namespace Privobex.Otter.Service.PlanExecuter
                     }
 
                     this.ServerManager?.Dispose();
+                    if (this.raft.IsValueCreated)
+                        this.raft.Value?.Dispose();
                     this.globalCancellation.Dispose();
                     await this.rootExecutionLog.CompleteAllAsync();
                 }
