@@ -19,16 +19,21 @@ public class SupervisedRunTests
         await RunAsync(["--mode=webonly"], null, async (client, _, _) => (await client.GetAsync("/log-in")).IsSuccessStatusCode);
     }
 
+    private const string HighAvailability = "CALL \"Configuration_SetValue\"('Service.HighAvailabilityMode', 'True')";
+
     /// <summary>
-    /// The web application's messages reach the service in the supervised child: a server added after the service's
-    /// start-up check is checked (its agent refuses the connection) as soon as "Refresh Statuses" is clicked on /servers.
+    /// The web application's messages reach the service in the supervised child, through the database in high
+    /// availability: a server added after the service's start-up check is checked (its agent refuses the connection)
+    /// as soon as "Refresh Statuses" is clicked on /servers.
     /// </summary>
-    [Fact]
-    public async Task RefreshStatusesChecksANewServerAtOnce()
+    [Theory]
+    [InlineData(null)]
+    [InlineData(HighAvailability)]
+    public async Task RefreshStatusesChecksANewServerAtOnce(string? setUp)
     {
         object? serverId = null;
         var agent = $"<Privobex.Otter.Extensions.Agents.Tcp.TcpAgent Assembly=\"OtterCoreEx\"><Properties HostName=\"127.0.0.1\" Port=\"{GetFreePort()}\" /></Privobex.Otter.Extensions.Agents.Tcp.TcpAgent>";
-        await RunAsync([], null, async (client, output, db) =>
+        await RunAsync([], setUp, async (client, output, db) =>
         {
             if (serverId == null)
             {
@@ -52,9 +57,26 @@ public class SupervisedRunTests
     [Fact]
     public async Task HighAvailabilityNodeBecomesPrimaryAndTheServiceLogsItsErrors()
     {
-        await RunAsync(["--mode=serviceonly"], "CALL \"Configuration_SetValue\"('Service.HighAvailabilityMode', 'True')", (_, _, db) => Task.FromResult(
+        await RunAsync(["--mode=serviceonly"], HighAvailability, (_, _, db) => Task.FromResult(
             Sql(db, "SELECT 1 FROM \"ClusterNodes\" WHERE \"NodeType_Code\" = 'S' AND \"Primary_Indicator\"") != null
             && Sql(db, "SELECT 1 FROM \"LogMessages\" WHERE \"Category_Name\" = 'Update Checker' AND \"Details_Bytes\" IS NOT NULL") != null));
+    }
+
+    /// <summary>
+    /// A job runs a script of the Default raft: Get-Asset reads a file of the script's raft on the local server, and a
+    /// script that does not compile is named in the log.
+    /// </summary>
+    [Theory]
+    [InlineData("for server localhost { Get-Asset a.txt (Type: Misc); }", "Asset a.txt written.")]
+    [InlineData("Log-Information \"unclosed;", "Job script \"b.otter\" compilation errors")]
+    public async Task AJobRunsItsScriptOfTheDefaultRaft(string script, string logged)
+    {
+        var raftItem = "SELECT \"Rafts_CreateOrUpdateRaftItem\"(\"Raft_Id\", {0}, '{1}', NOW(), 'tests', CONVERT_TO('{2}', 'UTF8'), NULL) FROM \"Rafts\" WHERE \"Raft_Name\" = 'Default';";
+        var setUp = "SELECT \"Servers_CreateOrUpdateServer\"('localhost', 'N', NULL, NULL, '<Privobex.Otter.Extensions.Agents.Local.LocalAgent Assembly=\"Otter.Core\"><Properties /></Privobex.Otter.Extensions.Agents.Local.LocalAgent>', TRUE, NULL, NULL);"
+            + string.Format(raftItem, 32, "a.txt", "a") + string.Format(raftItem, 2, "b.otter", script)
+            + "SELECT \"Jobs_CreateNonRecurringJob\"('b', '<Privobex.Otter.Jobs.JobConfiguration Assembly=\"Otter.Core\"><Properties JobType=\"Orchestration\" ServerTargeting=\"None\"><ScriptId>Default::Script::b.otter</ScriptId></Properties></Privobex.Otter.Jobs.JobConfiguration>', NULL, NOW(), NULL, NULL);";
+        await RunAsync(["--mode=serviceonly"], setUp, (_, _, db) => Task.FromResult(
+            Sql(db, "SELECT 1 FROM \"ScopedExecutionLogEntries\" WHERE STRPOS(CONVERT_FROM(\"LogEntry_Text\", 'UTF8'), $1) > 0", logged) != null));
     }
 
     private static async Task RunAsync(string[] args, string? setUp, Func<HttpClient, List<string>, string, Task<bool>> done)
