@@ -87,6 +87,56 @@ public class AgentProgramTests
         }
     }
 
+    /// <summary>
+    /// An agent of another build is sent the service's agent build and exits for its restart; started again, it puts
+    /// every file in place, its running launcher too, which stays executable.
+    /// </summary>
+    [Fact]
+    public async Task AnUpdatedAgentReplacesItsRunningLauncher()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Otter.sln")))
+            root = Path.GetDirectoryName(root)!;
+        var build = Path.Combine(root, "005_PrivobexOtterService", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "agents", "linux-x64");
+        if (OperatingSystem.IsWindows() || !Directory.Exists(build))
+            return;
+
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var files = Directory.GetFiles(build, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(build, f)).ToList();
+        foreach (var file in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, file))!);
+            File.Copy(Path.Combine(build, file), Path.Combine(dir, file));
+        }
+        var launcher = Path.Combine(dir, "Otter.Agent");
+        File.AppendAllText(launcher, "another build");
+        var port = FreePort();
+        Process agent = null;
+        Process Start() => agent = Process.Start(launcher, [$"--port={port}", $"--temp={Path.Combine(dir, "temp")}"]);
+        try
+        {
+            using (var meta = new MetaAgentClient(new AgentEndpoint("127.0.0.1", port, null)))
+            {
+                Start();
+                await ConnectWithRetryAsync(meta.ConnectAsync);
+                await meta.UpdateAgentAsync(AgentType.Otter, AgentUpdatePackage.FromDeduplicatedDirectory(build, build, null), [], []);
+                await agent.WaitForExitAsync();
+                Assert.Equal(75, agent.ExitCode);
+            }
+
+            Start();
+            using var client = new PrivobexAgentClient(AgentType.Otter, new AgentEndpoint("127.0.0.1", port, null), null);
+            await ConnectWithRetryAsync(client.ConnectAsync);
+            Assert.All(files, f => Assert.Equal(File.ReadAllBytes(Path.Combine(build, f)), File.ReadAllBytes(Path.Combine(dir, f))));
+            Assert.True(File.GetUnixFileMode(launcher).HasFlag(UnixFileMode.UserExecute));
+        }
+        finally
+        {
+            agent?.Kill();
+            Directory.Delete(dir, true);
+        }
+    }
+
     private static async Task<List<string>> RunAsync(PrivobexAgentClient client, string fileName, string dir)
     {
         var lines = new List<string>();

@@ -208,9 +208,11 @@ public static class HostedAgentProcess
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             try
             {
-                File.Copy(file, target, true);
+                if (!OperatingSystem.IsWindows() && File.Exists(target))
+                    File.SetUnixFileMode(file, File.GetUnixFileMode(target));
+                File.Move(file, target, true);
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 Console.Error.WriteLine($"Could not update {target}: {ex.Message}");
             }
