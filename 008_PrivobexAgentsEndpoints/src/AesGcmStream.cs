@@ -53,7 +53,7 @@ internal sealed class AesGcmStream : Stream
             {
                 await inner.ReadExactlyAsync(remote, timeout.Token).ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (Exception ex) when (ex is OperationCanceledException or IOException)
             {
                 throw new IOException("The other side did not begin the encrypted exchange; it may have no encryption key.");
             }

@@ -25,7 +25,7 @@ internal sealed class AgentProtocolConnection : IDisposable
     private readonly ConcurrentDictionary<int, AgentChannel> channels = new();
     private readonly Func<AgentProtocolConnection, int, string, BinaryReader, CancellationToken, Task>? requestHandler;
     private readonly CancellationTokenSource disposed = new();
-    private readonly TaskCompletionSource closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource<Exception?> closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private int nextChannelId;
 
     /// <param name="requestHandler">Handles requests the other side sends; null on the requesting side.</param>
@@ -36,9 +36,9 @@ internal sealed class AgentProtocolConnection : IDisposable
     }
 
     /// <summary>
-    /// Completes when the transport is closed.
+    /// Completes when the transport is closed, with the error that closed it, if any.
     /// </summary>
-    public Task Closed => this.closed.Task;
+    public Task<Exception?> Closed => this.closed.Task;
     public bool IsClosed => this.closed.Task.IsCompleted;
 
     public void Start() => _ = Task.Run(this.ReadLoopAsync);
@@ -165,7 +165,7 @@ internal sealed class AgentProtocolConnection : IDisposable
 
     private void OnClosed(Exception? error)
     {
-        if (!this.closed.TrySetResult())
+        if (!this.closed.TrySetResult(error))
             return;
 
         foreach (var channel in this.channels.Values)

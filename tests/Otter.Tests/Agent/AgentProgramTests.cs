@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -22,6 +23,8 @@ public class AgentProgramTests
         var key = RandomNumberGenerator.GetBytes(16);
         var port = FreePort();
         using var agentProcess = StartAgent(null, $"--port={port}", $"--key={AgentEndpoint.FormatEncryptionKey(key)}", $"--temp={dir}");
+        var errors = new ConcurrentQueue<string>();
+        agentProcess.ErrorDataReceived += (s, e) => errors.Enqueue(e.Data);
         try
         {
             var agent = new TcpAgent { HostName = "127.0.0.1", Port = port, EncryptionKey = key };
@@ -41,6 +44,7 @@ public class AgentProgramTests
 
             using var wrongKey = new PrivobexAgentClient(AgentType.Otter, new AgentEndpoint("127.0.0.1", port, RandomNumberGenerator.GetBytes(16)), null);
             await Assert.ThrowsAnyAsync<Exception>(wrongKey.ConnectAsync);
+            Assert.True(SpinWait.SpinUntil(() => errors.Any(l => l?.Contains("different encryption keys") == true), 5000));
         }
         finally
         {

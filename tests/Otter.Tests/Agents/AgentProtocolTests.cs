@@ -89,5 +89,8 @@ public class AgentProtocolTests
         using var other = new PrivobexAgentClient(AgentType.Otter, new AgentEndpoint("127.0.0.1", port, null), "two");
         var ex = await Assert.ThrowsAsync<AgentConnectionException>(other.ConnectAsync);
         Assert.Equal(AgentConnectionError.IncorrectInstance, ex.Reason);
+
+        using var keyed = new PrivobexAgentClient(AgentType.Otter, new AgentEndpoint("127.0.0.1", port, new byte[16]), "one");
+        Assert.Contains("encrypted exchange", (await Assert.ThrowsAsync<IOException>(keyed.ConnectAsync)).Message);
     }
 }

@@ -102,6 +102,7 @@ public static class HostedAgentProcess
                 var tcp = await listener.AcceptTcpClientAsync(cancellationToken).ConfigureAwait(false);
                 _ = Task.Run(async () =>
                 {
+                    var remote = tcp.Client.RemoteEndPoint;
                     try
                     {
                         var stream = await endpoint.Security.GetSecureStreamAsync(endpoint, tcp.GetStream()).ConfigureAwait(false);
@@ -109,7 +110,7 @@ public static class HostedAgentProcess
                     }
                     catch (Exception ex)
                     {
-                        Console.Error.WriteLine($"Connection from {tcp.Client.RemoteEndPoint} failed: {ex.Message}");
+                        Console.Error.WriteLine($"Connection from {remote} failed: {ex.Message}");
                     }
                     finally
                     {
@@ -186,11 +187,12 @@ public static class HostedAgentProcess
         return ServeAsync(transport, handler).WaitAsync(cancellationToken).ContinueWith(_ => { }, TaskScheduler.Default);
     }
 
-    private static Task ServeAsync(IAgentFrameTransport transport, AgentRequestHandler handler)
+    private static async Task ServeAsync(IAgentFrameTransport transport, AgentRequestHandler handler)
     {
-        var connection = new AgentProtocolConnection(transport, handler.HandleAsync);
+        using var connection = new AgentProtocolConnection(transport, handler.HandleAsync);
         connection.Start();
-        return connection.Closed.ContinueWith(_ => connection.Dispose(), TaskScheduler.Default);
+        if (await connection.Closed.ConfigureAwait(false) is Exception error)
+            throw error;
     }
 
     /// <summary>
