@@ -136,7 +136,8 @@ namespace Privobex.Agents.PowerShell
 
             await this.agent.ExecuteCmdLetAsync(
                 "Remove-Item",
-                Arg("Path", directoryNames)
+                Arg("Path", directoryNames),
+                Arg("Recurse", true)
             ).ConfigureAwait(false);
         }
         public async Task DeleteFilesAsync(string[] fileNames)

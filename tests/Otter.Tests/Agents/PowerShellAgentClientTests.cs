@@ -11,7 +11,7 @@ namespace Otter.Tests.Agents;
 public class PowerShellAgentClientTests
 {
     [Fact]
-    public async Task ProcessesStreamTheirOutputAndTakeInputAndZipsRoundTrip()
+    public async Task ProcessesStreamTheirOutputAndTakeInputZipsRoundTripAndDirectoriesWithFilesDelete()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var runspace = RunspaceFactory.CreateRunspace();
@@ -45,6 +45,8 @@ public class PowerShellAgentClientTests
             await fileOps.CreateZipFileAsync(Path.Combine(dir, "src"), Path.Combine(dir, "a.zip"));
             await fileOps.ExtractZipFileAsync(Path.Combine(dir, "a.zip"), Path.Combine(dir, "out"), true);
             Assert.Equal("zipped", File.ReadAllText(Path.Combine(dir, "out", "sub", "a.txt")));
+            await fileOps.DeleteDirectoryAsync(Path.Combine(dir, "out"));
+            Assert.False(Directory.Exists(Path.Combine(dir, "out")));
         }
         finally
         {
