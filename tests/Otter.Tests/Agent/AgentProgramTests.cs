@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -22,6 +23,8 @@ public class AgentProgramTests
         var key = RandomNumberGenerator.GetBytes(16);
         var port = FreePort();
         using var agentProcess = StartAgent(null, $"--port={port}", $"--key={AgentEndpoint.FormatEncryptionKey(key)}", $"--temp={dir}");
+        var errors = new ConcurrentQueue<string>();
+        agentProcess.ErrorDataReceived += (s, e) => errors.Enqueue(e.Data);
         try
         {
             var agent = new TcpAgent { HostName = "127.0.0.1", Port = port, EncryptionKey = key };
@@ -41,6 +44,7 @@ public class AgentProgramTests
 
             using var wrongKey = new PrivobexAgentClient(AgentType.Otter, new AgentEndpoint("127.0.0.1", port, RandomNumberGenerator.GetBytes(16)), null);
             await Assert.ThrowsAnyAsync<Exception>(wrongKey.ConnectAsync);
+            Assert.True(SpinWait.SpinUntil(() => errors.Any(l => l?.Contains("different encryption keys") == true), 5000));
         }
         finally
         {
@@ -83,6 +87,56 @@ public class AgentProgramTests
         finally
         {
             agentProcess.Kill();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    /// <summary>
+    /// An agent of another build is sent the service's agent build and exits for its restart; started again, it puts
+    /// every file in place, its running launcher too, which stays executable.
+    /// </summary>
+    [Fact]
+    public async Task AnUpdatedAgentReplacesItsRunningLauncher()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Otter.sln")))
+            root = Path.GetDirectoryName(root)!;
+        var build = Path.Combine(root, "005_PrivobexOtterService", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "agents", "linux-x64");
+        if (OperatingSystem.IsWindows() || !Directory.Exists(build))
+            return;
+
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var files = Directory.GetFiles(build, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(build, f)).ToList();
+        foreach (var file in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, file))!);
+            File.Copy(Path.Combine(build, file), Path.Combine(dir, file));
+        }
+        var launcher = Path.Combine(dir, "Otter.Agent");
+        File.AppendAllText(launcher, "another build");
+        var port = FreePort();
+        Process agent = null;
+        Process Start() => agent = Process.Start(launcher, [$"--port={port}", $"--temp={Path.Combine(dir, "temp")}"]);
+        try
+        {
+            using (var meta = new MetaAgentClient(new AgentEndpoint("127.0.0.1", port, null)))
+            {
+                Start();
+                await ConnectWithRetryAsync(meta.ConnectAsync);
+                await meta.UpdateAgentAsync(AgentType.Otter, AgentUpdatePackage.FromDeduplicatedDirectory(build, build, null), [], []);
+                await agent.WaitForExitAsync();
+                Assert.Equal(75, agent.ExitCode);
+            }
+
+            Start();
+            using var client = new PrivobexAgentClient(AgentType.Otter, new AgentEndpoint("127.0.0.1", port, null), null);
+            await ConnectWithRetryAsync(client.ConnectAsync);
+            Assert.All(files, f => Assert.Equal(File.ReadAllBytes(Path.Combine(build, f)), File.ReadAllBytes(Path.Combine(dir, f))));
+            Assert.True(File.GetUnixFileMode(launcher).HasFlag(UnixFileMode.UserExecute));
+        }
+        finally
+        {
+            agent?.Kill();
             Directory.Delete(dir, true);
         }
     }
