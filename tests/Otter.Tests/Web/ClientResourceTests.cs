@@ -59,6 +59,12 @@ public sealed class ClientResourceTests(WebAppFixture app)
         }
     }
 
+    [Fact]
+    public async Task SimplePageIncludesTheScriptItsControlAddsBeforeRendering()
+    {
+        Assert.Contains("/resources/jQuery/select2/select2.min.js\"", (await app.GetAsync("/administration/security/built-in/create-user")).Html);
+    }
+
     private static void Collect(Type type, IClientResourceManager manager, ISet<string> urls)
     {
         const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;

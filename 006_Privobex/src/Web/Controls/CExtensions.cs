@@ -353,8 +353,9 @@ namespace Privobex.Web.Controls
         }
 
         /// <summary>
-        /// Requires the control to already be on a page whose Page implements IClientResourceHost;
-        /// otherwise it throws instead of silently skipping the resource.
+        /// Requires the control to already be on a page, or under a simple control of a simple page,
+        /// that implements IClientResourceHost; otherwise it throws instead of silently skipping the
+        /// resource.
         /// </summary>
         public static void IncludeClientResourceInPage(this Control control, ClientResources.IClientResource clientResource)
         {
@@ -362,12 +363,16 @@ namespace Privobex.Web.Controls
                 throw new ArgumentNullException("control");
             if (clientResource == null)
                 throw new ArgumentNullException("clientResource");
-            if (control.Page == null)
+
+            object page = control.Page;
+            for (var parent = control.Parent; page == null && parent != null; parent = parent.Parent)
+                page = (parent as SimplePageControl)?.Page;
+            if (page == null)
                 throw new InvalidOperationException("This control has not been added to a page yet.");
 
-            if (control.Page is ClientResources.IClientResourceHost)
+            if (page is ClientResources.IClientResourceHost)
             {
-                var host = (ClientResources.IClientResourceHost)control.Page;
+                var host = (ClientResources.IClientResourceHost)page;
                 host.IncludeClientResource(clientResource);
             }
             else

@@ -146,6 +146,7 @@ namespace Privobex.Web.PageFree
                 return;
 
             await ControlTree.BeforeWriteHtmlAsync(this.MainContent);
+            this.ctlMainContent.PreRenderRecursive();
             foreach (var resource in ControlTree.GetClientResources(this.MainContent))
                 this.IncludeClientResource(resource);
             this.ctlMainContent.SetClientResources(this);
