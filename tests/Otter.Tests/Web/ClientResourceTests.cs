@@ -9,8 +9,8 @@ namespace Otter.Tests.Web;
 
 /// <summary>
 /// The web library's own scripts, stylesheets and images, as the code names them: the resource
-/// classes (with their dependencies), the scripts and stylesheets the pages link, and the script
-/// icons (other images may be missing).
+/// classes (with their dependencies), the scripts and stylesheets the pages link, the script icons
+/// and the images of the log-in, home and demo pages.
 /// </summary>
 [Collection(WebAppCollection.Name)]
 public sealed class ClientResourceTests(WebAppFixture app)
@@ -63,6 +63,16 @@ public sealed class ClientResourceTests(WebAppFixture app)
     public async Task SimplePageIncludesTheScriptItsControlAddsBeforeRendering()
     {
         Assert.Contains("/resources/jQuery/select2/select2.min.js\"", (await app.GetAsync("/administration/security/built-in/create-user")).Html);
+    }
+
+    [Fact]
+    public async Task ImagesOfTheLogInHomeAndDemoPagesAreServed()
+    {
+        foreach (var page in new[] { "/log-in", "/", "/demo" })
+        {
+            foreach (Match image in Regex.Matches((await app.GetAsync(page)).Html, "<img [^>]*src=\"([^\"]+)\""))
+                Assert.Equal(HttpStatusCode.OK, (await app.GetAsync(image.Groups[1].Value)).Status);
+        }
     }
 
     private static void Collect(Type type, IClientResourceManager manager, ISet<string> urls)
