@@ -67,13 +67,13 @@ public class SupervisedRunTests
     /// script that does not compile is named in the log.
     /// </summary>
     [Theory]
-    [InlineData("for server localhost { Get-Asset a.txt (Type: Misc); }", "Asset a.txt written.")]
+    [InlineData("for server localhost { Get-Asset a.txt; }", "Asset a.txt written.")]
     [InlineData("Log-Information \"unclosed;", "Job script \"b.otter\" compilation errors")]
     public async Task AJobRunsItsScriptOfTheDefaultRaft(string script, string logged)
     {
         var raftItem = "SELECT \"Rafts_CreateOrUpdateRaftItem\"(\"Raft_Id\", {0}, '{1}', NOW(), 'tests', CONVERT_TO('{2}', 'UTF8'), NULL) FROM \"Rafts\" WHERE \"Raft_Name\" = 'Default';";
         var setUp = "SELECT \"Servers_CreateOrUpdateServer\"('localhost', 'N', NULL, NULL, '<Privobex.Otter.Extensions.Agents.Local.LocalAgent Assembly=\"Otter.Core\"><Properties /></Privobex.Otter.Extensions.Agents.Local.LocalAgent>', TRUE, NULL, NULL);"
-            + string.Format(raftItem, 32, "a.txt", "a") + string.Format(raftItem, 2, "b.otter", script)
+            + string.Format(raftItem, 6, "a.txt", "a") + string.Format(raftItem, 2, "b.otter", script)
             + "SELECT \"Jobs_CreateNonRecurringJob\"('b', '<Privobex.Otter.Jobs.JobConfiguration Assembly=\"Otter.Core\"><Properties JobType=\"Orchestration\" ServerTargeting=\"None\"><ScriptId>Default::Script::b.otter</ScriptId></Properties></Privobex.Otter.Jobs.JobConfiguration>', NULL, NOW(), NULL, NULL);";
         await RunAsync(["--mode=serviceonly"], setUp, (_, _, db) => Task.FromResult(
             Sql(db, "SELECT 1 FROM \"ScopedExecutionLogEntries\" WHERE STRPOS(CONVERT_FROM(\"LogEntry_Text\", 'UTF8'), $1) > 0", logged) != null));

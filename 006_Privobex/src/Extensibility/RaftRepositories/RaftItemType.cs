@@ -2,7 +2,8 @@ namespace Privobex.Extensibility.RaftRepositories;
 
 /// <summary>
 /// The kind of a raft item; the values are stored in the database. A role's desired configuration goes by several
-/// names (the role pages, the script editor, the service's plan builder, the onboarding): they are one kind.
+/// names (the role pages, the script editor, the service's plan builder, the onboarding): they are one kind. So
+/// does a raft's file that is not a script (uploaded, listed, downloaded, read by Get-Asset and Ensure-Asset).
 /// </summary>
 public enum RaftItemType
 {
@@ -10,7 +11,7 @@ public enum RaftItemType
     Script = 2,
     Module = 3,
     Template = 4,
-    Asset = 5,
+    Asset = File,
     File = 6,
     TextTemplate = 7,
     JobTemplate = 8,
@@ -37,7 +38,7 @@ public enum RaftItemType
     Pipeline = 29,
     Operations = 30,
     ModuleSequence = 31,
-    Misc = 32,
+    Misc = File,
     GlobalOperation = 33,
     EnvironmentTemplate = 34,
     DeploymentPlan = 35,
@@ -52,7 +53,7 @@ public enum RaftItemType
     ProfileSettingsScript = 44,
     ParameterizedScript = 45,
     PackagingSpecification = 46,
-    OtterAsset = 47,
+    OtterAsset = File,
     Operation = 48,
     JobFolderScript = 49,
     Inventory = 50,
@@ -60,7 +61,7 @@ public enum RaftItemType
     DesiredState = 52,
     ConfigurationFile = 53,
     BuildPlan = 54,
-    Binary = 55,
+    Binary = File,
     AppDeploymentPlan = 56,
     AppDeploymentArtifact = 57,
     Templates = 58,
