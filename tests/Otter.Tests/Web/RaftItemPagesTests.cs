@@ -1,11 +1,15 @@
 using System.Net;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Privobex.Extensibility.RaftRepositories;
+using Privobex.Otter;
 using Xunit;
 
 namespace Otter.Tests.Web;
 
 /// <summary>
 /// Pages that check their privileges by the kind of raft item they are given: folders of job templates, a
-/// role's desired configuration in the visual editor.
+/// role's desired configuration in the visual editor; and the scripts list and its folders.
 /// </summary>
 [Collection(WebAppCollection.Name)]
 public class RaftItemPagesTests(WebAppFixture app)
@@ -27,5 +31,56 @@ public class RaftItemPagesTests(WebAppFixture app)
 
         var (status, html) = await app.GetAsync(link.Headers.Location!.OriginalString);
         Assert.Equal((HttpStatusCode.OK, true), (status, html.Contains("class=\"osve-page\"")));
+    }
+
+    [Fact]
+    public async Task DeleteFolderLeavesItemsWhoseNamesOnlyStartLikeIt()
+    {
+        using (var raft = Factory.CreateDefaultRaft())
+        {
+            raft.WriteRaftItem(RaftItemType.Script, this.name + "/in.otter", "");
+            raft.WriteRaftItem(RaftItemType.Script, this.name + "2.otter", "");
+            raft.Commit(null!);
+        }
+
+        await app.PostFormAsync("/rafts/delete-folder?ItemType=Script&RaftId=1&Path=" + this.name, [], "Delete Folder");
+
+        using (var raft = Factory.CreateDefaultRaft())
+            Assert.Equal((false, true), (raft.GetRaftItem(RaftItemType.Script, this.name + "/in.otter") != null, raft.GetRaftItem(RaftItemType.Script, this.name + "2.otter") != null));
+    }
+
+    [Fact]
+    public async Task TextFileCreatedOnScriptsIsListed()
+    {
+        await app.PostFormAsync("/scripts/create", new() { ["dp0~dp0"] = "TextFile", ["dp3~dp0"] = this.name + ".txt" }, "Create a Blank Script");
+
+        Assert.Matches(">" + this.name + @"\.txt</a></td><td><span><span class=""script-icon file""></span>Text template<", await this.ScriptRowsAsync());
+    }
+
+    [Fact]
+    public async Task RaftFileWithPlusAmpersandAndHashDownloadsFromTheScriptsList()
+    {
+        var fileName = this.name + "+&#.txt";
+        using (var raft = Factory.CreateDefaultRaft())
+        {
+            raft.WriteRaftItem(RaftItemType.File, fileName, "bytes");
+            raft.Commit(null!);
+        }
+
+        var href = Regex.Match(await this.ScriptRowsAsync(), "href=\"([^\"]+)\"[^>]*>" + Regex.Escape(WebUtility.HtmlEncode(fileName)) + "<").Groups[1].Value;
+        Assert.Equal((HttpStatusCode.OK, "bytes"), await app.GetAsync(WebUtility.HtmlDecode(href)));
+    }
+
+    /// <summary>
+    /// The rows of the scripts list, as its table asks for them.
+    /// </summary>
+    private async Task<string> ScriptRowsAsync()
+    {
+        var (_, html) = await app.GetAsync("/scripts");
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/scripts") { Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["ah-callback-argument"] = """{"skip":0,"take":null,"orderBy":null,"descending":false}""" }) };
+        request.Headers.Add("ah-callback", Regex.Match(html, @"AhTable\.Init\('([^']+)'").Groups[1].Value);
+        request.Headers.Add("ah-callback-event", "ahTable");
+        using var response = await app.Client.SendAsync(request);
+        return string.Concat(JsonSerializer.Deserialize<string[]>(await response.Content.ReadAsStringAsync())!);
     }
 }

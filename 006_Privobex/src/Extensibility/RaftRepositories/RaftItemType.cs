@@ -3,7 +3,8 @@ namespace Privobex.Extensibility.RaftRepositories;
 /// <summary>
 /// The kind of a raft item; the values are stored in the database. A role's desired configuration goes by several
 /// names (the role pages, the script editor, the service's plan builder, the onboarding): they are one kind. So
-/// does a raft's file that is not a script (uploaded, listed, downloaded, read by Get-Asset and Ensure-Asset).
+/// does a raft's file that is not a script (uploaded, listed, downloaded, read by Get-Asset and Ensure-Asset), and
+/// a text file (created on /scripts as a Text File, listed and edited as a text template).
 /// </summary>
 public enum RaftItemType
 {
@@ -18,7 +19,7 @@ public enum RaftItemType
     Orchestration = 9,
     OrchestrationPlan = 10,
     ModulesScript = 11,
-    TextFile = 12,
+    TextFile = TextTemplate,
     ServerRoles = ServerRole,
     ServerRole = 14,
     ServerConfiguration = 15,

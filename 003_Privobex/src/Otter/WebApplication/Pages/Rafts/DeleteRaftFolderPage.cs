@@ -42,10 +42,10 @@ internal sealed class DeleteRaftFolderPage : OtterSimplePage, IPrivilegesValidat
             using var raft = await Factory.CreateRaftAsync(this.RaftId);
 
             // Script folders also take in the additional script types, so deleting a script folder
-            // clears those items too.
+            // clears those items too; only the folder's own items (under "folder/") are taken.
             var folderRaftItems = await raft.GetRaftItemsAsync()
                 .Where(i => i.ItemType == this.ItemType || (this.ItemType == RaftItemType.Script && RaftItemsUtil.AdditionalScriptTypes.Contains(i.ItemType)))
-                .Where(i => i.ItemName.StartsWith(folderName))
+                .Where(i => i.ItemName.StartsWith(folderName + "/"))
                 .ToListAsync();
 
             // Commit happens only when something was deleted, so an empty folder leaves the raft

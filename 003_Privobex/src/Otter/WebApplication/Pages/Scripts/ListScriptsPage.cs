@@ -171,9 +171,9 @@ internal sealed class ListScriptsPage : OtterSimplePage
                 else if (script.RaftItemId.ItemType == RaftItemType.File)
                 {
                     // Binary files are downloaded through the DownloadAsset Ajax method rather
-                    // than opened in the script editor, passing the item id as the "id" query
-                    // argument.
-                    nameLink = new SimpleHtml.A(Ajax.GetUrl(DownloadAsset) + "?id=" + script.RaftItemId, name) { Target = "_blank" };
+                    // than opened in the script editor, passing the escaped item id as the "id"
+                    // query argument.
+                    nameLink = new SimpleHtml.A(Ajax.GetUrl(DownloadAsset) + "?id=" + Uri.EscapeDataString(script.RaftItemId.ToString()), name) { Target = "_blank" };
                     typeDisplay = new SimpleHtml.Span(new SimpleHtml.Span() { Classes = { "script-icon", "file" } }, "Binary file");
                     showJobIcon = false;
                 }
