@@ -12,8 +12,8 @@ using Xunit;
 namespace Otter.Tests.Web;
 
 /// <summary>
-/// Jobs as the pages and the API make and show them: rerun links of the history, a job scheduled for later, the
-/// execution log, and remediation asked for through the API.
+/// Jobs as the pages and the API make and show them: rerun links of the history, a job scheduled for later or run
+/// now, the execution log, and remediation asked for through the API, now or later.
 /// </summary>
 [Collection(WebAppCollection.Name)]
 public class JobPagesTests(WebAppFixture app)
@@ -41,6 +41,17 @@ public class JobPagesTests(WebAppFixture app)
     }
 
     [Fact]
+    public async Task AdHocJobToRunNowIgnoresTheDateLeftInThePicker()
+    {
+        RaftItems.WriteItem(RaftItemType.Script, this.name + ".otter", "Log-Information hello;");
+        var now = new Dictionary<string, string> { ["dp3~dp0~dp0~dp0"] = "now", ["dp3~dp0~dp1~dp0~dp0"] = "2030-01-02", ["dp3~dp0~dp1~dp0~dp2"] = "03:04", ["dp5~dp0~dp0"] = "None" };
+
+        await app.PostFormAsync($"/jobs/create-job?ScriptId=Default::Script::{this.name}.otter&Recurring=false", now, "Create Job");
+
+        Assert.True(DB.Jobs_GetJobHistory(1, null, null).Single().Start_Date < DateTime.UtcNow.AddMinutes(1));
+    }
+
+    [Fact]
     public async Task ExecutionDetailsShowEachLogEntryOnce()
     {
         var executionId = DB.Jobs_CreateNonRecurringJob(this.name, "<Job />");
@@ -65,5 +76,16 @@ public class JobPagesTests(WebAppFixture app)
 
         var execution = DB.Executions_GetExecution(int.Parse(await response.Content.ReadAsStringAsync()));
         Assert.Equal(JobType.RemediateDrift, JobConfiguration.CreateFromJob(DB.Jobs_GetJob(execution.Job_Id)).JobType);
+    }
+
+    [Fact]
+    public async Task RemediationThroughTheApiStartsAtTheTimeAsked()
+    {
+        DB.ApiKeys_CreateOrUpdateApiKey(this.name, null, """<Privobex.Otter.ApiKeys.ApiKey Assembly="Otter.Core"><Properties AllowConfigurationManagementApi="True" /></Privobex.Otter.ApiKeys.ApiKey>""");
+        DB.Servers_CreateOrUpdateServer(this.name, "M", Agent_Configuration: """<Privobex.Otter.Extensions.Agents.Local.LocalAgent Assembly="Otter.Core"><Properties /></Privobex.Otter.Extensions.Agents.Local.LocalAgent>""");
+
+        using var response = await app.Client.PostAsync($"/api/configuration/remediate/server/{this.name}?key={this.name}&start=2030-01-02T03:04:00", null);
+
+        Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 0).ToUniversalTime(), DB.Executions_GetExecution(int.Parse(await response.Content.ReadAsStringAsync())).Start_Date);
     }
 }

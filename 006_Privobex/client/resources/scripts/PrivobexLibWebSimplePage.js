@@ -389,11 +389,13 @@
 
     function applyHideable(div) {
         var rules = parseJson(div.getAttribute('data-hideable')) || [];
-        var shown = true, notRequired = false;
+        // Shown while any one showif rule matches (a page adds one per value), no hideif rule matches and
+        // every showifchecked input is checked.
+        var shown = true, showIf = null, notRequired = false;
         $.each(rules, function (i, rule) {
             var el = document.getElementById(rule.id);
             if (rule.type === 'showif')
-                shown = shown && matches(rule);
+                showIf = showIf || matches(rule);
             else if (rule.type === 'hideif')
                 shown = shown && !matches(rule);
             else if (rule.type === 'showifchecked')
@@ -401,6 +403,7 @@
             else if (rule.type === 'notrequiredif')
                 notRequired = notRequired || matches(rule);
         });
+        shown = shown && showIf !== false;
 
         var $div = $(div);
         $div.toggle(shown).toggleClass('hideable-hidden', !shown).toggleClass('hideable-notrequired', notRequired);

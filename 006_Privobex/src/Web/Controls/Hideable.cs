@@ -32,7 +32,7 @@ namespace Privobex.Web.Controls
         }
 
         /// <summary>
-        /// Shown while the input's value is the given one.
+        /// Shown while the input's value is the given one; of several such rules, any one matching shows it.
         /// </summary>
         public static Rule ShowIf(Control input, string value) => new("showif", input, value);
         /// <summary>

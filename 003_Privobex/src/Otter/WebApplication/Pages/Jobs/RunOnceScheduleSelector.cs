@@ -35,9 +35,8 @@ internal sealed class RunOnceScheduleSelector : SimplePageControl
     }
     public DateTime? StartDate
     {
-        // Returns the picker value even when "Run now" is selected, so callers must check the mode
-        // themselves.
-        get => this.ddlStartTime.Value;
+        // Null (run now) while "Run now" is selected, whatever the picker holds.
+        get => this.ddlRunOnceSchedule.SelectedValue == "later" ? this.ddlStartTime.Value : null;
         set
         {
             // A null value means run now; any date switches the selector to the scheduled mode.

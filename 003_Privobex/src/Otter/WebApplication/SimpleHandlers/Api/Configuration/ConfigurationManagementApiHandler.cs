@@ -163,7 +163,7 @@ namespace Privobex.Otter.WebApplication.SimpleHandlers.Api.Configuration
                         AH.CoalesceString(context.Request.QueryString["job"], $"Remediate drift on {entityName}"),
                         Persistence.SerializeToPersistedObjectXml(jobConfig),
                         null,
-                        AH.ParseDate(context.Request.QueryString["start"]),
+                        AH.ParseDate(context.Request.QueryString["start"])?.ToUniversalTime(),
                         "API"
                     );
 
