@@ -1,7 +1,7 @@
 namespace Privobex.Extensibility;
 
 /// <summary>
-/// A control that holds a template of <typeparamref name="T"/>.
+/// A type, such as an operation, whose statement arguments are the properties of its template, a <typeparamref name="T"/>.
 /// </summary>
 public interface ITemplateContainer<T>
 {

@@ -42,6 +42,16 @@ public class LibraryAnswersPagesTests(WebAppFixture app)
     }
 
     [Fact]
+    public async Task StatementEditorListsTheArgumentsOfAnEnsureOperationsConfiguration()
+    {
+        var request = """{"ScriptId":"x","Statement":{"StatementType":"ActionStatement","ActionName":"Ensure-Asset"}}""";
+
+        using var response = await app.Client.PostAsync("/osve/get-statement-editor", new StringContent(request, Encoding.UTF8, "application/json"));
+
+        Assert.Contains("Target directory:", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task UsernamePasswordCredentialKeepsItsPassword()
     {
         var type = "/secure-credentials/edit?Type=Privobex.Extensions.Credentials.UsernamePasswordCredentials%2CPrivobex";

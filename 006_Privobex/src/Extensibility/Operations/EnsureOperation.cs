@@ -47,7 +47,7 @@ public abstract class EnsureOperation : Operation, ICollectingOperation, ICompar
 /// <summary>
 /// An ensure operation whose template is a <typeparamref name="TConfiguration"/>, set from the statement's arguments.
 /// </summary>
-public abstract class EnsureOperation<TConfiguration> : EnsureOperation where TConfiguration : PersistedConfiguration, new()
+public abstract class EnsureOperation<TConfiguration> : EnsureOperation, ITemplateContainer<TConfiguration> where TConfiguration : PersistedConfiguration, new()
 {
     public TConfiguration? Template { get; set; }
 
