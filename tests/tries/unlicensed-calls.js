@@ -1,12 +1,13 @@
 // Try, against the service started plainly with no licence key and ServiceUrls.LicenseActivation set to
-// stubs/VendorServices: the calls of pages that need no licence answer. Advanced Settings saves a setting
-// that is still there after a reload; Activate reaches the stand-in and shows its refusal; /jobs and a
+// stubs/VendorServices: the calls of pages that need no licence answer. The notification bar's call fills
+// the bar; Advanced Settings saves a setting that is still there after a reload; Activate reaches the stand-in and shows its refusal; /jobs and a
 // licensed page's call still go to the licensing page.  node unlicensed-calls.js BASE
 const { run, check } = require('./library-client');
 
 run(async ({ page }, base) => {
     const input = 'td[data-setting="Agents.PowerShellScanTimeout"] input';
     await page.goto(base + '/administration/all-settings');
+    check(await page.waitForSelector('#notification-bar-wrapper #notifications', { state: 'attached' }), 'the notification bar\'s call answers its notifications');
     const value = String(Number(await page.inputValue(input)) + 1);
     await page.fill(input, value);
     await page.press(input, 'Tab');

@@ -51,6 +51,14 @@ public class SimplePageTests
         Assert.Equal("{\"results\":[{\"id\":\"ab1\",\"text\":\"ab1\"}]}", ReadBody(response));
     }
 
+    [Fact]
+    public async Task AjaxDelegateRendererIsGivenTheIdItsCallLoadsInto()
+    {
+        var html = ReadBody(await SendAsync("GET", null, "/tests/prepared"));
+
+        Assert.Matches("(?s)<div id=\"(dp[0-9_]+)\">.*\\$\\('#\\1'\\)\\.html\\(h\\)\\.load\\('/0x44/", html);
+    }
+
     private static async Task<HttpResponse> SendAsync(string method, string form, string path = "/tests/save", params (string Name, string Value)[] headers)
     {
         _ = routed.Value;
@@ -109,8 +117,13 @@ public class SimplePageTests
     {
         protected override Task InitializeAsync()
         {
-            this.MainContent.Add(new PreparedControl(), new Select2 { GetOptionsAsync = (term, _) => new[] { new Option(term + "1", term + "1") }.ToAsyncEnumerable() });
+            this.MainContent.Add(new PreparedControl(), new Select2 { GetOptionsAsync = (term, _) => new[] { new Option(term + "1", term + "1") }.ToAsyncEnumerable() }, new AjaxDelegateRenderer(Load));
             return base.InitializeAsync();
+        }
+
+        [AjaxMethod]
+        private static void Load(AhHttpContext context)
+        {
         }
     }
 

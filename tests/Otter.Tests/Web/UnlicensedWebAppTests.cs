@@ -33,4 +33,12 @@ public class UnlicensedWebAppTests(UnlicensedWebAppFixture app) : IClassFixture<
         Assert.Equal("/administration/licensing", export.Headers.Location?.OriginalString);
         Assert.Equal("/administration/licensing", jobs.Headers.Location?.OriginalString);
     }
+
+    [Fact]
+    public async Task CallMarkedAsNeedingNoLicenceAnswers()
+    {
+        using var bar = await app.Client.GetAsync("/0x44/Otter.WebApplication/Privobex.Otter.WebApplication.Controls.Layout.NotificationBar/GetNotifications");
+
+        Assert.Contains("<div id=\"notifications\">", await bar.Content.ReadAsStringAsync());
+    }
 }

@@ -399,7 +399,8 @@ public sealed class OtterHttpModule : PrivobexHttpModule
 
         bool checkLicense = (app.Context.Handler as ILicenseable)?.LicenseRequired ?? true;
         if (app.Context.Handler.GetType().IsDefined(typeof(LicenseNotRequiredAttribute))
-            || (app.Context.Handler as IDelegatingHttpHandler)?.Method?.DeclaringType?.IsDefined(typeof(LicenseNotRequiredAttribute)) == true)
+            || (app.Context.Handler as IDelegatingHttpHandler)?.Method?.DeclaringType?.IsDefined(typeof(LicenseNotRequiredAttribute)) == true
+            || (app.Context.Handler as IDelegatingHttpHandler)?.Method?.IsDefined(typeof(LicenseNotRequiredAttribute)) == true)
             checkLicense = false;
 
         try

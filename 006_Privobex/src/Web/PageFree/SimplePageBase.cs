@@ -291,6 +291,8 @@ namespace Privobex.Web.PageFree
                 idPolicy = (c as IMandatoryClientIdPolicyContainer)?.IsIdRequired ?? idPolicy;
                 if (idPolicy == true && c is Control control && string.IsNullOrEmpty(control.ID))
                     control.ID = id;
+                else if (idPolicy == true && c is IMandatoryClientIdPolicyContainer container && string.IsNullOrEmpty(container.ID))
+                    container.ID = id;
 
                 var post = c as ISimplePostControl;
                 if (post != null)
