@@ -1,9 +1,10 @@
-// Try: /log-in, / and /demo load every image they name. The pickers of simple pages work (their
-// controls include their scripts in OnPreRender): the group picker of Create User and the user picker
-// of Edit Group, the role dependencies picker, and a recurring job's schedule (weekdays, time) and
-// server targeting pickers save what is picked. The lists' icons can be seen and clicked: the run
-// icon on /scripts opens the job dialog, a delete icon on /servers deletes; the breadcrumb is no
-// bulleted list. Needs the service (start-behind.sh PORT DB service).  node pickers-icons-images.js BASE
+// Try: /log-in, /, /demo, /administration/logs and the 404 page load every image they name. The
+// pickers of simple pages work (their controls include their scripts in OnPreRender): the group
+// picker of Create User and the user picker of Edit Group, the role dependencies picker, and a
+// recurring job's schedule (weekdays, time) and server targeting pickers save what is picked. The
+// lists' icons can be seen and clicked: the run icon on /scripts opens the job dialog, a delete icon
+// on /servers deletes; the breadcrumb is no bulleted list. Needs the service (start-behind.sh PORT
+// DB service).  node pickers-icons-images.js BASE
 const { run, check } = require('./library-client');
 const fs = require('fs');
 const os = require('os');
@@ -28,11 +29,11 @@ run(async ({ page, missing }, base) => {
     if (await page.locator('button:text("Create Demo Infrastructure")').count())
         await Promise.all([page.waitForNavigation(), page.click('button:text("Create Demo Infrastructure")')]);
     const broken = [];
-    for (const url of ['/log-in', '/', '/demo']) {
+    for (const url of ['/log-in', '/', '/demo', '/administration/logs', '/no-such-page']) {
         await page.goto(base + url, { waitUntil: 'networkidle' });
         broken.push(...await page.$$eval('img', (all) => all.filter((i) => !i.complete || !i.naturalWidth).map((i) => i.src)));
     }
-    check(images().length === 0 && broken.length === 0, '/log-in, / and /demo load every image, none with 404' + [...images(), ...broken].map((m) => ' ' + m).join());
+    check(images().length === 0 && broken.length === 0, '/log-in, /, /demo, /administration/logs and the 404 page load every image, none with 404' + [...images(), ...broken].map((m) => ' ' + m).join());
 
     await page.goto(base + '/administration/security/users');
     let frame = await openDialog(page, 'a:text("create user")');

@@ -80,6 +80,7 @@ namespace Privobex.Otter.Rafts
         /// </summary>
         public string? Name => this.Item?.ItemName ?? this.RaftItemId?.ItemName ?? (this.data as ErrorInfo)?.Name;
         public string? ScopedName => this.RaftItemId?.ToScopedString() ?? this.Name;
+        public override string? ToString() => this.ScopedName;
         public string? ScriptDisplayName => GetScriptDisplayName(this.RaftItemId) ?? this.Name;
         public string? Error => (this.data as ErrorInfo)?.Message;
         public bool Exists => this.data is RaftItem2;

@@ -212,7 +212,7 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
         var script = await Rafts.RaftItems.GetItemAsync(jobConfig.ScriptId);
         if (script.Error != null || !script.Exists)
         {
-            LogSink.LogError(log, $"Error processing job script \"{script}\": {script.Error ?? "not found"}.");
+            LogSink.LogError(log, $"Error processing job script \"{script}\": {script.Error ?? "not found."}");
             return null;
         }
 
@@ -499,14 +499,14 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
         {
             if (s == null)
             {
-                LogSink.LogError(log, $"Job script \"{script.ScopedName}\" could not be opened.");
+                LogSink.LogError(log, $"Job script \"{script}\" could not be opened.");
                 return null;
             }
 
             var output = Privobex.ExecutionEngine.Parser.Compiler.Compile(s);
             if (output.Script == null)
             {
-                LogSink.LogError(log, $"Job script \"{script.ScopedName}\" compilation errors: " + string.Join(Environment.NewLine, output.Errors));
+                LogSink.LogError(log, $"Job script \"{script}\" compilation errors: " + string.Join(Environment.NewLine, output.Errors));
                 return null;
             }
 

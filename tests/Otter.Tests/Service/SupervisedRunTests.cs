@@ -64,19 +64,20 @@ public class SupervisedRunTests
 
     /// <summary>
     /// A job runs a script of the Default raft: Get-Asset reads a file of the script's raft on the local server, and a
-    /// script that does not compile is named in the log.
+    /// script that does not compile or is gone is named in the log.
     /// </summary>
     [Theory]
     [InlineData("for server localhost { Get-Asset a.txt; }", "Asset a.txt written.")]
     [InlineData("Log-Information \"unclosed;", "Job script \"b.otter\" compilation errors")]
-    public async Task AJobRunsItsScriptOfTheDefaultRaft(string script, string logged)
+    [InlineData(null, "^Error processing job script \"b.otter\": Item \"Default::Script::b.otter\" was not found\\.$")]
+    public async Task AJobRunsItsScriptOfTheDefaultRaft(string? script, string logged)
     {
         var raftItem = "SELECT \"Rafts_CreateOrUpdateRaftItem\"(\"Raft_Id\", {0}, '{1}', NOW(), 'tests', CONVERT_TO('{2}', 'UTF8'), NULL) FROM \"Rafts\" WHERE \"Raft_Name\" = 'Default';";
         var setUp = "SELECT \"Servers_CreateOrUpdateServer\"('localhost', 'N', NULL, NULL, '<Privobex.Otter.Extensions.Agents.Local.LocalAgent Assembly=\"Otter.Core\"><Properties /></Privobex.Otter.Extensions.Agents.Local.LocalAgent>', TRUE, NULL, NULL);"
-            + string.Format(raftItem, 6, "a.txt", "a") + string.Format(raftItem, 2, "b.otter", script)
+            + string.Format(raftItem, 6, "a.txt", "a") + (script == null ? "" : string.Format(raftItem, 2, "b.otter", script))
             + "SELECT \"Jobs_CreateNonRecurringJob\"('b', '<Privobex.Otter.Jobs.JobConfiguration Assembly=\"Otter.Core\"><Properties JobType=\"Orchestration\" ServerTargeting=\"None\"><ScriptId>Default::Script::b.otter</ScriptId></Properties></Privobex.Otter.Jobs.JobConfiguration>', NULL, NOW(), NULL, NULL);";
         await RunAsync(["--mode=serviceonly"], setUp, (_, _, db) => Task.FromResult(
-            Sql(db, "SELECT 1 FROM \"ScopedExecutionLogEntries\" WHERE STRPOS(CONVERT_FROM(\"LogEntry_Text\", 'UTF8'), $1) > 0", logged) != null));
+            Sql(db, "SELECT 1 FROM \"ScopedExecutionLogEntries\" WHERE CONVERT_FROM(\"LogEntry_Text\", 'UTF8') ~ $1", logged) != null));
     }
 
     private static async Task RunAsync(string[] args, string? setUp, Func<HttpClient, List<string>, string, Task<bool>> done)
