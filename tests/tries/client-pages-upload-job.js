@@ -1,21 +1,11 @@
 // A script uploaded through /scripts/upload-scripts into a folder runs as a job
 // from /jobs/create-job: the in-progress page shows its live log, then the execution
 // details page shows its log. Needs the service (start-behind.sh PORT DB service).
-const { run } = require('./library-client');
-const fs = require('fs');
-const os = require('os');
-const path = require('path');
+const { run, upload } = require('./library-client');
 
 run(async ({ page }, base) => {
     const name = 'try-' + Date.now() + '.otter';
-    const file = path.join(fs.mkdtempSync(path.join(os.tmpdir(), 'try-upload-')), name);
-    fs.writeFileSync(file, 'Log-Information "hello from ' + name + '";\n');
-
-    await page.goto(base + '/scripts/upload-scripts');
-    await page.fill('#txtSubdirectory', 'tries');
-    await page.setInputFiles('.qq-upload-button input[type=file]', file);
-    await page.click('#uploadFiles');
-    await page.waitForSelector('.qq-upload-success', { timeout: 20000 });
+    await upload(page, base, name, 'Log-Information "hello from ' + name + '";\n', 'tries');
 
     await page.goto(base + '/jobs/create-job?ScriptId=' + encodeURIComponent('Default::Script::tries/' + name) + '&Recurring=false');
     await page.selectOption('select:has(option[value=None])', 'None');

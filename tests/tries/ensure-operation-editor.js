@@ -2,21 +2,14 @@
 // /osve with an Ensure-Asset of a file uploaded on /scripts commits with its arguments and, remediated on the
 // role's local server, writes the file. Needs the service (start-behind.sh PORT DB service) on this machine.
 // node tests/tries/ensure-operation-editor.js http://127.0.0.1:PORT
-const { run, check } = require('./library-client');
+const { run, check, upload } = require('./library-client');
 const fs = require('fs');
-const os = require('os');
 const path = require('path');
 
 run(async ({ page, context }, base) => {
     const name = 'try-ensure-' + Date.now();
-    const dir = fs.mkdtempSync(path.join(os.tmpdir(), 'try-ensure-'));
-    const asset = path.join(dir, name + '.txt');
-    fs.writeFileSync(asset, 'written by Ensure-Asset\n');
-    const target = path.join(dir, 'out');
-    await page.goto(base + '/scripts/upload-scripts');
-    await page.setInputFiles('.qq-upload-button input[type=file]', asset);
-    await page.click('#uploadFiles');
-    await page.waitForSelector('.qq-upload-success', { timeout: 20000 });
+    const asset = await upload(page, base, name + '.txt', 'written by Ensure-Asset\n');
+    const target = path.join(path.dirname(asset), 'out');
 
     const field = (label) => `.slim-form-field:has(.label:text-is("${label}")) `;
     await page.goto(base + '/roles/edit');

@@ -2,19 +2,11 @@
 // details page; rerunning that ad-hoc job and a job template's job from /jobs/history opens its dialog and
 // runs it again. Needs the service (start-behind.sh PORT DB service); the template targets the server
 // localhost, which it adds when it is missing.
-const { run, check } = require('./library-client');
-const fs = require('fs');
-const os = require('os');
-const path = require('path');
+const { run, check, upload } = require('./library-client');
 
 run(async ({ page }, base) => {
     const name = 'try-jobs-' + Date.now();
-    const file = path.join(fs.mkdtempSync(path.join(os.tmpdir(), 'try-jobs-')), name + '.otter');
-    fs.writeFileSync(file, 'Log-Information "first line";\n# Nested block\n{\n    Log-Information "inner line";\n    Log-Warning "inner warning";\n}\nLog-Information "last line";\n');
-    await page.goto(base + '/scripts/upload-scripts');
-    await page.setInputFiles('.qq-upload-button input[type=file]', file);
-    await page.click('#uploadFiles');
-    await page.waitForSelector('.qq-upload-success', { timeout: 20000 });
+    await upload(page, base, name + '.otter', 'Log-Information "first line";\n# Nested block\n{\n    Log-Information "inner line";\n    Log-Warning "inner warning";\n}\nLog-Information "last line";\n');
     const scriptId = encodeURIComponent('Default::Script::' + name + '.otter');
 
     async function runJob(url, button, targeting) {

@@ -48,6 +48,20 @@ async function start(base) {
     };
 }
 
+// Uploads a file of that name and text on /scripts/upload-scripts, into the folder if one is given; returns its
+// local path.
+async function upload(page, base, name, text, folder) {
+    const file = path.join(fs.mkdtempSync(path.join(os.tmpdir(), 'otter-upload-')), name);
+    fs.writeFileSync(file, text);
+    await page.goto(base + '/scripts/upload-scripts');
+    if (folder)
+        await page.fill('#txtSubdirectory', folder);
+    await page.setInputFiles('.qq-upload-button input[type=file]', file);
+    await page.click('#uploadFiles');
+    await page.waitForSelector('.qq-upload-success', { timeout: 20000 });
+    return file;
+}
+
 function check(condition, message) {
     if (!condition)
         throw new Error(message);
@@ -75,4 +89,4 @@ function run(flow) {
     });
 }
 
-module.exports = { run, check };
+module.exports = { run, check, upload };

@@ -2,10 +2,7 @@
 // "All servers in environment(s)" shows the environments picker, saves, reopens with it and runs on that
 // environment's server; day 30 of a monthly recurring schedule shows its warning. Needs the service
 // (start-behind.sh PORT DB service); it adds an environment and a local server in it.
-const { run, check } = require('./library-client');
-const fs = require('fs');
-const os = require('os');
-const path = require('path');
+const { run, check, upload } = require('./library-client');
 
 run(async ({ page }, base) => {
     const name = 'try-showif-' + Date.now();
@@ -25,12 +22,7 @@ run(async ({ page }, base) => {
     }, name);
     await Promise.all([page.waitForNavigation(), page.click('text=Save')]);
 
-    const file = path.join(fs.mkdtempSync(path.join(os.tmpdir(), 'try-showif-')), name + '.otter');
-    fs.writeFileSync(file, 'Log-Information "ran on $ServerName";\n');
-    await page.goto(base + '/scripts/upload-scripts');
-    await page.setInputFiles('.qq-upload-button input[type=file]', file);
-    await page.click('#uploadFiles');
-    await page.waitForSelector('.qq-upload-success', { timeout: 20000 });
+    await upload(page, base, name + '.otter', 'Log-Information "ran on $ServerName";\n');
 
     await page.goto(base + '/jobs/templates/create?ScriptId=' + encodeURIComponent('Default::Script::' + name + '.otter'));
     await page.fill('input[type=text]', name);

@@ -398,9 +398,10 @@ public sealed class OtterHttpModule : PrivobexHttpModule
         }
 
         bool checkLicense = (app.Context.Handler as ILicenseable)?.LicenseRequired ?? true;
+        var method = (app.Context.Handler as IDelegatingHttpHandler)?.Method;
         if (app.Context.Handler.GetType().IsDefined(typeof(LicenseNotRequiredAttribute))
-            || (app.Context.Handler as IDelegatingHttpHandler)?.Method?.DeclaringType?.IsDefined(typeof(LicenseNotRequiredAttribute)) == true
-            || (app.Context.Handler as IDelegatingHttpHandler)?.Method?.IsDefined(typeof(LicenseNotRequiredAttribute)) == true)
+            || method?.DeclaringType?.IsDefined(typeof(LicenseNotRequiredAttribute)) == true
+            || method?.IsDefined(typeof(LicenseNotRequiredAttribute)) == true)
             checkLicense = false;
 
         try
