@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Npgsql;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter;
 using Xunit;
@@ -69,6 +70,18 @@ public class RaftItemPagesTests(WebAppFixture app)
 
         var href = Regex.Match(await this.ScriptRowsAsync(), "href=\"([^\"]+)\"[^>]*>" + Regex.Escape(WebUtility.HtmlEncode(fileName)) + "<").Groups[1].Value;
         Assert.Equal((HttpStatusCode.OK, "bytes"), await app.GetAsync(WebUtility.HtmlDecode(href)));
+    }
+
+    [Fact]
+    public async Task LoadingTheScriptsListRowsLeavesNoTransactionOpen()
+    {
+        for (var i = 0; i < 3; i++)
+            await this.ScriptRowsAsync();
+
+        using var connection = new NpgsqlConnection(SharedConfig.PostgresConnectionString);
+        connection.Open();
+        using var command = new NpgsqlCommand("SELECT count(*) FROM pg_stat_activity WHERE datname = current_database() AND state = 'idle in transaction'", connection);
+        Assert.Equal(0L, command.ExecuteScalar());
     }
 
     /// <summary>

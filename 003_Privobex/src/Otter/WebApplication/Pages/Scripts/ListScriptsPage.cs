@@ -80,9 +80,9 @@ internal sealed class ListScriptsPage : OtterSimplePage
             SelectedValue = this.Type
         };
 
-        // The item source is disposed when this method returns, so the loader delegate passed
-        // below is expected to run during control creation, before that point.
-        using var raftItems = new RaftItemSource();
+        // The loader delegate passed below runs in the table's later row callback, so the item
+        // source is disposed there, once the rows are built.
+        var raftItems = new RaftItemSource();
         var tblRaftItems = RaftItemsUtil.CreateRaftItemsTable2(
             "scripts",
             this.Path,
@@ -248,6 +248,8 @@ internal sealed class ListScriptsPage : OtterSimplePage
                 }
             }
         );
+        var getRows = tblRaftItems.GetRowsAsync;
+        tblRaftItems.GetRowsAsync = (filter, token) => { using (raftItems) return getRows(filter, token); };
 
         var buttons = new MultiButtonLink
         (
