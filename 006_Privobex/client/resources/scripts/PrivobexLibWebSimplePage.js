@@ -365,7 +365,7 @@
     function inputValue(el) {
         var $el = $(el);
         if ($el.is(':checkbox,:radio'))
-            return $el.is(':checked') ? $el.val() : '';
+            return $el.is(':checked') ? ($el.is(':checkbox') ? 'checked' : $el.val()) : '';
         if ($el.is('input,select,textarea'))
             return $el.val();
         var checked = $el.find('input:checked');
