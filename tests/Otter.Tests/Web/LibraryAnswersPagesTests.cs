@@ -52,7 +52,7 @@ public class LibraryAnswersPagesTests(WebAppFixture app)
     }
 
     [Fact]
-    public async Task UsernamePasswordCredentialKeepsItsPassword()
+    public async Task UsernamePasswordCredentialKeepsItsPasswordAndItsEditDialogLoadsThePlaceholderScript()
     {
         var type = "/secure-credentials/edit?Type=Privobex.Extensions.Credentials.UsernamePasswordCredentials%2CPrivobex";
 
@@ -60,6 +60,7 @@ public class LibraryAnswersPagesTests(WebAppFixture app)
 
         var id = DB.Credentials_GetCredentials().Single(c => c.Credential_Name == this.name).Credential_Id;
         Assert.Contains("secret", (await app.GetAsync("/secure-credentials/view?CredentialId=" + id)).Html);
+        Assert.Contains("/resources/jQuery/inedojq/inedojq_defaulter.js\"", (await app.GetAsync("/secure-credentials/edit?CredentialId=" + id)).Html);
     }
 
     [Fact]

@@ -146,7 +146,14 @@ namespace Privobex.Web.PageFree
                 return;
 
             await ControlTree.BeforeWriteHtmlAsync(this.MainContent);
-            this.ctlMainContent.PreRenderRecursive();
+            // Simple controls held by a container that is no control (an extension editor's form)
+            // have no parent; they are run as roots of the page's content, so that their PreRender
+            // includes its scripts in this page too.
+            foreach (var root in ControlTree.Descendants(this.MainContent).OfType<SimplePageControl>().Where(c => c.Parent == null).Prepend(this.ctlMainContent).ToList())
+            {
+                root.Page = this;
+                root.PreRenderRecursive();
+            }
             foreach (var resource in ControlTree.GetClientResources(this.MainContent))
                 this.IncludeClientResource(resource);
             this.ctlMainContent.SetClientResources(this);
