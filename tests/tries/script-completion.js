@@ -1,5 +1,5 @@
 // On /scripts/edit of an OtterScript, Ctrl+Space completes an operation name typed up to or past its
-// hyphen (the name is inserted once), a variable after "$", and a parameter's value after "Name: ".
+// hyphen or its namespace (the name is inserted once), a variable after "$", and a parameter's value after "Name: ".
 // node tests/tries/script-completion.js http://127.0.0.1:PORT
 const { run, check } = require('./library-client');
 
@@ -27,6 +27,8 @@ run(async ({ page }, base) => {
         const line = await complete(typed, 'Ensure-Asset');
         check(line === 'Ensure-Asset', `"${typed}" completes to Ensure-Asset once (${line})`);
     }
+    const docker = await complete('Docker::Coll', 'Docker::Collect-Containers');
+    check(docker === 'Docker::Collect-Containers;', `a namespaced name completes once (${docker})`);
     check(await complete('$ServerNa', 'ServerName') === '$ServerName', 'a variable completes after "$"');
     check(await complete('Ensure-Server(Exists: tr', 'true') === 'Ensure-Server(Exists: true)', 'a parameter value completes after "Exists: "');
 });

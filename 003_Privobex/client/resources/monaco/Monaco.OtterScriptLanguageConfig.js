@@ -19,7 +19,7 @@ var OtterScriptLanguageConfig = {
         monaco.languages.register({ id: 'otterscript', extensions: ['.otter'], aliases: ['OtterScript'] });
         monaco.languages.setLanguageConfiguration('otterscript', {
             comments: { lineComment: '#', blockComment: ['/*', '*/'] },
-            wordPattern: /[A-Za-z_][\w-]*|\w+/g,
+            wordPattern: /[A-Za-z_][\w-]*(?:::[\w-]*)?|\w+/g,
             brackets: [['{', '}'], ['(', ')']],
             autoClosingPairs: [
                 { open: '{', close: '}' },
