@@ -80,15 +80,15 @@ internal sealed class ListScriptsPage : OtterSimplePage
             SelectedValue = this.Type
         };
 
-        // The loader delegate passed below runs in the table's later row callback, so the item
-        // source is disposed there, once the rows are built.
-        var raftItems = new RaftItemSource();
         var tblRaftItems = RaftItemsUtil.CreateRaftItemsTable2(
             "scripts",
             this.Path,
             this.RaftId,
             () =>
             {
+                // The loader runs in the table's later row callback, so it opens the item source
+                // itself and disposes it once the items are read.
+                using var raftItems = new RaftItemSource();
                 // An invalid RaftId means the "All" raft option was chosen (its value is the empty
                 // string), so items are gathered from every raft instead of one.
                 if (this.RaftId.Valid)
@@ -248,8 +248,6 @@ internal sealed class ListScriptsPage : OtterSimplePage
                 }
             }
         );
-        var getRows = tblRaftItems.GetRowsAsync;
-        tblRaftItems.GetRowsAsync = (filter, token) => { using (raftItems) return getRows(filter, token); };
 
         var buttons = new MultiButtonLink
         (
