@@ -1,21 +1,15 @@
 // A show-if rule on a checkbox shows its part while the box is ticked: the agent listener's port and thumbprint
 // (saved and shown on the dashboard), and a job template's "Restrict to API key", which saves so the job API takes
 // that key and refuses another. Needs the service (start-behind.sh PORT DB service).
-const { run, check, upload } = require('./library-client');
+const { run, check, upload, dialog: open, closeDialog } = require('./library-client');
 
 run(async ({ page }, base) => {
     const name = 'try-chk-' + Date.now();
     const field = (label) => `.slim-form-field:has(.label:text-is("${label}")) input`;
     const thumbprint = 'A'.repeat(40);
-    async function dialog(link) {
-        await page.click(link);
-        const frame = await (await page.waitForSelector('.ah-modal iframe')).contentFrame();
-        await frame.waitForSelector('.action-button-container');
-        return frame;
-    }
+    const dialog = (link) => open(page, link);
     async function save(frame, button) {
-        await frame.click(`button:text-is("${button}")`);
-        await page.waitForSelector('.ah-modal', { state: 'detached' });
+        await closeDialog(page, frame, button);
         await page.waitForLoadState();
     }
 

@@ -62,6 +62,20 @@ async function upload(page, base, name, text, folder) {
     return file;
 }
 
+// Opens the modal dialog of the link that the selector finds; returns its frame once its buttons show.
+async function dialog(page, link) {
+    await page.click(link);
+    const frame = await (await page.waitForSelector('.ah-modal iframe')).contentFrame();
+    await frame.waitForSelector('.action-button-container');
+    return frame;
+}
+
+// Clicks the dialog's button of that text and waits for the dialog to close.
+async function closeDialog(page, frame, button) {
+    await frame.click(`button:text-is("${button}")`);
+    await page.waitForSelector('.ah-modal', { state: 'detached' });
+}
+
 function check(condition, message) {
     if (!condition)
         throw new Error(message);
@@ -89,4 +103,4 @@ function run(flow) {
     });
 }
 
-module.exports = { run, check, upload };
+module.exports = { run, check, upload, dialog, closeDialog };

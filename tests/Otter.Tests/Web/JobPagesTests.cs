@@ -13,7 +13,8 @@ namespace Otter.Tests.Web;
 
 /// <summary>
 /// Jobs as the pages and the API make and show them: rerun links of the history, a job scheduled for later or run
-/// now, the execution log, and remediation asked for through the API, now or later.
+/// now, the execution log, remediation asked for through the API, now or later, and a job template's page as its
+/// dialogs change it.
 /// </summary>
 [Collection(WebAppCollection.Name)]
 public class JobPagesTests(WebAppFixture app)
@@ -87,5 +88,32 @@ public class JobPagesTests(WebAppFixture app)
         using var response = await app.Client.PostAsync($"/api/configuration/remediate/server/{this.name}?key={this.name}&start=2030-01-02T03:04:00", null);
 
         Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 0).ToUniversalTime(), DB.Executions_GetExecution(int.Parse(await response.Content.ReadAsStringAsync())).Start_Date);
+    }
+
+    [Fact]
+    public async Task JobTemplateDialogRendersItsSectionAndTheUnsavedChangesBoxAgain()
+    {
+        var id = new RaftItemId(RaftId.DefaultRaftId, RaftItemType.JobTemplate, this.name);
+        RaftItems.WriteItem(RaftItemType.Script, this.name + ".otter", "Log-Information hello;");
+        RaftItems.WriteItem(id, new JobTemplate { JobConfiguration = { ScriptId = new RaftItemId(RaftId.DefaultRaftId, RaftItemType.Script, this.name + ".otter") } }.ToJson());
+        var page = "/jobs/templates/template?TemplateId=" + Uri.EscapeDataString(id.ToString());
+        var (_, html) = await app.GetAsync(page);
+        var targets = Regex.Match(html, @"edit-details[^>]*partialrender:\{selector:&#39;#(\w+),#(\w+)&#39;");
+        var dialog = "/jobs/templates/edit-details?TemplateId=" + Uri.EscapeDataString(id.ToString());
+        var description = Regex.Match((await app.GetAsync(dialog)).Html, "<textarea[^>]*name=\"([^\"]+)\"").Groups[1].Value;
+
+        await app.PostFormAsync(dialog, new() { [description] = "second" }, "Save Details");
+
+        Assert.True(targets.Success, "the edit details link renders its section and the unsaved-changes box again");
+        Assert.Contains($"getElementById('{targets.Groups[2].Value}')", html);
+        Assert.Contains("second", await PartialRenderAsync(page, targets.Groups[1].Value));
+        Assert.Contains("Commit Changes", await PartialRenderAsync(page, targets.Groups[2].Value));
+    }
+
+    private async Task<string> PartialRenderAsync(string path, string id)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, path) { Headers = { { "ah-partialrender", id } } };
+        using var response = await app.Client.SendAsync(request);
+        return await response.Content.ReadAsStringAsync();
     }
 }

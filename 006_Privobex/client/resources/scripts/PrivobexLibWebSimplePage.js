@@ -40,8 +40,11 @@
         },
 
         /* Renders the element again from the server: the current URL is fetched with the
-           ah-partialrender header naming the control (or the given data). */
+           ah-partialrender header naming the control (or the given data). A selector naming
+           several elements ("#a,#b") renders each of them, the data going with the first. */
         PartialRender: function (elOrId, data) {
+            if (typeof elOrId === 'string' && elOrId.indexOf(',') >= 0)
+                return $.when.apply($, $.map(elOrId.split(','), function (s, i) { return AhWeb.PartialRender(s, i ? null : data); }));
             var el = typeof elOrId === 'string' ? document.getElementById(elOrId.replace(/^#/, '')) || $(elOrId)[0] : (elOrId && elOrId.jquery ? elOrId[0] : elOrId);
             if (!el || !el.id)
                 return $.Deferred().reject().promise();
@@ -314,12 +317,13 @@
                 $(form).on('submit', function (e) {
                     if ($(form).data('ahSkipValidation')) {
                         $(form).data('ahSkipValidation', false);
-                        return true;
-                    }
-                    if (!validateForm(form)) {
+                    } else if (!validateForm(form)) {
                         e.preventDefault();
                         return false;
                     }
+                    // Marks the page as posting back, which a page's leave prompt lets through.
+                    if (!$(form).find('[name=__AhTrigger]').length)
+                        $('<input type="hidden" name="__AhTrigger" />').appendTo(form);
                     return true;
                 });
                 $(form).on('change', '[data-ahvalidator]', function () {

@@ -64,8 +64,8 @@ namespace Privobex.Web.Controls
                 return null;
 
             // Uses ClientID rather than ID, so the selector matches the rendered element inside
-            // naming containers.
-            return "#" + this.Target.ClientID;
+            // naming containers; a directive for several targets names each of them.
+            return string.Join(",", this.GetTargetIds().Select(id => "#" + id));
         }
     }
 }

@@ -25,12 +25,12 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs.JobTemplates;
 [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
 internal sealed class JobTemplateOverviewPage : JobTemplateEditorPage
 {
-    private readonly Div divUnsavedWarning = new();
-    private readonly Div divTemplateDetails = new();
-    private readonly Div divArguments = new();
-    private readonly Div divServerTargeting = new();
-    private readonly Div divUsageRestrictions = new();
-    private readonly Div divVariables = new();
+    private readonly Div divUnsavedWarning = new() { IsIdRequired = true };
+    private readonly Div divTemplateDetails = new() { IsIdRequired = true };
+    private readonly Div divArguments = new() { IsIdRequired = true };
+    private readonly Div divServerTargeting = new() { IsIdRequired = true };
+    private readonly Div divUsageRestrictions = new() { IsIdRequired = true };
+    private readonly Div divVariables = new() { IsIdRequired = true };
 
     public static string BuildUrl(RaftItemId templateId) => BuildUrlBase<JobTemplateOverviewPage>(Arg("TemplateId", templateId));
 
@@ -320,10 +320,9 @@ internal sealed class JobTemplateOverviewPage : JobTemplateEditorPage
     /// </summary>
     private PartialRenderDirective Update(params Element[] el) => new(el.Concat([this.divUnsavedWarning]).ToArray());
     /// <summary>
-    /// The arguments and usage-restriction panels are left out of this list, so reverting leaves
-    /// them showing the discarded values until the page is reloaded.
+    /// Reverting renders every panel again, so none keeps showing the discarded values.
     /// </summary>
-    private PartialRenderDirective UpdateAll() => this.Update(this.divServerTargeting, this.divTemplateDetails, this.divVariables);
+    private PartialRenderDirective UpdateAll() => this.Update(this.divServerTargeting, this.divTemplateDetails, this.divVariables, this.divArguments, this.divUsageRestrictions);
 
     [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
     [AjaxMethod]
