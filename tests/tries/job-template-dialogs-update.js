@@ -1,7 +1,7 @@
 // On a job template's page, what a dialog saves shows in its section as soon as the dialog closes, together
 // with the unsaved-changes box; Undo Changes takes both away, deleting a variable removes its row, leaving
 // with unsaved changes asks first, and Commit Changes saves without asking. Needs start-behind.sh PORT DB.
-const { run, check, upload, dialog: open, closeDialog } = require('./library-client');
+const { run, check, upload, dialog, closeDialog } = require('./library-client');
 
 run(async ({ page }, base) => {
     const name = 'try-tpl-' + Date.now();
@@ -15,8 +15,6 @@ run(async ({ page }, base) => {
         asked.push(d.type());
         return d.type() === 'beforeunload' ? d.dismiss() : d.accept();
     });
-    const dialog = (link) => open(page, link);
-    const save = (frame, button) => closeDialog(page, frame, button);
     // Waits up to five seconds for what a partial render brings.
     async function until(condition) {
         for (let i = 0; i < 50 && !await condition(); i++)
@@ -36,20 +34,20 @@ run(async ({ page }, base) => {
     const url = page.url();
     check(!await unsaved(), 'a new valid template shows no unsaved-changes box');
 
-    let frame = await dialog(`${section('Job Template Details')} >> a:text-is("edit details")`);
+    let frame = await dialog(page, `${section('Job Template Details')} >> a:text-is("edit details")`);
     await frame.fill(field('Description:'), 'described in h6');
-    await save(frame, 'Save Details');
+    await closeDialog(page, frame, 'Save Details');
     check(await until(async () => (await text('Job Template Details')).includes('described in h6') && await unsaved()),
         'edit details: the description and the unsaved-changes box show as the dialog closes');
 
-    frame = await dialog(`${section('Usage Restrictions')} >> a:text-is("edit")`);
+    frame = await dialog(page, `${section('Usage Restrictions')} >> a:text-is("edit")`);
     await frame.check('text=Allow creating jobs from API');
-    await save(frame, 'Save Details');
+    await closeDialog(page, frame, 'Save Details');
     check(await until(async () => (await text('Usage Restrictions')).includes('API (any token)')), 'usage restrictions: the API use shows as the dialog closes');
 
-    frame = await dialog(`${section('Template Variables')} >> a:text-is("add")`);
+    frame = await dialog(page, `${section('Template Variables')} >> a:text-is("add")`);
     await frame.fill(field('Name:'), 'Greeting');
-    await save(frame, 'Save Variable');
+    await closeDialog(page, frame, 'Save Variable');
     check(await until(() => page.isVisible('#template-variables a:text-is("Greeting")')), 'add variable: its row shows as the dialog closes');
 
     await page.click('a.icon.delete');
@@ -65,9 +63,9 @@ run(async ({ page }, base) => {
         && !(await text('Usage Restrictions')).includes('API') && !await unsaved() && !await page.$('[data-unsaved]')),
         'Undo Changes takes the changes and the unsaved-changes box away');
 
-    frame = await dialog(`${section('Job Template Details')} >> a:text-is("edit details")`);
+    frame = await dialog(page, `${section('Job Template Details')} >> a:text-is("edit details")`);
     await frame.fill(field('Description:'), 'committed in h6');
-    await save(frame, 'Save Details');
+    await closeDialog(page, frame, 'Save Details');
     asked.length = 0;
     await Promise.all([page.waitForNavigation(), page.click('button:text-is("Commit Changes")')]);
     await page.goto(url);
