@@ -209,8 +209,8 @@ public static class DatabaseImporter
             // example, a maximum id of 41 gives RESTART WITH 42.
             ResetIdentityColumns(npgsqlConnection, transaction);
 
-            Log("Disabling foreign keys and triggers...");
-            ToggleReplicaMode(npgsqlConnection, transaction, enabled: true);
+            Log("Enabling foreign keys and triggers...");
+            ToggleReplicaMode(npgsqlConnection, transaction, enabled: false);
 
             Log("Committing transaction...");
             transaction.Commit();
@@ -274,18 +274,18 @@ public static class DatabaseImporter
 
     private static void ResetIdentityColumns(NpgsqlConnection nconn, NpgsqlTransaction transaction)
     {
-        void set(string table, string column, int next)
+        void set(string table, string column, long next)
         {
             using var sql = new NpgsqlCommand($"ALTER TABLE {QuoteIdentifier(table)}\nALTER COLUMN {QuoteIdentifier(column)}\nRESTART WITH {next}", nconn, transaction);
             sql.ExecuteNonQuery();
         }
 
-        int? max(string table, string column)
+        long? max(string table, string column)
         {
             using var sql = new NpgsqlCommand($"SELECT MAX({QuoteIdentifier(column)}) FROM {QuoteIdentifier(table)} ", nconn, transaction);
-            // The "as int?" cast yields null both for an empty table and for non-int results, such
-            // as bigint identities. In both cases the column is left as TRUNCATE reset it.
-            return sql.ExecuteScalar() as int?;
+            // An empty table yields null, and the column is then left as TRUNCATE reset it.
+            var value = sql.ExecuteScalar();
+            return value is null or DBNull ? null : Convert.ToInt64(value);
         }
 
         static IEnumerable<(string table, string column)> getIdentityColumns(NpgsqlConnection nconn, NpgsqlTransaction transaction)
