@@ -26,8 +26,8 @@ public static class DatabaseMan
         => CheckConnection(true, cancellationToken);
     private static async Task CheckConnection(bool asyncWithRetryMode, CancellationToken cancellationToken)
     {
-        // With no connection string configured, this sets the flag and message but does not
-        // return. The attempt below still runs, and its outcome replaces DatabaseError.
+        // With no connection string configured, this sets the flag and message and returns
+        // without attempting a connection.
         if (string.IsNullOrWhiteSpace(SharedConfig.ConnectionString) && string.IsNullOrWhiteSpace(SharedConfig.PostgresConnectionString))
         {
             DatabaseUninclused = true;
@@ -35,6 +35,7 @@ public static class DatabaseMan
                 DatabaseError = new ApplicationException("ConnectionString missing; make sure to configure a OTTER_SQL_CONNECTION_STRING or OTTER_POSTGRES_CONNECTION_STRING environment variable.");
             else
                 DatabaseError = new ApplicationException("ConnectionString missing; make sure to set the value in " + SharedConfig.ConfigurationFilePath);
+            return;
         }
 
         const int MaxTries = 5;
