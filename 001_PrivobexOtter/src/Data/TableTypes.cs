@@ -101,7 +101,7 @@ public static class TableTypes
             var record = new SqlDataRecord(metadata);
             record.SetString(0, this.ServerConfigurationType_Name);
             record.SetString(1, this.ServerConfigurationKey_Name);
-            record.SetString(2, this.DriftDetected_Indicator);
+            if (this.DriftDetected_Indicator == null) record.SetDBNull(2); else record.SetString(2, this.DriftDetected_Indicator);
             // The null check runs first, so GetValueOrDefault always returns the actual role id
             // here, never a substituted 0.
             if (this.CollectedFor_ServerRole_Id == null) record.SetDBNull(3); else record.SetInt32(3, this.CollectedFor_ServerRole_Id.GetValueOrDefault());
