@@ -92,10 +92,15 @@ public sealed class ImportPrivilegesExecution : GeneralExecution
                     if (!string.IsNullOrWhiteSpace(privilege.EnvironmentName))
                     {
                         // An environment name that matches nothing leaves environmentId null, so
-                        // the privilege is added with no environment.
+                        // the privilege is logged as an error and not added.
                         environmentId = (await db.Environments_GetEnvironmentsAsync())
                             .Where(g => g.Environment_Name.Equals(privilege.EnvironmentName, StringComparison.InvariantCultureIgnoreCase))
                             .FirstOrDefault()?.Environment_Id;
+                        if (environmentId == null)
+                        {
+                            scope.LogError($"Environment {privilege.EnvironmentName} not found; {(privilege.IsUser ? "user" : "group")} {privilege.PrincipalName} was not added.");
+                            continue;
+                        }
                     }
 
                     scope.LogInformation($"Create {(privilege.Restrict ? "restriction" : "permission")} for {(privilege.IsUser ? "user" : "group")} {privilege.PrincipalName}{(environmentId.HasValue ? " to " + privilege.EnvironmentName : string.Empty)}");
