@@ -67,6 +67,7 @@ Ensure-Asset config.yml (
             var config = new AssetConfiguration
             {
                 AssetName = this.Template.AssetName,
+                TargetDirectory = this.Template.TargetDirectory,
                 AssetType = this.Template.AssetType ?? RaftItemType.Asset,
                 RaftName = this.Template.RaftName ?? RaftRepository2.DefaultName,
                 LastWriteTimeUtc = (await fileOps.GetFileInfoAsync(targetFilePath)).LastWriteTimeUtc.SetKind(DateTimeKind.Utc)
