@@ -236,10 +236,10 @@ public sealed class DatabaseRaftRepository : RaftRepository2
 
     private RaftItems_Extended? GetDbRaftItem(RaftItemType type, string name)
 #pragma warning disable CS8604 // Possible null reference argument for parameter 'raftItemName' in 'IEnumerable<RaftItems_Extended> Context.Rafts_GetRaftItems(int? raftId, int? raftItemTypeCode, string raftItemName, YNIndicator? includeContents)'.
-        => this.DbContext.Rafts_GetRaftItems(this.RaftId, (int)type, name).FirstOrDefault();
+        => this.DbContext.Rafts_GetRaftItems(this.RaftId, (int)type, name, IncludeContents_Indicator: true).FirstOrDefault();
 #pragma warning restore CS8604 // Possible null reference argument for parameter 'raftItemName' in 'IEnumerable<RaftItems_Extended> Context.Rafts_GetRaftItems(int? raftId, int? raftItemTypeCode, string raftItemName, YNIndicator? includeContents)'.
     private async Task<RaftItems_Extended?> GetDbRaftItemAsync(RaftItemType type, string name)
 #pragma warning disable CS8604 // Possible null reference argument for parameter 'raftItemName' in 'Task<IEnumerable<RaftItems_Extended>> Context.Rafts_GetRaftItemsAsync(int? raftId, int? raftItemTypeCode, string raftItemName, YNIndicator? includeContents)'.
-        => (await this.DbContext.Rafts_GetRaftItemsAsync(this.RaftId, (int)type, name).ConfigureAwait(false)).FirstOrDefault();
+        => (await this.DbContext.Rafts_GetRaftItemsAsync(this.RaftId, (int)type, name, IncludeContents_Indicator: true).ConfigureAwait(false)).FirstOrDefault();
 #pragma warning restore CS8604 // Possible null reference argument for parameter 'raftItemName' in 'Task<IEnumerable<RaftItems_Extended>> Context.Rafts_GetRaftItemsAsync(int? raftId, int? raftItemTypeCode, string raftItemName, YNIndicator? includeContents)'.
 }
