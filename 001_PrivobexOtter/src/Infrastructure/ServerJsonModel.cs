@@ -116,15 +116,15 @@ public sealed class ServerJsonModel : InfrastructureModelBase, IEquatable<Server
         var envCount = server1.Environments?.Length ?? 0;
         if (envCount != (server2.Environments?.Length ?? 0))
             return false;
-        // Null arrays pass the count check only as zero, and Intersect on null throws, so both
-        // must be non-null here unless equal-count nulls; Intersect drops duplicates as in roles.
-        if (server1.Environments!.Intersect(server2.Environments!).Count() != envCount)
+        // Null arrays pass the count check only as zero and are compared as empty; Intersect
+        // drops duplicates.
+        if ((server1.Environments ?? Array.Empty<string>()).Intersect(server2.Environments ?? Array.Empty<string>()).Count() != envCount)
             return false;
 
         var rolesCount = server1.Roles?.Length ?? 0;
         if (rolesCount != (server2.Roles?.Length ?? 0))
             return false;
-        if (server1.Roles!.Intersect(server2.Roles!).Count() != rolesCount)
+        if (!(server1.Roles ?? Array.Empty<string>()).OrderBy(r => r, StringComparer.Ordinal).SequenceEqual((server2.Roles ?? Array.Empty<string>()).OrderBy(r => r, StringComparer.Ordinal)))
             return false;
 
         return true;
@@ -268,6 +268,7 @@ public sealed class ServerJsonModel : InfrastructureModelBase, IEquatable<Server
 
             case PowerShellAgent w:
                 this.ServerType = "powershell";
+                this.HostName = w.ServerName;
                 this.CredentialsName = w.CredentialName;
                 this.TempPath = w.TempPath;
                 this.WSManUrl = w.WSManUrl;
@@ -327,8 +328,8 @@ public sealed class ServerJsonModel : InfrastructureModelBase, IEquatable<Server
         else if (string.Equals(this.ServerType, "powershell", StringComparison.OrdinalIgnoreCase))
         {
             using var a = new PowerShellAgent();
-            // HostName is stored as the PowerShell agent's server name, but the reverse mapping
-            // does not read it back.
+            // HostName is stored as the PowerShell agent's server name, and the reverse mapping
+            // reads it back.
             a.ServerName = this.HostName;
             a.CredentialName = this.CredentialsName;
             a.TempPath = this.TempPath;
