@@ -66,7 +66,7 @@ namespace Privobex.Otter.Jobs
                     // Values shorter than four characters are skipped. The first two characters
                     // are a prefix and the rest is hex, two digits per byte; for example "0x4142"
                     // gives the bytes 41 42.
-                    if (data.Length < 4)
+                    if (data == null || data.Length < 4)
                         continue;
                     data = data[2..];
                     var decodedData = new byte[data.Length / 2];
@@ -121,9 +121,9 @@ namespace Privobex.Otter.Jobs
                     seconds = this.TimeOfDay.Seconds.ToString();
                 }
 
-                // The month value is written twice, once in the month field and once in the
-                // day-of-week field, so the output has eight fields.
-                return $"{seconds} {minutes} {hours} {dayOfMonth} {month} {month} {days} {year}";
+                // The output has seven fields: seconds, minutes, hours, day of month, month,
+                // day of week and year.
+                return $"{seconds} {minutes} {hours} {dayOfMonth} {month} {days} {year}";
             }
 
             [Persistent]
