@@ -247,9 +247,9 @@ namespace Privobex.Otter.Jobs
             [Persistent]
             public string TriggerKey { get; set; }
             /// <summary>
-            /// Without [Persistent] this stays false on load, so converted templates do not get
-            /// AllowUrlTrigger.
+            /// Read from the XML so converted templates keep AllowUrlTrigger.
             /// </summary>
+            [Persistent]
             public bool AllowUrlTrigger { get; set; }
 
             /// <summary>
