@@ -126,26 +126,33 @@ public sealed class DatabaseMessageQueue(int listenNodeId, Func<object, Task<obj
                     if (message.ResponseTo_NodeMessage_Id == null && (DateTime.UtcNow - message.Created_Date) >= TimeSpan.FromMinutes(1))
                         continue;
 
-                    var content = SlimBinaryFormatter.DeserializeFromByteArray(message.Message_Bytes);
+                    try
+                    {
+                        var content = SlimBinaryFormatter.DeserializeFromByteArray(message.Message_Bytes);
 
-                    if (message.ResponseTo_NodeMessage_Id != null)
-                    {
-                        // A reply nobody is waiting for, whether timed out or already answered, is
-                        // discarded.
-                        if (this.pendingResponses.TryRemove(message.ResponseTo_NodeMessage_Id.Value, out var pendingTask))
-                            pendingTask.TrySetResult(content);
-                    }
-                    else
-                    {
-                        // The handler is awaited inline, so a slow handler delays every later
-                        // message and the next poll.
-                        var response = await handleMessage(content).ConfigureAwait(false);
-                        if ((bool)message.ResponseExpected_Indicator)
+                        if (message.ResponseTo_NodeMessage_Id != null)
                         {
-                            // The reply goes back to the sending node and carries the request's id
-                            // for matching.
-                            await DB.NodeMessages_CreateMessageAsync(this.ListenNodeId, message.Source_ClusterNode_Id, SlimBinaryFormatter.SerializeToByteArray(response), message.NodeMessage_Id, null, null).ConfigureAwait(false);
+                            // A reply nobody is waiting for, whether timed out or already answered, is
+                            // discarded.
+                            if (this.pendingResponses.TryRemove(message.ResponseTo_NodeMessage_Id.Value, out var pendingTask))
+                                pendingTask.TrySetResult(content);
                         }
+                        else
+                        {
+                            // The handler is awaited inline, so a slow handler delays every later
+                            // message and the next poll.
+                            var response = await handleMessage(content).ConfigureAwait(false);
+                            if ((bool)message.ResponseExpected_Indicator)
+                            {
+                                // The reply goes back to the sending node and carries the request's id
+                                // for matching.
+                                await DB.NodeMessages_CreateMessageAsync(this.ListenNodeId, message.Source_ClusterNode_Id, SlimBinaryFormatter.SerializeToByteArray(response), message.NodeMessage_Id, null, null).ConfigureAwait(false);
+                            }
+                        }
+                    }
+                    catch (Exception) when (!stopToken.IsCancellationRequested)
+                    {
+                        // A message that cannot be read or handled is skipped; polling continues.
                     }
                 }
 
