@@ -154,9 +154,9 @@ public sealed class AllUsersJsonModel : IEquatable<AllUsersJsonModel>
             if (invalidGroup != null)
                 throw new InvalidOperationException($"Unknown group \"{invalidGroup}\" specified in user {user.UserName}.");
         }
-        // ReservedGroupNames is always a subset of validNames, so this never finds a name as
-        // written.
-        var invalidReserved = GetFirstInvalidName(ReservedGroupNames, validNames);
+        // A group in this file may not have a reserved group name; comparison is
+        // case-insensitive.
+        var invalidReserved = this.Groups.FirstOrDefault(g => ReservedGroupNames.Contains(g, StringComparer.OrdinalIgnoreCase));
         if (invalidReserved != null)
             throw new InvalidOperationException("Cannot import group \"" + invalidReserved + "\" because it has the same name as a reserved group name");
     }
