@@ -42,9 +42,8 @@ public sealed class PermissionJsonModel : IEquatable<PermissionJsonModel>
             return false;
         if (privilege1.Restrict != privilege2.Restrict)
             return false;
-        // If privilege1.EnvironmentName is null the ?. yields null and ?? false keeps the check
-        // from failing, so privilege2's environment is not compared at all.
-        if (!privilege1.EnvironmentName?.Equals(privilege2.EnvironmentName, StringComparison.InvariantCultureIgnoreCase) ?? false)
+        // A null environment is equal only to another null environment.
+        if (!string.Equals(privilege1.EnvironmentName, privilege2.EnvironmentName, StringComparison.InvariantCultureIgnoreCase))
             return false;
 
         return true;
