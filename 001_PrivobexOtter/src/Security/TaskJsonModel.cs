@@ -46,7 +46,7 @@ public sealed class TaskJsonModel : IEquatable<TaskJsonModel>
         var roleTaskCount = role1.Attributes?.Length ?? 0;
         if (roleTaskCount != (role2.Attributes?.Length ?? 0))
             return false;
-        if (role1.Attributes.Intersect(role2.Attributes).Count() != roleTaskCount)
+        if (roleTaskCount > 0 && role1.Attributes.Intersect(role2.Attributes).Count() != roleTaskCount)
             return false;
 
         return true;
