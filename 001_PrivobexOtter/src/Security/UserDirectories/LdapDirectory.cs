@@ -154,8 +154,8 @@ public sealed class LdapDirectory : LdapDirectoryBase
         searchTerm = LdapDirectoryBase.Escape(searchTerm);
         // Builds a prefix match on the user name first; the next two steps wrap it in ORs. For
         // "jo" with defaults the result is
-        // "|(mail=jo*)(|(displayName=jo*)((sAMAccountName=jo*)))".
-        var ldapWhere = string.Format("({0}={1}*)", this.UserNamePropertyName, searchTerm);
+        // "|(mail=jo*)(|(displayName=jo*)(sAMAccountName=jo*))".
+        var ldapWhere = string.Format("{0}={1}*", this.UserNamePropertyName, searchTerm);
         // search any user whose name or e-mail address matches string
         ldapWhere = string.Format(@"|({0}={1}*)({2})", this.DisplayNamePropertyName, searchTerm, ldapWhere);
         ldapWhere = string.Format(@"|({0}={1}*)({2})", this.EmailAddressPropertyName, searchTerm, ldapWhere);
