@@ -203,13 +203,14 @@ public abstract class LdapDirectoryBase : UserDirectory
                 // inside a CN cuts the group name short.
                 var sPartSplit = sPart.Split('=');
 
-                // Every CN part of every memberof value is taken, and the match on "CN" is
+                // Only the first CN part of each memberof value is taken, and the match on "CN" is
                 // case-sensitive, so lower-case "cn=" parts are ignored.
                 if (sPartSplit[0] == "CN")
                 {
                     // cut the "CN=" and escapes from the ourput: "CN=Foo,OU=..."
                     var group = Unescape(sPartSplit[1]);
                     l.Add(group);
+                    break;
                 }
             }
         }

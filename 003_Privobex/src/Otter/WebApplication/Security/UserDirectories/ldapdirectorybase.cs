@@ -81,7 +81,7 @@ namespace Privobex.Otter.WebApplication.Security.UserDirectories
                 {
                     var i2 = d.Split('=');
 
-                    // Every CN component is kept, not only the first one. The match is
+                    // Only the first CN component is kept. The match is
                     // case-sensitive, so a component written as "cn=" is ignored. Text after a
                     // second '=' is dropped.
                     if (i2[0] == "CN")
@@ -89,6 +89,7 @@ namespace Privobex.Otter.WebApplication.Security.UserDirectories
                         var groupName = Unescape(i2[1]);
 
                         groups.Add(groupName);
+                        break;
                     }
                 }
             }
