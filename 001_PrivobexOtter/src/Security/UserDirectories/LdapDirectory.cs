@@ -165,7 +165,8 @@ public sealed class LdapDirectory : LdapDirectoryBase
         // user objects can match any of the three prefixes.
         using (var searcher = this.CreateUserSearcher(ldapWhere))
         {
-            foreach (SearchResult result in searcher.FindAll())
+            using var results = searcher.FindAll();
+            foreach (SearchResult result in results)
             {
                 users.Add(this.CreateUserFromSearchResult(result));
             }
@@ -189,7 +190,8 @@ public sealed class LdapDirectory : LdapDirectoryBase
 
         using (var searcher = this.CreateGroupSearcher(ldapWhere))
         {
-            foreach (SearchResult result in searcher.FindAll())
+            using var results = searcher.FindAll();
+            foreach (SearchResult result in results)
             {
                 // Groups without the user-name attribute are skipped silently instead of appearing
                 // with an empty name.

@@ -180,7 +180,8 @@ public sealed class MultiDomainActiveDirectory : LdapDirectoryBase
             {
                 s.Filter = filter;
 
-                foreach (SearchResult result in s.FindAll())
+                using var results = s.FindAll();
+                foreach (SearchResult result in results)
                 {
                     var found = DomainId.GetFromSearchResult(result);
                     if (found != null)
@@ -250,7 +251,8 @@ public sealed class MultiDomainActiveDirectory : LdapDirectoryBase
         {
             global.Filter = filter;
 
-            foreach (SearchResult result in global.FindAll())
+            using var globalResults = global.FindAll();
+            foreach (SearchResult result in globalResults)
             {
                 var domainId = DomainId.GetFromSearchResultEx(result);
                 if (domainId != null)
@@ -282,7 +284,8 @@ public sealed class MultiDomainActiveDirectory : LdapDirectoryBase
             {
                 local.Filter = filter;
 
-                foreach (SearchResult result in local.FindAll())
+                using var localResults = local.FindAll();
+                foreach (SearchResult result in localResults)
                 {
                     var domainId = DomainId.GetFromSearchResultEx(result);
                     if (domainId != null)
