@@ -55,11 +55,10 @@ public sealed class UserJsonModel : IEquatable<UserJsonModel>
         if (user1.UserName != user2.UserName)
             return false;
 
-        // != on byte arrays compares references, so two separately deserialized copies of equal
-        // bytes are not equal; only both null or the same array pass.
-        if (user1.PasswordBytes != user2.PasswordBytes)
+        // Byte arrays are compared by content; both null or equal bytes pass.
+        if (!BytesEqual(user1.PasswordBytes, user2.PasswordBytes))
             return false;
-        if (user1.SaltBytes != user2.SaltBytes)
+        if (!BytesEqual(user1.SaltBytes, user2.SaltBytes))
             return false;
         if (user1.DisplayName != user2.DisplayName)
             return false;
@@ -71,7 +70,7 @@ public sealed class UserJsonModel : IEquatable<UserJsonModel>
 
         // Intersect removes duplicates, so groups {a,a} against {a,b} gives 1 ≠ 2 and fails, even
         // though InternalEquals passed.
-        if (user1.Groups.Intersect(user2.Groups).Count() != groupCount)
+        if (groupCount > 0 && user1.Groups.Intersect(user2.Groups).Count() != groupCount)
             return false;
 
         return true;
@@ -79,6 +78,15 @@ public sealed class UserJsonModel : IEquatable<UserJsonModel>
     public bool Equals(UserJsonModel other) => Equals(this, other);
     public override bool Equals(object obj) => this.Equals(obj as UserJsonModel);
     public override int GetHashCode() => this.UserName?.GetHashCode() ?? 0;
+
+    private static bool BytesEqual(byte[] a, byte[] b)
+    {
+        if (ReferenceEquals(a, b))
+            return true;
+        if (a == null || b == null)
+            return false;
+        return a.SequenceEqual(b);
+    }
 
     public void ValidateForImport()
     {
