@@ -215,7 +215,7 @@ namespace Privobex.Otter.Web
         /// browsers treat it as an address on another host.
         /// </summary>
         public static bool IsLocalUrl(string? url)
-            => !string.IsNullOrEmpty(url) && url.StartsWith("/") && !url.StartsWith("//");
+            => !string.IsNullOrEmpty(url) && url.StartsWith("/") && !url.StartsWith("//") && !url.StartsWith("/\\");
 
         /// <summary>
         /// Provides static methods and data related to authentication.
