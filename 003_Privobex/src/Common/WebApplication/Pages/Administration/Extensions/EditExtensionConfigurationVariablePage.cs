@@ -69,11 +69,12 @@ namespace Privobex.Common.WebApplication.Pages.Administration.Extensions
             var ddlServerRole = new SelectList { Items = { new SelectListItem("any server role", "") }, SelectedValue = variable?.ServerRole_Id?.ToString() };
             var ddlServer = new SelectList { Items = { new SelectListItem("any server", "") }, SelectedValue = variable?.Server_Id?.ToString() };
 
-            // Roles and servers are only loaded when picking a new scope; otherwise the lists hold
+            // Environments, roles and servers are only loaded when picking a new scope; otherwise the lists hold
             // just the "any" entry and the hidden fields keep the values preselected from the
             // variable.
             if (this.ExpandScopes)
             {
+                ddlEnvironment.Items.AddRange(DB.Environments_GetEnvironments().Select(e => new SelectListItem(e.Environment_Name, e.Environment_Id.ToString())));
                 ddlServerRole.Items.AddRange(DB.ServerRoles_GetServerRoles().Select(r => new SelectListItem(r.ServerRole_Name, r.ServerRole_Id.ToString())));
                 ddlServer.Items.AddRange(DB.Servers_GetServers(null).Select(s => new SelectListItem(s.Server_Name, s.Server_Id.ToString())));
             }
