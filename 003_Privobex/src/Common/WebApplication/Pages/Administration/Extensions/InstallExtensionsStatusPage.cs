@@ -42,7 +42,7 @@ namespace Privobex.Common.WebApplication.Pages.Administration.Extensions
                 Alert = new
                 {
                     Failed = update.Error,
-                    Success = !update.Error
+                    Success = update.Done && !update.Error
                 },
                 Complete = update.Done
             };

@@ -45,9 +45,8 @@ internal sealed class InstallExtensionsStatusPage : OtterSimplePage
         // Returns null when no install has been started since the process began.
         if (eu == null) return null;
 
-        // Success is simply the inverse of Error, so it is true while the install is still
-        // running.
-        return new { eu.LatestMessage, Status = new { eu.Error, Success = !eu.Error }, eu.Done };
+        // Success is true only once the install is done without an error.
+        return new { eu.LatestMessage, Status = new { eu.Error, Success = eu.Done && !eu.Error }, eu.Done };
     }
 
     [AjaxMethod]
