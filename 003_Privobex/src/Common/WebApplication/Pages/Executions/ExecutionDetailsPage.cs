@@ -154,11 +154,14 @@ namespace Privobex.Common.WebApplication.Pages.Executions
                             // First throws if a parent sequence has no matching scope in the list.
                             var s = allLogScopes.First(z => z.Scope_Sequence == currentId);
 
-                            // An ancestor shared by several warning scopes is loaded once per
-                            // scope, so its entries can repeat; the HashSet only dedupes the
-                            // expanded flags.
-                            logEntries.AddRange(context.Executions_GetLogEntries(this.ExecutionId, currentId, isDebug: this.ExecutionInfo.CanViewDebugLogs));
-                            forcedExpandedScopes.Add(currentId.Value);
+                            // An ancestor shared by several warning scopes is loaded only once, and
+                            // the root is never loaded again; any of the ancestor's entries from the
+                            // level query are replaced by the full load.
+                            if (forcedExpandedScopes.Add(currentId.Value) && currentId != rootScope.Scope_Sequence)
+                            {
+                                logEntries.RemoveAll(e => e.Scope_Sequence == currentId);
+                                logEntries.AddRange(context.Executions_GetLogEntries(this.ExecutionId, currentId, isDebug: this.ExecutionInfo.CanViewDebugLogs));
+                            }
 
                             currentId = s.Parent_Scope_Sequence;
                         }
