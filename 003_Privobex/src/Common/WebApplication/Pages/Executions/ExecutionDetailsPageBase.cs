@@ -22,7 +22,7 @@ namespace Privobex.Common.WebApplication.Pages.Executions
 
             // Unless the URL sets NoAutoRedirect, a run that is still executing goes to the live
             // progress page. A run in any other state stays on this details page.
-            if (this.NoAutoRedirect != true && this.ExecutionInfo.RunStateCode == Otter.Data.Domains.ExecutionRunState.Executing)
+            if (this.NoAutoRedirect != true && this.ExecutionInfo?.RunStateCode == Otter.Data.Domains.ExecutionRunState.Executing)
                 this.Context.Response.RedirectAndCompleteRequest(ExecutionInProgressPage.BuildUrl(this.ExecutionId));
         }
 
