@@ -117,11 +117,11 @@ namespace Privobex.Common.WebApplication.Pages.Executions
                 currentOperation = status.CurrentOperation,
                 message = execution.ExecutionStatus_Code,
                 runState = execution.ExecutionRunState_Code,
-                completed = false,
+                completed = execution.End_Date != null,
 
                 startDate = WUtil.FormatUtcDateTime(execution.Start_Date, DateTimeFormat.Full),
                 duration = duration.ToString("hh\\:mm\\:ss"),
-                endDate = (string)null,
+                endDate = execution.End_Date == null ? (string)null : WUtil.FormatUtcDateTime(execution.End_Date.Value, DateTimeFormat.Full),
 
                 percentComplete = status.PercentComplete,
                 logContents = status.Log.Select(e => new LogEntryJsonObject(e)),
