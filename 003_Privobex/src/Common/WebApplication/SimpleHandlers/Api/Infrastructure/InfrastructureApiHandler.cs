@@ -270,7 +270,7 @@ namespace Privobex.Common.WebApplication.SimpleHandlers.Api.Infrastructure
                     if (data.ParentEnvironmentSet)
                         parentEnvId = parentEnvironment?.Id;
                     else
-                        parentEnvId = this.Infrastructure.Environments.FirstOrDefault(e => string.Equals(e.Name, data.ParentEnvironmentName, StringComparison.OrdinalIgnoreCase))?.Id;
+                        parentEnvId = this.Infrastructure.Environments.FirstOrDefault(e => string.Equals(e.Name, env.ParentEnvironmentName, StringComparison.OrdinalIgnoreCase))?.Id;
 
                     await this.db.Environments_CreateOrUpdateEnvironmentAsync(this.Name, null, parentEnvId, env.Id).ConfigureAwait(false);
                     // SetVariablesAsync reads data.Id, so the existing id must be copied in first.
@@ -316,7 +316,8 @@ namespace Privobex.Common.WebApplication.SimpleHandlers.Api.Infrastructure
 
                     var data = (RoleJsonModel)this.Data;
 
-                    await this.db.ServerRoles_CreateOrUpdateServerRoleAsync(Name, null, null, null, null, null, null).ConfigureAwait(false);
+                    data.Id = (await this.db.ServerRoles_CreateOrUpdateServerRoleAsync(Name, null, null, null, null, null, null).ConfigureAwait(false)).Value;
+                    await SetVariablesAsync().ConfigureAwait(false);
                 }
                 public override async Task UpdateAsync()
                 {
