@@ -374,7 +374,7 @@ namespace Privobex.Common.WebApplication.SimpleHandlers.Api
 
             // Null is allowed only for reference types and Nullable<T>; a plain value type rejects
             // it.
-            if ((object)value == null)
+            if ((object)value == null || value.Type == JTokenType.Null)
             {
                 if (underlyingType.IsClass || underlyingType != targetType)
                     return null;
