@@ -431,11 +431,11 @@ namespace Privobex.Otter.PlanEditor
 
         private CallTemplateStatement ToCallTemplateStatement()
         {
-            // Inputs with empty values are omitted from the call. Outputs are all kept and parsed
+            // Inputs and outputs with empty values are omitted from the call. Outputs are parsed
             // as variable names, and a repeated Name makes ToDictionary throw.
             var qualifiedName = QualifiedName.Parse(this.TemplateName);
             var arguments = this.TemplateArguments.Where(a => !String.IsNullOrEmpty(a.Value)).ToDictionary(a => a.Name, a => a.Value);
-            var outArguments = this.TemplateOutputArguments?.ToDictionary(a => a.Name, a => RuntimeVariableName.Parse(a.Value));
+            var outArguments = this.TemplateOutputArguments?.Where(a => !String.IsNullOrEmpty(a.Value)).ToDictionary(a => a.Name, a => RuntimeVariableName.Parse(a.Value));
 
             return new CallTemplateStatement(qualifiedName, arguments, outArguments);
         }
@@ -704,6 +704,12 @@ namespace Privobex.Otter.PlanEditor
                 conflatedStatement.Asynchronous = stmt.Asynchronous;
                 conflatedStatement.AsyncToken = stmt.AsyncToken;
                 conflatedStatement.Timeout = (int?)stmt.Timeout?.TotalSeconds;
+                conflatedStatement.Exclusive = stmt.ExclusiveToken != null;
+                conflatedStatement.ExclusiveGlobal = stmt.ExclusiveToken?.StartsWith("!") ?? false;
+                conflatedStatement.ExclusiveToken = stmt.ExclusiveToken?.TrimStart('!');
+                conflatedStatement.ExecutionPolicy = stmt.Flags.GetValueOrDefault("executionPolicy");
+                conflatedStatement.Isolated = stmt.Isolation();
+                conflatedStatement.Credentials = stmt.Credentials();
                 conflatedStatement.Body = FromStatementBlock(stmt.Body);
 
                 return conflatedStatement;
@@ -845,12 +851,12 @@ namespace Privobex.Otter.PlanEditor
         };
 
         /// <summary>
-        /// A null AltBody makes the error handler fall back to the main Body, because
+        /// A null AltBody gives an empty error handler. It is passed as an empty list, because
         /// GetScopedStatementBlock treats null as "use Body".
         /// </summary>
         private TryStatement ToTryStatement() => new TryStatement(
             this.GetScopedStatementBlock(null),
-            GetScopedStatementBlock(this.AltBody)
+            GetScopedStatementBlock(this.AltBody ?? Enumerable.Empty<TsStatement>())
         );
 
         #endregion
