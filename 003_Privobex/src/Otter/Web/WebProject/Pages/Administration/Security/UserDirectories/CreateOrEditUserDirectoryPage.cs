@@ -198,10 +198,11 @@ namespace Privobex.Otter.Web.WebProject.Pages.Administration.Security.UserDirect
                         divSearchResults.Controls.Add(
                             InfoBox.Warning(new P("User ", new Element("code", txtTestUser.Value), " not found."))
                         );
-                        // The early return still falls through to the log and visibility steps
-                        // below, because it only exits the try block inside the lambda.
-                        return;
+                        // The found-user steps are skipped, and the log and visibility steps
+                        // below still run.
                     }
+                    else
+                    {
                     divSearchResults.Controls.Add(
                         InfoBox.Success(
                             new P("User ", new Element("code", txtTestUser.Value), " found: "),
@@ -227,6 +228,7 @@ namespace Privobex.Otter.Web.WebProject.Pages.Administration.Security.UserDirect
                                     new P("Is not member of ", new Element("code", testTestUserGroup.Value))
                                 )
                             );
+                    }
                     }
                 }
                 catch (Exception ex)
