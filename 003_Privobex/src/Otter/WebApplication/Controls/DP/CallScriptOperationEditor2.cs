@@ -304,13 +304,13 @@ namespace Privobex.Otter.WebApplication.Controls.DP
                 var outputs = new List<TextValueFragment>();
                 foreach (var param in model.Parameters)
                 {
-                    // Arguments are matched to parameters ignoring case. Parameters with no
-                    // matching argument are skipped.
+                    // Arguments are matched to parameters ignoring case. Every output parameter's
+                    // name is written; parameters with no matching argument get no input.
                     var arg = model.Arguments.FirstOrDefault(a => string.Equals(a.Name, param.Name, StringComparison.OrdinalIgnoreCase));
+                    if (param.Usage.HasFlag(ScriptParameterUsage.Output))
+                        outputs.Add(ProcessedString.Parse(param.Name).Value);
                     if (!string.IsNullOrEmpty(arg?.Value))
                     {
-                        if (param.Usage.HasFlag(ScriptParameterUsage.Output))
-                            outputs.Add(ProcessedString.Parse(arg.Name).Value);
                         dict.Add(arg.Name, ProcessedString.Parse(arg.Value).Value);
                     }
                 }
