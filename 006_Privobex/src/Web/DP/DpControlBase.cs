@@ -79,8 +79,8 @@ namespace Privobex.Web.DP
             return this;
         }
         /// <summary>
-        /// Copies every public property of the runtime source type onto the target. A property
-        /// without a setter or getter throws.
+        /// Copies every writable, non-indexed public property of the runtime source type that the
+        /// target has too. A property without a getter throws.
         /// </summary>
         protected static void CopyProperties<TSource, TTarget>(TSource source, TTarget target) where TTarget : TSource
         {
@@ -88,6 +88,8 @@ namespace Privobex.Web.DP
 
             foreach (var prop in props)
             {
+                if (!prop.CanWrite || prop.GetIndexParameters().Length > 0 || !prop.DeclaringType.IsInstanceOfType(target))
+                    continue;
                 prop.SetValue(target, prop.GetValue(source));
             }
         }

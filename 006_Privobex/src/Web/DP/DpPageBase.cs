@@ -66,8 +66,8 @@ namespace Privobex.Web.DP
         }
 
         /// <summary>
-        /// Copies every public property of the runtime source type onto the target. Read-only
-        /// properties throw.
+        /// Copies every writable, non-indexed public property of the runtime source type that the
+        /// target has too.
         /// </summary>
         protected static void CopyProperties<TSource, TTarget>(TSource source, TTarget target) where TTarget : TSource
         {
@@ -75,6 +75,8 @@ namespace Privobex.Web.DP
 
             foreach (var prop in props)
             {
+                if (!prop.CanWrite || prop.GetIndexParameters().Length > 0 || !prop.DeclaringType.IsInstanceOfType(target))
+                    continue;
                 prop.SetValue(target, prop.GetValue(source));
             }
         }

@@ -115,6 +115,8 @@ namespace Privobex.Otter.WebApplication.Controls.DP
         {
             foreach ( var prop in source.GetType().GetProperties() )
             {
+                if ( !prop.CanWrite || prop.GetIndexParameters().Length > 0 || !prop.DeclaringType.IsInstanceOfType( target ) )
+                    continue;
                 prop.SetValue( target, prop.GetValue( source ) );
             }
         }

@@ -97,13 +97,17 @@ namespace Privobex.Otter.WebApplication.Controls.DP
         }
 
         /// <summary>
-        /// Copies every public property found on the runtime type of source, so target must have
-        /// all of them; TTarget : TSource only guarantees the declared ones.
+        /// Copies every writable, non-indexed public property found on the runtime type of source
+        /// that target has too; TTarget : TSource only guarantees the declared ones.
         /// </summary>
         protected static void CopyProperties<TSource, TTarget>(TSource source, TTarget target) where TTarget : TSource
         {
             foreach (var prop in source.GetType().GetProperties())
+            {
+                if (!prop.CanWrite || prop.GetIndexParameters().Length > 0 || !prop.DeclaringType.IsInstanceOfType(target))
+                    continue;
                 prop.SetValue(target, prop.GetValue(source));
+            }
         }
         public bool IsModal()
         {
