@@ -194,12 +194,11 @@ namespace Privobex.Web.DP
 
                     var ctrlPolicy = (ctrl as IMandatoryClientIdPolicyContainer)?.IsIdRequired;
 
-                    // A control without its own policy inherits the current one. Because policy is
-                    // reassigned inside the loop, a sibling's explicit setting also carries over
-                    // to the siblings that follow it.
-                    policy = ctrlPolicy ?? policy;
+                    // A control without its own policy inherits the current one. A control's own
+                    // setting passes to its children only, not to the siblings that follow it.
+                    var childPolicy = ctrlPolicy ?? policy;
 
-                    if (policy == true && string.IsNullOrEmpty(ctrl.ID))
+                    if (childPolicy == true && string.IsNullOrEmpty(ctrl.ID))
                     {
                         if (!string.IsNullOrEmpty(parentId))
                             ctrl.ID = parentId + "_";
@@ -208,7 +207,7 @@ namespace Privobex.Web.DP
                     }
                     // Recursion passes the control's id, which may be null, as the prefix for its
                     // children.
-                    setIds.Invoke(ctrl.Controls, policy, ctrl.ID);
+                    setIds.Invoke(ctrl.Controls, childPolicy, ctrl.ID);
                 }
             };
             // Top-level controls get ids only if they opt in themselves.

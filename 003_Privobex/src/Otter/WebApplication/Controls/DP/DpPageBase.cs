@@ -302,8 +302,8 @@ namespace Privobex.Otter.WebApplication.Controls.DP
                         if (policyContainer != null)
                         {
                             // A null IsIdRequired keeps the policy inherited from the parent.
-                            policy = policyContainer.IsIdRequired ?? policy;
-                            if (policy == true && string.IsNullOrEmpty(policyContainer.ID))
+                            var childPolicy = policyContainer.IsIdRequired ?? policy;
+                            if (childPolicy == true && string.IsNullOrEmpty(policyContainer.ID))
                             {
                                 if (!string.IsNullOrEmpty(parentId))
                                     policyContainer.ID = parentId + "_";
@@ -314,7 +314,7 @@ namespace Privobex.Otter.WebApplication.Controls.DP
                             // down is the one just set, which may be null.
                             var simplePageControl = c as SimplePageControl;
                             if (simplePageControl != null)
-                                setIds(simplePageControl.Controls, policy, policyContainer.ID);
+                                setIds(simplePageControl.Controls, childPolicy, policyContainer.ID);
                         }
                     }
                 };
