@@ -49,8 +49,8 @@ namespace Privobex.Otter.WebApplication.Controls.DP
                 if (string.IsNullOrEmpty(fieldName))
                     throw new InvalidOperationException("x-inedodp-vprop is missing.");
 
-                // The field is looked up on TDataOut, but its value is read from the posted
-                // TDataIn, so the property must exist on both types.
+                // The field is looked up on TDataOut; its value is read by name from the posted
+                // TDataIn, or is null when the body is empty or TDataIn lacks the property.
                 var prop = typeof(TDataOut).GetProperty(fieldName);
                 if (prop == null)
                     throw new InvalidOperationException("Unknown x-inedodp-vprop for type: " + fieldName);
@@ -64,7 +64,9 @@ namespace Privobex.Otter.WebApplication.Controls.DP
                 // A new validator is created for every check, so the type needs a public
                 // parameterless constructor.
                 var serverValidator = (IDpServerValidator)Activator.CreateInstance(attrib.ServerValidatorType);
-                var results = serverValidator.Validate(fieldName, prop.GetValue(data, null), data);
+                var inProp = typeof(TDataIn).GetProperty(fieldName);
+                var value = data != null && inProp != null ? inProp.GetValue(data, null) : null;
+                var results = serverValidator.Validate(fieldName, value, data);
 
                 context.Response.ContentType = "application/json";
                 serializer.Serialize(context.Response.Output, results);
