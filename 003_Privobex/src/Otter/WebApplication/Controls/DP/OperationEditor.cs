@@ -91,16 +91,17 @@ namespace Privobex.Otter.WebApplication.Controls.DP
             foreach (var arg in action.Arguments)
             {
                 var name = arg.Key;
-                // TryGetValue sets name to null when the alias is unknown, and model[null] then
-                // throws. An argument key that is not an alias therefore never reaches the model
-                // under its own name.
-                argNameMap.TryGetValue(arg.Key, out name);
+                // TryGetValue sets name to null when the alias is unknown, so the argument key is
+                // then used under its own name.
+                if (!argNameMap.TryGetValue(arg.Key, out name))
+                    name = arg.Key;
                 model[name] = arg.Value;
             }
             foreach (var arg in action.OutArguments)
             {
                 var name = arg.Key;
-                argNameMap.TryGetValue(arg.Key, out name);
+                if (!argNameMap.TryGetValue(arg.Key, out name))
+                    name = arg.Key;
                 model[name] = arg.Value.ToString();
             }
 
