@@ -25,13 +25,16 @@ namespace Privobex.Otter.WebApplication.Controls.Layout
         protected OtterBanner(bool includeAdmin, object bannerTitle, params BannerSection[] bannerSections)
         {
             ctlBreadcrumb = new Breadcrumb();
+            this.Breadcrumb = ctlBreadcrumb;
+            this.Heading = new H1(bannerTitle);
 
             var banner = new Banner(
                 new BannerSection(
                     ctlBreadcrumb,
-                    new H1(bannerTitle)
+                    this.Heading
                 )
             );
+            this.Banner = banner;
 
             if (bannerSections != null)
                 AhControls.Add(banner.Controls, bannerSections);
