@@ -76,7 +76,7 @@ namespace Privobex.Otter.WebApplication.Controls
 			writer.WriteAttribute("type", "text/javascript");
 			// Binding only this element lets several components share one page without binding the
 			// whole document again.
-			writer.Write("ko.applyBindings(document.getElementById(\"");
+			writer.Write("ko.applyBindings({}, document.getElementById(\"");
 			writer.Write(HttpUtility.JavaScriptStringEncode(this.ID));
 			writer.Write("\"));");
 			writer.WriteEndTag();
