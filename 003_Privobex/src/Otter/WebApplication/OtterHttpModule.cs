@@ -160,7 +160,7 @@ public sealed class OtterHttpModule : PrivobexHttpModule
                 && !OtterConfig.Web.UsernamePasswordAuthenticationEnabled
                 && !OtterConfig.Web.SAMLAuthenticationEnabled
                 && string.IsNullOrEmpty(logonUser)
-                && UserContext.CurrentTaskChecker.CanPerformAnyTask(UserDirectory.AnonymousUser)
+                && !UserContext.CurrentTaskChecker.CanPerformAnyTask(UserDirectory.AnonymousUser)
             )
             {
                 //  500.19 "Configuration Data is Invalid" redirects to default page, even if logonUser (e.g. supplied by url rewrite) is present;
