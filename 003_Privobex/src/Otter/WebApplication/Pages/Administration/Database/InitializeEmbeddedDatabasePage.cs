@@ -143,6 +143,9 @@ internal sealed class InitializeEmbeddedDatabasePage : OtterSimplePage
 
                                 OutputReceived(result);
 
+                                if (result.ExitCode != 0)
+                                    throw new HttpException(500, "Could not execute change scripts.");
+
                                 // An empty or null ReturnUrl closes the modal instead of
                                 // redirecting.
                                 if (!string.IsNullOrEmpty(this.ReturnUrl))
