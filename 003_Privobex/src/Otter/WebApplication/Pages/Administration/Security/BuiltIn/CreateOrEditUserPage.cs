@@ -121,7 +121,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
                     var password = AH.Unprotect(txtPassword.Password);
                     if (!string.IsNullOrEmpty(password))
                     {
-                        BuiltInDirectory.SetPassword(txtUserName.Value, password, false);
+                        BuiltInDirectory.SetPassword(AH.CoalesceString(this.UserName, txtUserName.Value), password, false);
                     }
 
                     // Cached user and group data is cleared so that membership changes apply
