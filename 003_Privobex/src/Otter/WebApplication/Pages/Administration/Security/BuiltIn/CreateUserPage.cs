@@ -50,8 +50,8 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
             if (user != null)
             {
                 txtUsername.Value = user.User_Name;
-                // The disabled attribute blocks typing, but the value is still read back as the
-                // key on submit. The user name cannot be changed here.
+                // The disabled attribute blocks typing, and the browser does not submit the value,
+                // so the stored name is used as the key on submit. It cannot be changed here.
                 txtUsername.Attributes["disabled"] = "disabled";
                 txtPassword.DefaultText = "unchanged";
                 txtDisplayName.Value =  user.Display_Name;
@@ -83,8 +83,9 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
                     DB.Users_CreateOrUpdateGroup(name, null);
                 }
 
+                var userName = user == null ? txtUsername.Value : user.User_Name;
                 DB.Users_CreateOrUpdateUser(
-                    txtUsername.Value,
+                    userName,
                     txtDisplayName.Value,
                     txtEmailAddress.Value,
                     new XDocument(
@@ -97,7 +98,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
                 // it blank on edit keeps the current password.
                 if (!string.IsNullOrEmpty(txtPassword.Text))
                 {
-                    BuiltInDirectory.SetPassword(txtUsername.Value, txtPassword.Text);
+                    BuiltInDirectory.SetPassword(userName, txtPassword.Text);
                 }
 
                 this.CloseModalWindow();
