@@ -56,7 +56,6 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.BuiltIn
                         // The new password is passed as the close-window result; whatever opened
                         // the modal is what stores it.
                         this.CloseModalWindow(true, null, new { password = AH.Unprotect(txtPassword1.Password) });
-                        this.CloseModalWindow(true, null, null);
                     }
                 }
             };
