@@ -186,9 +186,11 @@ internal sealed class CreateOrEditUserDirectoryPage : OtterSimplePage
                     if (user is null)
                     {
                         divSearchResults.Controls.Add(InfoBox.Warning(new P("User ", new Element("code", txtTestUser.Value), " not found.")));
-                        // The early return leaves the handler before the log text area is added
-                        // and before the results panel is made visible, so a missing user's
-                        // warning depends on those steps being skipped.
+                        // The early return leaves the handler, so the log text area and the
+                        // results panel are shown here first.
+                        if (log.Length > 0)
+                            divSearchResults.Controls.Add(new Element("textarea", log.ToString()) { Style = "width:500px; height:50px;" });
+                        divSearchResults.Visible = true;
                         return;
                     }
                     else
@@ -277,6 +279,12 @@ internal sealed class CreateOrEditUserDirectoryPage : OtterSimplePage
             new SlimFormField("Directory name:", txtName),
 
             editor.EditorControl,
+            new SlimFormField("Test search:", txtTestSearch),
+            testBtn,
+            new SlimFormField("Test user:", txtTestUser),
+            new SlimFormField("Test user group:", txtTestUserGroup),
+            testUserBtn,
+            divSearchResults,
             new ActionButtonContainer(
                 new LeftAlignedButtonContainer(
                     new ButtonLink(SelectNewUserDirectoryTypePage.BuildUrl(), "Other Types") { Visible = !this.UserDirectoryId.HasValue, Color = ButtonColor.Gray, Solid = true }
