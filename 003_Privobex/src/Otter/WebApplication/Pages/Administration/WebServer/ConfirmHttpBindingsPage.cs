@@ -125,9 +125,9 @@ internal sealed class ConfirmHttpBindingsPage : OtterSimplePage
     {
         List<string> urls = [];
         if (HttpEnabled)
-            urls.Add($"http://{HttpHostname}:{HttpPort}");
+            urls.Add($"http://{HttpHostname}:{HttpPort ?? 8624}");
         if (HttpsEnabled)
-            urls.Add($"https://{HttpsHostname}:{HttpsPort}");
+            urls.Add($"https://{HttpsHostname}:{HttpsPort ?? 8625}");
 
         try
         {
@@ -161,12 +161,12 @@ internal sealed class ConfirmHttpBindingsPage : OtterSimplePage
         // Uses the same conditions as the warning, so a URL reservation is listed exactly for the
         // bindings that triggered it.
         if (this.HttpEnabled && ((this.HttpPort ?? 8624) <= 1024 || this.HttpHostname != "*"))
-            yield return $"netsh http add urlacl url=http://{this.HttpHostname}:{this.HttpPort}/ user=\"{userName}\"\n";
+            yield return $"netsh http add urlacl url=http://{this.HttpHostname}:{this.HttpPort ?? 8624}/ user=\"{userName}\"\n";
 
         if (this.HttpsEnabled)
         {
             if ((this.HttpsPort ?? 8625) <= 1024 || this.HttpsHostname != "*")
-                yield return $"netsh http add urlacl url=https://{this.HttpsHostname}:{this.HttpsPort}/ user=\"{userName}\"\n";
+                yield return $"netsh http add urlacl url=https://{this.HttpsHostname}:{this.HttpsPort ?? 8625}/ user=\"{userName}\"\n";
 
             // A certificate is bound per host and port only for a specific hostname; the wildcard
             // needs no sslcert command here.
@@ -177,7 +177,8 @@ internal sealed class ConfirmHttpBindingsPage : OtterSimplePage
                 {
                     // A fresh GUID is generated each time the page renders, so the appid differs
                     // between views. Braces are doubled to emit literal braces around it.
-                    yield return $"netsh http add sslcert hostnameport={this.HttpsHostname}:{this.HttpsPort} certhash={certInstance!.Thumbprint} certstorename={SharedConfig.WebServerCertificate.Store} appid={{{Guid.NewGuid()}}}";
+                    if (certInstance is not null)
+                        yield return $"netsh http add sslcert hostnameport={this.HttpsHostname}:{this.HttpsPort ?? 8625} certhash={certInstance.Thumbprint} certstorename={SharedConfig.WebServerCertificate.Store} appid={{{Guid.NewGuid()}}}";
                 }
                 finally
                 {
