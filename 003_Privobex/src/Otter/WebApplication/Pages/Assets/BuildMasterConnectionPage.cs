@@ -12,7 +12,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
     {
         public static string BuildUrl(int? raftId = null)
         {
-            return HttpArgumentProvider.BuildUrl<BuildMasterConnectionPage>();
+            return HttpArgumentProvider.BuildUrl<BuildMasterConnectionPage>(Arg(nameof(RaftId), raftId));
         }
 
         [QueryStringArgument(IsOptional = true)]

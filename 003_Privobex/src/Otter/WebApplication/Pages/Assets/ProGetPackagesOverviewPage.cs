@@ -12,7 +12,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
     {
         public static string BuildUrl(int? raftId = null)
         {
-            return HttpArgumentProvider.BuildUrl<ProGetPackagesOverviewPage>();
+            return HttpArgumentProvider.BuildUrl<ProGetPackagesOverviewPage>(Arg(nameof(RaftId), raftId));
         }
 
         [QueryStringArgument(IsOptional = true)]
