@@ -252,7 +252,7 @@ namespace Privobex.Otter.WebApplication.Pages.Assets
                 new StyledTable(
                     new StyledTableHeaderRow("Name", "Version", "Last Modified", ""),
                     GetTableRows(items, 4, (p, name) => new StyledTableRow(
-                        new PopupHyperlink { Href = EditTextTemplatePage.BuildUrl(raftId, p.ItemName), InnerText = p.ItemName },
+                        new PopupHyperlink { Href = EditTextTemplatePage.BuildUrl(raftId, p.ItemName, environment: this.RaftEnvironment), InnerText = p.ItemName },
                         new A(RaftItemVersionsPage.BuildUrl(raftId, p.ItemType, p.ItemName, null), AH.CoalesceString(p.ItemVersion, "N/A")) { Attributes = { { "title", "Click to view version history..." } } },
                         FormatRaftItemDate(p.LastWriteTime.UtcDateTime),
                         new ActionButtonContainer(new SmallDeleteActionButton(ActionHandlerDirective.CreateAsync(DeletePlan, raftId, p.ItemName, this.RaftEnvironment), "Are you sure you want to delete this template?\n\n This cannot be undone.") { RefreshOnClose = true }) { Visible = canManage }
