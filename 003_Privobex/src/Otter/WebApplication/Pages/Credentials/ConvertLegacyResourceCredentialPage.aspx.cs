@@ -39,6 +39,11 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials
         protected override void CreateChildControls()
         {
             var data = DB.Credentials_GetCredential(this.CredentialId);
+            if (data == null)
+            {
+                this.CloseModalWindow();
+                return;
+            }
             // A null result means the stored XML did not deserialize to a ResourceCredentials, so
             // the modal closes without offering a conversion.
             var credential = Persistence.DeserializeFromPersistedObjectXml<ResourceCredentials>(data.Configuration_Xml, true);
@@ -112,14 +117,13 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials
 
                         if (!noResource)
                         {
-                            // The old credential name is passed as the last argument, so the new
-                            // resource refers to a credential of that name rather than to the name
-                            // typed for the new credential.
+                            // The name typed for the new credential is passed as the last argument
+                            // when one is created; otherwise the old credential name is passed.
                             context.SecureResources_CreateOrUpdateSecureResource(
                                 txtResourceName.Value,
                                 null, "G",
                                 Persistence.SerializeToPersistedObjectXml(resource),
-                                data.Credential_Name
+                                noCred ? data.Credential_Name : txtCredentialName.Value
                             );
                         }
 
