@@ -144,6 +144,11 @@ internal sealed class EditSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
             // The environment is read from the posted dropdown, so permission is checked again
             // below for the submitted environment.
             var environmentId = AH.ParseInt(ddlEnvironment.SelectedValue);
+            if (!UserContext.Current.CanPerformTask(new ScopedTask(OtterSecuredTask.Credentials_Manage, environmentId)))
+            {
+                this.CloseModalWindow();
+                return;
+            }
 
             // Without the credentials task this passes null and not false, which lets the stored
             // setting be kept rather than cleared.

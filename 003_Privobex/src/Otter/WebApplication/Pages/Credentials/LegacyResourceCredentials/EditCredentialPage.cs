@@ -161,6 +161,7 @@ namespace Privobex.Otter.WebApplication.Pages.Credentials.LegacyResourceCredenti
                     var name = (string)txtName.Value;
                     // An empty selection ("(any)") is meant to yield no environment id.
                     var environmentId = AH.ParseInt((string)ctlEnvironment.SelectedValue);
+                    WebUserContext.ValidatePrivileges(OtterSecuredTask.Credentials_Manage, environmentId);
                     // Assumes every offered credential type carries ScriptAliasAttribute; the
                     // alias is the stored type name.
                     var type2 = type.GetCustomAttribute<ScriptAliasAttribute>().Alias;
