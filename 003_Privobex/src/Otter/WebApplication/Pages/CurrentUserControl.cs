@@ -27,7 +27,7 @@ internal sealed class CurrentUserControl : ISimpleControl
         if (!string.IsNullOrEmpty(displayName))
             writer.Write($"<span title=\"ID: {HttpUtility.HtmlAttributeEncode(username)}\">{HttpUtility.HtmlEncode(displayName)}</span>");
         else if (!string.IsNullOrEmpty(username))
-            writer.Write("Logged in as: " + username);
+            writer.Write("Logged in as: " + HttpUtility.HtmlEncode(username));
         else
             writer.Write("Not logged in");
     }
