@@ -90,9 +90,9 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
 
             var createJobActionLink = new PostBackButtonLink(sourceJob == null ? "Create Job" : "Rerun Job", () =>
             {
-                // The job is always built from the template's configuration, not the source job's;
-                // only the targeting, arguments and variables entered on the form carry over.
-                var config = template.JobConfiguration;
+                // The job is built from the source job's configuration when present, else the template's;
+                // the targeting, arguments and variables entered on the form are then applied.
+                var config = jobConfig ?? template.JobConfiguration;
                 if (template.TemplateUsage.HasFlag(JobTemplateUsage.WithServerSelection))
                     ctlTargeting.WriteToInstance(config);
                 if (template.TemplateUsage.HasFlag(JobTemplateUsage.WithArguments))
@@ -127,7 +127,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                 {
                     Visible = !string.IsNullOrEmpty(templateInfo.JobTemplate.Description)
                 },
-                new SlimFormField("Script to run:", template.JobConfiguration.ScriptId.ItemName),
+                new SlimFormField("Script to run:", (jobConfig ?? template.JobConfiguration).ScriptId.ItemName),
                 new SimplePageControl(
                     new SlimFormField("Arguments:", txtJobArguments)
                     {
