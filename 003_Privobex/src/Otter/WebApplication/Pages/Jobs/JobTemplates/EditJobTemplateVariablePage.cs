@@ -109,7 +109,7 @@ internal sealed class EditJobTemplateVariablePage : JobTemplateEditorPage
 
         var chkInitialValue = new AhCheckboxInput
         {
-            Checked = !string.IsNullOrEmpty(variable?.InitialValue),
+            Checked = bool.TryParse(variable?.InitialValue, out var initiallyChecked) && initiallyChecked,
             LabelText = "Initially checked"
         };
 
@@ -194,12 +194,9 @@ internal sealed class EditJobTemplateVariablePage : JobTemplateEditorPage
                 : variable.Type == VariableTemplateType.Constant ? txtConstantValue.Value
                 : txtInitialValue.Value;
             variable.Required = chkRequired.Checked;
-            // Only ever sets Sensitive to true; unchecking does not clear a value already saved as
-            // true.
-            if (chkSensitive.Checked)
-            {
-                variable.Sensitive = chkSensitive.Checked;
-            }
+            // Sensitive follows its box. For types other than Constant the box is hidden but still
+            // posted, so a variable made sensitive from a script parameter stays sensitive.
+            variable.Sensitive = chkSensitive.Checked;
 
             // One value per line, with blank lines dropped and whitespace trimmed; for example
             // "a\n\n b " becomes ["a","b"]. Non-list types get null.
