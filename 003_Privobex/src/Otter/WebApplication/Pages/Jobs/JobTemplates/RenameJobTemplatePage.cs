@@ -53,8 +53,10 @@ internal sealed class RenameJobTemplatePage : OtterSimplePage
             {
                 // Any working copy under the old name is discarded, so the renamed template starts
                 // from the saved content.
-                Otter.Data.DB.TemporaryFiles_DeleteFile(GetWorkingFilePath(this.TemplateId));
                 var newId = new RaftItemId(this.TemplateId.RaftId, RaftItemType.JobTemplate, txtName.Value);
+                if (newId != this.TemplateId && Otter.Jobs.JobTemplate.LoadFromRaft(newId).Exists)
+                    throw new InvalidOperationException($"A job template named {txtName.Value} already exists in this raft.");
+                Otter.Data.DB.TemporaryFiles_DeleteFile(GetWorkingFilePath(this.TemplateId));
                 // The item is written under the new id before the old one is deleted, so a failed
                 // write never loses the template. An unchanged name just rewrites the same item.
                 RaftItems.WriteItem(newId, this.templateInfo.Value.JobTemplate!.ToJson());
