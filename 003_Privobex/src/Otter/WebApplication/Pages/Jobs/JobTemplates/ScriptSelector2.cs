@@ -80,6 +80,8 @@ internal sealed class ScriptSelector2 : SimplePageControl
             // Setting null yields a null key, which clears the type selection and leaves every
             // list unchanged.
             var key = getItemKey(value);
+            if (key != null && !this.scriptLists.ContainsKey(key))
+                key = null;
             this.ddlScriptType.SelectedValue = key;
             if (key != null)
                 this.scriptLists[key].SelectedValue = value.ToString();
