@@ -53,7 +53,7 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                                 CreateOrEditJobPage.BuildUrl(j.Job.JobType_Code, null, j.Job.Job_Id),
                                 j.Job.Job_Name
                             ),
-                            j.Schedule.GetDescription().ToControl(),
+                            j.Schedule == null ? "-" : j.Schedule.GetDescription().ToControl(),
                             j.Job.LatestCompleted_Execution_Id == null ? "-" : new A(ExecutionDetailsPage.BuildUrl(j.Job.LatestCompleted_Execution_Id.Value), Privobex.Otter.Web.WUtil.FormatUtcDateTime(j.Job.LatestCompleted_Execution_Start_Date, Otter.Web.DateTimeFormat.Auto)),
                             new StyledTableCell(
                                 new I(j.Job.Plan_Name == null ? "all servers" : "none specified") { Visible = j.TargetAll },
