@@ -61,12 +61,12 @@ namespace Privobex.Otter.WebApplication.Pages.Jobs
                                }).Select(j =>
                                {
                                    // An explicit Start_Date is shown ahead of the schedule's
-                                   // computed next run. When Start_Date is null, Schedule must not
-                                   // be null, since GetNextRunTime is called on it.
+                                   // computed next run. When both Start_Date and Schedule are
+                                   // null, no run time is known and a placeholder is shown.
                                    return new StyledTableRow(
                                        new ModalHyperLink(CreateOrEditJobPage.BuildUrl(jobType: j.Job.JobType_Code, jobId: j.Job.Job_Id), j.Job.Job_Name),
                                        DataDomain<JobTypeCode>.GetName(j.Job.JobType_Code),
-                                       WUtil.FormatUtcDateTime(j.Job.Start_Date ?? j.Schedule.GetNextRunTime()),
+                                       j.Job.Start_Date == null && j.Schedule == null ? (object)"unknown" : WUtil.FormatUtcDateTime(j.Job.Start_Date ?? j.Schedule.GetNextRunTime()),
                                        new StyledTableCell(
                                            new SimpleHtml.I(j.Job.Plan_Name == null ? "all servers" : "none specified") { Visible = j.TargetAll },
                                            new InlineButtonContainer(
