@@ -89,7 +89,7 @@ namespace Privobex.Otter.WebApplication.Pages
                 if (LicensingInformation.HasEnterpriseFeatures)
                 {
                     // enterprise can redirect immediately UNLESS multiple login methods
-                    if (!Authentication.IsMultipleLoginMethodsEnabled)
+                    if (!Authentication.IsMultipleLoginMethodsEnabled && !string.IsNullOrEmpty(this.samlUrl.Value.resetUrl))
                     {
                         // The request ends here with a redirect to the identity provider. No
                         // controls are added, so the rest of the page is never built for this
@@ -204,16 +204,15 @@ namespace Privobex.Otter.WebApplication.Pages
                 );
             }
 
-            // A single method is rendered without tabs. This assumes at least one entry exists;
-            // with an empty list, indexing [0] throws, because ?. on the list does not guard the
-            // index.
+            // A single method is rendered without tabs. With an empty list, no login form content
+            // is added.
             if (dictionary.Count > 1)
             {
                 ctlLoginForm.Controls.Add(
                     new TabbedContainer(dictionary)
                 );
             }
-            else
+            else if (dictionary.Count == 1)
             {
                 ctlLoginForm.Controls.Add(
                     dictionary?[0]?.Contents
