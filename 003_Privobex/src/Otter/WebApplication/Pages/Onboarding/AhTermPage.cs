@@ -58,6 +58,7 @@ namespace Privobex.Otter.WebApplication.Pages.Onboarding
 
 
         [CanonicalUrl("/demo/ahterm/command")]
+        [SecuredTaskRequired(OtterSecuredTask.Admin_ConfigureOtter)]
         internal sealed class AhTermHandler : SimpleHandler
         {
             private List<AhTermLine> lines = new List<AhTermLine>();
