@@ -28,7 +28,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
             try
             {
                 // Templates are listed ahead of the top-level statements, in declaration order.
-                tsScript.Statements = output.Script.Templates?.Select(s => BuildOsveStatement(s.Value)).Concat(output.Script.Statements.Select(BuildOsveStatement)).ToList();
+                tsScript.Statements = (output.Script.Templates?.Select(s => BuildOsveStatement(s.Value)) ?? Enumerable.Empty<OsveStatement>()).Concat(output.Script.Statements.Select(BuildOsveStatement)).ToList();
             }
             catch (Exception ex)
             {
