@@ -68,6 +68,12 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
 
         protected override async Task CreateChildControlsAsync()
         {
+            if (!this.CanViewRaftItem())
+            {
+                this.MainContent.Add(InfoBox.Info(new P("You do not have permission to view these items.")));
+                return;
+            }
+
             var raftItems = await this.getRaftItems.ValueAsync;
             var sourceVersions = await this.getSourceRaftItemVersions.ValueAsync;
             var targetVersions = await this.getTargetRaftItemVersions.ValueAsync;
