@@ -102,9 +102,11 @@ internal sealed class CreatePlanPage : OtterSimplePage, IPrivilegesValidator
                                     [],
                                     new ScopedStatementBlock([])
                                 ).Write(resultSb);
+                                planName = resultTw.ToString();
                             }
 
-                            // The stored content is just the plan name; the path and the name are
+                            // The stored content is the plan name, or the module definition for
+                            // module scripts; the path and the name are
                             // combined into one canonical item path.
                             await RaftItems.WriteItemAsync(this.PlanType, RaftPathUtil.MakeCanonical(txtPath.Value, txtPlanName.Value), planName);
                             if (this.PlanType == RaftItemType.ModulesScript)
