@@ -553,7 +553,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans.Editor
         {
             return new TryStatement(
                 this.GetScopedStatementBlock(),
-                this.GetScopedStatementBlock(this.AltBody)
+                this.GetScopedStatementBlock(this.AltBody ?? Enumerable.Empty<TsStatement>())
             );
         }
         private static TsStatement FromDynamicStatement(TryStatement statement)
