@@ -98,8 +98,8 @@ namespace Privobex.Otter.WebApplication.Pages.Plans
                     throw new HttpException(400, "Raft does not support versioning.");
                 }
 
-                // When Count is absent or does not parse to a number, 25 rows are shown.
-                foreach (var version in versions.Take(Privobex.AH.ParseInt(this.Count) ?? 25))
+                // When Count is "all", every version is shown; when it is absent or does not parse to a number, 25 rows are shown.
+                foreach (var version in string.Equals(this.Count, "all", StringComparison.OrdinalIgnoreCase) ? versions : versions.Take(Privobex.AH.ParseInt(this.Count) ?? 25))
                 {
                     any = true;
 
