@@ -154,7 +154,8 @@ internal sealed class ListRaftsPage : OtterSimplePage
             }
             else
             {
-                controlDescription = repository.GetDescription().ToControl();
+                using (repository)
+                    controlDescription = repository.GetDescription().ToControl();
             }
 
             // The same id feeds the edit, browse, export and delete links, so all of them in a row
