@@ -238,8 +238,6 @@ internal static class RaftItemsUtil
                 if (!string.IsNullOrEmpty(currentPath))
                 {
                     var upFolder = currentPath.LastIndexOf('/') == -1 ? null : currentPath[..currentPath.LastIndexOf('/')];
-                    // This plain ".." row is added in addition to the linked ".." row below.
-                    folderRows.Add(new AhTableRow(".."));
                     // Going up to the root resets the raft to default; a nested parent keeps the
                     // current raft.
                     folderRows.Add(new AhTableRow(new AhTableCell(new A(CreateFolderIcon(), "..") { Href = folderUrlFactory(upFolder, upFolder == null ? default : currentRaftId) }) { ColumnSpan = colSpan }));
