@@ -43,7 +43,8 @@ namespace Privobex.Otter.WebApplication.Pages.Reference
                 var name = info.StoredProc_Name;
                 var returnType = info.ReturnType_Name;
                 var parameters = typeof(DB).GetMethod(info.StoredProc_Name, BindingFlags.Static | BindingFlags.Public)?.GetParameters()
-                    ?.Select(arg => (name: arg.Name, type: Nullable.GetUnderlyingType(arg.ParameterType) ?? arg.ParameterType));
+                    ?.Select(arg => (name: arg.Name, type: Nullable.GetUnderlyingType(arg.ParameterType) ?? arg.ParameterType))
+                    ?? Enumerable.Empty<(string name, Type type)>();
 
                 var dataTables = info.DataTableNames_Csv?.Split(',').Where(s => !string.IsNullOrEmpty(s)).ToArray() ?? Array.Empty<string>();
                 var props = info.OutputPropertyNames_Csv?.Split(',').Where(s => !string.IsNullOrEmpty(s)).ToArray() ?? Array.Empty<string>();
