@@ -85,7 +85,14 @@ namespace Privobex.Otter.WebApplication.Pages.Scripts
                         return new ValidationResults(false, "invalid script name");
                     }
 
-                    var newScriptExists = RaftItems.GetItem(this.ScriptId.ItemType, value).Exists;
+                    var newName = value;
+                    var dotIndex = this.ScriptId.ItemName.LastIndexOf('.');
+                    if (dotIndex > 0 && !newName.EndsWith(this.ScriptId.ItemName.Substring(dotIndex), StringComparison.OrdinalIgnoreCase))
+                    {
+                        newName += this.ScriptId.ItemName.Substring(dotIndex);
+                    }
+
+                    var newScriptExists = RaftItems.GetItem(this.ScriptId.ItemType, newName).Exists;
 
                     if (newScriptExists)
                     {
