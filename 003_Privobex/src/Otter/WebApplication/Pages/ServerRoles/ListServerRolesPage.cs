@@ -48,9 +48,9 @@ internal sealed class ListServerRolesPage : OtterSimplePage, IPrivilegesValidato
         var privilegedEnvironmentIds = allEnvs.Select(e => e.Environment_Id).ToHashSet();
 
         var roles = db.ServerRoles_SearchServerRoles(this.EnvironmentId).ToList();
-        // Passing the same EnvironmentId as the role search keeps each role's environment list in
-        // step with the rows returned.
-        var envsByRole = db.ServerRoles_GetServerRolesEnvironments(this.EnvironmentId, null).ToList();
+        // Every environment of each role is fetched, whatever the filter, so the privilege check
+        // and the environment list cover all of a role's environments.
+        var envsByRole = db.ServerRoles_GetServerRolesEnvironments(null, null).ToList();
 
         var rowData = roles
             .GroupJoin(envsByRole, r => r.ServerRole_Id, re => re.ServerRole_Id,
@@ -120,9 +120,11 @@ internal sealed class ListServerRolesPage : OtterSimplePage, IPrivilegesValidato
     }
 
     /// <summary>
-    /// Left empty, so the page adds no privilege check beyond those applied per row above.
+    /// Requires rights to view servers or manage server roles; rows are further filtered per environment above.
     /// </summary>
     void IPrivilegesValidator.ValidatePrivileges()
     {
+        if (!WebUserContext.CanPerformTask(OtterSecuredTask.Roles_Manage))
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.Servers_View);
     }
 }
