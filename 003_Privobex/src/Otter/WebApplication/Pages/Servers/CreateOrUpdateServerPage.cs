@@ -385,7 +385,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                     new SelectListItem("AES", "enc-aes", tcpAgent?.EncryptionKey != null),
                     new SelectListItem("SSL", "enc-ssl", tcpAgent?.SslRequired ?? false)
                 );
-                this.chkRequireSsl = new SimpleCheckBox { Text = "Only connect using SSL" };
+                this.chkRequireSsl = new SimpleCheckBox { Text = "Only connect using SSL", Checked = tcpAgent?.SslRequired ?? false };
                 this.txtEncryptionKey = new SimpleInput
                 {
                     Value = AgentEndpoint.FormatEncryptionKey(tcpAgent?.EncryptionKey ?? new byte[0]),
