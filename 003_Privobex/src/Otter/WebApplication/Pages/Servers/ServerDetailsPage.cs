@@ -15,6 +15,7 @@ using Privobex.Otter.Extensions.Agents.Tcp;
 using Privobex.Otter.Licensing;
 using Privobex.Otter.Servers;
 using Privobex.Otter.Web;
+using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Controls;
 using Privobex.Otter.WebApplication.Controls.Layout;
 using Privobex.Otter.WebApplication.Controls.Variables;
@@ -39,8 +40,8 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
 {
     /// <summary>
     /// Page for a single managed server; the ManageAgents task is required to open it at all, while
-    /// finer permissions (UserCanManageServers, UserCanRemediateServer) only hide individual links
-    /// and buttons.
+    /// finer permissions (UserCanManageServers, UserCanRemediateServer) hide individual links and
+    /// buttons; unassigning a role also checks Servers_Manage on the server's environments.
     /// </summary>
     [PageTitle("Server Details")]
     [CanonicalUrl("/servers/details")]
@@ -168,7 +169,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                             new InlineButtonContainer(new ServerRoleButtonLink(sr)) { Small = true },
                             (this.Server?.Active_Indicator == YNIndicator.No) ? InfoBlock.Unknown("Disabled") : serverStatus.CreateInfoBlock(),
                             roleStatus.CreateInfoBlock(),
-                            new AhTableCell(new ModalHyperLink(CreateRemediatingJobPage.BuildUrl(server.Server_Id, sr.ServerRole_Id), "") { Visible = (server.RoutineConfigurationUsage_Code == "M" && serverStatus.IsDrifted && this.UserCanRemediateServer), Class = "icon run", Title = "Remediate drift..." }, new SmallDeleteActionButton(ActionHandlerDirective.CreateAsync<int, int>(UnassignRole, server.Server_Id, sr.ServerRole_Id)) { UpdateOnClose = rolesTable })
+                            new AhTableCell(new ModalHyperLink(CreateRemediatingJobPage.BuildUrl(server.Server_Id, sr.ServerRole_Id), "") { Visible = (server.RoutineConfigurationUsage_Code == "M" && serverStatus.IsDrifted && this.UserCanRemediateServer), Class = "icon run", Title = "Remediate drift..." }, new SmallDeleteActionButton(ActionHandlerDirective.CreateAsync<int, int>(UnassignRole, server.Server_Id, sr.ServerRole_Id)) { UpdateOnClose = rolesTable, Visible = this.UserCanManageServers })
                         )
                     );
                 }
@@ -187,7 +188,7 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                     rolesTable.AddRow(
                         new AhTableRow(
                             new InlineButtonContainer(new ServerRoleButtonLink(sr)) { Small = true },
-                            new AhTableCell(new SmallDeleteActionButton(ActionHandlerDirective.CreateAsync<int, int>(UnassignRole, server.Server_Id, sr.ServerRole_Id)) { UpdateOnClose = rolesTable })
+                            new AhTableCell(new SmallDeleteActionButton(ActionHandlerDirective.CreateAsync<int, int>(UnassignRole, server.Server_Id, sr.ServerRole_Id)) { UpdateOnClose = rolesTable, Visible = this.UserCanManageServers })
                         )
                     );
                 }
@@ -239,6 +240,8 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
             var server = serverInfo.Servers_Extended.FirstOrDefault();
             if (server == null)
                 return;
+            if (!WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Servers_Manage, serverInfo.Environments_Slim.Select(e => e.Environment_Id)))
+                throw new SecuredTaskDeniedException(OtterSecuredTask.Servers_Manage, WebUserContext.UserInfo.Name);
 
             // This is deferred and is enumerated only by string.Join below, giving a
             // comma-separated ID list, for example "3,7". An empty list produces an empty string,
