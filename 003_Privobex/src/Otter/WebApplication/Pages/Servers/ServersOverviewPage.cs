@@ -382,16 +382,21 @@ namespace Privobex.Otter.WebApplication.Pages.Servers
                     }
                 }
                 var statusFilter = ParseStatusFilter(this.Status);
-                // AnyError requires both checks below: the latest collection run failed and the
-                // agent status is Error.
-                if (statusFilter == StatusFilter.ExecutionError || statusFilter == StatusFilter.AnyError)
+                // AnyError keeps a server when either check below holds: the latest collection run
+                // failed or the agent status is Error.
+                if (statusFilter == StatusFilter.ExecutionError)
                 {
                     if (s.Latest_CollectionRun_Execution_Status != ExecutionStatus.Error)
                         continue;
                 }
-                if (statusFilter == StatusFilter.AgentError || statusFilter == StatusFilter.AnyError)
+                if (statusFilter == StatusFilter.AgentError)
                 {
                     if (s.ServerStatus_Code != ServerStatusCode.Error)
+                        continue;
+                }
+                if (statusFilter == StatusFilter.AnyError)
+                {
+                    if (s.Latest_CollectionRun_Execution_Status != ExecutionStatus.Error && s.ServerStatus_Code != ServerStatusCode.Error)
                         continue;
                 }
                 if (statusFilter == StatusFilter.Current)
