@@ -45,13 +45,14 @@ internal sealed class UpgradeAgentPage : OtterSimplePage
         var selected = new List<string>();
         if (!string.IsNullOrWhiteSpace(this.ServerIds))
         {
-            // Maps each id to its name among the listed servers only. An id that is not a number,
-            // or that is not among the TCP-agent servers, throws here.
+            // Maps each id to its name among the listed servers only. An id that is not a number
+            // throws here; an id that is not among the TCP-agent servers is skipped.
             var lookup = servers.ToSortedList(s => s.Server_Id, s => s.Server_Name);
             selected.AddRange(
                 this.ServerIds
                     .Split(',')
                     .Select(int.Parse)
+                    .Where(i => lookup.ContainsKey(i))
                     .Select(i => lookup[i])
             );
         }
