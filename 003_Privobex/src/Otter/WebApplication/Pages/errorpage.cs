@@ -54,6 +54,16 @@ namespace Privobex.Otter.WebApplication.Pages
             // Both response code and rendered content come from this one lookup, so they always
             // describe the same error.
             var error = this.GetErrorInfo();
+            if (error == null)
+            {
+                base.Context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                Title = "Unexpected Error";
+                this.MainContent.Add(
+                    new Banner("Unexpected Error"),
+                    new ContentContainer(new Div(new H2($"({(int)HttpStatusCode.InternalServerError}) Unexpected Error")))
+                );
+                return;
+            }
 
             // The response carries the error's own status code rather than 200, so clients see the
             // failure even though a page renders.
@@ -88,7 +98,7 @@ namespace Privobex.Otter.WebApplication.Pages
         }
         /// <summary>
         /// A cached key wins over an error passed to the constructor; with neither present the
-        /// result is null and the caller dereferences it.
+        /// result is null and the caller renders a generic error.
         /// </summary>
         private WebError GetErrorInfo()
         {
