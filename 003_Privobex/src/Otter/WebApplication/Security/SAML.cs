@@ -180,7 +180,7 @@ internal sealed class SamlAuthnResponse
             if (!OtterConfig.Saml.MapGroups)
                 return Array.Empty<string>();
 
-            return Attributes.GetValueOrDefault(this.AttributeConfig.Groups);
+            return Attributes.GetValueOrDefault(this.AttributeConfig.Groups) ?? Array.Empty<string>();
         }
     }
 }
