@@ -1,6 +1,6 @@
 namespace Privobex.Otter.WebApplication.Security
 {
-    internal enum SecuredTask
+    public enum SecuredTask
     {
         Admin_ConfigureOtter = 1,
         Admin_ViewErrorLog,
