@@ -130,9 +130,9 @@ public sealed class LdapDirectory : LdapDirectoryBase
                 searcher.SearchRoot = new DirectoryEntry(this.SearchRootPath);
             }
 
-            // Overwrites the combined filter from CreateGroupSearcher, so only the CN clause
-            // applies here and the group filter base is not used.
-            searcher.Filter = ldapWhere;
+            // Replaces the combined filter from CreateGroupSearcher with the CN clause ANDed with
+            // the group filter base, so only groups match.
+            searcher.Filter = string.Format("(&{0}{1})", ldapWhere, this.GroupsFilterBase);
 
             var result = searcher.FindOne();
 

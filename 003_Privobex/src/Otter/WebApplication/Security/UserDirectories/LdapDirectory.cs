@@ -101,7 +101,7 @@ namespace Privobex.Otter.WebApplication.Security.UserDirectories
                 if (!string.IsNullOrEmpty(this.SearchRootPath))
                     ds.SearchRoot = new DirectoryEntry(this.SearchRootPath);
 
-                ds.Filter = filter;
+                ds.Filter = string.Format("(&{0}{1})", filter, this.GroupsFilterBase);
 
                 var result = ds.FindOne();
                 // The group's name is read from the user-name property, so a group without that
