@@ -202,7 +202,8 @@ namespace Privobex.Otter.WebApplication.Security.UserDirectories
                 using (var searcher = this.CreateSearcher(id.Domain))
                 {
                     searcher.Filter = filter;
-                    foreach (SearchResult result in searcher.FindAll())
+                    using (var results = searcher.FindAll())
+                    foreach (SearchResult result in results)
                     {
                         var foundId = DomainId.GetFromSearchResult(result);
                         if (foundId != null)
@@ -280,7 +281,7 @@ namespace Privobex.Otter.WebApplication.Security.UserDirectories
             using (var searcher = this.CreateSearcher())
             {
                 searcher.Filter = filter;
-                var results = searcher.FindAll();
+                using (var results = searcher.FindAll())
 
                 foreach (SearchResult result in results)
                 {
@@ -315,7 +316,7 @@ namespace Privobex.Otter.WebApplication.Security.UserDirectories
                 using (var searcher = this.CreateSearcher(domain))
                 {
                     searcher.Filter = filter;
-                    var results = searcher.FindAll();
+                    using (var results = searcher.FindAll())
 
                     foreach (SearchResult result in results)
                     {
