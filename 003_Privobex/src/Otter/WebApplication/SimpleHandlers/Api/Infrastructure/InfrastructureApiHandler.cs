@@ -280,9 +280,9 @@ internal sealed class InfrastructureApiHandler : ApiKeySecuredHandler
                 }
 
                 // When the body set the parent, the resolved parent is used, and an empty name
-                // clears it. Otherwise the name is looked up again without failing when it is
-                // missing, which passes a null id.
-                var parentId = data.ParentEnvironmentSet ? parent?.Id : this.Infrastructure.Environments.FirstOrDefault(e => string.Equals(e.Name, data.ParentEnvironmentName, StringComparison.OrdinalIgnoreCase))?.Id;
+                // clears it. Otherwise the stored parent name is looked up without failing when it
+                // is missing, which passes a null id.
+                var parentId = data.ParentEnvironmentSet ? parent?.Id : this.Infrastructure.Environments.FirstOrDefault(e => string.Equals(e.Name, environment.ParentEnvironmentName, StringComparison.OrdinalIgnoreCase))?.Id;
                 data.Id = (await this.db.Environments_CreateOrUpdateEnvironmentAsync(this.Name, null, parentId, environment.Id).ConfigureAwait(false)).Value;
                 await this.SetVariablesAsync().ConfigureAwait(false);
             }
