@@ -127,9 +127,12 @@ internal sealed class PowerShellAgentConnection : AgentConnection
     {
         try
         {
-            // The client is replaced, not disposed; the cached remote host keeps the client it was
-            // built with.
+            // The client is replaced, not disposed; the cached remote host is released so that it
+            // is built again with the new client.
             this.Client = await PowerShellAgentClient.ConnectAsync(this.connectionInfo).ConfigureAwait(false);
+            var oldHost = this.remoteHost;
+            this.remoteHost = null;
+            oldHost?.Dispose();
             return true;
         }
         catch
@@ -139,8 +142,8 @@ internal sealed class PowerShellAgentConnection : AgentConnection
     }
 
     /// <summary>
-    /// Builds and caches the remote host once; later calls return the same instance even if the
-    /// client changed.
+    /// Builds and caches the remote host once; later calls return the same instance until a
+    /// restart replaces the client.
     /// </summary>
     private async ValueTask<ScriptableRemoteAgentHost> GetRemoteHostAsync()
     {
