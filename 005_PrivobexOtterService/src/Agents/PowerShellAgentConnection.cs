@@ -142,8 +142,8 @@ internal sealed class PowerShellAgentConnection : AgentConnection
     }
 
     /// <summary>
-    /// Builds and caches the remote host once; later calls return the same instance until a
-    /// restart replaces the client.
+    /// Builds and caches the remote host on the first successful call; later calls return the same
+    /// instance until a restart replaces the client.
     /// </summary>
     private async ValueTask<ScriptableRemoteAgentHost> GetRemoteHostAsync()
     {
@@ -158,7 +158,7 @@ internal sealed class PowerShellAgentConnection : AgentConnection
             // Missing environment information is treated as Windows.
             var platform = environment?.Platform ?? PrivobexAgentPlatform.Windows;
 
-            this.remoteHost = new ScriptableRemoteAgentHost(
+            var host = new ScriptableRemoteAgentHost(
                 this.Client.TempPath,
                 platform == PrivobexAgentPlatform.Windows ? "Otter.Agent.exe" : "Otter.Agent",
                 platform == PrivobexAgentPlatform.Windows ? AgentBinaries.Win64Digest : AgentBinaries.Linux64Digest,
@@ -167,11 +167,12 @@ internal sealed class PowerShellAgentConnection : AgentConnection
             );
             // The open callback looks up the same dictionary key, so it only works for names taken
             // from localExtensionFiles.
-            await this.remoteHost.EnsureAgentBinariesAsync(
+            await host.EnsureAgentBinariesAsync(
                 () => AgentBinaries.GetAgentUpdatePackage(platform),
                 localExtensionFiles,
                 f => Privobex.IO.FileEx.Open(localExtensions[f].Path, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.SequentialScan | FileOptions.Asynchronous)
             ).ConfigureAwait(false);
+            this.remoteHost = host;
         }
         return this.remoteHost;
     }

@@ -105,7 +105,7 @@ internal sealed class SshAgentConnection : AgentConnection
         }
     }
     /// <summary>
-    /// Cached after the first call; the binaries and extensions are only checked once per
+    /// Cached after the first successful call; the binaries and extensions are only checked once per
     /// connection.
     /// </summary>
     private async ValueTask<ScriptableRemoteAgentHost> GetRemoteHostAsync()
@@ -120,18 +120,19 @@ internal sealed class SshAgentConnection : AgentConnection
             // here.
             var platform = environment?.Platform ?? PrivobexAgentPlatform.Linux;
 
-            this.remoteHost = new ScriptableRemoteAgentHost(
+            var host = new ScriptableRemoteAgentHost(
                 this.Client.TempPath,
                 platform == PrivobexAgentPlatform.Linux ? "Otter.Agent" : "Otter.Agent.exe",
                 platform == PrivobexAgentPlatform.Linux ? AgentBinaries.Linux64Digest : AgentBinaries.Win64Digest,
                 this.Client.GetFileOps(),
                 this.Client
             );
-            await this.remoteHost.EnsureAgentBinariesAsync(
+            await host.EnsureAgentBinariesAsync(
                 () => AgentBinaries.GetAgentUpdatePackage(platform),
                 localExtensionFiles,
                 f => Privobex.IO.FileEx.Open(localExtensions[f].Path, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.SequentialScan | FileOptions.Asynchronous)
             ).ConfigureAwait(false);
+            this.remoteHost = host;
         }
         return this.remoteHost;
     }
