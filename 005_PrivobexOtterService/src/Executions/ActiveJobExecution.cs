@@ -28,6 +28,7 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
         // Marks the job as running before any script work starts.
         await DB.Executions_UpdateJobStateAsync(this.Job.Job_Id, "R");
 
+        var failed = false;
         try
         {
             await base.ExecuteInternalAsync();
@@ -36,14 +37,15 @@ internal sealed class ActiveJobExecution : ActiveOtterScriptExecution
         {
             // Exceptions are caught here so the state update in the finally block still runs.
             LogSink.LogError(this, $"An unhandled exception occurred attempting to start job {this.Job.Job_Name} (ID={this.Job.Job_Id}): {ex}");
+            failed = true;
             await DB.Executions_UpdateJobStateAsync(this.Job.Job_Id, "F", DateTime.UtcNow);
         }
         finally
         {
             var newState = this.Job.Recurring_Indicator ? "P" : "C";
-            // Runs after both success and failure, so the job always ends as "P" if it is
-            // recurring or "C" if not.
-            await DB.Executions_UpdateJobStateAsync(this.Job.Job_Id, newState, DateTime.UtcNow);
+            // Unless the job failed, it ends as "P" if it is recurring or "C" if not.
+            if (!failed)
+                await DB.Executions_UpdateJobStateAsync(this.Job.Job_Id, newState, DateTime.UtcNow);
         }
     }
 

@@ -28,9 +28,8 @@ namespace Privobex.Otter.Service.Executions
         }
 
         /// <summary>
-        /// The finally block always runs last, so its state is the one left recorded once this
-        /// method returns; the "F" written in the catch is followed by "P" for a recurring job or
-        /// "C" otherwise.
+        /// The finally block always runs last; unless the catch recorded "F", it records "P" for a
+        /// recurring job or "C" otherwise.
         /// </summary>
         protected override async Task ExecuteInternalAsync()
         {
@@ -38,6 +37,7 @@ namespace Privobex.Otter.Service.Executions
             // state is visible while the base execution is in progress.
             await DB.Executions_UpdateJobStateAsync(this.job.Job_Id, "R", null);
 
+            var failed = false;
             try
             {
                 await base.ExecuteInternalAsync();
@@ -45,12 +45,14 @@ namespace Privobex.Otter.Service.Executions
             catch (Exception ex)
             {
                 this.LogError($"An unhandled exception occurred attempting to start job {job.Job_Name} (ID={job.Job_Id}): {ex}");
+                failed = true;
                 await DB.Executions_UpdateJobStateAsync(this.job.Job_Id, "F", DateTime.UtcNow);
             }
             finally
             {
                 string state = job.Recurring_Indicator ? "P" : "C";
-                await DB.Executions_UpdateJobStateAsync(this.job.Job_Id, state, DateTime.UtcNow);
+                if (!failed)
+                    await DB.Executions_UpdateJobStateAsync(this.job.Job_Id, state, DateTime.UtcNow);
             }
         }
         /// <summary>
