@@ -68,7 +68,7 @@ public sealed partial class Program
 
         private sealed class UserOption : IConsoleOption
         {
-            public static bool Required => true;
+            public static bool Required => false;
             public static string Name => "--user";
             public static string Description => "The user name of the service account.";
 
