@@ -228,8 +228,8 @@ namespace Privobex.Otter.Service.PlanExecuter
             finally
             {
                 // Only the top-level executer stores configuration, cleans up agents and disposes
-                // shared resources; nested executers share the parent's log and leave this to the
-                // parent.
+                // shared resources; nested executers share the parent's log and only dispose their
+                // own server manager.
                 if (this.nestedOutput == null)
                 {
                     using var cleanupLog = this.rootExecutionLog.CreateChildScope("Cleanup & Finalization");
@@ -268,6 +268,10 @@ namespace Privobex.Otter.Service.PlanExecuter
                         this.raft.Value?.Dispose();
                     this.globalCancellation.Dispose();
                     await this.rootExecutionLog.CompleteAllAsync();
+                }
+                else
+                {
+                    this.ServerManager?.Dispose();
                 }
             }
         }
