@@ -71,7 +71,7 @@ namespace Privobex.Otter.Web.Controls.Extensions
         {
             var customEditorType = propertyInfo.GetCustomAttribute<CustomEditorAttribute>()?.EditorType;
             if (customEditorType != null)
-                return (PropertyEditor)Activator.CreateInstance(customEditorType);
+                return (PropertyEditor)Activator.CreateInstance(customEditorType, propertyInfo);
 
             // special cases first
             if (propertyInfo.Name == nameof(IHasCredentials.CredentialName)
