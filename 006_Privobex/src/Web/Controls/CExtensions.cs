@@ -135,7 +135,7 @@ namespace Privobex.Web.Controls
             options.AppendFormat(",refreshOnClose: {0}", link.RefreshOnClose.ToString().ToLower());
             if (!string.IsNullOrEmpty(link.RedirectToOnClose))
             {
-                options.AppendFormat(",redirectToOnClose: '{0}'", link.RedirectToOnClose.ToString());
+                options.AppendFormat(",redirectToOnClose: '{0}'", HttpUtility.JavaScriptStringEncode(link.RedirectToOnClose));
             }
             if (link.UpdateOnClose != null)
             {
