@@ -53,7 +53,7 @@ namespace Privobex.Web.Controls
         }
         public void CopyTo(TControl[] array, int arrayIndex)
         {
-            this.ParentControls.CopyTo(array, arrayIndex);
+            this.ParentControls.OfType<TControl>().ToList().CopyTo(array, arrayIndex);
         }
         public IEnumerator<TControl> GetEnumerator()
         {
