@@ -130,7 +130,7 @@ namespace Privobex.Web.Controls
                     {
                         var html = this.Controls[0] as LiteralHtml;
                         if (html != null)
-                            return html.Text;
+                            return html.WriteEncoded ? HttpUtility.HtmlEncode(html.Text) : html.Text;
                     }
 
                     using (var sw = new StringWriter())
