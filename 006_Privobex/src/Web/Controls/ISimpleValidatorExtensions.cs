@@ -81,7 +81,7 @@ namespace Privobex.Web.Controls
 
                 // The pattern is anchored so it must match the whole value; a pattern "\d+"
                 // rejects "12a".
-                if (!string.IsNullOrEmpty(validator.Pattern) && !Regex.IsMatch(value, $"^{validator.Pattern}$"))
+                if (!string.IsNullOrEmpty(validator.Pattern) && !Regex.IsMatch(value, $"^(?:{validator.Pattern})$"))
                     return new ValidationResults(false, $"{fieldName} has an invalid format.");
 
                 if (validator.ServerValidate != null)
