@@ -182,7 +182,7 @@ namespace Privobex.Web.Controls
                     Target = this.txtTags,
                     JQueryMethod = "select2",
                     MethodArgs = this.AllowTagCreation ?
-                        (object)new { data = this.Tags ?? Enumerable.Empty<string>(), tokenSeparators = new[] { ",", " " }, placeholder = this.DefaultText } :
+                        (object)new { tags = this.Tags ?? Enumerable.Empty<string>(), tokenSeparators = new[] { ",", " " }, placeholder = this.DefaultText } :
                         (object)new { multiple = true, data = (this.Tags ?? Enumerable.Empty<string>()).Select(t => new { id = t, text = t }), tokenSeparators = new[] { ",", " " }, placeholder = this.DefaultText }
                 }
             );
