@@ -104,10 +104,10 @@ namespace Privobex.Web.Controls
             base.Render(writer);
 
             writer.Write("<script type=\"text/javascript\">");
-            // The client format always comes from the current culture's pattern, not from
-            // TimeFormat. The braces are doubled because they are string.Format escapes.
+            // The client format comes from TimeFormat, the same pattern the server parses and
+            // formats with. The braces are doubled because they are string.Format escapes.
             writer.Write("$('#{0}').timepicker({{timeFormat:{1}}}).bind('showTimepicker',function(e){{$('#{0}').data('timepicker-list').width('{2}');}});",
-                this.ClientID, HttpUtility.JavaScriptStringEncode(ConvertTimePattern(CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern), true), this.Width);
+                this.ClientID, HttpUtility.JavaScriptStringEncode(ConvertTimePattern(this.TimeFormat), true), this.Width);
             writer.Write("</script>");
         }
         protected override void WriteHtml(HtmlTextWriter writer)
@@ -116,7 +116,7 @@ namespace Privobex.Web.Controls
 
             writer.Write("<script type=\"text/javascript\">");
             writer.Write("$('#{0}').timepicker({{timeFormat:{1}}}).bind('showTimepicker',function(e){{$('#{0}').data('timepicker-list').width('{2}');}});",
-                this.ClientID, HttpUtility.JavaScriptStringEncode(ConvertTimePattern(CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern), true), this.Width);
+                this.ClientID, HttpUtility.JavaScriptStringEncode(ConvertTimePattern(this.TimeFormat), true), this.Width);
             writer.Write("</script>");
         }
         private static string ConvertTimePattern(string timePattern)
