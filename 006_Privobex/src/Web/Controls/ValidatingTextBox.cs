@@ -127,7 +127,7 @@ namespace Privobex.Web.Controls
             lock (ValidatorUpdateLock)
                 setValidatorPropertiesDelegates = new Dictionary<Type, Delegate>(setValidatorPropertiesDelegates)
                 {
-                    { typeof(TValidator), setValidatorPropertiesDelegate }
+                    [typeof(TValidator)] = setValidatorPropertiesDelegate
                 };
         }
 
