@@ -151,8 +151,8 @@ namespace Privobex.Web.DP
                 if (string.IsNullOrEmpty(propertyName))
                     throw new InvalidOperationException("x-inedodp-vprop is missing.");
 
-                // The property is looked up on TDataOut, but its value is read from TDataIn, so
-                // the property must exist on both types.
+                // The property is looked up on TDataOut; its value is read from the property of the
+                // same name on TDataIn, or is null when that property or the input data is missing.
                 var property = typeof(TDataOut).GetProperty(propertyName);
                 if (property == null)
                     throw new InvalidOperationException("Unknown x-inedodp-vprop for type: " + propertyName);
@@ -167,7 +167,9 @@ namespace Privobex.Web.DP
                 // A new validator is created per request, which requires a public parameterless
                 // constructor.
                 var validator = (IDpServerValidator)Activator.CreateInstance(validateAttribute.ServerValidatorType);
-                var results = validator.Validate(propertyName, property.GetValue(dataIn, null), dataIn);
+                var inProperty = typeof(TDataIn).GetProperty(propertyName);
+                var value = dataIn != null && inProperty != null ? inProperty.GetValue(dataIn, null) : null;
+                var results = validator.Validate(propertyName, value, dataIn);
 
                 context.Response.ContentType = "application/json";
                 serializer.Serialize(context.Response.Output, results);
