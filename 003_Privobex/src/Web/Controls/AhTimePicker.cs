@@ -55,7 +55,12 @@ namespace Privobex.Web.Controls
         {
             // Parsing uses TimeFormat as the short time pattern; any text that fails to parse
             // yields null rather than throwing.
-            get => DateTime.TryParse(this.Value, new DateTimeFormatInfo { ShortTimePattern = this.TimeFormat }, DateTimeStyles.NoCurrentDateDefault, out var time) ? time.TimeOfDay : new TimeSpan?();
+            get
+            {
+                var dtfi = (DateTimeFormatInfo)CultureInfo.CurrentCulture.DateTimeFormat.Clone();
+                dtfi.ShortTimePattern = this.TimeFormat;
+                return DateTime.TryParse(this.Value, dtfi, DateTimeStyles.NoCurrentDateDefault, out var time) ? time.TimeOfDay : new TimeSpan?();
+            }
             set
             {
                 if (value != null)

@@ -64,8 +64,10 @@ namespace Privobex.Web.Controls
                 DateTime temp;
                 // Parsing uses TimeFormat as the short time pattern; NoCurrentDateDefault leaves
                 // the date part out of TimeOfDay.
+                var dtfi = (DateTimeFormatInfo)CultureInfo.CurrentCulture.DateTimeFormat.Clone();
+                dtfi.ShortTimePattern = this.TimeFormat;
                 if (
-                    DateTime.TryParse(this.Text, new DateTimeFormatInfo {ShortTimePattern = this.TimeFormat},
+                    DateTime.TryParse(this.Text, dtfi,
                         DateTimeStyles.NoCurrentDateDefault, out temp))
                 {
                     return temp.TimeOfDay;

@@ -54,9 +54,10 @@ namespace Privobex.Web.DP
         public static TimeSpan? GetTimeFromMidnight(string value, string format = null)
         {
             format = format ?? CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern;
-            // Only the short time pattern is replaced; the other settings come from a new
-            // DateTimeFormatInfo.
-            var dtfi = new DateTimeFormatInfo() { ShortTimePattern = format };
+            // Only the short time pattern is replaced; the other settings come from the current
+            // culture.
+            var dtfi = (DateTimeFormatInfo)CultureInfo.CurrentCulture.DateTimeFormat.Clone();
+            dtfi.ShortTimePattern = format;
 
             DateTime dateTime;
             // NoCurrentDateDefault leaves the date at its minimum, so only the time of day counts.
