@@ -54,8 +54,8 @@ namespace Privobex.Web.DP
                 if (string.IsNullOrEmpty(propValidate))
                     throw new InvalidOperationException("x-inedodp-vprop is missing.");
 
-                // The property is looked up on TDataOut, but its value is read from the TDataIn
-                // instance. The property must therefore exist on both types.
+                // The property is looked up on TDataOut; its value is read from the property of the
+                // same name on TDataIn, or is null when that property or the input data is missing.
                 var propInfo = typeof(TDataOut).GetProperty(propValidate);
                 if (propInfo == null)
                     throw new InvalidOperationException("Unknown x-inedodp-vprop for type: " + propValidate);
@@ -72,7 +72,8 @@ namespace Privobex.Web.DP
                 // A new validator is created on every request, so the validator type needs a
                 // public parameterless constructor.
                 var serverValidator = (IDpServerValidator)Activator.CreateInstance(attrValidate.ServerValidatorType);
-                var serverValidatorResults = serverValidator.Validate(propValidate, propInfo.GetValue(valueIn, null), valueIn);
+                var inPropInfo = typeof(TDataIn).GetProperty(propValidate);
+                var serverValidatorResults = serverValidator.Validate(propValidate, valueIn != null && inPropInfo != null ? inPropInfo.GetValue(valueIn, null) : null, valueIn);
 
                 context.Response.ContentType = "application/json";
                 serializer.Serialize(context.Response.Output, serverValidatorResults);
