@@ -38,7 +38,7 @@ namespace Privobex.Web.DP
             if (type == typeof(int) || type == typeof(long) || type == typeof(float) || type == typeof(decimal))
                 return val.ToString();
             if (type == typeof(bool) || type == typeof(Data.YNIndicator))
-                return ((bool)val) ? "true" : "false";
+                return (val is bool ? (bool)val : (bool)(Data.YNIndicator)val) ? "true" : "false";
             if (type.IsEnum)
                 return ((int)val).ToString();
 
