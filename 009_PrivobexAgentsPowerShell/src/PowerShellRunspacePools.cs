@@ -35,6 +35,7 @@ namespace Privobex.Agents.PowerShell
                 else
                     this.pool.ReleaseBasicRunspace(this.powerShell.Runspace);
 
+                this.powerShell.Dispose();
                 this.disposed = true;
             }
         }
@@ -124,7 +125,10 @@ namespace Privobex.Agents.PowerShell
             lock (syncLock)
             {
                 if (this.disposed)
-                    throw new ObjectDisposedException(nameof(AgentRunspacePool));
+                {
+                    runspace.Dispose();
+                    return;
+                }
 
                 this.basicRunspaces.Enqueue(runspace);
             }
@@ -135,7 +139,10 @@ namespace Privobex.Agents.PowerShell
             lock (syncLock)
             {
                 if (this.disposed)
-                    throw new ObjectDisposedException(nameof(AgentRunspacePool));
+                {
+                    runspace.Dispose();
+                    return;
+                }
 
                 this.hostedRunspaces.Enqueue(runspace);
             }
