@@ -39,9 +39,8 @@ namespace Privobex.Otter.Service.Agents
             
             this.queue.Enqueue(queued);
 
-            // The entry's serial is passed as a seed log ID. Only the first entry written in a
-            // drain uses it; later entries get a fresh ID from the database.
-            Task.Run(() => this.WriteEntries(logEntry.Serial));
+            // No seed log ID is passed, so every entry gets a fresh ID from the database.
+            Task.Run(() => this.WriteEntries(null));
         }
 
         private async Task WriteEntries(long? seed)
@@ -126,6 +125,10 @@ namespace Privobex.Otter.Service.Agents
                 // Runs even after an outer exception, so the permit is always returned and later
                 // calls can drain again.
                 this.signal.Release();
+
+                // An entry queued after the loop ended but before the release would otherwise wait.
+                if (!this.queue.IsEmpty)
+                    await Task.Run(() => this.WriteEntries(null));
             }
         }
 
