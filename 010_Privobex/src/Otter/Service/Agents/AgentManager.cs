@@ -75,6 +75,7 @@ namespace Privobex.Otter.Service.Agents
             this.ServerId = serverId;
             this.JobId = JobId;
             this.ConfiguredName = serverName;
+            this.hostName = serverName;
         }
 
         public void Dispose()
@@ -170,9 +171,9 @@ namespace Privobex.Otter.Service.Agents
                 if (this.commQueue.TryDequeue(out other))
                 {
                     var next = this.Connection.SendAndReceiveAsync(other);
-                    // The connection returns the request itself when it completes it at once; that
-                    // result goes straight back to this caller.
-                    if (next == other)
+                    // The connection returns the request itself when it completes it at once; when
+                    // that is this caller's own request, the result goes straight back to it.
+                    if (next == other && ReferenceEquals(request, other))
                     {
                         return other;
                     }
