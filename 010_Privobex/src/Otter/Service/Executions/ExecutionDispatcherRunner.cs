@@ -27,8 +27,12 @@ namespace Privobex.Otter.Service.Executions
 
         public static ActiveExecution GetExecution(int id)
         {
-            if (!currentExecutions.TryGetValue(id, out var execution))
-                return null;
+            ActiveExecution execution;
+            lock (currentExecutions)
+            {
+                if (!currentExecutions.TryGetValue(id, out execution))
+                    return null;
+            }
 
             return execution;
         }
