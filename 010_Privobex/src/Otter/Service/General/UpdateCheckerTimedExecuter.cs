@@ -45,9 +45,9 @@ namespace Privobex.Otter.Service.General
                 xdoc = await GetUpdatesXmlAsync();
 
                 // Releases at or below the running version are removed so that only newer releases
-                // are stored. A releaseNumber that is missing or unparseable gives null, and a
-                // comparison with null is false, so such releases are kept.
-                foreach (var release in xdoc.Descendants("release").Select(e => new { e, v = TryParseVersion((string)e.Attribute("releaseNumber")) }).Where(r => r.v <= currentVersion).Select(r => r.e).ToList())
+                // are stored. A releaseNumber that is missing or unparseable gives null, and null
+                // versions are excluded from the comparison, so such releases are kept.
+                foreach (var release in xdoc.Descendants("release").Select(e => new { e, v = TryParseVersion((string)e.Attribute("releaseNumber")) }).Where(r => r.v != null && r.v <= currentVersion).Select(r => r.e).ToList())
                 {
                     release.Remove();
                 }
