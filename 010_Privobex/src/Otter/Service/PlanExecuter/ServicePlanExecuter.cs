@@ -101,8 +101,9 @@ namespace Privobex.Otter.Service.PlanExecuter
                     var tokenizerOut = Compiler.Compile(s);
 
                     // Accepted only if the file compiles to exactly one template whose name
-                    // matches the requested name, ignoring case; anything else returns null.
-                    if (tokenizerOut.Script != null && tokenizerOut.Script.Templates.Count == 1 && string.Equals(tokenizerOut.Script.Templates.Values.First().Name, templateName, System.StringComparison.OrdinalIgnoreCase))
+                    // matches the requested name without its raft namespace, ignoring case;
+                    // anything else returns null.
+                    if (tokenizerOut.Script != null && tokenizerOut.Script.Templates.Count == 1 && string.Equals(tokenizerOut.Script.Templates.Values.First().Name, qualifiedName.Name, System.StringComparison.OrdinalIgnoreCase))
                         return tokenizerOut.Script.Templates.Values.First();
                 }
             }
