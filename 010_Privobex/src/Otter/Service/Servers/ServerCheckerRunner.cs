@@ -182,7 +182,7 @@ namespace Privobex.Otter.Service.Servers
                                 catch (AgentConnectionException ex) when (ex.Reason == AgentConnectionError.IncorrectInstance)
                                 {
                                     // don't spam client with connection attempts when it's pointed to another otter
-                                    throw new AgentUnavailableException(AgentType.Otter);
+                                    throw;
                                 }
                                 catch (AgentConnectionException ex) when (ex.Reason == AgentConnectionError.ProtocolVersionTooOld)
                                 {
