@@ -130,26 +130,24 @@ internal sealed class ServerCheckerRunner : TaskRunnerWithSubtasks<int>
 
         if (OtterConfig.Service.HighAvailabilityMode)
         {
-            // This call is not awaited, so RunAsync goes on while the clustered scan runs, and any
-            // exception from it is not observed here.
-            this.ScanServersWithClustering(servers);
+            await this.ScanServersWithClustering(servers);
         }
         else
         {
+            var scans = new List<Task>();
             foreach (var server in servers)
             {
-                // Each check is started and not awaited, so all servers are scanned at once. The
-                // run returns before the scans finish, and their exceptions are not observed here.
-                _ = CheckAgentAsync(server);
+                // All servers are scanned at once; the run ends when every scan has finished.
+                scans.Add(CheckAgentAsync(server));
             }
+            await Task.WhenAll(scans);
         }
 
         var serverIds = servers.Select(s => s.Server_Id).ToList();
         lock (scannedServers)
         {
             // This keeps only IDs of servers still returned by the query, so deleted or offline
-            // servers stop satisfying WaitForServerToBeScannedAsync. It runs before the scans
-            // started above finish, so it only trims entries left by earlier runs.
+            // servers stop satisfying WaitForServerToBeScannedAsync.
             scannedServers.RemoveWhere(i => !serverIds.Contains(i));
         }
     }

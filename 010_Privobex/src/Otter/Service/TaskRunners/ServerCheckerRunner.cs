@@ -98,13 +98,15 @@ namespace Privobex.Otter.Service.TaskRunners
 
             if (OtterConfig.Service.HighAvailabilityMode)
             {
-                this.ScanServersWithClustering(servers);
+                await this.ScanServersWithClustering(servers);
             }
             else
             {
                 // not in HA mode; just call CheckAgentAsync for EVERY server (no clustering = no node assignment)
+                var tasks = new List<Task>();
                 foreach (var server in servers)
-                    this.CheckAgentAsync(server);
+                    tasks.Add(this.CheckAgentAsync(server));
+                await Task.WhenAll(tasks);
             }
 
             // Removes the ids of servers that are no longer listed, so the set does not keep
