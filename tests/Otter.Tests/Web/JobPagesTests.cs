@@ -31,6 +31,17 @@ public class JobPagesTests(WebAppFixture app)
     }
 
     [Fact]
+    public async Task RecurringJobSavedWithALegacyScheduleShowsItsSchedule()
+    {
+        var schedule = """<Privobex.Otter.Schedules.Schedule Assembly="OtterCoreEx"><Properties TimeOfDay="08:30:00" DaysOfWeek="Monday" /></Privobex.Otter.Schedules.Schedule>""";
+        DB.Jobs_CreateRecurringJob(this.name, $"""<Privobex.Otter.Jobs.JobConfiguration Assembly="Otter.Core"><Properties><LegacySchedule>{schedule}</LegacySchedule></Properties></Privobex.Otter.Jobs.JobConfiguration>""");
+
+        var html = (await app.GetAsync("/jobs/upcoming-and-recurring")).Html;
+
+        Assert.Contains("weekly (Monday) at 08:30", html[html.IndexOf(this.name)..]);
+    }
+
+    [Fact]
     public async Task AdHocJobForLaterIsQueuedForTheTimePicked()
     {
         RaftItems.WriteItem(RaftItemType.Script, this.name + ".otter", "Log-Information hello;");
