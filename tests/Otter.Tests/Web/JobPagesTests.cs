@@ -12,9 +12,9 @@ using Xunit;
 namespace Otter.Tests.Web;
 
 /// <summary>
-/// Jobs as the pages and the API make and show them: rerun links of the history, a job scheduled for later or run
-/// now, the execution log, remediation asked for through the API, now or later, and a job template's page as its
-/// dialogs change it.
+/// Jobs as the pages and the API make and show them: rerun links of the history and the rerun from a template, a job
+/// scheduled for later or run now, the execution log, remediation asked for through the API, now or later, and a job
+/// template's page as its dialogs change or rename it.
 /// </summary>
 [Collection(WebAppCollection.Name)]
 public class JobPagesTests(WebAppFixture app)
@@ -119,6 +119,35 @@ public class JobPagesTests(WebAppFixture app)
         Assert.Contains($"getElementById('{targets.Groups[2].Value}')", html);
         Assert.Contains("second", await PartialRenderAsync(page, targets.Groups[1].Value));
         Assert.Contains("Commit Changes", await PartialRenderAsync(page, targets.Groups[2].Value));
+    }
+
+    [Fact]
+    public async Task RerunFromATemplateKeepsTheArgumentsOfTheEarlierJob()
+    {
+        var scriptId = new RaftItemId(RaftId.DefaultRaftId, RaftItemType.Script, this.name + ".otter");
+        var id = new RaftItemId(RaftId.DefaultRaftId, RaftItemType.JobTemplate, this.name);
+        RaftItems.WriteItem(RaftItemType.Script, this.name + ".otter", "Log-Information hello;");
+        RaftItems.WriteItem(id, new JobTemplate { TemplateUsage = JobTemplateUsage.Autonomous, JobConfiguration = { ScriptId = scriptId, Arguments = "now" } }.ToJson());
+        var earlier = new JobConfiguration { ScriptId = scriptId, Arguments = "earlier" };
+        var executionId = DB.Jobs_CreateNonRecurringJob(this.name, Persistence.SerializeToPersistedObjectXml(earlier), this.name).Value;
+
+        await app.PostFormAsync($"/jobs/from-template?JobTemplateId={Uri.EscapeDataString(id.ToString())}&JobId={DB.Executions_GetExecution(executionId).Job_Id}", [], "Rerun Job");
+
+        var rerun = DB.Jobs_GetJobHistory(null, null, null).Single(e => e.Execution_Id > executionId);
+        Assert.Equal("earlier", JobConfiguration.CreateFromJob(DB.Jobs_GetJob(rerun.Job_Id)).Arguments);
+    }
+
+    [Fact]
+    public async Task RenamingATemplateToTheNameOfAnotherKeepsTheOther()
+    {
+        var id = new RaftItemId(RaftId.DefaultRaftId, RaftItemType.JobTemplate, this.name);
+        var other = new RaftItemId(RaftId.DefaultRaftId, RaftItemType.JobTemplate, this.name + "-other");
+        RaftItems.WriteItem(id, new JobTemplate { Description = "renamed" }.ToJson());
+        RaftItems.WriteItem(other, new JobTemplate { Description = "kept" }.ToJson());
+
+        await app.PostFormAsync("/jobs/templates/rename?TemplateId=" + Uri.EscapeDataString(id.ToString()), new() { ["dp0~dp0"] = other.ItemName }, "Rename");
+
+        Assert.Equal("kept", JobTemplate.LoadFromRaft(other).JobTemplate!.Description);
     }
 
     private async Task<string> PartialRenderAsync(string path, string id)
