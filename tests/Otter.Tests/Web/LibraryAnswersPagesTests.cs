@@ -109,4 +109,17 @@ public class LibraryAnswersPagesTests(WebAppFixture app)
 
         Assert.Equal($$$"""[{"active":true,"environments":[],"roles":[],"serverType":"local","drift":"none","name":"{{{this.name}}}","variables":{"a":"1"}}]""", json);
     }
+
+    [Fact]
+    public async Task InfrastructureApiUpdateWithoutAParentKeepsTheEnvironmentsParent()
+    {
+        DB.ApiKeys_CreateOrUpdateApiKey(this.name, null, """<Privobex.Otter.ApiKeys.ApiKey Assembly="Otter.Core"><Properties CanUpdateInfrastructure="True" /></Privobex.Otter.ApiKeys.ApiKey>""");
+        var parentId = DB.Environments_CreateOrUpdateEnvironment(this.name + "p", null, null);
+        DB.Environments_CreateOrUpdateEnvironment(this.name, null, parentId);
+
+        using var update = await app.Client.PostAsync($"/api/infrastructure/environments/update/{this.name}?key={this.name}", new StringContent("""{"variables":{"a":"1"}}""", Encoding.UTF8, "application/json"));
+
+        Assert.Equal(HttpStatusCode.OK, update.StatusCode);
+        Assert.Equal(this.name + "p", DB.Environments_GetEnvironments().Single(e => e.Environment_Name == this.name).Parent_Environment_Name);
+    }
 }

@@ -51,6 +51,23 @@ public class RaftItemPagesTests(WebAppFixture app)
     }
 
     [Fact]
+    public async Task RenameToAnotherScriptsNameWithoutItsExtensionIsRefused()
+    {
+        using (var raft = Factory.CreateDefaultRaft())
+        {
+            raft.WriteRaftItem(RaftItemType.Script, this.name + "a.otter", "one");
+            raft.WriteRaftItem(RaftItemType.Script, this.name + "b.otter", "two");
+            raft.Commit(null!);
+        }
+
+        using var rename = await app.PostFormAsync("/scripts/rename?ScriptId=Default::Script::" + this.name + "a.otter", new() { ["dp0~dp0~dp2~dp0"] = this.name + "b" }, "Rename Script");
+
+        Assert.Contains("A Script with that name already exists.", await rename.Content.ReadAsStringAsync());
+        using (var raft = Factory.CreateDefaultRaft())
+            Assert.Equal((true, "two"), (raft.GetRaftItem(RaftItemType.Script, this.name + "a.otter") != null, raft.GetRaftItem(RaftItemType.Script, this.name + "b.otter")?.ReadAllText()));
+    }
+
+    [Fact]
     public async Task TextFileCreatedOnScriptsIsListed()
     {
         await app.PostFormAsync("/scripts/create", new() { ["dp0~dp0"] = "TextFile", ["dp3~dp0"] = this.name + ".txt" }, "Create a Blank Script");
