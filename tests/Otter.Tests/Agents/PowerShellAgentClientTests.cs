@@ -53,4 +53,30 @@ public class PowerShellAgentClientTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public void ProcessEndedAfterItsClientIsDisposedClosesItsRunspace()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var runspace = RunspaceFactory.CreateRunspace();
+        runspace.Open();
+        try
+        {
+            var client = new PowerShellAgentClient(new AgentRunspacePool(runspace, null), dir);
+            using var process = ((IRemoteProcessExecuter)client).CreateProcess(OperatingSystem.IsWindows()
+                ? new RemoteProcessStartInfo { FileName = "findstr.exe", Arguments = "x*" }
+                : new RemoteProcessStartInfo { FileName = "/bin/cat" });
+            process.Start();
+            client.Dispose();
+
+            process.Terminate();
+            process.Dispose();
+
+            Assert.Equal(RunspaceState.Closed, runspace.RunspaceStateInfo.State);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
 }
