@@ -1,7 +1,9 @@
+using System.Globalization;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.DP;
 using Xunit;
 
 namespace Otter.Tests.Web;
@@ -41,5 +43,24 @@ public class ControlTreeTests
         other.ProcessValidPost();
 
         Assert.Equal(1, clicks);
+    }
+
+    [Fact]
+    public void TimePickersReadBackTheirTimeInACultureWithItsOwnAmPmDesignators()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("ko-KR");
+        try
+        {
+            var time = new TimeSpan(13, 30, 0);
+
+            Assert.Equal(time, new TimePicker { TimeFromMidnight = time }.TimeFromMidnight);
+            Assert.Equal(time, new AhTimePicker { TimeFromMidnight = time }.TimeFromMidnight);
+            Assert.Equal(time, DpTimePicker.GetTimeFromMidnight(DpTimePicker.FormatTime(time)));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }
