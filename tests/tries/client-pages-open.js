@@ -1,4 +1,4 @@
-// Each page whose template or script issue 21 (part A) added opens with no script error and
+// Each page below, with its client template or script, opens with no script error and
 // binds its view model or starts its script.
 const { run } = require('./library-client');
 

@@ -1,4 +1,4 @@
-// The smaller page scripts of issue 21 (part A): the home page's pie charts, the onboarding
+// The smaller page scripts: the home page's pie charts, the onboarding
 // terminal, automatic activation (refused behind the licence check), the SAML pages' next step,
 // the role editor's built-in note, and a reference item opened on /reference/operations.
 const { run } = require('./library-client');

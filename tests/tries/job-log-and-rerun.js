@@ -41,7 +41,7 @@ run(async ({ page }, base) => {
 
     for (const title of ['Rerun ad-hoc job...', 'Rerun job template...']) {
         await page.goto(base + '/jobs/history');
-        // Clicked by script: the run icon has no size until the icon rules are in (issue 25, point 5).
+        // Clicked by script, so the click does not depend on the run icon's drawn size.
         await page.locator(`a[title="${title}"]`).first().evaluate((a) => a.click());
         const frame = await (await page.waitForSelector('.ah-modal iframe', { timeout: 10000 })).contentFrame();
         await frame.waitForSelector('button:text-is("Rerun Job")', { timeout: 10000 });

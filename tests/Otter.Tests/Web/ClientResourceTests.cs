@@ -16,7 +16,7 @@ namespace Otter.Tests.Web;
 public sealed class ClientResourceTests(WebAppFixture app)
 {
     /// <summary>
-    /// The third-party libraries (issue 19) and the pages' own scripts that issue 21 writes.
+    /// Left out here: the third-party libraries (from npm) and the scripts that the pages bring along.
     /// </summary>
     private static readonly Regex NotOwnHere = new(
         "^/resources/(jquery/jquery-1\\.11\\.3|jquery/jquery-ui-1\\.11\\.4/jquery-ui\\.(css|min\\.js|structure|theme)|jquery/jquery\\.(cookie|timepicker)/|jquery/select2/|knockout/|scripts/knockout\\.mapping|ace/|jstree-|piechart/chart\\.min|scripts/fine-uploader/|monaco/vs/|scripts/marked\\.js"
