@@ -19,29 +19,6 @@ using Privobex.Web.ClientResources;
 
 #nullable enable
 
-namespace DiffMatchPathInternal
-{
-    internal static class CompatibilityExtensions
-    {
-        /// <summary>
-        /// Removes count items at start, inserts objects there, and returns the removed items; for
-        /// [a,b,c,d].Splice(1,2,x) the list becomes [a,x,d] and [b,c] is returned.
-        /// </summary>
-        public static List<T> Splice<T>(this List<T> input, int start, int count, params T[] objects)
-        {
-            var deletedRange = input.GetRange(start, count);
-            input.RemoveRange(start, count);
-            input.InsertRange(start, objects);
-            return deletedRange;
-        }
-
-        /// <summary>
-        /// Takes an end index, not a length: "abcdef".JavaSubstring(1,4) gives "bcd".
-        /// </summary>
-        public static string JavaSubstring(this string s, int begin, int end) => s[begin..end];
-    }
-}
-
 namespace Privobex.Extensions.Scripting
 {
     /// <summary>
