@@ -44,9 +44,7 @@ namespace Privobex.Otter
             if (d == null)
                 throw new ArgumentNullException(nameof(d));
 
-            var di = Persistence.DeserializeFromPersistedObjectXml<UserDirectory>(d.UserDirectory_Configuration, true);
-
-            return di;
+            return Persistence.DeserializeFromPersistedObjectXml<UserDirectory>(d.UserDirectory_Configuration, true);
         }
         /// <summary>
         /// Creates user directory objects from the user directory ID.

@@ -295,8 +295,7 @@ public static partial class OtterConfig
         /// </summary>
         private static string? ReadPath([CallerMemberName] string? key = null)
         {
-            var path = ReadValue(key);
-            return path;
+            return ReadValue(key);
         }
 
         private static string? ReadValue([CallerMemberName] string? key = null)

@@ -132,12 +132,10 @@ public class BuiltInDirectory : UserDirectory
     /// </summary>
     public override IAsyncEnumerable<IUserDirectoryGroup> FindGroupsAsync(string searchTerm, CancellationToken cancellationToken)
     {
-        var untypedGroups = DB.Context.Default.Users_GetGroups()
+        return DB.Context.Default.Users_GetGroups()
             .Where(g => string.IsNullOrEmpty(searchTerm) || g.Group_Name.IndexOf(searchTerm, StringComparison.OrdinalIgnoreCase) >= 0)
             .Select(g => new BasicGroupInfo(string.Intern(g.Group_Name)))
             .ToAsyncEnumerable();
-
-        return untypedGroups;
     }
 
     /// <summary>

@@ -61,7 +61,7 @@ internal sealed class ExecutionsOverviewPage : ExecutionsOverviewPageBase, IPriv
             )
         ).ToList();
 
-        var table = new StyledTable(
+        return new StyledTable(
             new StyledTableHeaderRow(
                 "Type",
                 "Start Date",
@@ -78,8 +78,6 @@ internal sealed class ExecutionsOverviewPage : ExecutionsOverviewPageBase, IPriv
         {
             ID = "jobs-history"
         };
-
-        return table;
     }
 
     protected override void AddBreadcrumbs(OtterBanner banner)

@@ -105,9 +105,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                 // ApplicationId is null and EnvironmentId is always null, so providers resolve
                 // credentials and resources without application or environment scope.
                 var asyncResults = suggestProvider.GetSuggestionsAsync(new ComponentConfig(operationType, input.Statement) { ApplicationId = null }, Privobex.Web.AhHttpContext.Current?.CancellationToken ?? default);
-                var results = await asyncResults.ToListAsync();
-
-                return results;
+                return await asyncResults.ToListAsync();
             }
             /// <summary>
             /// Exposes the statement's current arguments to a suggestion provider, keyed

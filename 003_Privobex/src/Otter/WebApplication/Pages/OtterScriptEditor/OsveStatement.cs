@@ -277,13 +277,11 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
             if (this.TemplateParameters == null)
                 this.TemplateParameters = new List<OsveArgument>();
 
-            var template = new NamedTemplate(
+            return new NamedTemplate(
                 this.TemplateName,
                 this.TemplateParameters.Select(t => t.ToTemplateArgumentInfo()),
                 ToStatementBlock(this.Body ?? new List<OsveStatement>())
             );
-
-            return template;
         }
 
         private Statement CreateStatementFromForBlock()

@@ -76,12 +76,10 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                 static Type getPropertyContainer(Type by)
 			    {
                     //Retrieve Arguments type from a templated operation
-				    Type type = by.GetInterfaces()
+				    return by.GetInterfaces()
                         .Where(t => t.IsGenericType && t.GetGenericTypeDefinition() is { } generic && typeof(Privobex.Extensibility.ITemplateContainer<>) == generic)
                         .Select(t => t.GetGenericArguments()[0])
                         .FirstOrDefault() ?? by;
-
-                    return type;
 			    }
 
                 string title = "Edit " + input.Statement.ActionName + " Operation";

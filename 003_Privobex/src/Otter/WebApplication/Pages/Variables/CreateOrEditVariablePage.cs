@@ -157,13 +157,12 @@ internal sealed class CreateOrEditVariablePage : OtterSimplePage, IPrivilegesVal
         }
         public static VariableJsonData? FromPageArguments(CreateOrEditVariablePage page)
         {
-            var result = new VariableJsonData()
+            return new VariableJsonData()
             {
                 environmentId = page.EnvironmentId,
                 roleId = page.ServerRoleId,
                 serverId = page.ServerId
             };
-            return result;
         }
         
         public VariableJsonData()

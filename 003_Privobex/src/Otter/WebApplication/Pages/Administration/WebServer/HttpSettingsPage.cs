@@ -305,18 +305,14 @@ internal sealed partial class HttpSettingsPage : OtterSimplePage
         {
             byte[] data = UTF8Encoding.GetBytes("Test");
             byte[] signature = dsa.SignData(data, HashAlgorithmName.SHA256);
-            bool valid = dsa.VerifyData(data, signature, HashAlgorithmName.SHA256);
-
-            return valid;
+            return dsa.VerifyData(data, signature, HashAlgorithmName.SHA256);
         }
 
         if (algorithm is ECDsa ecdsa)
         {
             byte[] data = UTF8Encoding.GetBytes("Test");
             byte[] signature = ecdsa.SignData(data, HashAlgorithmName.SHA256);
-            bool valid = ecdsa.VerifyData(data, signature, HashAlgorithmName.SHA256);
-
-            return valid;
+            return ecdsa.VerifyData(data, signature, HashAlgorithmName.SHA256);
         }
 
         // Returns false only when no key was returned.

@@ -364,11 +364,10 @@ namespace Privobex.Otter.WebApplication.Pages.Plans.Editor
         private static IEnumerable<string> GetCredentialsList(int? applicationId = null)
         {
             // Only username/password credentials are offered, sorted by name.
-            var list = from c in SDK.GetCredentials()
+            return from c in SDK.GetCredentials()
                        where c.LegacyResourceCredentialTypeName == "UsernamePassword"
                        orderby c.Name
                        select c.Name;
-            return list;
         }
 
         protected override void IncludePageClientResources()
