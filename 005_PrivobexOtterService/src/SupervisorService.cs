@@ -120,7 +120,7 @@ internal sealed partial class SupervisorService : BackgroundService
             // Only one fixed exit code marks a database import request; the file name itself
             // arrives earlier on stderr through HandleErrorLine, and GetOtterProcess consumes both
             // on the next start.
-            SupervisorService.importDatabaseRequested = process.ExitCode == 230681829;
+            SupervisorService.importDatabaseRequested = process.ExitCode == RestartMan.ImportDatabaseExitCode;
         }
         catch (OperationCanceledException)
         {
@@ -166,7 +166,7 @@ internal sealed partial class SupervisorService : BackgroundService
         try
         {
             await process.SafeWaitForExitAsync(Console.WriteLine, HandleErrorLine, stoppingToken);
-            SupervisorService.importDatabaseRequested = process.ExitCode == 230681829;
+            SupervisorService.importDatabaseRequested = process.ExitCode == RestartMan.ImportDatabaseExitCode;
         }
         catch (OperationCanceledException)
         {
