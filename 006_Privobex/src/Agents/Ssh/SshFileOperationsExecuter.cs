@@ -107,7 +107,7 @@ internal sealed class SshFileOperationsExecuter(SftpClient sftp, SshAgentClient 
     }
     public Task SetFileModeAsync(string path, int mode)
     {
-        sftp.ChangePermissions(path, (short)Convert.ToInt16(Convert.ToString(mode, 8)));
+        sftp.ChangePermissions(path, Convert.ToInt16(Convert.ToString(mode, 8)));
         return Task.CompletedTask;
     }
 

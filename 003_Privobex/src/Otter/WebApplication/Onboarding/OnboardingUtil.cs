@@ -153,15 +153,15 @@ internal sealed class OnboardingUtil
         get
         {
             // test 1: tests environmentes exists
-            if (this.environments.Value.Any(e => "Integration".Equals((string)e.Environment_Name)))
-                if (this.environments.Value.Any(e => "Testing".Equals((string)e.Environment_Name)))
-                    if (this.environments.Value.Any(e => "Production".Equals((string)e.Environment_Name)))
-                        if (this.demoServers.Value.Any(e => "DemoIntSv1".Equals((string)e.Server_Name)))
-                            if (this.demoServers.Value.Any(e => "DemoTestSv1".Equals((string)e.Server_Name)))
-                                if (this.demoServers.Value.Any(e => "DemoTestSv2".Equals((string)e.Server_Name)))
-                                    if (this.demoServers.Value.Any(e => "DemoProdSv1".Equals((string)e.Server_Name)))
-                                        if (this.demoServers.Value.Any(e => "DemoProdSv2".Equals((string)e.Server_Name)))
-                                            if (this.demoServers.Value.Any(e => "DemoProdSv3".Equals((string)e.Server_Name)))
+            if (this.environments.Value.Any(e => "Integration".Equals(e.Environment_Name)))
+                if (this.environments.Value.Any(e => "Testing".Equals(e.Environment_Name)))
+                    if (this.environments.Value.Any(e => "Production".Equals(e.Environment_Name)))
+                        if (this.demoServers.Value.Any(e => "DemoIntSv1".Equals(e.Server_Name)))
+                            if (this.demoServers.Value.Any(e => "DemoTestSv1".Equals(e.Server_Name)))
+                                if (this.demoServers.Value.Any(e => "DemoTestSv2".Equals(e.Server_Name)))
+                                    if (this.demoServers.Value.Any(e => "DemoProdSv1".Equals(e.Server_Name)))
+                                        if (this.demoServers.Value.Any(e => "DemoProdSv2".Equals(e.Server_Name)))
+                                            if (this.demoServers.Value.Any(e => "DemoProdSv3".Equals(e.Server_Name)))
                                                 return true;
 
             return false;
@@ -188,8 +188,8 @@ internal sealed class OnboardingUtil
     private RaftItemLoadResults DemoJobTemplate => this.jobTemplates.Value.FirstOrDefault(j => j.Name == "Run PowerShellDemo.ps1");
     private RaftItemLoadResults DemoOtterScript => this.scripts.Value.FirstOrDefault(itm => itm.RaftItemId.ItemType == RaftItemType.Script && itm.ItemName == "OtterScriptDemo.otter");
 
-    private ServerRoles_Extended? DemoRole_SecurePorts => this.serverRoles.Value.FirstOrDefault(r => "demo-secure-ports".Equals((string)r.ServerRole_Name));
-    private ServerRoles_Extended? DemoRole_ProfitCalcApp => this.serverRoles.Value.FirstOrDefault(r => "demo-profitcalc-app".Equals((string)r.ServerRole_Name));
+    private ServerRoles_Extended? DemoRole_SecurePorts => this.serverRoles.Value.FirstOrDefault(r => "demo-secure-ports".Equals(r.ServerRole_Name));
+    private ServerRoles_Extended? DemoRole_ProfitCalcApp => this.serverRoles.Value.FirstOrDefault(r => "demo-profitcalc-app".Equals(r.ServerRole_Name));
     /// <summary>
     /// Both operands test DemoRole_ProfitCalcApp, so the result depends only on that role.
     /// </summary>

@@ -137,7 +137,7 @@ internal sealed class ListSecureCredentialsPage : OtterSimplePage, IPrivilegesVa
             // The explicit cast turns the YN indicator into a bool.
             row.AddCell(
                 (bool)connection.AllowFunctionAccess_Indicator
-                    ? (InfoBlock)new InfoBlock("Allowed") { BlockType = InfoBlockType.Success, Solid = false }
+                    ? new InfoBlock("Allowed") { BlockType = InfoBlockType.Success, Solid = false }
                     : new InfoBlock("Prevented") { BlockType = InfoBlockType.Error, Solid = false }
             );
 
