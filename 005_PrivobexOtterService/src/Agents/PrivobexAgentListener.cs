@@ -56,8 +56,8 @@ internal sealed class PrivobexAgentListener : PrivobexPullAgentServer
         var agents = await DB.Servers_GetServersAsync(IncludeInactive_Indicator: YNIndicator.No);
         foreach (var a in agents.Where(s => s.Agent_Configuration.Contains(typeof(PullTcpAgent).FullName!, StringComparison.Ordinal)).ToList())
         {
-            using var extenion = OtterAgent.Create(a);
-            if (extenion is PullTcpAgent pullTcpAgent
+            using var agent = OtterAgent.Create(a);
+            if (agent is PullTcpAgent pullTcpAgent
                 && pullTcpAgent.UniqueId != null
                 && new PullAgentHostIdentifier(pullTcpAgent.UniqueId).Equals(hostIdentifier))
             {

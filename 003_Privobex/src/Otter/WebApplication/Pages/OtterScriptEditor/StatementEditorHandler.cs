@@ -355,8 +355,8 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                         // GetNestedTemplates is cached per script for 30 seconds, so this second
                         // call normally reuses the first list. Single throws if two nested modules
                         // differ only by case.
-                        var temp = VisualPlanEditor2Page.FindStatementsHandler.GetNestedTemplates(Privobex.Web.AhHttpContext.Current, input.ScriptId).Single(t => t.TemplateName.Equals(input.Statement.TemplateName, StringComparison.OrdinalIgnoreCase));
-                        AddTemplateArguments(temp.TemplateParameters);
+                        var template = VisualPlanEditor2Page.FindStatementsHandler.GetNestedTemplates(Privobex.Web.AhHttpContext.Current, input.ScriptId).Single(t => t.TemplateName.Equals(input.Statement.TemplateName, StringComparison.OrdinalIgnoreCase));
+                        AddTemplateArguments(template.TemplateParameters);
                     }
                     else
                     {

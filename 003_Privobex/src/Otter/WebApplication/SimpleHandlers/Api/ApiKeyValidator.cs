@@ -18,9 +18,9 @@ namespace Privobex.Otter.WebApplication.SimpleHandlers.Api
         {
             // The "no keys configured" check comes first, so with an empty key table every request
             // gets 409 regardless of what it sent.
-            var rockitDb = new DB.Context(false);
-            var rockitKeys = rockitDb.ApiKeys_GetApiKeys();
-            if (!rockitKeys.Any())
+            var db = new DB.Context(false);
+            var apiKeys = db.ApiKeys_GetApiKeys();
+            if (!apiKeys.Any())
                 throw new HandlerException(HttpStatusCode.Conflict, "The native API is not enabled because there are no API keys configured.");
 
             if (string.IsNullOrEmpty(requestApiKey))

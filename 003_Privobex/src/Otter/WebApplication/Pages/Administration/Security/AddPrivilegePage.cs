@@ -61,8 +61,8 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security
             IList<Privobex.Otter.Data.Tables.Environments_Extended> allEnvs;
             using (var db = new DB.Context())
             {
-                var agos = await db.Security_GetRolesAsync();
-                allRoles = agos.Roles.OrderBy(r => r.Role_Name).ToList();
+                var rolesOutput = await db.Security_GetRolesAsync();
+                allRoles = rolesOutput.Roles.OrderBy(r => r.Role_Name).ToList();
                 allEnvs = await db.Environments_GetEnvironmentsAsync();
             }
 

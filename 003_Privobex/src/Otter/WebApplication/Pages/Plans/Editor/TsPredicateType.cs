@@ -16,7 +16,7 @@ namespace Privobex.Otter.WebApplication.Pages.Plans.Editor
         /// This private enum lists the same names as the constants and must be kept in step with
         /// them when one is added.
         /// </summary>
-        private enum TsPredicateTypex
+        private enum TsPredicateTypeEnum
         {
             AndPredicate,
             EqualityPredicate,
