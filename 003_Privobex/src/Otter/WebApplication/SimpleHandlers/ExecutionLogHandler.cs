@@ -47,7 +47,7 @@ internal sealed class ExecutionLogHandler : SimpleAsyncHandler
 
         var viewAllLogs = WebUserContext.CanPerformTask(OtterSecuredTask.Executions_ViewDebugLogs);
 
-        var entries = db.Executions_GetLogEntries(execution.Execution_Id, null, null, viewAllLogs && minimumLevel <= 0)
+        var entries = db.Executions_GetLogEntries(execution.Execution_Id, null, null, viewAllLogs && minimumLevel <= (int)MessageLevel.Debug)
             .Where(e => e.LogEntry_Level >= minimumLevel);
 
         using var stream = context.GetOutputStreamWithCompression();
@@ -67,19 +67,19 @@ internal sealed class ExecutionLogHandler : SimpleAsyncHandler
     }
     private static void WriteEntry(TextWriter writer, ScopedExecutionLogEntries entry)
     {
-        if (entry.LogEntry_Level <= 0)
+        if (entry.LogEntry_Level <= (int)MessageLevel.Debug)
         {
             writer.Write("DEBUG: ");
         }
-        else if (entry.LogEntry_Level <= 10)
+        else if (entry.LogEntry_Level <= (int)MessageLevel.Information)
         {
             writer.Write("INFO : ");
         }
-        else if (entry.LogEntry_Level <= 20)
+        else if (entry.LogEntry_Level <= (int)MessageLevel.Warning)
         {
             writer.Write("WARN : ");
         }
-        else if (entry.LogEntry_Level <= 30)
+        else if (entry.LogEntry_Level <= (int)MessageLevel.Error)
         {
             writer.Write("ERROR: ");
         }

@@ -124,7 +124,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
                 logEntries = (await db.Executions_GetLogEntriesAsync(this.ExecutionId, rootScope.Scope_Sequence, null, YNIndicator.Yes)).ToList();
                 // Root-scope entries were already fetched at every level; this adds entries at
                 // level 20 and above from all other scopes, skipping the root to avoid duplicates.
-                logEntries.AddRange((await db.Executions_GetLogEntriesAsync(this.ExecutionId, null, 20, YNIndicator.Yes)).Where(e => e.Scope_Sequence != rootScope.Scope_Sequence));
+                logEntries.AddRange((await db.Executions_GetLogEntriesAsync(this.ExecutionId, null, (int)MessageLevel.Warning, YNIndicator.Yes)).Where(e => e.Scope_Sequence != rootScope.Scope_Sequence));
 
                 foreach (var scope in allScopes)
                 {
@@ -132,7 +132,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions
                     // loads its entries, so the path to the problem is visible on load. The root and
                     // ancestors shared by several such scopes are fetched again; the repeats are
                     // dropped below.
-                    if (scope.HighestLogEntry_Level >= 20)
+                    if (scope.HighestLogEntry_Level >= (int)MessageLevel.Warning)
                     {
                         var currentId = scope.Parent_Scope_Sequence;
                         while (currentId != null)
