@@ -54,8 +54,7 @@ internal static class SAML
         if (string.IsNullOrEmpty(OtterConfig.Saml.SSOEndpoint))
             throw new InvalidOperationException("SSOEndpoint is not configured.");
 
-        var url = OtterConfig.Saml.SSOEndpoint + "?SAMLRequest=" + Uri.EscapeDataString(base64SamlRequest) + "&RelayState=" + Uri.EscapeDataString(returnUrl ?? "token");
-        return url;
+        return OtterConfig.Saml.SSOEndpoint + "?SAMLRequest=" + Uri.EscapeDataString(base64SamlRequest) + "&RelayState=" + Uri.EscapeDataString(returnUrl ?? "token");
     }
 
     public static SamlAuthnResponse ParseEncodedAuthnResponse(string samlResponseBase64, SamlAttributeConfig config)

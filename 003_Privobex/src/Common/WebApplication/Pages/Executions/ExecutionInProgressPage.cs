@@ -112,7 +112,7 @@ namespace Privobex.Common.WebApplication.Pages.Executions
             // An unfinished run is measured up to now. The "hh" format wraps at 24 hours, so a
             // 25-hour run shows as 01:00:00.
             var duration = (execution.End_Date ?? DateTime.UtcNow) - execution.Start_Date;
-            var result = new
+            return new
             {
                 currentOperation = status.CurrentOperation,
                 message = execution.ExecutionStatus_Code,
@@ -129,8 +129,6 @@ namespace Privobex.Common.WebApplication.Pages.Executions
                 nextLogEntryToken = status.NextLogEntryToken.ToString(),
                 appName = PrivobexLib.ApplicationName
             };
-
-            return result;
         }
 
         [Privobex.Web.Handlers.AjaxMethod]

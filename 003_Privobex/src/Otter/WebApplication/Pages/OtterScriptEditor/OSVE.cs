@@ -422,7 +422,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
         }
         private static OsveStatement BuildOsveStatementDyanmic(ExecutionDirectiveStatement statement)
         {
-            var tss = new OsveStatement
+            return new OsveStatement
             {
                 StatementType = "GeneralBlock",
                 Body = BuildOsveStatementList(statement.Body),
@@ -436,7 +436,6 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                 Isolated = statement.Flags.ContainsKey("isolation"),
                 Credentials = statement.Flags.GetValueOrDefault("credentials")
             };
-            return tss;
         }
 
         private static OsveStatement BuildOsveStatementDyanmic(FailStatement statement)
@@ -607,7 +606,7 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                 "Log ",
                 new Hilite(statement.Level.ToString())
             );
-            var tss = new OsveStatement
+            return new OsveStatement
             {
                 StatementType = "LogStatement",
                 LogLevel = statement.Level.ToString(),
@@ -615,7 +614,6 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
                 ShortDescription = desc.ToHtml(),
                 LongDescription = HttpUtility.HtmlEncode(statement.Text)
             };
-            return tss;
         }
         private static OsveStatement BuildOsveStatementDyanmic(BreakStatement statement)
         {
