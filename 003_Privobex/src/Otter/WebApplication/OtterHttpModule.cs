@@ -166,7 +166,7 @@ public sealed class OtterHttpModule : PrivobexHttpModule
                 //  500.19 "Configuration Data is Invalid" redirects to default page, even if logonUser (e.g. supplied by url rewrite) is present;
                 //  in this case set status code to 401.0, which shows the logon dialog
                 app.Context.User = UnknownPrincipal;
-                app.Context.Response.StatusCode = 401;
+                app.Context.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
                 return Task.CompletedTask;
             }
 
@@ -641,7 +641,7 @@ public sealed class OtterHttpModule : PrivobexHttpModule
             // this is handling API requests (e.g. /api), which means that instead of an HTML error page
             // we just return a non-200 HTTP status code and some plain text failure message.  This class
             // is registered in PostMapRequestHandlerAsync above,
-            context.Response.StatusCode = 500;
+            context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             context.Response.Write("Failed to Connect to the Database (" + DatabaseMan.DatabaseError?.Message + ")\n\n"
                 + "There was an error connecting to the database on startup, which means it could be offline or an issue with the connection string. Visit the ProGet UI to attempt to reconnect.");
         }
