@@ -330,7 +330,7 @@ namespace Privobex.Otter.Jobs
                 var mask = days.Value;
                 for (int i = 0; i < 7; i++)
                 {
-                    var day = (ScheduleDay)(mask & (ScheduleDay)(1 << i));
+                    var day = mask & (ScheduleDay)(1 << i);
                     if (day != 0)
                         yield return day.ToString();
                 }

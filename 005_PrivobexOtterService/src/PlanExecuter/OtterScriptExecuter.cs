@@ -1051,7 +1051,7 @@ namespace Privobex.Otter.Service.PlanExecuter
                 if (isolation || !string.IsNullOrEmpty(credentials))
                 {
                     var context = (OperationExecutionContext)currentContext.ExternalContext!;
-                    var agent = (OtterAgent)context.Agent!;
+                    var agent = context.Agent!;
 
                     if (isolation && !agent.SupportsIsolation)
                         currentContext.LogScope.Log(LogLevel.Warning, $"The server in context (\"{context.ServerName}\") is using an agent that does not support isolated execution (i.e. the \"isolation\" execution directive). To use this feature, you will need to upgrade/install the Privobex Agent (version 44+). Go to the Servers page to learn more.");

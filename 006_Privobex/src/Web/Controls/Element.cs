@@ -215,7 +215,7 @@ namespace Privobex.Web.Controls
             {
                 (control as Element)?.AddRequiredClientResources(host);
                 foreach(var child in control.Controls)
-                    setClientResources((Control)child);
+                    setClientResources(child);
             };
             
             setClientResources(this);

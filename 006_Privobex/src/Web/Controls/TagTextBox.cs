@@ -154,7 +154,7 @@ namespace Privobex.Web.Controls
             {
                 get
                 {
-                    var selected = ((string)owner.txtTags.Text).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).AsEnumerable();
+                    var selected = owner.txtTags.Text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).AsEnumerable();
 
                     if (!owner.AllowTagCreation)
                         selected = selected.Intersect(owner.Tags ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
