@@ -141,10 +141,10 @@ public sealed class ImportPrivilegesExecution : GeneralExecution
             // Distinct on the id and name pair collapses the one row per role and task in the
             // snapshot to one deletion per role.
             var deletions = otRoleTasks.Select(r => new { r.Role_Id, r.Role_Name }).Distinct().Where(r => !importedRoles.Contains(r.Role_Name));
-            foreach (var ot in deletions)
+            foreach (var oldRole in deletions)
             {
-                context.Log.LogInformation("Deleting task " + ot.Role_Name);
-                await db.Security_DeleteRoleAsync(ot.Role_Id);
+                context.Log.LogInformation("Deleting task " + oldRole.Role_Name);
+                await db.Security_DeleteRoleAsync(oldRole.Role_Id);
             }
         }
 
