@@ -56,9 +56,9 @@ public sealed class UserJsonModel : IEquatable<UserJsonModel>
             return false;
 
         // Byte arrays are compared by content; both null or equal bytes pass.
-        if (!BytesEqual(user1.PasswordBytes, user2.PasswordBytes))
+        if (!AH.Equals(user1.PasswordBytes, user2.PasswordBytes))
             return false;
-        if (!BytesEqual(user1.SaltBytes, user2.SaltBytes))
+        if (!AH.Equals(user1.SaltBytes, user2.SaltBytes))
             return false;
         if (user1.DisplayName != user2.DisplayName)
             return false;
@@ -78,15 +78,6 @@ public sealed class UserJsonModel : IEquatable<UserJsonModel>
     public bool Equals(UserJsonModel other) => Equals(this, other);
     public override bool Equals(object obj) => this.Equals(obj as UserJsonModel);
     public override int GetHashCode() => this.UserName?.GetHashCode() ?? 0;
-
-    private static bool BytesEqual(byte[] a, byte[] b)
-    {
-        if (ReferenceEquals(a, b))
-            return true;
-        if (a == null || b == null)
-            return false;
-        return a.SequenceEqual(b);
-    }
 
     public void ValidateForImport()
     {
