@@ -55,12 +55,7 @@ namespace Privobex.Web.Controls
         {
             // Parsing uses TimeFormat as the short time pattern; any text that fails to parse
             // yields null rather than throwing.
-            get
-            {
-                var dtfi = (DateTimeFormatInfo)CultureInfo.CurrentCulture.DateTimeFormat.Clone();
-                dtfi.ShortTimePattern = this.TimeFormat;
-                return DateTime.TryParse(this.Value, dtfi, DateTimeStyles.NoCurrentDateDefault, out var time) ? time.TimeOfDay : new TimeSpan?();
-            }
+            get => DP.DpTimePicker.GetTimeFromMidnight(this.Value, this.TimeFormat);
             set
             {
                 if (value != null)

@@ -61,18 +61,8 @@ namespace Privobex.Web.Controls
         {
             get
             {
-                DateTime temp;
-                // Parsing uses TimeFormat as the short time pattern; NoCurrentDateDefault leaves
-                // the date part out of TimeOfDay.
-                var dtfi = (DateTimeFormatInfo)CultureInfo.CurrentCulture.DateTimeFormat.Clone();
-                dtfi.ShortTimePattern = this.TimeFormat;
-                if (
-                    DateTime.TryParse(this.Text, dtfi,
-                        DateTimeStyles.NoCurrentDateDefault, out temp))
-                {
-                    return temp.TimeOfDay;
-                }
-                return null;
+                // Parsing uses TimeFormat as the short time pattern, as the dual-pane time picker does.
+                return DP.DpTimePicker.GetTimeFromMidnight(this.Text, this.TimeFormat);
             }
             set
             {
