@@ -17,8 +17,8 @@ using Privobex.Web.PageFree;
 namespace Privobex.Otter.WebApplication.Pages.Schedules
 {
     /// <summary>
-    /// Lists every schedule with its description and active job count. Viewing needs ViewSchedule,
-    /// but the delete handler below carries no check of its own.
+    /// Lists every schedule with its description and active job count. Viewing needs Jobs_ViewHistory;
+    /// the delete handler below needs Jobs_Manage, as the pages that change jobs do.
     /// </summary>
     [CanonicalUrl("/schedules")]
     [PageTitle("Schedules Overview")]
@@ -31,6 +31,7 @@ namespace Privobex.Otter.WebApplication.Pages.Schedules
         /// Called from each row's delete button. The confirmation text says jobs using the schedule
         /// are removed along with it.
         /// </summary>
+        [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
         [AjaxMethod]
         private static void DeleteSchedule(int scheduleId)
         {
