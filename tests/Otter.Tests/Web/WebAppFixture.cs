@@ -5,6 +5,9 @@ using System.Runtime.Caching;
 using System.Text.RegularExpressions;
 using Otter.Tests.Core;
 using Privobex.Licensing;
+using Privobex.Otter.Data;
+using Privobex.Otter.Security.UserDirectories;
+using Privobex.Security;
 using Xunit;
 
 namespace Otter.Tests.Web;
@@ -57,20 +60,21 @@ public class WebAppFixture : IAsyncLifetime
         this.database.Dispose();
     }
 
-    public async Task<(HttpStatusCode Status, string Html)> GetAsync(string path)
+    public async Task<(HttpStatusCode Status, string Html)> GetAsync(string path, HttpClient? client = null)
     {
-        using var response = await this.Client.GetAsync(path);
+        using var response = await (client ?? this.Client).GetAsync(path);
         return (response.StatusCode, await response.Content.ReadAsStringAsync());
     }
 
     /// <summary>
     /// Gets the page, then posts its form back as a browser would: every named input, text area and select with
     /// the value the page gave it, the given fields changed (by name, or by the text of their label; for the
-    /// log-in page, a value keyed by "Admin" fills the text and password boxes), and the button whose text is given.
+    /// log-in page, a value keyed by "Admin" fills the text and password boxes), and the button whose text is given;
+    /// as Admin, or through the given client.
     /// </summary>
-    public async Task<HttpResponseMessage> PostFormAsync(string path, Dictionary<string, string> changes, string button)
+    public async Task<HttpResponseMessage> PostFormAsync(string path, Dictionary<string, string> changes, string button, HttpClient? client = null)
     {
-        var (_, html) = await this.GetAsync(path);
+        var (_, html) = await this.GetAsync(path, client);
         var fields = new Dictionary<string, string>();
         foreach (Match input in Regex.Matches(html, "<input[^>]*>", RegexOptions.IgnoreCase))
         {
@@ -107,7 +111,25 @@ public class WebAppFixture : IAsyncLifetime
         using var content = new MultipartFormDataContent();
         foreach (var field in fields)
             content.Add(new StringContent(field.Value), field.Key);
-        return await this.Client.PostAsync(path, content);
+        return await (client ?? this.Client).PostAsync(path, content);
+    }
+
+    /// <summary>
+    /// A client of its own, signed in as a new built-in user whose password is its name and who is granted only the
+    /// given tasks.
+    /// </summary>
+    public async Task<HttpClient> SignInAsNewUserAsync(params OtterSecuredTask[] tasks)
+    {
+        var name = "u" + Guid.NewGuid().ToString("N")[..8];
+        DB.Users_CreateOrUpdateUser(name, name, null, null);
+        BuiltInDirectory.SetPassword(name, name);
+        DB.Security_AddPrivilege(null, name, "U", DB.Security_CreateOrUpdateRole(null, name, null, string.Join(",", tasks.Select(t => (int)t))), null, "G");
+        UserContext.InvalidateCache();
+
+        var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(this.BaseUrl) };
+        using var logIn = await this.PostFormAsync("/log-in", new() { ["Admin"] = name }, "Log In", client);
+        Assert.Equal(HttpStatusCode.Redirect, logIn.StatusCode);
+        return client;
     }
 
     private async Task KeepBehindLicenceCheckAsync()

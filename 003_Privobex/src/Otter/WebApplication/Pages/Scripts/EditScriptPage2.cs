@@ -131,6 +131,12 @@ internal sealed class EditScriptPage2 : EditScriptPageBase
         await writer.WriteEndArrayAsync();
     }
 
+    /// <summary>
+    /// Saving changes the script, so besides the page's right it needs Assets_Manage, without which
+    /// the editor is shown read-only (CanManage) and a script cannot be committed.
+    /// </summary>
+    [SecuredTaskRequired(OtterSecuredTask.Jobs_Manage)]
+    [SecuredTaskRequired(OtterSecuredTask.Assets_Manage)]
     [AjaxMethod]
     [WriteExceptionsAsText]
     private static async Task SaveAsync(AhHttpContext context)
