@@ -4,13 +4,16 @@ using System.Text.RegularExpressions;
 using Npgsql;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter;
+using Privobex.Otter.Rafts;
+using Privobex.Security;
 using Xunit;
 
 namespace Otter.Tests.Web;
 
 /// <summary>
 /// Pages that check their privileges by the kind of raft item they are given: folders of job templates, a
-/// role's desired configuration in the visual editor; and the scripts list and its folders.
+/// role's desired configuration in the visual editor, and the editor link that leads there or serves a raft file; and
+/// the scripts list and its folders.
 /// </summary>
 [Collection(WebAppCollection.Name)]
 public class RaftItemPagesTests(WebAppFixture app)
@@ -32,6 +35,28 @@ public class RaftItemPagesTests(WebAppFixture app)
 
         var (status, html) = await app.GetAsync(link.Headers.Location!.OriginalString);
         Assert.Equal((HttpStatusCode.OK, true), (status, html.Contains("class=\"osve-page\"")));
+    }
+
+    [Fact]
+    public async Task RoleConfigurationLinkCreatesNoConfigurationForAUserWhoCannotEditIt()
+    {
+        using var client = await app.SignInAsNewUserAsync(OtterSecuredTask.Servers_View);
+
+        using var link = await client.GetAsync("/scripts/edit-script?RaftId=1&PlanType=RoleConfigurationScript&PlanName=" + this.name);
+
+        using var raft = Factory.CreateDefaultRaft();
+        Assert.Equal((HttpStatusCode.Forbidden, false), (link.StatusCode, raft.GetRaftItem(RaftItemType.Role, this.name) != null));
+    }
+
+    [Fact]
+    public async Task RaftFileIsNotServedByTheEditorLinkToAUserWhoCannotViewScripts()
+    {
+        RaftItems.WriteItem(RaftItemType.File, this.name + ".txt", "bytes");
+        using var client = await app.SignInAsNewUserAsync(OtterSecuredTask.Servers_View);
+
+        var (status, html) = await app.GetAsync("/scripts/edit-script?RaftId=1&PlanType=File&PlanName=" + this.name + ".txt", client);
+
+        Assert.Equal((HttpStatusCode.Forbidden, false), (status, html == "bytes"));
     }
 
     [Fact]

@@ -5,7 +5,9 @@ using Privobex.Extensibility.RaftRepositories;
 using Privobex.Otter.Data;
 using static Privobex.Otter.Data.Tables;
 using Privobex.Otter.Rafts;
+using Privobex.Otter.Web.Security;
 using Privobex.Otter.WebApplication.Security;
+using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
@@ -74,7 +76,11 @@ internal sealed class ScriptEditorHandler : SimpleHandler, IPrivilegesValidator
     private static void RedirectOtterScript(AhHttpContext context, RaftItemId scriptId)
     {
         if (!Privobex.Otter.Rafts.RaftItems.GetItem(scriptId).Exists)
+        {
+            // A missing item is created empty for the editor, so it needs the editor's right.
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.Jobs_Manage);
             Privobex.Otter.Rafts.RaftItems.WriteItem(scriptId, string.Empty);
+        }
 
         var workingScript = EditScriptTemporaryFileHelper.GetScript(scriptId.ToString());
         if (string.IsNullOrWhiteSpace(workingScript) || workingScript.StartsWith("##AH:UseVisualMode"))
@@ -89,8 +95,15 @@ internal sealed class ScriptEditorHandler : SimpleHandler, IPrivilegesValidator
 
     private static KeyValuePair<string, object> Arg(string key, object value) => new KeyValuePair<string, object>(key, value);
 
+    /// <summary>
+    /// A binary item is served from here, so it needs Assets_View, as the scripts list's download
+    /// does. Any other item goes on to its editor, which checks its own rights; one that is missing
+    /// is checked before it is created (see RedirectOtterScript).
+    /// </summary>
     public void ValidatePrivileges()
     {
+        if (this.PlanType == RaftItemType.Binary)
+            WebUserContext.ValidatePrivileges(OtterSecuredTask.Assets_View);
     }
 
 }
