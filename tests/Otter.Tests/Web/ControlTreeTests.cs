@@ -1,8 +1,10 @@
 using System.Globalization;
+using Microsoft.AspNetCore.Http;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.Controls.ToPrivobexLib;
 using Privobex.Web.DP;
 using Xunit;
 
@@ -62,5 +64,27 @@ public class ControlTreeTests
         {
             CultureInfo.CurrentCulture = culture;
         }
+    }
+
+    [Fact]
+    public async Task SelectableTableSendsEachRowOfItsRowSourceWithItsCheckboxOnce()
+    {
+        var built = 0;
+        var table = new AhTable
+        {
+            AllowSelecting = true,
+            Key = "ids",
+            GetRows = _ => Task.FromResult(new[] { "a", "b" }.Select(id => { built++; return new AhTableRow(id) { DataId = id }; }))
+        };
+        var native = new DefaultHttpContext { Response = { Body = new MemoryStream() } };
+        var context = new System.Web.HttpContext(native);
+
+        await ((ISimpleCallbackHandler)table).ProcessRequestAsync(context, "ahTable", "{\"skip\":0,\"take\":null,\"orderBy\":null,\"descending\":false}");
+        context.Response.Flush();
+
+        var rows = System.Text.Json.JsonSerializer.Deserialize<string[]>(((MemoryStream)native.Response.Body).ToArray())!;
+        Assert.Equal(2, rows.Length);
+        Assert.All(rows, row => Assert.Contains("type=\"checkbox\"", row));
+        Assert.Equal(2, built);
     }
 }

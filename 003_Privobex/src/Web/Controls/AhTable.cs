@@ -212,7 +212,7 @@ namespace Privobex.Web.Controls
                 }
                 else
                 {
-                    rows = await this.GetRows((skip, take, orderBy, descending));
+                    rows = (await this.GetRows((skip, take, orderBy, descending))).ToList();
                 }
                 if (this.AllowSelecting)
                 {
