@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Http;
+using Privobex.Otter.Web.Controls.Plans.ArgumentEditors;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -86,5 +87,19 @@ public class ControlTreeTests
         Assert.Equal(2, rows.Length);
         Assert.All(rows, row => Assert.Contains("type=\"checkbox\"", row));
         Assert.Equal(2, built);
+    }
+
+    [Fact]
+    public void ArgumentMarkedForPasswordEditingIsEditedInAPasswordInput()
+    {
+        var field = new StringArgumentEditor(typeof(Credentials).GetProperty(nameof(Credentials.Password))).GetFormField();
+
+        Assert.Contains("type=\"password\"", field.ToString());
+    }
+
+    private sealed class Credentials
+    {
+        [FieldEditMode(FieldEditMode.Password)]
+        public string Password { get; set; }
     }
 }

@@ -71,7 +71,9 @@ namespace Privobex.Otter.Web.Controls.Plans.ArgumentEditors
         protected override ISimpleControl BuildEditorHtml()
         {
             Element editorElement;
-            // With no EditorField attribute the switch sees null and falls to a plain text input.
+            // With no EditorField attribute the switch sees null: a password field when the
+            // property's FieldEditModeAttribute, which the property editors read, asks for one,
+            // else a plain text input.
             switch (this.EditorField?.EditMode)
             {
                 case FieldEditMode.Multiline:
@@ -79,6 +81,7 @@ namespace Privobex.Otter.Web.Controls.Plans.ArgumentEditors
                     break;
 
                 case FieldEditMode.Password:
+                case null when Property.GetCustomAttribute<Privobex.Web.FieldEditModeAttribute>()?.EditMode == Privobex.Web.FieldEditMode.Password:
                     editorElement = new Element("input", new ElementAttribute("type", "password"));
                     break;
 
