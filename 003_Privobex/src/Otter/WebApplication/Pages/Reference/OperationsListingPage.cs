@@ -77,6 +77,7 @@ namespace Privobex.Otter.WebApplication.Pages.Reference
 
                 var attrs = this.Attributes;
 
+                this.UniqueKey = attrs.OfType<Privobex.Extensibility.Configurations.ConfigurationKeyAttribute>().FirstOrDefault() != null;
                 this.PropertyName = this.Info.Name;
                 this.DisableVariableExpansion = attrs.OfType<DisableVariableExpansionAttribute>().FirstOrDefault() != null;
                 this.TypeName = GetTypeName(this.Info.PropertyType);
