@@ -22,6 +22,8 @@ namespace Privobex.Otter.WebApplication.Pages.OtterScriptEditor
             {
                 var ser = JsonSerializer.CreateDefault();
                 var request = ser.Deserialize<Input>(new JsonTextReader(new StreamReader(context.Request.InputStream))) ?? throw new InvalidDataException();
+                // Saving needs the rights that opening the editor for this item needs.
+                new BuildMaster.Web.WebApplication.Pages.OtterScriptEditor.VisualPlanEditor2Page { ScriptId = RaftItemId.Parse(request.ScriptId) }.ValidatePrivileges();
 
                 // The working copy is written before compiling, so text that does not compile is
                 // still kept for the next load.
