@@ -1,3 +1,5 @@
+using Privobex.DbUpdater;
+using Privobex.Otter.Extensions.Agents.Tcp;
 using Privobex.Serialization;
 using Xunit;
 
@@ -35,6 +37,25 @@ public sealed class PersistenceTests
         var legacy = Persistence.DeserializeFromPersistedObjectXml<Sample>(renamed);
         Assert.Equal("8080", legacy.Missing?["OldPort"]);
         Assert.ThrowsAny<InvalidOperationException>(() => Persistence.DeserializeFromPersistedObjectXml<Sample>(renamed, false));
+    }
+
+    [Fact]
+    public void TcpAgentEncryptionKeyIsStoredEncryptedAndReadBack()
+    {
+        var previous = Encrypter.Default;
+        Encrypter.Default = new Encrypter(null, Enumerable.Range(100, 16).Select(i => (byte)i).ToArray());
+        try
+        {
+            var key = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+            var xml = Persistence.SerializeToPersistedObjectXml(new TcpAgent { HostName = "build01", Port = 46336, EncryptionKey = key });
+
+            Assert.DoesNotContain(Convert.ToBase64String(key), xml);
+            Assert.Equal(key, Persistence.DeserializeFromPersistedObjectXml<TcpAgent>(xml).EncryptionKey);
+        }
+        finally
+        {
+            Encrypter.Default = previous;
+        }
     }
 
     public enum SampleMode { First, Second }

@@ -24,7 +24,7 @@ public sealed class TcpAgent : PrivobexAgentBase
     [Persistent]
     [Description("When set, the agent will only connect when the server is configured to use SSL.")]
     public bool SslRequired { get; set; }
-    [Persistent]
+    [Persistent(Encrypted = true)]
     [Description("Specifies the AES encryption key that will be used if SSL is not enabled.")]
     public byte[]? EncryptionKey { get; set; }
     [Persistent]
