@@ -13,8 +13,9 @@ using Privobex.Serialization;
 namespace Privobex.Otter.Extensions.GeneralExecutions;
 
 /// <summary>
-/// Downloads an agent package, checks that its executable carries the same public key as the loaded
-/// agent library, sends it to every listed server at once and waits for each agent to reconnect.
+/// Downloads an agent package, checks that its executable and library carry the same public key as
+/// the loaded agent library, sends it to every listed server at once and waits for each agent to
+/// reconnect.
 /// </summary>
 public sealed class UpgradeAgentExecution : GeneralExecution
 {
@@ -192,12 +193,15 @@ public sealed class UpgradeAgentExecution : GeneralExecution
 
                 downloadLogger.LogInformation("Verifying agent public key...");
                 var dllAssembly = typeof(AgentEndpoint).Assembly;
-                // Reads only the assembly metadata of the downloaded executable. Its public key
-                // must match the key of the loaded agent library byte for byte. A missing key is
-                // rejected.
+                // Reads only the assembly metadata of the downloaded executable and library. Each
+                // public key must match the key of the loaded agent library byte for byte. A
+                // missing key is rejected.
                 var exeAssembly = System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(tempPath, "PrivobexAgentService.exe")).GetPublicKey();
                 if (exeAssembly == null || !dllAssembly.GetName().GetPublicKey().SequenceEqual(exeAssembly))
                     throw new ExecutionFailureException("The agent executable in the downloaded file has an invalid public key.");
+                var libraryKey = System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(tempPath, "Privobex.Agents.dll")).GetPublicKey();
+                if (libraryKey == null || !dllAssembly.GetName().GetPublicKey().SequenceEqual(libraryKey))
+                    throw new ExecutionFailureException("The agent library in the downloaded file has an invalid public key.");
 
                 downloadLogger.LogInformation("Download and verification complete.");
                 return tempPath;
