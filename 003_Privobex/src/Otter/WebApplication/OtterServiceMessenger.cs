@@ -54,12 +54,13 @@ namespace Privobex.Otter.WebApplication
         }
 
         /// <summary>
-        /// Unlike the other calls this one does not catch, so send failures reach the caller;
-        /// clusterNodeId is not used for routing.
+        /// Unlike the other calls this one does not catch, so send failures reach the caller. In
+        /// high-availability mode the request goes to clusterNodeId, the node that runs the
+        /// execution; when it is null, the first service node to read it answers.
         /// </summary>
         public static async Task<ActiveExecutionStatus?> GetExecutionStatusAsync(int executionId, int? clusterNodeId = null)
         {
-            var response = await Client.Value.SendMessageWithResponseAsync(new GetExecutionStatusMessage(executionId)).ConfigureAwait(false);
+            var response = await Client.Value.SendMessageWithResponseAsync(new GetExecutionStatusMessage(executionId), clusterNodeId).ConfigureAwait(false);
             // The cast fails if the service replies with a non-null object of another type.
             return (ActiveExecutionStatus?)response;
         }
@@ -171,10 +172,10 @@ namespace Privobex.Otter.WebApplication
                 }
             }
 
-            public Task<object?> SendMessageWithResponseAsync(object message, CancellationToken cancellationToken = default)
+            public Task<object?> SendMessageWithResponseAsync(object message, int? targetNodeId = null, CancellationToken cancellationToken = default)
             {
                 return this.dbQueue != null
-                    ? this.dbQueue.SendMessageWithResponseAsync(message, cancellationToken: cancellationToken)
+                    ? this.dbQueue.SendMessageWithResponseAsync(message, targetNodeId, cancellationToken)
                     : InternalMessageQueue.Instance.SendMessageToServiceAsync(message);
             }
 

@@ -102,7 +102,7 @@ internal sealed class ExecutionInProgressPage : ExecutionPageBase
     private static async Task<object> GetProgress(int executionId, int minimumEntrySeq, bool showDebug)
     {
         var execution = await DB.Executions_GetExecutionAsync(executionId);
-        var status = await ExecutionStatus.GetStatusAsync(executionId, minimumEntrySeq, showDebug);
+        var status = await ExecutionStatus.GetStatusAsync(executionId, minimumEntrySeq, showDebug, execution.ClusterNode_Id);
 
         var elapsed = (execution.End_Date ?? DateTime.UtcNow) - execution.Start_Date;
 

@@ -12,7 +12,7 @@ namespace Privobex.Otter.WebApplication.Pages.Executions;
 
 internal sealed class ExecutionStatus
 {
-    public static async Task<ExecutionStatus> GetStatusAsync(int executionId, int seq, bool includeDebug)
+    public static async Task<ExecutionStatus> GetStatusAsync(int executionId, int seq, bool includeDebug, int? clusterNodeId = null)
     {
         ActiveExecutionStatus status = null;
         bool serviceError = false;
@@ -21,7 +21,7 @@ internal sealed class ExecutionStatus
 
         try
         {
-            status = await OtterServiceMessenger.GetExecutionStatusAsync(executionId);
+            status = await OtterServiceMessenger.GetExecutionStatusAsync(executionId, clusterNodeId);
         }
         catch
         {
