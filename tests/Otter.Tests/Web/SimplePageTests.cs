@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using Privobex.Web;
 using Privobex.Web.Controls;
@@ -31,6 +32,19 @@ public class SimplePageTests
         Assert.Null(SavePage.Saved);
 
         await SendAsync("POST", "PRIVOBEXAUTH=uninclused&dp0=hello&dp1=1");
+        Assert.Equal("hello", SavePage.Saved);
+    }
+
+    [Fact]
+    public async Task FormOfASignedInUserCarriesATokenAndNotTheSignInCookie()
+    {
+        var cookie = ("Cookie", "PRIVOBEXAUTH=signed-in-cookie-value");
+        var html = ReadBody(await SendAsync("GET", null, "/tests/save", cookie));
+        var token = Regex.Match(html, "name=\"PRIVOBEXAUTH\" value=\"([^\"]*)\"").Groups[1].Value;
+        Assert.DoesNotContain("signed-in-cookie-value", html);
+
+        SavePage.Saved = null;
+        await SendAsync("POST", "PRIVOBEXAUTH=" + Uri.EscapeDataString(token) + "&dp0=hello&dp1=1", "/tests/save", cookie);
         Assert.Equal("hello", SavePage.Saved);
     }
 

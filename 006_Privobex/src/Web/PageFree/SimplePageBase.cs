@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
@@ -67,10 +69,11 @@ namespace Privobex.Web.PageFree
         public bool IsValid => this.ValidationResults.All(v => v.IsValid);
 
         /// <summary>
+        /// A SHA-256 hash of the forms cookie, so that the page never carries the cookie itself.
         /// The page falls back to a fixed placeholder when there is no forms cookie. The hidden
         /// field and the postback check then compare the same string.
         /// </summary>
-        private string FormAuthToken => this.Context?.Request.Cookies[FormsAuthentication.FormsCookieName]?.Value ?? "uninclused";
+        private string FormAuthToken => this.Context?.Request.Cookies[FormsAuthentication.FormsCookieName]?.Value is { } cookie ? Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(cookie))) : "uninclused";
         /// <summary>
         /// With PublicationOnly, concurrent first uses may each load the template, but only one
         /// result is kept.
@@ -179,8 +182,8 @@ namespace Privobex.Web.PageFree
         {
             var content = (Element)this.ctlMainContent;
 
-            // A page with post controls is wrapped in a POST form that carries the auth token as a
-            // hidden field; ProcessPostBack compares it.
+            // A page with post controls is wrapped in a POST form that carries the token derived
+            // from the auth cookie as a hidden field; ProcessPostBack compares it.
             if (this.formRequired)
             {
                 content = new Element(
