@@ -31,6 +31,14 @@ public class JobPagesTests(WebAppFixture app)
     }
 
     [Fact]
+    public async Task HistoryServerFilterOffersEachServerByItsId()
+    {
+        var serverId = DB.Servers_CreateOrUpdateServer(this.name, Domains.ServerRoutineConfigurationUsage.None);
+
+        Assert.Matches($"<option[^>]* value=\"{serverId}\"[^>]*>{this.name}</option>", (await app.GetAsync("/jobs/history")).Html);
+    }
+
+    [Fact]
     public async Task RecurringJobSavedWithALegacyScheduleShowsItsSchedule()
     {
         var schedule = """<Privobex.Otter.Schedules.Schedule Assembly="OtterCoreEx"><Properties TimeOfDay="08:30:00" DaysOfWeek="Monday" /></Privobex.Otter.Schedules.Schedule>""";

@@ -114,7 +114,7 @@ internal sealed class ListCompletedJobsPage : OtterSimplePage, IPrivilegesValida
 
         var servers = new Select(
             new Option("any server", ""),
-            from s in DB.Servers_GetServers(null) where WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Executions_View, environmentServers[s.Server_Id]) select new Option(s.Server_Name)
+            from s in DB.Servers_GetServers(null) where WebUserContext.CanPerformTaskInAnyEnvironments(OtterSecuredTask.Executions_View, environmentServers[s.Server_Id]) select new Option(s.Server_Name, s.Server_Id.ToString())
         );
 
         var statuses = new Select(
