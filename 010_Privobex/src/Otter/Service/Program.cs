@@ -261,7 +261,7 @@ namespace Privobex.Otter.Service
             {
                 // A directory row is rewritten only when it is missing or holds a different type.
                 // Rows already of the expected type keep their stored settings.
-                if (directories.GetValueOrDefault(directoryType.Key)?.GetType() != directoryType.Value.GetType())
+                if (Factory.TryCreateUserDirectory(directories.GetValueOrDefault(directoryType.Key))?.GetType() != directoryType.Value.GetType())
                 {
                     DB.UserDirectories_CreateOrUpdateDirectory(
                         displayName: directoryType.Value.GetType().GetCustomAttribute<DisplayNameAttribute>()?.DisplayName,
