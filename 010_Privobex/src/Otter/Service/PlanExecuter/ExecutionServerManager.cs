@@ -17,7 +17,7 @@ namespace Privobex.Otter.Service.PlanExecuter
     /// Caches agents, server names and ids, role dependencies and environment ids for one plan run.
     /// Disposing it disposes every cached agent.
     /// </summary>
-    internal sealed class ExecutionServerManager : IDisposable
+    internal class ExecutionServerManager : IDisposable
     {
         private readonly Dictionary<string, OtterAgent> agents = new Dictionary<string, OtterAgent>(StringComparer.OrdinalIgnoreCase);
         private readonly SortedList<int, string> serverNames = new SortedList<int, string>();
@@ -67,14 +67,14 @@ namespace Privobex.Otter.Service.PlanExecuter
             return name;
         }
 
-        public int? GetServerRoleId(string serverRoleName)
+        public virtual int? GetServerRoleId(string serverRoleName)
         {
             // Role names match case-insensitively; an unknown name gives null. This is not cached
             // and queries every call.
             return Context.Default.ServerRoles_GetServerRolesSlim().Where(sr => string.Equals(sr.ServerRole_Name, serverRoleName, StringComparison.OrdinalIgnoreCase)).Select(sr => new int?(sr.ServerRole_Id)).FirstOrDefault<int?>();
         }
 
-        public bool ServerInRole(int serverId, string serverRoleName)
+        public virtual bool ServerInRole(int serverId, string serverRoleName)
         {
             IList<ServerRoleServers_Extended> serversRoles = Servers_GetServer(new int?(serverId), null).ServerRoleServers_Extended;
             // True when the server holds the role directly or any of its roles depends on it,
@@ -82,7 +82,7 @@ namespace Privobex.Otter.Service.PlanExecuter
             return serversRoles.Any(r => string.Equals(r.ServerRole_Name, serverRoleName, StringComparison.OrdinalIgnoreCase)) || serversRoles.SelectMany(r => this.serverRoleDependencies.Value[r.ServerRole_Id]).GetAllDependenciesInclusive(d => this.serverRoleDependencies.Value[d.DependsOn_ServerRole_Id], (IEqualityComparer<ServerRoleDependencies_Extended>)new ServerRoleDependencyComparer()).Any(r => string.Equals(r.DependsOn_ServerRole_Name, serverRoleName, StringComparison.OrdinalIgnoreCase));
         }
 
-        public int[] GetServerEnvironmentIds(int serverId)
+        public virtual int[] GetServerEnvironmentIds(int serverId)
         {
             // The cached array is shared between callers, so callers must not change it.
             return this.environmentsPerServer.GetOrAdd(serverId, (Func<int, int[]>)(s => Context.Default.Environments_GetEnvironmentsForContext(new int?(serverId), new int?()).Select(e => e.Environment_Id).ToArray<int>()));
@@ -141,18 +141,18 @@ namespace Privobex.Otter.Service.PlanExecuter
             return agentByName;
         }
 
-        private OtterAgent GetAgentByName(string serverName, bool simulated)
+        protected virtual OtterAgent GetAgentByName(string serverName, bool simulated)
         {
             return OtterAgent.Create(serverName, simulated);
         }
 
-        private int? GetServerIdFromName(string serverName)
+        protected virtual int? GetServerIdFromName(string serverName)
         {
             Servers_Slim serversSlim = Servers_GetServerSlim(new int?(), serverName);
             return (serversSlim != null) ? new int?(serversSlim.Server_Id) : new int?();
         }
 
-        private string GetServerNameFromId(int serverId)
+        protected virtual string GetServerNameFromId(int serverId)
         {
             return Servers_GetServerSlim(new int?(serverId), null)?.Server_Name;
         }
