@@ -72,9 +72,10 @@ public sealed partial class Program
             }
 
             Logger.TryAddMessenger<ConsoleMessenger>();
-            // importMode is always false here, so the import branches never run and the schema
-            // update always runs.
-            var importMode = false;
+            // A database import file (passed by the supervisor after an import request) puts the
+            // process in import mode: the schema update and the service are skipped and the
+            // import runs instead.
+            var importMode = !string.IsNullOrEmpty(databaseImportFile);
 
             if (!importMode)
             {
