@@ -6,7 +6,8 @@ using Xunit;
 namespace Otter.Tests.Agents;
 
 /// <summary>
-/// The PowerShell agent client's scripts, run in a runspace on this machine (WinRM remoting needs a Windows host).
+/// The PowerShell agent client's scripts, run in a runspace on this machine (WinRM remoting needs a Windows host), and
+/// the PowerShell agent's nested agents.
 /// </summary>
 public class PowerShellAgentClientTests
 {
@@ -78,5 +79,16 @@ public class PowerShellAgentClientTests
         {
             Directory.Delete(dir, true);
         }
+    }
+
+    /// <summary>
+    /// A simulated PowerShell agent's nested agent (another user's) is simulated too, so a simulation connects nowhere.
+    /// </summary>
+    [Fact]
+    public void NestedAgentOfASimulatedAgentIsSimulated()
+    {
+        var agent = new Privobex.Otter.Extensions.Agents.PowerShell.PowerShellAgent(simulated: true) { ServerName = "web01" };
+
+        Assert.True(agent.GetNestedAgent(false, "deploy", null).Simulated);
     }
 }

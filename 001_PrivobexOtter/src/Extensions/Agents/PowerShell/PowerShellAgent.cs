@@ -13,6 +13,8 @@ public sealed class PowerShellAgent : ConnectingAgent
 {
     private string? userNameOverride;
     private SecureString? passwordOverride;
+    public PowerShellAgent() : base() { }
+    public PowerShellAgent(bool simulated) : base(simulated) { }
     [Persistent]
     public string? ServerName { get; set; }
     [Persistent]
@@ -47,11 +49,11 @@ public sealed class PowerShellAgent : ConnectingAgent
     }
     /// <summary>
     /// Returns a new instance every time, with no caching, so each call gets its own connection.
-    /// The isolated argument is ignored.
+    /// The isolated argument is ignored; the instance is simulated when this agent is.
     /// </summary>
     public override OtterAgent GetNestedAgent(bool isolated, string? userName, SecureString? password)
     {
-        return new PowerShellAgent
+        return new PowerShellAgent(this.Simulated)
         {
             ServerName = this.ServerName,
             WSManUrl = this.WSManUrl,
