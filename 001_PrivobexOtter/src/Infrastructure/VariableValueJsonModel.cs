@@ -142,10 +142,10 @@ public sealed class VariableValueJsonModel : IEquatable<VariableValueJsonModel>
     }
 
     /// <summary>
-    /// Both arguments are dereferenced, so a null argument throws rather than comparing unequal.
+    /// Two nulls are equal; a null and a non-null value are not.
     /// </summary>
     public static bool Equals(VariableValueJsonModel? variable1, VariableValueJsonModel? variable2)
-        => variable1!.Value == variable2!.Value && variable1.Sensitive == variable2.Sensitive;
+        => ReferenceEquals(variable1, variable2) || (variable1 is not null && variable2 is not null && variable1.Value == variable2.Value && variable1.Sensitive == variable2.Sensitive);
     public bool Equals(VariableValueJsonModel? other) => Equals(this, other);
     public override bool Equals(object? obj) => this.Equals(obj as VariableValueJsonModel);
     public override int GetHashCode() => this.Value?.GetHashCode() ?? 0;

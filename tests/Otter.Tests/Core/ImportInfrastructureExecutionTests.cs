@@ -53,6 +53,17 @@ public class ImportInfrastructureExecutionTests
         Assert.Equal("host-" + suffix, Assert.Single(exported.Servers, s => s.Name == "ps-" + suffix).HostName);
     }
 
+    [Fact]
+    public void VariableValueIsUnequalToNullAndToOtherTypes()
+    {
+        var value = new VariableValueJsonModel { Value = "a" };
+
+        Assert.False(value.Equals((object)null));
+        Assert.False(value.Equals((object)"a"));
+        Assert.False(VariableValueJsonModel.Equals(null, value));
+        Assert.True(VariableValueJsonModel.Equals(null, null));
+    }
+
     private sealed class Context(int executionId, ScopedExecutionLog log) : IGeneralExecutionContext
     {
         public int ExecutionId { get; } = executionId;
