@@ -1,6 +1,7 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using Privobex.Otter;
 using Privobex.Otter.Data;
 using Xunit;
 
@@ -12,6 +13,7 @@ namespace Otter.Tests.Web;
 [Collection(WebAppCollection.Name)]
 public sealed class LibraryControlsTests
 {
+    private const string Proxy = "/administration/proxy-configuration";
     private const string Ajax = "/0x44/Otter.WebApplication/Privobex.Otter.WebApplication.Pages.Administration.";
     private readonly WebAppFixture app;
 
@@ -114,6 +116,15 @@ public sealed class LibraryControlsTests
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal(SHA256.HashData(bytes.AsSpan(48)), bytes[16..48]);
+    }
+
+    [Fact]
+    public async Task ProxyTestOfAUrlWithoutSchemeShowsTheFailure()
+    {
+        using var response = await this.app.PostFormAsync(Proxy, new() { ["dp1~dp0"] = "0", ["dp3~dp0~dp0"] = "www.proxy-test.example" }, "Test");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Test failed: An invalid request URI was provided.", await response.Content.ReadAsStringAsync());
     }
 
     private static string Token(string html) => Regex.Match(html, "name=\"PRIVOBEXAUTH\" value=\"([^\"]*)\"").Groups[1].Value;

@@ -168,7 +168,7 @@ internal sealed class ProxyConfigurationPage : OtterSimplePage
                         ctlConnectionMessage.BlockType = InfoBlockType.Error;
                     }
                 }
-                catch (HttpRequestException ex)
+                catch (Exception ex)
                 {
                     ctlConnectionMessage.Controls.AddLiteral("Test failed: " + ex.Message);
                     ctlConnectionMessage.Visible = true;
