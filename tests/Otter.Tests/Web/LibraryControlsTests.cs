@@ -127,5 +127,23 @@ public sealed class LibraryControlsTests
         Assert.Contains("Test failed: An invalid request URI was provided.", await response.Content.ReadAsStringAsync());
     }
 
+    [Fact]
+    public async Task ProxySavedWithABlankPortTakesTheDefaultPort()
+    {
+        var defaultProxy = HttpClient.DefaultProxy;
+        try
+        {
+            using var response = await this.app.PostFormAsync(Proxy, new() { ["dp1~dp0"] = "2", ["dp2~dp0~dp0"] = "proxy.example", ["dp2~dp1~dp0"] = "" }, "Save Proxy Settings");
+
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            Assert.Equal(("proxy.example", 80, false), (OtterConfig.Proxy.Host, OtterConfig.Proxy.Port, OtterConfig.Proxy.UseDefault));
+        }
+        finally
+        {
+            OtterConfig.Proxy.UseDefault = true;
+            HttpClient.DefaultProxy = defaultProxy;
+        }
+    }
+
     private static string Token(string html) => Regex.Match(html, "name=\"PRIVOBEXAUTH\" value=\"([^\"]*)\"").Groups[1].Value;
 }

@@ -134,7 +134,7 @@ internal sealed class ProxyConfigurationPage : OtterSimplePage
                         {
                             BypassProxyOnLocal = chkBypassLocal.Checked,
                             BypassList = string.IsNullOrEmpty(txtExcludeURLs.Value) ? [] : txtExcludeURLs.Value.Split(["\r\n", "\n"], StringSplitOptions.RemoveEmptyEntries),
-                            Address = new UriBuilder("http", txtHost.Value, AH.ParseInt(txtPort.Value) ?? 0).Uri,
+                            Address = new UriBuilder("http", txtHost.Value, AH.ParseInt(txtPort.Value) ?? 80).Uri,
                             Credentials = new NetworkCredential(txtUserName.Value, txtPassword.Password)
                         }
                     };
@@ -200,9 +200,9 @@ internal sealed class ProxyConfigurationPage : OtterSimplePage
                 else
                 {
                     OtterConfig.Proxy.Host = txtHost.Value ?? "";
-                    // This throws when the port is blank or not an integer, so nothing after it
-                    // runs. Properties set before this line keep their new values.
-                    OtterConfig.Proxy.Port = AH.ParseInt(txtPort.Value)!.Value;
+                    // A blank port takes the default, 80, as the test does; the field refuses
+                    // one that is not an integer.
+                    OtterConfig.Proxy.Port = AH.ParseInt(txtPort.Value) ?? 80;
                     OtterConfig.Proxy.UseDefault = false;
                     OtterConfig.Proxy.Enabled = true;
                     OtterConfig.Proxy.BypassOnLocal = chkBypassLocal.Checked;
