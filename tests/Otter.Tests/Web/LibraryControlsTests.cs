@@ -145,5 +145,24 @@ public sealed class LibraryControlsTests
         }
     }
 
+    [Fact]
+    public async Task ProxySavedManualWithABlankHostIsRefused()
+    {
+        var defaultProxy = HttpClient.DefaultProxy;
+        try
+        {
+            using var response = await this.app.PostFormAsync(Proxy, new() { ["dp1~dp0"] = "2", ["dp2~dp0~dp0"] = "", ["dp2~dp1~dp0"] = "8080" }, "Save Proxy Settings");
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("A proxy host is required for manual configuration.", await response.Content.ReadAsStringAsync());
+            Assert.True(OtterConfig.Proxy.UseDefault);
+        }
+        finally
+        {
+            OtterConfig.Proxy.UseDefault = true;
+            HttpClient.DefaultProxy = defaultProxy;
+        }
+    }
+
     private static string Token(string html) => Regex.Match(html, "name=\"PRIVOBEXAUTH\" value=\"([^\"]*)\"").Groups[1].Value;
 }

@@ -71,9 +71,12 @@ internal sealed class ProxyConfigurationPage : OtterSimplePage
             ID = "ddlProxyUse"
         };
 
+        // Manual configuration builds the proxy address from the host, so it cannot be blank.
         var txtHost = new AhTextInput()
         {
-            Value = OtterConfig.Proxy.Host
+            Value = OtterConfig.Proxy.Host,
+            ServerValidateIfNullOrEmpty = true,
+            ServerValidate = v => new ValidationResults(ddlProxyUse.SelectedValue != "2" || !string.IsNullOrWhiteSpace(v), "A proxy host is required for manual configuration.")
         };
 
         var txtPort = new AhTextInput()
