@@ -116,7 +116,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
                         ctlErrorBox.Visible = true;
                         ctlErrorBox.Controls.Add(
                             new P($"User {user.Name} does not have permission to perform the {OtterSecuredTask.Admin_ConfigureOtter.ToString()} task attribute, and the \"Administer\" task could not be automatically assigned."),
-                            new P("Before switching, you'll need ", new A(TasksPage.BuildUrl(this.DirectoryId), "assign privileges") { Target = "_top" }, ".")
+                            new P("Before switching, you'll need ", new A(TasksPage.BuildUrl(), "assign privileges") { Target = "_top" }, ".")
                         );
                         return;
                     }
@@ -143,7 +143,7 @@ namespace Privobex.Otter.WebApplication.Pages.Administration.Security.UserDirect
                 InfoBox.Warning(
                     new P("ProGet Free only supports the Built-in user directory; you may still configure and switch to other user directories, but only the Built-in user directory will be used for logging in and authentication.") { Visible = isFreeLicense && !(newPrincipalDirectory is BuiltInDirectory) },
                     new P($"After switching to the {newPrinciaplDirData.UserDirectory_Name} directory, you will no longer be able to sign in using the {currentPrinciaplDirData.UserDirectory_Name} directory. To make sure the switch works, ", "you'll log-in using a username/password now."),
-                    new P("Note that \"Administer\" privilege will automatically be applied to the account, but you can change it later on the ", new A(TasksPage.BuildUrl(this.DirectoryId), "assign privileges") { Target = "_top" }, " page.")
+                    new P("Note that \"Administer\" privilege will automatically be applied to the account, but you can change it later on the ", new A(TasksPage.BuildUrl(), "assign privileges") { Target = "_top" }, " page.")
                 ),
                 ctlErrorBox,
                 new SlimFormField("User name:", txtUserName),
