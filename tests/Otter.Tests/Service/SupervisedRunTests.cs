@@ -80,7 +80,33 @@ public class SupervisedRunTests
             Sql(db, "SELECT 1 FROM \"ScopedExecutionLogEntries\" WHERE CONVERT_FROM(\"LogEntry_Text\", 'UTF8') ~ $1", logged) != null));
     }
 
-    private static async Task RunAsync(string[] args, string? setUp, Func<HttpClient, List<string>, string, Task<bool>> done)
+    /// <summary>
+    /// After an import request the supervisor starts its child again with "--databaseImportFile": the file, exported
+    /// before a server was added, is imported, so the server is gone when the child ends for its restart.
+    /// </summary>
+    [Fact]
+    public async Task RunWithADatabaseImportFileImportsIt()
+    {
+        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ahdbexp");
+        try
+        {
+            await RunAsync(["--unsupervised", "--mode=serviceonly", "--databaseImportFile=" + file, "--supervisorPid=" + Environment.ProcessId],
+                "SELECT \"Servers_CreateOrUpdateServer\"('after-export', 'N', NULL, NULL, NULL, TRUE, NULL, NULL)",
+                (_, _, db) => Task.FromResult(Sql(db, "SELECT 1 FROM \"Servers\" WHERE \"Server_Name\" = 'after-export'") == null),
+                ["database", "export", "--file=" + file]);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    /// <summary>
+    /// Runs "otter run" with <paramref name="args"/> over a new database, after "otter upgradedb", the otter command
+    /// <paramref name="before"/> and the SQL <paramref name="setUp"/>, until <paramref name="done"/> holds; it is asked
+    /// once more when the process has ended.
+    /// </summary>
+    private static async Task RunAsync(string[] args, string? setUp, Func<HttpClient, List<string>, string, Task<bool>> done, string[]? before = null)
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Otter.sln")))
@@ -112,6 +138,11 @@ public class SupervisedRunTests
 
         using (var upgrade = Start("upgradedb"))
             await upgrade.WaitForExitAsync();
+        if (before != null)
+        {
+            using var command = Start(before);
+            await command.WaitForExitAsync();
+        }
         if (setUp != null)
             Sql(db, setUp);
 
@@ -121,9 +152,11 @@ public class SupervisedRunTests
         {
             var until = DateTime.UtcNow.AddMinutes(2);
             var ok = false;
-            while (!ok && DateTime.UtcNow < until && !process.HasExited)
+            var exited = false;
+            while (!ok && DateTime.UtcNow < until && !exited)
             {
                 await Task.Delay(1000);
+                exited = process.HasExited;
                 try
                 {
                     ok = await done(client, output, db);
